@@ -184,7 +184,7 @@ namespace AFKRaidBlocker {
 				case Why.ShipSeat: return "sitting on a ship's seat";
 				case Why.Helm: return "holding a ship's helm";
 				case Why.Saddle: return "sitting in a saddle";
-				case Why.NoMovement: return Settings.InputCounts.Value == InputDecider.MovementIsEnough
+				case Why.NoMovement: return Settings.InputCounts.Value == InputCounts.MovementOnly
 					? "no movement for " + Settings.AwayAfterMinutes.Value + " minutes"
 					: "no movement or input for " + Settings.AwayAfterMinutes.Value + " minutes";
 				default: return "there";

@@ -89,13 +89,13 @@ namespace AFKRaidBlocker
             // A change of counting seat, including leaving one, restarts the seated time.
             if (seat != seatedOn) { seatedSince = sample.Now; seatedOn = seat; }
 
-            // Minutes of 0 turns off only this idle test; a counting seat in Continuous timing
+            // Minutes of 0 turns off only this idle test; a counting seat in AtOnce timing
             // still makes you away.
             bool fromLongEnough = rules.Minutes > 0 && sample.Now - lastThere >= rules.Seconds;
-            bool seatedLongEnough = seat != Seat.None && (rules.Timing == SeatTiming.Continuous || sample.Now - seatedSince >= rules.Seconds);
+            bool seatedLongEnough = seat != Seat.None && (rules.Timing == SeatTiming.AtOnce || sample.Now - seatedSince >= rules.Seconds);
             bool away = fromLongEnough || seatedLongEnough;
             // When both tests hold, the seat is given as the reason.
-            Why reason = away ? (seatedLongEnough ? WhyOf(seat) : Why.Away) : Why.Present;
+            Why reason = away ? (seatedLongEnough ? WhyOf(seat) : Why.NoMovement) : Why.Present;
 
             bool changed = away != Away;
             Away = away;

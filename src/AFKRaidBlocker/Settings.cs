@@ -68,7 +68,7 @@ namespace AFKRaidBlocker
                 "Away after this many minutes",
                 order: 25,
                 description: "After this many minutes without moving (and, with the next setting, without a key, the mouse or a gamepad either), you count as away from the keyboard, and raids no longer start on you while nobody near you is playing. 0 for never: then only sitting or lying down makes you away.",
-                range: new AcceptableValueRange<int>(0, MostMinutes));
+                acceptableValues: new AcceptableValueRange<int>(0, MostMinutes));
             InputCounts = settings.Bind("General", "InputCounts", AFKRaidBlocker.InputCounts.MovementKeysAndMouse,
                 "What counts as being there", order: 24,
                 description: "Movement, keys and the mouse: pressing a key, a mouse button or a gamepad button, moving the mouse or a stick, or the wheel keeps you there (only while the game's window has the focus; a key left held down counts once, as it's pressed). Movement only: only moving your character does; you can then look around, open the map or type in the console and still go away.");
@@ -110,7 +110,7 @@ namespace AFKRaidBlocker
             NearbyMetres = settings.Bind("General", "NearbyMetres", 96,
                 "Someone still playing within (m) lets raids come", order: 14,
                 description: "Raids are held off only while everyone near you is away too: while a player who isn't away (or who doesn't have this mod) is within this many meters of you, raids can start on you as usual, and reach them. 96 is a raid's reach. It counts the players your game has loaded around you (at the game's usual simulation distance, everyone within 128 m), and anyone farther who shares their position on the map. 0: held off whoever is near.",
-                range: new AcceptableValueRange<int>(0, 128));
+                acceptableValues: new AcceptableValueRange<int>(0, 128));
             ShowIcon = settings.Bind("General", "ShowIcon", true,
                 "Show the AFK sign", order: 13,
                 description: "On: the whole time you're away, a small \"AFK\" sign shows at the top of your screen, over the inventory, chests, the crafting and build menus, the map and every other window, and it goes the moment you're back. It hides while you hide the game's HUD (Ctrl+F3).");

@@ -47,7 +47,7 @@ namespace MenUI
                                          description: "How small the buttons may get, as a percentage of their own size, "
                                                       + "before the list moves up instead (with \"Shrink, then move up\"). If even that can't fit them, they shrink "
                                                       + "further, so no button is ever left off screen.",
-                                         range: new AcceptableValueRange<int>(30, 100));
+                                         acceptableValues: new AcceptableValueRange<int>(30, 100));
 
             // For the main menu this is the gap below only; its top is set by HighestPoint
             // instead.
@@ -56,7 +56,7 @@ namespace MenUI
                                        order: 4,
                                        description: "The gap kept between the last button and the bottom of the window, "
                                                     + "as a percentage of the window's height. The in-game menu keeps the same gap above its first button too.",
-                                       range: new AcceptableValueRange<int>(0, 20));
+                                       acceptableValues: new AcceptableValueRange<int>(0, 20));
 
             // Used only for the main menu; a list that already starts higher sets its own top.
             HighestPoint = settings.Bind("General", "HighestPoint", 60,
@@ -65,7 +65,7 @@ namespace MenUI
                                          description: "How far up the main menu's list may move, as a percentage of the "
                                                       + "window's height from its bottom: 60 keeps it below the game's logo at most window shapes. A list that "
                                                       + "already starts higher stays where it starts.",
-                                         range: new AcceptableValueRange<int>(30, 95));
+                                         acceptableValues: new AcceptableValueRange<int>(30, 95));
 
             // Checked only a few times a second, so buttons another mod adds are reached within a
             // quarter of a second.

@@ -3,9 +3,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
@@ -22,5 +20,6 @@ namespace DrareVex.Kit {
 		/// Changing this text changes the identifier that every use of it reports.
 		/// </summary>
 		internal const string Guid = "obtetia.drarevex";
+		internal const string Version = "1.0.0";
 	}
 }

@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using DrareVex.Kit;
+
+namespace DrareVex.Kit
+{
+    /// <summary>
+    /// The plug-in the loader starts: makes every module, binds their settings into its one config file, starts
+    /// each whose game parts are found, and drives them every frame.
+    /// </summary>
+    [BepInPlugin(Bundle.Guid, Bundle.Name, Bundle.Version)]
+    internal sealed class QoLPack : BaseUnityPlugin
+    {
+        /// <summary>Read by reflection (Spare Keys) for the modules that are stopped.</summary>
+        private readonly List<ModuleHost> hosts = new List<ModuleHost>();
+        private SettingsOrder order;
+
+        /// <summary>Every module in the pack, each made once.</summary>
+        private static IEnumerable<QoLModule> Modules()
+        {
+            yield return new AFKRaidBlocker.Module();
+        }
+
+        private void Awake()
+        {
+            foreach (QoLModule module in Modules()) hosts.Add(new ModuleHost(module));
+            foreach (ModuleHost host in hosts) host.Bind(Config);
+            foreach (ModuleHost host in hosts) host.Start(GetType().Assembly);
+            order = new SettingsOrder(Config, hosts.Select(host => host.Module.DisplayName), Logger);
+        }
+
+        private void Update()
+        {
+            foreach (ModuleHost host in hosts) host.Update();
+            order.Tick();
+        }
+
+        private void LateUpdate()
+        {
+            foreach (ModuleHost host in hosts) host.LateUpdate();
+        }
+    }
+}

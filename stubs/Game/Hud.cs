@@ -1,0 +1,111 @@
+// Stand-in for the game's HUD parts: the Hud (hidden and shown with Ctrl+F3), the message HUD that shows
+// centre and top-left messages, and the enemy HUD that keeps a name label over each character near the player.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public bool m_userHidden;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update()
+    {
+        if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.F3)) m_userHidden = !m_userHidden;
+    }
+
+    public bool IsVisible() => !m_userHidden;
+    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    public static MessageHud instance;
+    public TMP_Text m_messageText;
+    public TMP_Text m_messageCenterText;
+    /// <summary>Every message shown, oldest first, as the player saw it.</summary>
+    public readonly List<string> m_shown = new List<string>();
+
+    private void Awake()
+    {
+        instance = this;
+        m_messageText = Label("TopLeftMessage", 420f);
+        m_messageCenterText = Label("CenterMessage", 900f);
+    }
+
+    private TMP_Text Label(string name, float width)
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(transform, false);
+        ((RectTransform)go.transform).sizeDelta = new Vector2(width, 60f);
+        TMP_Text text = go.AddComponent<TextMeshProUGUI>();
+        text.fontSize = 24f;
+        return text;
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool fixAtlas = false)
+    {
+        if (Hud.IsUserHidden()) return;
+        (type == MessageType.Center ? m_messageCenterText : m_messageText).text = text;
+        m_shown.Add(text);
+    }
+}
+
+public class EnemyHud : MonoBehaviour
+{
+    public static EnemyHud instance;
+    public float m_maxShowDistance = 30f;
+
+    public class HudData
+    {
+        public Character m_character;
+        public GameObject m_gui;
+        public TextMeshProUGUI m_name;
+    }
+
+    private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null) UpdateHuds(player, null, Time.deltaTime);
+    }
+
+    /// <summary>Keeps a label for each character near the player, its text the character's name.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateHuds(Player player, Sadle sadle, float dt)
+    {
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c == player || c == null || m_huds.ContainsKey(c)) continue;
+            if (Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance) continue;
+            GameObject gui = new GameObject("EnemyHud " + c.m_name, typeof(RectTransform));
+            gui.transform.SetParent(transform, false);
+            m_huds[c] = new HudData { m_character = c, m_gui = gui, m_name = gui.AddComponent<TextMeshProUGUI>() };
+        }
+        foreach (Character c in new List<Character>(m_huds.Keys))
+        {
+            HudData data = m_huds[c];
+            if (c == null || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance)
+            {
+                Object.Destroy(data.m_gui);
+                m_huds.Remove(c);
+                continue;
+            }
+            data.m_name.text = c.GetHoverName();
+        }
+    }
+
+    /// <summary>The label shown over <paramref name="c"/>, or null.</summary>
+    public TMP_Text LabelOf(Character c) => m_huds.TryGetValue(c, out HudData d) ? d.m_name : null;
+}

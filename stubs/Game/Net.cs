@@ -1,0 +1,168 @@
+// Stand-in for the game's network layer: ZNet (this game's session, its player list and the report it sends
+// the server), peers, network views and the ZDO records that hold an object's shared values.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new ZDOID(0L, 0u);
+    private static uint next;
+    public long UserID { get; }
+    public uint ID { get; }
+    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
+    internal static ZDOID Next(long user) => new ZDOID(user, ++next);
+    public bool IsNone() => UserID == 0L && ID == 0u;
+    public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
+    public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
+    public bool Equals(ZDOID other) => this == other;
+    public override bool Equals(object obj) => obj is ZDOID z && this == z;
+    public override int GetHashCode() => HashCode.Combine(UserID, ID);
+    public override string ToString() => UserID + ":" + ID;
+}
+
+/// <summary>An object's shared record: its values by hashed key, and who owns it.</summary>
+public class ZDO
+{
+    private readonly Dictionary<int, object> values = new Dictionary<int, object>();
+    public ZDOID m_uid;
+    public long Owner { get; private set; }
+    public int Revision { get; private set; }
+
+    public ZDO(ZDOID uid, long owner) { m_uid = uid; Owner = owner; }
+
+    public bool IsOwner() => Owner == ZNet.LocalUid;
+    public bool HasOwner() => Owner != 0L;
+    public long GetOwner() => Owner;
+    public void SetOwner(long uid) => Owner = uid;
+    public bool IsValid() => !m_uid.IsNone();
+
+    private T Get<T>(int hash, T fallback) => values.TryGetValue(hash, out object v) && v is T t ? t : fallback;
+    private void Put(int hash, object value) { values[hash] = value; Revision++; }
+
+    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
+    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
+    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
+    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
+    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
+    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
+    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
+    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
+
+    public void Set(int hash, bool value) => Put(hash, value);
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, int value, bool okForNotOwner = false) => Put(hash, value);
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, long value) => Put(hash, value);
+    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, float value) => Put(hash, value);
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, string value) => Put(hash, value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, Vector3 value) => Put(hash, value);
+    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, Quaternion value) => Put(hash, value);
+    public void Set(int hash, ZDOID value) => Put(hash, value);
+    public void Set(int hash, byte[] value) => Put(hash, value);
+    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+    public bool RemoveInt(int hash) { bool had = values.Remove(hash); Revision++; return had; }
+}
+
+/// <summary>The hashed keys the game stores its own values under.</summary>
+public static class ZDOVars
+{
+    public static readonly int s_emote = "emote".GetStableHashCode();
+    public static readonly int s_emoteID = "emoteID".GetStableHashCode();
+    public static readonly int s_inBed = "inBed".GetStableHashCode();
+    public static readonly int s_playerName = "playerName".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+}
+
+/// <summary>An object's link to its ZDO: every one made while a session runs gets a fresh record owned here.</summary>
+public class ZNetView : MonoBehaviour
+{
+    private ZDO m_zdo;
+
+    private void Awake()
+    {
+        if (ZNet.instance != null) m_zdo = new ZDO(ZDOID.Next(ZNet.LocalUid), ZNet.LocalUid);
+    }
+
+    public ZDO GetZDO() => m_zdo;
+    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
+    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
+    public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.LocalUid);
+    internal void ResetZDO() => m_zdo = null;
+}
+
+/// <summary>A connection to another machine; on the server it keeps the last report that peer sent.</summary>
+public class ZNetPeer
+{
+    public long m_uid;
+    public string m_playerName = "";
+    public ZDOID m_characterID;
+    public Vector3 m_refPos;
+    public bool m_server;
+    public Dictionary<string, string> m_serverSyncedPlayerData = new Dictionary<string, string>();
+    public ZNetPeer(long uid, bool server) { m_uid = uid; m_server = server; }
+    public bool IsReady() => true;
+}
+
+/// <summary>This game's session: hosting or joined to a server, its list of players, and the report about the
+/// local player that a client sends to the server every couple of seconds.</summary>
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+    /// <summary>This machine's id in the session.</summary>
+    public static long LocalUid = 1L;
+    public const float SendInterval = 2f;
+
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    public Dictionary<string, string> m_serverSyncedPlayerData = new Dictionary<string, string>();
+    public List<PlayerInfo> m_players = new List<PlayerInfo>();
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public bool m_isServer = true;
+    private float sendTimer;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public bool IsServer() => m_isServer;
+    public bool IsDedicated() => false;
+    public List<PlayerInfo> GetPlayerList() => m_players;
+    public List<ZNetPeer> GetPeers() => m_peers;
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
+    public static bool IsSinglePlayer => instance != null && instance.m_isServer && instance.m_peers.Count == 0;
+
+    private void Update()
+    {
+        sendTimer += Time.deltaTime;
+        if (sendTimer < SendInterval) return;
+        sendTimer = 0f;
+        ZNetPeer server = GetServerPeer();
+        if (server != null) SendServerSyncPlayerData(server);
+    }
+
+    /// <summary>Sends the local player's report to the server, which keeps it on its peer.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void SendServerSyncPlayerData(ZNetPeer peer)
+    {
+        peer.m_serverSyncedPlayerData = new Dictionary<string, string>(m_serverSyncedPlayerData);
+    }
+}

@@ -1,0 +1,63 @@
+// A small working replacement for Jotunn's GUI manager, the members the pack calls: the overlay canvas that
+// custom GUI is put on, the game's fonts and colours, the woodpanel look and a text maker.
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Jotunn.Managers
+{
+    public class GUIManager
+    {
+        private static GUIManager instance;
+        private static GameObject front;
+
+        public static GUIManager Instance => instance ??= new GUIManager();
+
+        /// <summary>The canvas that custom GUI goes on, in front of the game's own GUI; made once the game's HUD exists.</summary>
+        public static GameObject CustomGUIFront
+        {
+            get
+            {
+                if (front == null && Hud.instance != null)
+                {
+                    front = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas));
+                    front.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+                }
+                return front;
+            }
+        }
+
+        public Font AveriaSerifBold { get; } = new Font("AveriaSerifLibre-Bold");
+        public Font AveriaSerif { get; } = new Font("AveriaSerifLibre-Regular");
+        public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
+        public Color ValheimBeige { get; } = new Color(1f, 0.889f, 0.7f, 1f);
+
+        /// <summary>Gives an Image the woodpanel look (its sprite and sliced type).</summary>
+        public void ApplyWoodpanelStyle(Transform transform)
+        {
+            Image image = transform.GetComponent<Image>();
+            if (image == null) return;
+            image.sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            image.sprite.name = "woodpanel_settings";
+            image.type = Image.Type.Sliced;
+            image.color = Color.white;
+        }
+
+        /// <summary>A GameObject with a Text under <paramref name="parent"/>, placed and sized as asked.</summary>
+        public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize, Color color, bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)
+        {
+            GameObject go = new GameObject("Text", typeof(RectTransform), typeof(Text));
+            go.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)go.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            Text t = go.GetComponent<Text>();
+            t.text = text;
+            t.font = font;
+            t.fontSize = fontSize;
+            t.color = color;
+            return go;
+        }
+    }
+}

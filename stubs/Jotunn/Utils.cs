@@ -1,0 +1,43 @@
+// A small working replacement for Jotunn's utilities and entities, the members the pack calls.
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Jotunn.Utils
+{
+    public static class ConfigManagerUtils
+    {
+        private const string ManagerGuid = "com.bepis.bepinex.configurationmanager";
+
+        /// <summary>The settings window plug-in, or null when none is installed.</summary>
+        public static BaseUnityPlugin Plugin => Chainloader.PluginInfos.TryGetValue(ManagerGuid, out PluginInfo info) ? info.Instance : null;
+
+        /// <summary>Asks the settings window to read the settings again; nothing to do when it isn't installed.</summary>
+        public static void BuildSettingList()
+        {
+            BaseUnityPlugin plugin = Plugin;
+            plugin?.GetType().GetMethod("BuildSettingList", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(plugin, null);
+        }
+    }
+}
+
+namespace Jotunn.Entities
+{
+    /// <summary>An item made by a mod, from a prefab with an ItemDrop.</summary>
+    public class CustomItem
+    {
+        public GameObject ItemPrefab { get; }
+        public ItemDrop ItemDrop { get; }
+        public bool FixReference { get; set; }
+
+        public CustomItem(GameObject itemPrefab, bool fixReference)
+        {
+            ItemPrefab = itemPrefab;
+            ItemDrop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
+            FixReference = fixReference;
+        }
+
+        public bool IsValid() => ItemPrefab != null && ItemDrop != null;
+    }
+}
