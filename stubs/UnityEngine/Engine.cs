@@ -19,9 +19,6 @@ namespace UnityEngine
         /// <summary>Seconds each frame advances the clocks.</summary>
         public static float FrameSeconds = 1f / 60f;
 
-        /// <summary>Runs after every OnGUI pass of a frame; the IMGUI stand-in hooks in here.</summary>
-        public static event Action BeforeGUI, AfterGUI;
-
         /// <summary>Every GameObject not yet destroyed.</summary>
         public static IReadOnlyList<GameObject> Objects => all;
 
@@ -62,9 +59,9 @@ namespace UnityEngine
                 if (Live(t.Target)) Call(t.Target, t.Method);
             }
             foreach (MonoBehaviour b in Live()) if (Live(b)) Call(b, "LateUpdate");
-            BeforeGUI?.Invoke();
+            IMGUI.Begin();
             foreach (MonoBehaviour b in Live()) if (Live(b)) Call(b, "OnGUI");
-            AfterGUI?.Invoke();
+            IMGUI.End();
             Time.Advance(FrameSeconds);
         }
 
