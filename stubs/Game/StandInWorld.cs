@@ -13,6 +13,8 @@ public static class StandInWorld
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
+        new GameObject("Menu").AddComponent<Menu>();
+        new GameObject("InventoryGui").AddComponent<InventoryGui>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's Transform and RectTransform: a real hierarchy of parents and children
-// with local and world position, rotation and scale.
+// with local and world position, rotation and scale; a RectTransform's anchoredPosition places it in its parent.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -11,7 +11,8 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentValue;
-        public Vector3 localPosition { get; set; }
+        private Vector3 localPositionValue;
+        public virtual Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
@@ -93,6 +94,14 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * v;
+            Vector3 s = lossyScale;
+            return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
+        }
+        public Matrix4x4 localToWorldMatrix
+            => (parentValue != null ? parentValue.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Translate(Vector3 by) => position += rotation * by;
         public void Translate(Vector3 by, Space relativeTo) => position += relativeTo == Space.World ? by : rotation * by;
@@ -111,6 +120,22 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
+        /// <summary>The pivot's place in the parent: the anchors' point in the parent's rectangle, plus anchoredPosition.</summary>
+        public override Vector3 localPosition
+        {
+            get { Vector2 at = AnchorPoint + anchoredPosition; return new Vector3(at.x, at.y, base.localPosition.z); }
+            set { anchoredPosition = (Vector2)value - AnchorPoint; base.localPosition = new Vector3(0f, 0f, value.z); }
+        }
+        private Vector2 AnchorPoint
+        {
+            get
+            {
+                if (!(parent is RectTransform p)) return Vector2.zero;
+                Rect r = p.rect;
+                Vector2 a = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
+                return new Vector2(r.x + a.x * r.width, r.y + a.y * r.height);
+            }
+        }
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set => anchoredPosition = value; }

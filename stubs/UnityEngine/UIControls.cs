@@ -1,0 +1,15 @@
+// Stand-in for the Unity engine's UI button, scroll view and layout group: components that hold their values;
+// nothing is drawn or laid out.
+namespace UnityEngine.UI
+{
+    public class Button : Behaviour { }
+
+    public class ScrollRect : Behaviour
+    {
+        /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
+        public float verticalNormalizedPosition { get => vertical; set => vertical = Mathf.Clamp01(value); }
+        private float vertical = 1f;
+    }
+
+    public abstract class LayoutGroup : Behaviour { }
+}
