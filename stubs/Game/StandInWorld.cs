@@ -8,6 +8,8 @@ public static class StandInWorld
     public static Player Enter(string playerName = "Tester")
     {
         new GameObject("_NetScene").AddComponent<ZNet>();
+        ZNet.instance.gameObject.AddComponent<ZNetScene>();
+        new GameObject("_EnvMan").AddComponent<EnvMan>();
         new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
         hud.AddComponent<Hud>();

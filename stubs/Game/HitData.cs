@@ -1,0 +1,2 @@
+// Stand-in for the game's record of one hit.
+public class HitData { }

@@ -1,0 +1,40 @@
+// Stand-in for the game's scene of networked objects: the prefabs it knows, finding an object here by its ZDO, and
+// removing objects (here, or when another player's game destroyed their ZDO).
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    private readonly List<GameObject> leaving = new List<GameObject>();
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>The object here that holds this ZDO, or null.</summary>
+    public ZNetView FindInstance(ZDO zdo) => zdo == null ? null : FindObjectsOfType<ZNetView>().FirstOrDefault(view => view.GetZDO() == zdo);
+
+    /// <summary>Removes an object: its ZDO goes now, the object after this frame's updates, as the engine destroys objects at the end of a frame.</summary>
+    public void Destroy(GameObject go)
+    {
+        go.GetComponent<ZNetView>()?.ResetZDO();
+        if (!leaving.Contains(go)) leaving.Add(go);
+    }
+
+    private void LateUpdate()
+    {
+        foreach (GameObject go in leaving) Object.Destroy(go);
+        leaving.Clear();
+    }
+
+    /// <summary>Another player's game destroyed this ZDO: its object here goes too.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnZDODestroyed(ZDO zdo)
+    {
+        ZNetView view = FindInstance(zdo);
+        if (view != null) Destroy(view.gameObject);
+    }
+}
