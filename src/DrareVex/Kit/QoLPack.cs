@@ -21,6 +21,7 @@ namespace DrareVex.Kit
         {
             yield return new AFKRaidBlocker.Module();
             yield return new MenUI.Module();
+            yield return new PerformanceBoosts.Module();
         }
 
         private void Awake()
