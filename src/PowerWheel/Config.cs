@@ -77,32 +77,6 @@ namespace PowerWheel
   }
 
   /// <summary>
-  /// The three events that a key press can resolve to.
-  /// </summary>
-  internal enum KeyEvent
-  {
-    None,
-    Tap,
-    Open
-  }
-
-  /// <summary>
-  /// Finer record of how a press ended, kept beside the event it produced.
-  /// </summary>
-  internal enum KeyNote
-  {
-    None,
-    Waiting,
-    Tap,
-    NoTapAway,
-    NoTapAfterWaiting,
-    Dropped,
-    WaitsForLT,
-    Open,
-    ClosedKeyHeld
-  }
-
-  /// <summary>
   /// None is the first member, so a zeroed value means no source.
   /// </summary>
   internal enum KeySource
@@ -118,16 +92,6 @@ namespace PowerWheel
     Held,
     Released,
     Unknown
-  }
-
-  /// <summary>
-  /// A default KeyStep has None in every field, because None is the first member of both enums.
-  /// </summary>
-  internal struct KeyStep
-  {
-    internal KeySource Take;
-    internal KeyEvent Event;
-    internal KeySource Source;
   }
 
   /// <summary>
@@ -161,18 +125,6 @@ namespace PowerWheel
     internal bool TakenAtStone;
     internal bool? BossBeaten;
     internal bool TrophyPlaced;
-  }
-
-  /// <summary>
-  /// One frame's readings for a single key source, each flag taken on its own.
-  /// </summary>
-  internal struct SourceFrame
-  {
-    internal bool Down;
-    internal bool Held;
-    internal bool Ready;
-    internal bool PressReady;
-    internal bool OpenReady;
   }
 
   internal enum Via

@@ -82,7 +82,7 @@ internal static class KeyLog
         string key = Settings.Key.Value == KeyChoice.GamePowerKey
             ? "Key: the game's power key (" + Keys.GamePowerKeyPath() + ")"
             : "Key: its own key (" + (Settings.OwnKey.Value.MainKey == UnityEngine.KeyCode.None ? "none set" : Settings.OwnKey.Value.ToString()) + ")";
-        return key + "; a hold is " + Seconds(Settings.Hold) + "; a tap " + (Settings.Tap.Value == TapChoice.Power ? "uses the power" : "does nothing") + "; "
+        return key + "; a hold is " + Seconds(Settings.Hold) + "; a tap " + (Settings.Tap.Value == TapChoice.UsesPower ? "uses the power" : "does nothing") + "; "
             + "the gamepad's power button " + (Settings.Gamepad.Value ? "is watched" : "is the game's") + ".";
     }
 

@@ -130,7 +130,7 @@ internal static class Keys
             case KeyEvent.Tap:
                 // A tap uses the game's own power, with its own refusals, unless the setting
                 // says a tap does nothing.
-                if (Settings.Tap.Value != TapChoice.Power) break;
+                if (Settings.Tap.Value != TapChoice.UsesPower) break;
                 // The player is only set during BeforePlayerUpdate, which is where DoFrame runs.
                 player.StartGuardianPower();
                 break;
@@ -182,7 +182,7 @@ internal static class Keys
                 KeyLog.Line(KeyLog.NameOf(pressed) + " went down: waiting " + KeyLog.Seconds(frame.HoldSeconds) + " to tell a tap from a hold" + (pressed == KeySource.OwnKey ? " (the game doesn't read this key)." : " (taken from the game, so it doesn't use the power as you press)."));
                 break;
             case KeyNote.Tap:
-                KeyLog.Line(name + " let go after " + KeyLog.Seconds(heldFor) + ": a tap, " + (Settings.Tap.Value == TapChoice.Power ? "so it uses the power (the game's own, with its own refusals)." : "which does nothing (\"A tap of the key\" is Nothing)."));
+                KeyLog.Line(name + " let go after " + KeyLog.Seconds(heldFor) + ": a tap, " + (Settings.Tap.Value == TapChoice.UsesPower ? "so it uses the power (the game's own, with its own refusals)." : "which does nothing (\"A tap of the key\" is Nothing)."));
                 break;
             case KeyNote.NoTapAway:
                 KeyLog.Line(name + " let go, found only after the game had no frame for longer than half a second or the hold (another window had the focus, or a long hitch): no tap.");

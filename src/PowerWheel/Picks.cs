@@ -29,7 +29,7 @@ namespace PowerWheel
             if (player == null) return false;
 
             Outcome outcome = PowerRules.OutcomeOf(via, Settings.LetGo.Value, Settings.LeftClick.Value, Settings.RightClick.Value);
-            if (outcome == Outcome.DoNothing)
+            if (outcome == Outcome.Nothing)
             {
                 KeyLog.Line($"{power} chosen by {via}: its setting says to do nothing.");
                 return false;

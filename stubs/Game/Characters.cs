@@ -1,5 +1,6 @@
 // Stand-in for the game's characters: Character, Humanoid and Player with the state the pack reads (movement,
-// sitting, lying, emotes, the ship or saddle being controlled). Player.Update moves by the W, A, S and D keys.
+// sitting, lying, emotes, the ship or saddle being controlled, the forsaken power and its cooldown). Player.Update
+// moves by the W, A, S and D keys and uses the power with the game's power button.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -46,6 +47,14 @@ public class Player : Humanoid
     public Transform m_attachPoint;
     public string m_emoteState = "";
     private IDoodadController m_doodadController;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    /// <summary>The forsaken power the player has, the status effect behind it, and the time until it can be used again.</summary>
+    public string m_guardianPower = "";
+    public StatusEffect m_guardianSE;
+    public float m_guardianPowerCooldown;
+    private readonly HashSet<string> m_uniques = new HashSet<string>();
+    /// <summary>True while a build tool (hammer, hoe, cultivator) is in the player's hand.</summary>
+    public bool m_placeMode;
 
     protected override void Awake()
     {
@@ -69,6 +78,8 @@ public class Player : Humanoid
     private void Update()
     {
         if (this != m_localPlayer) return;
+        m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - Time.deltaTime);
+        if (TakeInput() && ZInput.GetButtonDown("GP")) StartGuardianPower();
         Vector3 move = Vector3.zero;
         if (Input.GetKey(KeyCode.W)) move += Vector3.forward;
         if (Input.GetKey(KeyCode.S)) move += Vector3.back;
@@ -85,6 +96,36 @@ public class Player : Humanoid
     }
 
     public Vector3 GetMoveDir() => m_moveDir;
+
+    /// <summary>Whether the player's keys reach the character: not while text is typed into a window's field.</summary>
+    private bool TakeInput() => GUIUtility.keyboardControl == 0;
+    public bool InPlaceMode() => m_placeMode;
+
+    public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
+    public void AddUniqueKey(string name) => m_uniques.Add(name);
+
+    public string GetGuardianPowerName() => m_guardianPower;
+
+    /// <summary>Makes the power the player's, by the name of its status effect; the player keeps a record of every power it had.</summary>
+    public void SetGuardianPower(string name)
+    {
+        m_guardianPower = name;
+        m_guardianSE = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(name.GetStableHashCode()) : null;
+        if (m_guardianSE != null) AddUniqueKey(name);
+    }
+
+    /// <summary>Uses the power: refused with a message while it cools down, else its cooldown starts.</summary>
+    public bool StartGuardianPower()
+    {
+        if (m_guardianSE == null) return false;
+        if (m_guardianPowerCooldown > 0f)
+        {
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$hud_powernotready");
+            return false;
+        }
+        m_guardianPowerCooldown = m_guardianSE.m_cooldown;
+        return true;
+    }
 
     public bool InBed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inBed);
     public bool IsAttached() => m_attached;

@@ -1,15 +1,23 @@
-// Stand-in for the game's HUD parts: the Hud (hidden and shown with Ctrl+F3), the message HUD that shows
+// Stand-in for the game's HUD parts: the Hud (hidden and shown with Ctrl+F3, holding the radial menu), the message HUD that shows
 // centre and top-left messages, and the enemy HUD that keeps a name label over each character near the player.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using Valheim.UI;
 
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public bool m_userHidden;
+    public RadialBase m_radialMenu;
+    /// <summary>The build menu, shown while a build tool's pieces are being picked.</summary>
+    public GameObject m_pieceSelectionWindow;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        m_radialMenu = RadialBase.Build(transform);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update()
@@ -19,6 +27,8 @@ public class Hud : MonoBehaviour
 
     public bool IsVisible() => !m_userHidden;
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+    public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.gameObject.activeSelf;
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow != null && instance.m_pieceSelectionWindow.activeSelf;
 }
 
 public class MessageHud : MonoBehaviour

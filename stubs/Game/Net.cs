@@ -120,7 +120,7 @@ public class ZNetPeer
 /// local player that a client sends to the server every couple of seconds.</summary>
 public class ZNet : MonoBehaviour
 {
-    public static ZNet instance;
+    public static ZNet instance { get; private set; }
     /// <summary>This machine's id in the session.</summary>
     public static long LocalUid = 1L;
     public const float SendInterval = 2f;
@@ -139,12 +139,15 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public bool m_isServer = true;
     private float sendTimer;
+    /// <summary>The world this session plays.</summary>
+    public World m_world;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
+    public World GetWorld() => m_world;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);

@@ -1,14 +1,21 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
-// sets itself up when a world is entered (a session, the HUDs, the event system, and the local player).
+// sets itself up when a world is entered (a session in a world of its own, the object database, the zone system,
+// the HUDs with the radial menu's data not yet set up, the event system, and the local player).
 using UnityEngine;
 
 public static class StandInWorld
 {
+    private static long worlds;
+
     /// <summary>Enters a world hosted by this game with a local player at the origin.</summary>
     public static Player Enter(string playerName = "Tester")
     {
         new GameObject("_NetScene").AddComponent<ZNet>();
         new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
+        new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
+        ZNet.instance.m_world = new World("Stand-in world", ++worlds);
+        Valheim.UI.RadialData.SO = null;
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();

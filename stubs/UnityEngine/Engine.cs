@@ -178,7 +178,7 @@ namespace UnityEngine
             }
             foreach (Transform child in ft.children)
             {
-                GameObject made = new GameObject(child.name);
+                GameObject made = child is RectTransform ? new GameObject(child.name, typeof(RectTransform)) : new GameObject(child.name);
                 made.layer = child.gameObject.layer;
                 made.tag = child.gameObject.tag;
                 made.SetActive(child.gameObject.activeSelf);

@@ -167,6 +167,7 @@ namespace UnityEngine
             Collect(transform, found, includeInactive);
             return found.ToArray();
         }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
         public void GetComponentsInChildren<T>(List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>()); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         private static void Collect<T>(Transform at, List<T> found, bool includeInactive)

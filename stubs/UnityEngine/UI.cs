@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's UI (Canvas, Graphic, Image, Text) and TextMeshPro text: components that
+// Stand-in for the Unity engine's UI (Canvas, CanvasGroup, Graphic, Image, Text, LayoutElement) and TextMeshPro text: components that
 // hold their values; nothing is drawn.
 using System;
 
@@ -34,6 +34,14 @@ namespace UnityEngine
             }
         }
     }
+
+    /// <summary>The opacity of a UI object and its children.</summary>
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+    }
+
+    public class Material : Object { }
 
     public class Font : Object
     {
@@ -78,6 +86,12 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
     }
 
+    /// <summary>Tells a layout group how to place its object; with ignoreLayout the object is left where it is.</summary>
+    public class LayoutElement : Behaviour
+    {
+        public bool ignoreLayout { get; set; }
+    }
+
     public class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
@@ -96,6 +110,9 @@ namespace TMPro
 
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, MidlineLeft, MidlineRight, CenterGeoAligned }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    [System.Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32 }
 
     public class TMP_FontAsset : Object { }
 
@@ -107,6 +124,10 @@ namespace TMPro
         public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; }
         public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public bool isOrthographic { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
@@ -116,6 +137,14 @@ namespace TMPro
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);
         public void SetText(string value) => text = value;
         public Vector2 GetPreferredValues(string value) => new Vector2((value ?? "").Length * fontSize * 0.5f, fontSize * 1.2f);
+        /// <summary>The same estimate, each line wrapped at <paramref name="width"/>.</summary>
+        public Vector2 GetPreferredValues(string value, float width, float height)
+        {
+            int perLine = Math.Max(1, (int)(width / (fontSize * 0.5f)));
+            int lines = 0;
+            foreach (string line in (value ?? "").Split('\n')) lines += Math.Max(1, (line.Length + perLine - 1) / perLine);
+            return new Vector2(Math.Min(width, (value ?? "").Length * fontSize * 0.5f), lines * fontSize * 1.2f);
+        }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
