@@ -97,8 +97,8 @@ public class Player : Humanoid
 
     public Vector3 GetMoveDir() => m_moveDir;
 
-    /// <summary>Whether the player's keys reach the character: not while text is typed into a window's field.</summary>
-    private bool TakeInput() => GUIUtility.keyboardControl == 0;
+    /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
+    private bool TakeInput() => !InventoryGui.IsVisible();
     public bool InPlaceMode() => m_placeMode;
 
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);

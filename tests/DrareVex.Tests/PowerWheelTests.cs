@@ -169,7 +169,7 @@ namespace DrareVex.Tests
             Assert.True(Hud.InRadial());
             Assert.Equal("GP_Eikthyr", player.GetGuardianPowerName());
             Assert.Equal("This power is locked: place its boss's trophy on its stone first", MessageHud.instance.m_shown.Last());
-            Input.Press(KeyCode.Escape);
+            Input.Press(KeyCode.Mouse1);
             Input.Release(KeyCode.F);
             Engine.Frames(2);
             Assert.False(Hud.InRadial());
@@ -224,7 +224,7 @@ namespace DrareVex.Tests
             HoldOpen();
             Assert.False(Radial.ShowThrowHint);
             Assert.False(Radial.m_throwHint.activeSelf);
-            Input.Press(KeyCode.Escape);
+            Input.Press(KeyCode.Mouse1);
             Input.Release(KeyCode.F);
             Engine.Frames(2);
 
