@@ -22,6 +22,7 @@ namespace DrareVex.Kit
             yield return new AFKRaidBlocker.Module();
             yield return new MenUI.Module();
             yield return new PerformanceBoosts.Module();
+            yield return new PowerWheel.Module();
         }
 
         private void Awake()
