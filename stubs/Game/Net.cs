@@ -141,7 +141,15 @@ public class ZNet : MonoBehaviour
     private float sendTimer;
 
     private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
+    private void OnDestroy() { Shutdown(); if (instance == this) instance = null; }
+
+    /// <summary>Ends the session, as logging out does: the other machines are let go.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Shutdown()
+    {
+        m_peers.Clear();
+        m_players.Clear();
+    }
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;

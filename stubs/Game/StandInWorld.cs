@@ -13,6 +13,7 @@ public static class StandInWorld
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
+        new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;
