@@ -164,7 +164,7 @@ namespace XPortalMapPicker
         /// <summary>
         ///     The name the map gives a pin by its name - '&lt;' and '$' are its own markup, so a name can't carry either.
         /// </summary>
-        private static string AsPinName(string name)
+        internal static string AsPinName(string name)
         {
             // Length stays the same, e.g. "$home<1" becomes " home 1".
             return name.Replace('$', ' ').Replace('<', ' ');
@@ -282,7 +282,7 @@ namespace XPortalMapPicker
         /// <summary>
         ///     The icon the game's own portal pin uses.
         /// </summary>
-        private static Sprite PortalIcon(Minimap current)
+        internal static Sprite PortalIcon(Minimap current)
         {
             foreach (var entry in current.m_icons)
             {
@@ -332,7 +332,7 @@ namespace XPortalMapPicker
             return nearest;
         }
 
-        private static Camera PinCamera(Minimap current)
+        internal static Camera PinCamera(Minimap current)
         {
             // looked up once, from the canvas the large map's pins are drawn on
             if (!pinCameraFound && current.m_pinRootLarge != null)

@@ -28,6 +28,8 @@ namespace DrareVex.Tests
                 Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "drarevex-tests-" + Environment.ProcessId, "BepInEx");
                 if (Directory.Exists(Paths.BepInExRootPath)) Directory.Delete(Paths.BepInExRootPath, true);
                 BepInEx.Logging.Logger.Echo = false;
+                // Other mods installed beside the pack, which the loader starts before it.
+                Chainloader.Start(typeof(XPortal.XPortalPlugin).Assembly);
                 plugin = (QoLPack)Chainloader.Start(typeof(QoLPack).Assembly).Single();
                 return plugin;
             }
