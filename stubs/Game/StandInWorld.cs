@@ -24,6 +24,7 @@ public static class StandInWorld
         hud.AddComponent<EnemyHud>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;

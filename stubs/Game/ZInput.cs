@@ -67,4 +67,8 @@ public class ZInput
     public static bool IsExclusiveGamepadActive() => IsGamepadActive() && !Input.mousePresent;
     /// <summary>The gamepad moves the pointer only when it is the only input.</summary>
     public static bool IsGamepadMouseActive() => IsExclusiveGamepadActive();
+
+    public static bool IsMouseActive() => Input.mousePresent;
+
+    public static bool IsTouchPressedDown() => false;
 }

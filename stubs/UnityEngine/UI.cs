@@ -13,6 +13,7 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public bool pixelPerfect { get; set; }
@@ -35,10 +36,11 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The opacity of a UI object and its children.</summary>
+    /// <summary>The opacity of a UI object and its children, and whether they take input.</summary>
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
     }
 
     public class Material : Object { }

@@ -28,8 +28,9 @@ namespace DrareVex.Tests
                 Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "drarevex-tests-" + Environment.ProcessId, "BepInEx");
                 if (Directory.Exists(Paths.BepInExRootPath)) Directory.Delete(Paths.BepInExRootPath, true);
                 BepInEx.Logging.Logger.Echo = false;
-                // Other mods installed in the stand-in game, loaded with the pack as the loader does.
+                // Other mods installed beside the pack, loaded before it as the loader does.
                 Chainloader.Start(typeof(ValheimEngineOptimizer.Plugin).Assembly);
+                Chainloader.Start(typeof(XPortal.XPortalPlugin).Assembly);
                 plugin = (QoLPack)Chainloader.Start(typeof(QoLPack).Assembly).Single();
                 return plugin;
             }

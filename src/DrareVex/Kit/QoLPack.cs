@@ -23,6 +23,7 @@ namespace DrareVex.Kit
             yield return new MenUI.Module();
             yield return new PerformanceBoosts.Module();
             yield return new PowerWheel.Module();
+            yield return new XPortalMapPicker.Module();
         }
 
         private void Awake()
