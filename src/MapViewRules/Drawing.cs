@@ -879,14 +879,14 @@ namespace MapViewRules
 
             string portals = sortedInto[(int)Sorter.Source.Portal] > 0 ? $"{sortedInto[(int)Sorter.Source.Portal]} portals, " : string.Empty;
             string groups = Cartur.Installed
-                ? $"{sortedInto[(int)Sorter.Source.Cartur]} by Cartur's Map Pins' record, {sortedInto[(int)Sorter.Source.Friends]} by their name, " +
-                  $"{sortedInto[(int)Sorter.Source.Boss]} friends' by their icon, {sortedInto[(int)Sorter.Source.Marker]} on boats, carts and tames, "
+                ? $"{sortedInto[(int)Sorter.Source.Record]} by Cartur's Map Pins' record, {sortedInto[(int)Sorter.Source.Name]} by their name, " +
+                  $"{sortedInto[(int)Sorter.Source.Icon]} friends' by their icon, {sortedInto[(int)Sorter.Source.Moving]} on boats, carts and tames, "
                 : string.Empty;
             Module.Log.LogInfo(
                 $"Sorted the map's {pins.Count} pins: {groups}" +
-                $"{sortedInto[(int)Sorter.Source.Own]} placed by hand, {portals}" +
-                $"{sortedInto[(int)Sorter.Source.Death]} death markers and the game's markers, {sortedInto[(int)Sorter.Source.Other]} other; " +
-                $"{sortedInto[(int)Sorter.Source.Player]} players, pings and events are left as the game draws them.");
+                $"{sortedInto[(int)Sorter.Source.HandPlaced]} placed by hand, {portals}" +
+                $"{sortedInto[(int)Sorter.Source.GameType]} death markers and the game's markers, {sortedInto[(int)Sorter.Source.Other]} other; " +
+                $"{sortedInto[(int)Sorter.Source.Untouched]} players, pings and events are left as the game draws them.");
         }
     }
 }

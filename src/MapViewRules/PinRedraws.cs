@@ -144,11 +144,11 @@ static class PinRedraws
 
         switch (RedrawRule.Decide(
             askedBefore: askedBefore,
-            askingNow: GameHooks.PinUpdateRequested(map),
-            viewUnchanged: same,
-            pendingFound: false,
+            askedAfter: GameHooks.PinUpdateRequested(map),
+            sameView: same,
+            animatedShown: false,
             shiftPixels: shift,
-            thresholdPixels: Settings.PinRedrawPixels.Value,
+            threshold: Settings.PinRedrawPixels.Value,
             stillSeconds: quiet))
         {
             case RedrawStep.Defer:

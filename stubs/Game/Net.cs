@@ -138,6 +138,8 @@ public class ZNet : MonoBehaviour
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public bool m_isServer = true;
+    /// <summary>The world this session plays in.</summary>
+    public World m_world;
     private float sendTimer;
 
     private void Awake() => instance = this;
@@ -149,6 +151,7 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public static bool IsSinglePlayer => instance != null && instance.m_isServer && instance.m_peers.Count == 0;
+    public static World World => instance != null ? instance.m_world : null;
 
     private void Update()
     {

@@ -1,5 +1,6 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
-// sets itself up when a world is entered (a session, the HUDs, the event system, and the local player).
+// sets itself up when a world is entered (a session in a world, the game and the character's profile, the HUDs, the
+// map, the event system, and the local player).
 using UnityEngine;
 
 public static class StandInWorld
@@ -7,12 +8,14 @@ public static class StandInWorld
     /// <summary>Enters a world hosted by this game with a local player at the origin.</summary>
     public static Player Enter(string playerName = "Tester")
     {
-        new GameObject("_NetScene").AddComponent<ZNet>();
+        new GameObject("_NetScene").AddComponent<ZNet>().m_world = new World("Stand-in World", 1234L);
+        new GameObject("_GameMain").AddComponent<Game>();
         new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
+        new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;

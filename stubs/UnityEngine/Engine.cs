@@ -149,6 +149,8 @@ namespace UnityEngine
             made.SetActive(false);
             CopyInto(go, made);
             if (parent != null) made.transform.SetParent(parent, false);
+            // A UI copy keeps its place from its anchors in its new parent, as the original had it in its own.
+            if (made.transform is RectTransform madeRect && go.transform is RectTransform originalRect) madeRect.anchoredPosition = originalRect.anchoredPosition;
             made.SetActive(go.activeSelf);
             return made;
         }

@@ -110,7 +110,18 @@ namespace UnityEngine
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchoredPosition { get; set; }
+        /// <summary>Where the pivot sits from the anchors' reference point in the parent's rectangle; moves localPosition.</summary>
+        public Vector2 anchoredPosition
+        {
+            get => (Vector2)localPosition - AnchorReference();
+            set { Vector2 at = value + AnchorReference(); localPosition = new Vector3(at.x, at.y, localPosition.z); }
+        }
+        private Vector2 AnchorReference()
+        {
+            if (!(parent is RectTransform p)) return Vector2.zero;
+            Rect r = p.rect;
+            return r.min + Vector2.Scale(r.size, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot));
+        }
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set => anchoredPosition = value; }

@@ -19,6 +19,7 @@ namespace UnityEngine
         public float referencePixelsPerUnit { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+        public Camera worldCamera { get; set; }
         public bool isRootCanvas => rootCanvas == this;
         public Canvas rootCanvas
         {
@@ -33,6 +34,14 @@ namespace UnityEngine
                 return top;
             }
         }
+    }
+
+    /// <summary>What a UI graphic is drawn with: here only the alpha it is drawn at.</summary>
+    public sealed class CanvasRenderer : Component
+    {
+        private float alpha = 1f;
+        public float GetAlpha() => alpha;
+        public void SetAlpha(float value) => alpha = value;
     }
 
     public class Font : Object
@@ -65,6 +74,8 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
+        /// <summary>The renderer the engine gives every graphic, made with it on first use.</summary>
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
 
     public class MaskableGraphic : Graphic { }
@@ -76,6 +87,13 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
+    }
+
+    /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic
@@ -96,6 +114,7 @@ namespace TMPro
 
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, MidlineLeft, MidlineRight, CenterGeoAligned }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
     public class TMP_FontAsset : Object { }
 
@@ -111,6 +130,8 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public Material fontSharedMaterial { get; set; }
         /// <summary>An estimate: a character is taken as half the font size wide.</summary>
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);

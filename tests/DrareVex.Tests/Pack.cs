@@ -28,6 +28,8 @@ namespace DrareVex.Tests
                 Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "drarevex-tests-" + Environment.ProcessId, "BepInEx");
                 if (Directory.Exists(Paths.BepInExRootPath)) Directory.Delete(Paths.BepInExRootPath, true);
                 BepInEx.Logging.Logger.Echo = false;
+                // Cartur's Map Pins, another mod the pack reaches, is installed beside it and loads first.
+                Chainloader.Start(typeof(CarturMapPins.MapPins).Assembly);
                 plugin = (QoLPack)Chainloader.Start(typeof(QoLPack).Assembly).Single();
                 return plugin;
             }
