@@ -14,5 +14,12 @@ namespace UnityEngine
         }
 
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;
+
+        /// <summary>A screen point in <paramref name="rect"/>'s own space.</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
+            return true;
+        }
     }
 }

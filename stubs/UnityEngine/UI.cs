@@ -43,7 +43,13 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
     }
 
-    public class Material : Object { }
+    /// <summary>What a UI graphic is drawn with: here only the alpha it is drawn at.</summary>
+    public sealed class CanvasRenderer : Component
+    {
+        private float alpha = 1f;
+        public float GetAlpha() => alpha;
+        public void SetAlpha(float value) => alpha = value;
+    }
 
     public class Font : Object
     {
@@ -75,6 +81,8 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
+        /// <summary>The renderer the engine gives every graphic, made with it on first use.</summary>
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
 
     public class MaskableGraphic : Graphic { }
@@ -92,6 +100,13 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
+    }
+
+    /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic

@@ -31,6 +31,7 @@ namespace DrareVex.Tests
                 // Other mods installed beside the pack, loaded before it as the loader does.
                 Chainloader.Start(typeof(ValheimEngineOptimizer.Plugin).Assembly);
                 Chainloader.Start(typeof(XPortal.XPortalPlugin).Assembly);
+                Chainloader.Start(typeof(CarturMapPins.MapPins).Assembly);
                 plugin = (QoLPack)Chainloader.Start(typeof(QoLPack).Assembly).Single();
                 return plugin;
             }

@@ -24,6 +24,7 @@ namespace DrareVex.Kit
             yield return new PerformanceBoosts.Module();
             yield return new PowerWheel.Module();
             yield return new XPortalMapPicker.Module();
+            yield return new MapViewRules.Module();
         }
 
         private void Awake()
