@@ -186,3 +186,15 @@ namespace BepInEx.Logging
         }
     }
 }
+
+namespace HarmonyLib
+{
+    /// <summary>
+    /// The loader's Harmony (HarmonyX) undoes an instance's own patches with UnpatchSelf; the Harmony package in the
+    /// build has no such member, so this stands in for it.
+    /// </summary>
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}

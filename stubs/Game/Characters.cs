@@ -1,5 +1,5 @@
 // Stand-in for the game's characters: Character, Humanoid and Player with the state the pack reads (movement,
-// sitting, lying, emotes, the ship or saddle being controlled). Player.Update moves by the W, A, S and D keys.
+// sitting, lying, emotes, the ship or saddle being controlled, the player's inventory and what the player knows). Player.Update moves by the W, A, S and D keys.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,6 +7,7 @@ public class Character : MonoBehaviour
 {
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
+    public bool m_boss;
     public Vector3 m_currentVel;
     protected ZNetView m_nview;
 
@@ -25,7 +26,12 @@ public class Character : MonoBehaviour
     public virtual string GetHoverName() => m_name;
 }
 
-public class Humanoid : Character { }
+public class Humanoid : Character
+{
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
+}
 
 public interface IDoodadController
 {
@@ -46,6 +52,12 @@ public class Player : Humanoid
     public Transform m_attachPoint;
     public string m_emoteState = "";
     private IDoodadController m_doodadController;
+    private readonly Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    /// <summary>The recipes and materials the player has learned, by their name tokens.</summary>
+    public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    public readonly HashSet<string> m_knownMaterial = new HashSet<string>();
+    /// <summary>The build menu's favourites and lists of this character.</summary>
+    private readonly FavoritePieceList m_favoritePieces = new FavoritePieceList();
 
     protected override void Awake()
     {
@@ -61,6 +73,9 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
+    public Inventory GetInventory() => m_inventory;
+    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
+    public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
     public override string GetHoverName() => m_name;

@@ -84,6 +84,8 @@ public static class ZDOVars
     public static readonly int s_inBed = "inBed".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_inUse = "InUse".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
 }
 
 /// <summary>An object's link to its ZDO: every one made while a session runs gets a fresh record owned here.</summary>
@@ -138,6 +140,8 @@ public class ZNet : MonoBehaviour
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public bool m_isServer = true;
+    /// <summary>The world's time in seconds; it runs with the frames.</summary>
+    public double m_netTime = 2040.0;
     private float sendTimer;
 
     private void Awake() => instance = this;
@@ -149,9 +153,24 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public static bool IsSinglePlayer => instance != null && instance.m_isServer && instance.m_peers.Count == 0;
+    public double GetTimeSeconds() => m_netTime;
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+
+    /// <summary>The records of every character loaded in this world.</summary>
+    public List<ZDO> GetAllCharacterZDOS()
+    {
+        List<ZDO> zdos = new List<ZDO>();
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            ZNetView view = c.GetComponent<ZNetView>();
+            if (view != null && view.IsValid()) zdos.Add(view.GetZDO());
+        }
+        return zdos;
+    }
 
     private void Update()
     {
+        m_netTime += Time.deltaTime;
         sendTimer += Time.deltaTime;
         if (sendTimer < SendInterval) return;
         sendTimer = 0f;

@@ -1,5 +1,5 @@
 // Stand-in for the game's seats and carriers: chairs (and beds, which are chairs that lay you down), ships with
-// their speed setting and helm, and a tame's saddle.
+// their speed setting and helm, a tame's saddle, and a cart.
 using UnityEngine;
 
 public class Chair : MonoBehaviour
@@ -69,3 +69,6 @@ public class Sadle : MonoBehaviour, IDoodadController
     public Component GetControlledComponent() => m_character;
     public Character GetCharacter() => m_character;
 }
+
+/// <summary>A cart: what rides on it moves with it.</summary>
+public class Vagon : MonoBehaviour { }

@@ -1,5 +1,6 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
-// sets itself up when a world is entered (a session, the HUDs, the event system, and the local player).
+// sets itself up when a world is entered (a session and its messages, the game's clock and prefab databases, the
+// HUDs and the inventory screen, the event system, and the local player).
 using UnityEngine;
 
 public static class StandInWorld
@@ -8,11 +9,19 @@ public static class StandInWorld
     public static Player Enter(string playerName = "Tester")
     {
         new GameObject("_NetScene").AddComponent<ZNet>();
+        new ZDOMan(ZNet.LocalUid);
+        new ZRoutedRpc(true);
+        GameObject game = new GameObject("_GameMain");
+        game.AddComponent<Game>();
+        game.AddComponent<EnvMan>();
+        game.AddComponent<ObjectDB>();
+        game.AddComponent<ZNetScene>();
         new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
+        hud.AddComponent<InventoryGui>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;
@@ -26,6 +35,31 @@ public static class StandInWorld
         Player player = go.AddComponent<Player>();
         player.m_name = name;
         return player;
+    }
+
+    /// <summary>A chest at <paramref name="at"/>, a piece with its network record.</summary>
+    public static Container MakeChest(string name, Vector3 at)
+    {
+        GameObject go = new GameObject(name, typeof(ZNetView));
+        go.transform.position = at;
+        go.AddComponent<Piece>();
+        Container chest = go.AddComponent<Container>();
+        return chest;
+    }
+
+    /// <summary>An item prefab in the object database: its name, its shared name and how many stack.</summary>
+    public static ItemDrop MakeItem(string prefab, string sharedName, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+    {
+        GameObject go = new GameObject(prefab);
+        go.SetActive(false);
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = sharedName;
+        drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+        drop.m_itemData.m_shared.m_itemType = type;
+        drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), Vector2.zero) };
+        drop.m_itemData.m_dropPrefab = go;
+        ObjectDB.instance.m_items.Add(go);
+        return drop;
     }
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>

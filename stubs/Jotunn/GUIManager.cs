@@ -1,5 +1,5 @@
 // A small working replacement for Jotunn's GUI manager, the members the pack calls: the overlay canvas that
-// custom GUI is put on, the game's fonts and colours, the woodpanel look and a text maker.
+// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, and text and toggle makers.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -30,6 +30,31 @@ namespace Jotunn.Managers
         public Font AveriaSerif { get; } = new Font("AveriaSerifLibre-Regular");
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
         public Color ValheimBeige { get; } = new Color(1f, 0.889f, 0.7f, 1f);
+
+        /// <summary>The sprites the game's own controls are made with.</summary>
+        public DefaultControls.Resources ValheimControlResources { get; } = new DefaultControls.Resources
+        {
+            standard = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f)),
+        };
+
+        /// <summary>Gives a button the game's look: its words in the game's bold font at the size asked.</summary>
+        public void ApplyButtonStyle(Button button, int fontSize = 16)
+        {
+            Text words = button != null ? button.GetComponentInChildren<Text>(true) : null;
+            if (words == null) return;
+            words.font = AveriaSerifBold;
+            words.fontSize = fontSize;
+            words.color = ValheimOrange;
+        }
+
+        /// <summary>A toggle of the game's look under <paramref name="parent"/>, of the size asked.</summary>
+        public GameObject CreateToggle(Transform parent, float width, float height)
+        {
+            GameObject toggle = DefaultControls.CreateToggle(ValheimControlResources);
+            toggle.transform.SetParent(parent, false);
+            ((RectTransform)toggle.transform).sizeDelta = new Vector2(width, height);
+            return toggle;
+        }
 
         /// <summary>Gives an Image the woodpanel look (its sprite and sliced type).</summary>
         public void ApplyWoodpanelStyle(Transform transform)

@@ -81,6 +81,9 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Thrown to end the rest of a GUI pass on purpose.</summary>
+    public sealed class ExitGUIException : Exception { }
+
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum TextClipping { Overflow, Clip, Ellipsis }
@@ -89,6 +92,9 @@ namespace UnityEngine
     {
         public static Event current { get; set; } = new Event { type = EventType.Layout };
         public EventType type { get; set; }
+        /// <summary>The event's type even after it was used.</summary>
+        public EventType rawType => type == EventType.Used ? usedType : type;
+        private EventType usedType;
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
@@ -100,7 +106,7 @@ namespace UnityEngine
         public bool alt { get; set; }
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public void Use() => type = EventType.Used;
+        public void Use() { if (type != EventType.Used) usedType = type; type = EventType.Used; }
     }
 
     public sealed class RectOffset
@@ -300,6 +306,7 @@ namespace UnityEngine
             return IMGUI.Typed(text);
         }
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => TextField(position, text, style);
+        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, skin.textField);
         public static void DrawTexture(Rect position, Texture image) => IMGUI.Add("Texture", image?.name, position);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => IMGUI.Add("Texture", image?.name, position);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => IMGUI.Add("Texture", image?.name, position);

@@ -47,13 +47,21 @@ namespace UnityEngine
         public virtual int height { get; set; }
     }
 
+    public enum SpriteMeshType { FullRect, Tight }
+
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
+        public Vector4 border { get; private set; }
+        /// <summary>The sprite's cell in its texture; a sprite of its own texture is not trimmed, so it is its rect.</summary>
+        public Rect textureRect => rect;
+        public Vector2 textureRectOffset => Vector2.zero;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, border = border };
     }
 }
 
@@ -76,6 +84,7 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
+        public bool fillCenter { get; set; } = true;
     }
 
     public class Text : MaskableGraphic
@@ -86,6 +95,11 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
+        public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; } = 10;
+        public int resizeTextMaxSize { get; set; } = 40;
     }
 }
 
@@ -96,6 +110,9 @@ namespace TMPro
 
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, MidlineLeft, MidlineRight, CenterGeoAligned }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    [System.Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4 }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
     public class TMP_FontAsset : Object { }
 
@@ -111,6 +128,9 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
+        public Material fontSharedMaterial { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         /// <summary>An estimate: a character is taken as half the font size wide.</summary>
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);

@@ -1,7 +1,5 @@
 using JotunnGui = Jotunn.Managers.GUIManager;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;

@@ -34,6 +34,11 @@ namespace DrareVex.Kit
         {
             foreach (ModuleHost host in hosts) host.Update();
             order.Tick();
+            // The shared services no module is sure to tick; each does its work at most once a frame.
+            Chests.ChestClaims.Tick();
+            Chests.ServerPack.Tick();
+            Serving.HostPack.Tick();
+            Chests.PerformanceMods.Tick();
         }
 
         private void LateUpdate()

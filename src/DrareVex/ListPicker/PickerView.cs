@@ -76,7 +76,7 @@ namespace DrareVex.ListPicker
                     Add(new RailRow { Id = "list:" + name, Label = name, Test = thing => inList(thing, held),
                         Pick = Browse.ListPick(held, name) }, hits);
                 }
-                AddCatalogue(kind == ThingKind.Items ? Shelf.Items : Shelf.Crafting, hits, searching, open);
+                AddCatalogue(kind == ThingKind.Items ? Shelf.Take : Shelf.Craft, hits, searching, open);
             }
             else if (kind == ThingKind.Creatures)
             {
@@ -115,7 +115,7 @@ namespace DrareVex.ListPicker
 
             if (kind == ThingKind.ItemTypes || kind == ThingKind.Items)
             {
-                foreach (var option in Browse.GroupOptions(kind == ThingKind.Items ? Shelf.Items : Shelf.Crafting,
+                foreach (var option in Browse.GroupOptions(kind == ThingKind.Items ? Shelf.Take : Shelf.Craft,
                     Picked.Pick, found, Orders.Default))
                 {
                     Groups.Add(new Choice { Id = option.Id, Label = option.Label, Dimension = option.Dimension });

@@ -1,7 +1,4 @@
 using System.Reflection.Emit;
-using Splatform;
-using Jotunn.Extensions;
-using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;

@@ -1,0 +1,123 @@
+// Stand-in for the game's containers: an Inventory is a grid of cells holding items (stacks of one kind up to
+// their stack size), and a Container is a chest in the world with its inventory and network view.
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>A grid of cells, each holding at most one stack.</summary>
+public class Inventory
+{
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public string m_name;
+    public int m_width;
+    public int m_height;
+
+    public Inventory(string name, Sprite bkg, int w, int h)
+    {
+        m_name = name;
+        m_width = w;
+        m_height = h;
+    }
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
+    public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
+    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+
+    public int CountItems(string name, int quality = -1)
+    {
+        int count = 0;
+        foreach (ItemDrop.ItemData item in m_inventory)
+            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
+        return count;
+    }
+
+    /// <summary>Adds onto stacks of the same name, quality and world level first, then into empty cells; false when not all fit.</summary>
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        int left = item.m_stack;
+        foreach (ItemDrop.ItemData there in m_inventory)
+        {
+            if (left <= 0) break;
+            if (there.m_shared.m_name != item.m_shared.m_name || there.m_quality != item.m_quality || there.m_worldLevel != item.m_worldLevel) continue;
+            int room = there.m_shared.m_maxStackSize - there.m_stack;
+            if (room <= 0) continue;
+            int put = Mathf.Min(room, left);
+            there.m_stack += put;
+            left -= put;
+        }
+        while (left > 0)
+        {
+            Vector2i? cell = EmptyCell();
+            if (cell == null) break;
+            ItemDrop.ItemData placed = item.Clone();
+            placed.m_stack = Mathf.Min(left, Mathf.Max(1, item.m_shared.m_maxStackSize));
+            placed.m_gridPos = cell.Value;
+            m_inventory.Add(placed);
+            left -= placed.m_stack;
+        }
+        return left <= 0;
+    }
+
+    /// <summary>Puts the item into a given cell as it is.</summary>
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (GetItemAt(pos.x, pos.y) != null) return false;
+        item.m_gridPos = pos;
+        m_inventory.Add(item);
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+
+    /// <summary>Takes <paramref name="amount"/> off the stack; a stack brought to nothing leaves the inventory.</summary>
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        item.m_stack -= Mathf.Min(amount, item.m_stack);
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        return true;
+    }
+
+    private Vector2i? EmptyCell()
+    {
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        return null;
+    }
+}
+
+/// <summary>A chest: its inventory, whose piece it is, and whether someone has it open.</summary>
+public class Container : MonoBehaviour
+{
+    public string m_name = "Chest";
+    public int m_width = 5;
+    public int m_height = 2;
+    private Inventory m_inventory;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+    }
+
+    public Inventory GetInventory() => m_inventory;
+    public ZNetView GetNetView() => m_nview;
+    public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
+    /// <summary>Reads the contents again from the record; the stand-in keeps them on the object, so nothing changes.</summary>
+    private void Load() { }
+
+    public void SetInUse(bool inUse) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
+}
+
+/// <summary>A cell position in an inventory grid.</summary>
+public struct Vector2i
+{
+    public int x;
+    public int y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+}

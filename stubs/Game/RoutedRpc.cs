@@ -1,0 +1,99 @@
+// Stand-in for the game's network messages: a ZPackage holds the values written into it and reads them back in
+// order; ZRoutedRpc delivers a named call to the handler registered under that name on this machine, and keeps
+// the calls meant for other machines in a list; ZDOMan knows this session's id and the records sent at once.
+using System;
+using System.Collections.Generic;
+
+public class ZPackage
+{
+    private readonly List<object> values = new List<object>();
+    private int read;
+
+    public void Write(int value) => values.Add(value);
+    public void Write(long value) => values.Add(value);
+    public void Write(float value) => values.Add(value);
+    public void Write(double value) => values.Add(value);
+    public void Write(bool value) => values.Add(value);
+    public void Write(string value) => values.Add(value);
+
+    public int ReadInt() => (int)Next();
+    public long ReadLong() => (long)Next();
+    public float ReadSingle() => (float)Next();
+    public double ReadDouble() => (double)Next();
+    public bool ReadBool() => (bool)Next();
+    public string ReadString() => (string)Next();
+
+    /// <summary>Reading starts again from the first value, as a package received does.</summary>
+    public void SetPos(int pos) => read = pos;
+
+    private object Next()
+    {
+        if (read >= values.Count) throw new System.IO.EndOfStreamException("read past the end of the package");
+        return values[read++];
+    }
+}
+
+public class ZRoutedRpc
+{
+    public const long Everybody = 0L;
+    public static ZRoutedRpc instance;
+
+    /// <summary>A call this machine sent to another: its target, its name and its values.</summary>
+    public sealed class Sent
+    {
+        public long Target;
+        public string Method;
+        public object[] Parameters;
+    }
+
+    private readonly Dictionary<int, (string Name, Action<long, object[]> Call)> handlers = new Dictionary<int, (string, Action<long, object[]>)>();
+    public readonly List<Sent> m_sent = new List<Sent>();
+
+    public ZRoutedRpc(bool server) { instance = this; }
+
+    public void Register(string name, Action<long> f) => Add(name, (sender, args) => f(sender));
+    public void Register<T>(string name, Action<long, T> f) => Add(name, (sender, args) => f(sender, (T)args[0]));
+    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, (sender, args) => f(sender, (T)args[0], (U)args[1]));
+
+    private void Add(string name, Action<long, object[]> call)
+    {
+        int hash = name.GetStableHashCode();
+        if (handlers.ContainsKey(hash)) throw new ArgumentException("an RPC named " + name + " is registered already");
+        handlers[hash] = (name, call);
+    }
+
+    /// <summary>Sends the call: to everybody, to this machine, or to another machine (kept in m_sent).</summary>
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
+        long self = ZDOMan.GetSessionID();
+        if (targetPeerID != self) m_sent.Add(new Sent { Target = targetPeerID, Method = methodName, Parameters = parameters });
+        if (targetPeerID == self || targetPeerID == Everybody) Receive(self, methodName, parameters);
+    }
+
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
+
+    /// <summary>A call arriving from <paramref name="sender"/>: handled when a handler is registered under its name.</summary>
+    public void Receive(long sender, string methodName, params object[] parameters)
+    {
+        if (!handlers.TryGetValue(methodName.GetStableHashCode(), out var handler)) return;
+        foreach (object p in parameters) if (p is ZPackage package) package.SetPos(0);
+        handler.Call(sender, parameters);
+    }
+}
+
+public class ZDOMan
+{
+    public static ZDOMan instance;
+    private static long sessionId;
+    /// <summary>The records sent at once rather than in the next round, in order.</summary>
+    public readonly List<ZDOID> m_forceSent = new List<ZDOID>();
+
+    public ZDOMan(long sessionID)
+    {
+        instance = this;
+        sessionId = sessionID;
+    }
+
+    public static long GetSessionID() => sessionId;
+    public void ForceSendZDO(ZDOID id) => m_forceSent.Add(id);
+}

@@ -1,0 +1,166 @@
+// Stand-in for the Unity engine's UI controls (Selectable, Button, Toggle, their navigation, DefaultControls),
+// the pointer events they take, text measuring (TextGenerator) and the material a text is drawn with. The
+// controls hold their state and call their listeners; nothing is drawn.
+using System;
+using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+
+    public class Material : Object
+    {
+        public Material() { }
+        public Material(Material source) { name = source?.name; }
+    }
+
+    public struct TextGenerationSettings
+    {
+        public Font font;
+        public Color color;
+        public int fontSize;
+        public float lineSpacing;
+        public bool richText;
+        public float scaleFactor;
+        public FontStyle fontStyle;
+        public TextAnchor textAnchor;
+        public bool alignByGeometry;
+        public bool resizeTextForBestFit;
+        public int resizeTextMinSize;
+        public int resizeTextMaxSize;
+        public bool updateBounds;
+        public VerticalWrapMode verticalOverflow;
+        public HorizontalWrapMode horizontalOverflow;
+        public Vector2 generationExtents;
+        public Vector2 pivot;
+        public bool generateOutOfBounds;
+    }
+
+    /// <summary>Measures text as the rest of the stand-in does: each letter half as wide as the font size.</summary>
+    public sealed class TextGenerator
+    {
+        public float GetPreferredWidth(string str, TextGenerationSettings settings)
+            => (str ?? "").Length * settings.fontSize * 0.5f * (settings.scaleFactor > 0f ? settings.scaleFactor : 1f);
+        public float GetPreferredHeight(string str, TextGenerationSettings settings)
+            => (str ?? "").Split('\n').Length * settings.fontSize * 1.2f;
+    }
+
+    /// <summary>The engine's random numbers, from one seeded generator.</summary>
+    public static class Random
+    {
+        private static System.Random generator = new System.Random(1);
+        public static void InitState(int seed) => generator = new System.Random(seed);
+        public static float value => (float)generator.NextDouble();
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)generator.NextDouble() * (maxInclusive - minInclusive);
+        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public interface IEventSystemHandler { }
+    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+
+    public class BaseEventData { }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left, Right, Middle }
+        public InputButton button { get; set; }
+        public Vector2 position { get; set; }
+        public int clickCount { get; set; } = 1;
+        public GameObject pointerPress { get; set; }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public struct Navigation
+    {
+        [Flags]
+        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+    }
+
+    public class Selectable : Behaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
+        public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        /// <summary>A press as the pointer gives it: the listeners run while the button can be pressed.</summary>
+        public void Press() { if (interactable && isActiveAndEnabled) onClick.Invoke(); }
+    }
+
+    public class Toggle : Selectable
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+        private bool value;
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public Graphic graphic { get; set; }
+        public bool isOn
+        {
+            get => value;
+            set
+            {
+                if (this.value == value) return;
+                this.value = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+        public void SetIsOnWithoutNotify(bool on) => value = on;
+    }
+
+    /// <summary>Makes the engine's default controls: a button is an Image and a Button with a Text child.</summary>
+    public static class DefaultControls
+    {
+        public struct Resources
+        {
+            public Sprite standard;
+            public Sprite background;
+            public Sprite inputField;
+            public Sprite knob;
+            public Sprite checkmark;
+            public Sprite dropdown;
+            public Sprite mask;
+        }
+
+        public static GameObject CreateButton(Resources resources)
+        {
+            GameObject root = new GameObject("Button", typeof(RectTransform));
+            Image image = root.AddComponent<Image>();
+            image.sprite = resources.standard;
+            Button button = root.AddComponent<Button>();
+            button.targetGraphic = image;
+            GameObject words = new GameObject("Text", typeof(RectTransform));
+            words.transform.SetParent(root.transform, false);
+            words.AddComponent<Text>().alignment = TextAnchor.MiddleCenter;
+            return root;
+        }
+
+        public static GameObject CreateToggle(Resources resources)
+        {
+            GameObject root = new GameObject("Toggle", typeof(RectTransform));
+            Toggle toggle = root.AddComponent<Toggle>();
+            GameObject box = new GameObject("Background", typeof(RectTransform));
+            box.transform.SetParent(root.transform, false);
+            toggle.targetGraphic = box.AddComponent<Image>();
+            GameObject mark = new GameObject("Checkmark", typeof(RectTransform));
+            mark.transform.SetParent(box.transform, false);
+            toggle.graphic = mark.AddComponent<Image>();
+            GameObject label = new GameObject("Label", typeof(RectTransform));
+            label.transform.SetParent(root.transform, false);
+            label.AddComponent<Text>();
+            return root;
+        }
+    }
+}
