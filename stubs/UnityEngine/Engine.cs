@@ -59,6 +59,9 @@ namespace UnityEngine
                 if (Live(t.Target)) Call(t.Target, t.Method);
             }
             foreach (MonoBehaviour b in Live()) if (Live(b)) Call(b, "LateUpdate");
+            // As in the engine, a layout pass comes before the pass of the frame's event.
+            IMGUI.BeginLayout();
+            foreach (MonoBehaviour b in Live()) if (Live(b)) Call(b, "OnGUI");
             IMGUI.Begin();
             foreach (MonoBehaviour b in Live()) if (Live(b)) Call(b, "OnGUI");
             IMGUI.End();

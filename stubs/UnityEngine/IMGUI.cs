@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, styles, Event). Nothing is drawn: each
-// frame's OnGUI pass records every control drawn (its kind, text and a rough place), and a host or a test can
+// frame's OnGUI passes (a layout pass, then the event's) record every control drawn (its kind, text and a rough
+// place) in the event's pass, and a host or a test can
 // click a control by its text, type into a text field, or send a mouse or key event for the next frame.
 using System;
 using System.Collections.Generic;
@@ -40,6 +41,16 @@ namespace UnityEngine
         public static bool Shows(string text, bool part = false)
             => Drawn.Any(c => c.Text != null && (part ? c.Text.Contains(text) : c.Text == text));
 
+        /// <summary>The layout pass before each event: controls are placed, nothing is clicked or typed.</summary>
+        internal static void BeginLayout()
+        {
+            drawing = new List<Control>();
+            GUILayout.Restart();
+            Event.current = new Event { type = EventType.Layout };
+            GUI.changed = false;
+            GUI.matrix = Matrix4x4.identity;
+        }
+
         internal static void Begin()
         {
             drawing = new List<Control>();
@@ -67,13 +78,14 @@ namespace UnityEngine
 
         internal static bool Clicked(string text)
         {
-            if (!GUI.enabled || text == null || !clicks.Remove(text)) return false;
+            if (Event.current.type == EventType.Layout || !GUI.enabled || text == null || !clicks.Remove(text)) return false;
             GUI.changed = true;
             return true;
         }
 
         internal static string Typed(string current)
         {
+            if (Event.current.type == EventType.Layout) return current;
             string name = drawing.Count > 0 ? drawing[drawing.Count - 1].Name : null;
             if (name != null && typing.TryGetValue(name, out string byName)) { typing.Remove(name); GUI.changed = true; return byName; }
             if (current != null && typing.TryGetValue(current, out string byText)) { typing.Remove(current); GUI.changed = true; return byText; }

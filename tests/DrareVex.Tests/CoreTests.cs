@@ -1,0 +1,399 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using DrareVex.Catalogue;
+using DrareVex.Chests;
+using DrareVex.DayCycle;
+using DrareVex.HoarstoneGround;
+using DrareVex.ItemMarks;
+using DrareVex.Kit;
+using DrareVex.ListPicker;
+using DrareVex.Naps;
+using DrareVex.Serving;
+using UnityEngine;
+using Xunit;
+
+namespace DrareVex.Tests
+{
+    /// <summary>The shared core's jobs, run from the plug-in's start as the modules that use them call them.</summary>
+    public class CoreTests
+    {
+        /// <summary>The core has no module of its own: its shared settings are bound the way a module binds them.</summary>
+        private sealed class Binder : QoLModule
+        {
+            internal override string Id => "CoreTests";
+            internal override string DisplayName => "Core Tests";
+            internal override string ModuleVersion => "1.0.0";
+            internal override string SingleGuid => "tests.core";
+            internal override string EnabledDescription => "On or off.";
+            internal override void BindSettings(ModuleSettings settings) { }
+            internal override void Resolve(List<string> missing, List<string> missingOptional) { }
+            internal override IEnumerable<Action> UndoSteps => new Action[0];
+        }
+
+        /// <summary>Calls a drawer inside the frame's GUI passes, as the settings window does.</summary>
+        private sealed class Window : MonoBehaviour
+        {
+            internal static Action Draw;
+            private void OnGUI() => Draw?.Invoke();
+        }
+
+        private static ModuleSettings settings;
+
+        private static Player World()
+        {
+            Player player = Pack.NewWorld();
+            if (settings == null)
+            {
+                settings = new ModuleSettings(Pack.Config, new Binder());
+                ChestSettings.Bind(settings);
+                LastOneSettings.BindLeaveOne(settings);
+                PickerSettings.Bind(settings);
+                foreach (ConfigEntryBase entry in Pack.Config.Values) entry.BoxedValue = entry.DefaultValue;
+            }
+            Window.Draw = null;
+            new GameObject("SettingsWindow").AddComponent<Window>();
+            return player;
+        }
+
+        private static Container Chest(Vector3 at, params (ItemDrop item, int amount)[] holds)
+        {
+            Container chest = StandInWorld.MakeChest("piece_chest_wood(Clone)", at);
+            foreach (var (item, amount) in holds)
+            {
+                ItemDrop.ItemData data = item.m_itemData.Clone();
+                data.m_stack = amount;
+                chest.GetInventory().AddItem(data);
+            }
+            return chest;
+        }
+
+        [Fact]
+        public void TheCoreStartsWithNothingMissing()
+        {
+            int mark = Pack.LogMark;
+            World();
+            List<string> missing = new List<string>(), optional = new List<string>();
+            ItemMarks.ItemMarks.Resolve(missing);
+            DayCycle.DayCycle.Resolve(missing);
+            NapSkip.Resolve(missing);
+            ChestHooks.Resolve(missing, null);
+            Lists.Resolve(optional);
+            ItemStands.StandFit.Resolve(optional);
+            Engine.Frames(3);
+            Assert.Empty(missing);
+            Assert.Empty(optional);
+            Assert.DoesNotContain("Error", Pack.LogSince(mark));
+        }
+
+        [Fact]
+        public void ThePickButtonOpensThePickerWhoseClicksAddAndRemove()
+        {
+            World();
+            StandInWorld.MakeItem("Wood", "$item_wood");
+            StandInWorld.MakeItem("Stone", "$item_stone");
+            StandInWorld.MakeItem("Sword", "$item_sword", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            ConfigEntry<string> list = settings.BindShared("Core Tests", "Items", "Wood", "Items", 1, "Items to keep.");
+            list.Value = "Wood";
+            Lists.Attach(list, new ListSpec { Module = "CoreTests", Kinds = new[] { ThingKind.Items } });
+            Window.Draw = () => ModuleSettings.HintsOf(list).CustomDrawer(list);
+            Engine.Frame();
+            Assert.True(IMGUI.Shows("Pick"));
+            IMGUI.Click("Pick");
+            Engine.Frames(2);
+            Assert.True(PickerWindow.IsOpen);
+            // Everything shows, grouped by family, sorted by progression.
+            Assert.True(IMGUI.Shows("All · by family · 3 shown"));
+            Assert.True(IMGUI.Shows("Sort: Progression"));
+            IMGUI.Type("DrareVex_ListPicker_Search", "stone");
+            Engine.Frames(2);
+            Assert.True(IMGUI.Shows("All · one heading · 1 shown · searching \"stone\""));
+            // A click on the one picture shown adds it to the setting's text, a second takes it out.
+            Event click = new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(240f, 150f) };
+            IMGUI.Send(click);
+            Engine.Frame();
+            Assert.Equal("Wood,Stone", list.Value);
+            IMGUI.Send(new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(240f, 150f) });
+            Engine.Frame();
+            Assert.Equal("Wood", list.Value);
+            IMGUI.Click("Done");
+            Engine.Frames(2);
+            Assert.False(PickerWindow.IsOpen);
+        }
+
+        [Fact]
+        public void TheRangeRowMakesEveryModFollowOnTheSecondClick()
+        {
+            World();
+            ConfigEntry<float> own = settings.BindShared("Core Tests", "ChestRange", 40f, "Chest range", 2, "Own range.");
+            own.Value = 40f;
+            ChestSettings.Reaches("Core Tests", "Chest range", own);
+            ConfigEntry<bool> forEvery = Pack.Setting<bool>(ChestSettings.Section, "RangeForEveryMod");
+            Window.Draw = () => ModuleSettings.HintsOf(forEvery).CustomDrawer(forEvery);
+            Engine.Frame();
+            Assert.True(IMGUI.Shows("  Core Tests: Chest range = 40, its own: 40 m now"));
+            IMGUI.Click("Make every mod follow \"Chest range\" for good");
+            Engine.Frame();
+            Assert.Equal(40f, own.Value);
+            Assert.True(IMGUI.Shows("Click again to set 1 setting below to 0"));
+            IMGUI.Click("Click again to set 1 setting below to 0");
+            Engine.Frame();
+            Assert.Equal(0f, own.Value);
+            Assert.Equal(ChestSettings.SharedRange, ChestSettings.RangeOf(own));
+            Assert.True(IMGUI.Shows("  Core Tests: Chest range = 0, follows the range above: 150 m now"));
+            // The switch overrides every own range while it is on.
+            own.Value = 20f;
+            IMGUI.Click(" Off");
+            Engine.Frame();
+            Assert.True(forEvery.Value);
+            Assert.Equal(150f, ChestSettings.RangeOf(own));
+        }
+
+        [Fact]
+        public void TheModifiersRightClickMarksAnItemShowsItsRingAndKeepsItInItsFile()
+        {
+            Player player = World();
+            ItemDrop wood = StandInWorld.MakeItem("Wood", "$item_wood");
+            player.GetInventory().AddItem(wood.m_itemData.Clone());
+            MarkList list = new MarkList("coretests", "items the tests mark.");
+            File.Delete(list.FilePath);
+            MarkUser user = new MarkUser("Core Tests", list, 0, () => true, (task, work) => work(), () => KeyCode.LeftAlt,
+                () => true, () => Color.yellow, () => true, null);
+            List<string> missing = new List<string>();
+            ItemMarks.ItemMarks.Resolve(missing, user);
+            Assert.Empty(missing);
+            Engine.Frame();
+            InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+            // Without the modifier the game's own right click runs.
+            grid.RightClick(new Vector2i(0, 0));
+            Assert.False(list.Has("$item_wood"));
+            Assert.NotNull(InventoryGui.instance.m_lastRightClicked);
+            InventoryGui.instance.m_lastRightClicked = null;
+            Input.Hold(KeyCode.LeftAlt);
+            Engine.Frame();
+            grid.RightClick(new Vector2i(0, 0));
+            Input.Release(KeyCode.LeftAlt);
+            Assert.True(list.Has("$item_wood"));
+            Assert.Null(InventoryGui.instance.m_lastRightClicked);
+            Engine.Frame();
+            Transform ring = grid.GetElement(0, 0).transform.Find(typeof(MarkList).Assembly.GetName().Name + "_Mark_coretests");
+            Assert.True(ring != null && ring.gameObject.activeSelf);
+            Assert.Contains("$item_wood", File.ReadAllText(list.FilePath));
+            Assert.True(new MarkList("coretests", "read again.").Has("$item_wood"));
+        }
+
+        [Fact]
+        public void TheDayNightWeatherAndWindFollowTheCycleHandedIn()
+        {
+            World();
+            List<string> missing = new List<string>();
+            DayCycle.DayCycle.Resolve(missing);
+            Assert.Empty(missing);
+            EnvMan env = EnvMan.instance;
+            DayCycle.DayCycle.Follow(new Cycle(600, 300, 100, 50), null);
+            Assert.Equal(900L, env.m_dayLengthSec);
+            Assert.Equal(100L, env.m_environmentDuration);
+            Assert.Equal(50L, env.m_windPeriodDuration);
+            Engine.Frame();
+            double now = ZNet.instance.GetTimeSeconds();
+            Assert.Equal(CycleMath.SkyFraction(now, 900, 300), env.GetDayFraction(), 3);
+            // The sleep's skip aims at the next morning of the held day.
+            env.SkipToMorning();
+            Engine.Seconds(13f);
+            Assert.Equal(CycleMath.SkipTarget(now, 900, 300), ZNet.instance.GetTimeSeconds(), 0);
+            DayCycle.DayCycle.Follow(Cycle.GameOwn, null);
+            Assert.Equal(1200L, env.m_dayLengthSec);
+            Assert.Equal(20L, env.m_environmentDuration);
+        }
+
+        [Fact]
+        public void AnOwnWorldNapRunsToSunset()
+        {
+            Player player = World();
+            List<string> missing = new List<string>();
+            NapSkip.Resolve(missing);
+            Assert.Empty(missing);
+            List<string> said = new List<string>();
+            NapSkip.Rules = () => new Served(6, 18, AfternoonRule.Sunset);
+            NapSkip.Say = said.Add;
+            // Nine in the morning of the second day: 1200 + 0.15 * 1200 + 0.7 * 1200 * (3 / 12).
+            ZNet.instance.m_netTime = 1200 + 180 + 210;
+            player.AttachStart(player.transform, player.gameObject, true, true, false, "attach_bed", Vector3.zero);
+            Engine.Frame();
+            Assert.True(Game.instance.IsSleeping());
+            Assert.True(NapSkip.NapTo > 1590);
+            Assert.Contains("napping until sunset", said.Single());
+            Engine.Seconds(13f);
+            Assert.False(Game.instance.IsSleeping());
+            Assert.Equal(NapSkip.NapTo, ZNet.instance.GetTimeSeconds(), 0);
+            Assert.Equal(0.75f, EnvMan.instance.GetDayFraction(), 2);
+            NapSkip.Rules = null;
+            NapSkip.Say = null;
+        }
+
+        [Fact]
+        public void AFriendsHelloIsAnsweredWithEveryServedModule()
+        {
+            World();
+            HostPack.Serve("CoreTestsServer", "2.0", () => true, add => { add("from", "8"); add("until", "16"); });
+            ZNet.instance.m_peers.Add(new ZNetPeer(77L, false) { m_playerName = "Friend" });
+            Engine.Frame();
+            Assert.True(HostPack.AnswersHere);
+            ZPackage hello = new ZPackage();
+            hello.Write(1);
+            hello.Write("modprojects.friend.answer");
+            hello.Write("Friend's pack 1.0");
+            hello.Write(0);
+            ZRoutedRpc.instance.Receive(77L, "modprojects.serverpack.hello", hello);
+            ZRoutedRpc.Sent sent = ZRoutedRpc.instance.m_sent.Single(each => each.Target == 77L);
+            Assert.Equal("modprojects.friend.answer", sent.Method);
+            ZPackage answer = (ZPackage)sent.Parameters[0];
+            answer.SetPos(0);
+            Assert.Equal(1, answer.ReadInt());
+            Assert.Contains("in the host's game", answer.ReadString());
+            int modules = answer.ReadInt();
+            Dictionary<string, string> pairs = null;
+            for (int i = 0; i < modules; i++)
+            {
+                string id = answer.ReadString(), version = answer.ReadString();
+                bool on = answer.ReadBool();
+                Dictionary<string, string> read = new Dictionary<string, string>();
+                for (int n = answer.ReadInt(); n > 0; n--) read[answer.ReadString()] = answer.ReadString();
+                if (id == "CoreTestsServer" && version == "2.0" && on) pairs = read;
+            }
+            Assert.Equal("8", pairs["from"]);
+            Assert.Equal("16", pairs["until"]);
+            // A hello with a reply name not of the project's own is not answered.
+            ZPackage stranger = new ZPackage();
+            stranger.Write(1);
+            stranger.Write("other.answer");
+            stranger.Write("x");
+            stranger.Write(0);
+            ZRoutedRpc.instance.Receive(77L, "modprojects.serverpack.hello", stranger);
+            Assert.Single(ZRoutedRpc.instance.m_sent, each => each.Target == 77L);
+        }
+
+        private sealed class Stones : IGroundSource
+        {
+            public bool On { get; set; } = true;
+            public bool Inside(Vector3 point, int layers) => point.magnitude < 10f;
+            public bool NearestStone(Vector3 from, float within, out Vector3 stone)
+            {
+                stone = new Vector3(3f, 0f, 4f);
+                return Vector3.Distance(from, stone) <= within;
+            }
+        }
+
+        [Fact]
+        public void TheGroundIsAnsweredFromTheSourceHandedIn()
+        {
+            World();
+            Stones stones = new Stones();
+            Ground.Provide(stones);
+            Assert.Equal(Ground.Standing.On, Ground.Now);
+            Assert.True(Ground.Inside(Vector3.zero, Ground.WithAHoarstone));
+            Assert.False(Ground.Inside(new Vector3(20f, 0f, 0f), Ground.WithAHoarstone));
+            Assert.True(Ground.NearestStone(Vector3.zero, 6f, out Vector3 stone));
+            Assert.Equal(new Vector3(3f, 0f, 4f), stone);
+            Assert.False(Ground.NearestStone(Vector3.zero, 4f, out stone));
+            // An off source answers nothing.
+            stones.On = false;
+            Assert.Equal(Ground.Standing.Off, Ground.Now);
+            Assert.False(Ground.Inside(Vector3.zero, Ground.WithAHoarstone));
+            Ground.Provide(null);
+        }
+
+        [Fact]
+        public void ChestsInRangeAreCountedAndTakenFromLeavingOneAndReservedOnesAlone()
+        {
+            Player player = World();
+            ItemDrop wood = StandInWorld.MakeItem("Wood", "$item_wood");
+            ItemDrop sword = StandInWorld.MakeItem("Sword", "$item_sword", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            Container near = Chest(new Vector3(5f, 0f, 0f), (wood, 10), (sword, 1));
+            Container reserved = Chest(new Vector3(6f, 0f, 0f), (wood, 30));
+            Chest(new Vector3(40f, 0f, 0f), (wood, 99));
+            ChestHooks.NetView(reserved).GetZDO().Set(ChestReserve.Key, true);
+            ChestRules rules = new ChestRules { Range = 20f, LeaveOne = true };
+            Assert.Equal(new[] { near }, ChestFinder.Find(player.transform.position, rules));
+            Assert.Equal("reserved", ChestFinder.Judge(reserved, rules, ChestClaims.PlayerId()));
+            // One of what stacks stays; a lone piece of gear may go unless asked to stay too.
+            Assert.Equal(9, ChestStock.Count(near, "$item_wood", true, false));
+            Assert.Equal(1, ChestStock.Count(near, "$item_sword", true, false));
+            Assert.Equal(0, ChestStock.Count(near, "$item_sword", true, true));
+            ChestSurvey survey = ChestStock.Survey(player.transform.position, rules);
+            Assert.Equal(9, survey.StockOf("$item_wood"));
+            Assert.Equal(10, survey.WholeOf("$item_wood"));
+            Assert.Equal(30, survey.ReservedOf("$item_wood"));
+            Assert.Equal(9, ChestStock.Take(near, player.GetInventory(), "$item_wood", 20, true, false));
+            Assert.Equal(9, player.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(1, ChestStock.Count(near, "$item_wood"));
+            Assert.Equal(0, ChestStock.Take(reserved, player.GetInventory(), "$item_wood", 5, true, false));
+            // Moving a stack back: onto the chest's stack, and out of the player's inventory.
+            ItemDrop.ItemData carried = player.GetInventory().GetAllItems().Single();
+            Assert.Equal(9, ChestPut.Put(near, player.GetInventory(), carried, 9, true, false));
+            Assert.Equal(10, ChestStock.Count(near, "$item_wood"));
+            Assert.Empty(player.GetInventory().GetAllItems());
+        }
+
+        [Fact]
+        public void OnlyTheGameHoldingAChestMayChangeItAndAClaimAsksForIt()
+        {
+            Player player = World();
+            ItemDrop wood = StandInWorld.MakeItem("Wood", "$item_wood");
+            Container mine = Chest(new Vector3(5f, 0f, 0f), (wood, 3));
+            Container his = Chest(new Vector3(8f, 0f, 0f), (wood, 3));
+            ZNetView hisView = ChestHooks.NetView(his);
+            hisView.GetZDO().SetOwner(77L);
+            ZNet.instance.m_peers.Add(new ZNetPeer(77L, false) { m_playerName = "Friend", m_refPos = his.transform.position });
+            ChestUser user = new ChestUser("Core Tests", () => null, (task, work) => work(), () => true);
+            Assert.True(ChestClaims.MayChange(mine, user));
+            Assert.False(ChestClaims.MayChange(his, user));
+            Assert.Equal(0, ChestStock.Take(his, player.GetInventory(), "$item_wood", 1, false, false));
+            Assert.Equal("held by Friend's game", ChestClaims.Situation(his, user));
+            // The claim asks the friend's game; holding what it changed, this game turns another game's ask down.
+            ClaimResult result = null;
+            Assert.True(ChestClaims.Start(user, new[] { mine, his }, done => result = done));
+            Assert.True(ChestClaims.Busy);
+            Assert.False(ChestClaims.Start(user, new[] { mine }, done => { }));
+            Assert.Contains(ZRoutedRpc.instance.m_sent, sent => sent.Target == 77L && sent.Method == ChestClaims.AskRpc);
+            hisView.GetZDO().SetOwner(ZNet.LocalUid);
+            Engine.Frame();
+            Assert.Equal(new[] { mine, his }, result.Held);
+            ChestClaims.Hold(his);
+            ZDOID id = hisView.GetZDO().m_uid;
+            ZRoutedRpc.instance.Receive(77L, ChestClaims.AskRpc, id.UserID, (long)id.ID);
+            Assert.True(hisView.IsOwner());
+            Assert.True(ChestClaims.IsWaitedOn(his));
+            ChestClaims.ReleaseHolds();
+            ZRoutedRpc.instance.Receive(77L, ChestClaims.AskRpc, id.UserID, (long)id.ID);
+            Assert.Equal(77L, hisView.GetZDO().GetOwner());
+        }
+
+        [Fact]
+        public void StacksGoToTheChestThatHoldsThemAndTrophiesToTrophyChests()
+        {
+            World();
+            ItemDrop wood = StandInWorld.MakeItem("Wood", "$item_wood");
+            ItemDrop boar = StandInWorld.MakeItem("TrophyBoar", "$item_trophy_boar", 20, ItemDrop.ItemData.ItemType.Trophy);
+            ItemDrop deer = StandInWorld.MakeItem("TrophyDeer", "$item_trophy_deer", 20, ItemDrop.ItemData.ItemType.Trophy);
+            Container plain = Chest(Vector3.zero);
+            Container woods = Chest(Vector3.one, (wood, 5));
+            Container trophies = Chest(Vector3.one * 2f, (boar, 1));
+            StackRules rules = new StackRules { Trophies = TrophyRule.AnyTrophyChest };
+            List<Container> chests = new List<Container> { plain, woods, trophies };
+            List<Inventory> contents = chests.Select(chest => chest.GetInventory()).ToList();
+            List<List<int>> order = StackRouting.Candidates(new[] { wood.m_itemData, deer.m_itemData }, chests, contents, rules);
+            Assert.Equal(1, order[0][0]);
+            Assert.Equal(2, order[1][0]);
+            // Only where held: a chest that holds nothing like it takes nothing.
+            rules.OnlyWhereHeld = true;
+            Assert.Equal(-1, StackRouting.Rank(plain, plain.GetInventory(), wood.m_itemData, rules));
+            // A chest another player marked as his stays out when the rules say so.
+            rules.LeaveOthersMarked = true;
+            ChestHooks.NetView(woods).GetZDO().Set(ChestMine.MarkKey, 99L);
+            Assert.Equal(-1, StackRouting.Rank(woods, woods.GetInventory(), wood.m_itemData, rules));
+        }
+    }
+}
