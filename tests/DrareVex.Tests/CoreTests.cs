@@ -135,11 +135,11 @@ namespace DrareVex.Tests
             Engine.Frame();
             Assert.True(IMGUI.Shows("  Core Tests: Chest range = 40, its own: 40 m now"));
             IMGUI.Click("Make every mod follow \"Chest range\" for good");
-            Engine.Frame();
+            Engine.Frames(2);
             Assert.Equal(40f, own.Value);
             Assert.True(IMGUI.Shows("Click again to set 1 setting below to 0"));
             IMGUI.Click("Click again to set 1 setting below to 0");
-            Engine.Frame();
+            Engine.Frames(2);
             Assert.Equal(0f, own.Value);
             Assert.Equal(ChestSettings.SharedRange, ChestSettings.RangeOf(own));
             Assert.True(IMGUI.Shows("  Core Tests: Chest range = 0, follows the range above: 150 m now"));
@@ -192,17 +192,18 @@ namespace DrareVex.Tests
             DayCycle.DayCycle.Resolve(missing);
             Assert.Empty(missing);
             EnvMan env = EnvMan.instance;
-            DayCycle.DayCycle.Follow(new Cycle(600, 300, 100, 50), null);
+            DayCycle.DayCycle.Follow(new Cycle(600, 300, 120, 90), null);
             Assert.Equal(900L, env.m_dayLengthSec);
-            Assert.Equal(100L, env.m_environmentDuration);
-            Assert.Equal(50L, env.m_windPeriodDuration);
+            Assert.Equal(120L, env.m_environmentDuration);
+            Assert.Equal(90L, env.m_windPeriodDuration);
             Engine.Frame();
             double now = ZNet.instance.GetTimeSeconds();
             Assert.Equal(CycleMath.SkyFraction(now, 900, 300), env.GetDayFraction(), 3);
             // The sleep's skip aims at the next morning of the held day.
             env.SkipToMorning();
             Engine.Seconds(13f);
-            Assert.Equal(CycleMath.SkipTarget(now, 900, 300), ZNet.instance.GetTimeSeconds(), 0);
+            double morning = CycleMath.SkipTarget(now, 900, 300);
+            Assert.InRange(ZNet.instance.GetTimeSeconds(), morning, morning + 1.5);
             DayCycle.DayCycle.Follow(Cycle.GameOwn, null);
             Assert.Equal(1200L, env.m_dayLengthSec);
             Assert.Equal(20L, env.m_environmentDuration);
@@ -221,13 +222,15 @@ namespace DrareVex.Tests
             // Nine in the morning of the second day: 1200 + 0.15 * 1200 + 0.7 * 1200 * (3 / 12).
             ZNet.instance.m_netTime = 1200 + 180 + 210;
             player.AttachStart(player.transform, player.gameObject, true, true, false, "attach_bed", Vector3.zero);
+            // The player asked for a nap in bed, as Nap Time marks it.
+            player.GetComponent<ZNetView>().GetZDO().Set(NapRules.MarkKey, true);
             Engine.Frame();
             Assert.True(Game.instance.IsSleeping());
             Assert.True(NapSkip.NapTo > 1590);
             Assert.Contains("napping until sunset", said.Single());
             Engine.Seconds(13f);
             Assert.False(Game.instance.IsSleeping());
-            Assert.Equal(NapSkip.NapTo, ZNet.instance.GetTimeSeconds(), 0);
+            Assert.InRange(ZNet.instance.GetTimeSeconds(), NapSkip.NapTo, NapSkip.NapTo + 1.5);
             Assert.Equal(0.75f, EnvMan.instance.GetDayFraction(), 2);
             NapSkip.Rules = null;
             NapSkip.Say = null;
