@@ -34,7 +34,10 @@ public class ZNetScene : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
+    /// <summary>The comfort groups a piece can be in; a piece counts once per group.</summary>
+    public enum ComfortGroup { None, Carpet }
     public string m_name = "";
+    public ComfortGroup m_comfortGroup;
     public string m_description = "";
     public Sprite m_icon;
     public bool m_repairPiece;

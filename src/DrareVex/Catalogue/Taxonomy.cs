@@ -24,9 +24,6 @@ namespace DrareVex.Catalogue
         /// <summary>The building materials, each with the folder it is listed in.</summary>
         internal static readonly (string Family, string Material, string Folder)[] StructuralMaterials = new (string, string, string)[0];
 
-        /// <summary>The quick picks of the item families: one per member, taking what is filed there.</summary>
-        internal static readonly List<QuickPick> QuickPicks = MakeQuickPicks();
-
         /// <summary>Where a biome stands in the world's order; "Other" after every biome, anything unknown last.</summary>
         internal static int BiomeRank(string label)
         {
@@ -72,13 +69,38 @@ namespace DrareVex.Catalogue
             }
         }
 
-        /// <summary>The members of a family: the labels of the item types in it.</summary>
-        internal static List<string> Members(string family)
+        /// <summary>The members of each family, in order: the labels of the item types in it.</summary>
+        internal static readonly Dictionary<string, string[]> Members = MakeMembers();
+
+        /// <summary>The quick picks of the item families: one per member, taking what is filed there.</summary>
+        internal static readonly List<QuickPick> QuickPicks = MakeQuickPicks();
+
+        /// <summary>The game's comfort groups with their labels, in the game's order.</summary>
+        internal static readonly List<Tuple<Piece.ComfortGroup, string>> ComfortGroups = MakeComfortGroups();
+
+        /// <summary>The comfort groups' labels in their order, as the order setting is written out of the box.</summary>
+        internal static string DefaultComfortGroupLine => string.Join(", ", ComfortGroups.ConvertAll(each => each.Item2));
+
+        /// <summary>A comfort group's label, by the group's name in the game.</summary>
+        internal static string ComfortLabel(string group) => Words(group ?? string.Empty);
+
+        private static Dictionary<string, string[]> MakeMembers()
         {
-            List<string> members = new List<string>();
+            Dictionary<string, List<string>> members = new Dictionary<string, List<string>>();
+            foreach (string family in Families) members[family] = new List<string>();
             foreach (ItemDrop.ItemData.ItemType type in (ItemDrop.ItemData.ItemType[])Enum.GetValues(typeof(ItemDrop.ItemData.ItemType)))
-                if (type != ItemDrop.ItemData.ItemType.None && FamilyOf(type) == family) members.Add(TypeLabel(type));
-            return members;
+                if (type != ItemDrop.ItemData.ItemType.None) members[FamilyOf(type)].Add(TypeLabel(type));
+            Dictionary<string, string[]> made = new Dictionary<string, string[]>();
+            foreach (KeyValuePair<string, List<string>> each in members) made[each.Key] = each.Value.ToArray();
+            return made;
+        }
+
+        private static List<Tuple<Piece.ComfortGroup, string>> MakeComfortGroups()
+        {
+            List<Tuple<Piece.ComfortGroup, string>> groups = new List<Tuple<Piece.ComfortGroup, string>>();
+            foreach (Piece.ComfortGroup group in (Piece.ComfortGroup[])Enum.GetValues(typeof(Piece.ComfortGroup)))
+                if (group != Piece.ComfortGroup.None) groups.Add(Tuple.Create(group, ComfortLabel(group.ToString())));
+            return groups;
         }
 
         /// <summary>An item type as the catalogue names it: its name in words.</summary>
@@ -102,7 +124,7 @@ namespace DrareVex.Catalogue
         {
             List<QuickPick> picks = new List<QuickPick>();
             foreach (string family in Families)
-                foreach (string member in Members(family))
+                foreach (string member in Members[family])
                     picks.Add(new QuickPick(family, member, member, "Everything filed under " + family + " › " + member + ".",
                         (facts, name) => facts != null && facts.Type == member));
             return picks;
