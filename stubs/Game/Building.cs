@@ -11,8 +11,21 @@ public class Piece : MonoBehaviour
     /// <summary>Every piece in the world.</summary>
     public static readonly List<Piece> s_allPieces = new List<Piece>();
 
+    /// <summary>The comfort groups a piece can be in; a piece counts once per group.</summary>
+    public enum ComfortGroup { None, Carpet }
+    public string m_name = "";
+    public ComfortGroup m_comfortGroup;
+    public string m_description = "";
+    public Sprite m_icon;
+    public bool m_repairPiece;
+    public bool m_removePiece;
+
     private void Awake() => s_allPieces.Add(this);
     private void OnDestroy() => s_allPieces.Remove(this);
+
+    /// <summary>The player id of whoever built it, kept in its record.</summary>
+    public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
+    public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
 }
 
 public class WearNTear : MonoBehaviour

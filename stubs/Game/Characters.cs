@@ -1,6 +1,7 @@
 // Stand-in for the game's characters: Character, Humanoid and Player with the state the pack reads (movement,
-// sitting, lying, emotes, the ship or saddle being controlled, the forsaken power and its cooldown). Player.Update
-// moves by the W, A, S and D keys and uses the power with the game's power button.
+// sitting, lying, emotes, the ship or saddle being controlled, the forsaken power and its cooldown, the player's
+// inventory and what the player knows). Player.Update moves by the W, A, S and D keys and uses the power with the
+// game's power button.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,6 +9,7 @@ public class Character : MonoBehaviour
 {
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
+    public bool m_boss;
     public Vector3 m_currentVel;
     protected ZNetView m_nview;
 
@@ -26,7 +28,12 @@ public class Character : MonoBehaviour
     public virtual string GetHoverName() => m_name;
 }
 
-public class Humanoid : Character { }
+public class Humanoid : Character
+{
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
+}
 
 public interface IDoodadController
 {
@@ -55,6 +62,12 @@ public class Player : Humanoid
     private readonly HashSet<string> m_uniques = new HashSet<string>();
     /// <summary>True while a build tool (hammer, hoe, cultivator) is in the player's hand.</summary>
     public bool m_placeMode;
+    private readonly Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    /// <summary>The recipes and materials the player has learned, by their name tokens.</summary>
+    public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    public readonly HashSet<string> m_knownMaterial = new HashSet<string>();
+    /// <summary>The build menu's favourites and lists of this character.</summary>
+    private readonly FavoritePieceList m_favoritePieces = new FavoritePieceList();
 
     protected override void Awake()
     {
@@ -70,6 +83,9 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
+    public Inventory GetInventory() => m_inventory;
+    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
+    public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
     public override string GetHoverName() => m_name;

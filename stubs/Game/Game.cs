@@ -1,22 +1,66 @@
-// Stand-in for the game's session object, Game, and the profile of the character being played.
+// Stand-in for the game's session object, Game, and the profile of the character being played: Game starts a sleep
+// when everyone is in bed, skips to the morning, and ends the sleep when the skip is over.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Game : MonoBehaviour
 {
     public static Game instance;
     private PlayerProfile m_playerProfile = new PlayerProfile("tester");
+    private bool m_sleeping;
+    private double m_lastSleepTime;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    private void Update() => UpdateSleeping();
+
+    /// <summary>On the host: starts a sleep once everyone is in bed, and ends it when the skip is over.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSleeping()
+    {
+        ZNet net = ZNet.instance;
+        EnvMan env = EnvMan.instance;
+        if (net == null || env == null || !net.IsServer()) return;
+        if (m_sleeping)
+        {
+            if (env.IsTimeSkipping()) return;
+            m_sleeping = false;
+            m_lastSleepTime = net.GetTimeSeconds();
+            ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStop");
+            return;
+        }
+        if (net.GetTimeSeconds() - m_lastSleepTime < 10.0 || !EverybodyIsTryingToSleep()) return;
+        env.SkipToMorning();
+        m_sleeping = true;
+        ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStart");
+    }
+
+    /// <summary>True when there are players and every one of them is in bed.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool EverybodyIsTryingToSleep()
+    {
+        int players = 0;
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            players++;
+            if (!player.InBed()) return false;
+        }
+        return players > 0;
+    }
+
+    public bool IsSleeping() => m_sleeping;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 }
 
-/// <summary>The character being played: the name of its file.</summary>
+/// <summary>The character being played: the name of its file, and its id, which marks what it built.</summary>
 public class PlayerProfile
 {
     public string m_filename;
+    public long m_playerID = 4242L;
 
     public PlayerProfile(string filename) => m_filename = filename;
+
+    public long GetPlayerID() => m_playerID;
 }

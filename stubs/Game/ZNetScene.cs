@@ -14,6 +14,8 @@ public class ZNetScene : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    public GameObject GetPrefab(string name) => m_prefabs.Find(prefab => prefab != null && prefab.name == name);
+
     /// <summary>The object here that holds this ZDO, or null.</summary>
     public ZNetView FindInstance(ZDO zdo) => zdo == null ? null : FindObjectsOfType<ZNetView>().FirstOrDefault(view => view.GetZDO() == zdo);
 

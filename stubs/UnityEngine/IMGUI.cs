@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, styles, Event). Nothing is drawn: each
-// frame's OnGUI pass records every control drawn (its kind, text and a rough place), and a host or a test can
+// frame's OnGUI passes (a layout pass, then the event's) record every control drawn (its kind, text and a rough
+// place) in the event's pass, and a host or a test can
 // click a control by its text, type into a text field, or send a mouse or key event for the next frame.
 using System;
 using System.Collections.Generic;
@@ -40,6 +41,16 @@ namespace UnityEngine
         public static bool Shows(string text, bool part = false)
             => Drawn.Any(c => c.Text != null && (part ? c.Text.Contains(text) : c.Text == text));
 
+        /// <summary>The layout pass before each event: controls are placed, nothing is clicked or typed.</summary>
+        internal static void BeginLayout()
+        {
+            drawing = new List<Control>();
+            GUILayout.Restart();
+            Event.current = new Event { type = EventType.Layout };
+            GUI.changed = false;
+            GUI.matrix = Matrix4x4.identity;
+        }
+
         internal static void Begin()
         {
             drawing = new List<Control>();
@@ -67,19 +78,23 @@ namespace UnityEngine
 
         internal static bool Clicked(string text)
         {
-            if (!GUI.enabled || text == null || !clicks.Remove(text)) return false;
+            if (Event.current.type == EventType.Layout || !GUI.enabled || text == null || !clicks.Remove(text)) return false;
             GUI.changed = true;
             return true;
         }
 
         internal static string Typed(string current)
         {
+            if (Event.current.type == EventType.Layout) return current;
             string name = drawing.Count > 0 ? drawing[drawing.Count - 1].Name : null;
             if (name != null && typing.TryGetValue(name, out string byName)) { typing.Remove(name); GUI.changed = true; return byName; }
             if (current != null && typing.TryGetValue(current, out string byText)) { typing.Remove(current); GUI.changed = true; return byText; }
             return current;
         }
     }
+
+    /// <summary>Thrown to end the rest of a GUI pass on purpose.</summary>
+    public sealed class ExitGUIException : Exception { }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
@@ -89,6 +104,9 @@ namespace UnityEngine
     {
         public static Event current { get; set; } = new Event { type = EventType.Layout };
         public EventType type { get; set; }
+        /// <summary>The event's type even after it was used.</summary>
+        public EventType rawType => type == EventType.Used ? usedType : type;
+        private EventType usedType;
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
@@ -100,7 +118,7 @@ namespace UnityEngine
         public bool alt { get; set; }
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public void Use() => type = EventType.Used;
+        public void Use() { if (type != EventType.Used) usedType = type; type = EventType.Used; }
     }
 
     public sealed class RectOffset
@@ -300,6 +318,7 @@ namespace UnityEngine
             return IMGUI.Typed(text);
         }
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => TextField(position, text, style);
+        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, skin.textField);
         public static void DrawTexture(Rect position, Texture image) => IMGUI.Add("Texture", image?.name, position);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => IMGUI.Add("Texture", image?.name, position);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => IMGUI.Add("Texture", image?.name, position);

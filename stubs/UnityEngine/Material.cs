@@ -24,7 +24,9 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
 
+        public Material() { }
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Material source) { name = source?.name; shader = source?.shader; }
 
         public Shader shader { get; set; }
         public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float value) ? value : 0f;

@@ -63,13 +63,21 @@ namespace UnityEngine
         public virtual int height { get; set; }
     }
 
+    public enum SpriteMeshType { FullRect, Tight }
+
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
+        public Vector4 border { get; private set; }
+        /// <summary>The sprite's cell in its texture; a sprite of its own texture is not trimmed, so it is its rect.</summary>
+        public Rect textureRect => rect;
+        public Vector2 textureRectOffset => Vector2.zero;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, border = border };
     }
 }
 
@@ -94,6 +102,7 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
+        public bool fillCenter { get; set; } = true;
     }
 
     /// <summary>Tells a layout group how to place its object; with ignoreLayout the object is left where it is.</summary>
@@ -117,6 +126,11 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
+        public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; } = 10;
+        public int resizeTextMaxSize { get; set; } = 40;
     }
 }
 
