@@ -98,7 +98,7 @@ namespace Terraformer
 
             // The hand is checked only when it can matter, so it is skipped while the module is
             // off or has not opted in.
-            return WheelRule.Blocks(blocks: true, on, optIn, on && optIn && HoeOrCultivatorInHand(Player.m_localPlayer));
+            return WheelRule.Blocks(gameBlocks: true, on, optIn, on && optIn && HoeOrCultivatorInHand(Player.m_localPlayer));
         }
     }
 

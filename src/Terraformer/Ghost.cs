@@ -418,7 +418,7 @@ namespace Terraformer
         // drawn at that height instead of the ground's.
         internal static float SquareTarget(Tool tool, TerrainOp.Settings settings, float y)
         {
-            if (tool.Kind == SquareKind.Level)
+            if (tool.Kind == SquareKind.SmoothAndPaint)
             {
                 return y + settings.m_levelOffset;
             }
@@ -459,7 +459,7 @@ namespace Terraformer
             FlattenHeight choice = Controls.FlattenChoice();
             ZoneSystem zone = ZoneSystem.instance;
             float centre = zone != null ? zone.GetGroundHeight(at) : at.y;
-            if (choice == FlattenHeight.Underfoot)
+            if (choice == FlattenHeight.Feet)
             {
                 return zone != null ? zone.GetGroundHeight(player.transform.position) : at.y;
             }

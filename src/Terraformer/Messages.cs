@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
@@ -45,22 +44,6 @@ namespace Terraformer {
 		Raise,
 		Flatten,
 		Remove,
-		Slope
-	}
-
-	/// <summary>
-	/// None sits in the middle of the list, so its value is not zero.
-	/// </summary>
-	internal enum Mark {
-		Frame,
-		Band,
-		FramedBand,
-		DownArrow,
-		Cross,
-		FramedDownArrow,
-		Level,
-		FramedLevel,
-		None,
 		Slope
 	}
 

@@ -5,11 +5,9 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.EventSystems;
 using JotunnGui = Jotunn.Managers.GUIManager;
 
 namespace Terraformer {

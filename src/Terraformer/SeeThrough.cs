@@ -6,7 +6,7 @@ namespace Terraformer
 {
     /// <summary>
     /// The settings for drawing the line and the measure lines where they are behind the ground,
-    /// as set through <see cref="Settings.BehindGround"/>.
+    /// as set through <see cref="Settings.SeeThroughGround"/>.
     /// </summary>
     internal static class SeeThrough
     {

@@ -5,7 +5,6 @@ using BepInEx;
 using HarmonyLib;
 using Jotunn;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;

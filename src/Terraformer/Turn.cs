@@ -16,14 +16,14 @@ namespace Terraformer
         }
 
         /// <summary>
-        /// WasMeasured keeps every 22.5-degree step. DontTurn always gives 0. The default keeps
+        /// TwentyTwoAndAHalfDegrees keeps every 22.5-degree step. DontTurn always gives 0. The default keeps
         /// whole pairs of steps, so the turn moves in 45-degree steps.
         /// </summary>
         internal static float Effective(int steps, TurnChoice choice)
         {
             switch (choice)
             {
-                case TurnChoice.WasMeasured:
+                case TurnChoice.TwentyTwoAndAHalfDegrees:
                     return (float)Footprint.Normalise(steps * Turn.GameStep, 180d);
                 case TurnChoice.DontTurn:
                     return 0f;

@@ -1,5 +1,6 @@
 // Stand-in for the game's characters: Character, Humanoid and Player with the state the pack reads (movement,
-// sitting, lying, emotes, the ship or saddle being controlled). Player.Update moves by the W, A, S and D keys.
+// sitting, lying, emotes, the ship or saddle being controlled, the inventory and the item in hand, building).
+// Player.Update moves by the W, A, S and D keys and places the picked piece of a building tool in hand.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -20,12 +21,23 @@ public class Character : MonoBehaviour
 
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
+    public bool m_dead;
+    public bool IsDead() => m_dead;
     public Vector3 GetVelocity() => m_currentVel;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
 }
 
-public class Humanoid : Character { }
+public class Humanoid : Character
+{
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    /// <summary>The item in the right hand, or null.</summary>
+    public ItemDrop.ItemData m_rightItem;
+
+    public Inventory GetInventory() => m_inventory;
+    public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
+    public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
+}
 
 public interface IDoodadController
 {
@@ -40,6 +52,7 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
 
     public Vector3 m_moveDir;
+    public bool m_crouchToggled;
     public bool m_attached;
     public bool m_attachedToShip;
     public string m_attachAnimation = "";
@@ -51,6 +64,7 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+        m_playerID = ++s_lastPlayerID;
     }
 
     protected override void OnDestroy()
@@ -82,6 +96,176 @@ public class Player : Humanoid
             if (m_attached && !InBed()) AttachStop();
         }
         transform.position += m_moveDir * 4f * Time.deltaTime;
+        if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
+        UpdatePlacement(true, Time.deltaTime);
+        // A click flashes the ward that refuses it.
+        UpdatePlacementGhost(InPlaceMode() && ZInput.GetButtonDown("Attack"));
+    }
+
+    // Building: a building tool in the right hand offers its pieces; the picked one's ghost stands where the
+    // player points (m_placeDistance ahead, on the ground), turned by the wheel in steps of 22.5 degrees, and the
+    // Attack button places it there when nothing forbids it and its cost is carried.
+    public enum PlacementStatus { Valid, Invalid, NoBuildZone, ExtensionMissingStation, Other }
+
+    private static long s_lastPlayerID;
+    public long m_playerID;
+    public float m_placeDistance = 3f;
+    private PieceTable m_buildPieces;
+    private int m_placeRotation;
+    private GameObject m_placementGhost;
+    private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
+    private bool m_placementGhostValid;
+
+    /// <summary>The game's alternative placement, on a gamepad.</summary>
+    public bool AlternativePlacementActive { get; set; }
+
+    public long GetPlayerID() => m_playerID;
+    public PieceTable GetBuildTool() => m_buildPieces;
+    public bool InPlaceMode() => m_buildPieces != null;
+    public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
+    public GameObject GetPlacementGhost() => m_placementGhost;
+    public bool IsPlacementGhostValid() => m_placementGhostValid;
+
+    public override void EquipItem(ItemDrop.ItemData item)
+    {
+        base.EquipItem(item);
+        m_buildPieces = item != null ? item.m_shared.m_buildPieces : null;
+        if (m_buildPieces != null) UpdateKnownRecipesList();
+        SetupPlacementGhost();
+    }
+
+    public override void UnequipItem(ItemDrop.ItemData item)
+    {
+        base.UnequipItem(item);
+        if (m_rightItem != null) return;
+        m_buildPieces = null;
+        SetupPlacementGhost();
+    }
+
+    public void SetSelectedPiece(Piece piece)
+    {
+        if (m_buildPieces != null && m_buildPieces.SetSelected(piece)) SetupPlacementGhost();
+    }
+
+    public void SetBuildCategory(int index)
+    {
+        if (m_buildPieces == null) return;
+        m_buildPieces.SetCategory(index);
+        SetupPlacementGhost();
+    }
+
+    public void Message(MessageHud.MessageType type, string msg) => MessageHud.instance?.ShowMessage(type, msg);
+
+    /// <summary>Lists again the pieces the building tool offers.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateKnownRecipesList() => m_buildPieces?.UpdateAvailable();
+
+    /// <summary>The wheel turns the piece that can turn; the Attack button places it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (!InPlaceMode() || !takeInput || Hud.IsPieceSelectionVisible()) return;
+        Piece piece = GetSelectedPiece();
+        if (piece == null) return;
+        float wheel = ZInput.GetMouseScrollWheel();
+        if (wheel != 0f && CanRotatePiece()) m_placeRotation += wheel > 0f ? 1 : -1;
+        if (ZInput.GetButtonDown("Attack")) TryPlacePiece(piece);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool CanRotatePiece()
+    {
+        Piece piece = GetSelectedPiece();
+        return piece != null && piece.m_canRotate;
+    }
+
+    /// <summary>Makes the picked piece's ghost: a copy that neither changes the ground nor has a record.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) Destroy(m_placementGhost);
+        m_placementGhost = null;
+        Piece piece = GetSelectedPiece();
+        if (piece == null) return;
+        TerrainOp.m_forceDisableTerrainOps = true;
+        ZNetView.m_forceDisableInit = true;
+        try
+        {
+            m_placementGhost = Instantiate(piece.gameObject);
+        }
+        finally
+        {
+            TerrainOp.m_forceDisableTerrainOps = false;
+            ZNetView.m_forceDisableInit = false;
+        }
+        m_placementGhost.name = piece.gameObject.name;
+    }
+
+    /// <summary>Where the piece would go, on the ground where the player points; a ground piece levels at the player's feet unless AltPlace is held.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        Piece piece = GetSelectedPiece();
+        if (piece == null || m_placementGhost == null)
+        {
+            if (m_placementGhost != null) m_placementGhost.SetActive(false);
+            m_placementStatus = PlacementStatus.Invalid;
+            return;
+        }
+        Vector3 at = transform.position + transform.forward * m_placeDistance;
+        if (ZoneSystem.instance != null)
+        {
+            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            if (piece.m_groundPiece && piece.m_allowAltGroundPlacement && !ZInput.GetButton("AltPlace")) at.y = ZoneSystem.instance.GetGroundHeight(transform.position);
+        }
+        m_placementGhost.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f));
+        m_placementGhost.SetActive(true);
+        m_placementStatus = !PrivateArea.CheckAccess(at, 0f, flashGuardStone) ? PlacementStatus.NoBuildZone
+            : Location.IsInsideNoBuildLocation(at) ? PlacementStatus.Other : PlacementStatus.Valid;
+        SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
+    }
+
+    private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+
+    /// <summary>Places the piece at its ghost when nothing forbids it there, its station is near and its cost is carried (and paid).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool TryPlacePiece(Piece piece)
+    {
+        if (m_placementStatus != PlacementStatus.Valid || m_placementGhost == null)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
+            return false;
+        }
+        Vector3 at = m_placementGhost.transform.position;
+        if (piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, at) == null)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            return false;
+        }
+        bool free = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey());
+        if (!free)
+        {
+            foreach (Piece.Requirement req in piece.m_resources)
+            {
+                if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(0))
+                {
+                    Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+                    return false;
+                }
+            }
+            foreach (Piece.Requirement req in piece.m_resources)
+                if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(0));
+        }
+        PlacePiece(piece, at, m_placementGhost.transform.rotation, true, true);
+        return true;
+    }
+
+    /// <summary>Puts a copy of the piece in the world, with its placing effect.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool showEffect)
+    {
+        GameObject made = Instantiate(piece.gameObject, pos, rot);
+        if (showEffect) piece.m_placeEffect.Create(pos, rot, made != null ? made.transform : null);
     }
 
     public Vector3 GetMoveDir() => m_moveDir;

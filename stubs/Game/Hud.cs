@@ -8,17 +8,51 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public bool m_userHidden;
+    /// <summary>The build bar's line naming the piece picked.</summary>
+    public TMP_Text m_buildSelection;
+    public BuildMenu m_buildUi = new BuildMenu();
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
+        bar.transform.SetParent(transform, false);
+        m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+    }
+
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update()
     {
         if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.F3)) m_userHidden = !m_userHidden;
+        Player player = Player.m_localPlayer;
+        bool building = player != null && player.InPlaceMode();
+        if (!building) m_buildUi.m_open = false;
+        else if (ZInput.GetButtonDown("BuildMenu")) m_buildUi.m_open = !m_buildUi.m_open;
+        if (building) SetupPieceInfo(player.GetSelectedPiece());
     }
+
+    /// <summary>Writes the picked piece's name in the build bar.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void SetupPieceInfo(Piece piece) => m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+
+    /// <summary>Whether the build menu, where the pieces are picked, is open.</summary>
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi.m_open;
+
+    /// <summary>Whether the game's radial wheel is open.</summary>
+    public static bool InRadial() => Valheim.UI.RadialBase.instance != null && Valheim.UI.RadialBase.instance.m_open;
 
     public bool IsVisible() => !m_userHidden;
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+}
+
+/// <summary>The build menu, where a building tool's pieces are picked.</summary>
+public class BuildMenu
+{
+    public bool m_open;
+    public bool SearchFieldFocused;
+    public void OpenBuildMenu() => m_open = true;
+    public void CloseBuildMenu() => m_open = false;
 }
 
 public class MessageHud : MonoBehaviour

@@ -28,6 +28,9 @@ public class ZDO
     public ZDOID m_uid;
     public long Owner { get; private set; }
     public int Revision { get; private set; }
+    /// <summary>Moves on with every change of its values, as the revision others compare against.</summary>
+    public uint DataRevision => (uint)Revision;
+    private int m_prefab;
 
     public ZDO(ZDOID uid, long owner) { m_uid = uid; Owner = owner; }
 
@@ -36,6 +39,9 @@ public class ZDO
     public long GetOwner() => Owner;
     public void SetOwner(long uid) => Owner = uid;
     public bool IsValid() => !m_uid.IsNone();
+    /// <summary>The hash of the prefab the object was made from.</summary>
+    public int GetPrefab() => m_prefab;
+    public void SetPrefab(int prefab) => m_prefab = prefab;
 
     private T Get<T>(int hash, T fallback) => values.TryGetValue(hash, out object v) && v is T t ? t : fallback;
     private void Put(int hash, object value) { values[hash] = value; Revision++; }
@@ -43,10 +49,13 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
+    /// <summary>False, with 0, when no whole number is stored under the key.</summary>
+    public bool GetInt(int hash, out int value) { bool has = values.TryGetValue(hash, out object v) && v is int; value = has ? (int)v : 0; return has; }
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
+    public bool GetFloat(int hash, out float value) { bool has = values.TryGetValue(hash, out object v) && v is float; value = has ? (float)v : 0f; return has; }
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -84,16 +93,45 @@ public static class ZDOVars
     public static readonly int s_inBed = "inBed".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_plantTime = "plantTime".GetStableHashCode();
 }
 
 /// <summary>An object's link to its ZDO: every one made while a session runs gets a fresh record owned here.</summary>
 public class ZNetView : MonoBehaviour
 {
+    /// <summary>Set while a ghost is made: the object gets no record.</summary>
+    public static bool m_forceDisableInit;
     private ZDO m_zdo;
+    private Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
+    /// <summary>Every call made to the object, in order, as it went to the object's owner.</summary>
+    public List<(string Method, object[] Parameters)> m_sent = new List<(string, object[])>();
 
     private void Awake()
     {
-        if (ZNet.instance != null) m_zdo = new ZDO(ZDOID.Next(ZNet.LocalUid), ZNet.LocalUid);
+        // A copy starts with its own calls and record, none of its original's.
+        m_functions = new Dictionary<string, Action<long, object[]>>();
+        m_sent = new List<(string, object[])>();
+        m_zdo = null;
+        if (ZNet.instance == null || m_forceDisableInit) return;
+        m_zdo = new ZDO(ZDOID.Next(ZNet.LocalUid), ZNet.LocalUid);
+        m_zdo.SetPrefab(Utils.GetPrefabName(gameObject.name).GetStableHashCode());
+    }
+
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);
+
+    /// <summary>Calls the method on the object's owner: here when this machine owns it, else it is only sent.</summary>
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        m_sent.Add((method, parameters));
+        if (m_zdo != null && m_zdo.IsOwner()) Receive(ZNet.LocalUid, method, parameters);
+    }
+
+    /// <summary>A call arriving from <paramref name="sender"/>: handled when a method is registered under its name.</summary>
+    public void Receive(long sender, string method, params object[] parameters)
+    {
+        if (!m_functions.TryGetValue(method, out Action<long, object[]> call)) return;
+        foreach (object p in parameters) if (p is ZPackage package) package.SetPos(0);
+        call(sender, parameters);
     }
 
     public ZDO GetZDO() => m_zdo;
@@ -144,6 +182,8 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => m_isServer;
+    /// <summary>The world's clock: the time the world began plus the game time since.</summary>
+    public System.DateTime GetTime() => new System.DateTime(2000, 1, 1).AddSeconds(Time.timeAsDouble);
     public bool IsDedicated() => false;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public List<ZNetPeer> GetPeers() => m_peers;

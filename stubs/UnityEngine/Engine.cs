@@ -134,11 +134,12 @@ namespace UnityEngine
             c.destroyed = true;
         }
 
-        internal static Object Clone(Object original, Transform parent)
+        /// <summary>A copy of the object, placed (when a place is given) before it wakes, as the engine does.</summary>
+        internal static Object Clone(Object original, Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {
             if (original is Component c)
             {
-                GameObject copy = (GameObject)Clone(c.gameObject, parent);
+                GameObject copy = (GameObject)Clone(c.gameObject, parent, position, rotation);
                 int index = c.gameObject.components.IndexOf(c);
                 return copy.components[index];
             }
@@ -149,6 +150,8 @@ namespace UnityEngine
             made.SetActive(false);
             CopyInto(go, made);
             if (parent != null) made.transform.SetParent(parent, false);
+            if (position.HasValue) made.transform.position = position.Value;
+            if (rotation.HasValue) made.transform.rotation = rotation.Value;
             made.SetActive(go.activeSelf);
             return made;
         }
@@ -192,8 +195,43 @@ namespace UnityEngine
         {
             object copy = Memberwise.Invoke(o, null);
             if (copy is Object u) typeof(Object).GetField("id", Any).SetValue(u, NewId());
+            if (copy is Component) CopySerialized(copy);
             return copy;
         }
+
+        /// <summary>
+        /// As the engine does, a copied component gets its own copy of each serializable class it holds (and of
+        /// arrays of them), rather than sharing the original's; engine objects stay shared references.
+        /// </summary>
+        private static void CopySerialized(object holder)
+        {
+            for (Type t = holder.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+            {
+                foreach (FieldInfo field in t.GetFields(Any | BindingFlags.DeclaredOnly))
+                {
+                    object value = field.GetValue(holder);
+                    if (value is Array array && array.Rank == 1 && OwnSerializable(array.GetType().GetElementType()))
+                    {
+                        Array copied = (Array)array.Clone();
+                        for (int i = 0; i < copied.Length; i++) if (copied.GetValue(i) != null) copied.SetValue(CopyOf(copied.GetValue(i)), i);
+                        field.SetValue(holder, copied);
+                    }
+                    else if (value != null && OwnSerializable(value.GetType())) field.SetValue(holder, CopyOf(value));
+                }
+            }
+        }
+
+        private static object CopyOf(object value)
+        {
+            object copy = Memberwise.Invoke(value, null);
+            CopySerialized(copy);
+            return copy;
+        }
+
+        /// <summary>A class of the game's or a mod's own marked serializable: not the engine's objects, the runtime's types or delegates.</summary>
+        private static bool OwnSerializable(Type type)
+            => type.IsClass && type.IsSerializable && !typeof(Object).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type)
+               && type.Assembly != typeof(object).Assembly && type.Assembly != typeof(Engine).Assembly;
         private static int ids = 1 << 20;
         private static int NewId() => ++ids;
 

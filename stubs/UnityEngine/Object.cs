@@ -55,12 +55,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T made = (T)Engine.Clone(original, null);
-            Transform t = made is GameObject go ? go.transform : (made as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return made;
-        }
+            => (T)Engine.Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
             T made = Instantiate(original, position, rotation);

@@ -20,6 +20,7 @@ namespace DrareVex.Kit
         private static IEnumerable<QoLModule> Modules()
         {
             yield return new AFKRaidBlocker.Module();
+            yield return new Terraformer.Module();
         }
 
         private void Awake()

@@ -90,7 +90,7 @@ internal static class TreeSettings {
     scope.End();
 
     Remembered = settings.Bind(Part, "RememberedTrees", string.Empty, "Remembered trees", order: 3,
-      hint: "Each sapling's last picked tree and size, written by the mod. Leave it alone.");
+      description: "Each sapling's last picked tree and size, written by the mod. Leave it alone.");
     var hints = ModuleSettings.HintsOf(Remembered);
     // Hiding it only works where the hints object exists; without it the entry stays visible.
     if (hints != null) hints.Browsable = false;

@@ -1,0 +1,45 @@
+// Stand-in for the game's item database, ObjectDB: the item prefabs, and the terrain pieces of their building
+// tools registered by prefab hash, rebuilt by UpdateRegisters as the game does when the database wakes.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
+    public Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+
+    private void Awake()
+    {
+        instance = this;
+        UpdateRegisters();
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>Registers again every terrain piece the building tools among the items offer.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateRegisters()
+    {
+        m_terrainOps = new List<TerrainOp>();
+        m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+        foreach (GameObject item in m_items)
+        {
+            PieceTable table = item != null ? item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces : null;
+            if (table == null) continue;
+            foreach (GameObject piece in table.m_pieces)
+            {
+                TerrainOp op = piece != null ? piece.GetComponent<TerrainOp>() : null;
+                if (op == null || m_terrainOps.Contains(op)) continue;
+                m_terrainOps.Add(op);
+                m_terrainOpsByHash[GetPrefabHash(piece)] = op;
+            }
+        }
+    }
+
+    public GameObject GetItemPrefab(string name) => m_items.Find(item => item != null && item.name == name);
+
+    public int GetPrefabHash(GameObject prefab) => Utils.GetPrefabName(prefab.name).GetStableHashCode();
+}

@@ -1,0 +1,62 @@
+// Stand-in for the game's world layout: ZoneSystem (the ground's height anywhere, from the zones' heightmaps, and
+// the world's global keys), WorldGenerator (where the deep north lies) and Location (a place in the world where
+// building may be forbidden). StandInWorld.MakeGround lays out the zones.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public const int ZoneSize = 64;
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>The ground's height under the point, or its own height where no zone is there.</summary>
+    public float GetGroundHeight(Vector3 p) => GetGroundHeight(p, out float height) ? height : p.y;
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = p.y;
+        Heightmap map = Heightmap.FindHeightmap(p);
+        return map != null && map.GetWorldHeight(p, out height);
+    }
+
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
+    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
+}
+
+public class WorldGenerator
+{
+    /// <summary>How far north the deep north begins.</summary>
+    public static float m_deepNorthStart = 7000f;
+
+    public static bool IsDeepnorth(float x, float y) => y > m_deepNorthStart;
+}
+
+/// <summary>A place in the world, some of which forbid building within their radius.</summary>
+public class Location : MonoBehaviour
+{
+    private static readonly List<Location> s_allLocations = new List<Location>();
+    public bool m_noBuild = true;
+    public float m_exteriorRadius = 20f;
+
+    private void Awake() => s_allLocations.Add(this);
+    private void OnDestroy() => s_allLocations.Remove(this);
+
+    /// <summary>Whether the point, or a circle of the radius about it, reaches into the location.</summary>
+    public bool IsInside(Vector3 point, float radius, bool buildCheck = false)
+    {
+        Vector3 d = point - transform.position;
+        d.y = 0f;
+        return d.magnitude <= m_exteriorRadius + radius;
+    }
+
+    public static bool IsInsideNoBuildLocation(Vector3 point)
+    {
+        foreach (Location location in s_allLocations) if (location != null && location.m_noBuild && location.IsInside(point, 0f, true)) return true;
+        return false;
+    }
+}
