@@ -230,7 +230,7 @@ namespace UnityEngine
 
         /// <summary>A class of the game's or a mod's own marked serializable: not the engine's objects, the runtime's types or delegates.</summary>
         private static bool OwnSerializable(Type type)
-            => type.IsClass && type.IsSerializable && !typeof(Object).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type)
+            => type.IsClass && Attribute.IsDefined(type, typeof(SerializableAttribute), false) && !typeof(Object).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type)
                && type.Assembly != typeof(object).Assembly && type.Assembly != typeof(Engine).Assembly;
         private static int ids = 1 << 20;
         private static int NewId() => ++ids;
