@@ -70,7 +70,41 @@ public class Inventory
         return true;
     }
 
+    /// <summary>Whether that many of the item fit, on the stacks of it there are and in empty cells.</summary>
+    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    {
+        int amount = stack < 0 ? item.m_stack : stack;
+        int room = GetEmptySlots() * item.m_shared.m_maxStackSize;
+        foreach (ItemDrop.ItemData held in m_inventory)
+            if (held.m_shared.m_name == item.m_shared.m_name && held.m_quality == item.m_quality) room += held.m_shared.m_maxStackSize - held.m_stack;
+        return room >= amount;
+    }
+
+    /// <summary>Adds that many of the prefab's item; the first stack it went to, or null when it doesn't fit.</summary>
+    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
+    {
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = amount;
+        if (!CanAddItem(item) || !AddItem(item)) return null;
+        return m_inventory.Find(held => held.m_shared.m_name == item.m_shared.m_name);
+    }
+
     public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+
+    /// <summary>Takes that many of the named item away, from the last stacks first.</summary>
+    public void RemoveItem(string name, int amount)
+    {
+        for (int i = m_inventory.Count - 1; i >= 0 && amount > 0; i--)
+        {
+            ItemDrop.ItemData held = m_inventory[i];
+            if (held.m_shared.m_name != name) continue;
+            int taken = Mathf.Min(amount, held.m_stack);
+            held.m_stack -= taken;
+            amount -= taken;
+            if (held.m_stack <= 0) m_inventory.RemoveAt(i);
+        }
+    }
 
     /// <summary>Takes <paramref name="amount"/> off the stack; a stack brought to nothing leaves the inventory.</summary>
     public bool RemoveItem(ItemDrop.ItemData item, int amount)

@@ -6,6 +6,8 @@ using UnityEngine;
 public class Game : MonoBehaviour
 {
     public static Game instance;
+    /// <summary>The world's difficulty level, which items made in it carry.</summary>
+    public static int m_worldLevel;
     private PlayerProfile m_playerProfile = new PlayerProfile("tester");
     private bool m_sleeping;
     private double m_lastSleepTime;

@@ -1,5 +1,6 @@
-// Stand-in for the game's HUD parts: the Hud (hidden and shown with Ctrl+F3, holding the radial menu), the message HUD that shows
-// centre and top-left messages, and the enemy HUD that keeps a name label over each character near the player.
+// Stand-in for the game's HUD parts: the Hud (hidden and shown with Ctrl+F3, holding the radial menu, the build bar
+// and the build menu), the message HUD that shows centre and top-left messages, and the enemy HUD that keeps a name
+// label over each character near the player.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -10,25 +11,56 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public bool m_userHidden;
     public RadialBase m_radialMenu;
-    /// <summary>The build menu, shown while a build tool's pieces are being picked.</summary>
-    public GameObject m_pieceSelectionWindow;
+    /// <summary>The build bar's line naming the piece picked.</summary>
+    public TMP_Text m_buildSelection;
+    public BuildUi m_buildUi = new BuildUi();
 
     private void Awake()
     {
         instance = this;
         m_radialMenu = RadialBase.Build(transform);
+        GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
+        bar.transform.SetParent(transform, false);
+        m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
     }
+
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update()
     {
         if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.F3)) m_userHidden = !m_userHidden;
+        if (ZInput.GetButtonDown("OpenRadial"))
+        {
+            if (InRadial()) m_radialMenu.QueuedClose();
+            else if (!m_radialMenu.InRadialBlockingPlaceMode) m_radialMenu.Open(ScriptableObject.CreateInstance<OpenRadialConfig>(), null);
+        }
+        Player player = Player.m_localPlayer;
+        bool building = player != null && player.InPlaceMode();
+        if (!building) m_buildUi.m_open = false;
+        else if (ZInput.GetButtonDown("BuildMenu")) m_buildUi.m_open = !m_buildUi.m_open;
+        if (building) SetupPieceInfo(player.GetSelectedPiece());
     }
+
+    /// <summary>Writes the picked piece's name in the build bar.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void SetupPieceInfo(Piece piece) => m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+
+    /// <summary>Whether the build menu, where the pieces are picked, is open.</summary>
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi.m_open;
 
     public bool IsVisible() => !m_userHidden;
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+    /// <summary>Whether the game's radial wheel is open.</summary>
     public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.gameObject.activeSelf;
-    public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow != null && instance.m_pieceSelectionWindow.activeSelf;
+}
+
+/// <summary>The build menu, where a building tool's pieces are picked.</summary>
+public class BuildUi
+{
+    public bool m_open;
+    public bool SearchFieldFocused;
+    public void OpenBuildMenu() => m_open = true;
+    public void CloseBuildMenu() => m_open = false;
 }
 
 public class MessageHud : MonoBehaviour

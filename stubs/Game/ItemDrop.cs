@@ -53,10 +53,10 @@ public class ItemDrop : MonoBehaviour
     /// <summary>Drops <paramref name="amount"/> of the item into the world at a place.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
-        GameObject go = new GameObject(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
+        GameObject go = item.m_dropPrefab != null ? Instantiate(item.m_dropPrefab, position, rotation) : new GameObject(item.m_shared.m_name);
         go.transform.position = position;
         go.transform.rotation = rotation;
-        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         if (amount > 0) drop.m_itemData.m_stack = amount;
         drop.m_itemData.m_equipped = false;

@@ -1,12 +1,7 @@
-// Stand-in for the game's plants: Plant (a sapling, with the prefabs it grows into), Pickable (something that can
-// be picked, such as a grown crop) and Vine.
+// Stand-in for the game's plants beside the sapling (Plant.cs): Pickable (something that can be picked, such as a
+// grown crop) and Vine.
 using System.Runtime.CompilerServices;
 using UnityEngine;
-
-public class Plant : MonoBehaviour
-{
-    public GameObject[] m_grownPrefabs = new GameObject[0];
-}
 
 public class Pickable : MonoBehaviour
 {

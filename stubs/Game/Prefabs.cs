@@ -1,16 +1,9 @@
-// Stand-in for the parts the game's prefabs are made of: build tables, stations and their conversions, creature
-// drops and tameness, terrain tools and the armor stand, each with the fields the pack reads.
+// Stand-in for the parts the game's prefabs are made of: stations and their conversions, creature drops and
+// tameness, and the armor stand, each with the fields the pack reads.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-
-public class PieceTable : MonoBehaviour
-{
-    public List<GameObject> m_pieces = new List<GameObject>();
-}
-
-public class TerrainOp : MonoBehaviour { }
 
 public class Smelter : MonoBehaviour
 {

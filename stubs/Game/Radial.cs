@@ -1,7 +1,8 @@
 // Stand-in for the game's radial menu (namespace Valheim.UI): the wheel on the HUD that opens a page (a config),
 // shows the page's elements in a ring, chooses the element the pointer points at from the wheel's centre, and acts
 // on the readings for confirm, back, the release of a held key and the pointer, each a delegate that can be
-// replaced. The element prefabs and ring sizes come from a RadialDataSO, which RadialData.Init makes current.
+// replaced. The element prefabs and ring sizes come from a RadialDataSO, which RadialData.Init makes current. The
+// HUD opens it with the OpenRadial button (G), unless a building tool in hand keeps it shut.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -122,6 +123,13 @@ namespace Valheim.UI
         public Func<bool> GetConfirm { get; set; }
         public Func<bool> GetBack { get; set; }
         public Func<Vector2> GetMouseDirection { get; set; }
+
+        /// <summary>Whether a building tool in hand keeps the wheel shut.</summary>
+        public bool InRadialBlockingPlaceMode
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get { Player player = Player.m_localPlayer; return player != null && player.InPlaceMode(); }
+        }
 
         /// <summary>The drop hints show while a page is open.</summary>
         public bool ShowThrowHint

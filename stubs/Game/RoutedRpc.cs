@@ -4,35 +4,6 @@
 using System;
 using System.Collections.Generic;
 
-public class ZPackage
-{
-    private readonly List<object> values = new List<object>();
-    private int read;
-
-    public void Write(int value) => values.Add(value);
-    public void Write(long value) => values.Add(value);
-    public void Write(float value) => values.Add(value);
-    public void Write(double value) => values.Add(value);
-    public void Write(bool value) => values.Add(value);
-    public void Write(string value) => values.Add(value);
-
-    public int ReadInt() => (int)Next();
-    public long ReadLong() => (long)Next();
-    public float ReadSingle() => (float)Next();
-    public double ReadDouble() => (double)Next();
-    public bool ReadBool() => (bool)Next();
-    public string ReadString() => (string)Next();
-
-    /// <summary>Reading starts again from the first value, as a package received does.</summary>
-    public void SetPos(int pos) => read = pos;
-
-    private object Next()
-    {
-        if (read >= values.Count) throw new System.IO.EndOfStreamException("read past the end of the package");
-        return values[read++];
-    }
-}
-
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;

@@ -1,7 +1,7 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
 // sets itself up when a world is entered (a session in a world of its own and its messages, the game's clock, the
-// character's profile and the prefab databases, the zone system, the HUDs with the radial menu's data not yet set up,
-// the inventory screen, the map, the event system, and the local player).
+// character's profile, the HUDs with the radial menu's data not yet set up, the inventory screen, the map, the ground
+// of the zones around the origin, the item database, the camera, the event system, and the local player).
 using UnityEngine;
 
 public static class StandInWorld
@@ -15,10 +15,7 @@ public static class StandInWorld
         GameObject game = new GameObject("_GameMain");
         game.AddComponent<Game>();
         game.AddComponent<EnvMan>();
-        game.AddComponent<ObjectDB>();
-        game.AddComponent<ZNetScene>();
         new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
-        new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
         ZNet.instance.m_world = new World("Stand-in World", 1234L);
         Valheim.UI.RadialData.SO = null;
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
@@ -28,6 +25,9 @@ public static class StandInWorld
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
+        MakeGround();
+        MakeObjectDB();
+        new GameObject("GameCamera").AddComponent<GameCamera>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;
@@ -66,6 +66,35 @@ public static class StandInWorld
         drop.m_itemData.m_dropPrefab = go;
         ObjectDB.instance.m_items.Add(go);
         return drop;
+    }
+
+    /// <summary>
+    /// The zones around the origin, each a flat heightmap at height 0 (a test reshapes the world's own ground
+    /// through a heightmap's base heights), the zone system, the loading scene and the grass.
+    /// </summary>
+    public static void MakeGround(int zonesOut = 1)
+    {
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
+        for (int x = -zonesOut; x <= zonesOut; x++)
+            for (int z = -zonesOut; z <= zonesOut; z++)
+            {
+                GameObject zone = new GameObject("_Zone " + x + "," + z);
+                zone.transform.position = new Vector3(x * ZoneSystem.ZoneSize, 0f, z * ZoneSystem.ZoneSize);
+                zone.AddComponent<Heightmap>();
+            }
+    }
+
+    /// <summary>The item database, holding the stand-in game's items.</summary>
+    public static ObjectDB MakeObjectDB()
+    {
+        GameObject go = new GameObject("_ObjectDB");
+        go.SetActive(false);
+        ObjectDB db = go.AddComponent<ObjectDB>();
+        db.m_items.AddRange(StandInPrefabs.Items);
+        go.SetActive(true);
+        return db;
     }
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the game's input layer: named buttons (ButtonDef), each read through an Input System action bound to
-// a key or a gamepad control, that the game can reset for the frame; and the keys, mouse and pointer, read from the
-// engine's input.
+// a key, a mouse button or a gamepad control, that the game can reset for the frame, with the input path a binding
+// is known by; and the keys, mouse and pointer, read from the engine's input.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -13,7 +14,7 @@ public class ZInput
     public static ZInput instance { get; } = new ZInput();
     public static InputLayout InputLayout = InputLayout.Default;
 
-    private readonly Dictionary<string, ButtonDef> buttons = new Dictionary<string, ButtonDef>();
+    private readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
 
     public class ButtonDef
     {
@@ -27,6 +28,9 @@ public class ZInput
         public InputAction ButtonAction { get; }
         /// <summary>The frame the button was last reset in: it reads as not pressed for the rest of that frame.</summary>
         internal int resetFrame = -1;
+
+        /// <summary>The input path of what the button is bound to.</summary>
+        public string GetActionPath(bool isGamepad) => ButtonAction.bindings.Count > 0 ? ButtonAction.bindings[0].path : null;
     }
 
     private ZInput()
@@ -34,10 +38,17 @@ public class ZInput
         AddButton("GP", "<Keyboard>/f");
         AddButton("JoyGP", "<Gamepad>/dpad/down");
         AddButton("JoyAltKeys", "<Gamepad>/leftTrigger");
+        AddButton("Attack", KeyCodeToPath(KeyCode.Mouse0, false));
+        AddButton("Remove", KeyCodeToPath(KeyCode.Mouse2, false));
+        AddButton("AltPlace", KeyCodeToPath(KeyCode.LeftShift, false));
+        AddButton("JoyAltPlace", null);
+        AddButton("Crouch", KeyCodeToPath(KeyCode.LeftControl, false));
+        AddButton("BuildMenu", KeyCodeToPath(KeyCode.Mouse1, false));
+        AddButton("OpenRadial", KeyCodeToPath(KeyCode.G, false));
     }
 
-    public void AddButton(string name, string path) => buttons[name] = new ButtonDef(name, new InputAction(name, path));
-    public ButtonDef GetButtonDef(string name) => buttons.TryGetValue(name, out ButtonDef def) ? def : null;
+    public void AddButton(string name, string path) => m_buttons[name] = new ButtonDef(name, new InputAction(name, path));
+    public ButtonDef GetButtonDef(string name) => name != null && m_buttons.TryGetValue(name, out ButtonDef def) ? def : null;
 
     private static ButtonDef Live(string name)
     {
@@ -55,13 +66,16 @@ public class ZInput
         if (def != null) def.resetFrame = Time.frameCount;
     }
 
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(Known(key));
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(Known(key));
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
+    /// <summary>The wheel's turn this frame, a notch counting one.</summary>
+    public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 
     public static Vector3 pointerPosition => Input.mousePosition;
     public static void SetMousePosition(Vector2 position) => Input.MoveMouse(position);
 
+    public static bool IsNonClassicFunctionality() => false;
     public static bool IsGamepadActive() => Gamepad.current != null;
     /// <summary>A gamepad is the only input: one is attached and there is no mouse.</summary>
     public static bool IsExclusiveGamepadActive() => IsGamepadActive() && !Input.mousePresent;
@@ -71,4 +85,24 @@ public class ZInput
     public static bool IsMouseActive() => Input.mousePresent;
 
     public static bool IsTouchPressedDown() => false;
+
+    /// <summary>The input path a key is bound by, such as "&lt;Keyboard&gt;/leftShift" or "&lt;Mouse&gt;/rightButton".</summary>
+    public static string KeyCodeToPath(KeyCode keyCode, bool isGamepad)
+    {
+        switch (Known(keyCode))
+        {
+            case KeyCode.Mouse0: return "<Mouse>/leftButton";
+            case KeyCode.Mouse1: return "<Mouse>/rightButton";
+            case KeyCode.Mouse2: return "<Mouse>/middleButton";
+            case KeyCode.Mouse3: return "<Mouse>/backButton";
+            case KeyCode.Mouse4: return "<Mouse>/forwardButton";
+        }
+        string name = keyCode.ToString();
+        if (name.StartsWith("Alpha", StringComparison.Ordinal)) name = "Digit" + name.Substring(5);
+        else if (name.StartsWith("Keypad", StringComparison.Ordinal)) name = "Numpad" + name.Substring(6);
+        name = name.Replace("Control", "Ctrl").Replace("Return", "Enter").Replace("BackQuote", "Backquote");
+        return "<Keyboard>/" + char.ToLowerInvariant(name[0]) + name.Substring(1);
+    }
+
+    private static KeyCode Known(KeyCode key) => Enum.IsDefined(typeof(KeyCode), key) ? key : throw new ArgumentOutOfRangeException(nameof(key), key, "not a key the input knows");
 }

@@ -1,5 +1,6 @@
-// Stand-in for the game's scene of networked objects: the prefabs it knows, finding an object here by its ZDO, and
-// removing objects (here, or when another player's game destroyed their ZDO).
+// Stand-in for the game's scene of networked objects: the prefabs it knows, which parts of the world are loaded
+// (where a zone's ground is), finding an object here by its ZDO, and removing objects (here, or when another
+// player's game destroyed their ZDO).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -39,4 +40,7 @@ public class ZNetScene : MonoBehaviour
         ZNetView view = FindInstance(zdo);
         if (view != null) Destroy(view.gameObject);
     }
+
+    /// <summary>Whether the ground about the point is loaded.</summary>
+    public bool IsAreaReady(Vector3 point) => Heightmap.FindHeightmap(point) != null;
 }

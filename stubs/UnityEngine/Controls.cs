@@ -40,16 +40,6 @@ namespace UnityEngine
         public float GetPreferredHeight(string str, TextGenerationSettings settings)
             => (str ?? "").Split('\n').Length * settings.fontSize * 1.2f;
     }
-
-    /// <summary>The engine's random numbers, from one seeded generator.</summary>
-    public static class Random
-    {
-        private static System.Random generator = new System.Random(1);
-        public static void InitState(int seed) => generator = new System.Random(seed);
-        public static float value => (float)generator.NextDouble();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)generator.NextDouble() * (maxInclusive - minInclusive);
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
-    }
 }
 
 namespace UnityEngine.EventSystems

@@ -71,13 +71,14 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
-        /// <summary>The sprite's cell in its texture; a sprite of its own texture is not trimmed, so it is its rect.</summary>
+        /// <summary>Where the picture lies in its texture, and how far its cells sit inside its rect (none here: not packed).</summary>
         public Rect textureRect => rect;
         public Vector2 textureRectOffset => Vector2.zero;
+        public float pixelsPerUnit { get; private set; } = 100f;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, border = border };
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
     }
 }
 

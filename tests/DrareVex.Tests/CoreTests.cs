@@ -92,6 +92,8 @@ namespace DrareVex.Tests
         public void ThePickButtonOpensThePickerWhoseClicksAddAndRemove()
         {
             World();
+            // Only these three items in the game.
+            ObjectDB.instance.m_items.Clear();
             StandInWorld.MakeItem("Wood", "$item_wood");
             StandInWorld.MakeItem("Stone", "$item_stone");
             StandInWorld.MakeItem("Sword", "$item_sword", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);

@@ -25,6 +25,7 @@ namespace DrareVex.Kit
             yield return new PowerWheel.Module();
             yield return new XPortalMapPicker.Module();
             yield return new MapViewRules.Module();
+            yield return new Terraformer.Module();
         }
 
         private void Awake()
