@@ -15,7 +15,7 @@ internal static class Folds
     /// Folds only work with this manager from this version on; older ones ignore hiding.
     /// </summary>
     private const string LiveManagerGuid = "_shudnal.ConfigurationManager";
-    private static readonly Version LiveFrom = new(1, 1, 22);
+    private static readonly System.Version LiveFrom = new(1, 1, 22);
     private static readonly List<Fold> folds = new();
     private static bool decided;
 

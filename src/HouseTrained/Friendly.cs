@@ -158,7 +158,7 @@ internal static class Friendly
         };
 
         var outcome = FriendlyRules.Judge(facts, choices, out var factor);
-        if (outcome == FriendlyOutcome.Leave) return true;
+        if (outcome == FriendlyOutcome.AsTheGame) return true;
 
         // The logged damage is the total after the factor, e.g. 40 at a factor of 0.5 gives 20.
         if (Settings.FfLog.Value)

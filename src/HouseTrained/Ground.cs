@@ -253,8 +253,8 @@ static class Ground
         // Walks from the tame toward home in 4 m steps, up to 4 m past the home, for a point 1 m
         // into the ground; falls back to the home itself when none is found.
         return GroundRules.MarchIn(
-            from, home, inside, reach: 1f, maxDist: Vector3.Distance(from, home) + 4f,
-            step: 4f, out deeper)
+            from, home, inside, depth: 1f, most: Vector3.Distance(from, home) + 4f,
+            step: 4f, point: out deeper)
             ? deeper
             : home;
     }
@@ -377,8 +377,8 @@ static class Ground
 
             Vector3 nearest;
             if (GroundRules.MarchIn(
-                position, home, inside, reach: 1f,
-                maxDist: Vector3.Distance(position, home) + 4f, step: 4f, out nearest)
+                position, home, inside, depth: 1f,
+                most: Vector3.Distance(position, home) + 4f, step: 4f, point: out nearest)
                 && (nearest - info.HomeTarget).sqrMagnitude > 1f)
             {
                 info.HomeTarget = nearest;
@@ -487,7 +487,7 @@ static class Ground
 
         if (repick && World.Start(ai)
             && WanderPick.Pick(around, position, tame.transform.forward,
-                ai.m_randomMoveRange, count: 6, sight: 0f, Random, World, out Vector3 pick))
+                ai.m_randomMoveRange, tries: 6, margin: 0f, random: Random, world: World, point: out Vector3 pick))
         {
             target = pick;
             info.WanderChecked = pick;
@@ -610,7 +610,7 @@ static class Ground
             info.EdgeHold = Inside(position)
                             && GroundRules.Edge(
                                 position, go.transform.position, inside,
-                                reach: 1f, step: 2f, out info.EdgeWas);
+                                margin: 1f, step: 2f, point: out info.EdgeWas);
         }
 
         if (!info.EdgeHold)
@@ -620,7 +620,7 @@ static class Ground
 
         // Stops within a meter of the edge point, or once it arrives there.
         if ((info.EdgeWas - position).sqrMagnitude < 1f * 1f
-            || GameHooks.MoveTo!(ai, dt, info.EdgeWas, 0.5f, alert: false))
+            || GameHooks.MoveTo!(ai, dt, info.EdgeWas, 0.5f, false))
         {
             ai.StopMoving();
         }
@@ -912,7 +912,7 @@ static class Ground
                     character.IsDead(), character.IsPlayer(), character.IsTamed(),
                     ai != null && ai.IsSleeping(), character.IsFlying(),
                     character.IsSwimming(), character.m_aiSkipTarget,
-                    visible: true,
+                    true,
                     GroundRules.Harmless(character.GetFaction()), animals)
                 || !Inside(character.transform.position))
             {

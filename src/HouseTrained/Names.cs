@@ -31,7 +31,7 @@ namespace HouseTrained {
     /// otherwise only a kind the list names.
     /// </summary>
     internal static bool Chooses(WhichTames which, Names list, string prefab, string token, string shown)
-      => which == WhichTames.All || (list != null && list.HasAny(prefab, token, shown));
+      => which == WhichTames.EveryTame || (list != null && list.HasAny(prefab, token, shown));
 
     /// <summary>Prefab name, "$token" or inspect name alike, spaces and capitals aside.</summary>
     internal bool HasAny(string prefab, string token = null, string shown = null)

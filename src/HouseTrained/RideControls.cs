@@ -155,7 +155,7 @@ namespace HouseTrained
         }
       }
       if (wait == AttackWait.EachAttacksOwnWait ||
-        wait == AttackWait.TheGames)
+        wait == AttackWait.EachAttacksOwnWaitOnly)
       {
         // Written as a negated greater-than so an own wait equal to the time passed still counts
         // as waiting; the floor below then makes the wait left positive, so the swing is refused
@@ -167,7 +167,7 @@ namespace HouseTrained
         }
       }
       waitLeft = left;
-      // Negated so that a left of zero or less means ready; with TheGames and the weapon's wait
+      // Negated so that a left of zero or less means ready; with EachAttacksOwnWaitOnly and the weapon's wait
       // already passed, left stays 0 and the swing may begin.
       return !(left > 0f);
     }

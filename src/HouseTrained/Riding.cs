@@ -449,7 +449,7 @@ namespace HouseTrained {
         }
 
         private static void Button(Sadle saddle, MountButton use, ref bool press, ref bool hold) {
-            if (use == MountButton.Stays) { return; }
+            if (use == MountButton.AsTheGame) { return; }
             // The game's values are taken and cleared. The mount then acts on them, and the rider
             // never does.
             bool freshPress = press, freshHold = hold;
@@ -733,7 +733,7 @@ namespace HouseTrained {
             string bag = usable == SaddleUse.OpensBag ? Saddle.Bags.HoverLine(saddle) : null;
             if (bag != null) { line += bag; }
             else if (usable == SaddleUse.Rides) { line += prompt; }
-            else if (usable == SaddleUse.Default || usable == SaddleUse.OpensBag) {
+            else if (usable == SaddleUse.LikeTheCreature || usable == SaddleUse.OpensBag) {
                 if (creature != null && creature.IsTamed()) {
                     string means = Following.Follows(creature) ? FollowRules.Word(Following.FollowsSomeone(creature))
                         : Localization.instance.Localize("$hud_pet");

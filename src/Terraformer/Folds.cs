@@ -18,7 +18,7 @@ namespace Terraformer
     internal static class Folds
     {
         private const string LiveManagerGuid = "_shudnal.ConfigurationManager";
-        private static readonly Version LiveFrom = new Version(1, 1, 22);
+        private static readonly System.Version LiveFrom = new System.Version(1, 1, 22);
 
         /// <summary>Whether the installed configuration manager hides and shows folded settings.</summary>
         internal static bool Live { get; private set; }
@@ -107,7 +107,7 @@ namespace Terraformer
             // missing or unreadable version, leaves every setting visible.
             return Chainloader.PluginInfos.TryGetValue(LiveManagerGuid, out manager)
                && manager != null
-               && manager.Metadata?.Version is Version v && v >= LiveFrom;
+               && manager.Metadata?.Version is System.Version v && v >= LiveFrom;
         }
 
         private sealed class Fold

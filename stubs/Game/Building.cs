@@ -55,6 +55,17 @@ public class Piece : MonoBehaviour
     /// <summary>The player id of whoever built it, kept in its record.</summary>
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
+    /// <summary>What a piece is for, as flags; walls, architecture, defenses and doors among them.</summary>
+    [Flags]
+    public enum PieceUsage { None = 0, Wall = 16, Architecture = 64, Defense = 32768, Doors = 262144 }
+    public PieceUsage m_usage;
+
+    /// <summary>Whether a player placed it, not the world.</summary>
+    public bool IsPlacedByPlayer()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        return view != null && view.IsValid() && view.GetZDO().GetLong(ZDOVars.s_creator, 0L) != 0L;
+    }
 }
 
 public class WearNTear : MonoBehaviour
@@ -129,6 +140,21 @@ public class WearNTear : MonoBehaviour
     /// <summary>Another player's game asks this one to work the piece's support out again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ClearCachedSupport(long sender) => ClearCachedSupport();
+    /// <summary>A hit sent to the piece: to its owner, who takes it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) { m_nview.InvokeRPC("RPC_Damage", hit); return; }
+        RPC_Damage(0L, hit);
+    }
+
+    /// <summary>A hit landing: the piece loses its damage, and breaks at none left.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        m_health -= hit.GetTotalDamage();
+        if (m_health <= 0f) Destroy(hit, false);
+    }
 }
 
 /// <summary>The pieces a building tool offers, the ones of them the player can pick, and the one picked.</summary>
@@ -237,7 +263,11 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f) => Create(basePos, baseRot, baseParent, scale, -1, ZDOID.None);
+
+    /// <summary>Makes the effects at the place; the record's id names whose they are.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent, float scale, int variant, ZDOID ownerID)
     {
         List<GameObject> made = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs)
@@ -252,11 +282,19 @@ public class EffectList
 }
 
 /// <summary>A sound effect.</summary>
-public class ZSFX : MonoBehaviour { }
+public class ZSFX : MonoBehaviour
+{
+    public bool m_playOnAwake = true;
+    private float m_volumeModifier = 1f;
+    public void SetVolumeModifier(float v) => m_volumeModifier = v;
+    public float GetVolumeModifier() => m_volumeModifier;
+}
 
 /// <summary>A thing that has a name to show when the player looks at it.</summary>
 public interface Hoverable
 {
     string GetHoverText();
     string GetHoverName();
+    /// <summary>How far from its own point the player reaches it.</summary>
+    float GetHoverOffset() => 0f;
 }

@@ -7,6 +7,9 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    /// <summary>The side a creature is on.</summary>
+    public enum Faction { Players, AnimalsVeg, PlayerSpawned }
+
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public bool m_boss;
@@ -17,6 +20,13 @@ public class Character : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         s_characters.Add(this);
+        m_body = GetComponent<Rigidbody>();
+        m_baseAI = GetComponent<BaseAI>();
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+            if (m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
+        }
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -28,6 +38,166 @@ public class Character : MonoBehaviour
     public Vector3 GetVelocity() => m_currentVel;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
+    // What the creature is and how it moves: its side, tameness, level and health, speed, and the effects it makes.
+    public Faction m_faction = Faction.AnimalsVeg;
+    public float m_health = 100f;
+    public float m_speed = 2f;
+    public float m_runSpeed = 6f;
+    public float m_turnSpeed = 300f;
+    public float m_acceleration = 1f;
+    public bool m_flying;
+    public bool m_swimming;
+    public bool m_inInterior;
+    public bool m_aiSkipTarget;
+    public bool m_aiCannotTargetOthers;
+    public Transform m_eye;
+    public int InNumShipVolumes;
+    public EffectList m_hitEffects = new EffectList();
+    public EffectList m_critHitEffects = new EffectList();
+    public EffectList m_backstabHitEffects = new EffectList();
+    public EffectList m_deathEffects = new EffectList();
+    public EffectList m_jumpEffects = new EffectList();
+    public EffectList m_waterEffects = new EffectList();
+    public EffectList m_tarEffects = new EffectList();
+    public EffectList m_slideEffects = new EffectList();
+    public EffectList m_flyingContinuousEffect = new EffectList();
+    public EffectList m_pheromoneLoveEffect = new EffectList();
+    protected Rigidbody m_body;
+    protected BaseAI m_baseAI;
+    protected HitData m_lastHit;
+    protected bool m_groundContact;
+    protected Vector3 m_groundContactPoint;
+    protected Collider m_lowestContactCollider;
+    protected Vector3 m_lastGroundNormal = Vector3.up;
+    private bool m_tamedHere;
+    private int m_levelHere = 1;
+    private Vector3 m_aiMoveDir;
+    private bool m_run;
+    private int m_animHash;
+    private bool m_jumped;
+
+    public bool IsTamed() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_tamed) : m_tamedHere;
+
+    public void SetTamed(bool tamed)
+    {
+        m_tamedHere = tamed;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
+    }
+
+    public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : m_baseAI = GetComponent<BaseAI>();
+    public Faction GetFaction() => m_faction;
+    public bool IsBoss() => m_boss;
+    public bool IsFlying() => m_flying;
+    public bool IsSwimming() => m_swimming;
+    public bool InInterior() => m_inInterior;
+    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
+    public virtual bool InAttack() => false;
+    public Collider GetCollider() => GetComponent<Collider>();
+
+    /// <summary>Half the width of its body: its capsule's radius, else half a metre.</summary>
+    public float GetRadius() => GetComponent<Collider>() is CapsuleCollider capsule ? capsule.radius * transform.localScale.x : 0.5f;
+
+    public Vector3 GetCenterPoint() => GetCollider() != null ? GetCollider().bounds.center : transform.position + Vector3.up;
+    public Vector3 GetTopPoint() => GetCollider() != null ? new Vector3(transform.position.x, GetCollider().bounds.max.y, transform.position.z) : transform.position + Vector3.up * 2f;
+    public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
+    public Quaternion GetLookYaw() => Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
+    public Vector3 GetLastGroundNormal() => m_lastGroundNormal;
+
+    public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
+    public float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
+
+    public void SetHealth(float health)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Min(health, GetMaxHealth()));
+        else m_health = health;
+    }
+
+    public void Heal(float hp, bool showText = true) => SetHealth(GetHealth() + hp);
+
+    public int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_levelHere) : m_levelHere;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetLevel(int level)
+    {
+        m_levelHere = level;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
+    }
+
+    public bool HaveRider() { Tameable tame = GetComponent<Tameable>(); return tame != null && tame.HaveRider(); }
+
+    public void SetMoveDir(Vector3 dir) => m_aiMoveDir = dir;
+    public Vector3 GetMoveDir() => m_aiMoveDir;
+    public void SetRun(bool run) => m_run = run;
+    public bool IsRunning() => m_run;
+    public bool Jump(bool force = false) { m_jumped = true; m_jumpEffects.Create(transform.position, transform.rotation, transform); return true; }
+
+    /// <summary>A hit sent to the creature: to its owner, who takes it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
+        else RPC_Damage(0L, hit);
+    }
+
+    /// <summary>A hit landing: health goes down by its damage, its mind hears who did it, and at none left it dies.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (IsDead() || hit == null) return;
+        m_lastHit = hit;
+        float damage = hit.GetTotalDamage();
+        SetHealth(GetHealth() - damage);
+        m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
+        GetBaseAI()?.Hurt(damage, hit.GetAttacker());
+        if (GetHealth() <= 0f) OnDeath();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected virtual void OnDeath()
+    {
+        m_dead = true;
+        m_deathEffects.Create(transform.position, transform.rotation, transform);
+        if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+    }
+
+    /// <summary>Whether it stood on something this frame, and on what; the contact is cleared for the next.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateGroundContact(float dt)
+    {
+        if (!m_groundContact) return;
+        m_lastGroundNormal = Vector3.up;
+        ResetGroundContact();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ResetGroundContact()
+    {
+        m_lowestContactCollider = null;
+        m_groundContact = false;
+        m_groundContactPoint = Vector3.zero;
+    }
+
+    private int GetNextOrCurrentAnimHash() => m_animHash;
+
+    /// <summary>A creature moves the way its mind set, and finds what it stands on.</summary>
+    private void Update()
+    {
+        if (IsDead()) return;
+        float dt = Time.deltaTime;
+        if (m_aiMoveDir != Vector3.zero)
+        {
+            Vector3 flat = new Vector3(m_aiMoveDir.x, 0f, m_aiMoveDir.z);
+            transform.position += flat.normalized * (m_run ? m_runSpeed : m_speed) * dt;
+            if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
+        }
+        if (Physics.Raycast(transform.position + Vector3.up * 0.3f, Vector3.down, out RaycastHit ground, 0.6f, Physics.AllLayers, QueryTriggerInteraction.Ignore) && ground.collider.gameObject != gameObject)
+        {
+            m_groundContact = true;
+            m_groundContactPoint = ground.point;
+            m_lowestContactCollider = ground.collider;
+        }
+        UpdateGroundContact(dt);
+    }
 }
 
 public class Humanoid : Character
@@ -40,6 +210,83 @@ public class Humanoid : Character
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
     public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
     public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
+    [System.Serializable]
+    public class ItemSet
+    {
+        public string m_name = "";
+        public GameObject[] m_items = new GameObject[0];
+    }
+
+    [System.Serializable]
+    public class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+
+    // What it may carry, and its attacks.
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public RandomItem[] m_randomItems = new RandomItem[0];
+    public EffectList m_consumeItemEffects = new EffectList();
+    protected Attack m_currentAttack;
+    protected float m_lastAttackTime = -1000f;
+
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    public float GetTimeSinceLastAttack() => Time.time - m_lastAttackTime;
+    public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects)
+    {
+        EquipItem(item);
+        return true;
+    }
+
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f)
+    {
+        Vector3 flat = new Vector3(dir.x, 0f, dir.z);
+        if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
+    }
+
+    /// <summary>Starts an attack with the weapon in hand at the target; it lands at once. False while another goes on or with nothing in hand.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || InAttack()) return false;
+        Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack)?.Clone();
+        if (attack == null) return false;
+        if (!attack.Start(this, m_body, null, null, null, weapon, m_currentAttack, GetTimeSinceLastAttack(), 1f)) return false;
+        m_currentAttack = attack;
+        m_lastAttackTime = Time.time;
+        attack.m_target = target;
+        attack.Trigger();
+        return true;
+    }
+
+    /// <summary>A hit taken on the shield or weapon: blocked when something is in hand, which wears a little.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected bool BlockAttack(HitData hit, Character attacker)
+    {
+        ItemDrop.ItemData blocker = m_leftItem ?? m_rightItem;
+        if (blocker == null) return false;
+        blocker.m_durability = Mathf.Max(0f, blocker.m_durability - 1f);
+        hit.m_damage.Modify(0f);
+        return true;
+    }
+
+    /// <summary>Uses an item: on what the player points at when that takes items, else it is eaten or equipped.</summary>
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        GameObject hovering = (this as Player)?.GetHoverObject();
+        Interactable target = hovering != null ? hovering.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) (inventory ?? m_inventory).RemoveOneItem(item);
+        else EquipItem(item);
+    }
 }
 
 public interface IDoodadController
@@ -107,7 +354,13 @@ public class Player : Humanoid
         if (Input.GetKey(KeyCode.S)) move += Vector3.back;
         if (Input.GetKey(KeyCode.A)) move += Vector3.left;
         if (Input.GetKey(KeyCode.D)) move += Vector3.right;
-        m_moveDir = move.normalized;
+        UpdateHover();
+        bool take = TakeInput();
+        SetControls(move.normalized, take && ZInput.GetButtonDown("Attack"), take && ZInput.GetButton("Attack"), take && Input.GetKeyDown(KeyCode.Mouse2), take && Input.GetKey(KeyCode.Mouse2),
+            take && Input.GetKeyDown(KeyCode.Mouse1), take && Input.GetKey(KeyCode.Mouse1), take && ZInput.GetButtonDown("Jump"), false, Input.GetKey(KeyCode.LeftShift), false);
+        if (take && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        AutoPickup(Time.deltaTime);
+        if (IsRiding()) m_moveDir = Vector3.zero;
         // Moving stands the player up, as in the game.
         if (m_moveDir != Vector3.zero)
         {
@@ -365,4 +618,103 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController() => m_doodadController;
     public bool IsRiding() => m_doodadController != null && m_doodadController.IsValid() && m_doodadController is Sadle;
     public Ship GetControlledShip() => m_doodadController != null && m_doodadController.IsValid() ? m_doodadController.GetControlledComponent() as Ship : null;
+    // What the player points at and reaches, and the states that hold his controls.
+    public float m_maxInteractDistance = 5f;
+    public float m_autoPickupRange = 2f;
+    private int m_autoPickupMask = LayerMask.GetMask("item");
+    private int m_interactMask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small", "character", "character_net", "terrain", "vehicle");
+    private GameObject m_hovering;
+    private Character m_hoveringCreature;
+    /// <summary>Where the player looks, apart from where he walks.</summary>
+    public Vector3 m_lookDir = Vector3.forward;
+    public float m_stamina = 100f;
+    public bool m_teleporting;
+    public bool m_inCutscene;
+    public bool m_inDodge;
+    public bool m_inMinorAction;
+    public bool m_encumbered;
+    public bool m_knockedBack;
+    public bool m_staggering;
+
+    public GameObject GetHoverObject() => m_hovering;
+    public Character GetHoverCreature() => m_hoveringCreature;
+    public Vector3 GetLookDir() => m_lookDir;
+    public void SetLookDir(Vector3 dir) => m_lookDir = dir.normalized;
+    public bool IsTeleporting() => m_teleporting;
+    public bool InCutscene() => m_inCutscene;
+    public bool InDodge() => m_inDodge;
+    public bool InMinorAction() => m_inMinorAction;
+    public bool IsEncumbered() => m_encumbered;
+    public bool IsKnockedBack() => m_knockedBack;
+    public bool IsStaggering() => m_staggering;
+    public bool HaveStamina(float amount = 0f) => m_stamina > amount;
+    public bool CanMove() => !IsDead() && !m_teleporting && !m_inCutscene;
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
+
+    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
+    {
+        se = m_guardianSE;
+        cooldown = m_guardianPowerCooldown;
+    }
+
+    /// <summary>Turns the look by the mouse's move: sideways about the up axis.</summary>
+    public void SetMouseLook(Vector2 mouseLook) => m_lookDir = Quaternion.Euler(0f, mouseLook.x, 0f) * m_lookDir;
+
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
+    {
+        foreach (Player player in s_players) if (Vector3.Distance(player.transform.position, point) < range) players.Add(player);
+    }
+
+    public static bool IsPlayerInRange(Vector3 point, float range)
+    {
+        foreach (Player player in s_players) if (Vector3.Distance(player.transform.position, point) < range) return true;
+        return false;
+    }
+
+    /// <summary>What the player points at: the first thing his look meets within reach, and the creature it belongs to.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateHover()
+    {
+        m_hovering = null;
+        m_hoveringCreature = null;
+        foreach (RaycastHit hit in Physics.RaycastAll(GetEyePoint(), m_lookDir, 50f, m_interactMask))
+        {
+            if (hit.collider.transform.root == transform.root) continue;
+            Character creature = hit.collider.GetComponentInParent<Character>();
+            if (creature != null) m_hoveringCreature = creature;
+            if (hit.distance <= m_maxInteractDistance) m_hovering = hit.collider.gameObject;
+            break;
+        }
+    }
+
+    /// <summary>The player's controls for this frame, handed to what he rides or steers.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        if (m_doodadController is Sadle saddle && saddle.IsValid())
+        {
+            saddle.ApplyControlls(movedir, m_lookDir, run, autoRun, blockHold);
+            if (jump || attack || secondaryAttack) StopDoodadControl();
+            return;
+        }
+        m_moveDir = movedir;
+    }
+
+    /// <summary>Picks up the loose items within reach that may be picked up by walking over them.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void AutoPickup(float dt)
+    {
+        foreach (Collider item in Physics.OverlapSphere(transform.position + Vector3.up, m_autoPickupRange, m_autoPickupMask))
+        {
+            ItemDrop drop = item.GetComponentInParent<ItemDrop>();
+            if (drop != null && drop.m_autoPickup && drop.CanPickup()) drop.Pickup(this);
+        }
+    }
+
+    /// <summary>E on what the player points at.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go != null ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
 }

@@ -122,30 +122,122 @@ public class Inventory
                 if (GetItemAt(x, y) == null) return new Vector2i(x, y);
         return null;
     }
+    public int NrOfItems() => m_inventory.Count;
+    public void SetHeight(int height) => m_height = height;
+
+    /// <summary>Takes one off the stack; the last one takes it out. True when it was there.</summary>
+    public bool RemoveOneItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        if (--item.m_stack <= 0) m_inventory.Remove(item);
+        return true;
+    }
+
+    /// <summary>How many more of that name and world level the stacks there take.</summary>
+    public int FindFreeStackSpace(string name, float worldLevel)
+    {
+        int room = 0;
+        foreach (ItemDrop.ItemData item in m_inventory)
+            if (item.m_shared.m_name == name && item.m_worldLevel == (int)worldLevel) room += Mathf.Max(0, item.m_shared.m_maxStackSize - item.m_stack);
+        return room;
+    }
+
+    /// <summary>Writes the inventory into a record: the form's version, the count, then each item.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write((int)Version.Item.Current);
+        pkg.Write((ushort)m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory) item.Save(pkg);
+    }
+
+    /// <summary>Reads the inventory back from a record, in place of what it held.</summary>
+    public void Load(ZPackage pkg)
+    {
+        Version.Item version = (Version.Item)pkg.ReadInt();
+        int count = pkg.ReadUShort();
+        m_inventory.Clear();
+        for (int i = 0; i < count; i++)
+        {
+            (int prefab, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(pkg, version);
+            if (prefab != 0) m_inventory.Add(item);
+        }
+    }
 }
 
 /// <summary>A chest: its inventory, whose piece it is, and whether someone has it open.</summary>
 public class Container : MonoBehaviour
 {
+    public enum PrivacySetting { Private, Group, Public }
+
     public string m_name = "Chest";
     public int m_width = 5;
     public int m_height = 2;
+    public PrivacySetting m_privacy = PrivacySetting.Public;
+    public bool m_checkGuardStone = true;
+    public bool m_autoDestroyEmpty;
+    /// <summary>Another object's record to keep the contents on, in place of its own.</summary>
+    public ZNetView m_rootObjectOverride;
     private Inventory m_inventory;
     private ZNetView m_nview;
+    private bool m_inUse;
+    private uint m_lastRevision = uint.MaxValue;
 
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
+        m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
+    }
+
+    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
+
+    /// <summary>E on the chest: the player asks its owner to open it.</summary>
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || !(character is Player player) || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
+        return true;
+    }
+
+    /// <summary>On the owner: a chest nobody has open is opened for the asking player.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (IsInUse()) return;
+        Load();
+        foreach (Player player in Player.GetAllPlayers())
+            if (player.GetPlayerID() == playerID && player == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.Show(this);
+    }
+
+    /// <summary>Keeps the contents on the record.</summary>
+    public void Save()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        ZPackage pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
+        m_lastRevision = m_nview.GetZDO().DataRevision;
     }
 
     public Inventory GetInventory() => m_inventory;
     public ZNetView GetNetView() => m_nview;
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
-    /// <summary>Reads the contents again from the record; the stand-in keeps them on the object, so nothing changes.</summary>
-    private void Load() { }
+    /// <summary>Reads the contents again from the record when it changed since last read. True when read.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool Load()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return false;
+        ZDO zdo = m_nview.GetZDO();
+        if (zdo.DataRevision == m_lastRevision) return false;
+        m_lastRevision = zdo.DataRevision;
+        byte[] items = zdo.GetByteArray(ZDOVars.s_items);
+        if (items == null) return false;
+        m_inventory.Load(new ZPackage(items));
+        return true;
+    }
 
     public void SetInUse(bool inUse) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
+    internal bool ReadAgain() => Load();
 }
 
 /// <summary>A cell position in an inventory grid.</summary>

@@ -54,6 +54,9 @@ public class Game : MonoBehaviour
     public bool IsSleeping() => m_sleeping;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
+    /// <summary>How fast creatures move for their size, and more per world level.</summary>
+    public static float m_enemySpeedSize = 1f;
+    public float m_worldLevelEnemyMoveSpeedMultiplier = 0.1f;
 }
 
 /// <summary>The character being played: the name of its file, and its id, which marks what it built.</summary>

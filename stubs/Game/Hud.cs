@@ -14,6 +14,8 @@ public class Hud : MonoBehaviour
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
     public BuildUi m_buildUi = new BuildUi();
+    /// <summary>The name of what the crosshair is on, and the line under it.</summary>
+    public TMP_Text m_hoverName;
 
     private void Awake()
     {
@@ -22,6 +24,18 @@ public class Hud : MonoBehaviour
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+        GameObject hover = new GameObject("HoverName", typeof(RectTransform));
+        hover.transform.SetParent(transform, false);
+        m_hoverName = hover.AddComponent<TextMeshProUGUI>();
+    }
+
+    /// <summary>Under the crosshair: the hover text of what the player points at.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        GameObject hovering = player.GetHoverObject();
+        Hoverable hoverable = hovering != null ? hovering.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -39,6 +53,7 @@ public class Hud : MonoBehaviour
         if (!building) m_buildUi.m_open = false;
         else if (ZInput.GetButtonDown("BuildMenu")) m_buildUi.m_open = !m_buildUi.m_open;
         if (building) SetupPieceInfo(player.GetSelectedPiece());
+        if (player != null) UpdateCrosshair(player, 0f);
     }
 
     /// <summary>Writes the picked piece's name in the build bar.</summary>
@@ -110,11 +125,29 @@ public class EnemyHud : MonoBehaviour
         public Character m_character;
         public GameObject m_gui;
         public TextMeshProUGUI m_name;
+        /// <summary>The stars of a creature of level two and of three.</summary>
+        public RectTransform m_level2;
+        public RectTransform m_level3;
     }
 
     private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    /// <summary>What the name bars hang under.</summary>
+    public GameObject m_hudRoot;
+    /// <summary>The bar each creature's is copied from, with its Alerted mark.</summary>
+    public GameObject m_baseHud;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        m_hudRoot = new GameObject("HudRoot", typeof(RectTransform));
+        m_hudRoot.transform.SetParent(transform, false);
+        m_baseHud = new GameObject("BaseHud", typeof(RectTransform));
+        m_baseHud.transform.SetParent(transform, false);
+        RectTransform alerted = (RectTransform)new GameObject("Alerted", typeof(RectTransform)).transform;
+        alerted.SetParent(m_baseHud.transform, false);
+        alerted.sizeDelta = new Vector2(24f, 24f);
+        m_baseHud.SetActive(false);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void LateUpdate()
@@ -132,8 +165,12 @@ public class EnemyHud : MonoBehaviour
             if (c == player || c == null || m_huds.ContainsKey(c)) continue;
             if (Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance) continue;
             GameObject gui = new GameObject("EnemyHud " + c.m_name, typeof(RectTransform));
-            gui.transform.SetParent(transform, false);
-            m_huds[c] = new HudData { m_character = c, m_gui = gui, m_name = gui.AddComponent<TextMeshProUGUI>() };
+            gui.transform.SetParent(m_hudRoot.transform, false);
+            RectTransform level2 = (RectTransform)new GameObject("level_2", typeof(RectTransform)).transform;
+            level2.SetParent(gui.transform, false);
+            RectTransform level3 = (RectTransform)new GameObject("level_3", typeof(RectTransform)).transform;
+            level3.SetParent(gui.transform, false);
+            m_huds[c] = new HudData { m_character = c, m_gui = gui, m_name = gui.AddComponent<TextMeshProUGUI>(), m_level2 = level2, m_level3 = level3 };
         }
         foreach (Character c in new List<Character>(m_huds.Keys))
         {

@@ -53,7 +53,8 @@ public class InventoryGui : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.visible;
 
     /// <summary>Opens the inventory, with a chest beside the player's inventory when one is given.</summary>
-    public void Show(Container container)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show(Container container, int activeGroup = 1)
     {
         visible = true;
         m_currentContainer = container;
@@ -75,6 +76,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
+        if (visible) UpdateContainer(player);
         m_playerGrid.m_inventory = player.GetInventory();
         m_playerGrid.UpdateGui(player, null);
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
@@ -85,6 +87,17 @@ public class InventoryGui : MonoBehaviour
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
         m_lastRightClicked = item;
+    }
+    /// <summary>How far from an open chest the player may go before it closes.</summary>
+    public float m_autoCloseDistance = 4f;
+
+    /// <summary>Each frame with a chest open: it closes once gone or left behind, else its contents are read again.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateContainer(Player player)
+    {
+        if (m_currentContainer == null) return;
+        if (!m_currentContainer || Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance) { Hide(); return; }
+        m_currentContainer.ReadAgain();
     }
 }
 

@@ -28,4 +28,5 @@ public class Menu : MonoBehaviour
     {
         if (Input.GetKeyDown(KeyCode.Escape)) m_menuDialog.gameObject.SetActive(!m_menuDialog.gameObject.activeSelf);
     }
+    public static bool IsVisible() => instance != null && instance.m_menuDialog != null && instance.m_menuDialog.gameObject.activeSelf;
 }

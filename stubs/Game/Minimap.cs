@@ -93,6 +93,8 @@ public class Minimap : MonoBehaviour
     private float m_sharedMapDataFade = 1f;
     /// <summary>The game's pin name part, copied for a name shown beside a pin: a box with its text as its child.</summary>
     private GameObject m_pinNamePrefab;
+    /// <summary>The game's pin, copied for each pin shown.</summary>
+    public GameObject m_pinPrefab;
     private float m_lastLeftClick = -1f;
 
     public float LargeZoom => m_largeZoom;
@@ -123,6 +125,9 @@ public class Minimap : MonoBehaviour
         }
         m_pinNamePrefab = Part("PinNamePrefab", rect, Vector2.zero, Vector2.zero, Vector2.zero).gameObject;
         m_pinNamePrefab.SetActive(false);
+        m_pinPrefab = Part("PinPrefab", rect, Vector2.zero, Vector2.zero, Vector2.zero).gameObject;
+        m_pinPrefab.AddComponent<Image>();
+        m_pinPrefab.SetActive(false);
         Part("Text", m_pinNamePrefab.transform, Vector2.zero, Vector2.one, Vector2.zero).gameObject.AddComponent<TextMeshProUGUI>();
         SetMapMode(MapMode.Small);
     }

@@ -50,4 +50,5 @@ public class ObjectDB : MonoBehaviour
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(effect => effect != null && effect.name.GetStableHashCode() == nameHash);
 
     public int GetPrefabHash(GameObject prefab) => Utils.GetPrefabName(prefab.name).GetStableHashCode();
+    public GameObject GetItemPrefab(int hash) => m_items.Find(item => item != null && item.name.GetStableHashCode() == hash);
 }

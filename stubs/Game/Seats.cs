@@ -54,20 +54,97 @@ public class ShipControlls : MonoBehaviour, IDoodadController
     public Ship GetShip() => m_ship;
 }
 
-/// <summary>A tame's saddle: using it hands the tame's control to the player.</summary>
-public class Sadle : MonoBehaviour, IDoodadController
+/// <summary>A tame's saddle: using it asks the tame's owner for control, which is handed to the player; the
+/// player's controls then steer the tame each frame.</summary>
+public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
 {
     public Character m_character;
+    public Transform m_attachPoint;
+    public float m_maxUseRange = 10f;
+    private Tameable m_tambable;
+    private ZNetView m_nview;
+    private Player m_rider;
+    private Vector3 m_controlDir;
+    private bool m_controlRun;
+
+    private void Awake()
+    {
+        if (m_character == null) m_character = GetComponentInParent<Character>();
+        m_tambable = GetComponentInParent<Tameable>();
+        m_nview = m_character != null ? m_character.GetComponent<ZNetView>() : GetComponentInParent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<long>("RequestControl", RPC_RequestControl);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || !(character is Player player)) return false;
-        player.StartDoodadControl(this);
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RequestControl", player.GetPlayerID());
+        else player.StartDoodadControl(this);
         return true;
     }
-    public void OnUseStop(Player player) { }
+
+    /// <summary>On the tame's owner: control goes to the asking player when nobody rides it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_RequestControl(long sender, long playerID)
+    {
+        if (HaveValidUser() && GetUser() != playerID) return;
+        m_nview.GetZDO().Set(ZDOVars.s_user, playerID);
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            if (player.GetPlayerID() != playerID) continue;
+            m_rider = player;
+            player.StartDoodadControl(this);
+        }
+    }
+
+    public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
+    public bool HaveValidUser() => m_rider != null && GetUser() != 0L;
+
+    public void OnUseStop(Player player)
+    {
+        m_rider = null;
+        m_controlDir = Vector3.zero;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_user, 0L);
+    }
+
     public bool IsValid() => this != null && m_character != null;
     public Component GetControlledComponent() => m_character;
     public Character GetCharacter() => m_character;
+    public Tameable GetTameable() => m_tambable;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverText() => m_tambable != null ? m_tambable.GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_ride" : "";
+
+    public string GetHoverName() => m_tambable != null ? m_tambable.GetHoverName() : "";
+
+    /// <summary>An item used on the saddle is used on its tame.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_tambable != null && m_tambable.UseItem(user, item);
+
+    /// <summary>The rider's controls: the way to go and whether to run.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
+    {
+        m_controlDir = moveDir;
+        m_controlRun = run || autoRun;
+    }
+
+    private void Update()
+    {
+        if (HaveValidUser()) UpdateRiding(Time.deltaTime);
+    }
+
+    /// <summary>Steers the tame by the rider's controls and carries the rider along. True while ridden.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool UpdateRiding(float dt)
+    {
+        if (m_character == null || m_rider == null) return false;
+        m_character.SetRun(m_controlRun);
+        m_character.SetMoveDir(m_controlDir);
+        m_rider.transform.position = m_attachPoint != null ? m_attachPoint.position : m_character.transform.position + Vector3.up;
+        return true;
+    }
 }
 
 /// <summary>A cart: what rides on it moves with it.</summary>

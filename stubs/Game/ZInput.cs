@@ -45,6 +45,8 @@ public class ZInput
         AddButton("Crouch", KeyCodeToPath(KeyCode.LeftControl, false));
         AddButton("BuildMenu", KeyCodeToPath(KeyCode.Mouse1, false));
         AddButton("OpenRadial", KeyCodeToPath(KeyCode.G, false));
+        AddButton("Use", KeyCodeToPath(KeyCode.E, false));
+        AddButton("Jump", KeyCodeToPath(KeyCode.Space, false));
     }
 
     public void AddButton(string name, string path) => m_buttons[name] = new ButtonDef(name, new InputAction(name, path));
@@ -105,4 +107,5 @@ public class ZInput
     }
 
     private static KeyCode Known(KeyCode key) => Enum.IsDefined(typeof(KeyCode), key) ? key : throw new ArgumentOutOfRangeException(nameof(key), key, "not a key the input knows");
+    public static bool IsKeyCodeValid(KeyCode keyCode) => keyCode != KeyCode.None;
 }

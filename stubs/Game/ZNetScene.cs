@@ -43,4 +43,23 @@ public class ZNetScene : MonoBehaviour
 
     /// <summary>Whether the ground about the point is loaded.</summary>
     public bool IsAreaReady(Vector3 point) => Heightmap.FindHeightmap(point) != null;
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+
+    public GameObject GetPrefab(int hash) => m_prefabs.Find(prefab => prefab != null && prefab.name.GetStableHashCode() == hash);
+
+    /// <summary>The object here that holds the record of that id, or null.</summary>
+    public GameObject FindInstance(ZDOID id)
+    {
+        if (id.IsNone()) return null;
+        ZNetView view = FindObjectsOfType<ZNetView>().FirstOrDefault(v => v.GetZDO() != null && v.GetZDO().m_uid == id);
+        return view != null ? view.gameObject : null;
+    }
+
+    /// <summary>Makes the object a record stands for, from its prefab, at the record's place.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        return prefab != null ? Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()) : null;
+    }
 }

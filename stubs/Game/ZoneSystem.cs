@@ -26,6 +26,14 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+    public float m_zoneSize = ZoneSize;
+    public float m_waterLevel = 30f;
+
+    public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
+    public static Vector3 GetZonePos(Vector2s zone) => new Vector3(zone.x * ZoneSize, 0f, zone.y * ZoneSize);
+
+    /// <summary>Whether the point lies in lava: no lava in the stand-in's world.</summary>
+    public bool IsLava(Vector3 point, bool defaultTrue = false) => false;
 }
 
 public class WorldGenerator

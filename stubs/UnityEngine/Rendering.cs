@@ -26,6 +26,18 @@ namespace UnityEngine
     {
         /// <summary>The first enabled camera on a live object tagged MainCamera, or null.</summary>
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public float fieldOfView { get; set; } = 60f;
+
+        /// <summary>Where a point shows on the screen, in pixels from the bottom left; z is its depth before the camera (negative behind it).</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            float half = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float aspect = (float)Screen.width / Mathf.Max(1, Screen.height);
+            float depth = Mathf.Abs(local.z) < 1e-5f ? 1e-5f : local.z;
+            float x = local.x / (depth * half * aspect), y = local.y / (depth * half);
+            return new Vector3((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height, local.z);
+        }
     }
 
     /// <summary>A mesh's vertices, colours and the indices of each of its parts.</summary>
@@ -93,6 +105,11 @@ namespace UnityEngine
 
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds other) { Encapsulate(other.min); Encapsulate(other.max); }
+        public void Expand(float amount) => size += new Vector3(amount, amount, amount);
+        public bool Contains(Vector3 point) => point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
+        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+        public bool Intersects(Bounds other) => min.x <= other.max.x && max.x >= other.min.x && min.y <= other.max.y && max.y >= other.min.y && min.z <= other.max.z && max.z >= other.min.z;
+        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
 
         private void SetMinMax(Vector3 low, Vector3 high)
         {
@@ -233,7 +250,7 @@ namespace UnityEngine
         }
 
         public static RenderTexture active { get; set; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format = RenderTextureFormat.ARGB32) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.pixels = new Color[0]; }
     }
 
@@ -263,6 +280,23 @@ namespace UnityEngine
         private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
 
         /// <summary>The layer of that name, or -1 when no layer has it.</summary>
-        public static int NameToLayer(string layerName) => System.Array.IndexOf(names, layerName);
+        public static int NameToLayer(string layerName) => layerName == null ? -1 : System.Array.IndexOf(all, layerName);
+
+        /// <summary>The layers a game's project names, after the engine's own: set by the game's stand-in.</summary>
+        private static readonly string[] all = Named();
+        private static string[] Named() { string[] list = new string[32]; System.Array.Copy(names, list, names.Length); return list; }
+
+        /// <summary>Names a layer as a game's project does.</summary>
+        public static void Define(int layer, string layerName) => all[layer] = layerName;
+
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? all[layer] ?? "" : "";
+
+        /// <summary>The mask of the layers of those names; a name no layer has adds nothing.</summary>
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string layerName in layerNames) { int layer = NameToLayer(layerName); if (layer >= 0) mask |= 1 << layer; }
+            return mask;
+        }
     }
 }

@@ -77,6 +77,8 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; } = 100f;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
     }
@@ -151,6 +153,17 @@ namespace TMPro
     public abstract class TMP_Text : MaskableGraphic
     {
         public virtual string text { get; set; } = "";
+        /// <summary>The box the text fills, about its rect's middle: a character's width at its size for each letter of the longest line.</summary>
+        public Bounds textBounds
+        {
+            get
+            {
+                int longest = 0;
+                foreach (string line in (text ?? "").Split('\n')) longest = System.Math.Max(longest, line.Length);
+                int lines = string.IsNullOrEmpty(text) ? 0 : text.Split('\n').Length;
+                return new Bounds(Vector3.zero, new Vector3(longest * fontSize * 0.5f, lines * fontSize, 0f));
+            }
+        }
         public float fontSize { get; set; } = 36f;
         public bool enableAutoSizing { get; set; }
         public float fontSizeMin { get; set; }

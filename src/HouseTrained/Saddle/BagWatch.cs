@@ -226,7 +226,7 @@ namespace HouseTrained.Saddle
 
             byte[] record = zdo.GetByteArray(ZDOVars.s_items);
             BagRecord.Survey survey = BagRecord.Read(record, BagRecord.Known);
-            if (!BagRules.DropsOnRemoval(SaddleParts.Carries, dying: true, survey.Items))
+            if (!BagRules.DropsOnRemoval(SaddleParts.Carries, rideable: true, survey.Items))
                 return;
 
             var at = BagRecord.SaddleDropPoint(zdo, kind);
@@ -267,7 +267,7 @@ namespace HouseTrained.Saddle
                     ZNetView instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
                     bool inHand = instance != null;
                     if (!BagRules.Claims(sender == ZNet.GetUID(), DropsBags(sender), SaddleParts.Carries,
-                            dying: true, survey.Items, inHand, Player.m_localPlayer != null,
+                            rideable: true, survey.Items, inHand, Player.m_localPlayer != null,
                             droppedHeard.ContainsKey(id)))
                         continue;
 

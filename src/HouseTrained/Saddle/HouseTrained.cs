@@ -215,7 +215,7 @@ namespace HouseTrained.Saddle {
         private static readonly HashSet<Sprite> failed = new HashSet<Sprite>();
         private static bool toldFailed;
         internal static Sprite For(Tameable kind, MarkLook look, Minimap map) {
-            if (look == MarkLook.Silhouette) {
+            if (look == MarkLook.Saddle) {
                 Sprite saddle = SaddleOf(kind);
                 Sprite flat = saddle != null ? White(saddle) : null;
                 if (flat != null) { return flat; }
