@@ -232,7 +232,7 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
+    public float m_alertRange = 20f;
     public float m_minAttackInterval;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public float m_consumeSearchRange = 5f;
@@ -287,6 +287,16 @@ public class MonsterAI : BaseAI
         canHearTarget = false;
         canSeeTarget = false;
         if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature))) m_targetCreature = null;
+        // The leash: a follower lets go of a target past its alert range from what it follows, a staying one from its spot.
+        if (m_targetCreature != null)
+        {
+            Vector3 anchor = m_follow != null ? m_follow.transform.position : m_patrolPoint;
+            if ((m_follow != null || m_patrol) && Vector3.Distance(m_targetCreature.transform.position, anchor) > m_alertRange)
+            {
+                m_targetCreature = null;
+                SetTargetInfo(ZDOID.None);
+            }
+        }
         if (m_targetCreature == null && !m_character.m_aiCannotTargetOthers)
         {
             Character enemy = FindEnemy();

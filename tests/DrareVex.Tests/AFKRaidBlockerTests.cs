@@ -111,7 +111,8 @@ namespace DrareVex.Tests
             Sadle saddle = new GameObject("saddle").AddComponent<Sadle>();
             saddle.m_character = tame;
             Pack.Setting<bool>(Section, "SaddleCounts").Value = true;
-            saddle.Interact(player, false, false);
+            // Got on as the game does once control is handed over (E at a saddle is House Trained's to give).
+            player.StartDoodadControl(saddle);
             tame.m_currentVel = new Vector3(3f, 0f, 0f);
             Engine.Seconds(6f);
             Assert.False(Away.HoldsOff);

@@ -65,7 +65,7 @@ namespace HouseTrained.Paths
                 // AgentId is needed both by the marks and by the paths, so losing it turns off
                 // both features below.
                 AgentId = id != null && id.ReturnType == typeof(int)
-                    ? AccessTools.MethodDelegate<System.Func<Pathfinding, Pathfinding.AgentType, int>>(id, null, false) : null;
+                    ? AccessTools.MethodDelegate<System.Func<Pathfinding, Pathfinding.AgentType, int>>(id, null, true) : null;
             }
             catch (System.Exception) { AgentId = null; }
 
