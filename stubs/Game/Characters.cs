@@ -208,7 +208,12 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_leftItem;
 
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
-    public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
+    public virtual void EquipItem(ItemDrop.ItemData item)
+    {
+        m_rightItem = item;
+        // What is in hand shows on the record, by its prefab, as the game's look of a character keeps it.
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_rightItem, item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0);
+    }
     public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
     [System.Serializable]
     public class ItemSet

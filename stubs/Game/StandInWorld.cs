@@ -99,4 +99,26 @@ public static class StandInWorld
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>
     public static void Leave() => Engine.Reset();
+    /// <summary>
+    /// A creature at <paramref name="at"/>, as the game's creature prefabs are made: its record, its body on the
+    /// character layer, a humanoid with a mind that may target others, and its tameness.
+    /// </summary>
+    public static Humanoid MakeCreature(string name, Vector3 at, bool tamed = true)
+    {
+        GameObject go = new GameObject(name, typeof(ZNetView));
+        go.SetActive(false);
+        go.layer = LayerMask.NameToLayer("character");
+        go.transform.position = at;
+        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+        body.center = new Vector3(0f, 0.5f, 0f);
+        body.height = 1f;
+        body.radius = 0.4f;
+        Humanoid creature = go.AddComponent<Humanoid>();
+        creature.m_name = "$enemy_" + name.ToLowerInvariant();
+        go.AddComponent<MonsterAI>();
+        go.AddComponent<Tameable>();
+        go.SetActive(true);
+        creature.SetTamed(tamed);
+        return creature;
+    }
 }
