@@ -126,5 +126,108 @@ namespace DrareVex.Tests
             player.StartAttack(wild, false);
             Assert.True(knife.m_durability < 100f);
         }
+
+        /// <summary>Points the player at the point and lets a frame pass, so what he points at is known.</summary>
+        private static void PointAt(Player player, Vector3 point)
+        {
+            player.SetLookDir(point - player.GetEyePoint());
+            Engine.Frame();
+        }
+
+        [Fact]
+        public void FoodUsedOnAHungryTameFeedsItFromTheHand()
+        {
+            Player player = Pack.NewWorld();
+            ItemDrop berries = StandInWorld.MakeItem("Raspberry", "$item_raspberries", 50, ItemDrop.ItemData.ItemType.Consumable);
+            Humanoid boar = Creature("Boar", new Vector3(0f, 0f, 1.5f));
+            boar.GetComponent<MonsterAI>().m_consumeItems.Add(berries);
+            boar.SetHealth(50f);
+            player.GetInventory().AddItem(berries.m_itemData.Clone());
+            PointAt(player, boar.GetCenterPoint());
+
+            player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems()[0], false);
+            Assert.Equal(0, player.GetInventory().CountItems("$item_raspberries"));
+            Assert.False(boar.GetComponent<Tameable>().IsHungry());
+            Assert.True(boar.GetHealth() > 50f);
+            // Fed, it isn't hungry: the food stays in the hand, and the player is told why.
+            player.GetInventory().AddItem(berries.m_itemData.Clone());
+            player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems()[0], false);
+            Assert.Equal(1, player.GetInventory().CountItems("$item_raspberries"));
+            Assert.Contains(MessageHud.instance.m_shown, line => line.Contains("isn't hungry"));
+        }
+
+        [Fact]
+        public void ETellsEveryTameToFollowAndToStay()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid lox = Creature("Lox", new Vector3(0f, 0f, 1.5f));
+            lox.GetComponent<Tameable>().m_commandable = false;
+            MonsterAI mind = lox.GetComponent<MonsterAI>();
+            PointAt(player, lox.GetCenterPoint());
+
+            Input.Press(KeyCode.E);
+            Engine.Frames(2);
+            Assert.Equal(player.gameObject, mind.GetFollowTarget());
+            Assert.False(lox.GetComponent<Tameable>().m_commandable);
+            Input.Press(KeyCode.E);
+            Engine.Frames(2);
+            Assert.Null(mind.GetFollowTarget());
+
+            // Off: the game's own E, which only commands a wolf.
+            Setting<bool>("Following", "FollowEveryTame").Value = false;
+            Input.Press(KeyCode.E);
+            Engine.Frames(2);
+            Assert.Null(mind.GetFollowTarget());
+        }
+
+        [Fact]
+        public void HensAndChicksPassThroughEachOther()
+        {
+            Pack.NewWorld();
+            Humanoid hen = Creature("Hen", new Vector3(0f, 0f, 3f));
+            Humanoid other = Creature("Hen", new Vector3(0.3f, 0f, 3f));
+            Humanoid boar = Creature("Boar", new Vector3(-0.3f, 0f, 3f));
+            Engine.Seconds(1f);
+            Assert.True(Physics.GetIgnoreCollision(hen.GetCollider(), other.GetCollider()));
+            Assert.False(Physics.GetIgnoreCollision(hen.GetCollider(), boar.GetCollider()));
+            Setting<bool>("Hens and chicks", "PassEachOther").Value = false;
+            Setting<bool>("Hens and chicks", "PassPlayers").Value = false;
+            Engine.Seconds(1f);
+            Assert.False(Physics.GetIgnoreCollision(hen.GetCollider(), other.GetCollider()));
+        }
+
+        /// <summary>A hen that lays eggs, as the game's prefab has it: love from a partner while fed, one update every ten seconds.</summary>
+        private static Humanoid Hen(Vector3 at, GameObject egg)
+        {
+            Humanoid hen = Creature("Hen", at);
+            Procreation breeding = hen.gameObject.AddComponent<Procreation>();
+            breeding.m_offspring = egg;
+            breeding.m_maxCreatures = 4;
+            breeding.m_requiredLovePoints = 100;
+            // Standing where it was put, beside its partner.
+            hen.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
+            hen.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
+            return hen;
+        }
+
+        [Fact]
+        public void EggsLyingAboutDontCrowdAHen()
+        {
+            Pack.NewWorld();
+            ItemDrop egg = StandInWorld.MakeItem("ChickenEgg", "$item_chicken_egg", 20);
+            egg.gameObject.AddComponent<EggGrow>();
+            Humanoid hen = Hen(new Vector3(0f, 0f, 5f), egg.gameObject);
+            Hen(new Vector3(1f, 0f, 5f), egg.gameObject);
+            for (int i = 0; i < 3; i++) ItemDrop.DropItem(egg.m_itemData, 1, new Vector3(i, 0f, 6f), Quaternion.identity).gameObject.SetActive(true);
+            ZDO record = hen.GetComponent<ZNetView>().GetZDO();
+
+            Engine.Seconds(16f);
+            Assert.True(record.GetInt(ZDOVars.s_lovePoints) > 0);
+            // Off: the eggs count with the hens, four at most, as in the game.
+            Setting<bool>("Breeding", "BreedEggsDontCrowd").Value = false;
+            record.Set(ZDOVars.s_lovePoints, 0);
+            Engine.Seconds(16f);
+            Assert.Equal(0, record.GetInt(ZDOVars.s_lovePoints));
+        }
     }
 }
