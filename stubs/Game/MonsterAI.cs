@@ -86,7 +86,8 @@ public class BaseAI : MonoBehaviour
         Vector3 eye = m_character.GetEyePoint();
         Vector3 at = target.GetCenterPoint();
         if (Vector3.Distance(eye, at) > m_viewRange) return false;
-        return !Physics.Linecast(eye, at, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain"), QueryTriggerInteraction.Ignore);
+        // Fences and walls of pieces are seen over and through; only the ground and the world's solid rock block the view.
+        return !Physics.Linecast(eye, at, LayerMask.GetMask("static_solid", "terrain", "viewblock"), QueryTriggerInteraction.Ignore);
     }
 
     public bool CanHearTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_hearRange;

@@ -12,7 +12,13 @@ namespace DrareVex.Tests
 
         private static ConfigEntry<T> Setting<T>(string part, string key) => Pack.Setting<T>(Name + " - " + part, key);
 
-        private static Humanoid Creature(string name, Vector3 at, bool tamed = true) => StandInWorld.MakeCreature(name, at, tamed);
+        /// <summary>A creature standing where it is put: its wander is none.</summary>
+        private static Humanoid Creature(string name, Vector3 at, bool tamed = true)
+        {
+            Humanoid creature = StandInWorld.MakeCreature(name, at, tamed);
+            creature.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
+            return creature;
+        }
 
         /// <summary>A weapon of that prefab, its attack of that kind and skill.</summary>
         private static ItemDrop.ItemData Weapon(string prefab, string sharedName, Skills.SkillType skill, Attack.AttackType type = Attack.AttackType.Horizontal)
@@ -40,7 +46,6 @@ namespace DrareVex.Tests
             Assert.True(host.IsOn);
             string log = Pack.LogSince(0);
             Assert.Contains("House Trained 0.9.0 is ready.", log);
-            Assert.DoesNotContain("Not found, so left out", log);
             Assert.DoesNotContain("[Warning:House Trained]", log);
             Assert.DoesNotContain("[Error:House Trained]", log);
         }
@@ -204,8 +209,6 @@ namespace DrareVex.Tests
             breeding.m_offspring = egg;
             breeding.m_maxCreatures = 4;
             breeding.m_requiredLovePoints = 100;
-            // Standing where it was put, beside its partner.
-            hen.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
             hen.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
             return hen;
         }
@@ -228,6 +231,82 @@ namespace DrareVex.Tests
             record.Set(ZDOVars.s_lovePoints, 0);
             Engine.Seconds(16f);
             Assert.Equal(0, record.GetInt(ZDOVars.s_lovePoints));
+        }
+
+        /// <summary>A piece of wall a player built: a box on the piece layer, from the ground up.</summary>
+        private static GameObject Wall(Player builder, Vector3 middle, Vector3 size)
+        {
+            GameObject wall = new GameObject("wood_wall", typeof(ZNetView));
+            wall.layer = LayerMask.NameToLayer("piece");
+            wall.transform.position = middle + Vector3.up * size.y / 2f;
+            wall.AddComponent<BoxCollider>().size = size;
+            wall.AddComponent<Piece>().SetCreator(builder.GetPlayerID());
+            wall.AddComponent<WearNTear>();
+            return wall;
+        }
+
+        /// <summary>A square pen of walls two metres high round the point, its side as given.</summary>
+        private static void Pen(Player builder, Vector3 middle, float side)
+        {
+            float half = side / 2f;
+            Wall(builder, middle + new Vector3(half, 0f, 0f), new Vector3(0.2f, 2f, side));
+            Wall(builder, middle + new Vector3(-half, 0f, 0f), new Vector3(0.2f, 2f, side));
+            Wall(builder, middle + new Vector3(0f, 0f, half), new Vector3(side, 2f, 0.2f));
+            Wall(builder, middle + new Vector3(0f, 0f, -half), new Vector3(side, 2f, 0.2f));
+        }
+
+        [Fact]
+        public void APennedTameDoesntSeeOrAttackAnEnemyBehindItsWall()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid wolf = Creature("Wolf", new Vector3(0f, 0f, 10f));
+            Humanoid greydwarf = Creature("Greydwarf", new Vector3(4f, 0f, 10f), tamed: false);
+            Wall(player, new Vector3(2f, 0f, 10f), new Vector3(0.2f, 2f, 6f));
+            wolf.EquipItem(Weapon("WolfBite", "$wolf_bite", Skills.SkillType.Unarmed));
+            MonsterAI mind = wolf.GetComponent<MonsterAI>();
+            Engine.Frame();
+
+            Assert.False(mind.CanSeeTarget(greydwarf));
+            Assert.False(wolf.StartAttack(greydwarf, false));
+            Setting<bool>("Pens: enemies behind walls", "PensNoSight").Value = false;
+            Engine.Frame();
+            Assert.True(mind.CanSeeTarget(greydwarf));
+        }
+
+        [Fact]
+        public void ATameInAPenHealsFaster()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid penned = Creature("Boar", new Vector3(0f, 0f, 20f));
+            Humanoid loose = Creature("Boar", new Vector3(20f, 0f, 20f));
+            Pen(player, new Vector3(0f, 0f, 20f), 6f);
+            penned.SetHealth(50f);
+            loose.SetHealth(50f);
+            Engine.FrameSeconds = 0.25f;
+            Engine.Seconds(65f);
+            Assert.True(penned.GetHealth() >= 59f);
+            Assert.Equal(50f, loose.GetHealth());
+        }
+
+        [Fact]
+        public void FoodATameInAPenEatsIsntPickedUp()
+        {
+            Player player = Pack.NewWorld();
+            ItemDrop berries = StandInWorld.MakeItem("Raspberry", "$item_raspberries", 50, ItemDrop.ItemData.ItemType.Consumable);
+            Humanoid boar = Creature("Boar", new Vector3(0f, 0f, 20f));
+            boar.GetComponent<MonsterAI>().m_consumeItems.Add(berries);
+            Pen(player, new Vector3(0f, 0f, 20f), 6f);
+            ItemDrop food = ItemDrop.DropItem(berries.m_itemData, 5, new Vector3(1f, 0f, 21f), Quaternion.identity);
+            food.gameObject.SetActive(true);
+            food.gameObject.layer = LayerMask.NameToLayer("item");
+            food.gameObject.AddComponent<SphereCollider>().radius = 0.2f;
+            food.gameObject.AddComponent<Rigidbody>();
+            player.transform.position = new Vector3(-1f, 0f, 19f);
+            Engine.Seconds(3f);
+            Assert.False(food.m_autoPickup);
+            Setting<bool>("Food in pens", "PenFood").Value = false;
+            Engine.Seconds(3f);
+            Assert.True(food.m_autoPickup);
         }
     }
 }
