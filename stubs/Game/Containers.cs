@@ -58,6 +58,7 @@ public class Inventory
             m_inventory.Add(placed);
             left -= placed.m_stack;
         }
+        Changed();
         return left <= 0;
     }
 
@@ -67,6 +68,7 @@ public class Inventory
         if (GetItemAt(pos.x, pos.y) != null) return false;
         item.m_gridPos = pos;
         m_inventory.Add(item);
+        Changed();
         return true;
     }
 
@@ -90,7 +92,12 @@ public class Inventory
         return m_inventory.Find(held => held.m_shared.m_name == item.m_shared.m_name);
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        bool removed = m_inventory.Remove(item);
+        Changed();
+        return removed;
+    }
 
     /// <summary>Takes that many of the named item away, from the last stacks first.</summary>
     public void RemoveItem(string name, int amount)
@@ -104,6 +111,7 @@ public class Inventory
             amount -= taken;
             if (held.m_stack <= 0) m_inventory.RemoveAt(i);
         }
+        Changed();
     }
 
     /// <summary>Takes <paramref name="amount"/> off the stack; a stack brought to nothing leaves the inventory.</summary>
@@ -112,6 +120,7 @@ public class Inventory
         if (!m_inventory.Contains(item)) return false;
         item.m_stack -= Mathf.Min(amount, item.m_stack);
         if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
         return true;
     }
 
@@ -122,6 +131,10 @@ public class Inventory
                 if (GetItemAt(x, y) == null) return new Vector2i(x, y);
         return null;
     }
+    /// <summary>Called whenever what it holds changes: a chest keeps its contents on its record then.</summary>
+    public System.Action m_onChanged;
+    private void Changed() => m_onChanged?.Invoke();
+
     public int NrOfItems() => m_inventory.Count;
     public void SetHeight(int height) => m_height = height;
 
@@ -130,6 +143,7 @@ public class Inventory
     {
         if (!m_inventory.Contains(item)) return false;
         if (--item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
         return true;
     }
 
@@ -186,6 +200,7 @@ public class Container : MonoBehaviour
     {
         m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
+        m_inventory.m_onChanged = Save;
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
     }
 
@@ -232,7 +247,10 @@ public class Container : MonoBehaviour
         m_lastRevision = zdo.DataRevision;
         byte[] items = zdo.GetByteArray(ZDOVars.s_items);
         if (items == null) return false;
+        System.Action changed = m_inventory.m_onChanged;
+        m_inventory.m_onChanged = null;
         m_inventory.Load(new ZPackage(items));
+        m_inventory.m_onChanged = changed;
         return true;
     }
 

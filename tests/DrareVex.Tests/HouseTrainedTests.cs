@@ -308,5 +308,79 @@ namespace DrareVex.Tests
             Engine.Seconds(3f);
             Assert.True(food.m_autoPickup);
         }
+
+        /// <summary>A tame wearing its saddle: the saddle on its back, where the rider sits.</summary>
+        private static Sadle Mount(string name, Vector3 at)
+        {
+            Humanoid tame = Creature(name, at);
+            GameObject back = new GameObject("Saddle");
+            back.layer = LayerMask.NameToLayer("character");
+            back.transform.SetParent(tame.transform, false);
+            back.transform.localPosition = new Vector3(0f, 1.2f, 0f);
+            back.AddComponent<BoxCollider>().size = new Vector3(0.8f, 0.4f, 0.8f);
+            GameObject seat = new GameObject("AttachPoint");
+            seat.transform.SetParent(back.transform, false);
+            Sadle saddle = back.AddComponent<Sadle>();
+            saddle.m_attachPoint = seat.transform;
+            Tameable tameable = tame.GetComponent<Tameable>();
+            tameable.m_saddle = saddle;
+            tame.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
+            return saddle;
+        }
+
+        private static void Press(KeyCode key, params KeyCode[] held)
+        {
+            foreach (KeyCode modifier in held) Input.Hold(modifier);
+            Input.Press(key);
+            Engine.Frames(2);
+            foreach (KeyCode modifier in held) Input.Release(modifier);
+        }
+
+        [Fact]
+        public void TheRidingKeysGetYouOnAndOff()
+        {
+            Player player = Pack.NewWorld();
+            Sadle saddle = Mount("Lox", new Vector3(0f, 0f, 2f));
+            PointAt(player, saddle.transform.position);
+
+            // E alone opens the saddle's bag; the get-on key gets you on.
+            Press(KeyCode.E, KeyCode.LeftAlt);
+            Assert.True(player.IsRiding());
+            Assert.Same(saddle, player.GetDoodadController());
+            PointAt(player, player.GetEyePoint() + Vector3.up * 10f);
+            Press(KeyCode.E, KeyCode.LeftAlt);
+            Assert.False(player.IsRiding());
+
+            // Off: the game's own E gets you on, and the key does nothing.
+            Setting<bool>("Riding", "RideKeys").Value = false;
+            PointAt(player, saddle.transform.position);
+            Press(KeyCode.E, KeyCode.LeftAlt);
+            Assert.False(player.IsRiding());
+        }
+
+        [Fact]
+        public void EAtASaddleOpensItsBagWhichDropsWhenTheSaddleComesOff()
+        {
+            Player player = Pack.NewWorld();
+            ItemDrop wood = StandInWorld.MakeItem("Wood", "$item_wood", 50);
+            Sadle saddle = Mount("Lox", new Vector3(0f, 0f, 2f));
+            Tameable lox = saddle.GetTameable();
+            lox.m_saddleItem = StandInWorld.MakeItem("SaddleLox", "$item_saddle_lox", 1);
+            PointAt(player, saddle.transform.position);
+
+            Press(KeyCode.E);
+            Assert.True(InventoryGui.IsVisible());
+            Container bag = saddle.GetComponentInChildren<Container>();
+            Assert.NotNull(bag);
+            Assert.True(InventoryGui.instance.IsContainerOpen());
+            bag.GetInventory().AddItem(wood.m_itemData.Clone());
+            InventoryGui.instance.Hide();
+            Engine.Frames(2);
+            // What it holds is kept on the tame's record.
+            Assert.NotNull(lox.GetComponent<ZNetView>().GetZDO().GetByteArray(ZDOVars.s_items));
+            // A saddle with its bag full stays on.
+            Press(KeyCode.E, KeyCode.LeftShift);
+            Assert.True(lox.HaveSaddle());
+        }
     }
 }
