@@ -1,7 +1,7 @@
 // Stand-in for the game's item component: a dropped or held item and its data, and dropping items into the world.
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Interactable
 {
     public class ItemData
     {
@@ -167,10 +167,15 @@ public class ItemDrop : MonoBehaviour
     {
         Inventory inventory = character.GetInventory();
         if (inventory == null || !inventory.AddItem(m_itemData)) return;
-        Destroy(gameObject);
+        if (m_nview == null) m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
+        else Destroy(gameObject);
     }
 
-    /// <summary>E on the item: the player picks it up.</summary>
+    /// <summary>Nothing is used on an item lying about.</summary>
+public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+/// <summary>E on the item: the player picks it up.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {

@@ -382,5 +382,42 @@ namespace DrareVex.Tests
             Press(KeyCode.E, KeyCode.LeftShift);
             Assert.True(lox.HaveSaddle());
         }
+
+        /// <summary>A loose item lying at the point, as the game drops one: its record, its body and its collider on the item layer.</summary>
+        private static ItemDrop Lying(ItemDrop prefab, Vector3 at, int stack = 1)
+        {
+            ItemDrop drop = ItemDrop.DropItem(prefab.m_itemData, stack, at, Quaternion.identity);
+            drop.gameObject.layer = LayerMask.NameToLayer("item");
+            drop.gameObject.AddComponent<ZNetView>();
+            drop.gameObject.AddComponent<SphereCollider>().radius = 0.2f;
+            drop.gameObject.AddComponent<Rigidbody>();
+            drop.gameObject.SetActive(true);
+            return drop;
+        }
+
+        [Fact]
+        public void ShiftEOnAnEggPicksUpEveryEggAround()
+        {
+            Player player = Pack.NewWorld();
+            ItemDrop egg = StandInWorld.MakeItem("ChickenEgg", "$item_chicken_egg", 20);
+            egg.gameObject.AddComponent<EggGrow>();
+            ItemDrop stone = StandInWorld.MakeItem("Stone", "$item_stone", 50);
+            ItemDrop pointed = Lying(egg, new Vector3(0f, 0.2f, 3f));
+            for (int i = 0; i < 3; i++) Lying(egg, new Vector3(i - 1f, 0.2f, 4.5f));
+            Lying(stone, new Vector3(1f, 0.2f, 3.5f));
+            PointAt(player, pointed.transform.position);
+
+            Press(KeyCode.E, KeyCode.LeftShift);
+            Assert.Equal(4, player.GetInventory().CountItems("$item_chicken_egg"));
+            Assert.Equal(0, player.GetInventory().CountItems("$item_stone"));
+            // Off: E picks up the egg pointed at only.
+            Setting<bool>("Eggs", "EggsAround").Value = false;
+            Engine.Frame();
+            pointed = Lying(egg, new Vector3(0f, 0.2f, 3f));
+            Lying(egg, new Vector3(0f, 0.2f, 4.5f));
+            PointAt(player, pointed.transform.position);
+            Press(KeyCode.E, KeyCode.LeftShift);
+            Assert.Equal(5, player.GetInventory().CountItems("$item_chicken_egg"));
+        }
     }
 }
