@@ -419,5 +419,31 @@ namespace DrareVex.Tests
             Press(KeyCode.E, KeyCode.LeftShift);
             Assert.Equal(5, player.GetInventory().CountItems("$item_chicken_egg"));
         }
+
+        [Fact]
+        public void TheAttackKeySendsYourFollowersAtACreatureAndCallsThemBack()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid wolf = Creature("Wolf", new Vector3(1f, 0f, 0f));
+            wolf.EquipItem(Weapon("WolfBite", "$wolf_bite", Skills.SkillType.Unarmed));
+            wolf.GetComponent<Tameable>().Command(player);
+            Humanoid troll = Creature("Troll", new Vector3(0f, 0f, 36f), tamed: false);
+            troll.GetComponent<MonsterAI>().m_viewRange = 0f;
+            MonsterAI mind = wolf.GetComponent<MonsterAI>();
+            Engine.Seconds(1f);
+            Assert.Null(mind.GetTargetCreature());
+
+            PointAt(player, troll.GetCenterPoint());
+            Press(KeyCode.Q);
+            Engine.Seconds(1.5f);
+            Assert.Same(troll, mind.GetTargetCreature());
+            Assert.Contains(MessageHud.instance.m_shown, line => line.Contains("1 tame"));
+            // The key on the creature again calls them back.
+            PointAt(player, troll.GetCenterPoint());
+            Press(KeyCode.Q);
+            Engine.Seconds(1.5f);
+            Assert.Null(mind.GetTargetCreature());
+            Assert.Contains("Called back: 1 tame comes back.", MessageHud.instance.m_shown);
+        }
     }
 }
