@@ -1,6 +1,7 @@
 using BepInEx.Configuration;
 using DrareVex.Kit;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace DrareVex.Tests
@@ -444,6 +445,25 @@ namespace DrareVex.Tests
             Engine.Seconds(1.5f);
             Assert.Null(mind.GetTargetCreature());
             Assert.Contains("Called back: 1 tame comes back.", MessageHud.instance.m_shown);
+        }
+
+        [Fact]
+        public void IconsBesideATamesNameBarShowWhatItDoes()
+        {
+            Player player = Pack.NewWorld();
+            new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+            Humanoid wolf = Creature("Wolf", new Vector3(0f, 0f, 4f));
+            wolf.GetComponent<Tameable>().Command(player);
+            Engine.Frames(3);
+            Image[] icons = EnemyHud.instance.GetComponentsInChildren<Image>();
+            Assert.Contains(icons, icon => icon.sprite != null && icon.sprite.name == "HouseTrained.Paw" && icon.gameObject.activeInHierarchy);
+
+            // Told to stay, it shows that instead.
+            wolf.GetComponent<Tameable>().Command(player);
+            Engine.Frames(3);
+            icons = EnemyHud.instance.GetComponentsInChildren<Image>();
+            Assert.Contains(icons, icon => icon.sprite != null && icon.sprite.name == "HouseTrained.Pause" && icon.gameObject.activeInHierarchy);
+            Assert.DoesNotContain(icons, icon => icon.sprite != null && icon.sprite.name == "HouseTrained.Paw" && icon.gameObject.activeInHierarchy);
         }
     }
 }
