@@ -465,5 +465,20 @@ namespace DrareVex.Tests
             Assert.Contains(icons, icon => icon.sprite != null && icon.sprite.name == "HouseTrained.Pause" && icon.gameObject.activeInHierarchy);
             Assert.DoesNotContain(icons, icon => icon.sprite != null && icon.sprite.name == "HouseTrained.Paw" && icon.gameObject.activeInHierarchy);
         }
+
+        [Fact]
+        public void SaddledTamesAreMarkedOnTheMap()
+        {
+            Pack.NewWorld();
+            Mount("Lox", new Vector3(20f, 0f, 20f));
+
+            Engine.Seconds(6f);
+            Transform marks = Minimap.instance.m_pinRootSmall.parent.Find("HouseTrained_SaddleMarks");
+            Assert.NotNull(marks);
+            Assert.Contains(marks.GetComponentsInChildren<Image>(), pin => pin.gameObject.activeInHierarchy);
+            Setting<bool>("Saddled tames on the map", "SaddleMarks").Value = false;
+            Engine.Seconds(1f);
+            Assert.DoesNotContain(marks.GetComponentsInChildren<Image>(), pin => pin.gameObject.activeInHierarchy);
+        }
     }
 }
