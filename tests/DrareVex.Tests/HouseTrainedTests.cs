@@ -480,5 +480,32 @@ namespace DrareVex.Tests
             Engine.Seconds(1f);
             Assert.DoesNotContain(marks.GetComponentsInChildren<Image>(), pin => pin.gameObject.activeInHierarchy);
         }
+
+        [Fact]
+        public void EachKindOfTamesSoundsPlayAsLoudAsItsKnobSays()
+        {
+            Player player = Pack.NewWorld();
+            // The kind, among the scene's prefabs as the game has them: a boar whose idle grunt is a sound.
+            GameObject grunt = new GameObject("sfx_boar_idle", typeof(AudioSource));
+            grunt.SetActive(false);
+            GameObject kind = new GameObject("Boar");
+            kind.SetActive(false);
+            kind.AddComponent<Humanoid>().m_name = "$enemy_boar";
+            kind.AddComponent<MonsterAI>().m_idleSound.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = grunt } };
+            kind.AddComponent<Tameable>();
+            ZNetScene.instance.m_prefabs.Add(kind);
+            Engine.Seconds(6f);
+            Assert.Contains("Tames' sounds: 1 kinds of tame in this world: Boar", Pack.LogSince(0));
+
+            Pack.Setting<int>(Name + " - Sounds: Boar", "CalmLoud").Value = 50;
+            Pack.Setting<int>(Name + " - Sounds: Boar", "CalmOften").Value = 100;
+            GameObject made = Object.Instantiate(kind, new Vector3(0f, 0f, 5f), Quaternion.identity);
+            made.AddComponent<ZNetView>();
+            made.SetActive(true);
+            made.GetComponent<Character>().SetTamed(true);
+            Engine.Frame();
+            GameObject[] sounds = made.GetComponent<MonsterAI>().m_idleSound.Create(made.transform.position, Quaternion.identity);
+            Assert.Equal(0.5f, sounds[0].GetComponent<AudioSource>().volume, 3);
+        }
     }
 }
