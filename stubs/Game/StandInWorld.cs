@@ -1,7 +1,7 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
 // sets itself up when a world is entered (a session in a world of its own and its messages, the game's clock, the
 // character's profile, the HUDs with the radial menu's data not yet set up, the inventory screen, the map, the ground
-// of the zones around the origin, the item database, the camera, the event system, and the local player).
+// of the zones around the origin, the pathfinding, the item database, the camera, the event system, and the local player).
 using UnityEngine;
 
 public static class StandInWorld
@@ -26,6 +26,7 @@ public static class StandInWorld
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         MakeGround();
+        new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
         Player player = MakePlayer(playerName, Vector3.zero);

@@ -507,5 +507,43 @@ namespace DrareVex.Tests
             GameObject[] sounds = made.GetComponent<MonsterAI>().m_idleSound.Create(made.transform.position, Quaternion.identity);
             Assert.Equal(0.5f, sounds[0].GetComponent<AudioSource>().volume, 3);
         }
+
+        [Fact]
+        public void ATamesDeathIsWrittenToTheLog()
+        {
+            Pack.NewWorld();
+            Humanoid wolf = Creature("Wolf", new Vector3(0f, 0f, 5f));
+            Humanoid troll = Creature("Troll", new Vector3(1f, 0f, 5f), tamed: false);
+            int mark = Pack.LogMark;
+            wolf.Damage(Hit(troll, 200f));
+            Assert.True(wolf.IsDead());
+            Assert.Contains("House Trained: the tame", Pack.LogSince(mark));
+            Assert.Contains("last hit by", Pack.LogSince(mark));
+
+            Pack.Setting<bool>(Name, "LogTames").Value = false;
+            Humanoid boar = Creature("Boar", new Vector3(0f, 0f, 8f));
+            mark = Pack.LogMark;
+            boar.Damage(Hit(troll, 200f));
+            Assert.DoesNotContain("House Trained: the tame", Pack.LogSince(mark));
+        }
+
+        [Fact]
+        public void AFollowerLeftFarBehindOutOfSightComesToYou()
+        {
+            Player player = Pack.NewWorld();
+            player.SetLookDir(Vector3.forward);
+            Humanoid lox = Creature("Lox", new Vector3(0f, 0f, -45f));
+            lox.GetComponent<Tameable>().Command(player);
+            // Stuck where it is, it comes no nearer.
+            lox.m_speed = lox.m_runSpeed = 0f;
+            Engine.FrameSeconds = 0.1f;
+            Engine.Seconds(15f);
+            Assert.True(Vector3.Distance(lox.transform.position, player.transform.position) < 10f);
+
+            Setting<bool>("Following", "FollowCatchUp").Value = false;
+            lox.transform.position = new Vector3(0f, 0f, -45f);
+            Engine.Seconds(15f);
+            Assert.Equal(-45f, lox.transform.position.z, 1);
+        }
     }
 }

@@ -125,7 +125,7 @@ namespace HouseTrained.Move
                 && WaitsBehind(tame, m, him, here, there, flat, front, gap, braking, now);
             FollowAct act = MoveRules.Step(stopShort, m.Settled, m.Backing, flat, solid, front,
                 gapRadius, gap, braking, hisStance, queued, rise, heightApart);
-            if (act != FollowAct.None)
+            if (act != FollowAct.Move)
             {
                 // Any stop or back-off ends an apart wait, so the next wait records its spot
                 // afresh.

@@ -8,8 +8,8 @@ namespace HouseTrained.Move
     /// <summary>The way a stuck walker tries next.</summary>
     internal enum Try { Straight, SideLeft, SideRight }
 
-    /// <summary>What a follower does.</summary>
-    internal enum FollowAct { None, Move, Settle, BackOff }
+    /// <summary>What a follower does this turn: walks on, settles where it is, or steps back.</summary>
+    internal enum FollowAct { Move, Settle, BackOff }
 
     /// <summary>What a stray's home is.</summary>
     internal enum HomeKind { None, Ground, Pen, Spot }
