@@ -545,5 +545,26 @@ namespace DrareVex.Tests
             Engine.Seconds(15f);
             Assert.Equal(-45f, lox.transform.position.z, 1);
         }
+
+        [Fact]
+        public void AStayingTameFarFromItsSpotWalksBack()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid boar = Creature("Boar", new Vector3(0f, 0f, 5f));
+            Tameable tameable = boar.GetComponent<Tameable>();
+            tameable.Command(player);
+            tameable.Command(player);
+            Assert.Null(boar.GetComponent<MonsterAI>().GetFollowTarget());
+            // Carried off far outside the area it roams round its spot.
+            boar.transform.position = new Vector3(0f, 0f, 45f);
+            Engine.FrameSeconds = 0.1f;
+            Engine.Seconds(12f);
+            Assert.True(boar.transform.position.z < 30f);
+            // Off: it stays where it was left, as in the game.
+            Setting<bool>("Strays", "Strays").Value = false;
+            boar.transform.position = new Vector3(0f, 0f, 45f);
+            Engine.Seconds(12f);
+            Assert.True(boar.transform.position.z > 40f);
+        }
     }
 }
