@@ -566,5 +566,31 @@ namespace DrareVex.Tests
             Engine.Seconds(12f);
             Assert.True(boar.transform.position.z > 40f);
         }
+
+        [Fact]
+        public void ATameWalkingHomeIsPutHomeAtTheEdgeOfTheAreaYourGameRuns()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid boar = Creature("Boar", new Vector3(0f, 0f, 5f));
+            Tameable tameable = boar.GetComponent<Tameable>();
+            tameable.Command(player);
+            tameable.Command(player);
+            boar.transform.position = new Vector3(0f, 0f, 60f);
+            Engine.FrameSeconds = 0.1f;
+            Engine.Seconds(2f);
+            // You move on: it is left at the edge of what your game runs, and is put at its spot.
+            player.transform.position = new Vector3(0f, 0f, -40f);
+            Engine.Seconds(1f);
+            Assert.True(Vector3.Distance(boar.transform.position, new Vector3(0f, 0f, 5f)) < 2f);
+
+            // StopThere: it stands at the edge, as in the game.
+            Setting<HouseTrained.Home.AtTheEdge>("Walking home far away", "HomeAtEdge").Value = HouseTrained.Home.AtTheEdge.StopThere;
+            player.transform.position = Vector3.zero;
+            boar.transform.position = new Vector3(0f, 0f, 60f);
+            Engine.Seconds(2f);
+            player.transform.position = new Vector3(0f, 0f, -40f);
+            Engine.Seconds(1f);
+            Assert.True(boar.transform.position.z > 50f);
+        }
     }
 }
