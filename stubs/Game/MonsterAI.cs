@@ -115,12 +115,10 @@ public class BaseAI : MonoBehaviour
 
     public void StopMoving() => m_character.SetMoveDir(Vector3.zero);
 
-    /// <summary>Walks toward the point; true once within the distance of it.</summary>
+    /// <summary>Walks toward the point along the path found to it, found again each second; true once within the distance of it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
-        m_lastFindPathResult = FindPath(point);
-        m_lastFindPathTime = Time.time;
         Vector3 way = point - transform.position;
         way.y = 0f;
         if (way.magnitude <= Mathf.Max(dist, 0.1f))
@@ -128,7 +126,17 @@ public class BaseAI : MonoBehaviour
             StopMoving();
             return true;
         }
-        MoveTowards(way, run);
+        if (Time.time - m_lastFindPathTime > 1f || m_path.Count == 0 || Vector3.Distance(m_path[m_path.Count - 1], point) > 1f) FindPath(point);
+        Vector3 next = point;
+        for (int i = 1; i < m_path.Count; i++)
+        {
+            Vector3 corner = m_path[i] - transform.position;
+            corner.y = 0f;
+            if (corner.magnitude > 0.5f) { next = m_path[i]; break; }
+        }
+        Vector3 toward = next - transform.position;
+        toward.y = 0f;
+        MoveTowards(toward, run);
         return false;
     }
 
@@ -139,8 +147,10 @@ public class BaseAI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool FindPath(Vector3 target)
     {
+        m_lastFindPathTime = Time.time;
         m_path.Clear();
-        return Pathfinding.instance == null || Pathfinding.instance.GetPath(transform.position, target, m_path, m_pathAgentType, false, true, false);
+        m_lastFindPathResult = Pathfinding.instance == null || Pathfinding.instance.GetPath(transform.position, target, m_path, m_pathAgentType, false, true, false);
+        return m_lastFindPathResult;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
