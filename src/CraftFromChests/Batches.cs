@@ -3,7 +3,6 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Jotunn.Managers;
-using static CraftFromChests.Materials;
 
 namespace CraftFromChests
 {

@@ -1,4 +1,4 @@
-using BepInEx; using BepInEx.Bootstrap; using BepInEx.Configuration; using HarmonyLib; using Splatform; using System; using System.Collections; using System.Collections.Generic; using System.Reflection; using TMPro; using UnityEngine; using UnityEngine.EventSystems; using UnityEngine.UI; using Jotunn.Configs; using Jotunn.Entities; using Jotunn.Extensions; using Jotunn.Managers; using Jotunn.Utils; using Object = UnityEngine.Object;
+using BepInEx; using BepInEx.Bootstrap; using BepInEx.Configuration; using HarmonyLib; using Splatform; using System; using System.Collections; using System.Collections.Generic; using System.Reflection; using TMPro; using UnityEngine; using UnityEngine.EventSystems; using UnityEngine.UI; using Jotunn.Entities; using Jotunn.Managers; using Jotunn.Utils; using Object = UnityEngine.Object;
 namespace CraftFromChests {
 internal static class GameHooks {
 /// <summary>
@@ -243,7 +243,7 @@ private static readonly string[] ManagerGuids = { "_shudnal.ConfigurationManager
 private static bool lookedForManager;
 private static BaseUnityPlugin manager;
 private static PropertyInfo managerWindowOpen;
-private static bool Typing() {
+internal static bool Typing() {
 GameObject selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
 if (selected == null) return false;
 InputField plain = selected.GetComponent<InputField>();

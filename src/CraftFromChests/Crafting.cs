@@ -494,6 +494,31 @@ namespace CraftFromChests
             return false;
         }
 
+        /// <summary>
+        /// The game's consume of a craft that the request counts towards: what the player doesn't carry of each
+        /// requirement is taken from the request's chests, and the game then takes the rest from the inventory.
+        /// </summary>
+        internal static void ConsumeShort(Player player, Piece.Requirement[] requirements, int qualityLevel, int multiplier)
+        {
+            if (!InDoCrafting || Consuming == null || player != Player.m_localPlayer) return;
+            var station = player.GetCurrentCraftingStation();
+            try
+            {
+                foreach (var requirement in requirements)
+                {
+                    if (!Taking.Counts(requirement, station)) continue;
+                    var name = requirement.m_resItem.m_itemData.m_shared.m_name;
+                    var rest = requirement.GetAmount(qualityLevel) * multiplier - player.GetInventory().CountItems(name);
+                    if (rest > 0) Consuming.Remove(name, rest);
+                }
+            }
+            finally
+            {
+                Consuming.Send();
+            }
+            Consumed = true;
+        }
+
         /// <summary>A running craft and the request made for it.</summary>
         private sealed class Craft
         {
@@ -582,6 +607,17 @@ namespace CraftFromChests
             // The cut step is copied back because a ref parameter cannot be captured in the
             // lambda.
             dt = step;
+        }
+    }
+
+    // The game's consume takes what the player doesn't carry from the chests the craft asked.
+    [HarmonyPatch(typeof(Player), "ConsumeResources")]
+    internal static class ConsumeFromHeldChests
+    {
+        private static void Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int multiplier)
+        {
+            if (Crafting.On && Crafting.Consuming != null)
+                Module.Guard("taking a craft's materials from the chests", () => Crafting.ConsumeShort(__instance, requirements, qualityLevel, multiplier));
         }
     }
 

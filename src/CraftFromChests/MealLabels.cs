@@ -9,6 +9,21 @@ using UnityEngine.UI;
 
 namespace CraftFromChests
 {
+    // The picked recipe's description starts with how many the chests hold.
+    [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "UpdateRecipe")]
+    internal static class CountInTheDescription
+    {
+        private static void Postfix(InventoryGui __instance)
+        {
+            TMP_Text description = __instance.m_recipeDecription;
+            Recipe picked = GameHooks.SelectedRecipe?.GetValue(__instance) is object holder && GameHooks.SelectedRecipeRecipe != null
+                ? GameHooks.SelectedRecipeRecipe.GetValue(holder) as Recipe : null;
+            if (description == null || picked == null || picked.m_item == null) return;
+            string line = MealLabels.DescriptionLine(picked.m_item.m_itemData);
+            if (line != null && !description.text.StartsWith(line, StringComparison.Ordinal)) description.text = line + description.text;
+        }
+    }
+
     internal static class MealLabels
     {
         private const string ObjectName = "CraftFromChests_MealCount";

@@ -82,7 +82,7 @@ namespace CraftFromChests
         /// Whether the chosen surface includes the item description.
         internal static bool InDescription(MealWhere where)
         {
-            return where != MealWhere.Rows;
+            return where != MealWhere.RowEnd;
         }
 
         /// One colored line for the description, ending in a line feed; null when there is no text.
@@ -197,7 +197,7 @@ namespace CraftFromChests
 
         internal static MealSource Source(MealChests which, MealAwayFromGround away, bool groundOn, bool onGround)
         {
-            if (which == MealChests.ThoseInTheRange)
+            if (which == MealChests.ChestRange)
             {
                 return MealSource.ChestRange;
             }
@@ -210,7 +210,7 @@ namespace CraftFromChests
         /// Whether the reserved chests count.
         internal static bool CountsReserved(MealReserved mode, bool craftingUsesReserved)
         {
-            return mode == MealReserved.ReservedChestsToo ||
+            return mode == MealReserved.Counted ||
                 (mode == MealReserved.FollowReservedChests && craftingUsesReserved);
         }
 
@@ -309,7 +309,7 @@ namespace CraftFromChests
             }
 
             int count = over > int.MaxValue ? int.MaxValue : (int)over;
-            return what == MealWhat.EveryFinishedFood
+            return what == MealWhat.TheMeal
                 ? Text(format, count, showNone, fallback)
                 : TextOfTwo(bothFormat, count, total, showNone, bothFallback);
         }

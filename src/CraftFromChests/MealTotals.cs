@@ -128,7 +128,7 @@ internal static class MealTotals
   {
     area = null;
     MealChests which = Settings.MealWhichChests.Value;
-    if (which == MealChests.Box) return MealSource.ChestRange;
+    if (which == MealChests.ChestRange) return MealSource.ChestRange;
     bool hoarstone = Ground.Now == Ground.Standing.On;
     bool onArea = false;
     if (hoarstone)

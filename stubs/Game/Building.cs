@@ -25,6 +25,10 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        /// <summary>Needed at an upgrader station rather than at the station the recipe is made at.</summary>
+        public bool m_upgraderResource;
+        /// <summary>For a recipe that takes any one ingredient: how many more it makes with this one.</summary>
+        public int m_extraAmountOnlyOneIngredient;
 
         /// <summary>The amount a piece of that quality level costs; the first level (0 or 1) the base amount.</summary>
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -171,6 +175,16 @@ public class CraftingStation : MonoBehaviour
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
     public float m_rangeBuild = 20f;
+    /// <summary>A station that upgrades items rather than makes them.</summary>
+    public bool m_upgrader;
+    public Skills.SkillType m_craftingSkill;
+    /// <summary>The station's level, raised by its extensions.</summary>
+    public int m_level = 1;
+
+    public int GetLevel() => m_level;
+
+    /// <summary>Whether the player may use the station: the stand-in has no rules (roof, fire, enemies) against it.</summary>
+    public bool CheckUsable(Player player, bool showMessage) => true;
 
     private void Awake() => s_allStations.Add(this);
     private void OnDestroy() => s_allStations.Remove(this);

@@ -37,6 +37,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
 
+    public Inventory GetInventory() => m_inventory;
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
     public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
     public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
@@ -89,7 +90,6 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public Inventory GetInventory() => m_inventory;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public override bool IsPlayer() => true;
@@ -288,6 +288,88 @@ public class Player : Humanoid
     }
 
     public Vector3 GetMoveDir() => m_moveDir;
+
+    // Crafting: the station the player stands at, the skills it raises, and whether what the player carries pays
+    // for a recipe (the station at its level, and each requirement, or any one of them for a recipe that takes one).
+    private CraftingStation m_currentStation;
+    /// <summary>The crafting stations the player has been near, by name, with the highest level seen.</summary>
+    private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+    private readonly Skills m_skills = new Skills();
+    /// <summary>The game's no-cost cheat: crafting and building take nothing.</summary>
+    public bool m_noPlacementCost;
+    public bool m_teleporting;
+    public bool m_inCutscene;
+
+    public bool NoCostCheat() => m_noPlacementCost;
+    public bool IsTeleporting() => m_teleporting;
+    public bool InCutscene() => m_inCutscene;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station)
+    {
+        m_currentStation = station;
+        if (station != null && (!m_knownStations.TryGetValue(station.m_name, out int level) || level < station.GetLevel())) m_knownStations[station.m_name] = station.GetLevel();
+    }
+    public Skills GetSkills() => m_skills;
+    public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+
+    /// <summary>The pieces the building tool in hand offers, or null.</summary>
+    public List<Piece> GetBuildPieces() => m_buildPieces != null ? m_buildPieces.GetAvailablePieces() : null;
+
+    /// <summary>Whether the player stands at the station the recipe needs, at its level.</summary>
+    public bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
+    {
+        CraftingStation needed = recipe.GetRequiredStation(qualityLevel);
+        return needed == null || m_currentStation != null && m_currentStation.m_name == needed.m_name
+            && (!checkLevel || m_currentStation.GetLevel() >= recipe.m_minStationLevel);
+    }
+
+    /// <summary>Whether the player may make the recipe <paramref name="amount"/> times with what it carries.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (!discover && !RequiredCraftingStation(recipe, qualityLevel, true)) return false;
+        if (recipe.m_requireOnlyOneIngredient) return GetFirstRequiredItem(m_inventory, recipe, qualityLevel, out _, out _, amount) != null;
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (!Counts(req)) continue;
+            int need = discover ? 1 : req.GetAmount(qualityLevel) * amount;
+            if (m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < need) return false;
+        }
+        return true;
+    }
+
+    /// <summary>The first ingredient of a recipe that takes any one, of which the inventory holds enough, with how many it takes.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount, int craftMultiplier)
+    {
+        amount = 0;
+        extraAmount = 0;
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (!Counts(req)) continue;
+            int need = req.GetAmount(qualityLevel) * craftMultiplier;
+            ItemDrop.ItemData held = inventory.GetAllItems().Find(item => item.m_shared.m_name == req.m_resItem.m_itemData.m_shared.m_name);
+            if (held == null || inventory.CountItems(held.m_shared.m_name) < need) continue;
+            amount = need;
+            extraAmount = req.m_extraAmountOnlyOneIngredient;
+            return held;
+        }
+        return null;
+    }
+
+    /// <summary>Takes a craft's materials out of the inventory.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement req in requirements)
+            if (Counts(req)) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(qualityLevel) * multiplier);
+    }
+
+    /// <summary>Whether a requirement counts at the station the player stands at: an upgrader's at an upgrader, the others elsewhere.</summary>
+    private bool Counts(Piece.Requirement req)
+        => req != null && req.m_resItem != null && (m_currentStation != null ? m_currentStation.m_upgrader == req.m_upgraderResource : !req.m_upgraderResource);
 
     /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
     private bool TakeInput() => !InventoryGui.IsVisible();

@@ -26,13 +26,22 @@ public class Inventory
     public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
-    public int CountItems(string name, int quality = -1)
+    /// <summary>How many of the named item the inventory holds, of one quality or all; with the world level matched, only those made at this world's level or above.</summary>
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;
         foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
+            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality) && (!matchWorldLevel || item.m_worldLevel >= Game.m_worldLevel)) count += item.m_stack;
         return count;
     }
+
+    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name, -1, matchWorldLevel) > 0;
+
+    /// <summary>Takes one off the stack.</summary>
+    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
+
+    /// <summary>Whether that many of the prefab's item fit.</summary>
+    public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
 
     /// <summary>Adds onto stacks of the same name, quality and world level first, then into empty cells; false when not all fit.</summary>
     public bool AddItem(ItemDrop.ItemData item)
@@ -128,6 +137,9 @@ public class Inventory
 public class Container : MonoBehaviour
 {
     public string m_name = "Chest";
+    /// <summary>Who may open the chest: its builder alone (a personal chest), his group, or anyone.</summary>
+    public enum PrivacySetting { Private, Group, Public }
+    public PrivacySetting m_privacy = PrivacySetting.Public;
     public int m_width = 5;
     public int m_height = 2;
     private Inventory m_inventory;

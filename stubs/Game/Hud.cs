@@ -14,6 +14,10 @@ public class Hud : MonoBehaviour
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
     public BuildUi m_buildUi = new BuildUi();
+    /// <summary>The build bar's requirement elements, each with its material's icon, name and amount.</summary>
+    public GameObject[] m_requirementItems;
+    /// <summary>Stand-in record, not the game's: how many times the build menu's pieces were marked buildable or not.</summary>
+    public int m_buildStatusUpdates;
 
     private void Awake()
     {
@@ -22,6 +26,10 @@ public class Hud : MonoBehaviour
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+        m_requirementItems = new GameObject[4];
+        Vector2 bottom = new Vector2(0.5f, 0f);
+        for (int i = 0; i < m_requirementItems.Length; i++)
+            m_requirementItems[i] = InventoryGui.Requirement(StandInUI.Panel(transform, "BuildRequirement" + i, bottom, bottom, new Vector2(60f, 60f), new Vector2(70f * i, 80f)));
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -41,9 +49,21 @@ public class Hud : MonoBehaviour
         if (building) SetupPieceInfo(player.GetSelectedPiece());
     }
 
-    /// <summary>Writes the picked piece's name in the build bar.</summary>
+    /// <summary>Writes the picked piece's name and its requirements in the build bar.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void SetupPieceInfo(Piece piece) => m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+    private void SetupPieceInfo(Piece piece)
+    {
+        m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            if (piece != null && i < piece.m_resources.Length) InventoryGui.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], Player.m_localPlayer, false, 0, 1);
+            else InventoryGui.HideRequirement(m_requirementItems[i].transform);
+        }
+    }
+
+    /// <summary>Marks each piece of the build menu as buildable or not with what the player carries.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdatePieceBuildStatusAll(List<Piece> buildPieces, Player player) => m_buildStatusUpdates++;
 
     /// <summary>Whether the build menu, where the pieces are picked, is open.</summary>
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi.m_open;

@@ -2,7 +2,10 @@
 // (in a scroll view inside the container's part of the window), each grid lays out one element per cell of its
 // inventory every frame (UpdateGui), and a right click on a cell goes to InventoryGui.OnRightClickItem as the
 // game's slot buttons send it. Show opens a container's window, as using the container does; Hide closes it. The
-// view stays scrolled where it was left.
+// view stays scrolled where it was left. The crafting panel lists the recipes of the station the player stands at
+// (or those made by hand), one row per recipe with its name; a picked recipe shows its requirements and its
+// description, the Craft button starts its bar (Shift held: the multi-craft, several at once), and when the bar is
+// full DoCrafting makes the item from what the player carries.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -35,6 +38,29 @@ public class InventoryGui : MonoBehaviour
         view.gameObject.AddComponent<ScrollRect>();
         m_containerGrid = Grid(StandInUI.Panel(view, "ContainerGrid", middle, middle, new Vector2(560f, 800f), Vector2.zero));
         m_container.gameObject.SetActive(false);
+        m_crafting = StandInUI.Panel(window, "Crafting", middle, middle, new Vector2(600f, 400f), new Vector2(-350f, 100f));
+        m_recipeListRoot = StandInUI.Panel(m_crafting, "RecipeList", middle, middle, new Vector2(250f, 380f), new Vector2(-150f, 0f));
+        m_craftButton = StandInUI.Panel(m_crafting, "Craft", middle, middle, new Vector2(120f, 40f), new Vector2(150f, -160f)).gameObject.AddComponent<Button>();
+        m_craftButton.onClick.AddListener(OnCraftPressed);
+        m_craftCancelButton = StandInUI.Panel(m_crafting, "CraftCancel", middle, middle, new Vector2(120f, 40f), new Vector2(150f, -120f)).gameObject.AddComponent<Button>();
+        m_craftCancelButton.onClick.AddListener(OnCraftCancelPressed);
+        m_recipeDecription = StandInUI.Panel(m_crafting, "Description", middle, middle, new Vector2(300f, 150f), new Vector2(150f, 100f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        m_recipeRequirementList = new GameObject[4];
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+            m_recipeRequirementList[i] = Requirement(StandInUI.Panel(m_crafting, "Requirement" + i, middle, middle, new Vector2(60f, 60f), new Vector2(60f + 70f * i, -40f)));
+    }
+
+    /// <summary>A requirement element: the material's icon, name and amount.</summary>
+    public static GameObject Requirement(RectTransform at)
+    {
+        foreach (string part in new[] { "res_icon", "res_name", "res_amount" })
+        {
+            GameObject child = new GameObject(part, typeof(RectTransform));
+            child.transform.SetParent(at, false);
+            if (part == "res_icon") child.AddComponent<Image>();
+            else child.AddComponent<TMPro.TextMeshProUGUI>().fontSize = 16f;
+        }
+        return at.gameObject;
     }
 
     private InventoryGrid Grid(RectTransform at)
@@ -56,6 +82,7 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container)
     {
         visible = true;
+        UpdateCraftingPanel(false);
         m_currentContainer = container;
         if (container != null) container.SetInUse(true);
         m_container.gameObject.SetActive(container != null);
@@ -79,6 +106,213 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.UpdateGui(player, null);
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
+        if (!visible) return;
+        if (m_craftingFor != player.GetCurrentCraftingStation()) UpdateCraftingPanel(false);
+        UpdateRecipe(player, Time.deltaTime);
+    }
+
+    // Crafting.
+    /// <summary>A row of the recipe list: its recipe, the item it upgrades (none here), and the row on screen.</summary>
+    public struct RecipeDataPair
+    {
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData item, GameObject element, bool canCraft)
+        {
+            Recipe = recipe;
+            ItemData = item;
+            InterfaceElement = element;
+            CanCraft = canCraft;
+        }
+
+        public Recipe Recipe { get; }
+        public ItemDrop.ItemData ItemData { get; }
+        public GameObject InterfaceElement { get; }
+        public bool CanCraft { get; }
+    }
+
+    public RectTransform m_crafting;
+    public RectTransform m_recipeListRoot;
+    public Button m_craftButton;
+    public Button m_craftCancelButton;
+    public TMPro.TMP_Text m_recipeDecription;
+    public GameObject[] m_recipeRequirementList;
+    public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    public RecipeDataPair m_selectedRecipe;
+    public int m_selectedVariant;
+    public int m_craftVariant;
+    public float m_craftTimer = -1f;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public bool m_multiCrafting;
+    /// <summary>The touch screen's multi-craft button is held.</summary>
+    public bool m_touchMultiCrafting;
+    public int m_multiCraftAmount = 5;
+    public float m_craftDuration = 2f;
+    public float m_multiCraftDuration = 4f;
+    public float m_upgraderDuration = 2f;
+    public float m_upgraderDurationPerLevel = 0.5f;
+    public float m_craftDurationSkillMaxDecrease = 0.5f;
+    /// <summary>What each craft of a multi-craft may add on top; the stand-in adds no bonus.</summary>
+    public int m_craftBonusAmount = 1;
+    private CraftingStation m_craftingFor;
+
+    public bool InCraftTab() => true;
+
+    /// <summary>Lists again the recipes made at the station the player stands at (by hand: those with no station).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateCraftingPanel(bool focusView = false)
+    {
+        Player player = Player.m_localPlayer;
+        Recipe was = m_selectedRecipe.Recipe;
+        foreach (RecipeDataPair row in m_availableRecipes) if (row.InterfaceElement != null) Destroy(row.InterfaceElement);
+        m_availableRecipes.Clear();
+        m_selectedRecipe = default;
+        if (player == null || ObjectDB.instance == null) return;
+        m_craftingFor = player.GetCurrentCraftingStation();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe == null || !recipe.m_enabled || recipe.m_item == null) continue;
+            string needs = recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : null;
+            if (needs != (m_craftingFor != null ? m_craftingFor.m_name : null)) continue;
+            AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
+        }
+        foreach (RecipeDataPair row in m_availableRecipes) if (row.Recipe == was) m_selectedRecipe = row;
+        if (m_selectedRecipe.Recipe == null && m_availableRecipes.Count > 0) m_selectedRecipe = m_availableRecipes[0];
+    }
+
+    /// <summary>A row for the recipe: its name, and a button that picks it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
+    {
+        RectTransform row = StandInUI.Panel(m_recipeListRoot, "RecipeElement", new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
+            new Vector2(250f, 32f), new Vector2(0f, -32f * m_availableRecipes.Count));
+        GameObject name = new GameObject("name", typeof(RectTransform));
+        name.transform.SetParent(row, false);
+        TMPro.TMP_Text text = name.AddComponent<TMPro.TextMeshProUGUI>();
+        text.text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
+        text.fontSize = 18f;
+        GameObject icon = new GameObject("icon", typeof(RectTransform));
+        icon.transform.SetParent(row, false);
+        icon.AddComponent<Image>().sprite = recipe.m_item.m_itemData.m_shared.m_icons.Length > 0 ? recipe.m_item.m_itemData.m_shared.m_icons[0] : null;
+        RecipeDataPair pair = new RecipeDataPair(recipe, item, row.gameObject, canCraft);
+        row.gameObject.AddComponent<Button>().onClick.AddListener(() => { m_selectedRecipe = pair; m_selectedVariant = 0; });
+        m_availableRecipes.Add(pair);
+    }
+
+    /// <summary>The picked recipe's requirements and description, and the bar of a craft under way; a full bar crafts.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRecipe(Player player, float dt)
+    {
+        Recipe recipe = m_selectedRecipe.Recipe;
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+        {
+            Transform element = m_recipeRequirementList[i].transform;
+            if (recipe != null && i < recipe.m_resources.Length) SetupRequirement(element, recipe.m_resources[i], player, true, quality, 1);
+            else HideRequirement(element);
+        }
+        m_recipeDecription.text = recipe != null ? Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_description) : "";
+        if (m_craftTimer < 0f) return;
+        m_craftTimer += dt;
+        if (m_craftTimer < CraftDuration(player)) return;
+        DoCrafting(player);
+        m_craftTimer = -1f;
+    }
+
+    /// <summary>How long the craft's bar takes: an upgrader's grows with the quality, a multi-craft's is its own, and the station's skill shortens it.</summary>
+    private float CraftDuration(Player player)
+    {
+        CraftingStation station = player.GetCurrentCraftingStation();
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        float length = station != null && station.m_upgrader ? m_upgraderDuration + quality * m_upgraderDurationPerLevel
+            : m_multiCrafting ? m_multiCraftDuration : m_craftDuration;
+        if (station != null && station.m_craftingSkill != Skills.SkillType.None)
+            length *= 1f - player.GetSkillFactor(station.m_craftingSkill) * m_craftDurationSkillMaxDecrease;
+        return length;
+    }
+
+    /// <summary>A requirement's icon, name and amount; its amount red while the player carries too few. False for no material.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier)
+    {
+        if (req == null || req.m_resItem == null)
+        {
+            HideRequirement(elementRoot);
+            return false;
+        }
+        elementRoot.gameObject.SetActive(true);
+        ItemDrop.ItemData.SharedData shared = req.m_resItem.m_itemData.m_shared;
+        elementRoot.Find("res_icon").GetComponent<Image>().sprite = shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
+        elementRoot.Find("res_name").GetComponent<TMPro.TMP_Text>().text = Localization.instance.Localize(shared.m_name);
+        TMPro.TMP_Text amount = elementRoot.Find("res_amount").GetComponent<TMPro.TMP_Text>();
+        int need = req.GetAmount(quality) * craftMultiplier;
+        amount.text = need.ToString();
+        amount.color = player.GetInventory().CountItems(shared.m_name) < need && !player.NoCostCheat() ? Color.red : Color.white;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void HideRequirement(Transform elementRoot)
+    {
+        elementRoot.Find("res_icon").GetComponent<Image>().sprite = null;
+        elementRoot.Find("res_name").GetComponent<TMPro.TMP_Text>().text = "";
+        elementRoot.Find("res_amount").GetComponent<TMPro.TMP_Text>().text = "";
+        elementRoot.gameObject.SetActive(false);
+    }
+
+    /// <summary>The Craft button: starts the picked recipe's bar when its station and materials are there; Shift makes it a multi-craft.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnCraftPressed()
+    {
+        Player player = Player.m_localPlayer;
+        Recipe recipe = m_selectedRecipe.Recipe;
+        if (player == null || recipe == null || m_craftTimer >= 0f) return;
+        ItemDrop.ItemData upgrade = m_selectedRecipe.ItemData;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        m_multiCrafting = upgrade == null && (ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyLStick") || m_touchMultiCrafting);
+        int multiplier = m_multiCrafting ? m_multiCraftAmount : 1;
+        if (!player.HaveRequirements(recipe, false, quality, multiplier) && !player.NoCostCheat())
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        m_craftRecipe = recipe;
+        m_craftUpgradeItem = upgrade;
+        m_craftVariant = m_selectedVariant;
+        m_craftTimer = 0f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnCraftCancelPressed() => m_craftTimer = -1f;
+
+    /// <summary>The full bar: the item is made, its materials taken from what the player carries, and the station's skill raised.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DoCrafting(Player player)
+    {
+        Recipe recipe = m_craftRecipe;
+        if (recipe == null) return;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        int multiplier = m_multiCrafting ? m_multiCraftAmount : 1;
+        bool free = player.NoCostCheat() || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
+        if (!free && !player.HaveRequirements(recipe, false, quality, multiplier))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        Inventory inventory = player.GetInventory();
+        int amount = recipe.GetAmount(quality, out int need, out ItemDrop.ItemData single, multiplier);
+        if (!inventory.CanAddItem(recipe.m_item.gameObject, amount))
+        {
+            player.Message(MessageHud.MessageType.Center, "$inventory_full");
+            return;
+        }
+        if (!free)
+        {
+            if (single != null) inventory.RemoveItem(single.m_shared.m_name, need);
+            else player.ConsumeResources(recipe.m_resources, quality, -1, multiplier);
+        }
+        inventory.AddItem(recipe.m_item.gameObject, amount);
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (station != null) player.RaiseSkill(station.m_craftingSkill, multiplier);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

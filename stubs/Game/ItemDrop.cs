@@ -16,6 +16,8 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_worldLevel;
         public bool m_equipped;
+        /// <summary>Spawned by a cheat rather than found or made.</summary>
+        public bool m_cheated;
         /// <summary>The cell the item sits in, in its inventory.</summary>
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
@@ -27,6 +29,9 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
+            public string m_description = "";
+            /// <summary>The downloadable content the item needs, or empty.</summary>
+            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public ItemType m_attachOverride = ItemType.None;
             public int m_maxStackSize = 1;

@@ -96,6 +96,7 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
 }
 
 /// <summary>An object's link to its ZDO: every one made while a session runs gets a fresh record owned here.</summary>
@@ -120,6 +121,8 @@ public class ZNetView : MonoBehaviour
     }
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);
+    public void Register(string name, Action<long> f) => m_functions[name] = (sender, args) => f(sender);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0], (U)args[1]);
 
     /// <summary>Calls the method on the object's owner: here when this machine owns it, else it is only sent.</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -140,6 +143,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.LocalUid);
+    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     internal void ResetZDO() => m_zdo = null;
 }
 

@@ -1,5 +1,7 @@
 // Stand-in for the parts the game's prefabs are made of: stations and their conversions, creature drops and
-// tameness, and the armor stand, each with the fields the pack reads.
+// tameness, and the armor stand, each with the fields the pack reads. The stations take what the player adds with E
+// (Smelter.OnAddOre and the like, as their switches call them): each keeps what it holds in its record, changed
+// through its calls (RPC_AddOre, RPC_AddFuel, ...) on the owner's game; nothing is smelted, cooked or fired.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -14,6 +16,67 @@ public class Smelter : MonoBehaviour
         public ItemDrop m_to;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public ItemDrop m_fuelItem;
+    public int m_maxOre = 10;
+    public int m_maxFuel = 10;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
+        m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+    }
+
+    private int GetQueueSize() => m_nview.GetZDO().GetInt("queued");
+    /// <summary>The ore waiting, by prefab name, in the order it went in.</summary>
+    public string GetQueuedOre(int index) => m_nview.GetZDO().GetString("item" + index);
+    private float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+    private bool IsItemAllowed(string itemName) => m_conversion.Exists(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+
+    private void RPC_AddOre(long sender, string name)
+    {
+        ZDO zdo = m_nview.GetZDO();
+        int queued = zdo.GetInt("queued");
+        zdo.Set("item" + queued, name);
+        zdo.Set("queued", queued + 1);
+    }
+
+    private void RPC_AddFuel(long sender) => m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
+
+    /// <summary>E on the ore slot: one of the given item, or of the first ore the player carries, goes in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnAddOre(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null) item = user.GetInventory().GetAllItems().Find(held => IsItemAllowed(PrefabOf(held)));
+        if (item == null || !IsItemAllowed(PrefabOf(item))) { Message(user, "$msg_noprocessableitems"); return false; }
+        if (GetQueueSize() >= m_maxOre) { Message(user, "$msg_itsfull"); return false; }
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddOre", PrefabOf(item));
+        return true;
+    }
+
+    /// <summary>E on the fuel slot: one fuel goes in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnAddFuel(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null) item = user.GetInventory().GetAllItems().Find(held => held.m_shared.m_name == m_fuelItem.m_itemData.m_shared.m_name);
+        if (item == null || item.m_shared.m_name != m_fuelItem.m_itemData.m_shared.m_name) { Message(user, "$msg_donthaveany " + m_fuelItem.m_itemData.m_shared.m_name); return false; }
+        if (GetFuel() > m_maxFuel - 1) { Message(user, "$msg_itsfull"); return false; }
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string OnHoverAddOre() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_additem (" + GetQueueSize() + "/" + m_maxOre + ")";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string OnHoverAddFuel() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_addfuel (" + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + ")";
+
+    internal static string PrefabOf(ItemDrop.ItemData item) => item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+    internal static void Message(Humanoid user, string text) => (user as Player)?.Message(MessageHud.MessageType.Center, text);
 }
 
 public class Fermenter : MonoBehaviour
@@ -25,6 +88,48 @@ public class Fermenter : MonoBehaviour
         public ItemDrop m_to;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public enum Status { Empty, Fermenting, Exposed, Ready }
+    private ZNetView m_nview;
+    private bool m_hasRoof;
+    private bool m_exposed;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<int, bool>("RPC_AddItem", RPC_AddItem);
+    }
+
+    /// <summary>What it ferments, by the prefab name of what went in, or empty.</summary>
+    public string GetContent() => m_nview.GetZDO().GetString("Content");
+
+    private Status GetStatus() => GetContent().Length == 0 ? Status.Empty : m_exposed ? Status.Exposed : Status.Fermenting;
+
+    /// <summary>Looks at its cover again: the stand-in world has no weather, so a fermenter is always under a roof.</summary>
+    private void UpdateCover(float dt, bool forceUpdate)
+    {
+        m_hasRoof = true;
+        m_exposed = false;
+    }
+
+    private void RPC_AddItem(long sender, int prefabHash, bool cheated)
+    {
+        ItemConversion conversion = m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name.GetStableHashCode() == prefabHash);
+        if (conversion != null && GetStatus() == Status.Empty) m_nview.GetZDO().Set("Content", conversion.m_from.gameObject.name);
+    }
+
+    /// <summary>E: an empty fermenter takes one of the first thing the player carries that it ferments.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        UpdateCover(0f, true);
+        if (GetStatus() != Status.Empty) return false;
+        ItemDrop.ItemData item = user.GetInventory().GetAllItems().Find(held => m_conversion.Exists(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == held.m_shared.m_name));
+        if (item == null) { Smelter.Message(user, "$msg_noprocessableitems"); return false; }
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddItem", Smelter.PrefabOf(item).GetStableHashCode(), item.m_cheated);
+        return true;
+    }
 }
 
 public class CookingStation : MonoBehaviour
@@ -36,11 +141,111 @@ public class CookingStation : MonoBehaviour
         public ItemDrop m_to;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    /// <summary>Items that can't go on together with these.</summary>
+    [Serializable]
+    public class ItemMessage
+    {
+        public ItemDrop m_item;
+    }
+    public List<ItemMessage> m_incompatibleItems = new List<ItemMessage>();
+    public Transform[] m_slots = new Transform[0];
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 10;
+    public bool m_requireFire;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.Register<string, bool>("RPC_AddItem", RPC_AddItem);
+        m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+    }
+
+    /// <summary>What a slot holds, by prefab name, or empty.</summary>
+    public string GetSlot(int slot) => m_nview.GetZDO().GetString("slot" + slot);
+    private float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+    private bool IsItemAllowed(string itemName) => m_conversion.Exists(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+    /// <summary>Whether a slot holds what the station makes.</summary>
+    private bool HaveDoneItem()
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+            if (m_conversion.Exists(c => c.m_to != null && c.m_to.gameObject.name == GetSlot(i))) return true;
+        return false;
+    }
+
+    /// <summary>Whether a burning fire stands under it.</summary>
+    private bool IsFireLit() => Fireplace.s_fires.Exists(fire => fire != null && fire.IsBurning() && Vector3.Distance(fire.transform.position, transform.position) < 2f);
+
+    private void RPC_AddItem(long sender, string itemName, bool cheated)
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+            if (GetSlot(i).Length == 0) { m_nview.GetZDO().Set("slot" + i, itemName); return; }
+    }
+
+    private void RPC_AddFuel(long sender) => m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
+
+    /// <summary>E: one of the first thing the player carries that it cooks goes on a free slot.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnInteract(Humanoid user)
+    {
+        if (m_requireFire && !IsFireLit()) { Smelter.Message(user, "$msg_needfire"); return false; }
+        ItemDrop.ItemData item = user.GetInventory().GetAllItems().Find(held => IsItemAllowed(Smelter.PrefabOf(held)));
+        if (item == null) { Smelter.Message(user, "$msg_nocookitems"); return false; }
+        int free = 0;
+        for (int i = 0; i < m_slots.Length; i++) if (GetSlot(i).Length == 0) free++;
+        if (free == 0) { Smelter.Message(user, "$msg_itsfull"); return false; }
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddItem", Smelter.PrefabOf(item), item.m_cheated);
+        return true;
+    }
+
+    /// <summary>E on an oven's fuel: one fuel goes in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnAddFuelSwitch(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null) item = user.GetInventory().GetAllItems().Find(held => held.m_shared.m_name == m_fuelItem.m_itemData.m_shared.m_name);
+        if (item == null || GetFuel() > m_maxFuel - 1) return false;
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_cstand_cook";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string OnHoverFuelSwitch() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_addfuel (" + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + ")";
 }
 
 public class ShieldGenerator : MonoBehaviour
 {
     public List<ItemDrop> m_fuelItems = new List<ItemDrop>();
+    public int m_maxFuel = 10;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+    }
+
+    private float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+    private void RPC_AddFuel(long sender) => m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
+
+    /// <summary>E: one of the first fuel the player carries goes in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnAddFuel(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null) item = user.GetInventory().GetAllItems().Find(held => m_fuelItems.Exists(fuel => fuel != null && fuel.m_itemData.m_shared.m_name == held.m_shared.m_name));
+        if (item == null || GetFuel() > m_maxFuel - 1) return false;
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string OnHoverAddFuel() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_shieldgenerator_add (" + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + ")";
 }
 
 public class Turret : MonoBehaviour
@@ -51,6 +256,40 @@ public class Turret : MonoBehaviour
         public ItemDrop m_ammo;
     }
     public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
+    public int m_maxAmmo = 10;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<string>("RPC_AddAmmo", RPC_AddAmmo);
+    }
+
+    public int GetAmmo() => m_nview.GetZDO().GetInt("ammo");
+    /// <summary>The prefab name of the ammo loaded.</summary>
+    public string GetAmmoType() => m_nview.GetZDO().GetString("ammoType");
+    private bool IsItemAllowed(string itemName) => m_allowedAmmo.Exists(ammo => ammo.m_ammo != null && ammo.m_ammo.gameObject.name == itemName);
+
+    private void RPC_AddAmmo(long sender, string name)
+    {
+        if (GetAmmo() > 0 && GetAmmoType() != name) return;
+        m_nview.GetZDO().Set("ammoType", name);
+        m_nview.GetZDO().Set("ammo", GetAmmo() + 1);
+    }
+
+    /// <summary>E: one of the ammo the player carries (of the kind loaded, if any) goes in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null) item = user.GetInventory().GetAllItems().Find(held => IsItemAllowed(Smelter.PrefabOf(held)) && (GetAmmo() == 0 || Smelter.PrefabOf(held) == GetAmmoType()));
+        if (item == null || GetAmmo() >= m_maxAmmo) return false;
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddAmmo", Smelter.PrefabOf(item));
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_turret_addammo (" + GetAmmo() + "/" + m_maxAmmo + ")";
 }
 
 public class CharacterDrop : MonoBehaviour

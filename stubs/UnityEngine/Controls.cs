@@ -98,6 +98,13 @@ namespace UnityEngine.UI
         public void Press() { if (isActiveAndEnabled && IsInteractable()) onClick.Invoke(); }
     }
 
+    /// <summary>A text field; it has the keyboard while it is focused.</summary>
+    public class InputField : Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused { get; set; }
+    }
+
     public class Toggle : Selectable
     {
         public class ToggleEvent : UnityEvent<bool> { }

@@ -164,6 +164,8 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
+        /// <summary>Room kept free inside the text's rectangle: left, top, right, bottom.</summary>
+        public Vector4 margin { get; set; }
         /// <summary>An estimate: a character is taken as half the font size wide.</summary>
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);
@@ -181,4 +183,11 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
+
+    /// <summary>A text field; it has the keyboard while it is focused.</summary>
+    public class TMP_InputField : UnityEngine.UI.Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused { get; set; }
+    }
 }

@@ -1,0 +1,33 @@
+// Stand-in for the game's recipes: what an item is made of, at which station, how many it makes, and, for a recipe
+// that takes any one of its ingredients, which one is used.
+using UnityEngine;
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+    /// <summary>Any one of the ingredients is enough; the first the player has enough of is used.</summary>
+    public bool m_requireOnlyOneIngredient;
+
+    /// <summary>The station the recipe needs at that quality, or null when it is made by hand.</summary>
+    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
+
+    /// <summary>
+    /// How many one craft of <paramref name="craftMultiplier"/> makes; for a recipe that takes any one ingredient,
+    /// also the ingredient the player has enough of and how many of it it takes.
+    /// </summary>
+    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
+    {
+        need = 0;
+        singleReqItem = null;
+        int amount = m_amount * craftMultiplier;
+        Player player = Player.m_localPlayer;
+        if (!m_requireOnlyOneIngredient || player == null) return amount;
+        singleReqItem = player.GetFirstRequiredItem(player.GetInventory(), this, quality, out need, out int extra, craftMultiplier);
+        return amount + extra;
+    }
+}
