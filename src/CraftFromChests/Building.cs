@@ -38,7 +38,8 @@ namespace CraftFromChests
             if (Free(player, piece)) return true;
             Dictionary<string, int> wanted = Short(player, piece);
             if (wanted.Count == 0) return true;
-            if (piece != askedFor || request == null || request.Cancelled)
+            // A request that its chests no longer cover (a chest filled or built since) is made again.
+            if (piece != askedFor || request == null || request.Cancelled || request.Finished && !Covers(request, wanted))
             {
                 Drop();
                 askedFor = piece;
@@ -136,6 +137,12 @@ namespace CraftFromChests
         {
             Dictionary<string, int> wanted = Short(player, piece);
             return Supply.Start(wanted, null);
+        }
+
+        private static bool Covers(Request asked, Dictionary<string, int> wanted)
+        {
+            foreach (var want in wanted) if (asked.Count(want.Key) < want.Value) return false;
+            return true;
         }
 
         /// <summary>What the piece's cost needs beyond what the player carries, by name.</summary>

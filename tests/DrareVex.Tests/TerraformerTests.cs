@@ -390,7 +390,8 @@ namespace DrareVex.Tests
             Input.Scroll(-1f);
             Engine.Frames(2);
             Assert.Equal("Size 98 % (50 % to 100 %)", Said);
-            Assert.Equal("$piece_sapling_birch · Birch2 2 of 2 · 98 % (50 % to 100 %)", Hud.instance.m_buildSelection.text);
+            // Craft from Chests adds how many can be placed after it.
+            Assert.StartsWith("$piece_sapling_birch · Birch2 2 of 2 · 98 % (50 % to 100 %)", Hud.instance.m_buildSelection.text);
             Input.Scroll(1f);
             Engine.Frames(2);
             Click();
