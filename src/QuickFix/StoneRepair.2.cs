@@ -209,7 +209,7 @@ namespace QuickFix {
       // Only when cancelling is set to use the stone is it paid for, and then for the pieces still
       // left.
       bool paid = Settings.Cancel.Value == OnCancel.StoneUsed && Pay(player, kind!, firstStone!, pieces.Count);
-      string how = Settings.Cost.Value == StoneCost.PerUse ? ": the stone is used" : ": the stone is worn";
+      string how = Settings.Cost.Value == StoneCost.OneStone ? ": the stone is used" : ": the stone is worn";
       DrareVex.Kit.Say.Center(paid ? message + how : message);
     }
 
@@ -290,7 +290,7 @@ namespace QuickFix {
       // All stacks are taken to share the first stack's most durability.
       float sharp = StoneWear.Max(stones[0]);
 
-      if (cost == StoneCost.PerUse) { // One stone is used for the whole job
+      if (cost == StoneCost.OneStone) { // One stone is used for the whole job
         var first = stones[0];
         // Within 0.001 of full, the first stack counts as fresh.
         bool worn = first.m_durability < sharp - 0.001f;
@@ -338,7 +338,7 @@ namespace QuickFix {
     static void GiveWay(Player player) {
       // With the hands look, an equip under way keeps its own animation, so the repair's look is
       // not taken away from it.
-      if (look == RepairLook.Hands && player.GetActionQueueCount() > 0) {
+      if (look == RepairLook.EquipMotion && player.GetActionQueueCount() > 0) {
         player.GetActionProgress(out string name, out float pct, out var data);
         if (data?.m_animation == "equipping") return;
       }

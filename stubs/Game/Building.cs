@@ -56,6 +56,10 @@ public class Piece : MonoBehaviour
 
     public string FreeBuildKey() => NoBuildCostKey;
 
+    /// <summary>Whether the piece's ghost shows red, as placing it is refused.</summary>
+    public bool m_invalidPlacementHighlight;
+    public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
+
     /// <summary>The player id of whoever built it, kept in its record.</summary>
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
@@ -172,7 +176,7 @@ public class PieceTable : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
+    private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
     public float m_rangeBuild = 20f;
     /// <summary>A station that upgrades items rather than makes them.</summary>
@@ -181,18 +185,34 @@ public class CraftingStation : MonoBehaviour
     /// <summary>The station's level, raised by its extensions.</summary>
     public int m_level = 1;
 
+    /// <summary>Whether gear made here can be repaired here.</summary>
+    public bool m_canRepair = true;
+    public EffectList m_repairItemDoneEffects = new EffectList();
+
     public int GetLevel() => m_level;
+    /// <summary>The level, counting the extensions standing near it.</summary>
+    public int GetLevel(bool checkExtensions) => m_level + (checkExtensions ? System.Linq.Enumerable.Count(FindObjectsOfType<StationExtension>(), e => e.FindClosestStationInRange(e.transform.position) == this) : 0);
+
+    /// <summary>E: the player stands at the station, and its crafting menu opens.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player player) || player != Player.m_localPlayer) return false;
+        player.SetCraftingStation(this);
+        InventoryGui.instance?.Show(null);
+        return true;
+    }
 
     /// <summary>Whether the player may use the station: the stand-in has no rules (roof, fire, enemies) against it.</summary>
     public bool CheckUsable(Player player, bool showMessage) => true;
 
-    private void Awake() => s_allStations.Add(this);
-    private void OnDestroy() => s_allStations.Remove(this);
+    private void Awake() => m_allStations.Add(this);
+    private void OnDestroy() => m_allStations.Remove(this);
 
     /// <summary>A station of that name whose building range holds the point, or null.</summary>
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
-        foreach (CraftingStation station in s_allStations)
+        foreach (CraftingStation station in m_allStations)
             if (station != null && station.m_name == name && Vector3.Distance(station.transform.position, point) <= station.m_rangeBuild) return station;
         return null;
     }

@@ -38,6 +38,13 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_leftItem;
 
     public Inventory GetInventory() => m_inventory;
+    /// <summary>The gesture of using a thing.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void DoInteractAnimation(GameObject target) => m_lastInteracted = target;
+
+    /// <summary>Stand-in record, not the game's: what the last use gesture was made at.</summary>
+    public GameObject m_lastInteracted;
+
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
     public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
     public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
@@ -115,6 +122,8 @@ public class Player : Humanoid
             if (m_attached && !InBed()) AttachStop();
         }
         transform.position += m_moveDir * 4f * Time.deltaTime;
+        SetControls(m_moveDir, ZInput.GetButtonDown("Attack") && !InPlaceMode(), false, false, false, false, false, false, false, Input.GetKey(KeyCode.LeftShift), false, false);
+        UpdateActionQueue(Time.deltaTime);
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdatePlacement(true, Time.deltaTime);
         // A click flashes the ward that refuses it.
@@ -241,6 +250,9 @@ public class Player : Humanoid
         m_placementGhost.SetActive(true);
         m_placementStatus = !PrivateArea.CheckAccess(at, 0f, flashGuardStone) ? PlacementStatus.NoBuildZone
             : Location.IsInsideNoBuildLocation(at) ? PlacementStatus.Other : PlacementStatus.Valid;
+        StationExtension extension = piece.GetComponent<StationExtension>();
+        if (m_placementStatus == PlacementStatus.Valid && extension != null && extension.FindClosestStationInRange(at) == null) m_placementStatus = PlacementStatus.ExtensionMissingStation;
+        piece.SetInvalidPlacementHeightlight(m_placementStatus != PlacementStatus.Valid);
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
 
@@ -287,7 +299,103 @@ public class Player : Humanoid
         if (showEffect) piece.m_placeEffect.Create(pos, rot, made != null ? made.transform : null);
     }
 
+    /// <summary>Equips the item, or takes it off when it is equipped; as using it from the hotbar does.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (item == null) return false;
+        if (IsInHand(item)) UnequipItem(item);
+        else EquipItem(item);
+        return true;
+    }
+
     public Vector3 GetMoveDir() => m_moveDir;
+
+    // Actions: equipping and the like take a while, one after another, each with its bar; an attack, a dodge or a
+    // stagger hold the queue back. Controls are set each frame from the keys (SetControls).
+    public class MinorActionData
+    {
+        public enum ActionType { Equip, Unequip, Reload, Repair }
+        public ActionType m_type;
+        public ItemDrop.ItemData m_item;
+        public float m_duration;
+        public float m_time;
+        public string m_progressText = "";
+        public string m_animation = "";
+    }
+
+    private readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
+    private float m_actionQueuePause;
+    public bool m_autoRun;
+    public bool m_inAttack;
+    public bool m_inDodge;
+    public bool m_running;
+    public bool m_staggering;
+    public bool m_swimming;
+    public bool m_onGround = true;
+    public EffectList m_equipStartEffects = new EffectList();
+    private readonly ZSyncAnimation m_zanim = new ZSyncAnimation();
+    private readonly Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
+
+    public bool InAttack() => m_inAttack;
+    public bool InDodge() => m_inDodge;
+    public bool IsRunning() => m_running;
+    public bool IsStaggering() => m_staggering;
+    public bool IsSwimming() => m_swimming;
+    public bool IsOnGround() => m_onGround;
+    public ZSyncAnimation GetZAnim() => m_zanim;
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
+    public void AddUniqueKeyValue(string key, string value) => m_uniqueKeyValues[key] = value;
+    public int GetActionQueueCount() => m_actionQueue.Count;
+
+    /// <summary>Queues an action with its bar, such as equipping an item.</summary>
+    public void QueueAction(MinorActionData action) => m_actionQueue.Add(action);
+
+    /// <summary>Runs the first queued action's bar; when it is full the action is done.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateActionQueue(float dt)
+    {
+        if (m_actionQueuePause > 0f) { m_actionQueuePause -= dt; return; }
+        if (m_actionQueue.Count == 0 || InAttack()) return;
+        MinorActionData action = m_actionQueue[0];
+        action.m_time += dt;
+        if (action.m_time < action.m_duration) return;
+        m_actionQueue.RemoveAt(0);
+        if (action.m_type == MinorActionData.ActionType.Equip && action.m_item != null) EquipItem(action.m_item);
+        else if (action.m_type == MinorActionData.ActionType.Unequip && action.m_item != null) UnequipItem(action.m_item);
+    }
+
+    /// <summary>The bar of the first queued action, or nothing.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void GetActionProgress(out string name, out float progress, out MinorActionData data)
+    {
+        name = null;
+        progress = 0f;
+        data = null;
+        if (m_actionQueue.Count == 0) return;
+        data = m_actionQueue[0];
+        name = data.m_progressText;
+        progress = data.m_duration > 0f ? Mathf.Clamp01(data.m_time / data.m_duration) : 1f;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ClearActionQueue() => m_actionQueue.Clear();
+
+    /// <summary>What the keys ask of the character this frame.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
+    {
+        m_autoRun = autoRun;
+        m_running = run && movedir != Vector3.zero;
+    }
+
+    /// <summary>E on a thing: its interactable part is used.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go != null ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
 
     // Crafting: the station the player stands at, the skills it raises, and whether what the player carries pays
     // for a recipe (the station at its level, and each requirement, or any one of them for a recipe that takes one).

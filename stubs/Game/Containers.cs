@@ -37,6 +37,67 @@ public class Inventory
 
     public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name, -1, matchWorldLevel) > 0;
 
+    /// <summary>The stack of the named item, of that quality and world level, with room on it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
+        => m_inventory.Find(item => item.m_shared.m_name == name && item.m_quality == quality && item.m_worldLevel == (int)worldLevel && item.m_stack < item.m_shared.m_maxStackSize);
+
+    /// <summary>Moves that many of an item of another inventory (or this one) into the cell, onto a stack of it there or into the cell when it's empty.</summary>
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (item == null || amount <= 0 || !fromInventory.ContainsItem(item)) return false;
+        amount = Mathf.Min(amount, item.m_stack);
+        if (!AddItem(item, amount, x, y)) return false;
+        fromInventory.RemoveItem(item, amount);
+        return true;
+    }
+
+    /// <summary>Puts that many of the item into the cell: onto the same item there, as far as it has room, or as a new stack into an empty cell.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool mayStack = true)
+    {
+        amount = Mathf.Min(amount, item.m_stack);
+        if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
+        ItemDrop.ItemData there = GetItemAt(x, y);
+        if (there != null)
+        {
+            if (!mayStack || there == item || there.m_shared.m_name != item.m_shared.m_name || there.m_quality != item.m_quality) return false;
+            int room = there.m_shared.m_maxStackSize - there.m_stack;
+            if (room < amount) return false;
+            there.m_stack += amount;
+            return true;
+        }
+        ItemDrop.ItemData placed = item.Clone();
+        placed.m_stack = amount;
+        placed.m_gridPos = new Vector2i(x, y);
+        m_inventory.Add(placed);
+        return true;
+    }
+
+    /// <summary>
+    /// An item as a saved inventory holds it, put back as it loads: the item of that prefab, with its values, in its
+    /// cell; a stack larger than the item's stack size is cut to it.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool AddItem(int prefabHash, int stack, float durability, Vector2i pos, bool equipped, int quality, int variant, long crafterID,
+        string crafterName, Dictionary<string, string> customData, int worldLevel, bool pickedUp, bool cheated, bool loading)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.m_items.Find(each => each != null && Utils.GetPrefabName(each.name).GetStableHashCode() == prefabHash) : null;
+        if (prefab == null) return false;
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize);
+        item.m_durability = durability;
+        item.m_equipped = equipped;
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
+        item.m_worldLevel = worldLevel;
+        item.m_cheated = cheated;
+        return AddItem(item, pos);
+    }
+
     /// <summary>Takes one off the stack.</summary>
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
@@ -44,6 +105,7 @@ public class Inventory
     public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
 
     /// <summary>Adds onto stacks of the same name, quality and world level first, then into empty cells; false when not all fit.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
@@ -71,6 +133,7 @@ public class Inventory
     }
 
     /// <summary>Puts the item into a given cell as it is.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
     {
         if (GetItemAt(pos.x, pos.y) != null) return false;
@@ -80,6 +143,7 @@ public class Inventory
     }
 
     /// <summary>Whether that many of the item fit, on the stacks of it there are and in empty cells.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         int amount = stack < 0 ? item.m_stack : stack;

@@ -284,6 +284,17 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCraftCancelPressed() => m_craftTimer = -1f;
 
+    /// <summary>Whether the item can be repaired at the station the player stands at: one that repairs, where it is made (or repaired), at the level its quality needs.</summary>
+    private bool CanRepair(ItemDrop.ItemData item)
+    {
+        Player player = Player.m_localPlayer;
+        CraftingStation station = player != null ? player.GetCurrentCraftingStation() : null;
+        if (station == null || !station.m_canRepair || item == null || !item.m_shared.m_canBeReparied) return false;
+        Recipe recipe = ObjectDB.instance != null ? ObjectDB.instance.GetRecipe(item) : null;
+        CraftingStation at = recipe == null ? null : recipe.m_repairStation != null ? recipe.m_repairStation : recipe.m_craftingStation;
+        return at != null && at.m_name == station.m_name && station.GetLevel(true) >= Mathf.Min(item.m_quality, 4);
+    }
+
     /// <summary>The full bar: the item is made, its materials taken from what the player carries, and the station's skill raised.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoCrafting(Player player)

@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    [System.Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -18,6 +19,14 @@ public class ItemDrop : MonoBehaviour
         public bool m_equipped;
         /// <summary>Spawned by a cheat rather than found or made.</summary>
         public bool m_cheated;
+        public float m_durability = 100f;
+        public int m_variant;
+        public long m_crafterID;
+        public string m_crafterName = "";
+
+        /// <summary>The durability the item has when whole, at its quality.</summary>
+        public float GetMaxDurability() => GetMaxDurability(m_quality);
+        public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         /// <summary>The cell the item sits in, in its inventory.</summary>
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
@@ -26,6 +35,7 @@ public class ItemDrop : MonoBehaviour
         /// <summary>A copy of the item's own values; the shared data stays shared.</summary>
         public ItemData Clone() => (ItemData)MemberwiseClone();
 
+        [System.Serializable]
         public class SharedData
         {
             public string m_name = "";
@@ -44,6 +54,12 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime;
             public int m_value;
             public bool m_questItem;
+            public bool m_useDurability;
+            /// <summary>The skill using the item trains.</summary>
+            public Skills.SkillType m_skillType;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
+            public bool m_canBeReparied = true;
         }
     }
 
@@ -65,6 +81,25 @@ public class ItemDrop : MonoBehaviour
         drop.m_itemData = item.Clone();
         if (amount > 0) drop.m_itemData.m_stack = amount;
         drop.m_itemData.m_equipped = false;
+        drop.AutoStackItems();
         return drop;
+    }
+
+    /// <summary>A dropped item joins a stack of the same item lying within a few meters, as far as that stack has room.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void AutoStackItems()
+    {
+        foreach (ItemDrop other in s_instances.ToArray())
+        {
+            if (other == this || other == null || m_itemData.m_stack <= 0) continue;
+            ItemData there = other.m_itemData;
+            if (there.m_shared.m_name != m_itemData.m_shared.m_name || there.m_quality != m_itemData.m_quality
+                || Vector3.Distance(other.transform.position, transform.position) > 4f) continue;
+            int move = Mathf.Min(there.m_shared.m_maxStackSize - there.m_stack, m_itemData.m_stack);
+            if (move <= 0) continue;
+            there.m_stack += move;
+            m_itemData.m_stack -= move;
+        }
+        if (m_itemData.m_stack <= 0) Destroy(gameObject);
     }
 }

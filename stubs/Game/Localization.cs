@@ -7,10 +7,26 @@ public class Localization
     public static Localization instance { get; } = new Localization();
 
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    /// <summary>Texts already translated; a word changed in the table shows once the cache is emptied.</summary>
+    private readonly TextCache m_cache = new TextCache();
 
-    public void AddWord(string key, string text) => m_translations[key] = text;
+    public class TextCache
+    {
+        internal readonly Dictionary<string, string> texts = new Dictionary<string, string>();
+        public void EvictAll() => texts.Clear();
+    }
+
+    public void AddWord(string key, string text)
+    {
+        m_translations[key] = text;
+        m_cache.EvictAll();
+    }
 
     /// <summary>The text with each known $word translated; an unknown word is left as it is written.</summary>
     public string Localize(string text)
-        => text == null ? "" : Regex.Replace(text, @"\$(\w+)", word => m_translations.TryGetValue(word.Groups[1].Value, out string found) ? found : word.Value);
+    {
+        if (text == null) return "";
+        if (m_cache.texts.TryGetValue(text, out string done)) return done;
+        return m_cache.texts[text] = Regex.Replace(text, @"\$(\w+)", word => m_translations.TryGetValue(word.Groups[1].Value, out string found) ? found : word.Value);
+    }
 }

@@ -41,6 +41,10 @@ public class ObjectDB : MonoBehaviour
         }
     }
 
+    /// <summary>The recipe that makes the item, by its shared name.</summary>
+    public Recipe GetRecipe(ItemDrop.ItemData item)
+        => item == null ? null : m_recipes.Find(recipe => recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
+
     public GameObject GetItemPrefab(string name) => m_items.Find(item => item != null && item.name == name);
 
     /// <summary>The first item prefab whose item has that shared name.</summary>

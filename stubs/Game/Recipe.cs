@@ -8,6 +8,8 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
+    /// <summary>Where the item is repaired, when that isn't where it is made.</summary>
+    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
     /// <summary>Any one of the ingredients is enough; the first the player has enough of is used.</summary>

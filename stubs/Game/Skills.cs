@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Crafting = 107, Cooking = 105, Blacksmithing = 108 }
+    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Pickaxes = 12, Farming = 13, Crafting = 107, Cooking = 105, Blacksmithing = 108 }
 
     /// <summary>How many steps a level takes.</summary>
     public const float StepsPerLevel = 3f;

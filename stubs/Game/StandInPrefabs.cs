@@ -15,7 +15,7 @@ public static class StandInPrefabs
         get
         {
             Make();
-            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"] };
+            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["SharpeningStone"] };
         }
     }
 
@@ -38,6 +38,7 @@ public static class StandInPrefabs
         GameObject sound = Prefab("sfx_dig");
         sound.AddComponent<ZSFX>();
         GameObject stone = Item("Stone", "$item_stone", 50, null);
+        Item("SharpeningStone", "$item_sharpeningstone", 20, null).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
         GameObject workbench = Prefab("piece_workbench");
         workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
         CraftingStation station = workbench.GetComponent<CraftingStation>();

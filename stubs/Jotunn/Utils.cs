@@ -1,4 +1,5 @@
 // A small working replacement for Jotunn's utilities and entities, the members the pack calls.
+using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -39,5 +40,36 @@ namespace Jotunn.Entities
         }
 
         public bool IsValid() => ItemPrefab != null && ItemDrop != null;
+    }
+
+    /// <summary>A recipe made by a mod.</summary>
+    public class CustomRecipe
+    {
+        public Recipe Recipe { get; }
+        public bool FixReference { get; set; }
+        public bool FixRequirementReferences { get; set; }
+
+        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
+        {
+            Recipe = recipe;
+            FixReference = fixReference;
+            FixRequirementReferences = fixRequirementReferences;
+        }
+    }
+
+    /// <summary>A mod's words, by language and key, put into the game's localization as they are added.</summary>
+    public class CustomLocalization
+    {
+        private readonly Dictionary<string, Dictionary<string, string>> words = new Dictionary<string, Dictionary<string, string>>();
+
+        public void AddTranslation(string language, string key, string text)
+        {
+            if (!words.TryGetValue(language, out Dictionary<string, string> of)) words[language] = of = new Dictionary<string, string>();
+            of[key] = text;
+            if (language == "English") Localization.instance.AddWord(key, text);
+        }
+
+        public string TryTranslate(string key, string language = "English")
+            => words.TryGetValue(language, out Dictionary<string, string> of) && of.TryGetValue(key, out string text) ? text : null;
     }
 }

@@ -21,6 +21,7 @@ namespace UnityEngine
 {
     public enum MeshTopology { Triangles, Quads, Lines, LineStrip, Points }
     public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
     public sealed class Camera : Behaviour
     {
@@ -234,6 +235,7 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.pixels = new Color[0]; }
     }
 

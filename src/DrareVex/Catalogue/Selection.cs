@@ -20,7 +20,7 @@ namespace DrareVex.Catalogue
 
         internal Selection(Pick pick, string value, string member) : this(pick, value, member, -1) { }
 
-        private Selection(Pick pick, string value, string member, int list)
+        internal Selection(Pick pick, string value, string member, int list)
         {
             Pick = pick;
             Value = value ?? string.Empty;

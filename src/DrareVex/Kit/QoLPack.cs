@@ -27,6 +27,7 @@ namespace DrareVex.Kit
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
             yield return new CraftFromChests.Module();
+            yield return new QuickFix.Module();
         }
 
         private void Awake()

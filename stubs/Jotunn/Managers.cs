@@ -1,0 +1,132 @@
+// A small working replacement for Jotunn's prefab, item and localization managers, the members the pack calls: the
+// game's own prefabs are offered once a world's item database is there (OnVanillaPrefabsAvailable), a prefab can be
+// cloned from one of them, and the items, recipes and words a mod adds are put into every item database, scene and
+// localization as they come.
+using System;
+using System.Collections.Generic;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class PrefabManager
+    {
+        private static PrefabManager instance;
+        private static GameObject holder;
+
+        public static PrefabManager Instance => instance ??= new PrefabManager();
+
+        /// <summary>Raised when a world's item database and scene are there, the game's prefabs with them.</summary>
+        public static event Action OnVanillaPrefabsAvailable
+        {
+            add { vanilla += value; Watcher.Begin(); }
+            remove { vanilla -= value; }
+        }
+
+        private static Action vanilla;
+
+        /// <summary>A copy of the game's prefab of that name, under a new name, kept as an asset (it never wakes).</summary>
+        public GameObject CreateClonedPrefab(string name, string baseName)
+        {
+            GameObject original = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(baseName) : null;
+            if (original == null && ZNetScene.instance != null) original = ZNetScene.instance.GetPrefab(baseName);
+            if (original == null) return null;
+            GameObject clone = UnityEngine.Object.Instantiate(original, Holder());
+            clone.name = name;
+            return clone;
+        }
+
+        private static Transform Holder()
+        {
+            if (holder != null) return holder.transform;
+            holder = new GameObject("_JotunnPrefabs");
+            holder.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            return holder.transform;
+        }
+
+        internal static void RaiseVanillaPrefabsAvailable() => vanilla?.Invoke();
+    }
+
+    public class ItemManager
+    {
+        private static ItemManager instance;
+        private readonly List<CustomItem> items = new List<CustomItem>();
+        private readonly List<CustomRecipe> recipes = new List<CustomRecipe>();
+
+        public static ItemManager Instance => instance ??= new ItemManager();
+
+        /// <summary>Adds the item to every item database and scene from now on; false for an item without an ItemDrop or a name already added.</summary>
+        public bool AddItem(CustomItem item)
+        {
+            if (item == null || !item.IsValid() || items.Exists(had => had.ItemPrefab.name == item.ItemPrefab.name)) return false;
+            items.Add(item);
+            Watcher.Begin();
+            Watcher.Apply();
+            return true;
+        }
+
+        public bool AddRecipe(CustomRecipe recipe)
+        {
+            if (recipe == null || recipe.Recipe == null || recipes.Contains(recipe)) return false;
+            recipes.Add(recipe);
+            Watcher.Begin();
+            Watcher.Apply();
+            return true;
+        }
+
+        /// <summary>Puts the mod's items and recipes into the world's item database and scene, where they aren't yet.</summary>
+        internal void Register(ObjectDB db, ZNetScene scene)
+        {
+            foreach (CustomItem item in items)
+            {
+                if (db != null && !db.m_items.Contains(item.ItemPrefab)) db.m_items.Add(item.ItemPrefab);
+                if (scene != null && !scene.m_prefabs.Contains(item.ItemPrefab)) scene.m_prefabs.Add(item.ItemPrefab);
+            }
+            foreach (CustomRecipe recipe in recipes)
+                if (db != null && !db.m_recipes.Contains(recipe.Recipe)) db.m_recipes.Add(recipe.Recipe);
+        }
+    }
+
+    public class LocalizationManager
+    {
+        private static LocalizationManager instance;
+        private readonly CustomLocalization localization = new CustomLocalization();
+
+        public static LocalizationManager Instance => instance ??= new LocalizationManager();
+
+        /// <summary>The calling mod's words.</summary>
+        public CustomLocalization GetLocalization() => localization;
+    }
+
+    /// <summary>Watches for each world's item database: raises the game's prefabs' event once, and puts the mods' items and recipes in.</summary>
+    internal sealed class Watcher : MonoBehaviour
+    {
+        private static Watcher running;
+        private static ObjectDB seen;
+        private static bool raised;
+
+        internal static void Begin()
+        {
+            if (running != null) return;
+            GameObject go = new GameObject("_JotunnWatcher");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            running = go.AddComponent<Watcher>();
+        }
+
+        private void Update() => Apply();
+
+        internal static void Apply()
+        {
+            ObjectDB db = ObjectDB.instance;
+            if (db == null || db == seen) return;
+            seen = db;
+            if (!raised)
+            {
+                raised = true;
+                PrefabManager.RaiseVanillaPrefabsAvailable();
+            }
+            ItemManager.Instance.Register(db, ZNetScene.instance);
+        }
+    }
+}
