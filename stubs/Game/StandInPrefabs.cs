@@ -1,5 +1,5 @@
 // Not part of the game: the stand-in game's own assets, the prefabs its item database holds (a hoe, a cultivator
-// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a workbench), made once
+// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a sharpening stone, a workbench and a stonecutter), made once
 // and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
 using System.Collections.Generic;
 using UnityEngine;
@@ -16,6 +16,16 @@ public static class StandInPrefabs
         {
             Make();
             return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["SharpeningStone"] };
+        }
+    }
+
+    /// <summary>The pieces the scene knows besides the building tools' own: the crafting stations.</summary>
+    public static List<GameObject> Pieces
+    {
+        get
+        {
+            Make();
+            return new List<GameObject> { made["piece_workbench"], made["piece_stonecutter"] };
         }
     }
 
@@ -42,6 +52,7 @@ public static class StandInPrefabs
         GameObject workbench = Prefab("piece_workbench");
         workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
         CraftingStation station = workbench.GetComponent<CraftingStation>();
+        Prefab("piece_stonecutter").AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
 
         GameObject level = Terrain("mud_road_v2", "$piece_levelground", new Color(0.5f, 0.4f, 0.3f), dust, sound, s =>
         {

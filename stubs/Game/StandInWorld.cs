@@ -75,7 +75,7 @@ public static class StandInWorld
     public static void MakeGround(int zonesOut = 1)
     {
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("_ZNetScene").AddComponent<ZNetScene>().m_prefabs.AddRange(StandInPrefabs.Pieces);
         new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
         for (int x = -zonesOut; x <= zonesOut; x++)
             for (int z = -zonesOut; z <= zonesOut; z++)
