@@ -508,6 +508,24 @@ public class Player : Humanoid
         return true;
     }
 
+    private bool m_sleeping;
+    /// <summary>The world time the player last woke at.</summary>
+    public double m_wakeupTime;
+    public bool m_encumbered;
+    public bool m_inWater;
+
+    public bool IsSleeping() => m_sleeping;
+    public bool IsEncumbered() => m_encumbered;
+    public bool InWater() => m_inWater;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetSleeping(bool sleep)
+    {
+        if (m_sleeping == sleep) return;
+        m_sleeping = sleep;
+        if (!sleep && ZNet.instance != null) m_wakeupTime = ZNet.instance.GetTimeSeconds();
+    }
+
     public bool InBed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inBed);
     public bool IsAttached() => m_attached;
     public Transform GetAttachPoint() => m_attachPoint;

@@ -17,6 +17,9 @@ public class EnvMan : MonoBehaviour
     private double m_timeSkipSpeed = 1.0;
     /// <summary>Whether the weather now is wet.</summary>
     public bool m_wet;
+    /// <summary>How long after waking a player may sleep again, in seconds.</summary>
+    public double m_sleepCooldownSeconds = 30.0;
+    private bool m_canSleep;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -35,7 +38,14 @@ public class EnvMan : MonoBehaviour
             }
         }
         m_smoothDayFraction = RescaleDayFraction(RawDayFraction(net.GetTimeSeconds()));
+        m_canSleep = CalculateCanSleep();
     }
+
+    /// <summary>Whether a bed lays one down now: at night.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool CalculateCanSleep() => IsNight();
+
+    public static bool CanSleep() => instance != null && instance.m_canSleep;
 
     private float RawDayFraction(double seconds) => m_dayLengthSec <= 0 ? 0f : (float)(seconds % m_dayLengthSec / m_dayLengthSec);
 

@@ -12,7 +12,28 @@ public class Game : MonoBehaviour
     private bool m_sleeping;
     private double m_lastSleepTime;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance?.Register("SleepStart", SleepStart);
+        ZRoutedRpc.instance?.Register("SleepStop", SleepStop);
+    }
+
+    /// <summary>The host's word that the sleep starts: the local player in bed falls asleep.</summary>
+    private void SleepStart(long sender)
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null && player.InBed()) player.SetSleeping(true);
+    }
+
+    /// <summary>The host's word that the sleep is over: the local player wakes and gets up.</summary>
+    private void SleepStop(long sender)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || !player.IsSleeping()) return;
+        player.SetSleeping(false);
+        player.AttachStop();
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update() => UpdateSleeping();

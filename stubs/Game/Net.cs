@@ -224,6 +224,10 @@ public class ZNet : MonoBehaviour
         return zdos;
     }
 
+    /// <summary>The server's clock as it reaches a client.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_NetTime(long sender, double time) => m_netTime = time;
+
     private void Update()
     {
         m_netTime += Time.deltaTime;
@@ -232,6 +236,8 @@ public class ZNet : MonoBehaviour
         sendTimer = 0f;
         ZNetPeer server = GetServerPeer();
         if (server != null) SendServerSyncPlayerData(server);
+        // The server tells its clients its clock every couple of seconds; the stand-in's server keeps this game's.
+        if (server != null) RPC_NetTime(server.m_uid, m_netTime);
     }
 
     /// <summary>Sends the local player's report to the server, which keeps it on its peer.</summary>

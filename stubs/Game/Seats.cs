@@ -20,10 +20,27 @@ public class Chair : MonoBehaviour
 public class Bed : MonoBehaviour
 {
     public Transform m_spawnPoint;
+    /// <summary>The player whose bed it is; a bed nobody has is taken by the first to use it.</summary>
+    public long m_owner;
 
+    /// <summary>Whether it is the local player's own bed.</summary>
+    public bool IsCurrent() => Player.m_localPlayer != null && m_owner == Player.m_localPlayer.GetPlayerID();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverText() => "$piece_bed" + (IsCurrent() ? "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_bed_sleep" : "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_bed_setspawn");
+
+    /// <summary>E: the player's bed lays him down to sleep, when the time of day lets him; a bed nobody has becomes his.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
         if (repeat || !(human is Player player)) return false;
+        if (m_owner == 0L) m_owner = player.GetPlayerID();
+        if (!IsCurrent()) return false;
+        if (!EnvMan.CanSleep())
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_cantsleep");
+            return false;
+        }
         player.AttachStart(m_spawnPoint != null ? m_spawnPoint : transform, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
         return true;
     }

@@ -28,6 +28,7 @@ namespace DrareVex.Kit
             yield return new Terraformer.Module();
             yield return new CraftFromChests.Module();
             yield return new QuickFix.Module();
+            yield return new NapTime.Module();
         }
 
         private void Awake()
