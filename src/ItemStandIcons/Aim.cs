@@ -69,10 +69,10 @@ namespace ItemStandIcons
                 return fit;
             }
 
-            // An item stand keeps only its Shelves marks, an armor stand only its Wooden marks;
+            // An item stand keeps only its wall and flat marks, an armor stand only its armor marks;
             // marks of the other kind drop.
-            Fit sent = fit & (aimed == AimTarget.ItemStand ? Fit.Shelves : Fit.Wooden);
-            if (sent == Fit.None || marks == AimMarks.Nothing)
+            Fit sent = fit & (aimed == AimTarget.ItemStand ? Fit.Both : Fit.Armor);
+            if (sent == Fit.None || marks == AimMarks.ThatStandsMarks)
             {
                 return sent;
             }

@@ -3,6 +3,7 @@ using BepInEx.Configuration;
 using DrareVex;
 using DrareVex.Kit;
 using DrareVex.ItemStands;
+using ListPicker = DrareVex.ListPicker;
 using UnityEngine;
 
 namespace ItemStandIcons

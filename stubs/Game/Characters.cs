@@ -124,6 +124,7 @@ public class Player : Humanoid
         transform.position += m_moveDir * 4f * Time.deltaTime;
         SetControls(m_moveDir, ZInput.GetButtonDown("Attack") && !InPlaceMode(), false, false, false, false, false, false, false, Input.GetKey(KeyCode.LeftShift), false, false);
         UpdateActionQueue(Time.deltaTime);
+        FindHoverObject();
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdatePlacement(true, Time.deltaTime);
         // A click flashes the ward that refuses it.
@@ -310,6 +311,27 @@ public class Player : Humanoid
     }
 
     public Vector3 GetMoveDir() => m_moveDir;
+
+    /// <summary>How far from the player a thing may be to be looked at and used.</summary>
+    public float m_maxInteractDistance = 3f;
+    private GameObject m_hovering;
+
+    /// <summary>What the player looks at: the nearest thing with a name to show within reach in front of him, or null.</summary>
+    public GameObject GetHoverObject() => m_hovering;
+
+    private void FindHoverObject()
+    {
+        Vector3 eye = transform.position + transform.forward * (m_maxInteractDistance * 0.5f);
+        GameObject best = null;
+        float nearest = float.MaxValue;
+        foreach (MonoBehaviour thing in FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(thing is Hoverable) || thing.gameObject == gameObject) continue;
+            float distance = Vector3.Distance(thing.transform.position, eye);
+            if (distance <= m_maxInteractDistance * 0.5f && distance < nearest) { nearest = distance; best = thing.gameObject; }
+        }
+        m_hovering = best;
+    }
 
     // Actions: equipping and the like take a while, one after another, each with its bar; an attack, a dodge or a
     // stagger hold the queue back. Controls are set each frame from the keys (SetControls).

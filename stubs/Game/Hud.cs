@@ -26,6 +26,9 @@ public class Hud : MonoBehaviour
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+        GameObject hotbar = new GameObject("HotKeyBar", typeof(RectTransform));
+        hotbar.transform.SetParent(transform, false);
+        hotbar.AddComponent<HotkeyBar>();
         m_requirementItems = new GameObject[4];
         Vector2 bottom = new Vector2(0.5f, 0f);
         for (int i = 0; i < m_requirementItems.Length; i++)

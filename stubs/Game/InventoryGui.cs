@@ -45,6 +45,9 @@ public class InventoryGui : MonoBehaviour
         m_craftCancelButton = StandInUI.Panel(m_crafting, "CraftCancel", middle, middle, new Vector2(120f, 40f), new Vector2(150f, -120f)).gameObject.AddComponent<Button>();
         m_craftCancelButton.onClick.AddListener(OnCraftCancelPressed);
         m_recipeDecription = StandInUI.Panel(m_crafting, "Description", middle, middle, new Vector2(300f, 150f), new Vector2(150f, 100f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        m_recipeIcon = StandInUI.Panel(m_crafting, "RecipeIcon", middle, middle, new Vector2(64f, 64f), new Vector2(60f, 120f)).gameObject.AddComponent<Image>();
+        m_upgradeItemIcon = StandInUI.Panel(m_crafting, "UpgradeIcon", middle, middle, new Vector2(32f, 32f), new Vector2(110f, 120f)).gameObject.AddComponent<Image>();
+        m_upgradeItemIcon.gameObject.SetActive(false);
         m_recipeRequirementList = new GameObject[4];
         for (int i = 0; i < m_recipeRequirementList.Length; i++)
             m_recipeRequirementList[i] = Requirement(StandInUI.Panel(m_crafting, "Requirement" + i, middle, middle, new Vector2(60f, 60f), new Vector2(60f + 70f * i, -40f)));
@@ -134,6 +137,9 @@ public class InventoryGui : MonoBehaviour
     public Button m_craftButton;
     public Button m_craftCancelButton;
     public TMPro.TMP_Text m_recipeDecription;
+    /// <summary>The picked recipe's item, and the item it upgrades while it upgrades one.</summary>
+    public Image m_recipeIcon;
+    public Image m_upgradeItemIcon;
     public GameObject[] m_recipeRequirementList;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     public RecipeDataPair m_selectedRecipe;
@@ -211,6 +217,8 @@ public class InventoryGui : MonoBehaviour
             else HideRequirement(element);
         }
         m_recipeDecription.text = recipe != null ? Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_description) : "";
+        m_recipeIcon.enabled = recipe != null;
+        m_recipeIcon.sprite = recipe != null && recipe.m_item.m_itemData.m_shared.m_icons.Length > 0 ? recipe.m_item.m_itemData.m_shared.m_icons[0] : null;
         if (m_craftTimer < 0f) return;
         m_craftTimer += dt;
         if (m_craftTimer < CraftDuration(player)) return;

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>A stand that holds one item, on a wall or on the floor.</summary>
-public class ItemStand : MonoBehaviour
+public class ItemStand : MonoBehaviour, Hoverable
 {
     [Flags]
     public enum Orientation { Flat = 1, Wall = 2 }
@@ -27,6 +27,9 @@ public class ItemStand : MonoBehaviour
     }
 
     public bool HaveAttachment() => m_attached != null;
+
+    public string GetHoverText() => Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_itemstand_attach");
+    public string GetHoverName() => "$piece_itemstand";
 
     /// <summary>Whether the item may hang here: not refused, and listed by name or by type.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -316,6 +316,8 @@ public class ArmorStand : MonoBehaviour
     [Serializable]
     public class ArmorStandSlot
     {
+        /// <summary>The switch the player aims at to hang an item in the slot.</summary>
+        public Switch m_switch;
         public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
     }
     public List<ArmorStandSlot> m_slots = new List<ArmorStandSlot>();

@@ -1,5 +1,5 @@
 // Not part of the game: the stand-in game's own assets, the prefabs its item database holds (a hoe, a cultivator
-// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a sharpening stone, a workbench and a stonecutter), made once
+// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a sharpening stone, a workbench, a stonecutter, the item stands and the armor stand), made once
 // and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
 using System.Collections.Generic;
 using UnityEngine;
@@ -25,7 +25,7 @@ public static class StandInPrefabs
         get
         {
             Make();
-            return new List<GameObject> { made["piece_workbench"], made["piece_stonecutter"] };
+            return new List<GameObject> { made["piece_workbench"], made["piece_stonecutter"], made["itemstand"], made["itemstandh"], made["ArmorStand"] };
         }
     }
 
@@ -53,6 +53,20 @@ public static class StandInPrefabs
         workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
         CraftingStation station = workbench.GetComponent<CraftingStation>();
         Prefab("piece_stonecutter").AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
+        ItemStand wall = Prefab("itemstand", typeof(ZNetView)).AddComponent<ItemStand>();
+        wall.m_orientationType = ItemStand.Orientation.Wall;
+        wall.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Shield });
+        ItemStand flat = Prefab("itemstandh", typeof(ZNetView)).AddComponent<ItemStand>();
+        flat.m_orientationType = ItemStand.Orientation.Flat;
+        flat.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.Trophy, ItemDrop.ItemData.ItemType.Misc });
+        GameObject armorStand = Prefab("ArmorStand", typeof(ZNetView));
+        ArmorStand armor = armorStand.AddComponent<ArmorStand>();
+        foreach (ItemDrop.ItemData.ItemType type in new[] { ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest, ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder })
+        {
+            GameObject slot = new GameObject("slot_" + type);
+            slot.transform.SetParent(armorStand.transform, false);
+            armor.m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = slot.AddComponent<Switch>(), m_supportedTypes = { type } });
+        }
 
         GameObject level = Terrain("mud_road_v2", "$piece_levelground", new Color(0.5f, 0.4f, 0.3f), dust, sound, s =>
         {

@@ -24,6 +24,7 @@ public static class StandInWorld
         hud.AddComponent<EnemyHud>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Store").AddComponent<StoreGui>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         MakeGround();
         MakeObjectDB();

@@ -42,14 +42,15 @@ public class StoreGui : MonoBehaviour
         foreach (GameObject row in m_itemList) Destroy(row);
         m_itemList.Clear();
         if (m_trader == null) return;
-        foreach (Trader.TradeItem item in m_trader.m_items)
+        foreach (Trader.TradeItem item in m_trader.GetAvailableItems())
         {
             GameObject row = new GameObject("ItemElement", typeof(RectTransform));
             row.transform.SetParent(m_listRoot, false);
             GameObject icon = new GameObject("icon", typeof(RectTransform));
             icon.transform.SetParent(row.transform, false);
             Image image = icon.AddComponent<Image>();
-            image.sprite = item.m_prefab != null && item.m_prefab.m_itemData.m_shared.m_icons.Length > 0 ? item.m_prefab.m_itemData.m_shared.m_icons[0] : null;
+            image.sprite = item.m_icon != null ? item.m_icon
+                : item.m_prefab != null && item.m_prefab.m_itemData.m_shared.m_icons.Length > 0 ? item.m_prefab.m_itemData.m_shared.m_icons[0] : null;
             m_itemList.Add(row);
         }
     }
@@ -64,7 +65,15 @@ public class Trader : MonoBehaviour
         public ItemDrop m_prefab;
         public int m_stack = 1;
         public int m_price = 1;
+        /// <summary>A picture of its own for the row, instead of the item's.</summary>
+        public Sprite m_icon;
+        /// <summary>The world key the item waits for, or empty.</summary>
+        public string m_requiredGlobalKey = "";
     }
 
     public List<TradeItem> m_items = new List<TradeItem>();
+
+    /// <summary>What it sells now: the items whose world key, if any, is set.</summary>
+    public List<TradeItem> GetAvailableItems()
+        => m_items.FindAll(item => string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey));
 }

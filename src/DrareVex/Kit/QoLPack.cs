@@ -29,6 +29,7 @@ namespace DrareVex.Kit
             yield return new CraftFromChests.Module();
             yield return new QuickFix.Module();
             yield return new NapTime.Module();
+            yield return new ItemStandIcons.Module();
         }
 
         private void Awake()
