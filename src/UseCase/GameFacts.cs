@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DrareVex;
+using Catalogue = DrareVex.Catalogue;
 
 namespace UseCase
 {

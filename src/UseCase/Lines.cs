@@ -140,7 +140,7 @@ namespace UseCase
                 default:
                     foreach (var use in Ordered(unknown, view))
                     {
-                        var note = view.Unknown == UnknownLine.WithTheKinds ? AmountPart(use, view) : string.Empty;
+                        var note = view.Unknown == UnknownLine.HiddenWithAmount ? AmountPart(use, view) : string.Empty;
                         lines.Add(new Row((view.Bullet.Length > 0 ? view.Bullet + " " : string.Empty) + "???" + note, false));
                     }
                     break;

@@ -25,6 +25,8 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        /// <summary>Paid at the upgrading station for each level, not at the recipe's own station.</summary>
+        public bool m_upgraderResource;
 
         /// <summary>The amount a piece of that quality level costs; the first level (0 or 1) the base amount.</summary>
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -46,6 +48,10 @@ public class Piece : MonoBehaviour
     public ComfortGroup m_comfortGroup;
     public bool m_repairPiece;
     public bool m_removePiece;
+    /// <summary>Off for a piece the game doesn't offer (one only a season switches on).</summary>
+    public bool m_enabled = true;
+    /// <summary>The downloadable content the piece comes with; empty for the game's own.</summary>
+    public string m_dlc = "";
 
     private void Awake() => s_allPieces.Add(this);
     private void OnDestroy() => s_allPieces.Remove(this);
@@ -171,6 +177,8 @@ public class CraftingStation : MonoBehaviour
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
     public float m_rangeBuild = 20f;
+    /// <summary>The station where items are upgraded with upgrader resources.</summary>
+    public bool m_upgrader;
 
     private void Awake() => s_allStations.Add(this);
     private void OnDestroy() => s_allStations.Remove(this);

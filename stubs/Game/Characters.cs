@@ -10,6 +10,8 @@ public class Character : MonoBehaviour
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public bool m_boss;
+    /// <summary>The world key set when the character is killed (a boss's "defeated" key).</summary>
+    public string m_defeatSetGlobalKey = "";
     public Vector3 m_currentVel;
     protected ZNetView m_nview;
 
@@ -92,6 +94,13 @@ public class Player : Humanoid
     public Inventory GetInventory() => m_inventory;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
+    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+    /// <summary>The no-cost cheat: building and crafting cost nothing and every recipe and piece is offered.</summary>
+    public bool m_noPlacementCost;
+    public bool NoCostCheat() => m_noPlacementCost;
+    /// <summary>The seasons the game knows, each switching some recipes and pieces on, and the one on now (or null).</summary>
+    public List<SeasonalItemGroup> m_seasonalItemGroups = new List<SeasonalItemGroup>();
+    public SeasonalItemGroup CurrentSeason { get; set; }
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
     public override string GetHoverName() => m_name;

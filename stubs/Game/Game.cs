@@ -8,6 +8,8 @@ public class Game : MonoBehaviour
     public static Game instance;
     /// <summary>The world's difficulty level, which items made in it carry.</summary>
     public static int m_worldLevel;
+    /// <summary>The player prefab each character is made from.</summary>
+    public GameObject m_playerPrefab;
     private PlayerProfile m_playerProfile = new PlayerProfile("tester");
     private bool m_sleeping;
     private double m_lastSleepTime;
@@ -65,4 +67,6 @@ public class PlayerProfile
     public PlayerProfile(string filename) => m_filename = filename;
 
     public long GetPlayerID() => m_playerID;
+    /// <summary>The character's name, taken from its file's name here.</summary>
+    public string GetName() => m_filename;
 }

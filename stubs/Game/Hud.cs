@@ -14,6 +14,8 @@ public class Hud : MonoBehaviour
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
     public BuildUi m_buildUi = new BuildUi();
+    /// <summary>The build bar's cost elements, one for each thing the picked piece costs.</summary>
+    public GameObject[] m_requirementItems = new GameObject[0];
 
     private void Awake()
     {
@@ -22,6 +24,15 @@ public class Hud : MonoBehaviour
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+        GameObject tooltip = StandInUI.Tooltip(transform);
+        m_requirementItems = new GameObject[4];
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            m_requirementItems[i] = new GameObject("res" + i, typeof(RectTransform));
+            m_requirementItems[i].transform.SetParent(bar.transform, false);
+            m_requirementItems[i].AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+            m_requirementItems[i].SetActive(false);
+        }
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -41,9 +52,17 @@ public class Hud : MonoBehaviour
         if (building) SetupPieceInfo(player.GetSelectedPiece());
     }
 
-    /// <summary>Writes the picked piece's name in the build bar.</summary>
+    /// <summary>Writes the picked piece's name and its costs in the build bar.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void SetupPieceInfo(Piece piece) => m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+    private void SetupPieceInfo(Piece piece)
+    {
+        m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            if (piece != null && i < piece.m_resources.Length) InventoryGui.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], Player.m_localPlayer, false, 0, 1);
+            else m_requirementItems[i].SetActive(false);
+        }
+    }
 
     /// <summary>Whether the build menu, where the pieces are picked, is open.</summary>
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi.m_open;

@@ -44,7 +44,7 @@ public class InventoryGui : MonoBehaviour
         grid.m_elementPrefab = new GameObject("InventoryElement", typeof(RectTransform));
         grid.m_elementPrefab.transform.SetParent(at, false);
         grid.m_elementPrefab.SetActive(false);
-        InventoryElement.Make(grid.m_elementPrefab);
+        InventoryElement.Make(grid.m_elementPrefab, StandInUI.Tooltip(at));
         return grid;
     }
 
@@ -81,6 +81,24 @@ public class InventoryGui : MonoBehaviour
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
     }
 
+    /// <summary>
+    /// Shows one cost of a recipe or piece in its element: the element's tooltip names the item. False, with the
+    /// element hidden, for a cost with no item.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier)
+    {
+        if (req == null || req.m_resItem == null)
+        {
+            elementRoot.gameObject.SetActive(false);
+            return false;
+        }
+        elementRoot.gameObject.SetActive(true);
+        UITooltip tooltip = elementRoot.GetComponent<UITooltip>();
+        if (tooltip != null) tooltip.Set("", Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name));
+        return true;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
@@ -102,25 +120,42 @@ public class InventoryGrid : MonoBehaviour
 
     public void SetSelection(Vector2i pos) => Selection = pos;
 
-    /// <summary>One element per cell of the inventory, made again when the inventory's size changes.</summary>
+    /// <summary>
+    /// One element per cell of the inventory, made again when the inventory's size changes; each element's tooltip
+    /// tells of the item in its cell.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         if (m_inventory == null) return;
         int cells = m_inventory.GetWidth() * m_inventory.GetHeight();
-        if (m_elements.Count == cells) return;
-        foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
-        m_elements.Clear();
-        for (int y = 0; y < m_inventory.GetHeight(); y++)
-            for (int x = 0; x < m_inventory.GetWidth(); x++)
-            {
-                GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
-                cell.transform.SetParent(transform, false);
-                InventoryElement element = InventoryElement.Make(cell);
-                element.Position = new Vector2i(x, y);
-                m_elements.Add(element);
-            }
+        if (m_elements.Count != cells)
+        {
+            foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
+            m_elements.Clear();
+            GameObject tooltip = m_elementPrefab != null ? m_elementPrefab.GetComponent<InventoryElement>()?.m_tooltip?.m_tooltipPrefab : null;
+            for (int y = 0; y < m_inventory.GetHeight(); y++)
+                for (int x = 0; x < m_inventory.GetWidth(); x++)
+                {
+                    GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
+                    cell.transform.SetParent(transform, false);
+                    InventoryElement element = InventoryElement.Make(cell, tooltip);
+                    element.Position = new Vector2i(x, y);
+                    m_elements.Add(element);
+                }
+        }
+        foreach (InventoryElement element in m_elements)
+        {
+            if (element.m_tooltip == null) continue;
+            ItemDrop.ItemData item = m_inventory.GetItemAt(element.Position.x, element.Position.y);
+            if (item != null) CreateItemTooltip(item, element.m_tooltip);
+            else element.m_tooltip.Set("", "");
+        }
     }
+
+    /// <summary>Writes the item's name and description into the cell's tooltip.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip) => tooltip.Set(item.m_shared.m_name, item.m_shared.m_description);
 
     /// <summary>A right click on the cell at <paramref name="pos"/>, as the cell's button sends it.</summary>
     public void RightClick(Vector2i pos)
@@ -138,10 +173,17 @@ public class InventoryElement : MonoBehaviour
     public Vector2i Position;
     /// <summary>The cell's quality number, in the game's font.</summary>
     public TMPro.TMP_Text m_quality;
+    /// <summary>The cell's tooltip, which tells of the item in it.</summary>
+    public UITooltip m_tooltip;
 
-    internal static InventoryElement Make(GameObject cell)
+    internal static InventoryElement Make(GameObject cell, GameObject tooltipPrefab = null)
     {
         InventoryElement element = cell.AddComponent<InventoryElement>();
+        if (tooltipPrefab != null)
+        {
+            element.m_tooltip = cell.AddComponent<UITooltip>();
+            element.m_tooltip.m_tooltipPrefab = tooltipPrefab;
+        }
         GameObject quality = new GameObject("quality", typeof(RectTransform));
         quality.transform.SetParent(cell.transform, false);
         element.m_quality = quality.AddComponent<TMPro.TextMeshProUGUI>();

@@ -27,6 +27,9 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
+            public string m_description = "";
+            /// <summary>The downloadable content the item comes with; empty for the game's own.</summary>
+            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public ItemType m_attachOverride = ItemType.None;
             public int m_maxStackSize = 1;

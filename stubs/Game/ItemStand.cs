@@ -9,6 +9,7 @@ public class ItemStand : MonoBehaviour
 {
     [Flags]
     public enum Orientation { Flat = 1, Wall = 2 }
+    public string m_name = "";
     public Orientation m_orientationType = Orientation.Wall;
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
     public List<ItemDrop> m_supportedItems = new List<ItemDrop>();

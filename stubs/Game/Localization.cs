@@ -10,6 +10,8 @@ public class Localization
 
     public void AddWord(string key, string text) => m_translations[key] = text;
 
+    public string GetSelectedLanguage() => "English";
+
     /// <summary>The text with each known $word translated; an unknown word is left as it is written.</summary>
     public string Localize(string text)
         => text == null ? "" : Regex.Replace(text, @"\$(\w+)", word => m_translations.TryGetValue(word.Groups[1].Value, out string found) ? found : word.Value);

@@ -14,6 +14,9 @@ public class Smelter : MonoBehaviour
         public ItemDrop m_to;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 10;
+    public int m_maxOre = 10;
 }
 
 public class Fermenter : MonoBehaviour
@@ -23,6 +26,7 @@ public class Fermenter : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
+        public int m_producedItems = 1;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }
@@ -36,11 +40,17 @@ public class CookingStation : MonoBehaviour
         public ItemDrop m_to;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    /// <summary>The places food cooks in, one item each.</summary>
+    public Transform[] m_slots = new Transform[0];
+    public bool m_useFuel;
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 10;
 }
 
 public class ShieldGenerator : MonoBehaviour
 {
     public List<ItemDrop> m_fuelItems = new List<ItemDrop>();
+    public int m_maxFuel = 10;
 }
 
 public class Turret : MonoBehaviour
@@ -51,6 +61,15 @@ public class Turret : MonoBehaviour
         public ItemDrop m_ammo;
     }
     public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
+    public int m_maxAmmo = 10;
+
+    /// <summary>A trophy that, set in the turret, makes it shoot only at that trophy's creature.</summary>
+    [Serializable]
+    public struct TrophyTarget
+    {
+        public ItemDrop m_item;
+    }
+    public List<TrophyTarget> m_configTargets = new List<TrophyTarget>();
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -66,10 +85,33 @@ public class CharacterDrop : MonoBehaviour
     public List<Drop> m_drops = new List<Drop>();
 }
 
-public class Tameable : MonoBehaviour { }
+public class Tameable : MonoBehaviour
+{
+    public ItemDrop m_saddleItem;
+}
 
-/// <summary>The obliterator: a container whose contents are destroyed.</summary>
-public class Incinerator : MonoBehaviour { }
+/// <summary>The obliterator: a container whose contents are destroyed, each kind that has a rule turned into its result, anything else into its default result.</summary>
+public class Incinerator : MonoBehaviour
+{
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
+    [Serializable]
+    public class IncineratorConversion
+    {
+        public List<Requirement> m_requirements = new List<Requirement>();
+        public ItemDrop m_result;
+        public int m_resultAmount = 1;
+    }
+
+    public List<IncineratorConversion> m_conversions = new List<IncineratorConversion>();
+    public ItemDrop m_defaultResult;
+    public int m_defaultCost = 1;
+}
 
 /// <summary>An armor stand: slots, each taking items of its types.</summary>
 public class ArmorStand : MonoBehaviour

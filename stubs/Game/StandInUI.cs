@@ -30,6 +30,29 @@ public static class StandInUI
         return panel;
     }
 
+    /// <summary>
+    /// A tooltip prefab, inactive under <paramref name="under"/>: its frame (an Image) holds the "Topic" and the "Text"
+    /// in the game's font.
+    /// </summary>
+    public static GameObject Tooltip(Transform under)
+    {
+        Vector2 topLeft = new Vector2(0f, 1f);
+        GameObject tooltip = new GameObject("InventoryTooltip", typeof(RectTransform));
+        tooltip.SetActive(false);
+        tooltip.transform.SetParent(under, false);
+        RectTransform frame = Panel(tooltip.transform, "Bkg", topLeft, topLeft, new Vector2(300f, 160f), Vector2.zero);
+        frame.gameObject.AddComponent<Image>().sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), Vector2.zero);
+        foreach (string part in new[] { "Topic", "Text" })
+        {
+            TMPro.TMP_Text text = Panel(frame, part, topLeft, topLeft, new Vector2(280f, 40f), new Vector2(10f, part == "Topic" ? -10f : -50f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            text.font = TooltipFont;
+            text.fontSize = part == "Topic" ? 20f : 16f;
+        }
+        return tooltip;
+    }
+
+    private static readonly TMPro.TMP_FontAsset TooltipFont = new TMPro.TMP_FontAsset { name = "Valheim-AveriaSansLibre" };
+
     /// <summary>A button added at the bottom of a column of buttons, each 60 high and 70 below the one before.</summary>
     public static Button AddButton(Transform list, string name)
     {

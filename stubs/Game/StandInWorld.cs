@@ -1,7 +1,8 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
 // sets itself up when a world is entered (a session in a world of its own and its messages, the game's clock, the
 // character's profile, the HUDs with the radial menu's data not yet set up, the inventory screen, the map, the ground
-// of the zones around the origin, the item database, the camera, the event system, and the local player).
+// of the zones around the origin, the item database, the camera, the event system, and the local player), the
+// trader's window and the chat.
 using UnityEngine;
 
 public static class StandInWorld
@@ -24,6 +25,8 @@ public static class StandInWorld
         hud.AddComponent<EnemyHud>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Store").AddComponent<StoreGui>();
+        new GameObject("Chat").AddComponent<Chat>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         MakeGround();
         MakeObjectDB();

@@ -30,6 +30,8 @@ namespace Jotunn.Entities
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public bool FixReference { get; set; }
+        /// <summary>The mod that added it; null for one not added through the item manager.</summary>
+        public BepInPlugin SourceMod { get; internal set; }
 
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {

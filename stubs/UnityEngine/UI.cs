@@ -41,6 +41,7 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
     }
 
     /// <summary>What a UI graphic is drawn with: here only the alpha it is drawn at.</summary>
@@ -88,6 +89,7 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
+        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         /// <summary>The renderer the engine gives every graphic, made with it on first use.</summary>
@@ -104,6 +106,7 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
         public bool fillCenter { get; set; } = true;
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     /// <summary>Tells a layout group how to place its object; with ignoreLayout the object is left where it is.</summary>
@@ -164,11 +167,24 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
+        public float lineSpacing { get; set; }
+        /// <summary>The room left inside the text's rectangle: left, top, right, bottom.</summary>
+        public Vector4 margin { get; set; }
         /// <summary>An estimate: a character is taken as half the font size wide.</summary>
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);
         public void SetText(string value) => text = value;
-        public Vector2 GetPreferredValues(string value) => new Vector2((value ?? "").Length * fontSize * 0.5f, fontSize * 1.2f);
+        /// <summary>
+        /// The same estimate for a text of several lines: its longest line wide, a line's height for each; the tags of
+        /// rich text take no room.
+        /// </summary>
+        public Vector2 GetPreferredValues(string value)
+        {
+            string[] lines = (richText ? System.Text.RegularExpressions.Regex.Replace(value ?? "", "<[^>]*>", "") : value ?? "").Split('\n');
+            int longest = 0;
+            foreach (string line in lines) longest = Math.Max(longest, line.Length);
+            return new Vector2(longest * fontSize * 0.5f, lines.Length * fontSize * 1.2f);
+        }
         /// <summary>The same estimate, each line wrapped at <paramref name="width"/>.</summary>
         public Vector2 GetPreferredValues(string value, float width, float height)
         {
@@ -180,5 +196,12 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    /// <summary>A TextMeshPro text box, which takes typing while it has focus.</summary>
+    public class TMP_InputField : Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused { get; set; }
+    }
     public class TextMeshPro : TMP_Text { }
 }

@@ -10,4 +10,17 @@ namespace UnityEngine.UI
     }
 
     public abstract class LayoutGroup : Behaviour { }
+
+    /// <summary>Lays a UI object out at once; the stand-in's layout groups place nothing, so nothing moves.</summary>
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+
+    /// <summary>A legacy text box, which takes typing while it has focus.</summary>
+    public class InputField : Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused { get; set; }
+    }
 }

@@ -32,6 +32,7 @@ namespace DrareVex.Tests
                 Chainloader.Start(typeof(ValheimEngineOptimizer.Plugin).Assembly);
                 Chainloader.Start(typeof(XPortal.XPortalPlugin).Assembly);
                 Chainloader.Start(typeof(CarturMapPins.MapPins).Assembly);
+                Chainloader.Start(typeof(TimedTorchesStayLit.Plugin).Assembly);
                 plugin = (QoLPack)Chainloader.Start(typeof(QoLPack).Assembly).Single();
                 return plugin;
             }

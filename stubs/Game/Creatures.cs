@@ -1,0 +1,24 @@
+// Stand-in for the game's creature and fish parts: a creature's AI (a monster's eats the items on its list), and a
+// Fish, an item that lives in the water and bites on its baits, each with a chance.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class BaseAI : MonoBehaviour { }
+
+public class MonsterAI : BaseAI
+{
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+}
+
+public class Fish : MonoBehaviour
+{
+    [Serializable]
+    public class BaitSetting
+    {
+        public ItemDrop m_bait;
+        public float m_chance = 1f;
+    }
+
+    public List<BaitSetting> m_baits = new List<BaitSetting>();
+}

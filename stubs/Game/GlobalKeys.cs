@@ -1,0 +1,6 @@
+// Stand-in for the game's named world keys, each kept in the world as its name in lower case.
+public enum GlobalKeys
+{
+    AllRecipesUnlocked,
+    AllPiecesUnlocked,
+}
