@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PortionControl.Utils;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

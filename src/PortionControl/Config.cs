@@ -44,4 +44,25 @@ namespace PortionControl
     InTheWindow,
     BesideTheWindow,
   }
+
+  /// <summary>Which kinds the chest window's -1 and Max weight leave one of.</summary>
+  internal enum LeaveOneOf
+  {
+    EveryKind,
+    StackableKindsOnly
+  }
+
+  /// <summary>What a click on the chest window's Max weight button takes.</summary>
+  internal enum MaxWeightClick
+  {
+    TakeAllItCan,
+    LeaveOneOfEachKind
+  }
+
+  /// <summary>What becomes of what is left over when a right-click splits a stack unevenly.</summary>
+  internal enum Leftover
+  {
+    LeaveIt,
+    TakeIt
+  }
 }

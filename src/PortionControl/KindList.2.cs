@@ -7,42 +7,6 @@ using UnityEngine;
 namespace PortionControl
 {
     /// <summary>
-    /// One distinct item that stacks, with its name and how far it stacks.
-    /// </summary>
-    internal struct KindItem
-    {
-        /// <summary>The game's name for the thing (the shared name of its item data).</summary>
-        internal string SharedName;
-        /// <summary>The prefab the thing is made from.</summary>
-        internal string Prefab;
-        /// <summary>What the thing is called on screen.</summary>
-        internal string Name;
-        /// <summary>Its family: the first level of the group menus.</summary>
-        internal string Family;
-        /// <summary>The member group inside it, for the second level; may be empty.</summary>
-        internal string Member;
-        /// <summary>How far one unit of it stacks.</summary>
-        internal int StackSize;
-        /// <summary>What a search matches: the names and the prefab, lower case.</summary>
-        internal string Search;
-    }
-
-    /// <summary>
-    /// One level of the group menus: a family, or one of the member groups under it.
-    /// </summary>
-    internal struct KindCategory
-    {
-        /// <summary>Its key: the family itself, or the family's and the member group's together.</summary>
-        internal string Key;
-        /// <summary>What it is called on screen.</summary>
-        internal string Label;
-        /// <summary>True for a member group, false for the family itself.</summary>
-        internal bool IsMember;
-        /// <summary>How many distinct things sit under it.</summary>
-        internal int Count;
-    }
-
-    /// <summary>
     /// Every distinct thing in the game that stacks, read from the loaded game's own records, and read again when those records
     /// change, since a mod can add things and the game can load its data after this mod started.
     /// </summary>

@@ -95,6 +95,11 @@ public class Player : Humanoid
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+    /// <summary>How much the player carries before being encumbered.</summary>
+    public float m_maxCarryWeight = 300f;
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+    public bool m_teleporting;
+    public bool IsTeleporting() => m_teleporting;
     /// <summary>The no-cost cheat: building and crafting cost nothing and every recipe and piece is offered.</summary>
     public bool m_noPlacementCost;
     public bool NoCostCheat() => m_noPlacementCost;

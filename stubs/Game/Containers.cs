@@ -25,6 +25,55 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    public float GetTotalWeight() { float total = 0f; foreach (ItemDrop.ItemData item in m_inventory) total += item.GetWeight(); return total; }
+
+    /// <summary>
+    /// Moves <paramref name="amount"/> of the item from the other inventory into the cell: onto a stack of its kind
+    /// there as far as it has room, or as a new stack into an empty cell.
+    /// </summary>
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (fromInventory == null || item == null || !fromInventory.ContainsItem(item) || x < 0 || y < 0 || x >= m_width || y >= m_height) return;
+        amount = Mathf.Min(amount, item.m_stack);
+        ItemDrop.ItemData there = GetItemAt(x, y);
+        if (there == item) return;
+        if (there != null)
+        {
+            if (!there.IsSameType(item)) return;
+            amount = Mathf.Min(amount, there.m_shared.m_maxStackSize - there.m_stack);
+            if (amount <= 0) return;
+            there.m_stack += amount;
+        }
+        else
+        {
+            ItemDrop.ItemData moved = item.Clone();
+            moved.m_stack = amount;
+            moved.m_gridPos = new Vector2i(x, y);
+            moved.m_equipped = false;
+            m_inventory.Add(moved);
+        }
+        fromInventory.RemoveItem(item, amount);
+    }
+
+    /// <summary>The first empty cell, searched from the top row or from the bottom one; (-1, -1) when the inventory is full.</summary>
+    public Vector2i FindEmptySlot(bool topFirst)
+    {
+        for (int row = 0; row < m_height; row++)
+        {
+            int y = topFirst ? row : m_height - 1 - row;
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        }
+        return new Vector2i(-1, -1);
+    }
+
+    /// <summary>Whether the item goes into the top rows first: weapons, tools, shields, utility, misc and trinkets.</summary>
+    private bool TopFirst(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        return item.IsWeapon() || type == ItemDrop.ItemData.ItemType.Tool || type == ItemDrop.ItemData.ItemType.Shield
+            || type == ItemDrop.ItemData.ItemType.Utility || type == ItemDrop.ItemData.ItemType.Misc || type == ItemDrop.ItemData.ItemType.Trinket;
+    }
 
     public int CountItems(string name, int quality = -1)
     {
@@ -141,6 +190,8 @@ public class Container : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
     public ZNetView GetNetView() => m_nview;
+    /// <summary>Whether this game looks after the chest's record, so it may change the chest.</summary>
+    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
     /// <summary>Reads the contents again from the record; the stand-in keeps them on the object, so nothing changes.</summary>
     private void Load() { }

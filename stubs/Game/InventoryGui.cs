@@ -2,7 +2,8 @@
 // (in a scroll view inside the container's part of the window), each grid lays out one element per cell of its
 // inventory every frame (UpdateGui), and a right click on a cell goes to InventoryGui.OnRightClickItem as the
 // game's slot buttons send it. Show opens a container's window, as using the container does; Hide closes it. The
-// view stays scrolled where it was left.
+// view stays scrolled where it was left. The chest part has its Take all and Stack all buttons and its weight; a
+// click on a stack puts it on the cursor, or with Shift opens the split window, whose amount goes on the cursor.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +21,21 @@ public class InventoryGui : MonoBehaviour
     private bool visible;
     /// <summary>The item last right-clicked without anything else taking the click.</summary>
     public ItemDrop.ItemData m_lastRightClicked;
+    /// <summary>The chest part's buttons and its weight, and the crafting part's buttons, each with its tooltip.</summary>
+    public Button m_takeAllButton;
+    public Button m_stackAllButton;
+    public TMPro.TMP_Text m_containerWeight;
+    public Button m_craftButton;
+    public Button m_repairButton;
+    public EffectList m_moveItemEffects = new EffectList();
+    /// <summary>The split window, the stack it splits and the inventory that stack is in.</summary>
+    public SplitDialog m_splitDialog;
+    private ItemDrop.ItemData m_splitItem;
+    private Inventory m_splitInventory;
+    /// <summary>What is on the cursor: an item, the inventory it is from, and how many of it.</summary>
+    public ItemDrop.ItemData m_dragItem;
+    public Inventory m_dragInventory;
+    public int m_dragAmount = 1;
 
     /// <summary>The grid that shows the open container's slots.</summary>
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -34,13 +50,36 @@ public class InventoryGui : MonoBehaviour
         RectTransform view = StandInUI.Panel(m_container, "ContainerScroll", middle, middle, new Vector2(560f, 400f), Vector2.zero);
         view.gameObject.AddComponent<ScrollRect>();
         m_containerGrid = Grid(StandInUI.Panel(view, "ContainerGrid", middle, middle, new Vector2(560f, 800f), Vector2.zero));
+        Vector2 bottomLeft = Vector2.zero;
+        m_takeAllButton = LabelledButton(m_container, "TakeAll", new Vector2(60f, 20f));
+        m_stackAllButton = LabelledButton(m_container, "StackAll", new Vector2(200f, 20f));
+        RectTransform weight = StandInUI.Panel(m_container, "Weight", bottomLeft, middle, new Vector2(60f, 60f), new Vector2(560f, 40f));
+        weight.gameObject.AddComponent<Image>();
+        m_containerWeight = StandInUI.Panel(weight, "Text", middle, middle, new Vector2(60f, 30f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         m_container.gameObject.SetActive(false);
+        GameObject tooltip = StandInUI.Tooltip(window);
+        m_craftButton = LabelledButton(window, "Craft", new Vector2(900f, 100f));
+        m_craftButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        m_repairButton = LabelledButton(window, "Repair", new Vector2(1000f, 100f));
+        m_repairButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        m_splitDialog = SplitDialog.Make(window);
+    }
+
+    /// <summary>A button with its words in a child text, placed from the bottom left of its parent.</summary>
+    private static Button LabelledButton(RectTransform under, string words, Vector2 at)
+    {
+        Vector2 corner = Vector2.zero, middle = new Vector2(0.5f, 0.5f);
+        Button button = StandInUI.Panel(under, words, corner, middle, new Vector2(120f, 40f), at).gameObject.AddComponent<Button>();
+        button.gameObject.AddComponent<Image>();
+        StandInUI.Panel(button.transform, "Text", middle, middle, new Vector2(110f, 30f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = words;
+        return button;
     }
 
     private InventoryGrid Grid(RectTransform at)
     {
         InventoryGrid grid = at.gameObject.AddComponent<InventoryGrid>();
         grid.m_onRightClick = OnRightClickItem;
+        grid.m_onSelected = OnSelectedItem;
         grid.m_elementPrefab = new GameObject("InventoryElement", typeof(RectTransform));
         grid.m_elementPrefab.transform.SetParent(at, false);
         grid.m_elementPrefab.SetActive(false);
@@ -64,6 +103,7 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         visible = false;
+        if (m_splitDialog.IsActive) OnSplitCancel();
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
@@ -79,6 +119,60 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.UpdateGui(player, null);
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
+        if (m_splitDialog.IsActive) UpdateSplitDialog();
+    }
+
+    /// <summary>A click on a stack: with Shift held, a stack of more than one opens the split window; else the stack goes on the cursor.</summary>
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item == null || !visible) return;
+        if ((Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) && item.m_stack > 1) ShowSplitDialog(item, grid.m_inventory);
+        else SetupDragItem(item, grid.m_inventory, item.m_stack);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
+    {
+        m_splitItem = item;
+        m_splitInventory = fromInventory;
+        m_splitDialog.gameObject.SetActive(true);
+        m_splitDialog.UpdateLimits(item.m_stack, false);
+    }
+
+    /// <summary>The split window's keys, each frame it is open: the arrows move the amount a step, Enter takes it, Escape closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSplitDialog()
+    {
+        if (Input.GetKeyDown(KeyCode.LeftArrow)) m_splitDialog.SliderValue -= 1f;
+        if (Input.GetKeyDown(KeyCode.RightArrow)) m_splitDialog.SliderValue += 1f;
+        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) OnSplitOk();
+        else if (Input.GetKeyDown(KeyCode.Escape)) OnSplitCancel();
+        else m_splitDialog.m_splitAmount.text = ((int)m_splitDialog.SliderValue).ToString();
+    }
+
+    /// <summary>The amount set goes on the cursor, and the window closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSplitOk()
+    {
+        SetupDragItem(m_splitItem, m_splitInventory, (int)m_splitDialog.SliderValue);
+        OnSplitCancel();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSplitCancel()
+    {
+        m_splitItem = null;
+        m_splitInventory = null;
+        m_splitDialog.gameObject.SetActive(false);
+    }
+
+    /// <summary>Puts that many of the item on the cursor; nothing clears the cursor.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        m_dragItem = item;
+        m_dragInventory = item != null ? inventory : null;
+        m_dragAmount = item != null ? amount : 1;
     }
 
     /// <summary>
@@ -114,6 +208,7 @@ public class InventoryGrid : MonoBehaviour
     /// <summary>The cell every element is made like.</summary>
     public GameObject m_elementPrefab;
     internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
+    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onSelected;
 
     /// <summary>The slot the gamepad is on.</summary>
     public Vector2i Selection { get; private set; }
@@ -162,6 +257,13 @@ public class InventoryGrid : MonoBehaviour
     {
         ItemDrop.ItemData item = m_inventory?.GetItemAt(pos.x, pos.y);
         if (item != null) m_onRightClick?.Invoke(this, item, pos);
+    }
+
+    /// <summary>A left click on the cell at <paramref name="pos"/>, as the cell's button sends it.</summary>
+    public void Click(Vector2i pos)
+    {
+        ItemDrop.ItemData item = m_inventory?.GetItemAt(pos.x, pos.y);
+        if (item != null) m_onSelected?.Invoke(this, item, pos);
     }
 
     public InventoryElement GetElement(int x, int y) => m_elements.Find(e => e.Position.x == x && e.Position.y == y);

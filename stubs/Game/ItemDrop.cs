@@ -24,6 +24,20 @@ public class ItemDrop : MonoBehaviour
         /// <summary>A copy of the item's own values; the shared data stays shared.</summary>
         public ItemData Clone() => (ItemData)MemberwiseClone();
 
+        /// <summary>What the stack weighs, or a stack of <paramref name="stack"/> of it.</summary>
+        public float GetWeight(int stack = -1) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
+
+        /// <summary>Of one kind with the other: the same item, quality and world level, so the two stack together.</summary>
+        public bool IsSameType(ItemData other)
+            => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
+
+        public bool IsWeapon()
+        {
+            ItemType type = m_shared.m_itemType;
+            return type == ItemType.OneHandedWeapon || type == ItemType.TwoHandedWeapon || type == ItemType.TwoHandedWeaponLeft
+                || type == ItemType.Bow || type == ItemType.Torch || type == ItemType.Attach_Atgeir;
+        }
+
         public class SharedData
         {
             public string m_name = "";
@@ -33,6 +47,8 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Misc;
             public ItemType m_attachOverride = ItemType.None;
             public int m_maxStackSize = 1;
+            /// <summary>What one of it weighs.</summary>
+            public float m_weight = 1f;
             public int m_maxQuality = 1;
             public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;

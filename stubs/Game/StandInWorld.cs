@@ -89,13 +89,18 @@ public static class StandInWorld
             }
     }
 
-    /// <summary>The item database, holding the stand-in game's items.</summary>
+    /// <summary>The item database, holding the stand-in game's items and its status effect of being encumbered.</summary>
     public static ObjectDB MakeObjectDB()
     {
         GameObject go = new GameObject("_ObjectDB");
         go.SetActive(false);
         ObjectDB db = go.AddComponent<ObjectDB>();
         db.m_items.AddRange(StandInPrefabs.Items);
+        StatusEffect encumbered = ScriptableObject.CreateInstance<StatusEffect>();
+        encumbered.name = "Encumbered";
+        encumbered.m_name = "$se_encumbered_name";
+        encumbered.m_icon = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), Vector2.zero);
+        db.m_StatusEffects.Add(encumbered);
         go.SetActive(true);
         return db;
     }

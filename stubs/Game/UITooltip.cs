@@ -13,6 +13,8 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
     public GameObject m_tooltipPrefab;
     public string m_topic = "";
     public string m_text = "";
+    /// <summary>The object that shows the tooltip while a gamepad is on it, or null.</summary>
+    public GameObject m_gamepadFocusObject;
 
     public void Set(string topic, string text)
     {

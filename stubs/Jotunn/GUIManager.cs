@@ -67,6 +67,21 @@ namespace Jotunn.Managers
             image.color = Color.white;
         }
 
+        /// <summary>A text box of the game's look under <paramref name="parent"/>, placed and sized as asked, with its placeholder words.</summary>
+        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
+        {
+            GameObject go = new GameObject("InputField", typeof(RectTransform), typeof(Image), typeof(InputField));
+            go.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)go.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            go.GetComponent<InputField>().contentType = contentType;
+            CreateText(placeholderText, go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, width, height, false).name = "Placeholder";
+            return go;
+        }
+
         /// <summary>A GameObject with a Text under <paramref name="parent"/>, placed and sized as asked.</summary>
         public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize, Color color, bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)
         {

@@ -155,6 +155,8 @@ namespace TMPro
     {
         public virtual string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
+        /// <summary>The text's colour's alpha.</summary>
+        public float alpha { get => color.a; set { Color c = color; c.a = value; color = c; } }
         public bool enableAutoSizing { get; set; }
         public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; }

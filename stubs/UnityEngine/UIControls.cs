@@ -17,10 +17,77 @@ namespace UnityEngine.UI
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 
-    /// <summary>A legacy text box, which takes typing while it has focus.</summary>
+    /// <summary>
+    /// A legacy text box: it takes typing while it has focus, keeps to its content type and character limit, and
+    /// tells its listeners of each change of its text.
+    /// </summary>
     public class InputField : Selectable
     {
-        public string text { get; set; } = "";
-        public bool isFocused { get; set; }
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public class OnChangeEvent : Events.UnityEvent<string> { }
+
+        private string value = "";
+        public ContentType contentType { get; set; }
+        public int characterLimit { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public bool isFocused { get; private set; }
+
+        public string text
+        {
+            get => value;
+            set
+            {
+                string kept = Kept(value);
+                if (kept == this.value) return;
+                this.value = kept;
+                onValueChanged.Invoke(kept);
+            }
+        }
+
+        public void SetTextWithoutNotify(string input) => value = Kept(input);
+
+        public void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
+        public void ActivateInputField() => isFocused = true;
+        public void DeactivateInputField() => isFocused = false;
+
+        /// <summary>What the box keeps of a text: for whole numbers only the digits (and a leading minus), cut to the limit.</summary>
+        private string Kept(string input)
+        {
+            string kept = input ?? "";
+            if (contentType == ContentType.IntegerNumber)
+            {
+                System.Text.StringBuilder digits = new System.Text.StringBuilder();
+                for (int i = 0; i < kept.Length; i++)
+                    if (char.IsDigit(kept[i]) || (kept[i] == '-' && digits.Length == 0)) digits.Append(kept[i]);
+                kept = digits.ToString();
+            }
+            return characterLimit > 0 && kept.Length > characterLimit ? kept.Substring(0, characterLimit) : kept;
+        }
+    }
+
+    /// <summary>A slider between its least and greatest value; its value stays within them.</summary>
+    public class Slider : Selectable
+    {
+        public class SliderEvent : Events.UnityEvent<float> { }
+
+        private float current;
+        private float least;
+        private float greatest = 1f;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public float minValue { get => least; set { least = value; this.value = current; } }
+        public float maxValue { get => greatest; set { greatest = value; this.value = current; } }
+
+        public float value
+        {
+            get => current;
+            set
+            {
+                float kept = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, least, greatest);
+                if (kept == current) return;
+                current = kept;
+                onValueChanged.Invoke(kept);
+            }
+        }
     }
 }

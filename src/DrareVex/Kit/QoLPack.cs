@@ -27,6 +27,7 @@ namespace DrareVex.Kit
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
             yield return new UseCase.Module();
+            yield return new PortionControl.Module();
         }
 
         private void Awake()
