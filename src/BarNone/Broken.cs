@@ -6,6 +6,24 @@ using UnityEngine.UI;
 
 namespace BarNone
 {
+    /// <summary>
+    /// The parts of the module that each hook into one game method and can stop on their own. The values run from 0
+    /// without gaps: Broken keeps one flag per value, indexed by it.
+    /// </summary>
+    internal enum Feature
+    {
+        Reach,
+        SmokePuffs,
+        Fires,
+        Projectiles,
+        SkyRoof,
+        SkySpace,
+        SkyBeehives,
+        SkyWisps,
+        SkyWindmills,
+        Items,
+    }
+
     // features that stopped working, and the warning each gives when it stops
     internal static class Broken
     {

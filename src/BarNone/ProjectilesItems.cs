@@ -5,6 +5,15 @@ using UnityEngine;
 
 namespace BarNone
 {
+    /// <summary>Who fired a projectile, as the projectile settings tell them apart.</summary>
+    internal enum Shooter
+    {
+        Player,
+        Tame,
+        Enemy,
+        Ballista,
+    }
+
     internal static class ProjectilePart
     {
         // the prefab names of the catapults' shots, read once per scene

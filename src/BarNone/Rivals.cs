@@ -1,3 +1,4 @@
+using BepInEx;
 using BepInEx.Bootstrap;
 
 namespace BarNone

@@ -267,4 +267,13 @@ public interface Hoverable
 {
     string GetHoverText();
     string GetHoverName();
+    /// <summary>How much further than the player's reach the thing may be used from.</summary>
+    float GetHoverOffset() => 0f;
+}
+
+/// <summary>A thing the player can use, or use an item on.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }

@@ -13,4 +13,6 @@ public class Catapult : MonoBehaviour
     /// <summary>Takes only items made to be thrown (with an "attach" part) besides its own list.</summary>
     public bool m_onlyUseIncludedProjectiles;
     public int m_maxLoadStack = 1;
+    /// <summary>The shot the catapult fires.</summary>
+    public GameObject m_projectile;
 }

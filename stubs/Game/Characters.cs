@@ -28,6 +28,16 @@ public class Character : MonoBehaviour
     public bool m_dead;
     public bool IsDead() => m_dead;
     public Vector3 GetVelocity() => m_currentVel;
+    /// <summary>Whether the creature has been tamed.</summary>
+    public bool m_tamed;
+    public bool IsTamed() => m_tamed;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    /// <summary>The middle of the character's body: of its collider, else a metre above its feet.</summary>
+    public Vector3 GetCenterPoint()
+    {
+        Collider body = GetComponentInChildren<Collider>();
+        return body != null ? body.bounds.center : transform.position + Vector3.up;
+    }
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
 }
@@ -81,6 +91,55 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_playerID = ++s_lastPlayerID;
+        if (m_eye == null)
+        {
+            m_eye = new GameObject("EyePos").transform;
+            m_eye.SetParent(transform, false);
+            m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
+        }
+    }
+
+    // What the player points at: the thing the camera looks at within reach (what can be used, picked or read), and
+    // a creature looked at further off.
+    public Transform m_eye;
+    public float m_maxInteractDistance = 2.5f;
+    private int m_interactMask = Physics.DefaultRaycastLayers;
+    private GameObject m_hovering;
+    private Character m_hoveringCreature;
+
+    public GameObject GetHoverObject() => m_hovering;
+    public Character GetHoverCreature() => m_hoveringCreature;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateHover()
+    {
+        FindHoverObject(out GameObject hover, out Character hoverCreature);
+        m_hovering = hover;
+        m_hoveringCreature = hoverCreature;
+    }
+
+    /// <summary>
+    /// The first thing but the player on the camera's look, 50 m at most: within reach of the eye (with the thing's own
+    /// allowance), its hoverable's object, else its body's, else its own; a creature is the hovered creature, near or far.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    {
+        hover = null;
+        hoverCreature = null;
+        GameCamera camera = GameCamera.instance;
+        if (camera == null) return;
+        foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, camera.transform.forward, 50f, m_interactMask))
+        {
+            Rigidbody body = hit.collider.attachedRigidbody;
+            if (body != null && body.gameObject == gameObject) continue;
+            hoverCreature = body != null ? body.GetComponent<Character>() : hit.collider.GetComponent<Character>();
+            Hoverable hoverable = hit.collider.GetComponentInParent<Hoverable>();
+            float reach = m_maxInteractDistance + (hoverable != null ? hoverable.GetHoverOffset() : 0f);
+            if (Vector3.Distance(m_eye.position, hit.point) < reach)
+                hover = hit.collider.GetComponent<Hoverable>() != null ? hit.collider.gameObject : body != null ? body.gameObject : hit.collider.gameObject;
+            return;
+        }
     }
 
     protected override void OnDestroy()
@@ -131,6 +190,7 @@ public class Player : Humanoid
         transform.position += m_moveDir * 4f * Time.deltaTime;
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdatePlacement(true, Time.deltaTime);
+        UpdateHover();
         // A click flashes the ward that refuses it.
         UpdatePlacementGhost(InPlaceMode() && ZInput.GetButtonDown("Attack"));
     }

@@ -173,8 +173,8 @@ public class Inventory
     }
 }
 
-/// <summary>A chest: its inventory, whose piece it is, and whether someone has it open.</summary>
-public class Container : MonoBehaviour
+/// <summary>A chest: its inventory, whose piece it is, and whether someone has it open; using it opens it.</summary>
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Chest";
     public int m_width = 5;
@@ -189,6 +189,18 @@ public class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
+
+    /// <summary>Opens the chest beside the player's inventory.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || InventoryGui.instance == null) return false;
+        InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public ZNetView GetNetView() => m_nview;
     /// <summary>Whether this game looks after the chest's record, so it may change the chest.</summary>
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();

@@ -4,7 +4,11 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class BaseAI : MonoBehaviour { }
+public class BaseAI : MonoBehaviour
+{
+    public bool m_sleeping;
+    public bool IsSleeping() => m_sleeping;
+}
 
 public class MonsterAI : BaseAI
 {

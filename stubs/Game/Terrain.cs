@@ -325,6 +325,14 @@ public class Heightmap : MonoBehaviour
     public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
 
     /// <summary>The heightmap under the point.</summary>
+    /// <summary>The ground's height under the point, where a heightmap is there.</summary>
+    public static bool GetHeight(Vector3 p, out float height)
+    {
+        height = 0f;
+        Heightmap map = FindHeightmap(p);
+        return map != null && map.GetWorldHeight(p, out height);
+    }
+
     public static Heightmap FindHeightmap(Vector3 point)
     {
         foreach (Heightmap map in s_heightmaps) if (map != null && !map.m_isDistantLod && map.Covers(point, 0f)) return map;
