@@ -50,6 +50,10 @@ public class Piece : MonoBehaviour
     public ComfortGroup m_comfortGroup;
     public bool m_repairPiece;
     public bool m_removePiece;
+    /// <summary>Off for a piece the game doesn't offer (one only a season switches on).</summary>
+    public bool m_enabled = true;
+    /// <summary>The downloadable content the piece comes with; empty for the game's own.</summary>
+    public string m_dlc = "";
 
     private void Awake() => s_allPieces.Add(this);
     private void OnDestroy() => s_allPieces.Remove(this);
@@ -293,4 +297,13 @@ public interface Hoverable
 {
     string GetHoverText();
     string GetHoverName();
+    /// <summary>How much further than the player's reach the thing may be used from.</summary>
+    float GetHoverOffset() => 0f;
+}
+
+/// <summary>A thing the player can use, or use an item on.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }

@@ -1,9 +1,14 @@
-// Stand-in for the game's record of the downloadable content installed: none unless a test installs it.
+// Stand-in for the game's list of the downloadable content installed.
 using System.Collections.Generic;
+using UnityEngine;
 
-public class DLCMan
+public class DLCMan : MonoBehaviour
 {
-    public static DLCMan instance { get; } = new DLCMan();
-    public readonly HashSet<string> m_installed = new HashSet<string>();
-    public bool IsDLCInstalled(string name) => string.IsNullOrEmpty(name) || m_installed.Contains(name);
+    public static DLCMan instance;
+    public List<string> m_installed = new List<string>();
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public bool IsDLCInstalled(string name) => m_installed.Contains(name);
 }

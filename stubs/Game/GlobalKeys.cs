@@ -1,2 +1,8 @@
-// Stand-in for the game's named world keys, each stored in the world's global keys under its name in lower case.
-public enum GlobalKeys { NoCraftCost, NoBuildCost }
+// Stand-in for the game's named world keys, each kept in the world as its name in lower case.
+public enum GlobalKeys
+{
+    AllRecipesUnlocked,
+    AllPiecesUnlocked,
+    NoCraftCost,
+    NoBuildCost,
+}

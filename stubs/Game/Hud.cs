@@ -14,8 +14,8 @@ public class Hud : MonoBehaviour
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
     public BuildUi m_buildUi = new BuildUi();
-    /// <summary>The build bar's requirement elements, each with its material's icon, name and amount.</summary>
-    public GameObject[] m_requirementItems;
+    /// <summary>The build bar's cost elements, one for each thing the picked piece costs.</summary>
+    public GameObject[] m_requirementItems = new GameObject[0];
     /// <summary>Stand-in record, not the game's: how many times the build menu's pieces were marked buildable or not.</summary>
     public int m_buildStatusUpdates;
 
@@ -29,10 +29,15 @@ public class Hud : MonoBehaviour
         GameObject hotbar = new GameObject("HotKeyBar", typeof(RectTransform));
         hotbar.transform.SetParent(transform, false);
         hotbar.AddComponent<HotkeyBar>();
+        GameObject tooltip = StandInUI.Tooltip(transform);
         m_requirementItems = new GameObject[4];
         Vector2 bottom = new Vector2(0.5f, 0f);
         for (int i = 0; i < m_requirementItems.Length; i++)
-            m_requirementItems[i] = InventoryGui.Requirement(StandInUI.Panel(transform, "BuildRequirement" + i, bottom, bottom, new Vector2(60f, 60f), new Vector2(70f * i, 80f)));
+        {
+            m_requirementItems[i] = InventoryGui.Requirement(StandInUI.Panel(bar.transform, "res" + i, bottom, bottom, new Vector2(60f, 60f), new Vector2(70f * i, 80f)));
+            m_requirementItems[i].AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+            m_requirementItems[i].SetActive(false);
+        }
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }

@@ -22,6 +22,8 @@ public class Localization
         m_cache.EvictAll();
     }
 
+    public string GetSelectedLanguage() => "English";
+
     /// <summary>The text with each known $word translated; an unknown word is left as it is written.</summary>
     public string Localize(string text)
     {

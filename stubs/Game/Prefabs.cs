@@ -86,6 +86,7 @@ public class Fermenter : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
+        public int m_producedItems = 1;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public enum Status { Empty, Fermenting, Exposed, Ready }
@@ -152,6 +153,7 @@ public class CookingStation : MonoBehaviour
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
     public bool m_requireFire;
+    public bool m_useFuel;
     private ZNetView m_nview;
 
     private void Awake()
@@ -290,6 +292,14 @@ public class Turret : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_turret_addammo (" + GetAmmo() + "/" + m_maxAmmo + ")";
+
+    /// <summary>A trophy that, set in the turret, makes it shoot only at that trophy's creature.</summary>
+    [Serializable]
+    public struct TrophyTarget
+    {
+        public ItemDrop m_item;
+    }
+    public List<TrophyTarget> m_configTargets = new List<TrophyTarget>();
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -305,10 +315,33 @@ public class CharacterDrop : MonoBehaviour
     public List<Drop> m_drops = new List<Drop>();
 }
 
-public class Tameable : MonoBehaviour { }
+public class Tameable : MonoBehaviour
+{
+    public ItemDrop m_saddleItem;
+}
 
-/// <summary>The obliterator: a container whose contents are destroyed.</summary>
-public class Incinerator : MonoBehaviour { }
+/// <summary>The obliterator: a container whose contents are destroyed, each kind that has a rule turned into its result, anything else into its default result.</summary>
+public class Incinerator : MonoBehaviour
+{
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
+    [Serializable]
+    public class IncineratorConversion
+    {
+        public List<Requirement> m_requirements = new List<Requirement>();
+        public ItemDrop m_result;
+        public int m_resultAmount = 1;
+    }
+
+    public List<IncineratorConversion> m_conversions = new List<IncineratorConversion>();
+    public ItemDrop m_defaultResult;
+    public int m_defaultCost = 1;
+}
 
 /// <summary>An armor stand: slots, each taking items of its types.</summary>
 public class ArmorStand : MonoBehaviour

@@ -1,5 +1,6 @@
-// Stand-in for the game's recipes: what an item is made of, at which station, how many it makes, and, for a recipe
-// that takes any one of its ingredients, which one is used.
+// Stand-in for the game's recipes: what a recipe makes and how many, at which station and level, what it costs,
+// and whether it is switched on, and, for a recipe that takes any one of its ingredients, which one is used; and the seasonal groups that switch some recipes and pieces on in their season.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Recipe : ScriptableObject
@@ -7,13 +8,15 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
+    public float m_listSortWeight = 100f;
     public CraftingStation m_craftingStation;
     /// <summary>Where the item is repaired, when that isn't where it is made.</summary>
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-    /// <summary>Any one of the ingredients is enough; the first the player has enough of is used.</summary>
     public bool m_requireOnlyOneIngredient;
+    /// <summary>Made only as an upgrade of an item already had, never crafted new.</summary>
+    public bool m_noCraftOnlyUpgrade;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
     /// <summary>The station the recipe needs at that quality, or null when it is made by hand.</summary>
     public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
@@ -32,4 +35,11 @@ public class Recipe : ScriptableObject
         singleReqItem = player.GetFirstRequiredItem(player.GetInventory(), this, quality, out need, out int extra, craftMultiplier);
         return amount + extra;
     }
+}
+
+/// <summary>The recipes and pieces that a season switches on.</summary>
+public class SeasonalItemGroup : ScriptableObject
+{
+    public List<Recipe> Recipes = new List<Recipe>();
+    public List<GameObject> Pieces = new List<GameObject>();
 }

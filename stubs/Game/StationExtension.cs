@@ -29,12 +29,7 @@ public class StationExtension : MonoBehaviour, Hoverable, Interactable
 
     /// <summary>An extension does nothing on E by itself.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt) => false;
-}
-
-/// <summary>A thing the player can use with E.</summary>
-public interface Interactable
-{
-    bool Interact(Humanoid user, bool hold, bool alt);
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>The character's animator values, as the network keeps them.</summary>

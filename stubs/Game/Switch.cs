@@ -13,4 +13,5 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => Localization.instance.Localize(m_hoverText);
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 }

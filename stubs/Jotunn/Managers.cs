@@ -1,7 +1,7 @@
-// A small working replacement for Jotunn's prefab, item and localization managers, the members the pack calls: the
-// game's own prefabs are offered once a world's item database is there (OnVanillaPrefabsAvailable), a prefab can be
-// cloned from one of them, and the items, recipes and words a mod adds are put into every item database, scene and
-// localization as they come.
+// A small working replacement for Jotunn's prefab and localization managers, the members the pack calls: the game's
+// own prefabs are offered once a world's item database is there (OnVanillaPrefabsAvailable), a prefab can be cloned
+// from one of them, and the items and recipes the item manager registers are put into every item database and scene,
+// and a mod's words into the localization, as they come.
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
@@ -48,46 +48,6 @@ namespace Jotunn.Managers
         internal static void RaiseVanillaPrefabsAvailable() => vanilla?.Invoke();
     }
 
-    public class ItemManager
-    {
-        private static ItemManager instance;
-        private readonly List<CustomItem> items = new List<CustomItem>();
-        private readonly List<CustomRecipe> recipes = new List<CustomRecipe>();
-
-        public static ItemManager Instance => instance ??= new ItemManager();
-
-        /// <summary>Adds the item to every item database and scene from now on; false for an item without an ItemDrop or a name already added.</summary>
-        public bool AddItem(CustomItem item)
-        {
-            if (item == null || !item.IsValid() || items.Exists(had => had.ItemPrefab.name == item.ItemPrefab.name)) return false;
-            items.Add(item);
-            Watcher.Begin();
-            Watcher.Apply();
-            return true;
-        }
-
-        public bool AddRecipe(CustomRecipe recipe)
-        {
-            if (recipe == null || recipe.Recipe == null || recipes.Contains(recipe)) return false;
-            recipes.Add(recipe);
-            Watcher.Begin();
-            Watcher.Apply();
-            return true;
-        }
-
-        /// <summary>Puts the mod's items and recipes into the world's item database and scene, where they aren't yet.</summary>
-        internal void Register(ObjectDB db, ZNetScene scene)
-        {
-            foreach (CustomItem item in items)
-            {
-                if (db != null && !db.m_items.Contains(item.ItemPrefab)) db.m_items.Add(item.ItemPrefab);
-                if (scene != null && !scene.m_prefabs.Contains(item.ItemPrefab)) scene.m_prefabs.Add(item.ItemPrefab);
-            }
-            foreach (CustomRecipe recipe in recipes)
-                if (db != null && !db.m_recipes.Contains(recipe.Recipe)) db.m_recipes.Add(recipe.Recipe);
-        }
-    }
-
     public class LocalizationManager
     {
         private static LocalizationManager instance;
@@ -126,7 +86,27 @@ namespace Jotunn.Managers
                 raised = true;
                 PrefabManager.RaiseVanillaPrefabsAvailable();
             }
-            ItemManager.Instance.Register(db, ZNetScene.instance);
+            Register(db, ZNetScene.instance);
+        }
+
+        /// <summary>Puts the mods' items and recipes into the world's item database and scene, where they aren't yet.</summary>
+        private static void Register(ObjectDB db, ZNetScene scene)
+        {
+            foreach (CustomItem item in Utils.ModRegistry.Items)
+            {
+                if (!db.m_items.Contains(item.ItemPrefab)) db.m_items.Add(item.ItemPrefab);
+                if (scene != null && !scene.m_prefabs.Contains(item.ItemPrefab)) scene.m_prefabs.Add(item.ItemPrefab);
+            }
+            foreach (CustomRecipe recipe in Utils.ModRegistry.Recipes)
+                if (!db.m_recipes.Contains(recipe.Recipe)) db.m_recipes.Add(recipe.Recipe);
+        }
+
+        /// <summary>A mod added an item or a recipe: it goes into the world there is now, and into every one after.</summary>
+        internal static void Added()
+        {
+            Begin();
+            seen = null;
+            Apply();
         }
     }
 }

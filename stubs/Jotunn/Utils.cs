@@ -31,6 +31,8 @@ namespace Jotunn.Entities
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public bool FixReference { get; set; }
+        /// <summary>The mod that added it; null for one not added through the item manager.</summary>
+        public BepInPlugin SourceMod { get; internal set; }
 
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
@@ -40,21 +42,6 @@ namespace Jotunn.Entities
         }
 
         public bool IsValid() => ItemPrefab != null && ItemDrop != null;
-    }
-
-    /// <summary>A recipe made by a mod.</summary>
-    public class CustomRecipe
-    {
-        public Recipe Recipe { get; }
-        public bool FixReference { get; set; }
-        public bool FixRequirementReferences { get; set; }
-
-        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
-        {
-            Recipe = recipe;
-            FixReference = fixReference;
-            FixRequirementReferences = fixRequirementReferences;
-        }
     }
 
     /// <summary>A mod's words, by language and key, put into the game's localization as they are added.</summary>

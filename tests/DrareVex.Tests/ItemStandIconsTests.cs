@@ -70,7 +70,7 @@ namespace DrareVex.Tests
             trader.m_items.Add(new Trader.TradeItem { m_prefab = trophy });
             StoreGui.instance.Show(trader);
             Engine.Frames(2);
-            Assert.Equal(Fit.Flat, StandBadge.ShownOn(StoreGui.instance.m_itemList[0].transform.Find("icon"), Mark));
+            Assert.Equal(Fit.Flat, StandBadge.ShownOn(StoreGui.instance.Rows[0].transform.Find("icon"), Mark));
             // A place switched off shows none.
             Pack.Setting<bool>(Section, "OnHotbar").Value = false;
             Engine.Frames(2);
@@ -111,8 +111,9 @@ namespace DrareVex.Tests
             Pack.Setting<bool>(Section, "OnlyWhileAiming").Value = true;
             Engine.Frames(2);
             Assert.Equal(Fit.None, InInventory(0));
-            // A wall stand in front of the player.
-            ItemStand stand = Object.Instantiate(wallStand.gameObject, player.transform.position + player.transform.forward * 1.5f, Quaternion.identity).GetComponent<ItemStand>();
+            // A wall stand in front of the player, where he looks.
+            ItemStand stand = Object.Instantiate(wallStand.gameObject, new Vector3(0f, 1.5f, 1f), Quaternion.identity).GetComponent<ItemStand>();
+            stand.gameObject.AddComponent<BoxCollider>();
             Engine.Frames(2);
             Assert.Equal(stand.gameObject, player.GetHoverObject());
             // An item stand shows the item stands' marks; the armor stand's would not.

@@ -26,6 +26,9 @@ namespace DrareVex.Kit
             yield return new XPortalMapPicker.Module();
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
+            yield return new UseCase.Module();
+            yield return new PortionControl.Module();
+            yield return new BarNone.Module();
             yield return new CraftFromChests.Module();
             yield return new QuickFix.Module();
             yield return new NapTime.Module();
