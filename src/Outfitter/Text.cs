@@ -21,7 +21,7 @@ internal static class Text
     /// between them turned into single spaces and the whole cut to at most <paramref name="max"/>
     /// characters.
     /// </summary>
-    internal static string Plain(string text, int max)
+    internal static string Plain(string text, int max = MaximumSent)
     {
         // A null, empty or whitespace-only text, or a max of zero or less, gives an empty string.
         if (string.IsNullOrEmpty(text) || max <= 0)

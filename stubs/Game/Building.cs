@@ -55,6 +55,9 @@ public class Piece : MonoBehaviour
     /// <summary>The player id of whoever built it, kept in its record.</summary>
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
+
+    /// <summary>Whether the character being played built it.</summary>
+    public bool IsCreator() => Game.instance != null && GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
 }
 
 public class WearNTear : MonoBehaviour

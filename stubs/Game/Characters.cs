@@ -36,10 +36,148 @@ public class Humanoid : Character
     /// <summary>The item in the right hand, or null.</summary>
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
+    /// <summary>What is worn in each place of the body, and the hands' items put away (on the belt).</summary>
+    public ItemDrop.ItemData m_helmetItem;
+    public ItemDrop.ItemData m_chestItem;
+    public ItemDrop.ItemData m_legItem;
+    public ItemDrop.ItemData m_shoulderItem;
+    public ItemDrop.ItemData m_utilityItem;
+    public ItemDrop.ItemData m_trinketItem;
+    public ItemDrop.ItemData m_ammoItem;
+    public ItemDrop.ItemData m_hiddenRightItem;
+    public ItemDrop.ItemData m_hiddenLeftItem;
+    /// <summary>The character's state the game won't put gear on in, set by what it does.</summary>
+    public bool m_inAttack;
+    public bool m_inDodge;
+    public bool m_swimming;
+    public bool m_onGround = true;
+    public bool m_inMinorAction;
+    /// <summary>The pieces waiting in the game's queue to go on, in order, and when the first is on.</summary>
+    protected readonly List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
+    protected float m_equipQueueTime;
+
+    public ItemDrop.ItemData RightItem => m_rightItem;
+    public ItemDrop.ItemData LeftItem => m_leftItem;
 
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
-    public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
-    public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item)
+        => item != null && (item == m_rightItem || item == m_leftItem || item == m_helmetItem || item == m_chestItem || item == m_legItem
+            || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem || item == m_ammoItem);
+
+    /// <summary>
+    /// Puts the item on in its place, taking off what was there. The hands as the game pairs them: a one-handed
+    /// weapon beside a shield or a torch (a torch in the right hand moves left for it), a torch beside a one-handed
+    /// weapon, a bow or a two-handed weapon (or anything else held) alone.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return false;
+        if (IsItemEquiped(item)) return true;
+        if (item == m_hiddenRightItem) m_hiddenRightItem = null;
+        if (item == m_hiddenLeftItem) m_hiddenLeftItem = null;
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        ItemDrop.ItemData.ItemType? right = m_rightItem?.m_shared.m_itemType, left = m_leftItem?.m_shared.m_itemType;
+        switch (type)
+        {
+            case ItemDrop.ItemData.ItemType.Helmet: Off(m_helmetItem); m_helmetItem = item; break;
+            case ItemDrop.ItemData.ItemType.Chest: Off(m_chestItem); m_chestItem = item; break;
+            case ItemDrop.ItemData.ItemType.Legs: Off(m_legItem); m_legItem = item; break;
+            case ItemDrop.ItemData.ItemType.Shoulder: Off(m_shoulderItem); m_shoulderItem = item; break;
+            case ItemDrop.ItemData.ItemType.Utility: Off(m_utilityItem); m_utilityItem = item; break;
+            case ItemDrop.ItemData.ItemType.Trinket: Off(m_trinketItem); m_trinketItem = item; break;
+            case ItemDrop.ItemData.ItemType.Ammo: Off(m_ammoItem); m_ammoItem = item; break;
+            case ItemDrop.ItemData.ItemType.Torch:
+                if (right == ItemDrop.ItemData.ItemType.OneHandedWeapon && left == null) { m_leftItem = item; break; }
+                Off(m_rightItem);
+                if (left != ItemDrop.ItemData.ItemType.Shield) Off(m_leftItem);
+                m_rightItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon:
+                if (right == ItemDrop.ItemData.ItemType.Torch && left == null) { m_leftItem = m_rightItem; m_rightItem = item; break; }
+                Off(m_rightItem);
+                if (left != ItemDrop.ItemData.ItemType.Shield && left != ItemDrop.ItemData.ItemType.Torch) Off(m_leftItem);
+                m_rightItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Shield:
+                Off(m_leftItem);
+                if (right != ItemDrop.ItemData.ItemType.OneHandedWeapon && right != ItemDrop.ItemData.ItemType.Torch) Off(m_rightItem);
+                m_leftItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Bow:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
+                Off(m_rightItem); Off(m_leftItem); m_leftItem = item;
+                break;
+            default:
+                Off(m_rightItem); Off(m_leftItem); m_rightItem = item;
+                break;
+        }
+        item.m_equipped = true;
+        return true;
+    }
+
+    private void Off(ItemDrop.ItemData item)
+    {
+        if (item != null) UnequipItem(item, false);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public virtual void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_shoulderItem == item) m_shoulderItem = null;
+        if (m_utilityItem == item) m_utilityItem = null;
+        if (m_trinketItem == item) m_trinketItem = null;
+        if (m_ammoItem == item) m_ammoItem = null;
+        item.m_equipped = false;
+    }
+
+    /// <summary>Puts the hands' items away (R), or takes them out again.</summary>
+    public void HideHandItems()
+    {
+        if (m_rightItem == null && m_leftItem == null) return;
+        ItemDrop.ItemData right = m_rightItem, left = m_leftItem;
+        UnequipItem(right, false);
+        UnequipItem(left, false);
+        m_hiddenRightItem = right;
+        m_hiddenLeftItem = left;
+    }
+
+    /// <summary>Uses an item from the inventory: gear goes into the game's queue, to go on in turn (or comes off when worn).</summary>
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (item == null || !item.IsEquipable() && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Trinket) return;
+        if (IsItemEquiped(item)) { UnequipItem(item); return; }
+        if (m_equipQueue.Contains(item)) return;
+        if (m_equipQueue.Count == 0) m_equipQueueTime = Time.time + item.m_shared.m_equipDuration;
+        m_equipQueue.Add(item);
+    }
+
+    public bool IsEquipActionQueued(ItemDrop.ItemData item) => item != null && m_equipQueue.Contains(item);
+
+    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
+
+    /// <summary>The queue's first piece goes on once its time is up, and the next one's time starts.</summary>
+    protected void UpdateEquipQueue()
+    {
+        if (m_equipQueue.Count == 0 || Time.time < m_equipQueueTime) return;
+        ItemDrop.ItemData item = m_equipQueue[0];
+        m_equipQueue.RemoveAt(0);
+        if (m_inventory.ContainsItem(item)) EquipItem(item);
+        if (m_equipQueue.Count > 0) m_equipQueueTime = Time.time + m_equipQueue[0].m_shared.m_equipDuration;
+    }
+
+    public bool InAttack() => m_inAttack;
+    public bool InDodge() => m_inDodge;
+    public bool IsSwimming() => m_swimming;
+    public bool IsOnGround() => m_onGround;
+    public bool InMinorAction() => m_inMinorAction;
 }
 
 public interface IDoodadController
@@ -63,6 +201,13 @@ public class Player : Humanoid
     public string m_emoteState = "";
     private IDoodadController m_doodadController;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    /// <summary>Values the character keeps under its own keys, as other mods set them.</summary>
+    public Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
+    /// <summary>What the player points at, as the crosshair finds it.</summary>
+    public GameObject m_hovering;
+    public bool m_teleporting;
+    public bool m_inCutscene;
+    public float m_maxCarryWeight = 300f;
     /// <summary>The forsaken power the player has, the status effect behind it, and the time until it can be used again.</summary>
     public string m_guardianPower = "";
     public StatusEffect m_guardianSE;
@@ -116,6 +261,8 @@ public class Player : Humanoid
         }
         transform.position += m_moveDir * 4f * Time.deltaTime;
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
+        UpdateEquipQueue();
+        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
         UpdatePlacement(true, Time.deltaTime);
         // A click flashes the ward that refuses it.
         UpdatePlacementGhost(InPlaceMode() && ZInput.GetButtonDown("Attack"));
@@ -145,17 +292,18 @@ public class Player : Humanoid
     public GameObject GetPlacementGhost() => m_placementGhost;
     public bool IsPlacementGhostValid() => m_placementGhostValid;
 
-    public override void EquipItem(ItemDrop.ItemData item)
+    public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        base.EquipItem(item);
-        m_buildPieces = item != null ? item.m_shared.m_buildPieces : null;
+        bool on = base.EquipItem(item, triggerEquipEffects);
+        m_buildPieces = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
         if (m_buildPieces != null) UpdateKnownRecipesList();
         SetupPlacementGhost();
+        return on;
     }
 
-    public override void UnequipItem(ItemDrop.ItemData item)
+    public override void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        base.UnequipItem(item);
+        base.UnequipItem(item, triggerEquipEffects);
         if (m_rightItem != null) return;
         m_buildPieces = null;
         SetupPlacementGhost();
@@ -291,6 +439,30 @@ public class Player : Humanoid
 
     /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
     private bool TakeInput() => !InventoryGui.IsVisible();
+
+    public GameObject GetHoverObject() => m_hovering;
+
+    /// <summary>E at what the player points at: its thing to use, if it has one, is used.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable thing = go != null ? go.GetComponentInParent<Interactable>() : null;
+        thing?.Interact(this, hold, alt);
+    }
+
+    public bool IsTeleporting() => m_teleporting;
+    public bool InCutscene() => m_inCutscene;
+
+    /// <summary>What the player may carry: his own, and what his worn gear adds.</summary>
+    public float GetMaxCarryWeight()
+    {
+        float most = m_maxCarryWeight;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            if (IsItemEquiped(item) && item.m_shared.m_equipStatusEffect is SE_Stats stats) most += stats.m_addMaxCarryWeight;
+        return most;
+    }
+
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
 
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
     public void AddUniqueKey(string name) => m_uniques.Add(name);

@@ -19,6 +19,21 @@ public class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+
+    /// <summary>The items as the grid shows them: row by row from the top, each row from the left.</summary>
+    public List<ItemDrop.ItemData> GetAllItemsInGridOrder()
+    {
+        List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>(m_inventory);
+        items.Sort((a, b) => a.m_gridPos.y != b.m_gridPos.y ? a.m_gridPos.y.CompareTo(b.m_gridPos.y) : a.m_gridPos.x.CompareTo(b.m_gridPos.x));
+        return items;
+    }
+
+    public float GetTotalWeight()
+    {
+        float weight = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory) weight += item.GetWeight();
+        return weight;
+    }
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;

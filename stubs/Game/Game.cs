@@ -8,6 +8,8 @@ public class Game : MonoBehaviour
     public static Game instance;
     /// <summary>The world's difficulty level, which items made in it carry.</summary>
     public static int m_worldLevel;
+    /// <summary>How much of a carry bonus counts, by the world's settings.</summary>
+    public static float m_carryWeightRate = 1f;
     private PlayerProfile m_playerProfile = new PlayerProfile("tester");
     private bool m_sleeping;
     private double m_lastSleepTime;

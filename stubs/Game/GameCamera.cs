@@ -12,6 +12,11 @@ public class GameCamera : MonoBehaviour
     public float m_zoomSens = 1f;
     public float m_height = 1.5f;
 
+    /// <summary>The camera flies free of the player (the debug fly mode).</summary>
+    public bool m_freeFly;
+
+    public static bool InFreeFly() => instance != null && instance.m_freeFly;
+
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 

@@ -1,8 +1,9 @@
 // Stand-in for the game's inventory screen: InventoryGui holds the player's grid and the open container's grid
 // (in a scroll view inside the container's part of the window), each grid lays out one element per cell of its
 // inventory every frame (UpdateGui), and a right click on a cell goes to InventoryGui.OnRightClickItem as the
-// game's slot buttons send it. Show opens a container's window, as using the container does; Hide closes it. The
-// view stays scrolled where it was left.
+// game's slot buttons send it; a left press on a cell (its UIInputHandler) goes to the grid's OnLeftDown, which picks
+// the item up to drag it, or puts the dragged item down there. Show opens a container's window, as using the
+// container does; Hide closes it. The view stays scrolled where it was left.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +21,10 @@ public class InventoryGui : MonoBehaviour
     private bool visible;
     /// <summary>The item last right-clicked without anything else taking the click.</summary>
     public ItemDrop.ItemData m_lastRightClicked;
+    /// <summary>The item being dragged, where it came from, and what follows the pointer while it is.</summary>
+    public ItemDrop.ItemData m_dragItem;
+    private Inventory m_dragInventory;
+    private GameObject m_dragGo;
 
     /// <summary>The grid that shows the open container's slots.</summary>
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -41,6 +46,7 @@ public class InventoryGui : MonoBehaviour
     {
         InventoryGrid grid = at.gameObject.AddComponent<InventoryGrid>();
         grid.m_onRightClick = OnRightClickItem;
+        grid.m_onSelected = OnSelectedItem;
         grid.m_elementPrefab = new GameObject("InventoryElement", typeof(RectTransform));
         grid.m_elementPrefab.transform.SetParent(at, false);
         grid.m_elementPrefab.SetActive(false);
@@ -81,6 +87,30 @@ public class InventoryGui : MonoBehaviour
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
     }
 
+    /// <summary>A left press on a cell: picks its item up to drag it, or puts the dragged item down there (swapping with what is there).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (m_dragItem == null)
+        {
+            if (item == null) return;
+            m_dragItem = item;
+            m_dragInventory = grid.m_inventory;
+            m_dragGo = new GameObject("DragItem", typeof(RectTransform));
+            m_dragGo.transform.SetParent(transform, false);
+            return;
+        }
+        if (grid.m_inventory == m_dragInventory)
+        {
+            if (item != null && item != m_dragItem) item.m_gridPos = m_dragItem.m_gridPos;
+            m_dragItem.m_gridPos = pos;
+        }
+        m_dragItem = null;
+        m_dragInventory = null;
+        Destroy(m_dragGo);
+        m_dragGo = null;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
@@ -96,6 +126,7 @@ public class InventoryGrid : MonoBehaviour
     /// <summary>The cell every element is made like.</summary>
     public GameObject m_elementPrefab;
     internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
+    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onSelected;
 
     /// <summary>The slot the gamepad is on.</summary>
     public Vector2i Selection { get; private set; }
@@ -118,9 +149,22 @@ public class InventoryGrid : MonoBehaviour
                 cell.transform.SetParent(transform, false);
                 InventoryElement element = InventoryElement.Make(cell);
                 element.Position = new Vector2i(x, y);
+                cell.AddComponent<UIInputHandler>().m_onLeftDown = OnLeftDown;
                 m_elements.Add(element);
             }
     }
+
+    /// <summary>A left press on a cell: its item, or the empty cell, goes to the window.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnLeftDown(UIInputHandler clickHandler)
+    {
+        InventoryElement element = clickHandler.GetComponent<InventoryElement>();
+        if (element == null || m_inventory == null) return;
+        m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.Position.x, element.Position.y), element.Position);
+    }
+
+    /// <summary>A left press on the cell at <paramref name="pos"/>, as the pointer gives it to the cell's input handler.</summary>
+    public void LeftClick(Vector2i pos) => GetElement(pos.x, pos.y)?.GetComponent<UIInputHandler>()?.OnPointerDown();
 
     /// <summary>A right click on the cell at <paramref name="pos"/>, as the cell's button sends it.</summary>
     public void RightClick(Vector2i pos)

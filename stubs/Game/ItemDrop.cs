@@ -16,13 +16,49 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_worldLevel;
         public bool m_equipped;
+        /// <summary>Its style, among its kind's variants.</summary>
+        public int m_variant;
+        public float m_durability = 100f;
+        /// <summary>Who made it.</summary>
+        public long m_crafterID;
+        public string m_crafterName = "";
+        /// <summary>Other mods' values kept on the item.</summary>
+        public System.Collections.Generic.Dictionary<string, string> m_customData = new System.Collections.Generic.Dictionary<string, string>();
         /// <summary>The cell the item sits in, in its inventory.</summary>
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
 
         /// <summary>A copy of the item's own values; the shared data stays shared.</summary>
-        public ItemData Clone() => (ItemData)MemberwiseClone();
+        public ItemData Clone()
+        {
+            ItemData copy = (ItemData)MemberwiseClone();
+            copy.m_customData = new System.Collections.Generic.Dictionary<string, string>(m_customData);
+            return copy;
+        }
+
+        /// <summary>Whether it is worn or held: gear, weapons, tools, torches and ammo.</summary>
+        public bool IsEquipable()
+        {
+            switch (m_shared.m_itemType)
+            {
+                case ItemType.OneHandedWeapon: case ItemType.TwoHandedWeapon: case ItemType.TwoHandedWeaponLeft: case ItemType.Bow:
+                case ItemType.Shield: case ItemType.Helmet: case ItemType.Chest: case ItemType.Legs: case ItemType.Shoulder:
+                case ItemType.Utility: case ItemType.Trinket: case ItemType.Tool: case ItemType.Torch: case ItemType.Ammo:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>The picture of its style.</summary>
+        public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
+
+        /// <summary>What that many weigh; the whole stack when no amount is given.</summary>
+        public float GetWeight(int amount = -1) => m_shared.m_weight * (amount < 0 ? m_stack : amount);
+
+        /// <summary>Its durability when new, more at each quality above the first.</summary>
+        public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
 
         public class SharedData
         {
@@ -39,6 +75,18 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime;
             public int m_value;
             public bool m_questItem;
+            public float m_weight = 1f;
+            /// <summary>How many styles it comes in.</summary>
+            public int m_variants;
+            public bool m_useDurability;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
+            /// <summary>The DLC it needs, or none.</summary>
+            public string m_dlc = "";
+            /// <summary>What wearing it does to the wearer, or nothing.</summary>
+            public StatusEffect m_equipStatusEffect;
+            /// <summary>Seconds the game's queue takes to put it on.</summary>
+            public float m_equipDuration = 1f;
         }
     }
 
@@ -49,6 +97,43 @@ public class ItemDrop : MonoBehaviour
 
     private void Awake() => s_instances.Add(this);
     private void OnDestroy() => s_instances.Remove(this);
+
+    /// <summary>Keeps the item's own values in a record, under the item's index ("&lt;index&gt;_itemData").</summary>
+    public static void SaveToZDO(ItemData item, ZDO zdo, int index)
+    {
+        ZPackage package = new ZPackage();
+        package.Write(item.m_durability);
+        package.Write(item.m_stack);
+        package.Write(item.m_quality);
+        package.Write(item.m_variant);
+        package.Write(item.m_crafterID);
+        package.Write(item.m_crafterName);
+        package.Write(item.m_worldLevel);
+        package.Write(item.m_customData.Count);
+        foreach (System.Collections.Generic.KeyValuePair<string, string> pair in item.m_customData)
+        {
+            package.Write(pair.Key);
+            package.Write(pair.Value);
+        }
+        zdo.Set(index + "_itemData", package.GetArray());
+    }
+
+    /// <summary>Reads the item's own values back from a record, as SaveToZDO kept them.</summary>
+    public static void LoadFromZDO(ItemData item, ZDO zdo, int index)
+    {
+        byte[] data = zdo.GetByteArray(index + "_itemData");
+        if (data == null || data.Length == 0) return;
+        ZPackage package = new ZPackage(data);
+        item.m_durability = package.ReadSingle();
+        item.m_stack = package.ReadInt();
+        item.m_quality = package.ReadInt();
+        item.m_variant = package.ReadInt();
+        item.m_crafterID = package.ReadLong();
+        item.m_crafterName = package.ReadString();
+        item.m_worldLevel = package.ReadInt();
+        item.m_customData.Clear();
+        for (int count = package.ReadInt(); count > 0; count--) item.m_customData[package.ReadString()] = package.ReadString();
+    }
 
     /// <summary>Drops <paramref name="amount"/> of the item into the world at a place.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -96,6 +96,7 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_pose = "pose".GetStableHashCode();
 }
 
 /// <summary>An object's link to its ZDO: every one made while a session runs gets a fresh record owned here.</summary>
@@ -120,12 +121,24 @@ public class ZNetView : MonoBehaviour
     }
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);
+    public void Register(string name, Action<long> f) => m_functions[name] = (sender, args) => f(sender);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0], (U)args[1], (V)args[2]);
+
+    /// <summary>The target of a call every game that has the object handles.</summary>
+    public const long Everybody = 0L;
 
     /// <summary>Calls the method on the object's owner: here when this machine owns it, else it is only sent.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
         m_sent.Add((method, parameters));
         if (m_zdo != null && m_zdo.IsOwner()) Receive(ZNet.LocalUid, method, parameters);
+    }
+
+    /// <summary>Calls the method on <paramref name="target"/>'s game; a call to everybody is handled here too.</summary>
+    public void InvokeRPC(long target, string method, params object[] parameters)
+    {
+        m_sent.Add((method, parameters));
+        if (target == Everybody || target == ZNet.LocalUid) Receive(ZNet.LocalUid, method, parameters);
     }
 
     /// <summary>A call arriving from <paramref name="sender"/>: handled when a method is registered under its name.</summary>
@@ -139,6 +152,7 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
+    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.LocalUid);
     internal void ResetZDO() => m_zdo = null;
 }
@@ -200,6 +214,7 @@ public class ZNet : MonoBehaviour
     public System.DateTime GetTime() => new System.DateTime(2000, 1, 1).AddSeconds(Time.timeAsDouble);
     public bool IsDedicated() => false;
     public World GetWorld() => m_world;
+    public string GetWorldName() => m_world != null ? m_world.m_name : null;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);

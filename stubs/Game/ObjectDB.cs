@@ -42,6 +42,13 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => m_items.Find(item => item != null && item.name == name);
 
+    /// <summary>The item prefab whose name hashes to <paramref name="hash"/>, or null.</summary>
+    public GameObject GetItemPrefab(int hash) => hash == 0 ? null : m_items.Find(item => item != null && item.name.GetStableHashCode() == hash);
+
+    /// <summary>The prefab of the item whose shared data this is, or null.</summary>
+    public GameObject GetItemPrefab(ItemDrop.ItemData.SharedData shared)
+        => m_items.Find(item => item != null && item.GetComponent<ItemDrop>()?.m_itemData.m_shared == shared);
+
     /// <summary>The first item prefab whose item has that shared name.</summary>
     public GameObject GetItemPrefabByShared(string sharedName)
         => m_items.Find(item => item != null && item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name == sharedName);

@@ -1,5 +1,5 @@
 // Stand-in for the game's status effects: a named effect (a forsaken power among them, named GP_…) with its shown
-// name, icon, tooltip and cooldown.
+// name, icon, tooltip and cooldown; SE_Stats, one that changes the wearer's stats.
 using UnityEngine;
 
 public class StatusEffect : ScriptableObject
@@ -21,4 +21,10 @@ public class StatusEffect : ScriptableObject
         int minutes = seconds / 60;
         return minutes > 0 || alwaysShowMinutes ? minutes + "m " + seconds % 60 + "s" : seconds + "s";
     }
+}
+
+/// <summary>A status effect that changes the wearer's stats: here what he may carry.</summary>
+public class SE_Stats : StatusEffect
+{
+    public float m_addMaxCarryWeight;
 }

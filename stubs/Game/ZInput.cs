@@ -45,6 +45,7 @@ public class ZInput
         AddButton("Crouch", KeyCodeToPath(KeyCode.LeftControl, false));
         AddButton("BuildMenu", KeyCodeToPath(KeyCode.Mouse1, false));
         AddButton("OpenRadial", KeyCodeToPath(KeyCode.G, false));
+        AddButton("Use", KeyCodeToPath(KeyCode.E, false));
     }
 
     public void AddButton(string name, string path) => m_buttons[name] = new ButtonDef(name, new InputAction(name, path));
@@ -71,6 +72,9 @@ public class ZInput
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
     /// <summary>The wheel's turn this frame, a notch counting one.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
+
+    /// <summary>The right stick's up and down, -1 to 1.</summary>
+    public static float GetJoyRightStickY() => Gamepad.current != null ? Gamepad.current.rightStick.ReadValue().y : 0f;
 
     public static Vector3 pointerPosition => Input.mousePosition;
     public static void SetMousePosition(Vector2 position) => Input.MoveMouse(position);

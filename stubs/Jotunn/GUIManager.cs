@@ -1,5 +1,6 @@
 // A small working replacement for Jotunn's GUI manager, the members the pack calls: the overlay canvas that
-// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, and text and toggle makers.
+// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, text, toggle, woodpanel and
+// text field makers, and blocking the game's input while a window shows.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -11,6 +12,12 @@ namespace Jotunn.Managers
         private static GameObject front;
 
         public static GUIManager Instance => instance ??= new GUIManager();
+
+        /// <summary>How many asked for the game's input to be blocked (its keys and mouse kept from the character), and not yet let it go.</summary>
+        public static int InputBlocks { get; private set; }
+
+        /// <summary>Blocks the game's input while a mod's window shows, or lets it go again.</summary>
+        public static void BlockInput(bool block) => InputBlocks = System.Math.Max(0, InputBlocks + (block ? 1 : -1));
 
         /// <summary>The canvas that custom GUI goes on, in front of the game's own GUI; made once the game's HUD exists.</summary>
         public static GameObject CustomGUIFront
@@ -66,6 +73,42 @@ namespace Jotunn.Managers
             image.type = Image.Type.Sliced;
             image.color = Color.white;
         }
+
+        /// <summary>A woodpanel: an Image of the woodpanel look under <paramref name="parent"/>, placed and sized as asked.</summary>
+        public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable)
+        {
+            GameObject panel = new GameObject("Woodpanel", typeof(RectTransform), typeof(Image));
+            panel.transform.SetParent(parent, false);
+            ApplyWoodpanelStyle(panel.transform);
+            RectTransform rt = (RectTransform)panel.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            return panel;
+        }
+
+        /// <summary>A text field of the game's look: an InputField with its text and placeholder children, placed and sized as asked.</summary>
+        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
+        {
+            GameObject field = new GameObject("InputField", typeof(RectTransform), typeof(Image));
+            field.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)field.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            InputField input = field.AddComponent<InputField>();
+            input.contentType = contentType;
+            GameObject placeholder = CreateText(placeholderText, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, width, height, false);
+            input.placeholder = placeholder.GetComponent<Text>();
+            GameObject words = CreateText(string.Empty, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, width, height, false);
+            input.textComponent = words.GetComponent<Text>();
+            return field;
+        }
+
+        /// <summary>The game's sprites by name, as the game's UI has them; the stand-in game's UI has none.</summary>
+        public Sprite GetSprite(string spriteName) => null;
 
         /// <summary>A GameObject with a Text under <paramref name="parent"/>, placed and sized as asked.</summary>
         public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize, Color color, bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)

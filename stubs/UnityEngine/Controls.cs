@@ -48,6 +48,11 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
+    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 
     public class BaseEventData { }
 
@@ -58,6 +63,11 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public int clickCount { get; set; } = 1;
         public GameObject pointerPress { get; set; }
+        /// <summary>Whether the press moved far enough to be a drag.</summary>
+        public bool dragging { get; set; }
+        public Vector2 pressPosition { get; set; }
+        /// <summary>The wheel's turn: y up one a notch.</summary>
+        public Vector2 scrollDelta { get; set; }
     }
 }
 
@@ -141,6 +151,24 @@ namespace UnityEngine.UI
             GameObject words = new GameObject("Text", typeof(RectTransform));
             words.transform.SetParent(root.transform, false);
             words.AddComponent<Text>().alignment = TextAnchor.MiddleCenter;
+            return root;
+        }
+
+        /// <summary>A drop-down list: an Image and a Dropdown, its caption a Text child, its hidden choice box a Template child.</summary>
+        public static GameObject CreateDropdown(Resources resources)
+        {
+            GameObject root = new GameObject("Dropdown", typeof(RectTransform));
+            Image image = root.AddComponent<Image>();
+            image.sprite = resources.standard;
+            Dropdown list = root.AddComponent<Dropdown>();
+            list.targetGraphic = image;
+            GameObject caption = new GameObject("Label", typeof(RectTransform));
+            caption.transform.SetParent(root.transform, false);
+            list.captionText = caption.AddComponent<Text>();
+            GameObject template = new GameObject("Template", typeof(RectTransform));
+            template.transform.SetParent(root.transform, false);
+            template.SetActive(false);
+            list.template = (RectTransform)template.transform;
             return root;
         }
 

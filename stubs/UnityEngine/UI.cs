@@ -41,6 +41,7 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
     }
 
     /// <summary>What a UI graphic is drawn with: here only the alpha it is drawn at.</summary>
@@ -110,6 +111,10 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
     }
 
     /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>
@@ -132,6 +137,18 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
+        /// <summary>An estimate, as the text measures do: a letter half the font size wide, lines wrapped at the rect's width.</summary>
+        public float preferredHeight
+        {
+            get
+            {
+                float width = rectTransform != null ? rectTransform.rect.width : 0f;
+                int perLine = width > 0f ? System.Math.Max(1, (int)(width / (fontSize * 0.5f))) : int.MaxValue;
+                int lines = 0;
+                foreach (string line in (text ?? "").Split('\n')) lines += System.Math.Max(1, (line.Length + perLine - 1) / perLine);
+                return lines * fontSize * 1.2f;
+            }
+        }
     }
 }
 

@@ -98,7 +98,7 @@ internal static class EquipPlanner
         int have = want.HaveCount + want.TakeCount;
         int missing = want.Count - have;
         // A food slot asking for a stat minimum counts as met once enough for it is in hand.
-        if (missing > 0 && want.IsFoodSlot && want.Template != null && (int)want.First.Food.First == (int)FoodStat.StatAtLeast
+        if (missing > 0 && want.IsFoodSlot && want.Template != null && want.First.Food.First == Outfitter.Loadouts.FoodFirst.Stat
             && have >= FoodPick.Enough(want.First, want.Template, input.Rules.FoodStatAtLeast)) return 0;
         return missing;
     }
@@ -147,7 +147,7 @@ internal static class EquipPlanner
             bool gear = template != null && Matching.Single(template);
             // Cells with the same item and quality make one want, unless the rules top up;
             // gear never merges.
-            if (!gear && template != null && rules.TopUp == TopUp.None)
+            if (!gear && template != null && rules.TopUp == TopUp.PerItem)
             {
                 // Items with a single quality level merge under quality 0, so cells saved at
                 // different qualities still join one want.
@@ -172,7 +172,7 @@ internal static class EquipPlanner
                 // The quality is part of the key only for items that have more than one quality
                 // level. The same key is used to count chest stock and chest takes.
                 want.Key = template.m_shared.m_maxQuality > 1 ? name + "@" + saved.Quality : name;
-                if (!gear && rules.TopUp == TopUp.None) merged[saved.Prefab + "@" + (template.m_shared.m_maxQuality > 1 ? saved.Quality : 0)] = want;
+                if (!gear && rules.TopUp == TopUp.PerItem) merged[saved.Prefab + "@" + (template.m_shared.m_maxQuality > 1 ? saved.Quality : 0)] = want;
             }
             plan.Wants.Add(want);
         }

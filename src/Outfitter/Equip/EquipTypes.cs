@@ -148,7 +148,7 @@ internal sealed class EquipRules
     /// Extra pieces are put away when the setting says so outright, or when it is left at Normal
     /// and the mode is FullyReplace; under any other mode, Normal leaves them where they are.
     /// </summary>
-    internal bool ExtraGoesAway => Extra == MoreThanCount.PutAway || Extra == MoreThanCount.Normal && Mode == EquipMode.FullyReplace;
+    internal bool ExtraGoesAway => Extra == MoreThanCount.PutAway || Extra == MoreThanCount.PutAwayInFullyReplace && Mode == EquipMode.FullyReplace;
 
     internal static EquipRules FromSettings(EquipMode mode)
     {

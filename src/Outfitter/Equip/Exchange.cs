@@ -365,8 +365,8 @@ namespace Outfitter.Equip
                         var worn = wearer.WornAs(item);
                         // A hidden item has no worn slot, so it is matched against the hidden
                         // right and left hand items.
-                        if (worn == WornAs.Nothing) worn = item == wearer.HiddenRight ? WornAs.RightHand
-                            : item == wearer.HiddenLeft ? WornAs.LeftHand : WornAs.Nothing;
+                        if (worn == WornAs.None) worn = item == wearer.HiddenRight ? WornAs.RightHand
+                            : item == wearer.HiddenLeft ? WornAs.LeftHand : WornAs.None;
                         wearer.Unequip(item, rules.Effects);
                         StayOn.Remove(item);
                         if (worn == WornAs.RightHand || worn == WornAs.LeftHand) OffHands[item] = worn;
@@ -398,7 +398,7 @@ namespace Outfitter.Equip
                     // A chest is held and sent once at the end if anything went into or out of it.
                     bool changing = !rearranged.Contains(put.Chest);
                     if (changing) rearranged.Add(put.Chest);
-                    int was = ChestPut.Put(put.Chest, inventory, put.Away.Item, put.Amount, put.TopUpOnly);
+                    int was = ChestPut.Put(put.Chest, inventory, put.Away.Item, put.Amount, put.TopUpOnly, Settings.ChestRules().UseReserved);
                     if (deciding) StudyLog.Put(LogId, put.Chest, put.Away.Item, put.Amount, was);
                     if (was > 0)
                     {
@@ -481,8 +481,8 @@ namespace Outfitter.Equip
         bool Replaced(EquipPlan plan, ItemDrop.ItemData item)
         {
             var worn = wearer.WornAs(item);
-            if (worn == WornAs.Nothing) worn = item == wearer.HiddenRight ? WornAs.RightHand
-                : item == wearer.HiddenLeft ? WornAs.LeftHand : WornAs.Nothing;
+            if (worn == WornAs.None) worn = item == wearer.HiddenRight ? WornAs.RightHand
+                : item == wearer.HiddenLeft ? WornAs.LeftHand : WornAs.None;
             if (worn == WornAs.RightHand || worn == WornAs.LeftHand)
                 // A hand item is only replaced when the hands change and the freed hand is filled.
                 return plan.HandsChange && HandFilled(plan, worn, item);
@@ -541,7 +541,7 @@ namespace Outfitter.Equip
                 return ChestStock.Take(chest, inventory, EquipPlanner.KeyOf(copy), 1, false, false, stack => !ReferenceEquals(stack, copy));
             }
             // LeaveOne keeps one in the chest except when a take is marked as the last ones.
-            return ChestStock.Take(chest, inventory, take.Key, take.Amount, rules.LeaveOne && !take.Last);
+            return ChestStock.Take(chest, inventory, take.Key, take.Amount, rules.LeaveOne && !take.Last, Settings.ChestRules().UseReserved);
         }
 
         // The stack the take planned against, or the best matching one otherwise.
@@ -557,7 +557,7 @@ namespace Outfitter.Equip
                 if (!EquipPlanner.SameKind(input, stack, take.Want)) continue;
                 if (!Matching.Answers(stack, take.Want.First, rules)) continue;
                 // Broken items are passed over only for wants that are worn.
-                if (take.Want.Worn != WornAs.Nothing && Matching.Broken(stack)) continue;
+                if (take.Want.Worn != WornAs.None && Matching.Broken(stack)) continue;
                 // The planned copy wins as soon as it is found; otherwise the best match by
                 // Compare is kept.
                 if (first != null && SameCopy(stack, first)) return stack;

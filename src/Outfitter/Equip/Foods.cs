@@ -94,7 +94,7 @@ namespace Outfitter.Equip
             var target = Target(slot, template);
             // A slot that eats first wants only the configured least, floored at one and capped by
             // the target: with a target of 20 and a least of 5, five are enough.
-            return slot.Food != null && slot.Food.First == FoodHave.Eat ? Math.Min(target, Math.Max(1, statAtLeast)) : target;
+            return slot.Food != null && slot.Food.First == FoodFirst.Stat ? Math.Min(target, Math.Max(1, statAtLeast)) : target;
         }
 
         /// <summary>Why nothing in range can eat for a slot, because it names food that is not a food, or none at all.</summary>
@@ -371,7 +371,7 @@ namespace Outfitter.Equip
             var got = Got(slot, kind);
             // A slot that eats first and has its configured least counts as short by nothing, even
             // below its whole stack.
-            return got < target && slot.Food != null && slot.Food.First == FoodHave.Eat && got >= Enough(slot, kind.Template, statAtLeast) ? 0 : target - got;
+            return got < target && slot.Food != null && slot.Food.First == FoodFirst.Stat && got >= Enough(slot, kind.Template, statAtLeast) ? 0 : target - got;
         }
 
         /// <summary>Where a slot is, in the order the delivery eats and hauls by: the hotbar left to right, then rows above it, then the rest.</summary>

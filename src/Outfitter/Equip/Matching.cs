@@ -110,7 +110,7 @@ namespace Outfitter.Equip
             var hurt2 = Worn(b);
             // Preferring newest sorts the least worn first; any other preference sorts the most
             // worn first.
-            if (hurt != hurt2) return rules.Prefer == PreferWorn.Newest ? hurt.CompareTo(hurt2) : hurt2.CompareTo(hurt);
+            if (hurt != hurt2) return rules.Prefer == PreferCopy.LeastWorn ? hurt.CompareTo(hurt2) : hurt2.CompareTo(hurt);
             return 0;
         }
 

@@ -109,7 +109,7 @@ namespace Outfitter.Equip
                 }
             // Only in ChestsAndMe mode does the player's own gear go into chests, so only then is
             // that said.
-            if (mode == EquipMode.ChestsAndMe && aways > 0)
+            if (mode == EquipMode.FullyReplace && aways > 0)
                 list.After.Add(Stacks(plan, aways) + " of what you carry go" + (aways == 1 ? "es" : "")
                     + " into the chests (what none has room for stays with you).");
             if (plan.CellsShort > 0)

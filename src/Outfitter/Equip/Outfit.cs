@@ -109,7 +109,7 @@ namespace Outfitter.Equip
             {
                 // Food lines and lines only carried in the bag don't need to show, so they are
                 // skipped.
-                if (line.Worn == LoadoutMark.In || line.Food != null) continue;
+                if (line.Worn == WornAs.None || line.Food != null) continue;
                 any = true;
                 bool found = false;
                 string name = Codes.Template(line.Prefab)?.m_shared.m_name;
@@ -365,7 +365,7 @@ namespace Outfitter.Equip
                         }
                     // Only a setting's answer keeps a copy to compare against later, so
                     // SayAnswered can tell which items really took last ones.
-                    if (answeredBySetting != LastOneAnswer.AskEachTime) lastAllowedAtStart = new Dictionary<string, int>(rules.LastAllowed);
+                    if (answeredBySetting != LastOneAnswer.Ask) lastAllowedAtStart = new Dictionary<string, int>(rules.LastAllowed);
                     Next(preview, Asked.LastOnes, now);
                 }
                 else
@@ -495,7 +495,7 @@ namespace Outfitter.Equip
             /// <summary>Says what the setting's answer to the last-ones question took, naming the items it was about.</summary>
             private void SayAnswered()
             {
-                if (answeredBySetting == LastOneAnswer.AskEachTime || lastNames == null || !LastOneSettings.SaysOf(Settings.SayGivenAnswer)) return;
+                if (answeredBySetting == LastOneAnswer.Ask || lastNames == null || !LastOneSettings.SaysOf(Settings.SayGivenAnswer)) return;
                 List<string> items = new List<string>();
                 foreach (KeyValuePair<string, string> pair in lastNames)
                 {

@@ -1,4 +1,3 @@
-using HouseTrained;
 using Outfitter.Loadouts;
 using UnityEngine;
 

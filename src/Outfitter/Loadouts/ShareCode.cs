@@ -280,7 +280,7 @@ namespace Outfitter.Loadouts
             }
             // Lowercase "m" or "l" means the amount comes first; this must match PreferLetter.
             FoodRule rule = new FoodRule {
-                Mode = f[6] == "L" ? FoodMode.FromList : FoodMode.Automatic,
+                Mode = f[6] == "L" ? FoodMode.FromList : FoodMode.ByStats,
                 Health = new FoodRange(healthFrom, healthTo),
                 Stamina = new FoodRange(staminaFrom, staminaTo),
                 Eitr = new FoodRange(eitrFrom, eitrTo),

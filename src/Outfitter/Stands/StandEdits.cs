@@ -4,7 +4,6 @@ using UnityEngine;
 using Jotunn.Managers;
 using Outfitter.Equip;
 using Outfitter.Loadouts;
-using Outfitter.UI;
 
 namespace Outfitter.Stands
 {
@@ -283,7 +282,7 @@ namespace Outfitter.Stands
                 Loadout other = StandLoadouts.Of(there, me, out mine);
                 // Swap needs a usable old stand; without one, marked targets always go through the
                 // question instead.
-                if (from != null && StandSettings.Onto.Value == OntoMarked.Swap)
+                if (from != null && StandSettings.Onto.Value == OntoAnother.SwapThem)
                 {
                     Swap(from, target, loadout, other, there);
                     return;

@@ -254,11 +254,11 @@ namespace Outfitter.Stands
         /// Text said at a stand, and - while Study's log is on - a copy into the log,
         /// marked with the job it's about (or the job that just ended).
         /// </summary>
-        internal static void Said(string text, bool center)
+        internal static void Said(string text, bool isError = false)
         {
             if (StudyLog.On)
                 StudyLog.StandSaid(job != null && job.LogId > 0 ? job.LogId : Stands.Clock() - lastEndedAt <= 0.05f ? lastLogId : 0, text);
-            Stands.Say(text, center);
+            Stands.Say(text, isError);
         }
 
         /// <summary>Text said at no particular job.</summary>
@@ -294,7 +294,7 @@ namespace Outfitter.Stands
 
             bool mine;
             Loadout loadout = StandLoadouts.Of(mark, Stands.Me(), out mine);
-            if (!mine && StandSettings.Others.Value == TheirsHere.Show)
+            if (!mine && StandSettings.Others.Value == OthersStands.LeaveThemAlone)
             {
                 SaidOutside("This stand holds " + Whose(mark) + Named(mark) + ": your settings leave others' stands alone.", true);
                 return;
@@ -1996,7 +1996,7 @@ namespace Outfitter.Stands
             StandMark mark = StandMark.Read(stand);
             // Only marked stands turn, and not another player's stand when settings say others'
             // stands are shown only.
-            if (!mark.Marked || StandPersonal.Refused(stand) || mark.By != Stands.Me() && StandSettings.Others.Value == TheirsHere.Show) return;
+            if (!mark.Marked || StandPersonal.Refused(stand) || mark.By != Stands.Me() && StandSettings.Others.Value == OthersStands.LeaveThemAlone) return;
             if (!stand.MayUse(StandSettings.Which.Value == WhichStands.OnlyOnesIBuilt, true))
             {
                 SaidOutside("You may not use this stand.", true);

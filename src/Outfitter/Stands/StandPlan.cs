@@ -165,7 +165,7 @@ namespace Outfitter.Stands
         {
             var worn = new List<ItemDrop.ItemData>();
             foreach (var item in wearer.Inventory.GetAllItemsInGridOrder())
-                if (wearer.WornAs(item) != WornAs.Stowed
+                if (wearer.WornAs(item) != WornAs.None
                     || item == wearer.HiddenRight || item == wearer.HiddenLeft)
                     worn.Add(item);
             return worn;

@@ -701,7 +701,7 @@ namespace Outfitter.Study
             WornAs worn = wearer.WornAs(item);
             // Items put away from the hands are named as such, since the game does not count them
             // as worn.
-            string wornAs = worn != WornAs.Nothing ? worn.ToString()
+            string wornAs = worn != WornAs.None ? worn.ToString()
                 : item == wearer.HiddenRight ? "RightHand(put-away)"
                 : item == wearer.HiddenLeft ? "LeftHand(put-away)" : "-";
             // No grid means no slot name; it is written as "-".
@@ -722,7 +722,7 @@ namespace Outfitter.Study
                 : "none";
         }
 
-        internal static void Plan(int equip, string label, EquipPlan plan, PlanInput input)
+        internal static void Plan(int equip, string label, EquipPlan plan, PlanInput input = null)
         {
             Safely(delegate
             {
@@ -903,7 +903,7 @@ namespace Outfitter.Study
                         Want want = now.Wants[i];
                         // A want with no worn slot always counts as worn. Otherwise one of its
                         // stacks must be worn in that way, or put away from a hand.
-                        bool worn = want.Worn == WornAs.Nothing || want.Have.Exists(delegate (Use use)
+                        bool worn = want.Worn == WornAs.None || want.Have.Exists(delegate (Use use)
                         {
                             return wearer.WornAs(use.Item) == want.Worn || use.Item == wearer.HiddenRight || use.Item == wearer.HiddenLeft;
                         });

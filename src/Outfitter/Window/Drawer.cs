@@ -14,6 +14,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+    using Text = UnityEngine.UI.Text;
+
     // The drawer: everything in chests nearby, each thumbnail carrying its
     // count. A click or a drag hands the item on to the loadout.
     internal static class Drawer
@@ -247,7 +249,7 @@ namespace Outfitter.Window
                 // Picked words could hide what the new filter finds; only when
                 // the filter is what changed, so reopening the drawer keeps its
                 // pick.
-                if (shown.Query.Length > 0 && shown.Pick.Pick != Selection.Type.All)
+                if (shown.Query.Length > 0 && shown.Pick.Pick != Pick.All)
                     shown.Pick = Selection.All;
                 Render();
                 ScrollToTop();
@@ -857,7 +859,7 @@ namespace Outfitter.Window
         {
             hoverIcon.enabled = false;
             hoverName.text = "Drag an item onto a cell of the loadout.";
-            hoverWhere.text = Settings.DrawerClicks.Value == DrawerClick.LeftClickAppends
+            hoverWhere.text = Settings.DrawerClicks.Value == DrawerClick.FirstFreeCell
                 ? "A click puts it in the first free cell."
                 : string.Empty;
         }

@@ -392,7 +392,7 @@ namespace Outfitter.Window
                 Browse.Matches(kind.Listing, view.Query)).Select(kind => kind.Listing).ToList();
             shown.GroupOptions = Browse.GroupOptions(Shelf.Take, view.Pick, listings, Order);
             // How many of a piece the chests, you and your stands hold.
-            Func<Listing, double> count = listing => survey.Find(listing.Key)?.Count ?? 0;
+            Func<Listing, int> count = listing => survey.Find(listing.Key)?.Count ?? 0;
             // The count sort is offered only when at least two different totals show; if all
             // pieces hold the same amount it would order nothing.
             shown.SortOptions = Browse.SortOptions(listings,

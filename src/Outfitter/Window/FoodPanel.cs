@@ -14,6 +14,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+    using Text = UnityEngine.UI.Text;
+
     // A Food slot's card: how it picks a food (by its Health/Stamina/Eitr ranges, or one from your
     // list), which it prefers (the most or least of Health, Stamina, Eitr or all three added together),
     // whether its stat or a whole count comes first, a filter and the foods you have nearby or know.

@@ -5,6 +5,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window;
 
+using Text = UnityEngine.UI.Text;
+
 /// <summary>
 /// One rectangular inventory board. Each cell shows an icon, a count, a quality and a worn mark,
 /// and picked cells are lit. Clicks, hovers, drags, drops and wheel turns are reported per cell.

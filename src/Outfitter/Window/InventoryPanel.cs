@@ -1,4 +1,4 @@
-using Outfitter.Equip.Messages;
+using static Outfitter.Equip.Messages;
 using Outfitter.Loadouts;
 using DrareVex.Widgets;
 using System;
@@ -11,6 +11,8 @@ using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace Outfitter.Window;
+
+using Text = UnityEngine.UI.Text;
 
 /// <summary>
 /// The "My inventory" window: the player's item grid, looked at again a few times a second.

@@ -15,6 +15,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+    using Text = UnityEngine.UI.Text;
+
     /// <summary>
     /// Static window for listing, editing and putting on loadouts. All state lives in static
     /// fields, so there is one window per game; Build makes the UI once and Show rebuilds it only

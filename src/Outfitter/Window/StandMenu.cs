@@ -8,6 +8,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window;
 
+using Text = UnityEngine.UI.Text;
+
 /// <summary>A small pop-up menu of choices beside the window. When there are more choices than one page holds, the wheel scrolls them.</summary>
 internal static class StandMenu
 {

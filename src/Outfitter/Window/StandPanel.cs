@@ -10,6 +10,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window;
 
+using Text = UnityEngine.UI.Text;
+
 /// <summary>A wooden panel that lists the armor stand's places for a loadout. Each row shows the piece the loadout puts there, with its picture, and whether that piece is also worn.</summary>
 internal static class StandPanel
 {

@@ -6,6 +6,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window;
 
+using Text = UnityEngine.UI.Text;
+
 /// <summary>The hover help: a small dark box near the button the pointer rests on, holding that button's words. It appears after a short delay. The words are asked for again now and then while the box stays up, and again after a click.</summary>
 internal static class Tips
 {

@@ -1,0 +1,28 @@
+// Stand-in for the game's switch: a thing in the world the player uses with E, as a part of a bigger piece (an
+// armor stand's place), showing its words when pointed at; using it calls what its piece set for it.
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+/// <summary>A thing the player uses with E.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+}
+
+public class Switch : MonoBehaviour, Interactable, Hoverable
+{
+    /// <summary>What it does when used: its piece's handler, given the switch, the user and the item he uses on it (none with E).</summary>
+    public Func<Switch, Humanoid, ItemDrop.ItemData, bool> m_onUse;
+    /// <summary>The words shown when the player points at it, a $ word the game's localization turns into text.</summary>
+    public string m_hoverText = "";
+    public string m_name = "";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_hoverText) + "\n[<color=yellow><b>E</b></color>] $piece_use";
+
+    public string GetHoverName() => m_name;
+}
