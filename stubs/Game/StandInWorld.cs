@@ -53,6 +53,62 @@ public static class StandInWorld
         return chest;
     }
 
+    /// <summary>
+    /// An armor stand at <paramref name="at"/>, built by the local character: a piece with its record and its
+    /// places, each a switch of its own, taking a helmet, a chest piece, legs, a cape, a belt, a one-handed weapon or
+    /// a tool (on its back) and a shield (on its back), shown on its figure. The scene knows the armor stand's
+    /// prefab from then on.
+    /// </summary>
+    public static ArmorStand MakeArmorStand(Vector3 at)
+    {
+        if (ZNetScene.instance != null && ZNetScene.instance.GetPrefab("ArmorStand") == null)
+        {
+            GameObject prefab = new GameObject("ArmorStand");
+            prefab.SetActive(false);
+            StandParts(prefab);
+            ZNetScene.instance.m_prefabs.Add(prefab);
+        }
+        GameObject go = new GameObject("ArmorStand(Clone)", typeof(ZNetView));
+        go.transform.position = at;
+        go.SetActive(false);
+        go.AddComponent<Piece>().m_name = "$piece_armorstand";
+        ArmorStand stand = StandParts(go);
+        go.SetActive(true);
+        if (Game.instance != null) go.GetComponent<Piece>().SetCreator(Game.instance.GetPlayerProfile().GetPlayerID());
+        return stand;
+    }
+
+    private static ArmorStand StandParts(GameObject go)
+    {
+        ArmorStand stand = go.AddComponent<ArmorStand>();
+        GameObject figure = new GameObject("Figure");
+        figure.transform.SetParent(go.transform, false);
+        stand.m_visEquipment = figure.AddComponent<VisEquipment>();
+        stand.m_visEquipment.m_isArmorStand = true;
+        (VisSlot, ItemDrop.ItemData.ItemType[])[] places =
+        {
+            (VisSlot.Helmet, new[] { ItemDrop.ItemData.ItemType.Helmet }),
+            (VisSlot.Chest, new[] { ItemDrop.ItemData.ItemType.Chest }),
+            (VisSlot.Legs, new[] { ItemDrop.ItemData.ItemType.Legs }),
+            (VisSlot.Shoulder, new[] { ItemDrop.ItemData.ItemType.Shoulder }),
+            (VisSlot.Utility, new[] { ItemDrop.ItemData.ItemType.Utility }),
+            (VisSlot.BackRight, new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.Tool }),
+            (VisSlot.BackLeft, new[] { ItemDrop.ItemData.ItemType.Shield }),
+        };
+        foreach ((VisSlot slot, ItemDrop.ItemData.ItemType[] types) in places)
+        {
+            GameObject place = new GameObject("Slot " + slot);
+            place.transform.SetParent(go.transform, false);
+            Switch use = place.AddComponent<Switch>();
+            use.m_hoverText = "$piece_armorstand";
+            use.m_name = "$piece_armorstand";
+            ArmorStand.ArmorStandSlot one = new ArmorStand.ArmorStandSlot { m_switch = use, m_slot = slot };
+            one.m_supportedTypes.AddRange(types);
+            stand.m_slots.Add(one);
+        }
+        return stand;
+    }
+
     /// <summary>An item prefab in the object database: its name, its shared name and how many stack.</summary>
     public static ItemDrop MakeItem(string prefab, string sharedName, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
     {

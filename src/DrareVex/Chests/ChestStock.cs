@@ -105,8 +105,8 @@ namespace DrareVex.Chests
 
         /// <summary>
         /// Moves up to <paramref name="amount"/> of the key from a chest this game may change into the
-        /// inventory (or nowhere, with none), leaving one where asked and only stacks that
-        /// <paramref name="which"/> allows; returns how many moved.
+        /// inventory (or nowhere, with none), leaving one where asked and leaving the stacks that
+        /// <paramref name="which"/> passes over; returns how many moved.
         /// </summary>
         internal static int Take(Container chest, Inventory into, string key, int amount, bool leaveOne, bool useReserved,
             Func<ItemDrop.ItemData, bool> which = null, bool send = true)
@@ -120,7 +120,7 @@ namespace DrareVex.Chests
             Parse(key, out string name, out int quality);
             List<ItemDrop.ItemData> stacks = new List<ItemDrop.ItemData>();
             foreach (ItemDrop.ItemData item in from.GetAllItems())
-                if (Matches(item, name, quality) && (which == null || which(item))) stacks.Add(item);
+                if (Matches(item, name, quality) && (which == null || !which(item))) stacks.Add(item);
             stacks.Sort((a, b) => TakeOrder(a, b, a.m_stack, b.m_stack));
             int took = 0;
             foreach (ItemDrop.ItemData stack in stacks)
