@@ -90,9 +90,12 @@ namespace DrareVex.Tests
         /// <summary>Types the name into the pop-up's box and saves it.</summary>
         private static void Name(string name)
         {
-            Resources.FindObjectsOfTypeAll<InputField>().Single(field => field.isActiveAndEnabled).Type(name);
-            Click("Save");
+            GameObject.Find("Outfitter_PopupPanel").GetComponentInChildren<InputField>().Type(name);
+            Answer("Save");
         }
+
+        /// <summary>The messages shown, each as one line.</summary>
+        private static List<string> Said => MessageHud.instance.m_shown.Select(line => line.Replace('\n', ' ')).ToList();
 
         /// <summary>The window's status line.</summary>
         private static string Status => ((Text)typeof(LoadoutWindow).GetField("status", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).text;
@@ -115,7 +118,7 @@ namespace DrareVex.Tests
         /// <summary>Opens the window on the loadout and presses Equip; the frames the equip takes run.</summary>
         private static void Equip(Loadout loadout)
         {
-            Key(KeyCode.L);
+            if (!LoadoutWindow.Open) Key(KeyCode.L);
             typeof(LoadoutWindow).GetField("selectedId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, loadout.Id);
             Engine.Frames(2);
             Click("Equip now");
@@ -152,6 +155,23 @@ namespace DrareVex.Tests
                 if (counted.Has(place)) held.Add(counted.Read(place).m_dropPrefab.name);
             return held;
         }
+
+        /// <summary>The pop-up's button with these words.</summary>
+        private static void Answer(string words)
+        {
+            GameObject.Find("Outfitter_PopupPanel").GetComponentsInChildren<Button>().Single(button => button.isActiveAndEnabled && button.GetComponentInChildren<Text>(true).text == words).Press();
+            Engine.Frames(30);
+        }
+
+        private static T Set<T>(string part, string key, T value)
+        {
+            Pack.Setting<T>(part == null ? Section : Section + " - " + part, key).Value = value;
+            return value;
+        }
+
+        /// <summary>A plugin another mod's own start made, as the loader keeps it.</summary>
+        [BepInEx.BepInPlugin(Outfitter.Module.ExtraSlots, "ExtraSlots", "1.0.0")]
+        private sealed class RivalPlugin : BepInEx.BaseUnityPlugin { }
 
         [Fact]
         public void AfterTheStartOutfitterIsActiveWithNoPartMissing()
@@ -488,6 +508,387 @@ namespace DrareVex.Tests
             Assert.Contains(" loadout is id=" + warrior.Id + " name=Warrior items=1", log);
             Assert.Contains(" equip#", log);
             Assert.Contains(" game end why=\"the setting was switched off\"", log);
+        }
+    
+        [Fact]
+        public void AnInventoryModWithSlotsOfItsOwnKeepsOutfitterOffAndSaysWhy()
+        {
+            World();
+            RivalPlugin rival = new GameObject("ExtraSlots").AddComponent<RivalPlugin>();
+            BepInEx.Bootstrap.Chainloader.PluginInfos[Outfitter.Module.ExtraSlots] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(Outfitter.Module.ExtraSlots, "ExtraSlots", "1.0.0"), rival);
+            try
+            {
+                QoLModule module = Pack.Host(Section).Module;
+                List<string> missing = new List<string>(), optional = new List<string>();
+                module.Resolve(missing, optional);
+                Assert.Equal(new[] { "rival:ExtraSlots" }, missing);
+                Assert.StartsWith("ExtraSlots gives your inventory rows or slots of its own, which Outfitter doesn't know", module.DescribeMissing(missing));
+            }
+            finally
+            {
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Outfitter.Module.ExtraSlots);
+            }
+        }
+
+        [Fact]
+        public void ALoadoutFileReadsBackWhatWasWrittenAndMovesUpAVersionOnlyForFoodSlotsAndFlags()
+        {
+            World();
+            Loadout plain = new Loadout { Id = "a1", Name = "Plain", SavedBy = 5, SavedByName = "Astrid" };
+            plain.Items.Add(new LoadoutItem { Prefab = "SwordIron", Quality = 3, Variant = 1, Worn = WornAs.RightHand, Cell = CellKind.Hotbar, Column = 2, CrafterId = 9, CrafterName = "Bo", Data = "00000000000000ff" });
+            string text = LoadoutText.Write(new[] { plain });
+            Assert.StartsWith(LoadoutText.Header + "\n", text);
+            LoadoutItem back = LoadoutText.Read(text).Loadouts.Single().Items.Single();
+            Assert.Equal((3, 1, WornAs.RightHand, CellKind.Hotbar, 2, 9L, "Bo", "00000000000000ff"), (back.Quality, back.Variant, back.Worn, back.Cell, back.Column, back.CrafterId, back.CrafterName, back.Data));
+            Loadout flagged = plain.Clone();
+            flagged.FavouritesGo = false;
+            flagged.Items.Add(new LoadoutItem { Count = 5, Cell = CellKind.FromBottom, RowsUp = 1, Food = new FoodRule { Health = new FoodRange(20, null), Of = FoodStat.Health, First = FoodFirst.Amount } });
+            text = LoadoutText.Write(new[] { flagged });
+            Assert.StartsWith(LoadoutText.Header3 + "\n", text);
+            Loadout read = LoadoutText.Read(text).Loadouts.Single();
+            Assert.False(read.FavouritesGo);
+            Assert.True(read.Items[1].Food.SameAs(flagged.Items[1].Food));
+            ReadLoadouts broken = LoadoutText.Read(text + "\nL\ta1\t5\tAgain\tAstrid\nI\tSwordIron");
+            Assert.Single(broken.Loadouts);
+            Assert.Equal(2, broken.Skipped);
+            ReadLoadouts newer = LoadoutText.Read("outfitter 9\nL");
+            Assert.False(newer.Readable);
+            Assert.True(newer.NewerVersion);
+            Assert.False(LoadoutText.Read("hello").NewerVersion);
+        }
+
+        [Fact]
+        public void AShareCodeCarriesPlacesOnlyWhenSetAndSaysWhyItCantBeRead()
+        {
+            World();
+            Loadout loadout = new Loadout { Id = "b2", Name = "Camp" };
+            loadout.Items.Add(Carried("Wood", 20, 3, 1));
+            Set("Saving and codes", "CodesCarryPlaces", false);
+            Loadout read = Codes.Read(Codes.Write(loadout), out string why);
+            Assert.Null(why);
+            Assert.Equal((CellKind.None, 20), (read.Items.Single().Cell, read.Items.Single().Count));
+            loadout.Items.Add(new LoadoutItem { Count = 3, Food = FoodRule.AnyFood() });
+            Assert.StartsWith(ShareCode.FoodPrefix, Codes.Write(loadout));
+            Assert.Null(Codes.Read("hello", out why));
+            Assert.Contains("isn't an Outfitter code", why);
+            Assert.Null(Codes.Read("OF1:!!", out why));
+            Assert.Contains("damaged", why);
+        }
+
+        [Fact]
+        public void SwapGearOnlyChangesTheGearAndLeavesTheRestOfTheInventoryAsItIs()
+        {
+            Player player = World();
+            player.EquipItem(Give(player, "HelmetLeather"));
+            Give(player, "CarrotSoup", 5);
+            Container chest = Chest(new Vector3(2f, 0f, 0f), ("HelmetBronze", 1), ("Wood", 40));
+            Loadout loadout = Saved(player, "Helmet only", Piece("HelmetBronze", WornAs.Helmet, 0), Carried("Wood", 20, 0));
+            Set("Equipping", "Mode", EquipMode.SwapGearOnly);
+            Equip(loadout);
+            Assert.Equal("HelmetBronze", player.m_helmetItem?.m_dropPrefab.name);
+            Assert.Equal(5, Count(player.GetInventory(), "CarrotSoup"));
+            Assert.Equal(0, Count(player.GetInventory(), "Wood"));
+            Assert.Equal(1, Count(chest.GetInventory(), "HelmetLeather"));
+        }
+
+        [Fact]
+        public void MissingItemsAreAskedAboutAndCancelLeavesEverythingWhileEquipWhatsHereGoesOn()
+        {
+            Player player = World();
+            Chest(new Vector3(2f, 0f, 0f), ("HelmetBronze", 1));
+            Loadout loadout = Saved(player, "Half", Piece("HelmetBronze", WornAs.Helmet, 0), Piece("SwordIron", WornAs.RightHand, 1));
+            Equip(loadout);
+            Assert.Contains("x1: none nearby", Resources.FindObjectsOfTypeAll<Text>().Where(t => t.isActiveAndEnabled).Select(t => t.text));
+            Answer("Cancel");
+            Assert.Null(player.m_helmetItem);
+            Assert.Contains("not put on, you canceled it", Status);
+            Click("Equip now");
+            Answer("Equip what's here");
+            Assert.Equal("HelmetBronze", player.m_helmetItem?.m_dropPrefab.name);
+            Assert.Contains("1 missing ($item_sword_iron: none nearby)", Status);
+            Set("Equipping", "Missing", MissingItems.Cancel);
+            player.UnequipItem(player.m_helmetItem);
+            Click("Equip now");
+            Engine.Frames(30);
+            Assert.Null(player.m_helmetItem);
+        }
+
+        [Fact]
+        public void WornGearTheLoadoutCantReplaceStaysOnAndComesOffOnlyIntoAChestWhenSoSet()
+        {
+            Player player = World();
+            ItemDrop.ItemData leather = Give(player, "HelmetLeather");
+            ItemDrop.ItemData cape = Give(player, "CapeDeerHide");
+            player.EquipItem(leather);
+            player.EquipItem(cape);
+            Loadout loadout = Saved(player, "Bronze", Piece("HelmetBronze", WornAs.Helmet, 0), Carried("Wood", 5, 0));
+            Chest(new Vector3(2f, 0f, 0f), ("Wood", 10));
+            Set("Equipping", "WornNotInLoadout", WornNotInLoadout.ComesOffOnlyIntoAChest);
+            Set("Chests", "PutAnyChest", false);
+            Equip(loadout);
+            Answer("Equip what's here");
+            Assert.Same(leather, player.m_helmetItem);
+            Assert.Same(cape, player.m_shoulderItem);
+            Set("Equipping", "WornNotInLoadout", WornNotInLoadout.ComesOff);
+            Set("Equipping", "KeepWornWhenMissing", false);
+            Click("Equip now");
+            Answer("Equip what's here");
+            Assert.Null(player.m_helmetItem);
+            Assert.Null(player.m_shoulderItem);
+            Assert.True(player.GetInventory().ContainsItem(cape));
+        }
+
+        [Fact]
+        public void WithTheGamesOwnEquipTimeEachPieceGoesOnThroughTheGamesQueueInTurn()
+        {
+            Player player = World();
+            Give(player, "HelmetBronze");
+            Give(player, "ArmorBronzeChest");
+            Loadout loadout = Saved(player, "Slow", Piece("HelmetBronze", WornAs.Helmet, 0), Piece("ArmorBronzeChest", WornAs.Chest, 1));
+            Set("Equipping", "EquipTime", EquipTime.TheGamesOwn);
+            Equip(loadout);
+            Assert.Null(player.m_helmetItem);
+            Assert.True(player.IsEquipActionQueued(player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "HelmetBronze")));
+            Engine.Seconds(2.5f);
+            Assert.Equal("HelmetBronze", player.m_helmetItem?.m_dropPrefab.name);
+            Assert.Equal("ArmorBronzeChest", player.m_chestItem?.m_dropPrefab.name);
+        }
+
+        [Fact]
+        public void FoodSlotsOfOneStatGetDifferentFoodsTheLowestInTheLeftmostCell()
+        {
+            Player player = World();
+            Chest(new Vector3(2f, 0f, 0f), ("QueensJam", 10), ("QueensJam", 5), ("CarrotSoup", 10), ("CarrotSoup", 5));
+            LoadoutItem left = Carried("", 5, 0), right = Carried("", 5, 1);
+            left.Food = FoodRule.AnyFood();
+            right.Food = FoodRule.AnyFood();
+            Loadout loadout = Saved(player, "Meals", left, right);
+            Equip(loadout);
+            Assert.Equal("CarrotSoup", player.GetInventory().GetItemAt(0, 3)?.m_dropPrefab.name);
+            Assert.Equal("QueensJam", player.GetInventory().GetItemAt(1, 3)?.m_dropPrefab.name);
+            Assert.Equal(5, player.GetInventory().GetItemAt(1, 3).m_stack);
+        }
+
+        [Fact]
+        public void PastedCellsGoToTheirOwnCellsWhenFreeElseTheFirstFreeAllOrNothing()
+        {
+            Player player = World();
+            GridShape shape = GameHooks.Shape(player);
+            Loadout target = new Loadout { Id = "c3", Name = "Target" };
+            target.Items.Add(Carried("Wood", 5, 0));
+            List<LoadoutItem> copied = new List<LoadoutItem> { Carried("CarrotSoup", 3, 0), Carried("QueensJam", 2, 1) };
+            Loadout pasted = CellClipboard.Paste(target, shape, copied, Codes.Template, out string why);
+            Assert.Null(why);
+            Assert.Equal(new Vector2i(0, 0), Cell(pasted, "CarrotSoup", shape));
+            Assert.Equal(new Vector2i(1, 3), Cell(pasted, "QueensJam", shape));
+            Loadout full = new Loadout { Id = "c4", Name = "Full" };
+            for (int y = 0; y < shape.Rows; y++)
+                for (int x = 0; x < shape.Width; x++)
+                    if (x + y > 0) { LoadoutItem item = Carried("Wood", 1, 0); Places.Of(x, y, shape, item); full.Items.Add(item); }
+            Assert.Null(CellClipboard.Paste(full, shape, copied, Codes.Template, out why));
+            Assert.Contains("nothing was pasted", why);
+        }
+
+        private static Vector2i Cell(Loadout loadout, string prefab, GridShape shape)
+        {
+            Places.CellFor(loadout.Items.Single(item => item.Prefab == prefab), shape, out int x, out int y);
+            return new Vector2i(x, y);
+        }
+
+        [Fact]
+        public void TheListKeepsAtMostAHundredLoadoutsAndMovesAndDeletesThemInPlace()
+        {
+            Player player = World();
+            for (int i = 0; i < Store.Most; i++) Saved(player, "L" + i);
+            Assert.True(Store.Full);
+            Assert.False(Store.Save(new Loadout { Id = Store.NewId(), Name = "One too many" }));
+            Assert.Equal(Store.FullWords, Store.WhyNotSaved);
+            Assert.True(Store.Move(Store.All[5].Id, 0));
+            Assert.Equal("L5", Store.All[0].Name);
+            Assert.True(Store.Delete(Store.All[0].Id));
+            Assert.Equal(new[] { "L0", "L1", "L2" }, Store.All.Take(3).Select(l => l.Name));
+            Assert.Equal(Store.Most - 1, LoadoutText.Read(player.m_customData[Store.CharacterKey]).Loadouts.Count);
+        }
+
+        [Fact]
+        public void AnotherPlayersStandIsLeftAloneUnlessSetAndThenItsCopyOfTheLoadoutGoesOn()
+        {
+            Player player = World();
+            ArmorStand stand = PointedStand(player);
+            Loadout theirs = new Loadout { Id = "d5", Name = "Hers" };
+            theirs.Items.Add(Piece("HelmetBronze", WornAs.Helmet, 0));
+            StandMark.Write(StandOf(stand), StandMark.For(theirs, 999L, "Astrid"));
+            Hang(stand, "HelmetBronze");
+            Key(KeyCode.E, KeyCode.LeftAlt);
+            Assert.Null(player.m_helmetItem);
+            Assert.Equal("This stand holds Astrid's loadout Hers: your settings leave others' stands alone.", Said.Last());
+            Set("Loadout Stands", "OthersStands", OthersStands.IMayPutTheirLoadoutOn);
+            Key(KeyCode.E, KeyCode.LeftAlt);
+            Engine.Frames(30);
+            Assert.Equal("HelmetBronze", player.m_helmetItem?.m_dropPrefab.name);
+            Assert.Empty(Store.All);
+        }
+
+        [Fact]
+        public void AnotherOfMyStandsLendsAPieceTheLoadoutNeedsAndNothingElseHas()
+        {
+            Player player = World();
+            ArmorStand stand = PointedStand(player);
+            ArmorStand other = StandInWorld.MakeArmorStand(new Vector3(4f, 0f, 0f));
+            Loadout guard = Saved(player, "Guard", Piece("HelmetBronze", WornAs.Helmet, 0), Piece("CapeDeerHide", WornAs.Cape, 1));
+            Loadout scout = Saved(player, "Scout", Piece("CapeDeerHide", WornAs.Cape, 0));
+            StandMark.Write(StandOf(stand), StandMark.For(guard, player.GetPlayerID(), player.GetPlayerName()));
+            StandMark.Write(StandOf(other), StandMark.For(scout, player.GetPlayerID(), player.GetPlayerName()));
+            Hang(stand, "HelmetBronze");
+            Hang(other, "CapeDeerHide");
+            Engine.Frame();
+            Key(KeyCode.E, KeyCode.LeftAlt);
+            Engine.Frames(30);
+            Assert.Equal("CapeDeerHide", player.m_shoulderItem?.m_dropPrefab.name);
+            Assert.Equal("HelmetBronze", player.m_helmetItem?.m_dropPrefab.name);
+            Assert.Empty(OnStand(other));
+            Assert.Contains("$item_cape_deerhide came off Scout's stand.", Said);
+        }
+
+        [Fact]
+        public void AnotherPlayersPersonalStandRefusesMyKeys()
+        {
+            Player player = World();
+            player.EquipItem(Give(player, "HelmetBronze"));
+            ArmorStand stand = PointedStand(player);
+            StandPersonal.Write(StandOf(stand), 999L, "Astrid");
+            Key(KeyCode.E, KeyCode.LeftAlt, KeyCode.LeftShift);
+            Assert.Empty(Store.All);
+            Assert.False(StandMark.Read(StandOf(stand)).Marked);
+            Assert.StartsWith("This is Astrid's personal stand", Said.Last());
+        }
+    
+        private static readonly PointerEventData LeftClick = new PointerEventData { button = PointerEventData.InputButton.Left };
+
+        [Fact]
+        public void TheNearbyItemsDrawerListsTheChestsItemsAndAClickPutsOneInTheFirstFreeCell()
+        {
+            Player player = World();
+            Chest(new Vector3(2f, 0f, 0f), ("Wood", 40), ("CarrotSoup", 3));
+            Saved(player, "Builder");
+            Key(KeyCode.L);
+            Click("Show nearby items");
+            Transform drawer = GameObject.Find("Outfitter_Drawer").transform;
+            List<Clicks> thumbnails = drawer.GetComponentsInChildren<Clicks>().Where(c => c.name == "Outfitter_DrawerItem").ToList();
+            Assert.Equal(2, thumbnails.Count);
+            Clicks wood = thumbnails.Single(c => c.GetComponentsInChildren<Text>().Any(t => t.text == "39"));
+            wood.OnPointerClick(LeftClick);
+            Engine.Frames(2);
+            LoadoutItem put = Store.All.Single().Items.Single();
+            Assert.Equal(("Wood", 50), (put.Prefab, put.Count));
+            Assert.Equal(new Vector2i(0, 3), Cell(Store.All.Single(), "Wood", GameHooks.Shape(player)));
+        }
+
+        [Fact]
+        public void HighlightedCellsAreCopiedAndPastedIntoAnotherLoadout()
+        {
+            Player player = World();
+            Saved(player, "From", Carried("Wood", 20, 0), Carried("CarrotSoup", 3, 1), Carried("QueensJam", 2, 2));
+            Saved(player, "To");
+            Key(KeyCode.L);
+            Transform window = GameObject.Find("Outfitter_Window").transform;
+            Input.Hold(KeyCode.LeftShift);
+            Engine.Frame();
+            window.Find("Outfitter_Cell_0_3").GetComponent<Clicks>().OnPointerClick(LeftClick);
+            window.Find("Outfitter_Cell_2_3").GetComponent<Clicks>().OnPointerClick(LeftClick);
+            Input.Release(KeyCode.LeftShift);
+            Engine.Frame();
+            Click("Copy cells (2)");
+            GameObject.Find("Outfitter_List").GetComponentsInChildren<Clicks>().Where(c => c.name == "Row").ElementAt(1).OnPointerClick(LeftClick);
+            Engine.Frame();
+            Click("Paste cells (2)");
+            Assert.Equal(new[] { "Wood", "QueensJam" }, Store.All[1].Items.Select(item => item.Prefab));
+        }
+
+        [Fact]
+        public void ReplaceFromInventoryAsksFirstAndKeepsTheLoadoutsFoodSlots()
+        {
+            Player player = World();
+            Give(player, "SwordIron");
+            LoadoutItem slot = Carried("", 5, 7);
+            slot.Food = FoodRule.AnyFood();
+            Loadout old = Saved(player, "Old", Carried("Wood", 20, 0), slot);
+            Key(KeyCode.L);
+            Click("Replace from inventory");
+            Answer("Replace");
+            Loadout replaced = Store.Find(old.Id);
+            Assert.Equal(new[] { "SwordIron", "" }, replaced.Items.Select(item => item.Prefab));
+            Assert.NotNull(replaced.Items[1].Food);
+        }
+
+        [Fact]
+        public void MoveToStandMovesTheLoadoutAndItsGearOntoTheStandChosen()
+        {
+            Player player = World();
+            ArmorStand from = PointedStand(player);
+            ArmorStand to = StandInWorld.MakeArmorStand(new Vector3(5f, 0f, 0f));
+            Loadout guard = Saved(player, "Guard", Piece("HelmetBronze", WornAs.Helmet, 0));
+            StandMark.Write(StandOf(from), StandMark.For(guard, player.GetPlayerID(), player.GetPlayerName()));
+            Hang(from, "HelmetBronze");
+            player.m_hovering = null;
+            Key(KeyCode.L);
+            Click("Move to stand…");
+            GameObject.Find("Outfitter_StandMenu").GetComponentsInChildren<Clicks>().Single(c => c.GetComponentInChildren<Text>().text.EndsWith(": free")).OnPointerClick(LeftClick);
+            Engine.Frames(2);
+            Assert.Equal(guard.Id, StandMark.Read(StandOf(to)).Id);
+            Assert.False(StandMark.Read(StandOf(from)).Marked);
+            Assert.Equal(new[] { "HelmetBronze" }, OnStand(to));
+            Assert.Empty(OnStand(from));
+        }
+
+        [Fact]
+        public void EquipInTheWindowPutsOnALoadoutFromItsStandNearby()
+        {
+            Player player = World();
+            ArmorStand stand = PointedStand(player);
+            Loadout guard = Saved(player, "Guard", Piece("HelmetBronze", WornAs.Helmet, 0));
+            StandMark.Write(StandOf(stand), StandMark.For(guard, player.GetPlayerID(), player.GetPlayerName()));
+            Hang(stand, "HelmetBronze");
+            player.m_hovering = null;
+            Equip(guard);
+            Assert.Equal("HelmetBronze", player.m_helmetItem?.m_dropPrefab.name);
+            Assert.Empty(OnStand(stand));
+        }
+    
+        [Fact]
+        public void WithEquipmentAndQuickSlotsItsSlotsAreSavedAndFilledAndFullyReplaceLeavesAQuickSlotTheLoadoutLeavesEmpty()
+        {
+            Player player = World();
+            string guid = EquipmentAndQuickSlots.EquipmentAndQuickSlots.Guid;
+            var mod = new GameObject("EquipmentAndQuickSlots").AddComponent<EquipmentAndQuickSlots.EquipmentAndQuickSlots>();
+            BepInEx.Bootstrap.Chainloader.PluginInfos[guid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(guid, "Equipment and Quick Slots", "2.1.0"), mod);
+            try
+            {
+                Eaqs.Find(null);
+                Engine.Frame();
+                ItemDrop.ItemData helmet = Give(player, "HelmetBronze");
+                player.EquipItem(helmet);
+                helmet.m_gridPos = new Vector2i(0, 4);
+                Give(player, "CarrotSoup", 5).m_gridPos = new Vector2i(1, 5);
+                Key(KeyCode.L);
+                Click("New from inventory");
+                Name("Slotted");
+                Assert.Equal(("Helmet", CellKind.Slot), (Store.All[0].Items[0].SlotId, Store.All[0].Items[0].Cell));
+                Assert.Equal(("Quick2", CellKind.Slot), (Store.All[0].Items[1].SlotId, Store.All[0].Items[1].Cell));
+                helmet.m_gridPos = new Vector2i(5, 1);
+                Give(player, "Wood", 10);
+                Container chest = Chest(new Vector3(2f, 0f, 0f));
+                LoadoutItem slotted = Store.All[0].Items[0].Clone();
+                Equip(Saved(player, "Helmet only", slotted));
+                Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
+                Assert.Equal(5, Count(player.GetInventory(), "CarrotSoup"));
+                Assert.Equal(10, Count(chest.GetInventory(), "Wood"));
+            }
+            finally
+            {
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(guid);
+                Eaqs.Find(null);
+            }
         }
     }
 }
