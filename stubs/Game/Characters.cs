@@ -10,6 +10,8 @@ public class Character : MonoBehaviour
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public bool m_boss;
+    /// <summary>The world key set when the character is killed (a boss's "defeated" key).</summary>
+    public string m_defeatSetGlobalKey = "";
     public Vector3 m_currentVel;
     protected ZNetView m_nview;
 
@@ -26,6 +28,16 @@ public class Character : MonoBehaviour
     public bool m_dead;
     public bool IsDead() => m_dead;
     public Vector3 GetVelocity() => m_currentVel;
+    /// <summary>Whether the creature has been tamed.</summary>
+    public bool m_tamed;
+    public bool IsTamed() => m_tamed;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    /// <summary>The middle of the character's body: of its collider, else a metre above its feet.</summary>
+    public Vector3 GetCenterPoint()
+    {
+        Collider body = GetComponentInChildren<Collider>();
+        return body != null ? body.bounds.center : transform.position + Vector3.up;
+    }
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
 }
@@ -203,11 +215,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     /// <summary>Values the character keeps under its own keys, as other mods set them.</summary>
     public Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
-    /// <summary>What the player points at, as the crosshair finds it.</summary>
-    public GameObject m_hovering;
-    public bool m_teleporting;
     public bool m_inCutscene;
-    public float m_maxCarryWeight = 300f;
     /// <summary>The forsaken power the player has, the status effect behind it, and the time until it can be used again.</summary>
     public string m_guardianPower = "";
     public StatusEffect m_guardianSE;
@@ -224,6 +232,55 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_playerID = ++s_lastPlayerID;
+        if (m_eye == null)
+        {
+            m_eye = new GameObject("EyePos").transform;
+            m_eye.SetParent(transform, false);
+            m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
+        }
+    }
+
+    // What the player points at: the thing the camera looks at within reach (what can be used, picked or read), and
+    // a creature looked at further off.
+    public Transform m_eye;
+    public float m_maxInteractDistance = 2.5f;
+    private int m_interactMask = Physics.DefaultRaycastLayers;
+    private GameObject m_hovering;
+    private Character m_hoveringCreature;
+
+    public GameObject GetHoverObject() => m_hovering;
+    public Character GetHoverCreature() => m_hoveringCreature;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateHover()
+    {
+        FindHoverObject(out GameObject hover, out Character hoverCreature);
+        m_hovering = hover;
+        m_hoveringCreature = hoverCreature;
+    }
+
+    /// <summary>
+    /// The first thing but the player on the camera's look, 50 m at most: within reach of the eye (with the thing's own
+    /// allowance), its hoverable's object, else its body's, else its own; a creature is the hovered creature, near or far.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    {
+        hover = null;
+        hoverCreature = null;
+        GameCamera camera = GameCamera.instance;
+        if (camera == null) return;
+        foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, camera.transform.forward, 50f, m_interactMask))
+        {
+            Rigidbody body = hit.collider.attachedRigidbody;
+            if (body != null && body.gameObject == gameObject) continue;
+            hoverCreature = body != null ? body.GetComponent<Character>() : hit.collider.GetComponent<Character>();
+            Hoverable hoverable = hit.collider.GetComponentInParent<Hoverable>();
+            float reach = m_maxInteractDistance + (hoverable != null ? hoverable.GetHoverOffset() : 0f);
+            if (Vector3.Distance(m_eye.position, hit.point) < reach)
+                hover = hit.collider.GetComponent<Hoverable>() != null ? hit.collider.gameObject : body != null ? body.gameObject : hit.collider.gameObject;
+            return;
+        }
     }
 
     protected override void OnDestroy()
@@ -237,6 +294,17 @@ public class Player : Humanoid
     public Inventory GetInventory() => m_inventory;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
+    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+    /// <summary>How much the player carries before being encumbered.</summary>
+    public float m_maxCarryWeight = 300f;
+    public bool m_teleporting;
+    public bool IsTeleporting() => m_teleporting;
+    /// <summary>The no-cost cheat: building and crafting cost nothing and every recipe and piece is offered.</summary>
+    public bool m_noPlacementCost;
+    public bool NoCostCheat() => m_noPlacementCost;
+    /// <summary>The seasons the game knows, each switching some recipes and pieces on, and the one on now (or null).</summary>
+    public List<SeasonalItemGroup> m_seasonalItemGroups = new List<SeasonalItemGroup>();
+    public SeasonalItemGroup CurrentSeason { get; set; }
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
     public override string GetHoverName() => m_name;
@@ -264,6 +332,7 @@ public class Player : Humanoid
         UpdateEquipQueue();
         if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
         UpdatePlacement(true, Time.deltaTime);
+        UpdateHover();
         // A click flashes the ward that refuses it.
         UpdatePlacementGhost(InPlaceMode() && ZInput.GetButtonDown("Attack"));
     }
@@ -440,8 +509,6 @@ public class Player : Humanoid
     /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
     private bool TakeInput() => !InventoryGui.IsVisible();
 
-    public GameObject GetHoverObject() => m_hovering;
-
     /// <summary>E at what the player points at: its thing to use, if it has one, is used.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Interact(GameObject go, bool hold, bool alt)
@@ -450,7 +517,6 @@ public class Player : Humanoid
         thing?.Interact(this, hold, alt);
     }
 
-    public bool IsTeleporting() => m_teleporting;
     public bool InCutscene() => m_inCutscene;
 
     /// <summary>What the player may carry: his own, and what his worn gear adds.</summary>

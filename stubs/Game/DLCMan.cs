@@ -1,11 +1,14 @@
-// Stand-in for the game's DLC manager: the DLCs installed, by name.
+// Stand-in for the game's list of the downloadable content installed.
 using System.Collections.Generic;
+using UnityEngine;
 
-public class DLCMan
+public class DLCMan : MonoBehaviour
 {
-    public static DLCMan instance { get; } = new DLCMan();
+    public static DLCMan instance;
+    public List<string> m_installed = new List<string>();
 
-    public readonly HashSet<string> m_installed = new HashSet<string>();
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
 
-    public bool IsDLCInstalled(string name) => string.IsNullOrEmpty(name) || m_installed.Contains(name);
+    public bool IsDLCInstalled(string name) => m_installed.Contains(name);
 }

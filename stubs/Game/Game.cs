@@ -10,6 +10,8 @@ public class Game : MonoBehaviour
     public static int m_worldLevel;
     /// <summary>How much of a carry bonus counts, by the world's settings.</summary>
     public static float m_carryWeightRate = 1f;
+    /// <summary>The player prefab each character is made from.</summary>
+    public GameObject m_playerPrefab;
     private PlayerProfile m_playerProfile = new PlayerProfile("tester");
     private bool m_sleeping;
     private double m_lastSleepTime;
@@ -67,4 +69,6 @@ public class PlayerProfile
     public PlayerProfile(string filename) => m_filename = filename;
 
     public long GetPlayerID() => m_playerID;
+    /// <summary>The character's name, taken from its file's name here.</summary>
+    public string GetName() => m_filename;
 }

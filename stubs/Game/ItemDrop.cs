@@ -54,18 +54,34 @@ public class ItemDrop : MonoBehaviour
         /// <summary>The picture of its style.</summary>
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
 
-        /// <summary>What that many weigh; the whole stack when no amount is given.</summary>
-        public float GetWeight(int amount = -1) => m_shared.m_weight * (amount < 0 ? m_stack : amount);
-
         /// <summary>Its durability when new, more at each quality above the first.</summary>
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
+
+        /// <summary>What the stack weighs, or a stack of <paramref name="stack"/> of it.</summary>
+        public float GetWeight(int stack = -1) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
+
+        /// <summary>Of one kind with the other: the same item, quality and world level, so the two stack together.</summary>
+        public bool IsSameType(ItemData other)
+            => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
+
+        public bool IsWeapon()
+        {
+            ItemType type = m_shared.m_itemType;
+            return type == ItemType.OneHandedWeapon || type == ItemType.TwoHandedWeapon || type == ItemType.TwoHandedWeaponLeft
+                || type == ItemType.Bow || type == ItemType.Torch || type == ItemType.Attach_Atgeir;
+        }
 
         public class SharedData
         {
             public string m_name = "";
+            public string m_description = "";
+            /// <summary>The downloadable content the item comes with; empty for the game's own.</summary>
+            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public ItemType m_attachOverride = ItemType.None;
             public int m_maxStackSize = 1;
+            /// <summary>What one of it weighs.</summary>
+            public float m_weight = 1f;
             public int m_maxQuality = 1;
             public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;
@@ -75,14 +91,11 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime;
             public int m_value;
             public bool m_questItem;
-            public float m_weight = 1f;
             /// <summary>How many styles it comes in.</summary>
             public int m_variants;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            /// <summary>The DLC it needs, or none.</summary>
-            public string m_dlc = "";
             /// <summary>What wearing it does to the wearer, or nothing.</summary>
             public StatusEffect m_equipStatusEffect;
             /// <summary>Seconds the game's queue takes to put it on.</summary>

@@ -4,12 +4,6 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-/// <summary>A thing the player uses with E.</summary>
-public interface Interactable
-{
-    bool Interact(Humanoid user, bool hold, bool alt);
-}
-
 public class Switch : MonoBehaviour, Interactable, Hoverable
 {
     /// <summary>What it does when used: its piece's handler, given the switch, the user and the item he uses on it (none with E).</summary>
@@ -23,6 +17,9 @@ public class Switch : MonoBehaviour, Interactable, Hoverable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize(m_hoverText) + "\n[<color=yellow><b>E</b></color>] $piece_use";
+
+    /// <summary>An item used on it: its piece's handler is given the item.</summary>
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 
     public string GetHoverName() => m_name;
 }

@@ -101,6 +101,7 @@ namespace Jotunn.Managers
             InputField input = field.AddComponent<InputField>();
             input.contentType = contentType;
             GameObject placeholder = CreateText(placeholderText, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, width, height, false);
+            placeholder.name = "Placeholder";
             input.placeholder = placeholder.GetComponent<Text>();
             GameObject words = CreateText(string.Empty, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, width, height, false);
             input.textComponent = words.GetComponent<Text>();

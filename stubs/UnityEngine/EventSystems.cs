@@ -4,7 +4,7 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
-        /// <summary>The control that has the keyboard: a field typed into, a list opened.</summary>
+        /// <summary>The UI object that has the keyboard's focus, or null.</summary>
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 

@@ -24,4 +24,107 @@ namespace UnityEngine.UI
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
     }
+
+    /// <summary>Lays a UI object out at once; the stand-in's layout groups place nothing, so nothing moves.</summary>
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+
+    /// <summary>
+    /// A legacy text box: it takes typing while it has focus, keeps to its content type and character limit, and
+    /// tells its listeners of each change of its text.
+    /// </summary>
+    public class InputField : Selectable
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public class OnChangeEvent : Events.UnityEvent<string> { }
+        public class SubmitEvent : Events.UnityEvent<string> { }
+
+        private string value = "";
+        public ContentType contentType { get; set; }
+        public int characterLimit { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public bool isFocused { get; private set; }
+        public LineType lineType { get; set; }
+        public Graphic placeholder { get; set; }
+        public Text textComponent { get; set; }
+        /// <summary>Called with the text when an edit ends.</summary>
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+
+        public string text
+        {
+            get => value;
+            set
+            {
+                string kept = Kept(value);
+                if (kept == this.value) return;
+                this.value = kept;
+                onValueChanged.Invoke(kept);
+            }
+        }
+
+        public void SetTextWithoutNotify(string input) => value = Kept(input);
+
+        public void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
+        public void ActivateInputField() => isFocused = true;
+        /// <summary>The edit ends: the box lets the keyboard go and calls onEndEdit.</summary>
+        public void DeactivateInputField()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            if (EventSystems.EventSystem.current != null && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject) EventSystems.EventSystem.current.SetSelectedGameObject(null);
+            onEndEdit.Invoke(value);
+        }
+
+        /// <summary>Not part of the engine's API: the player clicks into the box, types the text over what is there and leaves it.</summary>
+        public void Type(string typed)
+        {
+            Select();
+            ActivateInputField();
+            text = typed;
+            DeactivateInputField();
+        }
+
+        /// <summary>What the box keeps of a text: for whole numbers only the digits (and a leading minus), cut to the limit.</summary>
+        private string Kept(string input)
+        {
+            string kept = input ?? "";
+            if (contentType == ContentType.IntegerNumber)
+            {
+                System.Text.StringBuilder digits = new System.Text.StringBuilder();
+                for (int i = 0; i < kept.Length; i++)
+                    if (char.IsDigit(kept[i]) || (kept[i] == '-' && digits.Length == 0)) digits.Append(kept[i]);
+                kept = digits.ToString();
+            }
+            return characterLimit > 0 && kept.Length > characterLimit ? kept.Substring(0, characterLimit) : kept;
+        }
+    }
+
+    /// <summary>A slider between its least and greatest value; its value stays within them.</summary>
+    public class Slider : Selectable
+    {
+        public class SliderEvent : Events.UnityEvent<float> { }
+
+        private float current;
+        private float least;
+        private float greatest = 1f;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public float minValue { get => least; set { least = value; this.value = current; } }
+        public float maxValue { get => greatest; set { greatest = value; this.value = current; } }
+
+        public float value
+        {
+            get => current;
+            set
+            {
+                float kept = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, least, greatest);
+                if (kept == current) return;
+                current = kept;
+                onValueChanged.Invoke(kept);
+            }
+        }
+    }
 }

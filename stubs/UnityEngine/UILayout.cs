@@ -31,12 +31,6 @@ namespace UnityEngine.UI
 
     public class RectMask2D : Behaviour { }
 
-    public static class LayoutRebuilder
-    {
-        /// <summary>Lays the rectangle out at once; nothing is laid out in the stand-in.</summary>
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-    }
-
     public class Shadow : Behaviour
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);

@@ -125,13 +125,16 @@ namespace DrareVex.Tests
             Engine.Frames(30);
         }
 
-        /// <summary>An armor stand beside the player, pointed at; its place words read "Armor stand".</summary>
+        /// <summary>An armor stand in front of the player, its first place where he looks; its place words read "Armor stand".</summary>
         private static ArmorStand PointedStand(Player player)
         {
             Localization.instance.AddWord("piece_armorstand", "Armor stand");
-            ArmorStand stand = StandInWorld.MakeArmorStand(new Vector3(1f, 0f, 1f));
-            player.m_hovering = stand.m_slots[0].m_switch.gameObject;
+            ArmorStand stand = StandInWorld.MakeArmorStand(new Vector3(0f, 0f, 1f));
+            GameObject place = stand.m_slots[0].m_switch.gameObject;
+            place.transform.localPosition = new Vector3(0f, 1.5f, 0f);
+            place.AddComponent<BoxCollider>();
             Engine.Frame();
+            Assert.Same(place, player.GetHoverObject());
             return stand;
         }
 
@@ -257,7 +260,7 @@ namespace DrareVex.Tests
             Input.Hold(KeyCode.LeftShift);
             Input.Hold(KeyCode.LeftAlt);
             Engine.Frame();
-            InventoryGui.instance.m_playerGrid.LeftClick(wood.m_gridPos);
+            InventoryGui.instance.m_playerGrid.Click(wood.m_gridPos);
             Input.Release(KeyCode.LeftShift);
             Input.Release(KeyCode.LeftAlt);
             Engine.Frames(2);
@@ -265,7 +268,7 @@ namespace DrareVex.Tests
             Assert.Null(InventoryGui.instance.m_dragItem);
             Transform cell = InventoryGui.instance.m_playerGrid.GetElement(wood.m_gridPos.x, wood.m_gridPos.y).transform;
             Assert.True(cell.Find("Outfitter_Pick").gameObject.activeSelf);
-            InventoryGui.instance.m_playerGrid.LeftClick(new Vector2i(0, 0));
+            InventoryGui.instance.m_playerGrid.Click(new Vector2i(0, 0));
             Assert.NotNull(InventoryGui.instance.m_dragItem);
             InventoryGui.instance.Hide();
             Key(KeyCode.L);
@@ -830,7 +833,6 @@ namespace DrareVex.Tests
             Loadout guard = Saved(player, "Guard", Piece("HelmetBronze", WornAs.Helmet, 0));
             StandMark.Write(StandOf(from), StandMark.For(guard, player.GetPlayerID(), player.GetPlayerName()));
             Hang(from, "HelmetBronze");
-            player.m_hovering = null;
             Key(KeyCode.L);
             Click("Move to stand…");
             GameObject.Find("Outfitter_StandMenu").GetComponentsInChildren<Clicks>().Single(c => c.GetComponentInChildren<Text>().text.EndsWith(": free")).OnPointerClick(LeftClick);
@@ -849,7 +851,6 @@ namespace DrareVex.Tests
             Loadout guard = Saved(player, "Guard", Piece("HelmetBronze", WornAs.Helmet, 0));
             StandMark.Write(StandOf(stand), StandMark.For(guard, player.GetPlayerID(), player.GetPlayerName()));
             Hang(stand, "HelmetBronze");
-            player.m_hovering = null;
             Equip(guard);
             Assert.Equal("HelmetBronze", player.m_helmetItem?.m_dropPrefab.name);
             Assert.Empty(OnStand(stand));

@@ -1,11 +1,11 @@
-// Stand-in for the game's windows that take the keyboard while they show: the chat, the console, the text input
-// box, the trader's store and the text viewer. Each shows while its flag is set; nothing is drawn.
+// Stand-in for the game's places to type in: the chat (while its input line has focus), the console and the text
+// input window (while they are open).
 using UnityEngine;
 
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    /// <summary>The chat's input line has the keyboard.</summary>
+    /// <summary>Whether the chat's input line has focus, so keys type into it.</summary>
     public bool m_focused;
 
     private void Awake() => instance = this;
@@ -34,26 +34,4 @@ public class TextInput : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public class StoreGui : MonoBehaviour
-{
-    public static StoreGui instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public class TextViewer : MonoBehaviour
-{
-    public static TextViewer instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-
-    public bool IsVisible() => m_visible;
 }
