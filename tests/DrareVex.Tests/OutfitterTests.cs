@@ -891,5 +891,31 @@ namespace DrareVex.Tests
                 Eaqs.Find(null);
             }
         }
+    
+        [Fact]
+        public void AButtonsHoverHelpShowsAfterAMomentAndTheWindowSizeScalesTheWindow()
+        {
+            World();
+            Key(KeyCode.L);
+            Tip tip = ButtonOf("New (empty)").GetComponent<Tip>();
+            tip.OnPointerEnter(new PointerEventData());
+            Engine.Seconds(0.6f);
+            GameObject box = GameObject.Find("Outfitter_Tip");
+            Assert.True(box.activeSelf);
+            Assert.StartsWith("Makes an empty loadout", box.GetComponentInChildren<Text>().text);
+            tip.OnPointerExit(new PointerEventData());
+            Set("Window and keys", "HoverHelp", false);
+            tip.OnPointerEnter(new PointerEventData());
+            Engine.Seconds(0.6f);
+            Assert.False(box.activeSelf);
+            Canvas canvas = GameObject.Find("Outfitter_Canvas").GetComponent<Canvas>();
+            Set("Window and keys", "WindowSize", WindowSize.Small);
+            Engine.Frame();
+            float small = canvas.scaleFactor;
+            Set("Window and keys", "WindowSize", WindowSize.Large);
+            Engine.Frame();
+            Assert.Equal(1f, small);
+            Assert.True(canvas.scaleFactor > small);
+        }
     }
 }

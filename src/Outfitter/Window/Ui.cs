@@ -50,7 +50,10 @@ internal static class Ui
     /// <summary>The size of what the canvas shows now, the window with its panel or the pop-up alone, to fit to the screen.</summary>
     internal static Vector2 Content = new(900f, 760f);
 
-    /// <summary>Outfitter's own canvas, made in front of the game's GUI the first time it is needed.</summary>
+    /// <summary>
+    /// Outfitter's own overlay canvas, a root one (so it has a scale of its own), in the layer and scene of the
+    /// game's front GUI and drawn over it; made the first time it is needed.
+    /// </summary>
     internal static Transform CanvasRoot()
     {
         if (canvas != null) return canvas.transform;
@@ -59,12 +62,12 @@ internal static class Ui
         if (front != null)
         {
             thing.layer = front.layer;
-            thing.transform.SetParent(front.transform, false);
+            if (thing.scene != front.scene) UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(thing, front.scene);
         }
         canvas = thing.GetComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        canvas.overrideSorting = true;
-        canvas.sortingOrder = 20;
+        Canvas under = front != null ? front.GetComponent<Canvas>() : null;
+        canvas.sortingOrder = (under != null ? under.sortingOrder : 0) + 1;
         RectTransform rect = (RectTransform)thing.transform;
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;
