@@ -150,7 +150,7 @@ public class Humanoid : Character
         item.m_equipped = false;
     }
 
-    /// <summary>Puts the hands' items away (R), or takes them out again.</summary>
+    /// <summary>Puts the hands' items away (R): they are held on the belt, not in the hands.</summary>
     public void HideHandItems()
     {
         if (m_rightItem == null && m_leftItem == null) return;

@@ -28,9 +28,8 @@ public class VisEquipment : MonoBehaviour
         m_wantedQuality[(int)slot] = quality;
     }
 
-    /// <summary>The item the figure shows in a slot now (its prefab's hash; 0: nothing), and its style.</summary>
+    /// <summary>The item the figure shows in a slot now (its prefab's hash; 0: nothing).</summary>
     public int GetShown(VisSlot slot) => m_shown[(int)slot];
-    public int GetShownVariant(VisSlot slot) => m_shownVariant[(int)slot];
 
     private void LateUpdate() => UpdateEquipmentVisuals();
 

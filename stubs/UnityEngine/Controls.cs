@@ -65,7 +65,6 @@ namespace UnityEngine.EventSystems
         public GameObject pointerPress { get; set; }
         /// <summary>Whether the press moved far enough to be a drag.</summary>
         public bool dragging { get; set; }
-        public Vector2 pressPosition { get; set; }
         /// <summary>The wheel's turn: y up one a notch.</summary>
         public Vector2 scrollDelta { get; set; }
     }

@@ -63,9 +63,5 @@ namespace UnityEngine.UI
         {
             if (captionText != null) captionText.text = picked < options.Count ? options[picked].text : "";
         }
-
-        /// <summary>Opens the list of choices; Hide closes it.</summary>
-        public void Show() => IsExpanded = true;
-        public void Hide() => IsExpanded = false;
     }
 }

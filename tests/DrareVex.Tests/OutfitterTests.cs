@@ -215,6 +215,8 @@ namespace DrareVex.Tests
             ItemDrop.ItemData helmet = Give(player, "HelmetBronze");
             player.EquipItem(helmet);
             Give(player, "Wood", 30);
+            player.EquipItem(Give(player, "SwordIron"));
+            player.HideHandItems();
             Key(KeyCode.L);
             Click("New from inventory");
             Name("Woodcutter");
@@ -224,6 +226,7 @@ namespace DrareVex.Tests
             Assert.Equal(WornAs.Helmet, worn.Worn);
             Assert.Equal(CellKind.Hotbar, worn.Cell);
             Assert.Equal(30, saved.Items.Single(item => item.Prefab == "Wood").Count);
+            Assert.Equal(WornAs.RightHand, saved.Items.Single(item => item.Prefab == "SwordIron").Worn);
             Assert.True(player.m_customData.ContainsKey(Store.CharacterKey));
         }
     

@@ -16,7 +16,6 @@ internal static class DrawerUi
     internal static readonly Color Faint = new(0.75f, 0.72f, 0.65f, 0.45f);
     internal static readonly Color Gold = new(1f, 0.82f, 0.25f, 1f);
     private static readonly Color Dim = new(0f, 0f, 0f, 0.35f);
-    private static readonly Color Hover = new(1f, 1f, 1f, 0.09f);
 
     /// <summary>A scrolling box: its rows go into the content returned, and the wheel moves it (see <see cref="Wheel"/>).</summary>
     internal static RectTransform Scroll(string name, Transform parent, float x, float y, float width, float height, out ScrollRect scroll)
