@@ -12,7 +12,7 @@ public class GameCamera : MonoBehaviour
     public float m_zoomSens = 1f;
     public float m_height = 1.5f;
 
-    /// <summary>The camera flies free of the player (a debug mode).</summary>
+    /// <summary>The camera flies free of the player (the debug fly mode).</summary>
     public bool m_freeFly;
 
     public static bool InFreeFly() => instance != null && instance.m_freeFly;

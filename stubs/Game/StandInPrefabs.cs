@@ -59,14 +59,7 @@ public static class StandInPrefabs
         ItemStand flat = Prefab("itemstandh", typeof(ZNetView)).AddComponent<ItemStand>();
         flat.m_orientationType = ItemStand.Orientation.Flat;
         flat.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.Trophy, ItemDrop.ItemData.ItemType.Misc });
-        GameObject armorStand = Prefab("ArmorStand", typeof(ZNetView));
-        ArmorStand armor = armorStand.AddComponent<ArmorStand>();
-        foreach (ItemDrop.ItemData.ItemType type in new[] { ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest, ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder })
-        {
-            GameObject slot = new GameObject("slot_" + type);
-            slot.transform.SetParent(armorStand.transform, false);
-            armor.m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = slot.AddComponent<Switch>(), m_supportedTypes = { type } });
-        }
+        StandInWorld.StandParts(Prefab("ArmorStand", typeof(ZNetView)));
 
         GameObject level = Terrain("mud_road_v2", "$piece_levelground", new Color(0.5f, 0.4f, 0.3f), dust, sound, s =>
         {

@@ -1,17 +1,25 @@
-// Stand-in for the game's switches: a part of a piece the player aims at and uses on its own, such as an armor
-// stand's slot.
+// Stand-in for the game's switch: a thing in the world the player uses with E, as a part of a bigger piece (an
+// armor stand's place), showing its words when pointed at; using it calls what its piece set for it.
 using System;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Switch : MonoBehaviour, Hoverable, Interactable
+public class Switch : MonoBehaviour, Interactable, Hoverable
 {
+    /// <summary>What it does when used: its piece's handler, given the switch, the user and the item he uses on it (none with E).</summary>
+    public Func<Switch, Humanoid, ItemDrop.ItemData, bool> m_onUse;
+    /// <summary>The words shown when the player points at it, a $ word the game's localization turns into text.</summary>
     public string m_hoverText = "";
     public string m_name = "";
-    /// <summary>What using it does, with the item held, if any.</summary>
-    public Func<Switch, Humanoid, ItemDrop.ItemData, bool> m_onUse;
 
-    public string GetHoverText() => Localization.instance.Localize(m_hoverText);
-    public string GetHoverName() => m_name;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_hoverText) + "\n[<color=yellow><b>E</b></color>] $piece_use";
+
+    /// <summary>An item used on it: its piece's handler is given the item.</summary>
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
+
+    public string GetHoverName() => m_name;
 }

@@ -4,12 +4,26 @@ namespace UnityEngine.UI
 {
     public class ScrollRect : Behaviour
     {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public bool inertia { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
-        public float verticalNormalizedPosition { get => vertical; set => vertical = Mathf.Clamp01(value); }
-        private float vertical = 1f;
+        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
+        private float verticalPosition = 1f;
     }
 
-    public abstract class LayoutGroup : Behaviour { }
+    public abstract class LayoutGroup : Behaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
 
     /// <summary>Lays a UI object out at once; the stand-in's layout groups place nothing, so nothing moves.</summary>
     public static class LayoutRebuilder
@@ -24,13 +38,20 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : Events.UnityEvent<string> { }
+        public class SubmitEvent : Events.UnityEvent<string> { }
 
         private string value = "";
         public ContentType contentType { get; set; }
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public bool isFocused { get; private set; }
+        public LineType lineType { get; set; }
+        public Graphic placeholder { get; set; }
+        public Text textComponent { get; set; }
+        /// <summary>Called with the text when an edit ends.</summary>
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
         public string text
         {
@@ -48,7 +69,23 @@ namespace UnityEngine.UI
 
         public void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
         public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
+        /// <summary>The edit ends: the box lets the keyboard go and calls onEndEdit.</summary>
+        public void DeactivateInputField()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            if (EventSystems.EventSystem.current != null && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject) EventSystems.EventSystem.current.SetSelectedGameObject(null);
+            onEndEdit.Invoke(value);
+        }
+
+        /// <summary>Not part of the engine's API: the player clicks into the box, types the text over what is there and leaves it.</summary>
+        public void Type(string typed)
+        {
+            Select();
+            ActivateInputField();
+            text = typed;
+            DeactivateInputField();
+        }
 
         /// <summary>What the box keeps of a text: for whole numbers only the digits (and a leading minus), cut to the limit.</summary>
         private string Kept(string input)

@@ -219,6 +219,9 @@ namespace DrareVex.Tests
             NapSkip.Resolve(missing);
             Assert.Empty(missing);
             List<string> said = new List<string>();
+            // Nap Time's own rules and words, put back at the end.
+            System.Func<Served> rules = NapSkip.Rules;
+            System.Action<string> say = NapSkip.Say;
             NapSkip.Rules = () => new Served(6, 18, AfternoonRule.Sunset);
             NapSkip.Say = said.Add;
             // Nine in the morning of the second day: 1200 + 0.15 * 1200 + 0.7 * 1200 * (3 / 12).
@@ -234,8 +237,8 @@ namespace DrareVex.Tests
             Assert.False(Game.instance.IsSleeping());
             Assert.InRange(ZNet.instance.GetTimeSeconds(), NapSkip.NapTo, NapSkip.NapTo + 1.5);
             Assert.Equal(0.75f, EnvMan.instance.GetDayFraction(), 2);
-            NapSkip.Rules = null;
-            NapSkip.Say = null;
+            NapSkip.Rules = rules;
+            NapSkip.Say = say;
         }
 
         [Fact]

@@ -71,16 +71,26 @@ namespace DrareVex.Tests
         public void ETheGrindingWheelRepairsWhatItsSettingCovers()
         {
             Player player = World();
+            // A wheel where the player looks.
             GameObject wheel = Wheel();
+            wheel.transform.position = new Vector3(0f, 1.5f, 1f);
+            wheel.AddComponent<BoxCollider>();
             Assert.Contains("Repair", wheel.GetComponent<StationExtension>().GetHoverText());
-            player.Interact(wheel, false, false);
+            PressE();
             // Wood is no metal bar: the wheel repairs the club, and the sword is left to the anvil.
             Assert.Equal(club.GetMaxDurability(), club.m_durability);
             Assert.Equal(10f, sword.m_durability);
             Assert.True(Said("repaired 1 item"));
             Pack.Setting<WhatItRepairs>(Pieces, "Wheel").Value = WhatItRepairs.All;
-            player.Interact(wheel, false, false);
+            PressE();
             Assert.Equal(sword.GetMaxDurability(), sword.m_durability);
+        }
+
+        private static void PressE()
+        {
+            Engine.Frame();
+            Input.Press(KeyCode.E);
+            Engine.Frames(2);
         }
 
         [Fact]
