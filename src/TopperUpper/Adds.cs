@@ -1,9 +1,7 @@
 using System;
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using TopperUpper.Logic;
 using UnityEngine;

@@ -1060,7 +1060,7 @@ namespace TopperUpper
                         Settings.Reserved.Value == ReservedChests.UsedLikeAnyOther);
                     // Nearby chests are a fuel fallback only when linked inputs exist and the
                     // setting asks for it; ore never comes from them.
-                    if (Settings.FuelWhenLinkedEmpty.Value == FallbackChoice.UseTheStationsOwnSurface)
+                    if (Settings.FuelWhenLinkedEmpty.Value == LinkedFuel.FromChestsNearby)
                         nearby = new Taking(ChestFinder.Find(fed.Position, surface).Where(chest => !linkedInputs.Contains(chest)),
                             surface.LeaveOne, surface.UseReserved);
                 }

@@ -138,7 +138,7 @@ namespace TopperUpper
         }
 
         /// <summary>What a put took, for the counts that would not otherwise repeat it.</summary>
-        internal static void Took(string input, int taken, string product, int products)
+        internal static void Took(string input, int taken, string product = null, int products = 0)
         {
             Ledger.Note(input, taken, product, products);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DrareVex.Chests;
-using DrareVex.TakeStore;
 using UnityEngine;
 using TopperUpper.Logic;
 
@@ -159,7 +158,7 @@ namespace TopperUpper
             var alt = Keys.AltHeld();
             var press = Logic.LinkPresses.Of(true, alt, Keys.CtrlHeld(), Keys.GameAlt());
             var where = Prefab(chest) + " at " + Place(chest.transform.position);
-            if (press == LinkPress.Unlinked)
+            if (press == LinkPress.None)
             {
                 Module.Log.LogInfo("Linking the " + Names.Of(doing) + ": E on " + where + " with "
                     + (alt ? "Alt" : "Ctrl") + " held is another key's, so it links nothing.");

@@ -40,7 +40,7 @@ namespace TopperUpper
 		{
 			if (!(fed.Component is CookingStation) || ZNet.instance == null) return true;
 			long start = fed.Zdo.GetLong(ZDOVars.s_startTime, 0);
-			return CatchUp.Done(start, ZNet.instance.GetTime().Ticks, 6.0, true);
+			return Logic.CatchUp.Done(start, ZNet.instance.GetTime().Ticks, 6.0, true);
 		}
 
 

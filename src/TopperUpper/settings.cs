@@ -6,7 +6,7 @@ using UnityEngine;
 using Kit = DrareVex.Kit;
 using DrareVex.Chests;
 using DrareVex.ListPicker;
-using static TopperUpper.Logic;
+using TopperUpper.Logic;
 
 namespace TopperUpper;
 

@@ -53,6 +53,7 @@ public class Piece : MonoBehaviour
     public string FreeBuildKey() => NoBuildCostKey;
 
     /// <summary>The player id of whoever built it, kept in its record.</summary>
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
 }
@@ -109,11 +110,12 @@ public class WearNTear : MonoBehaviour
         }
     }
 
-    /// <summary>The piece breaks: it leaves the world.</summary>
+    /// <summary>The piece breaks: its parts are told (OnDestroyed), and it leaves the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData, bool blockDrop)
     {
         m_health = 0f;
+        SendMessage("OnDestroyed");
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
@@ -259,4 +261,10 @@ public interface Hoverable
 {
     string GetHoverText();
     string GetHoverName();
+}
+
+/// <summary>A part of an object the player's use key acts on.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
 }

@@ -28,6 +28,9 @@ public class Character : MonoBehaviour
     public Vector3 GetVelocity() => m_currentVel;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
+    /// <summary>The game that looks after the character.</summary>
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
 }
 
 public class Humanoid : Character
@@ -37,6 +40,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
 
+    public Inventory GetInventory() => m_inventory;
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
     public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
     public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
@@ -89,7 +93,23 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public Inventory GetInventory() => m_inventory;
+    /// <summary>What the player points at (the host or a test turns the player to it).</summary>
+    public GameObject m_hovering;
+    public GameObject GetHoverObject() => m_hovering;
+    public bool InCutscene() => false;
+    private readonly Skills m_skills = new Skills();
+    public Skills GetSkills() => m_skills;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+    public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
+
+    /// <summary>The use key on an object: the first part of it that can be used is used.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null) return false;
+        Interactable used = go.GetComponentInParent<Interactable>();
+        return used != null && used.Interact(this, hold, alt);
+    }
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public override bool IsPlayer() => true;
@@ -102,6 +122,7 @@ public class Player : Humanoid
         if (this != m_localPlayer) return;
         m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - Time.deltaTime);
         if (TakeInput() && ZInput.GetButtonDown("GP")) StartGuardianPower();
+        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         Vector3 move = Vector3.zero;
         if (Input.GetKey(KeyCode.W)) move += Vector3.forward;
         if (Input.GetKey(KeyCode.S)) move += Vector3.back;

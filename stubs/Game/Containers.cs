@@ -24,6 +24,9 @@ public class Inventory
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
+    /// <summary>The first item of that name (and quality, unless -1).</summary>
+    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
+        => m_inventory.Find(i => (isPrefabName ? i.m_dropPrefab != null && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     public int CountItems(string name, int quality = -1)
@@ -125,9 +128,12 @@ public class Inventory
 }
 
 /// <summary>A chest: its inventory, whose piece it is, and whether someone has it open.</summary>
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
+    public enum PrivacySetting { Private, Group, Public }
+
     public string m_name = "Chest";
+    public PrivacySetting m_privacy = PrivacySetting.Public;
     public int m_width = 5;
     public int m_height = 2;
     private Inventory m_inventory;
@@ -144,6 +150,19 @@ public class Container : MonoBehaviour
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
     /// <summary>Reads the contents again from the record; the stand-in keeps them on the object, so nothing changes.</summary>
     private void Load() { }
+
+    /// <summary>The use key: the player opens it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        SetInUse(true);
+        return true;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverText() => m_name + (m_inventory.GetAllItems().Count == 0 ? " (empty)" : "");
+    public string GetHoverName() => m_name;
 
     public void SetInUse(bool inUse) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
 }

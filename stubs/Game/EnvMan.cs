@@ -2,6 +2,7 @@
 // fraction every frame (with a night of 0.3 of the day), runs a time skip towards a target, and holds whether the
 // weather now wets the world (rain or snow; the host or a test sets it).
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -17,8 +18,17 @@ public class EnvMan : MonoBehaviour
     private double m_timeSkipSpeed = 1.0;
     /// <summary>Whether the weather now is wet.</summary>
     public bool m_wet;
+    /// <summary>The wind's strength now, 0 to 1, and each biome's weathers.</summary>
+    public float m_windIntensity = 0.5f;
+    public List<BiomeEnvSetup> m_biomes = new List<BiomeEnvSetup>();
 
     private void Awake() => instance = this;
+
+    public float GetWindIntensity() => m_windIntensity;
+
+    /// <summary>The weathers of the sector's biome, or null for a biome with none.</summary>
+    public List<EnvEntry> GetAvailableEnvironments(BiomeSector sector)
+        => sector == null ? null : m_biomes.Find(setup => setup.m_biome == sector.Biome)?.m_environments;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update()

@@ -61,6 +61,8 @@ public class PlayerProfile
 {
     public string m_filename;
     public long m_playerID = 4242L;
+    /// <summary>Whether this game lets what cheats made pass as made honestly.</summary>
+    public static bool s_bypassCheatChecks;
 
     public PlayerProfile(string filename) => m_filename = filename;
 

@@ -16,6 +16,8 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_worldLevel;
         public bool m_equipped;
+        /// <summary>Whether it came from a cheat.</summary>
+        public bool m_cheated;
         /// <summary>The cell the item sits in, in its inventory.</summary>
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
@@ -43,12 +45,62 @@ public class ItemDrop : MonoBehaviour
     }
 
     public ItemData m_itemData = new ItemData();
+    /// <summary>Whether the game picks it up by itself when walked over; false for what a player dropped on purpose.</summary>
+    public bool m_autoPickup = true;
+    private ZNetView m_nview;
 
     /// <summary>Every item lying in the world, dropped or placed.</summary>
     public static readonly System.Collections.Generic.List<ItemDrop> s_instances = new System.Collections.Generic.List<ItemDrop>();
 
-    private void Awake() => s_instances.Add(this);
+    /// <summary>An item made in the world notes when it was made, on its owner's game, and hears asks for it.</summary>
+    private void Awake()
+    {
+        s_instances.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || !m_nview.IsValid()) return;
+        if (m_nview.IsOwner() && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0L && ZNet.instance != null)
+            m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+        m_nview.Register<long>("RPC_RequestOwn", RPC_RequestOwn);
+    }
+
     private void OnDestroy() => s_instances.Remove(this);
+
+    /// <summary>Another game asks to look after the item (to pick it up): its owner hands it over; any other game only writes the ask in its log.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_RequestOwn(long sender, long uid)
+    {
+        ZLog.Log("Player " + uid + " wants to pick up " + gameObject.name);
+        if (!m_nview.IsOwner())
+        {
+            ZLog.Log("  but this game doesn't look after it");
+            return;
+        }
+        m_nview.GetZDO().SetOwner(uid);
+    }
+
+    /// <summary>Reads its stack again from its record (the stand-in keeps it on the item).</summary>
+    public void Load() { }
+
+    public void SetStack(int stack) => m_itemData.m_stack = stack;
+
+    /// <summary>Whether it is part of a built piece (an item placed as decoration), not a loose item.</summary>
+    public bool IsPiece() => GetComponent<Piece>() != null;
+
+    public bool InTar()
+    {
+        Floating floating = GetComponent<Floating>();
+        return floating != null && floating.HaveLiquidLevel() && floating.IsInTar();
+    }
+
+    /// <summary>A new item made in the world: the world's level, and whether it came from a cheat.</summary>
+    public static void OnCreateNew(ItemDrop item, bool cheated)
+    {
+        if (item == null) return;
+        item.m_itemData.m_worldLevel = Game.m_worldLevel;
+        item.m_itemData.m_cheated = cheated;
+    }
+
+    public static void OnCreateNew(GameObject go, bool cheated) => OnCreateNew(go != null ? go.GetComponent<ItemDrop>() : null, cheated);
 
     /// <summary>Drops <paramref name="amount"/> of the item into the world at a place.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -21,10 +21,10 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-/// <summary>An object's shared record: its values by hashed key, and who owns it.</summary>
+/// <summary>An object's shared record: its values by hashed key and kind (a key may hold a text and a number apart), and who owns it.</summary>
 public class ZDO
 {
-    private readonly Dictionary<int, object> values = new Dictionary<int, object>();
+    private readonly Dictionary<(int, Type), object> values = new Dictionary<(int, Type), object>();
     public ZDOID m_uid;
     public long Owner { get; private set; }
     public int Revision { get; private set; }
@@ -32,7 +32,7 @@ public class ZDO
     public uint DataRevision => (uint)Revision;
     private int m_prefab;
 
-    public ZDO(ZDOID uid, long owner) { m_uid = uid; Owner = owner; }
+    public ZDO(ZDOID uid, long owner) { m_uid = uid; Owner = owner; ZDOMan.instance?.Add(this); }
 
     public bool IsOwner() => Owner == ZNet.LocalUid;
     public bool HasOwner() => Owner != 0L;
@@ -43,19 +43,19 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
 
-    private T Get<T>(int hash, T fallback) => values.TryGetValue(hash, out object v) && v is T t ? t : fallback;
-    private void Put(int hash, object value) { values[hash] = value; Revision++; }
+    private T Get<T>(int hash, T fallback) => values.TryGetValue((hash, typeof(T)), out object v) && v is T t ? t : fallback;
+    private void Put<T>(int hash, T value) { values[(hash, typeof(T))] = value; Revision++; }
 
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     /// <summary>False, with 0, when no whole number is stored under the key.</summary>
-    public bool GetInt(int hash, out int value) { bool has = values.TryGetValue(hash, out object v) && v is int; value = has ? (int)v : 0; return has; }
+    public bool GetInt(int hash, out int value) { bool has = values.TryGetValue((hash, typeof(int)), out object v) && v is int; value = has ? (int)v : 0; return has; }
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public bool GetFloat(int hash, out float value) { bool has = values.TryGetValue(hash, out object v) && v is float; value = has ? (float)v : 0f; return has; }
+    public bool GetFloat(int hash, out float value) { bool has = values.TryGetValue((hash, typeof(float)), out object v) && v is float; value = has ? (float)v : 0f; return has; }
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -82,7 +82,7 @@ public class ZDO
     public void Set(int hash, ZDOID value) => Put(hash, value);
     public void Set(int hash, byte[] value) => Put(hash, value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public bool RemoveInt(int hash) { bool had = values.Remove(hash); Revision++; return had; }
+    public bool RemoveInt(int hash) { bool had = values.Remove((hash, typeof(int))); Revision++; return had; }
 }
 
 /// <summary>The hashed keys the game stores its own values under.</summary>
@@ -96,11 +96,29 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
+    public static readonly int s_lastTime = "lastTime".GetStableHashCode();
+    public static readonly int s_startTime = "StartTime".GetStableHashCode();
+    public static readonly int s_queued = "queued".GetStableHashCode();
+    public static readonly int s_accTime = "accTime".GetStableHashCode();
+    public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
+    public static readonly int s_spawnOre = "spawnOre".GetStableHashCode();
+    public static readonly int s_spawnAmount = "spawnAmount".GetStableHashCode();
+    public static readonly int s_cheated = "cheated".GetStableHashCode();
+    public static readonly int s_cheatedQueued = "cheatedQueued".GetStableHashCode();
+    public static readonly int s_content = "Content".GetStableHashCode();
+    public static readonly int s_ammo = "ammo".GetStableHashCode();
+    public static readonly int s_ammoType = "ammoType".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
+    public static readonly int s_growStart = "GrowStart".GetStableHashCode();
 }
 
 /// <summary>An object's link to its ZDO: every one made while a session runs gets a fresh record owned here.</summary>
 public class ZNetView : MonoBehaviour
 {
+    /// <summary>The target of a call meant for every copy of the object.</summary>
+    public const long Everybody = 0L;
     /// <summary>Set while a ghost is made: the object gets no record.</summary>
     public static bool m_forceDisableInit;
     private ZDO m_zdo;
@@ -119,13 +137,22 @@ public class ZNetView : MonoBehaviour
         m_zdo.SetPrefab(Utils.GetPrefabName(gameObject.name).GetStableHashCode());
     }
 
+    public void Register(string name, Action<long> f) => m_functions[name] = (sender, args) => f(sender);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0], (U)args[1]);
 
     /// <summary>Calls the method on the object's owner: here when this machine owns it, else it is only sent.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
         m_sent.Add((method, parameters));
         if (m_zdo != null && m_zdo.IsOwner()) Receive(ZNet.LocalUid, method, parameters);
+    }
+
+    /// <summary>Calls the method on one machine's copy of the object, or on every copy: this one is the only copy here.</summary>
+    public void InvokeRPC(long target, string method, params object[] parameters)
+    {
+        m_sent.Add((method, parameters));
+        if (target == Everybody || target == ZNet.LocalUid) Receive(ZNet.LocalUid, method, parameters);
     }
 
     /// <summary>A call arriving from <paramref name="sender"/>: handled when a method is registered under its name.</summary>
@@ -196,8 +223,8 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    /// <summary>The world's clock: the time the world began plus the game time since.</summary>
-    public System.DateTime GetTime() => new System.DateTime(2000, 1, 1).AddSeconds(Time.timeAsDouble);
+    /// <summary>The world's clock: the world's time in seconds, as a date.</summary>
+    public System.DateTime GetTime() => new System.DateTime((long)(m_netTime * System.TimeSpan.TicksPerSecond));
     public bool IsDedicated() => false;
     public World GetWorld() => m_world;
     public List<PlayerInfo> GetPlayerList() => m_players;
@@ -206,6 +233,11 @@ public class ZNet : MonoBehaviour
     public static bool IsSinglePlayer => instance != null && instance.m_isServer && instance.m_peers.Count == 0;
     public static World World => instance != null ? instance.m_world : null;
     public double GetTimeSeconds() => m_netTime;
+    /// <summary>This machine's id in the session.</summary>
+    public static long GetUID() => LocalUid;
+    public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
+    /// <summary>Where the world is loaded around: the local player, or the origin.</summary>
+    public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
     /// <summary>The records of every character loaded in this world.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the game's network messages: a ZPackage holds the values written into it and reads them back in
 // order; ZRoutedRpc delivers a named call to the handler registered under that name on this machine, and keeps
-// the calls meant for other machines in a list; ZDOMan knows this session's id and the records sent at once.
+// the calls meant for other machines in a list; ZDOMan knows this session's id, its records by id and the records sent at once.
 using System;
 using System.Collections.Generic;
 
@@ -67,4 +67,9 @@ public class ZDOMan
 
     public static long GetSessionID() => sessionId;
     public void ForceSendZDO(ZDOID id) => m_forceSent.Add(id);
+
+    /// <summary>The records made in this session, by id.</summary>
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    internal void Add(ZDO zdo) => m_objectsByID[zdo.m_uid] = zdo;
+    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 }

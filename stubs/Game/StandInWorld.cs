@@ -22,12 +22,14 @@ public static class StandInWorld
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
+        hud.AddComponent<DamageText>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         MakeGround();
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
+        new GameObject("_MaterialMan").AddComponent<MaterialMan>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;
@@ -53,11 +55,23 @@ public static class StandInWorld
         return chest;
     }
 
-    /// <summary>An item prefab in the object database: its name, its shared name and how many stack.</summary>
+    /// <summary>
+    /// An item prefab in the object database: its name, its shared name and how many stack. Like the game's items, it
+    /// has a network record, a body and a collider on the item layer; it is kept under a switched-off holder so it
+    /// never wakes itself, while what is made from it does.
+    /// </summary>
     public static ItemDrop MakeItem(string prefab, string sharedName, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
     {
-        GameObject go = new GameObject(prefab);
-        go.SetActive(false);
+        if (itemPrefabs == null)
+        {
+            itemPrefabs = new GameObject("_StandInItems");
+            itemPrefabs.SetActive(false);
+        }
+        GameObject go = new GameObject(prefab, typeof(ZNetView));
+        go.transform.SetParent(itemPrefabs.transform, false);
+        go.layer = LayerMask.NameToLayer("item");
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<SphereCollider>().radius = 0.2f;
         ItemDrop drop = go.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = sharedName;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
@@ -96,6 +110,8 @@ public static class StandInWorld
         go.SetActive(true);
         return db;
     }
+
+    private static GameObject itemPrefabs;
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>
     public static void Leave() => Engine.Reset();

@@ -20,6 +20,14 @@ public class ZNetScene : MonoBehaviour
     /// <summary>The object here that holds this ZDO, or null.</summary>
     public ZNetView FindInstance(ZDO zdo) => zdo == null ? null : FindObjectsOfType<ZNetView>().FirstOrDefault(view => view.GetZDO() == zdo);
 
+    /// <summary>The object here that holds the ZDO of this id, or null.</summary>
+    public GameObject FindInstance(ZDOID id) => FindObjectsOfType<ZNetView>().FirstOrDefault(view => view.GetZDO() != null && view.GetZDO().m_uid == id)?.gameObject;
+
+    /// <summary>Whether a point is in the area loaded around a reference point: the zone it is in and the zones next to it.</summary>
+    public static bool InActiveArea(Vector3 point, Vector3 reference)
+        => Mathf.Abs(Mathf.Floor((point.x + ZoneSystem.ZoneSize / 2f) / ZoneSystem.ZoneSize) - Mathf.Floor((reference.x + ZoneSystem.ZoneSize / 2f) / ZoneSystem.ZoneSize)) <= 1f
+           && Mathf.Abs(Mathf.Floor((point.z + ZoneSystem.ZoneSize / 2f) / ZoneSystem.ZoneSize) - Mathf.Floor((reference.z + ZoneSystem.ZoneSize / 2f) / ZoneSystem.ZoneSize)) <= 1f;
+
     /// <summary>Removes an object: its ZDO goes now, the object after this frame's updates, as the engine destroys objects at the end of a frame.</summary>
     public void Destroy(GameObject go)
     {

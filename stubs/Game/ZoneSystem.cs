@@ -30,6 +30,13 @@ public class ZoneSystem : MonoBehaviour
 
 public class WorldGenerator
 {
+    public static WorldGenerator instance = new WorldGenerator();
+    /// <summary>The biome the stand-in world is made of.</summary>
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+
+    /// <summary>The sector of the world a point is in.</summary>
+    public BiomeSector GetBiomeSector(Vector3 point, bool useCache = true) => new BiomeSector(m_biome);
+
     /// <summary>How far north the deep north begins.</summary>
     public static float m_deepNorthStart = 7000f;
 

@@ -15,5 +15,18 @@ namespace UnityEngine
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)draws.NextDouble() * (maxInclusive - minInclusive);
 
         public static float value => (float)draws.NextDouble();
+
+        /// <summary>A point inside the ball of radius one about the origin, every point as likely.</summary>
+        public static Vector3 insideUnitSphere
+        {
+            get
+            {
+                while (true)
+                {
+                    Vector3 point = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
+                    if (point.sqrMagnitude <= 1f) return point;
+                }
+            }
+        }
     }
 }

@@ -259,10 +259,18 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        /// <summary>The layers the engine names itself; a game's own layers are set in its project, which the stand-in has none of.</summary>
-        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
+        /// <summary>The layers the engine names itself, then the one game layer the stand-in project names (where loose items lie).</summary>
+        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, null, null, null, "item" };
 
         /// <summary>The layer of that name, or -1 when no layer has it.</summary>
         public static int NameToLayer(string layerName) => System.Array.IndexOf(names, layerName);
+
+        /// <summary>The mask of the named layers; names of no layer add nothing.</summary>
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string name in layerNames) { int layer = NameToLayer(name); if (layer >= 0) mask |= 1 << layer; }
+            return mask;
+        }
     }
 }
