@@ -170,7 +170,7 @@ namespace TopperUpper
         internal static bool HoldsLeftIn(Fed fed, CookingStation cooking)
         {
             Links.Resolve(fed, out _, out List<Container> outputs);
-            return CookRules.HoldsLeftIn(MayTakeOutEach(fed, cooking, LinkText.CountOf(Links.Of(fed), true) > 0, outputs, out _));
+            return CookRules.HoldsLeftIn(MayTakeOutEach(fed, cooking, LinkText.CountOf(Links.Of(fed), true) > 0, outputs, out _, out _));
         }
 
         private static bool Somewhere(Fed fed, bool outputLinked, ItemDrop.ItemData sample, List<Container> outputs)
@@ -183,11 +183,12 @@ namespace TopperUpper
             });
         }
 
-        /// <summary>For each slot holding done food, in slot order, whether it may come out; `burned` says which of them burned.</summary>
-        private static List<bool> MayTakeOutEach(Fed fed, CookingStation cooking, bool outputLinked, List<Container> outputs, out List<bool> burned)
+        /// <summary>For each slot holding done food, in slot order, whether it may come out; `burned` says which of them burned, `ground` which go onto the ground.</summary>
+        private static List<bool> MayTakeOutEach(Fed fed, CookingStation cooking, bool outputLinked, List<Container> outputs, out List<bool> burned, out List<bool> ground)
         {
             var may = new List<bool>();
             burned = new List<bool>();
+            ground = new List<bool>();
             string overcooked = Overcooked(cooking);
             var answers = new Dictionary<string, bool>(StringComparer.Ordinal);
             foreach (CookSlot slot in Slots(fed, cooking))
@@ -195,14 +196,15 @@ namespace TopperUpper
                 if (string.IsNullOrEmpty(slot.Item) || slot.Status == CookRules.NotDone) continue;
                 bool black = slot.Status == CookRules.Burned || slot.Item == overcooked;
                 burned.Add(black);
-                if (black && Settings.Burned.Value == BurnedFood.LeaveWhereItFalls) { may.Add(true); continue; }
-                if (!answers.TryGetValue(slot.Item, out bool answer))
+                if (black && Settings.Burned.Value == BurnedFood.LeaveWhereItFalls) { may.Add(true); ground.Add(true); continue; }
+                if (!answers.TryGetValue(slot.Item, out bool somewhere))
                 {
                     ItemDrop item = RuleLists.Item(slot.Item);
-                    answer = item == null || CookRules.MayTakeOut(Somewhere(fed, outputLinked, item.m_itemData, outputs), Settings.Nowhere.Value);
-                    answers[slot.Item] = answer;
+                    somewhere = item == null || Somewhere(fed, outputLinked, item.m_itemData, outputs);
+                    answers[slot.Item] = somewhere;
                 }
-                may.Add(answer);
+                may.Add(CookRules.MayTakeOut(somewhere, Settings.Nowhere.Value));
+                ground.Add(!somewhere);
             }
             return may;
         }
@@ -258,15 +260,16 @@ namespace TopperUpper
                 WaitingForOutput.Remove(fed);
                 OutputGivenUp.Remove(fed);
             }
-            List<bool> may = MayTakeOutEach(fed, cooking, outputLinked, outputs, out List<bool> burned);
+            List<bool> may = MayTakeOutEach(fed, cooking, outputLinked, outputs, out _, out List<bool> nowhere);
             var ontoTheGround = new List<bool>();
             int removals = CookRules.Removals(may, ontoTheGround);
             if (removals == 0) return;
             var putAway = new List<ItemDrop>();
             for (int i = 0; i < removals; i++)
             {
+                // What comes out only so a later slot can be reached, and what has nowhere to go, stays where it falls.
                 List<ItemDrop> out_ = RemoveOne(fed, cooking);
-                if (ontoTheGround[i] || burned[i] && Settings.Burned.Value == BurnedFood.LeaveWhereItFalls) Left.AddRange(out_);
+                if (ontoTheGround[i] || nowhere[i]) Left.AddRange(out_);
                 else putAway.AddRange(out_);
             }
             if (putAway.Count == 0) return;

@@ -24,7 +24,11 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || !m_nview.IsValid()) return;
-        if (m_nview.IsOwner() && !m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, out _)) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+        if (m_nview.IsOwner() && !m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, out _))
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+            if (ZNet.instance != null) m_nview.GetZDO().Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks);
+        }
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
         m_nview.Register<float>("RPC_AddFuelAmount", RPC_AddFuelAmount);
     }
