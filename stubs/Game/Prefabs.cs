@@ -155,7 +155,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public int m_producedItems = 4;
+        public int m_producedItems = 1;
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public string m_name = "Fermenter";
@@ -230,6 +230,8 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         m_nview.InvokeRPC("RPC_AddItem", take.m_from.gameObject.name.GetStableHashCode(), false);
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name + (m_nview.GetZDO().GetInt(ZDOVars.s_content) == 0 ? " (empty)" : Ready() ? " (ready)" : " (fermenting)");
@@ -608,7 +610,15 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
     }
     public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
     public string m_name = "Ballista";
-    public int m_maxAmmo = 40;
+    public int m_maxAmmo = 10;
+
+    /// <summary>A trophy that, set in the turret, makes it shoot only at that trophy's creature.</summary>
+    [Serializable]
+    public struct TrophyTarget
+    {
+        public ItemDrop m_item;
+    }
+    public List<TrophyTarget> m_configTargets = new List<TrophyTarget>();
     public GameObject m_turretBody;
     public EffectList m_addAmmoEffect = new EffectList();
     private ZNetView m_nview;
@@ -655,6 +665,8 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name + " (" + GetAmmo() + "/" + m_maxAmmo + ")";
     public string GetHoverName() => m_name;
@@ -673,10 +685,33 @@ public class CharacterDrop : MonoBehaviour
     public List<Drop> m_drops = new List<Drop>();
 }
 
-public class Tameable : MonoBehaviour { }
+public class Tameable : MonoBehaviour
+{
+    public ItemDrop m_saddleItem;
+}
 
-/// <summary>The obliterator: a container whose contents are destroyed.</summary>
-public class Incinerator : MonoBehaviour { }
+/// <summary>The obliterator: a container whose contents are destroyed, each kind that has a rule turned into its result, anything else into its default result.</summary>
+public class Incinerator : MonoBehaviour
+{
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
+    [Serializable]
+    public class IncineratorConversion
+    {
+        public List<Requirement> m_requirements = new List<Requirement>();
+        public ItemDrop m_result;
+        public int m_resultAmount = 1;
+    }
+
+    public List<IncineratorConversion> m_conversions = new List<IncineratorConversion>();
+    public ItemDrop m_defaultResult;
+    public int m_defaultCost = 1;
+}
 
 /// <summary>An armor stand: slots, each taking items of its types.</summary>
 public class ArmorStand : MonoBehaviour

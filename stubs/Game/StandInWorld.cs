@@ -1,7 +1,8 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
 // sets itself up when a world is entered (a session in a world of its own and its messages, the game's clock, the
 // character's profile, the HUDs with the radial menu's data not yet set up, the inventory screen, the map, the ground
-// of the zones around the origin, the item database, the camera, the event system, and the local player).
+// of the zones around the origin, the item database, the camera, the event system, and the local player), the
+// trader's window and the chat.
 using UnityEngine;
 
 public static class StandInWorld
@@ -9,6 +10,8 @@ public static class StandInWorld
     /// <summary>Enters a world hosted by this game with a local player at the origin.</summary>
     public static Player Enter(string playerName = "Tester")
     {
+        // The game's project names its own layers; the one the stand-in's items lie on.
+        LayerMask.Define(ItemLayer, "item");
         new GameObject("_NetScene").AddComponent<ZNet>();
         new ZDOMan(ZNet.LocalUid);
         new ZRoutedRpc(true);
@@ -25,6 +28,8 @@ public static class StandInWorld
         hud.AddComponent<DamageText>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Store").AddComponent<StoreGui>();
+        new GameObject("Chat").AddComponent<Chat>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         MakeGround();
         MakeObjectDB();
@@ -69,7 +74,7 @@ public static class StandInWorld
         }
         GameObject go = new GameObject(prefab, typeof(ZNetView));
         go.transform.SetParent(itemPrefabs.transform, false);
-        go.layer = LayerMask.NameToLayer("item");
+        go.layer = ItemLayer;
         go.AddComponent<Rigidbody>();
         go.AddComponent<SphereCollider>().radius = 0.2f;
         ItemDrop drop = go.AddComponent<ItemDrop>();
@@ -100,18 +105,24 @@ public static class StandInWorld
             }
     }
 
-    /// <summary>The item database, holding the stand-in game's items.</summary>
+    /// <summary>The item database, holding the stand-in game's items and its status effect of being encumbered.</summary>
     public static ObjectDB MakeObjectDB()
     {
         GameObject go = new GameObject("_ObjectDB");
         go.SetActive(false);
         ObjectDB db = go.AddComponent<ObjectDB>();
         db.m_items.AddRange(StandInPrefabs.Items);
+        StatusEffect encumbered = ScriptableObject.CreateInstance<StatusEffect>();
+        encumbered.name = "Encumbered";
+        encumbered.m_name = "$se_encumbered_name";
+        encumbered.m_icon = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), Vector2.zero);
+        db.m_StatusEffects.Add(encumbered);
         go.SetActive(true);
         return db;
     }
 
     private static GameObject itemPrefabs;
+    private const int ItemLayer = 12;
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>
     public static void Leave() => Engine.Reset();

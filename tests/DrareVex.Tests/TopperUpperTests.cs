@@ -95,6 +95,17 @@ namespace DrareVex.Tests
 
         private static ItemDrop Drop(ItemDrop item, int amount, Vector3 at) => ItemDrop.DropItem(item.m_itemData, amount, at, Quaternion.identity);
 
+        /// <summary>Turns the player, a step away, to look at the thing, which is given a body the look can meet.</summary>
+        private static void PointAt(Player player, Component thing)
+        {
+            if (thing.GetComponent<Collider>() == null) thing.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+            Vector3 at = thing.transform.position;
+            player.transform.position = at + new Vector3(0f, -1.5f, -1.5f);
+            player.transform.rotation = Quaternion.LookRotation(at - (player.transform.position + Vector3.up * 1.5f));
+            Engine.Frames(2);
+            Assert.Same(thing.gameObject, player.GetHoverObject());
+        }
+
         /// <summary>Holds the modifier, taps the key with it and lets it go.</summary>
         private static void Press(KeyCode modifier, KeyCode key)
         {
@@ -169,7 +180,7 @@ namespace DrareVex.Tests
             ItemDrop resin = StandInWorld.MakeItem("Resin", "$item_resin");
             Fireplace torch = Torch(new Vector3(1f, 0f, 0f), resin, 2f);
             player.GetInventory().AddItem(resin.gameObject, 5);
-            player.m_hovering = torch.gameObject;
+            PointAt(player, torch);
             Press(KeyCode.LeftAlt, KeyCode.E);
             Assert.Equal(2, Zdo(torch).GetInt(Marks.Key));
             Assert.Equal(5, player.GetInventory().CountItems("$item_resin"));
@@ -206,19 +217,19 @@ namespace DrareVex.Tests
             Container input = Chest(new Vector3(8f, 0f, 0f), (ore, 14), (coal, 20));
             Container output = Chest(new Vector3(2f, 0f, 0f));
             Container nearby = Chest(new Vector3(6f, 0f, 2f), (ore, 30), (coal, 30));
-            player.m_hovering = smelter.gameObject;
+            PointAt(player, smelter);
             Press(KeyCode.LeftAlt, KeyCode.J);
             Assert.StartsWith("Linking the $piece_smelter's chests", Said.Last());
-            player.m_hovering = input.gameObject;
+            PointAt(player, input);
             Press(KeyCode.E);
             Assert.StartsWith("Linked as the $piece_smelter's input", Said.Last());
             Assert.False(input.IsInUse());
-            player.m_hovering = output.gameObject;
+            PointAt(player, output);
             Press(KeyCode.LeftShift, KeyCode.E);
             Assert.StartsWith("Linked as the $piece_smelter's output", Said.Last());
             Engine.Seconds(0.5f);
             Assert.Equal(Pack.Setting<Color>("Topper-Upper - Linking and products", "InputColour").Value, MaterialMan.instance.GetValue(input.gameObject, ShaderProps._Color));
-            player.m_hovering = smelter.gameObject;
+            PointAt(player, smelter);
             Press(KeyCode.LeftAlt, KeyCode.J);
             Assert.Equal("Linking done.", Said.Last());
             Assert.Equal("l1|i:piece_chest_wood@800,0,0|o:piece_chest_wood@200,0,0", Zdo(smelter).GetString(Links.Key));
@@ -241,6 +252,7 @@ namespace DrareVex.Tests
                 made.m_name = "$piece_beehive";
                 made.m_honeyItem = honey;
                 made.m_spawnPoint = made.transform;
+                made.m_coverPoint = made.transform;
             });
             Zdo(hive).Set(ZDOVars.s_level, 4);
             Container chest = Chest(new Vector3(6f, 0f, 6f), (honey, 1));
@@ -390,7 +402,7 @@ namespace DrareVex.Tests
             Assert.Contains(ZRoutedRpc.instance.m_sent, sent => sent.Method == Hello.Name && sent.Target == 55L);
             Fireplace torch = Torch(new Vector3(2f, 0f, 0f), resin);
             Zdo(torch).SetOwner(55L);
-            player.m_hovering = torch.gameObject;
+            PointAt(player, torch);
             Press(KeyCode.LeftAlt, KeyCode.E);
             ZRoutedRpc.Sent mark = ZRoutedRpc.instance.m_sent.Last(sent => sent.Method == Hello.MarkName);
             Assert.Equal(55L, mark.Target);
@@ -542,7 +554,9 @@ namespace DrareVex.Tests
                 made.m_conversion.Add(new Fermenter.ItemConversion { m_from = baseMead, m_to = mead, m_producedItems = 6 });
                 made.m_outputPoint = Part(made, "tap", new Vector3(0f, 0.3f, 1f));
             });
-            new GameObject("roof").AddComponent<BoxCollider>().transform.position = new Vector3(4f, 3f, 0f);
+            BoxCollider roof = new GameObject("roof").AddComponent<BoxCollider>();
+            roof.transform.position = new Vector3(4f, 3f, 0f);
+            roof.size = new Vector3(12f, 0.2f, 12f);
             ZDO zdo = Zdo(fermenter);
             zdo.Set(ZDOVars.s_content, "MeadBaseHealthMinor".GetStableHashCode());
             zdo.Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks - 2 * TimeSpan.TicksPerMinute);
