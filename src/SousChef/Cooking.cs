@@ -42,7 +42,7 @@ namespace SousChef
                 return;
             }
             EjectChoice ask = Choice(station);
-            if (ask.Mode == EjectMode.NoEjecting)
+            if (ask.Mode == EjectMode.Off)
             {
                 return;
             }

@@ -39,7 +39,7 @@ namespace SousChef
             // gets no entry even if other rules name it.
             foreach (var rule in cooking)
             {
-                if (rule.Kind != UseKind.Spends) continue;
+                if (rule.Kind != UseKind.Cooking) continue;
                 FoodVerdict verdict;
                 // A raw food spent by several rules keeps one verdict, and the list keeps the
                 // order in which each raw food first appears.
@@ -86,7 +86,7 @@ namespace SousChef
                     var cell = rule.Station + "\n" + rule.From + "\n" + rule.To;
                     // Spending rules are skipped on the raw side, since they are what define the
                     // raw food in the first place.
-                    if (rule.Kind != UseKind.Spends && rule.From == verdict.Raw && raws.Add(cell)) verdict.RawUses++;
+                    if (rule.Kind != UseKind.Cooking && rule.From == verdict.Raw && raws.Add(cell)) verdict.RawUses++;
                     // A conversion that takes a cooked form as its source counts as a cooked use,
                     // spending or not.
                     if (produced.Contains(rule.From) && cookeds.Add(cell)) verdict.CookedUses++;

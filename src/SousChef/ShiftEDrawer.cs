@@ -42,7 +42,7 @@ namespace SousChef
             wrapped.fontSize = GUI.skin.label.fontSize;
 
             // An unexpected boxed value is treated as the recipe-based start.
-            ListStart choice = entry.BoxedValue is ListStart saved ? saved : ListStart.Recipe;
+            ListStart choice = entry.BoxedValue is ListStart saved ? saved : ListStart.Recipes;
             GUILayout.BeginVertical();
             GUILayout.BeginHorizontal();
             foreach (ListStart option in (ListStart[])Enum.GetValues(typeof(ListStart)))

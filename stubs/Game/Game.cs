@@ -14,7 +14,13 @@ public class Game : MonoBehaviour
     private bool m_sleeping;
     private double m_lastSleepTime;
 
+    /// <summary>What the player did, counted by kind.</summary>
+    public readonly System.Collections.Generic.Dictionary<PlayerStatType, float> m_playerStats = new System.Collections.Generic.Dictionary<PlayerStatType, float>();
+
     private void Awake() => instance = this;
+
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+        => m_playerStats[stat] = (m_playerStats.TryGetValue(stat, out float had) ? had : 0f) + amount;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update() => UpdateSleeping();

@@ -28,6 +28,10 @@ public class InventoryGui : MonoBehaviour
     public Button m_craftButton;
     public Button m_repairButton;
     public EffectList m_moveItemEffects = new EffectList();
+    /// <summary>The chance that something made or cooked by hand comes with extra, how many extra, and the effect then.</summary>
+    public float m_craftBonusChance = 0.05f;
+    public int m_craftBonusAmount = 1;
+    public EffectList m_craftBonusEffect = new EffectList();
     /// <summary>The split window, the stack it splits and the inventory that stack is in.</summary>
     public SplitDialog m_splitDialog;
     private ItemDrop.ItemData m_splitItem;

@@ -288,6 +288,9 @@ public class CookingStation : MonoBehaviour, Hoverable
 
     private void Awake()
     {
+        // Each slot's cooking effect and sound are the slot's own.
+        if (m_ps.Length != m_slots.Length) m_ps = Array.ConvertAll(m_slots, slot => slot != null ? slot.GetComponent<ParticleSystem>() : null);
+        if (m_as.Length != m_slots.Length) m_as = Array.ConvertAll(m_slots, slot => slot != null ? slot.GetComponent<ZSFX>() : null);
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<string, bool>("RPC_AddItem", RPC_AddItem);
@@ -445,16 +448,13 @@ public class CookingStation : MonoBehaviour, Hoverable
         }
     }
 
-    /// <summary>One of an item onto the ground by its slot, a little toward the point.</summary>
+    /// <summary>One of an item out of a slot, landing at the point it was taken toward (nothing flies here).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SpawnItem(string name, int slot, Vector3 userPoint, bool cheated)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         if (prefab == null) return;
-        Vector3 from = slot >= 0 && slot < m_slots.Length && m_slots[slot] != null ? m_slots[slot].position : transform.position;
-        Vector3 toward = userPoint - from;
-        Vector3 at = from + (toward.magnitude > 0.5f ? toward.normalized * 0.5f : toward) + Vector3.up * 0.2f;
-        ItemDrop.OnCreateNew(UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity), cheated);
+        ItemDrop.OnCreateNew(UnityEngine.Object.Instantiate(prefab, userPoint + Vector3.up * 0.2f, Quaternion.identity), cheated);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

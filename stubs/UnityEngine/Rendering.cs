@@ -199,6 +199,16 @@ namespace UnityEngine
             public bool loop { get; set; } = true;
         }
 
+        /// <summary>Whether it gives off particles; a view of its system, so what is set on a copy sets it.</summary>
+        public struct EmissionModule
+        {
+            private readonly ParticleSystem system;
+            internal EmissionModule(ParticleSystem system) { this.system = system; }
+            public bool enabled { get => system.emitting; set => system.emitting = value; }
+        }
+
+        private bool emitting = true;
+        public EmissionModule emission => new EmissionModule(this);
         public MainModule main { get; private set; } = new MainModule();
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;

@@ -30,6 +30,7 @@ namespace DrareVex.Kit
             yield return new PortionControl.Module();
             yield return new BarNone.Module();
             yield return new TopperUpper.Module();
+            yield return new SousChef.Module();
         }
 
         private void Awake()
