@@ -1,4 +1,4 @@
-// Stand-in for the game's text viewer (a note or a rune stone read): while it is shown, keys don't reach the world.
+// Stand-in for the game's text viewer: the window that shows a text (a rune's, a letter's) while it is open.
 using UnityEngine;
 
 public class TextViewer : MonoBehaviour
@@ -8,5 +8,6 @@ public class TextViewer : MonoBehaviour
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+
     public bool IsVisible() => m_visible;
 }
