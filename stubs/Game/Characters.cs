@@ -40,6 +40,8 @@ public class Character : MonoBehaviour
     }
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
+    /// <summary>The game that looks after the character.</summary>
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
 }
 
 public class Humanoid : Character
@@ -299,6 +301,11 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
+    private readonly Skills m_skills = new Skills();
+    public Skills GetSkills() => m_skills;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+    public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
+
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
@@ -339,7 +346,7 @@ public class Player : Humanoid
         UpdateActionQueue(Time.deltaTime);
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdateEquipQueue();
-        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         UpdatePlacement(true, Time.deltaTime);
         UpdateHover();
         // A click flashes the ward that refuses it.
@@ -609,16 +616,12 @@ public class Player : Humanoid
     private CraftingStation m_currentStation;
     /// <summary>The crafting stations the player has been near, by name, with the highest level seen.</summary>
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
-    private readonly Skills m_skills = new Skills();
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station)
     {
         m_currentStation = station;
         if (station != null && (!m_knownStations.TryGetValue(station.m_name, out int level) || level < station.GetLevel())) m_knownStations[station.m_name] = station.GetLevel();
     }
-    public Skills GetSkills() => m_skills;
-    public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
-    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
 
     /// <summary>The pieces the building tool in hand offers, or null.</summary>
     public List<Piece> GetBuildPieces() => m_buildPieces != null ? m_buildPieces.GetAvailablePieces() : null;
@@ -680,7 +683,7 @@ public class Player : Humanoid
     /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
     private bool TakeInput() => !InventoryGui.IsVisible();
 
-    /// <summary>E at what the player points at: its thing to use, if it has one, is used.</summary>
+    /// <summary>E (with the game's alternate key, or not) at what the player points at: its thing to use, if it has one, is used.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Interact(GameObject go, bool hold, bool alt)
     {

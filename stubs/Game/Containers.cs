@@ -33,6 +33,9 @@ public class Inventory
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
+    /// <summary>The first item of that name (and quality, unless -1).</summary>
+    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
+        => m_inventory.Find(i => (isPrefabName ? i.m_dropPrefab != null && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public float GetTotalWeight() { float total = 0f; foreach (ItemDrop.ItemData item in m_inventory) total += item.GetWeight(); return total; }
 
@@ -240,9 +243,9 @@ public class Inventory
 /// <summary>A chest: its inventory, whose piece it is, and whether someone has it open; using it opens it.</summary>
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
-    public string m_name = "Chest";
-    /// <summary>Who may open the chest: its builder alone (a personal chest), his group, or anyone.</summary>
     public enum PrivacySetting { Private, Group, Public }
+
+    public string m_name = "Chest";
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public int m_width = 5;
     public int m_height = 2;

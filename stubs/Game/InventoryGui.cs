@@ -33,6 +33,10 @@ public class InventoryGui : MonoBehaviour
     public Button m_craftButton;
     public Button m_repairButton;
     public EffectList m_moveItemEffects = new EffectList();
+    /// <summary>The chance that something made or cooked by hand comes with extra, how many extra, and the effect then.</summary>
+    public float m_craftBonusChance = 0.05f;
+    public int m_craftBonusAmount = 1;
+    public EffectList m_craftBonusEffect = new EffectList();
     /// <summary>The split window, the stack it splits and the inventory that stack is in.</summary>
     public SplitDialog m_splitDialog;
     private ItemDrop.ItemData m_splitItem;
@@ -262,8 +266,6 @@ public class InventoryGui : MonoBehaviour
     public float m_upgraderDuration = 2f;
     public float m_upgraderDurationPerLevel = 0.5f;
     public float m_craftDurationSkillMaxDecrease = 0.5f;
-    /// <summary>What each craft of a multi-craft may add on top; the stand-in adds no bonus.</summary>
-    public int m_craftBonusAmount = 1;
     private CraftingStation m_craftingFor;
 
     public bool InCraftTab() => true;

@@ -182,16 +182,23 @@ namespace DrareVex.Tests
             Assert.False(badge.gameObject.activeSelf);
         }
 
-        /// <summary>A smelter taking copper ore, ten at most.</summary>
+        /// <summary>A smelter taking copper ore, ten at most, with the switch its ore goes in by.</summary>
         private static Smelter Smelter(ItemDrop ore)
         {
             GameObject go = new GameObject("smelter", typeof(ZNetView));
+            go.SetActive(false);
             go.transform.position = new Vector3(0f, 0f, 2f);
             Smelter smelter = go.AddComponent<Smelter>();
             smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore, m_to = wood });
             smelter.m_fuelItem = wood;
+            GameObject slot = new GameObject("add_ore");
+            slot.transform.SetParent(go.transform, false);
+            smelter.m_addOreSwitch = slot.AddComponent<Switch>();
+            go.SetActive(true);
             return smelter;
         }
+
+        private static string Queued(Smelter smelter, int place) => smelter.GetComponent<ZNetView>().GetZDO().GetString("item" + place);
 
         [Fact]
         public void PressingEOnAStationWithNothingOnYouTakesFromTheChests()
@@ -200,19 +207,19 @@ namespace DrareVex.Tests
             ItemDrop ore = StandInWorld.MakeItem("CopperOre", "$item_copperore");
             Smelter smelter = Smelter(ore);
             Container chest = Chest(new Vector3(3f, 0f, 0f), ore, 6);
-            Assert.True(smelter.OnAddOre(player, null));
-            Assert.Equal("CopperOre", smelter.GetQueuedOre(0));
+            Assert.True(smelter.m_addOreSwitch.Interact(player, false, false));
+            Assert.Equal("CopperOre", Queued(smelter, 0));
             Assert.Equal(5, Count(chest.GetInventory(), ore));
             Assert.True(Said("(from chests)"));
-            Assert.Contains("Fill from what you carry and the chests", smelter.OnHoverAddOre());
+            Assert.Contains("Fill from what you carry and the chests", smelter.m_addOreSwitch.GetHoverText());
 
             // With the fill key held, as many as the chest spares go in.
             Input.Hold(KeyCode.LeftShift);
             Engine.Frame();
-            Assert.True(smelter.OnAddOre(player, null));
+            Assert.True(smelter.m_addOreSwitch.Interact(player, false, false));
             Input.Release(KeyCode.LeftShift);
-            Assert.Equal("CopperOre", smelter.GetQueuedOre(4));
-            Assert.Equal("", smelter.GetQueuedOre(5));
+            Assert.Equal("CopperOre", Queued(smelter, 4));
+            Assert.Equal("", Queued(smelter, 5));
             Assert.Equal(1, Count(chest.GetInventory(), ore));
         }
 

@@ -30,6 +30,8 @@ namespace DrareVex.Kit
             yield return new UseCase.Module();
             yield return new PortionControl.Module();
             yield return new BarNone.Module();
+            yield return new TopperUpper.Module();
+            yield return new SousChef.Module();
             yield return new CraftFromChests.Module();
             yield return new QuickFix.Module();
             yield return new NapTime.Module();
