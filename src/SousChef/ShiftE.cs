@@ -77,11 +77,7 @@ namespace SousChef
             }
         }
 
-        /// <summary>
-        /// Whether a patch's target was found; without it the list is off. Not named Prepare: Harmony runs a method of
-        /// that name on every class the module's patches are read from, this one too, with nothing to say.
-        /// </summary>
-        internal static bool Found(MethodBase target, string what)
+        internal static bool Prepare(MethodBase target, string what)
         {
             if (target != null) return true;
             Lose(what + " isn't where this version expects it");
@@ -382,7 +378,7 @@ namespace SousChef
     [HarmonyPatch]
     internal static class ShiftEPress
     {
-        private static bool Prepare() => ShiftE.Found(ShiftE.PlayerInteract, "the game's E press (Player.Interact)");
+        private static bool Prepare() => ShiftE.Prepare(ShiftE.PlayerInteract, "the game's E press (Player.Interact)");
 
         private static MethodBase TargetMethod() => ShiftE.PlayerInteract;
 
@@ -409,7 +405,7 @@ namespace SousChef
     [HarmonyPatch]
     internal static class ShiftEStation
     {
-        private static bool Prepare() => ShiftE.Found(ShiftE.OnInteract, "the cooking station's E (CookingStation.OnInteract)");
+        private static bool Prepare() => ShiftE.Prepare(ShiftE.OnInteract, "the cooking station's E (CookingStation.OnInteract)");
 
         private static MethodBase TargetMethod() => ShiftE.OnInteract;
 
@@ -456,7 +452,7 @@ namespace SousChef
     [HarmonyPatch]
     internal static class ShiftEPick
     {
-        private static bool Prepare() => ShiftE.Found(ShiftE.FindCookable, "the game's pick of food for E (CookingStation.FindCookableItem)");
+        private static bool Prepare() => ShiftE.Prepare(ShiftE.FindCookable, "the game's pick of food for E (CookingStation.FindCookableItem)");
 
         private static MethodBase TargetMethod() => ShiftE.FindCookable;
 

@@ -79,8 +79,10 @@ namespace DrareVex.Kit
             {
                 harmony = new Harmony(Bundle.Guid + "." + Module.Id.ToLowerInvariant());
                 string own = Module.GetType().Namespace;
+                // Only the classes with Harmony's attributes: Harmony runs a method named Prepare on any class it is handed.
                 foreach (Type type in AccessTools.GetTypesFromAssembly(assembly))
-                    if (type.Namespace == own || (type.Namespace ?? "").StartsWith(own + ".", StringComparison.Ordinal))
+                    if ((type.Namespace == own || (type.Namespace ?? "").StartsWith(own + ".", StringComparison.Ordinal))
+                        && type.IsDefined(typeof(HarmonyAttribute), false))
                         harmony.CreateClassProcessor(type).Patch();
             }
             catch (Exception error)
