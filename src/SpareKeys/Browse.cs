@@ -246,9 +246,9 @@ namespace SpareKeys
 
         internal static bool BlueFiresToo(bool keyCodeSetting, string pluginId)
         {
-            // True when the setting is on, or when the plugin id starts with "modprojects.",
+            // True when the setting is on, or when the plugin id starts with "obtetia.",
             // compared case-insensitively.
-            return keyCodeSetting || (pluginId != null && pluginId.StartsWith("modprojects.", StringComparison.OrdinalIgnoreCase));
+            return keyCodeSetting || (pluginId != null && pluginId.StartsWith("obtetia.", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>The headings of the game's keys, by where they work.</summary>

@@ -43,7 +43,7 @@ namespace SpareKeys
                 string id = plugin?.Metadata?.GUID;
                 // A null GUID, a missing path or a file already queued is skipped, so an assembly
                 // holding several plugins is read only once.
-                if (id == null || id.StartsWith("modprojects.", StringComparison.OrdinalIgnoreCase)
+                if (id == null || id.StartsWith("obtetia.", StringComparison.OrdinalIgnoreCase)
                     || string.IsNullOrEmpty(plugin.Location) || !paths.Add(plugin.Location))
                     continue;
                 plugins.Add(new Plugin { Path = plugin.Location, Id = id, Name = plugin.Metadata.Name });

@@ -11,7 +11,7 @@ namespace SpareKeys
     {
         internal readonly int Main;
         internal readonly int[] Mods;
-        internal Combo(int main, IEnumerable<int> mods)
+        internal Combo(int main, IEnumerable<int> mods = null)
         {
             Main = main;
             Mods = Sorted(mods == null ? null : mods.Where(id => id != main));

@@ -24,7 +24,7 @@ namespace SpareKeys
                 KeyHintsView.Hide();
                 return;
             }
-            if (Settings.Code.Value != CodeMode.Off) CodeScan.StartOnce();
+            if (Settings.Code.Value != CodeRule.Off) CodeScan.StartOnce();
             CodeScan.Tick();
             Collector.LogClashesOnce();
             KeyMapWindow.Update();

@@ -329,7 +329,7 @@ namespace SpareKeys {
           Anywhere = c.Anywhere
         };
         // In gamepad-only mode with a gamepad in use, hints without a gamepad key are dropped.
-        if (!gamepadInUse || gamepad != HintGamepad.GamepadOnly || hint.OnGamepad) {
+        if (!gamepadInUse || gamepad != HintGamepad.GamepadButtonsOnly || hint.OnGamepad) {
           hints.Add(hint);
         }
       }

@@ -420,7 +420,7 @@ internal static class KeyHintsView {
   /// In words mode, a row is as high as a title. In caps mode, the row's height comes from the
   /// cap's height.
   /// </summary>
-  static float RowHeight => Settings.HintsKeyLook.Value != HintKeyLook.Caps ? TitleHeight : CapRoom.Row(CapHeight);
+  static float RowHeight => Settings.HintsKeyLook.Value != HintKeyLook.KeyPictures ? TitleHeight : CapRoom.Row(CapHeight);
   static float KeyRoom => Mathf.Round(Settings.HintsKeyRoom.Value);
   static float CapHeight => CapRoom.Height(CapFontSize, capBorder.w, capBorder.y, KeyRoom);
 
@@ -455,8 +455,8 @@ internal static class KeyHintsView {
     var right = player.RightItem;
     var onTool = Hints.ToolOf(right?.m_shared?.m_name,
       right?.m_shared?.m_buildPieces != null, player.IsRiding());
-    var showTool = onTool != HintTool.Off && Settings.HintsFor(onTool);
-    var tool = showTool ? onTool : HintTool.Off;
+    var showTool = onTool != HintTool.None && Settings.HintsFor(onTool);
+    var tool = showTool ? onTool : HintTool.None;
     Hints.Arrange(showTool,
       Settings.HintsGeneral.Value, hiddenGeneral,
       out var toolOnScreen, out var under, out var apart);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using Jotunn.Managers;
-using DrareVex.Mod;
 using DrareVex.Widgets;
 using UnityEngine;
 using UnityEngine.UI;
@@ -437,7 +436,7 @@ internal static class KeyMapWindow
             // A button is lit when a layer key's name ends with the button's name, so "Left Ctrl"
             // lights "Ctrl".
             bool choose = name == "None" ? layer.Length == 0 : layer.Any(id => KeyCatalog.NameOf(id).EndsWith(name, System.StringComparison.Ordinal));
-            button.Choose(choose);
+            Controls.Choose(button, choose);
             var text = button.GetComponentInChildren<Text>();
             if (text != null)
             {
@@ -753,7 +752,7 @@ internal static class KeyMapWindow
     private static void Build()
     {
         // Sort order 2002 puts this canvas over the game's own UI.
-        canvas = Ui.RootCanvas("SpareKeys_Canvas", 2002, blockRaycasts: true);
+        canvas = Ui.RootCanvas("SpareKeys_Canvas", 2002, clickable: true);
         var show = Settings.Show.Value;
         bool keyboard = show != ShowWhat.List;
         bool lists = show != ShowWhat.Picture;

@@ -69,7 +69,7 @@ internal static class PickPanels
             // an empty setting name gives "a key setting".
             var plugin = config.Name.Length > 0 ? config.Plugin.Length > 0 ? config.Plugin + ": " + config.Name : config.Name : "a key setting";
             f1Title = "Picking a key for " + plugin + WhenWords(f1Self) + (current.IsNone ? "." : ", now " + current.Text + ".")
-                + (f1Self != null && f1Self.Known && Settings.SharedKeys.Value == PickChoice.Default ? " Green is free; the shared color is used, but only where this never works, so free for it; gray is taken where this works." : " Green is free.")
+                + (f1Self != null && f1Self.Known && Settings.SharedKeys.Value == SharedRule.ShownAsShared ? " Green is free; the shared color is used, but only where this never works, so free for it; gray is taken where this works." : " Green is free.")
                 + (Browse.BlueFiresToo(config.KeyCodeOnly, config.PluginId) ? " Blue isn't safe for this key: it also fires with that modifier held." : " Blue is free alone, taken with a modifier.");
             // The main key of the current value is marked when nothing is pointed at; -1 when the
             // setting has no key.
@@ -123,7 +123,7 @@ internal static class PickPanels
             }
             controlsSelf = GameKeys.Template(actionName);
             controlsTitle = "Binding " + (GameKeys.ActionName(actionName) ?? "a control") + WhenWords(controlsSelf) + (getting != null ? ", now " + getting + "." : ".")
-                + " Green: free of the game and every mod" + (controlsSelf != null && controlsSelf.Known && Settings.SharedKeys.Value == PickChoice.Default ? "; the shared color: used, but only where this never works, so free for it" : "") + ". Blue: used with a modifier, which would fire this too.";
+                + " Green: free of the game and every mod" + (controlsSelf != null && controlsSelf.Known && Settings.SharedKeys.Value == SharedRule.ShownAsShared ? "; the shared color: used, but only where this never works, so free for it" : "") + ". Blue: used with a modifier, which would fire this too.";
         }
         // The row being bound is both the anchor and the only rect to keep clear.
         var rect = ScreenRect(row);

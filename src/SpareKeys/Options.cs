@@ -22,7 +22,7 @@ namespace SpareKeys
         /// </summary>
         internal bool Counts(Use use)
         {
-            if (use.Kind == UseKind.Code && Code == CodeRule.NotUsed)
+            if (use.Kind == UseKind.Code && Code == CodeRule.Off)
             {
                 return false;
             }
@@ -33,7 +33,7 @@ namespace SpareKeys
             }
 
             if (use.DebugMode
-                && (Debug == DebugRule.NotUsed || (Debug == DebugRule.OnlyWhileDebugModeIsOn && !DebugModeOn)))
+                && (Debug == DebugRule.Never || (Debug == DebugRule.OnlyWhileDebugModeIsOn && !DebugModeOn)))
             {
                 return false;
             }
@@ -265,7 +265,7 @@ namespace SpareKeys
 
             if (state.Fires.Count == 0)
             {
-                state.Status = state.Maybe.Count > 0 ? Status.PossiblyUsed
+                state.Status = state.Maybe.Count > 0 ? Status.Maybe
                     : state.Elsewhere.Count > 0 ? Status.WithModifier
                     : Status.Free;
                 return state;
@@ -300,7 +300,7 @@ namespace SpareKeys
             var left = state.Fires.Where(use => !state.IsShadowed(use)).ToList();
             if (left.Count == 0)
             {
-                state.Status = state.Maybe.Count > 0 ? Status.PossiblyUsed
+                state.Status = state.Maybe.Count > 0 ? Status.Maybe
                     : state.Elsewhere.Count > 0 ? Status.WithModifier
                     : Status.Free;
                 return state;
@@ -350,14 +350,14 @@ namespace SpareKeys
             // If every remaining use gave way, the key counts as if nothing fired.
             if (!setting && !gamesOnly)
             {
-                state.Status = state.Maybe.Count > 0 ? Status.PossiblyUsed
+                state.Status = state.Maybe.Count > 0 ? Status.Maybe
                     : state.Elsewhere.Count > 0 ? Status.WithModifier
                     : Status.Free;
                 return state;
             }
 
-            state.Status = setting ? Status.Unsure
-                : Options.Shared == SharedRule.AdvisedNotToChange ? Status.Shared
+            state.Status = setting ? Status.MaybeClash
+                : Options.Shared == SharedRule.ShownAsShared ? Status.Shared
                 : Status.Used;
             return state;
         }
@@ -457,7 +457,7 @@ namespace SpareKeys
                 return Status.MaybeClash;
             }
 
-            return noted != null && Options.Shared == SharedRule.AdvisedNotToChange
+            return noted != null && Options.Shared == SharedRule.ShownAsShared
                 ? Status.Shared
                 : Status.Used;
         }
@@ -472,7 +472,7 @@ namespace SpareKeys
 
         internal static bool IsGamesUse(Use use)
         {
-            return use.IsGame && use.Kind == UseKind.Button && use.Detail == "Use";
+            return use.IsGame && use.Kind == UseKind.GameButton && use.Detail == "Use";
         }
 
         internal static bool Takes(Use pack, Use game)
@@ -489,7 +489,7 @@ namespace SpareKeys
 
             // Without its own button list a pack only takes the game's "Use" button.
             return pack.TakesButtons != null
-                ? game.IsGame && game.Kind == UseKind.Button && Array.IndexOf(pack.TakesButtons, game.Detail) >= 0
+                ? game.IsGame && game.Kind == UseKind.GameButton && Array.IndexOf(pack.TakesButtons, game.Detail) >= 0
                 : IsGamesUse(game);
         }
 

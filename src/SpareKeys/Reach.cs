@@ -324,9 +324,9 @@ namespace SpareKeys
             foreach (PluginInfo plugin in Chainloader.PluginInfos.Values)
             {
                 string id = plugin?.Metadata?.GUID ?? string.Empty;
-                // Only the pack's own plugins, by their "modprojects." prefix; CodeScan skips the
+                // Only the pack's own plugins, by their "obtetia." prefix; CodeScan skips the
                 // same prefix.
-                if (plugin?.Instance == null || !id.StartsWith("modprojects.", StringComparison.OrdinalIgnoreCase))
+                if (plugin?.Instance == null || !id.StartsWith("obtetia.", StringComparison.OrdinalIgnoreCase))
                     continue;
                 Type t = plugin.Instance.GetType();
                 // A plugin keeps its hosts under .hosts, or a single one under .host.

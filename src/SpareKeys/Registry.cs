@@ -262,7 +262,7 @@ namespace SpareKeys
             {
                 // The combo counts as gamepad when its main key or any modifier is a gamepad key.
                 // Keys the catalog does not know are treated as not gamepad.
-                KeyDefinition self = KeyCatalog.Get(Combo.Main);
+                KeyInfo self = KeyCatalog.Get(Combo.Main);
                 if (self != null && self.IsGamepad)
                 {
                     return true;
@@ -270,7 +270,7 @@ namespace SpareKeys
 
                 foreach (int key in Combo.Mods)
                 {
-                    KeyDefinition definition = KeyCatalog.Get(key);
+                    KeyInfo definition = KeyCatalog.Get(key);
                     if (definition != null && definition.IsGamepad)
                     {
                         return true;

@@ -50,8 +50,10 @@ internal static class Ui
         return box;
     }
 
-    internal static Text Label(Transform parent, string text, float x, float y, float width, float height, int size = 16, TextAnchor align = TextAnchor.MiddleLeft, Color? color = null, bool bold = false)
+    /// <summary>A label placed in its parent; with <paramref name="clip"/>, what runs past the parent's edges is cut off there.</summary>
+    internal static Text Label(Transform parent, string text, float x, float y, float width, float height, int size = 16, TextAnchor align = TextAnchor.MiddleLeft, Color? color = null, bool bold = false, bool clip = false)
     {
+        if (clip && parent.GetComponent<RectMask2D>() == null) parent.gameObject.AddComponent<RectMask2D>();
         var gui = GUIManager.Instance;
         var thing = gui.CreateText(text, parent, new(0f, 1f), new(0f, 1f), Vector2.zero, bold ? gui.AveriaSerifBold : gui.AveriaSerif, size, color ?? Plain, true, Color.black, width, height, false);
         Place(thing, x, y, width, height);

@@ -37,6 +37,8 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
 
+    /// <summary>The item in the right hand, or null.</summary>
+    public ItemDrop.ItemData RightItem => m_rightItem;
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
     public virtual void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
     public virtual void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
@@ -52,6 +54,11 @@ public interface IDoodadController
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    /// <summary>Whether debug mode (the cheats' fly and build freely) is on.</summary>
+    public static bool m_debugMode;
+    /// <summary>Whether the player is being moved through a portal, or is in a scene that plays by itself.</summary>
+    public bool m_teleporting;
+    public bool m_inCutscene;
     private static readonly List<Player> s_players = new List<Player>();
 
     public Vector3 m_moveDir;
@@ -320,6 +327,8 @@ public class Player : Humanoid
 
     public bool InBed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inBed);
     public bool IsAttached() => m_attached;
+    public bool IsTeleporting() => m_teleporting;
+    public bool InCutscene() => m_inCutscene;
     public Transform GetAttachPoint() => m_attachPoint;
 
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)

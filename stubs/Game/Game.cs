@@ -52,6 +52,8 @@ public class Game : MonoBehaviour
     }
 
     public bool IsSleeping() => m_sleeping;
+    /// <summary>Whether the game is paused: its clock stands still.</summary>
+    public static bool IsPaused() => Time.timeScale == 0f;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 }

@@ -11,9 +11,13 @@ public class GameCamera : MonoBehaviour
     public float m_maxDistance = 8f;
     public float m_zoomSens = 1f;
     public float m_height = 1.5f;
+    /// <summary>Whether the camera flies free of the player (the debug fly camera).</summary>
+    public bool m_freeFly;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool InFreeFly() => instance != null && instance.m_freeFly;
 
     private void LateUpdate() => UpdateCamera(Time.unscaledDeltaTime);
 

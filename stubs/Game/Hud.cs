@@ -14,10 +14,17 @@ public class Hud : MonoBehaviour
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
     public BuildUi m_buildUi = new BuildUi();
+    /// <summary>What the HUD shows in the world, and in it the list of the player's status effects (at the top right).</summary>
+    public GameObject m_rootObject;
+    public RectTransform m_statusEffectListRoot;
 
     private void Awake()
     {
         instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+        Vector2 topRight = new Vector2(1f, 1f);
+        m_statusEffectListRoot = StandInUI.Panel(m_rootObject.transform, "StatusEffects", topRight, topRight, new Vector2(32f, 32f), new Vector2(-200f, -60f));
         m_radialMenu = RadialBase.Build(transform);
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);

@@ -1,6 +1,18 @@
-// Stand-in for the game's localization: turns each $word in a text into the word's translation, where one is known.
+// Stand-in for the game's localization: turns each $word in a text into the word's translation, where one is known;
+// and the component that translates the text of its object.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using UnityEngine;
+
+/// <summary>Translates its object's text when it starts.</summary>
+public class Localize : MonoBehaviour
+{
+    private void Awake()
+    {
+        TMPro.TMP_Text text = GetComponent<TMPro.TMP_Text>();
+        if (text != null) text.text = Localization.instance.Localize(text.text);
+    }
+}
 
 public class Localization
 {

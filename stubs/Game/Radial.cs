@@ -110,6 +110,8 @@ namespace Valheim.UI
         private bool m_closeQueued;
 
         public bool CanOpen { get; set; } = true;
+        /// <summary>Whether the wheel is open.</summary>
+        public bool Active => gameObject.activeSelf;
         /// <summary>The element chosen when a page is built, or -1 for none.</summary>
         public int StartItemIndex { get; set; } = -1;
         public int MaxElementsPerLayer { get; private set; }

@@ -18,6 +18,10 @@ public static class StandInWorld
         new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
         ZNet.instance.m_world = new World("Stand-in World", 1234L);
         Valheim.UI.RadialData.SO = null;
+        Terminal.m_binds.Clear();
+        Player.m_debugMode = false;
+        ZInput.s_IsRebindActive = false;
+        PlatformPrefs.DeleteAll();
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();

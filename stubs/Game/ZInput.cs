@@ -13,6 +13,8 @@ public class ZInput
 {
     public static ZInput instance { get; } = new ZInput();
     public static InputLayout InputLayout = InputLayout.Default;
+    /// <summary>Whether a button is being rebound in the settings' Controls tab, waiting for its new key.</summary>
+    public static bool s_IsRebindActive;
 
     private readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
 
@@ -85,6 +87,15 @@ public class ZInput
     public static bool IsMouseActive() => Input.mousePresent;
 
     public static bool IsTouchPressedDown() => false;
+
+    /// <summary>A key's name as the game prints it: its name, with "Alpha" and "Keypad" words shortened.</summary>
+    public static string KeyCodeToDisplayName(KeyCode keyCode)
+    {
+        string name = Known(keyCode).ToString();
+        if (name.StartsWith("Alpha", StringComparison.Ordinal)) return name.Substring(5);
+        if (name.StartsWith("Keypad", StringComparison.Ordinal)) return "Num " + name.Substring(6);
+        return name;
+    }
 
     /// <summary>The input path a key is bound by, such as "&lt;Keyboard&gt;/leftShift" or "&lt;Mouse&gt;/rightButton".</summary>
     public static string KeyCodeToPath(KeyCode keyCode, bool isGamepad)

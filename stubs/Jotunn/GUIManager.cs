@@ -1,5 +1,6 @@
 // A small working replacement for Jotunn's GUI manager, the members the pack calls: the overlay canvas that
-// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, and text and toggle makers.
+// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, text, toggle, input field and
+// woodpanel makers, and the switch that keeps the game's input from the player while a window wants it.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -11,6 +12,12 @@ namespace Jotunn.Managers
         private static GameObject front;
 
         public static GUIManager Instance => instance ??= new GUIManager();
+
+        /// <summary>How many windows now keep the game's input from the player.</summary>
+        public static int InputBlocks { get; private set; }
+
+        /// <summary>A window asks for the game's input (true), or gives it back (false).</summary>
+        public static void BlockInput(bool block) => InputBlocks = block ? InputBlocks + 1 : System.Math.Max(0, InputBlocks - 1);
 
         /// <summary>The canvas that custom GUI goes on, in front of the game's own GUI; made once the game's HUD exists.</summary>
         public static GameObject CustomGUIFront
@@ -65,6 +72,37 @@ namespace Jotunn.Managers
             image.sprite.name = "woodpanel_settings";
             image.type = Image.Type.Sliced;
             image.color = Color.white;
+        }
+
+        /// <summary>A woodpanel under <paramref name="parent"/>, placed and sized as asked.</summary>
+        public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width = 0f, float height = 0f, bool draggable = true)
+        {
+            GameObject panel = new GameObject("Woodpanel", typeof(RectTransform), typeof(Image));
+            panel.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)panel.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            ApplyWoodpanelStyle(panel.transform);
+            return panel;
+        }
+
+        /// <summary>An input field with a placeholder under <paramref name="parent"/>, placed and sized as asked.</summary>
+        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType = InputField.ContentType.Standard, string placeholderText = "text...", int fontSize = 16, float width = 0f, float height = 0f)
+        {
+            GameObject go = new GameObject("InputField", typeof(RectTransform), typeof(Image));
+            go.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)go.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            InputField field = go.AddComponent<InputField>();
+            field.contentType = contentType;
+            field.textComponent = CreateText("", go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, 0f, 0f, false).GetComponent<Text>();
+            field.placeholder = CreateText(placeholderText, go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, 0f, 0f, false).GetComponent<Text>();
+            return go;
         }
 
         /// <summary>A GameObject with a Text under <paramref name="parent"/>, placed and sized as asked.</summary>

@@ -5,6 +5,8 @@ namespace UnityEngine
     public static class RectTransformUtility
     {
         /// <summary>Whether the screen point lies within the rectangle's corners (unrotated rectangles).</summary>
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
+
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             Vector3[] corners = new Vector3[4];

@@ -41,6 +41,7 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
     }
 
     /// <summary>What a UI graphic is drawn with: here only the alpha it is drawn at.</summary>
@@ -104,12 +105,22 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
         public bool fillCenter { get; set; } = true;
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        /// <summary>The sprite's pixels per unit over the canvas's reference pixels per unit.</summary>
+        public float pixelsPerUnit => (sprite != null ? sprite.pixelsPerUnit : 100f) / (canvas != null ? canvas.referencePixelsPerUnit : 100f);
     }
 
     /// <summary>Tells a layout group how to place its object; with ignoreLayout the object is left where it is.</summary>
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
+        /// <summary>The sizes asked for; -1 asks for none.</summary>
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
     }
 
     /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>
@@ -132,6 +143,17 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
+        /// <summary>An estimate, as text measuring does: the longest line, each letter half as wide as the font size.</summary>
+        public float preferredWidth
+        {
+            get
+            {
+                float widest = 0f;
+                foreach (string line in (text ?? "").Split('\n')) widest = Math.Max(widest, line.Length * fontSize * 0.5f);
+                return widest;
+            }
+        }
+        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * 1.2f;
     }
 }
 
@@ -140,6 +162,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
+    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, MidlineLeft, MidlineRight, CenterGeoAligned }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
@@ -164,6 +187,9 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
+        /// <summary>The room kept inside the text's box: left, top, right, bottom.</summary>
+        public Vector4 margin { get; set; }
+        public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
         /// <summary>An estimate: a character is taken as half the font size wide.</summary>
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);

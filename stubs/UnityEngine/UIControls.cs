@@ -1,13 +1,117 @@
-// Stand-in for the Unity engine's UI scroll view and layout group: components that hold their values;
-// nothing is drawn or laid out.
+// Stand-in for the Unity engine's UI scroll view, scrollbar, masks, raycaster and layout groups: components that
+// hold their values; nothing is drawn. Layout is measured on request only (LayoutUtility, LayoutRebuilder): a
+// text's or a layout element's preferred size, a row's or a column's of its children, and a size fitter's object
+// set to it.
+using System.Linq;
+
 namespace UnityEngine.UI
 {
     public class ScrollRect : Behaviour
     {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+
         /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
-        public float verticalNormalizedPosition { get => vertical; set => vertical = Mathf.Clamp01(value); }
-        private float vertical = 1f;
+        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
+        private float verticalPosition = 1f;
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public Scrollbar verticalScrollbar { get; set; }
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public bool inertia { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
     }
 
-    public abstract class LayoutGroup : Behaviour { }
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public RectTransform handleRect { get; set; }
+        public Direction direction { get; set; }
+        public float value { get; set; }
+        public float size { get; set; } = 0.2f;
+    }
+
+    /// <summary>Cuts what its children draw to its own rectangle.</summary>
+    public class RectMask2D : Behaviour { }
+
+    /// <summary>Lets the UI under a canvas take the pointer.</summary>
+    public class GraphicRaycaster : Behaviour { }
+
+    public abstract class LayoutGroup : Behaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+        public bool reverseArrangement { get; set; }
+    }
+
+    /// <summary>Lays its children out side by side.</summary>
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    /// <summary>Lays its children out one under the other.</summary>
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    /// <summary>Sizes its object to the object's preferred size, on the axes asked.</summary>
+    public class ContentSizeFitter : Behaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public static class LayoutUtility
+    {
+        public static float GetPreferredWidth(RectTransform rect) => Preferred(rect, 0);
+        public static float GetPreferredHeight(RectTransform rect) => Preferred(rect, 1);
+
+        /// <summary>
+        /// A layout element's preferred size where it gives one; else a row's or a column's from its children (the
+        /// sum along it with the spacing, the largest across it, plus the padding); else its text's.
+        /// </summary>
+        private static float Preferred(RectTransform rect, int axis)
+        {
+            LayoutElement element = rect.GetComponent<LayoutElement>();
+            float asked = element == null ? -1f : axis == 0 ? element.preferredWidth : element.preferredHeight;
+            if (asked >= 0f) return asked;
+            HorizontalOrVerticalLayoutGroup group = rect.GetComponent<HorizontalOrVerticalLayoutGroup>();
+            if (group != null && group.enabled)
+            {
+                float[] sizes = rect.children.OfType<RectTransform>()
+                    .Where(child => child.gameObject.activeSelf && child.GetComponent<LayoutElement>()?.ignoreLayout != true)
+                    .Select(child => Preferred(child, axis)).ToArray();
+                bool along = (group is HorizontalLayoutGroup) == (axis == 0);
+                float inside = along ? sizes.Sum() + group.spacing * System.Math.Max(0, sizes.Length - 1) : sizes.DefaultIfEmpty(0f).Max();
+                return inside + (axis == 0 ? group.padding.horizontal : group.padding.vertical);
+            }
+            Text text = rect.GetComponent<Text>();
+            if (text != null) return axis == 0 ? text.preferredWidth : text.preferredHeight;
+            TMPro.TMP_Text pro = rect.GetComponent<TMPro.TMP_Text>();
+            if (pro != null) return axis == 0 ? pro.preferredWidth : pro.preferredHeight;
+            return 0f;
+        }
+    }
+
+    public static class LayoutRebuilder
+    {
+        /// <summary>Sets every size fitter's object under <paramref name="layoutRoot"/> (the innermost first) to its preferred size.</summary>
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            foreach (RectTransform child in layoutRoot.children.OfType<RectTransform>().ToArray()) ForceRebuildLayoutImmediate(child);
+            ContentSizeFitter fitter = layoutRoot.GetComponent<ContentSizeFitter>();
+            if (fitter == null) return;
+            if (fitter.horizontalFit == ContentSizeFitter.FitMode.PreferredSize) layoutRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, LayoutUtility.GetPreferredWidth(layoutRoot));
+            if (fitter.verticalFit == ContentSizeFitter.FitMode.PreferredSize) layoutRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, LayoutUtility.GetPreferredHeight(layoutRoot));
+        }
+    }
 }
