@@ -21,6 +21,7 @@ namespace Valheim.SettingsGui
         {
             m_selectedKey = key;
             if (m_bindDialog != null) m_bindDialog.SetActive(true);
+            ZInput.s_IsRebindActive = true;
         }
 
         /// <summary>The new key is given (or the wait is cancelled): the dialog closes.</summary>
@@ -28,6 +29,7 @@ namespace Valheim.SettingsGui
         {
             if (m_bindDialog != null) m_bindDialog.SetActive(false);
             m_selectedKey = null;
+            ZInput.s_IsRebindActive = false;
         }
     }
 }

@@ -120,6 +120,7 @@ namespace Jotunn.Managers
             t.font = font;
             t.fontSize = fontSize;
             t.color = color;
+            if (outline) go.AddComponent<Outline>().effectColor = outlineColor;
             return go;
         }
     }
