@@ -16,7 +16,7 @@ internal enum HowLow
 internal enum NoFloor
 {
     /// <summary>The game's own placement.</summary>
-    GameDecides,
+    GameOwn,
     /// <summary>The game's own placement as well.</summary>
     AlwaysAgainst,
     /// <summary>Behind the rugs: on what lies behind them.</summary>
@@ -236,7 +236,7 @@ internal static class Heights
         if (step <= 0f || others == null || others.Count == 0) return bottom;
         var sorted = new List<float>(others);
         sorted.Sort();
-        if (overlap == Overlap.OneRugDeep)
+        if (overlap == Overlap.OnTop)
         {
             // Each rug close enough above the last result raises it to that rug's top plus a step.
             float result = bottom;

@@ -84,7 +84,7 @@ namespace Grounded
             // the same index.
             for (int index = 0; index < hitCount; index++) kinds.Add(KindOf(hits[index]));
             Choice choice = HitWalk.Choose(kinds, Settings.GroundIsFloor.Value, Settings.WithoutFloor.Value);
-            if (choice.Outcome == Outcome.Miss) return null;
+            if (choice.Outcome == Outcome.GameOwn) return null;
             RaycastHit hit = hits[choice.Index];
             // Behind means the walk settled on something that isn't a floor: the piece goes on
             // that hit as it is, without the floor's height work.

@@ -86,7 +86,7 @@ namespace Grounded
             return new ListSpec
             {
                 Module = "Grounded",
-                Kinds = new[] { ThingKind.Piece },
+                Kinds = new[] { ThingKind.Pieces },
                 Format = new ListFormat { Separators = ",", Joiner = "," },
                 Says = says,
                 OpensOn = opensOn,

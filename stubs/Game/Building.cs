@@ -44,6 +44,15 @@ public class Piece : MonoBehaviour
     public int m_category;
     public EffectList m_placeEffect = new EffectList();
     public ComfortGroup m_comfortGroup;
+    /// <summary>What the piece is for, as the build menu files it.</summary>
+    [Flags]
+    public enum PieceUsage { None = 0, ForFloor = 1 }
+    public PieceUsage m_usage;
+    /// <summary>How much further than the player's reach the piece may be placed.</summary>
+    public float m_extraPlacementDistance;
+    /// <summary>Whether the piece may sink into whatever is under it, or into the ground.</summary>
+    public bool m_clipEverything;
+    public bool m_clipGround;
     public bool m_repairPiece;
     public bool m_removePiece;
 

@@ -129,15 +129,24 @@ public class Player : Humanoid
     }
 
     // Building: a building tool in the right hand offers its pieces; the picked one's ghost stands where the
-    // player points (m_placeDistance ahead, on the ground), turned by the wheel in steps of 22.5 degrees, and the
-    // Attack button places it there when nothing forbids it and its cost is carried.
+    // camera's ray meets a collider within reach of the eye (PieceRayTest), else m_placeDistance ahead on the
+    // ground, turned by the wheel in steps of m_placeRotationDegrees, and the Attack button places it there when
+    // nothing forbids it and its cost is carried.
     public enum PlacementStatus { Valid, Invalid, NoBuildZone, ExtensionMissingStation, Other }
 
     private static long s_lastPlayerID;
     public long m_playerID;
     public float m_placeDistance = 3f;
+    /// <summary>How far from the eye a piece may be placed.</summary>
+    public float m_maxPlaceDistance = 8f;
+    /// <summary>Where the player sees from; null: the camera.</summary>
+    public Transform m_eye;
     private PieceTable m_buildPieces;
     private int m_placeRotation;
+    private float m_placeRotationDegrees = 22.5f;
+    /// <summary>The layers the placing ray meets, and with water too.</summary>
+    private int m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
+    private int m_placeWaterRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "Water", "vehicle");
     private GameObject m_placementGhost;
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     private bool m_placementGhostValid;
@@ -205,7 +214,7 @@ public class Player : Humanoid
         return piece != null && piece.m_canRotate;
     }
 
-    /// <summary>Makes the picked piece's ghost: a copy that neither changes the ground nor has a record.</summary>
+    /// <summary>Makes the picked piece's ghost: a copy that neither changes the ground nor has a record, on the ghost layer.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SetupPlacementGhost()
     {
@@ -225,6 +234,9 @@ public class Player : Humanoid
             ZNetView.m_forceDisableInit = false;
         }
         m_placementGhost.name = piece.gameObject.name;
+        // The ghost is on the ghost layer, which the placing ray passes through.
+        int ghostLayer = LayerMask.NameToLayer("ghost");
+        foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = ghostLayer;
     }
 
     /// <summary>Where the piece would go, on the ground where the player points; a ground piece levels at the player's feet unless AltPlace is held.</summary>
@@ -239,12 +251,13 @@ public class Player : Humanoid
             return;
         }
         Vector3 at = transform.position + transform.forward * m_placeDistance;
-        if (ZoneSystem.instance != null)
+        if (PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Heightmap onGround, out Collider waterSurface, false)) at = point;
+        else if (ZoneSystem.instance != null)
         {
             at.y = ZoneSystem.instance.GetGroundHeight(at);
             if (piece.m_groundPiece && piece.m_allowAltGroundPlacement && !ZInput.GetButton("AltPlace")) at.y = ZoneSystem.instance.GetGroundHeight(transform.position);
         }
-        m_placementGhost.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f));
+        m_placementGhost.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f));
         m_placementGhost.SetActive(true);
         m_placementStatus = !PrivateArea.CheckAccess(at, 0f, flashGuardStone) ? PlacementStatus.NoBuildZone
             : Location.IsInsideNoBuildLocation(at) ? PlacementStatus.Other : PlacementStatus.Valid;
@@ -252,6 +265,32 @@ public class Player : Humanoid
     }
 
     private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+
+    /// <summary>
+    /// What the camera's ray meets first on the placing layers, within reach of the eye: the point and its normal,
+    /// the piece or the ground it belongs to, and the water's surface when water counts.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        point = normal = Vector3.zero;
+        piece = null;
+        heightmap = null;
+        waterSurface = null;
+        GameCamera camera = GameCamera.instance;
+        if (camera == null) return false;
+        Transform eye = m_eye != null ? m_eye : camera.transform;
+        Transform from = camera.transform;
+        float reach = Vector3.Distance(from.position, eye.position) + m_maxPlaceDistance;
+        if (!Physics.Raycast(from.position, from.forward, out RaycastHit hit, reach, water ? m_placeWaterRayMask : m_placeRayMask)
+            || hit.collider == null || Vector3.Distance(eye.position, hit.point) > m_maxPlaceDistance) return false;
+        point = hit.point;
+        normal = hit.normal;
+        piece = hit.collider.GetComponentInParent<Piece>();
+        heightmap = hit.collider.GetComponent<Heightmap>();
+        if (hit.collider.gameObject.layer == LayerMask.NameToLayer("Water")) waterSurface = hit.collider;
+        return true;
+    }
 
     /// <summary>Places the piece at its ghost when nothing forbids it there, its station is near and its cost is carried (and paid).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

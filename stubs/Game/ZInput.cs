@@ -70,6 +70,9 @@ public class ZInput
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(Known(key));
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(Known(key));
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(Known(key));
+    /// <summary>Whether the input reads the key: a key it knows, or one of the first five mouse buttons.</summary>
+    public static bool IsKeyCodeValid(KeyCode key) => Enum.IsDefined(typeof(KeyCode), key) && key != KeyCode.None && !(key >= KeyCode.Mouse5 && key <= KeyCode.Mouse6);
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
     /// <summary>The wheel's turn this frame, a notch counting one.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;

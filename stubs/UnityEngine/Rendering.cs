@@ -93,6 +93,11 @@ namespace UnityEngine
 
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds other) { Encapsulate(other.min); Encapsulate(other.max); }
+        public void Expand(float amount) => size += new Vector3(amount, amount, amount);
+        public bool Contains(Vector3 point) => point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
+        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+        public bool Intersects(Bounds other) => min.x <= other.max.x && max.x >= other.min.x && min.y <= other.max.y && max.y >= other.min.y && min.z <= other.max.z && max.z >= other.min.z;
+        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
 
         private void SetMinMax(Vector3 low, Vector3 high)
         {
@@ -139,7 +144,10 @@ namespace UnityEngine
 
     public sealed class MeshRenderer : Renderer { }
 
-    public sealed class SkinnedMeshRenderer : Renderer { }
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
 
     public sealed class MeshFilter : Component
     {
@@ -263,6 +271,23 @@ namespace UnityEngine
         private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
 
         /// <summary>The layer of that name, or -1 when no layer has it.</summary>
-        public static int NameToLayer(string layerName) => System.Array.IndexOf(names, layerName);
+        public static int NameToLayer(string layerName) => layerName == null ? -1 : System.Array.IndexOf(all, layerName);
+
+        /// <summary>The layers a game's project names, after the engine's own: set by the game's stand-in.</summary>
+        private static readonly string[] all = Named();
+        private static string[] Named() { string[] list = new string[32]; System.Array.Copy(names, list, names.Length); return list; }
+
+        /// <summary>Names a layer as a game's project does.</summary>
+        public static void Define(int layer, string layerName) => all[layer] = layerName;
+
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? all[layer] ?? "" : "";
+
+        /// <summary>The mask of the layers of those names; a name no layer has adds nothing.</summary>
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string layerName in layerNames) { int layer = NameToLayer(layerName); if (layer >= 0) mask |= 1 << layer; }
+            return mask;
+        }
     }
 }

@@ -27,6 +27,7 @@ namespace DrareVex.Kit
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
             yield return new SpareKeys.Module();
+            yield return new Grounded.Module();
         }
 
         private void Awake()
