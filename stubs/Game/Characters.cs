@@ -10,6 +10,8 @@ public class Character : MonoBehaviour
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public bool m_boss;
+    /// <summary>The world key set when the character is killed (a boss's "defeated" key).</summary>
+    public string m_defeatSetGlobalKey = "";
     public Vector3 m_currentVel;
     protected ZNetView m_nview;
 
@@ -26,6 +28,16 @@ public class Character : MonoBehaviour
     public bool m_dead;
     public bool IsDead() => m_dead;
     public Vector3 GetVelocity() => m_currentVel;
+    /// <summary>Whether the creature has been tamed.</summary>
+    public bool m_tamed;
+    public bool IsTamed() => m_tamed;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    /// <summary>The middle of the character's body: of its collider, else a metre above its feet.</summary>
+    public Vector3 GetCenterPoint()
+    {
+        Collider body = GetComponentInChildren<Collider>();
+        return body != null ? body.bounds.center : transform.position + Vector3.up;
+    }
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
 }
@@ -56,8 +68,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     /// <summary>Whether debug mode (the cheats' fly and build freely) is on.</summary>
     public static bool m_debugMode;
-    /// <summary>Whether the player is being moved through a portal, or is in a scene that plays by itself.</summary>
-    public bool m_teleporting;
+    /// <summary>Whether the player is in a scene that plays by itself.</summary>
     public bool m_inCutscene;
     private static readonly List<Player> s_players = new List<Player>();
 
@@ -86,6 +97,55 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_playerID = ++s_lastPlayerID;
+        if (m_eye == null)
+        {
+            m_eye = new GameObject("EyePos").transform;
+            m_eye.SetParent(transform, false);
+            m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
+        }
+    }
+
+    // What the player points at: the thing the camera looks at within reach (what can be used, picked or read), and
+    // a creature looked at further off.
+    public Transform m_eye;
+    public float m_maxInteractDistance = 2.5f;
+    private int m_interactMask = Physics.DefaultRaycastLayers;
+    private GameObject m_hovering;
+    private Character m_hoveringCreature;
+
+    public GameObject GetHoverObject() => m_hovering;
+    public Character GetHoverCreature() => m_hoveringCreature;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateHover()
+    {
+        FindHoverObject(out GameObject hover, out Character hoverCreature);
+        m_hovering = hover;
+        m_hoveringCreature = hoverCreature;
+    }
+
+    /// <summary>
+    /// The first thing but the player on the camera's look, 50 m at most: within reach of the eye (with the thing's own
+    /// allowance), its hoverable's object, else its body's, else its own; a creature is the hovered creature, near or far.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    {
+        hover = null;
+        hoverCreature = null;
+        GameCamera camera = GameCamera.instance;
+        if (camera == null) return;
+        foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, camera.transform.forward, 50f, m_interactMask))
+        {
+            Rigidbody body = hit.collider.attachedRigidbody;
+            if (body != null && body.gameObject == gameObject) continue;
+            hoverCreature = body != null ? body.GetComponent<Character>() : hit.collider.GetComponent<Character>();
+            Hoverable hoverable = hit.collider.GetComponentInParent<Hoverable>();
+            float reach = m_maxInteractDistance + (hoverable != null ? hoverable.GetHoverOffset() : 0f);
+            if (Vector3.Distance(m_eye.position, hit.point) < reach)
+                hover = hit.collider.GetComponent<Hoverable>() != null ? hit.collider.gameObject : body != null ? body.gameObject : hit.collider.gameObject;
+            return;
+        }
     }
 
     protected override void OnDestroy()
@@ -99,6 +159,18 @@ public class Player : Humanoid
     public Inventory GetInventory() => m_inventory;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
+    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+    /// <summary>How much the player carries before being encumbered.</summary>
+    public float m_maxCarryWeight = 300f;
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+    public bool m_teleporting;
+    public bool IsTeleporting() => m_teleporting;
+    /// <summary>The no-cost cheat: building and crafting cost nothing and every recipe and piece is offered.</summary>
+    public bool m_noPlacementCost;
+    public bool NoCostCheat() => m_noPlacementCost;
+    /// <summary>The seasons the game knows, each switching some recipes and pieces on, and the one on now (or null).</summary>
+    public List<SeasonalItemGroup> m_seasonalItemGroups = new List<SeasonalItemGroup>();
+    public SeasonalItemGroup CurrentSeason { get; set; }
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
     public override string GetHoverName() => m_name;
@@ -124,6 +196,7 @@ public class Player : Humanoid
         transform.position += m_moveDir * 4f * Time.deltaTime;
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdatePlacement(true, Time.deltaTime);
+        UpdateHover();
         // A click flashes the ward that refuses it.
         UpdatePlacementGhost(InPlaceMode() && ZInput.GetButtonDown("Attack"));
     }
@@ -139,8 +212,6 @@ public class Player : Humanoid
     public float m_placeDistance = 3f;
     /// <summary>How far from the eye a piece may be placed.</summary>
     public float m_maxPlaceDistance = 8f;
-    /// <summary>Where the player sees from; null: the camera.</summary>
-    public Transform m_eye;
     private PieceTable m_buildPieces;
     private int m_placeRotation;
     private float m_placeRotationDegrees = 22.5f;
@@ -366,7 +437,6 @@ public class Player : Humanoid
 
     public bool InBed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inBed);
     public bool IsAttached() => m_attached;
-    public bool IsTeleporting() => m_teleporting;
     public bool InCutscene() => m_inCutscene;
     public Transform GetAttachPoint() => m_attachPoint;
 

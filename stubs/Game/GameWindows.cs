@@ -1,28 +1,6 @@
-// Stand-in for the game's smaller windows that cover the HUD: the text input dialog, the trader's store, the text
-// viewer and the barber's customization; each only shown or hidden.
+// Stand-in for the game's smaller windows that cover the HUD: the text viewer and the barber's customization;
+// each only shown or hidden.
 using UnityEngine;
-
-public class TextInput : MonoBehaviour
-{
-    public static TextInput instance;
-    public bool m_shown;
-
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-
-    public static bool IsVisible() => instance != null && instance.m_shown;
-}
-
-public class StoreGui : MonoBehaviour
-{
-    public static StoreGui instance;
-    public bool m_shown;
-
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-
-    public static bool IsVisible() => instance != null && instance.m_shown;
-}
 
 public class TextViewer : MonoBehaviour
 {

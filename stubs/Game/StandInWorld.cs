@@ -1,7 +1,8 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
 // sets itself up when a world is entered (a session in a world of its own and its messages, the game's clock, the
 // character's profile, the HUDs with the radial menu's data not yet set up and the key hints, the inventory screen, the map, the ground
-// of the zones around the origin, the item database, the camera, the event system, and the local player).
+// of the zones around the origin, the item database, the camera, the event system, and the local player), the
+// trader's window and the chat.
 using UnityEngine;
 
 public static class StandInWorld
@@ -29,6 +30,8 @@ public static class StandInWorld
         new GameObject("KeyHints", typeof(RectTransform)).AddComponent<KeyHints>().transform.SetParent(hud.transform, false);
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Store").AddComponent<StoreGui>();
+        new GameObject("Chat").AddComponent<Chat>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         MakeGround();
         MakeObjectDB();
@@ -91,13 +94,18 @@ public static class StandInWorld
             }
     }
 
-    /// <summary>The item database, holding the stand-in game's items.</summary>
+    /// <summary>The item database, holding the stand-in game's items and its status effect of being encumbered.</summary>
     public static ObjectDB MakeObjectDB()
     {
         GameObject go = new GameObject("_ObjectDB");
         go.SetActive(false);
         ObjectDB db = go.AddComponent<ObjectDB>();
         db.m_items.AddRange(StandInPrefabs.Items);
+        StatusEffect encumbered = ScriptableObject.CreateInstance<StatusEffect>();
+        encumbered.name = "Encumbered";
+        encumbered.m_name = "$se_encumbered_name";
+        encumbered.m_icon = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), Vector2.zero);
+        db.m_StatusEffects.Add(encumbered);
         go.SetActive(true);
         return db;
     }

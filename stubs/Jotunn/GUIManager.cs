@@ -88,20 +88,18 @@ namespace Jotunn.Managers
             return panel;
         }
 
-        /// <summary>An input field with a placeholder under <paramref name="parent"/>, placed and sized as asked.</summary>
-        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType = InputField.ContentType.Standard, string placeholderText = "text...", int fontSize = 16, float width = 0f, float height = 0f)
+        /// <summary>A text box of the game's look under <paramref name="parent"/>, placed and sized as asked, with its placeholder words.</summary>
+        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
         {
-            GameObject go = new GameObject("InputField", typeof(RectTransform), typeof(Image));
+            GameObject go = new GameObject("InputField", typeof(RectTransform), typeof(Image), typeof(InputField));
             go.transform.SetParent(parent, false);
             RectTransform rt = (RectTransform)go.transform;
             rt.anchorMin = anchorMin;
             rt.anchorMax = anchorMax;
             rt.anchoredPosition = position;
             rt.sizeDelta = new Vector2(width, height);
-            InputField field = go.AddComponent<InputField>();
-            field.contentType = contentType;
-            field.textComponent = CreateText("", go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, 0f, 0f, false).GetComponent<Text>();
-            field.placeholder = CreateText(placeholderText, go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, 0f, 0f, false).GetComponent<Text>();
+            go.GetComponent<InputField>().contentType = contentType;
+            CreateText(placeholderText, go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, width, height, false).name = "Placeholder";
             return go;
         }
 
