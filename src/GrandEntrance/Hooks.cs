@@ -182,7 +182,7 @@ internal static class Settings
         Lists.Attach(doorList, new ListSpec
         {
             Module = Module.Name,
-            Kinds = new[] { ThingKind.Placeable },
+            Kinds = new[] { ThingKind.Pieces },
             Format = new ListFormat
             {
                 Separators = DoorRules.Separators,

@@ -114,6 +114,15 @@ public class Player : Humanoid
     private Character m_hoveringCreature;
 
     public GameObject GetHoverObject() => m_hovering;
+
+    /// <summary>The use key on an object: the first part of it that can be used is used.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null) return false;
+        Interactable used = go.GetComponentInParent<Interactable>();
+        return used != null && used.Interact(this, hold, alt);
+    }
     public Character GetHoverCreature() => m_hoveringCreature;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -197,6 +206,7 @@ public class Player : Humanoid
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdatePlacement(true, Time.deltaTime);
         UpdateHover();
+        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         // A click flashes the ward that refuses it.
         UpdatePlacementGhost(InPlaceMode() && ZInput.GetButtonDown("Attack"));
     }
