@@ -194,7 +194,12 @@ namespace DrareVex.Tests
             DayCycle.DayCycle.Resolve(missing);
             Assert.Empty(missing);
             EnvMan env = EnvMan.instance;
-            DayCycle.DayCycle.Follow(new Cycle(600, 300, 120, 90), null);
+            // World Settings hands the cycle in, from its own world's lengths once they have settled a second.
+            Pack.Setting<float>("World Settings", "OwnDayMinutes").Value = 10f;
+            Pack.Setting<float>("World Settings", "OwnNightMinutes").Value = 5f;
+            Pack.Setting<float>("World Settings", "OwnWeatherMinutes").Value = 2f;
+            Pack.Setting<float>("World Settings", "OwnWindMinutes").Value = 1.5f;
+            Engine.Seconds(1.5f);
             Assert.Equal(900L, env.m_dayLengthSec);
             Assert.Equal(120L, env.m_environmentDuration);
             Assert.Equal(90L, env.m_windPeriodDuration);
@@ -206,9 +211,11 @@ namespace DrareVex.Tests
             Engine.Seconds(13f);
             double morning = CycleMath.SkipTarget(now, 900, 300);
             Assert.InRange(ZNet.instance.GetTimeSeconds(), morning, morning + 1.5);
-            DayCycle.DayCycle.Follow(Cycle.GameOwn, null);
+            Pack.Setting<bool>("World Settings", "Enabled").Value = false;
             Assert.Equal(1200L, env.m_dayLengthSec);
             Assert.Equal(20L, env.m_environmentDuration);
+            // A frame off, so World Settings forgets the lengths it settled on before the next world.
+            Engine.Frame();
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace DrareVex.Kit
             yield return new SpareKeys.Module();
             yield return new Grounded.Module();
             yield return new GrandEntrance.Module();
+            yield return new WorldSettings.Module();
             yield return new UseCase.Module();
             yield return new PortionControl.Module();
             yield return new BarNone.Module();
