@@ -11,7 +11,7 @@ public class GameCamera : MonoBehaviour
     public float m_maxDistance = 8f;
     public float m_zoomSens = 1f;
     public float m_height = 1.5f;
-    /// <summary>Whether the camera flies free of the player (the debug fly camera).</summary>
+    /// <summary>The camera flies free of the player (the debug fly mode).</summary>
     public bool m_freeFly;
 
     private void Awake() => instance = this;

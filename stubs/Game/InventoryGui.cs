@@ -1,9 +1,11 @@
 // Stand-in for the game's inventory screen: InventoryGui holds the player's grid and the open container's grid
 // (in a scroll view inside the container's part of the window), each grid lays out one element per cell of its
 // inventory every frame (UpdateGui), and a right click on a cell goes to InventoryGui.OnRightClickItem as the
-// game's slot buttons send it. Show opens a container's window, as using the container does; Hide closes it. The
-// view stays scrolled where it was left. The chest part has its Take all and Stack all buttons and its weight; a
-// click on a stack puts it on the cursor, or with Shift opens the split window, whose amount goes on the cursor.
+// game's slot buttons send it; a left press on a cell (its UIInputHandler) goes to the grid's OnLeftDown and on to
+// the window. Show opens a container's window, as using the container does; Hide closes it. The view stays
+// scrolled where it was left. The chest part has its Take all and Stack all buttons and its weight; a click on a
+// stack puts it on the cursor (and what follows the pointer with it), or with Shift opens the split window, whose
+// amount goes on the cursor.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -36,6 +38,7 @@ public class InventoryGui : MonoBehaviour
     public ItemDrop.ItemData m_dragItem;
     public Inventory m_dragInventory;
     public int m_dragAmount = 1;
+    private GameObject m_dragGo;
 
     /// <summary>The grid that shows the open container's slots.</summary>
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -173,6 +176,16 @@ public class InventoryGui : MonoBehaviour
         m_dragItem = item;
         m_dragInventory = item != null ? inventory : null;
         m_dragAmount = item != null ? amount : 1;
+        if (item != null && m_dragGo == null)
+        {
+            m_dragGo = new GameObject("DragItem", typeof(RectTransform));
+            m_dragGo.transform.SetParent(transform, false);
+        }
+        else if (item == null && m_dragGo != null)
+        {
+            Destroy(m_dragGo);
+            m_dragGo = null;
+        }
     }
 
     /// <summary>
@@ -236,6 +249,7 @@ public class InventoryGrid : MonoBehaviour
                     cell.transform.SetParent(transform, false);
                     InventoryElement element = InventoryElement.Make(cell, tooltip);
                     element.Position = new Vector2i(x, y);
+                    cell.AddComponent<UIInputHandler>().m_onLeftDown = OnLeftDown;
                     m_elements.Add(element);
                 }
         }
@@ -252,6 +266,16 @@ public class InventoryGrid : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip) => tooltip.Set(item.m_shared.m_name, item.m_shared.m_description);
 
+    /// <summary>A left press on a cell: its item, or the empty cell, goes to the window.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnLeftDown(UIInputHandler clickHandler)
+    {
+        InventoryElement element = clickHandler.GetComponent<InventoryElement>();
+        if (element == null || m_inventory == null) return;
+        m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.Position.x, element.Position.y), element.Position);
+    }
+
+
     /// <summary>A right click on the cell at <paramref name="pos"/>, as the cell's button sends it.</summary>
     public void RightClick(Vector2i pos)
     {
@@ -259,12 +283,8 @@ public class InventoryGrid : MonoBehaviour
         if (item != null) m_onRightClick?.Invoke(this, item, pos);
     }
 
-    /// <summary>A left click on the cell at <paramref name="pos"/>, as the cell's button sends it.</summary>
-    public void Click(Vector2i pos)
-    {
-        ItemDrop.ItemData item = m_inventory?.GetItemAt(pos.x, pos.y);
-        if (item != null) m_onSelected?.Invoke(this, item, pos);
-    }
+    /// <summary>A left click on the cell at <paramref name="pos"/>, as the pointer gives it to the cell's input handler.</summary>
+    public void Click(Vector2i pos) => GetElement(pos.x, pos.y)?.GetComponent<UIInputHandler>()?.OnPointerDown();
 
     public InventoryElement GetElement(int x, int y) => m_elements.Find(e => e.Position.x == x && e.Position.y == y);
 }

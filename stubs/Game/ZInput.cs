@@ -78,6 +78,9 @@ public class ZInput
     /// <summary>The wheel's turn this frame, a notch counting one.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 
+    /// <summary>The right stick's up and down, -1 to 1.</summary>
+    public static float GetJoyRightStickY() => Gamepad.current != null ? Gamepad.current.rightStick.ReadValue().y : 0f;
+
     public static Vector3 pointerPosition => Input.mousePosition;
     public static void SetMousePosition(Vector2 position) => Input.MoveMouse(position);
 

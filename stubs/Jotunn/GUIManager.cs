@@ -1,6 +1,6 @@
 // A small working replacement for Jotunn's GUI manager, the members the pack calls: the overlay canvas that
-// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, text, toggle, input field and
-// woodpanel makers, and the switch that keeps the game's input from the player while a window wants it.
+// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, text, toggle, woodpanel and
+// text field makers, and blocking the game's input while a window shows.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -13,11 +13,11 @@ namespace Jotunn.Managers
 
         public static GUIManager Instance => instance ??= new GUIManager();
 
-        /// <summary>How many windows now keep the game's input from the player.</summary>
+        /// <summary>How many asked for the game's input to be blocked (its keys and mouse kept from the character), and not yet let it go.</summary>
         public static int InputBlocks { get; private set; }
 
-        /// <summary>A window asks for the game's input (true), or gives it back (false).</summary>
-        public static void BlockInput(bool block) => InputBlocks = block ? InputBlocks + 1 : System.Math.Max(0, InputBlocks - 1);
+        /// <summary>Blocks the game's input while a mod's window shows, or lets it go again.</summary>
+        public static void BlockInput(bool block) => InputBlocks = System.Math.Max(0, InputBlocks + (block ? 1 : -1));
 
         /// <summary>The canvas that custom GUI goes on, in front of the game's own GUI; made once the game's HUD exists.</summary>
         public static GameObject CustomGUIFront
@@ -74,34 +74,42 @@ namespace Jotunn.Managers
             image.color = Color.white;
         }
 
-        /// <summary>A woodpanel under <paramref name="parent"/>, placed and sized as asked.</summary>
-        public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width = 0f, float height = 0f, bool draggable = true)
+        /// <summary>A woodpanel: an Image of the woodpanel look under <paramref name="parent"/>, placed and sized as asked.</summary>
+        public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable)
         {
             GameObject panel = new GameObject("Woodpanel", typeof(RectTransform), typeof(Image));
             panel.transform.SetParent(parent, false);
+            ApplyWoodpanelStyle(panel.transform);
             RectTransform rt = (RectTransform)panel.transform;
             rt.anchorMin = anchorMin;
             rt.anchorMax = anchorMax;
             rt.anchoredPosition = position;
             rt.sizeDelta = new Vector2(width, height);
-            ApplyWoodpanelStyle(panel.transform);
             return panel;
         }
 
-        /// <summary>A text box of the game's look under <paramref name="parent"/>, placed and sized as asked, with its placeholder words.</summary>
+        /// <summary>A text field of the game's look: an InputField with its text and placeholder children, placed and sized as asked.</summary>
         public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
         {
-            GameObject go = new GameObject("InputField", typeof(RectTransform), typeof(Image), typeof(InputField));
-            go.transform.SetParent(parent, false);
-            RectTransform rt = (RectTransform)go.transform;
+            GameObject field = new GameObject("InputField", typeof(RectTransform), typeof(Image));
+            field.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)field.transform;
             rt.anchorMin = anchorMin;
             rt.anchorMax = anchorMax;
             rt.anchoredPosition = position;
             rt.sizeDelta = new Vector2(width, height);
-            go.GetComponent<InputField>().contentType = contentType;
-            CreateText(placeholderText, go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, width, height, false).name = "Placeholder";
-            return go;
+            InputField input = field.AddComponent<InputField>();
+            input.contentType = contentType;
+            GameObject placeholder = CreateText(placeholderText, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, width, height, false);
+            placeholder.name = "Placeholder";
+            input.placeholder = placeholder.GetComponent<Text>();
+            GameObject words = CreateText(string.Empty, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, width, height, false);
+            input.textComponent = words.GetComponent<Text>();
+            return field;
         }
+
+        /// <summary>The game's sprites by name, as the game's UI has them; the stand-in game's UI has none.</summary>
+        public Sprite GetSprite(string spriteName) => null;
 
         /// <summary>A GameObject with a Text under <paramref name="parent"/>, placed and sized as asked.</summary>
         public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize, Color color, bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)

@@ -115,13 +115,10 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
-        /// <summary>The sizes asked for; -1 asks for none.</summary>
         public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
 
     /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>
@@ -154,7 +151,18 @@ namespace UnityEngine.UI
                 return widest;
             }
         }
-        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * 1.2f;
+        /// <summary>An estimate, as the text measures do: a letter half the font size wide, lines wrapped at the rect's width.</summary>
+        public float preferredHeight
+        {
+            get
+            {
+                float width = rectTransform != null ? rectTransform.rect.width : 0f;
+                int perLine = width > 0f ? System.Math.Max(1, (int)(width / (fontSize * 0.5f))) : int.MaxValue;
+                int lines = 0;
+                foreach (string line in (text ?? "").Split('\n')) lines += System.Math.Max(1, (line.Length + perLine - 1) / perLine);
+                return lines * fontSize * 1.2f;
+            }
+        }
     }
 }
 

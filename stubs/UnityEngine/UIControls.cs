@@ -1,7 +1,6 @@
-// Stand-in for the Unity engine's UI scroll view, scrollbar, masks, raycaster, layout groups, text box and slider:
-// components that hold their values; nothing is drawn. Layout is measured on request only (LayoutUtility, LayoutRebuilder): a
-// text's or a layout element's preferred size, a row's or a column's of its children, and a size fitter's object
-// set to it.
+// Stand-in for the Unity engine's UI scroll view, scrollbar, layout group, text box and slider: components that hold
+// their values; nothing is drawn. Layout is measured on request only (LayoutUtility, LayoutRebuilder): a text's or a
+// layout element's preferred size, a row's or a column's of its children, and a size fitter's object set to it.
 using System.Linq;
 
 namespace UnityEngine.UI
@@ -10,19 +9,18 @@ namespace UnityEngine.UI
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
-
-        /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
-        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
-        private float verticalPosition = 1f;
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
+        public Scrollbar verticalScrollbar { get; set; }
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
+        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
+        private float verticalPosition = 1f;
     }
 
     public class Scrollbar : Selectable
@@ -34,40 +32,10 @@ namespace UnityEngine.UI
         public float size { get; set; } = 0.2f;
     }
 
-    /// <summary>Cuts what its children draw to its own rectangle.</summary>
-    public class RectMask2D : Behaviour { }
-
-    /// <summary>Lets the UI under a canvas take the pointer.</summary>
-    public class GraphicRaycaster : Behaviour { }
-
     public abstract class LayoutGroup : Behaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
-    }
-
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; set; }
-        public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
-        public bool childControlWidth { get; set; } = true;
-        public bool childControlHeight { get; set; } = true;
-        public bool reverseArrangement { get; set; }
-    }
-
-    /// <summary>Lays its children out side by side.</summary>
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
-    /// <summary>Lays its children out one under the other.</summary>
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
-    /// <summary>Sizes its object to the object's preferred size, on the axes asked.</summary>
-    public class ContentSizeFitter : Behaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
     }
 
     public static class LayoutUtility
@@ -122,13 +90,20 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : Events.UnityEvent<string> { }
+        public class SubmitEvent : Events.UnityEvent<string> { }
 
         private string value = "";
         public ContentType contentType { get; set; }
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public bool isFocused { get; private set; }
+        public LineType lineType { get; set; }
+        public Graphic placeholder { get; set; }
+        public Text textComponent { get; set; }
+        /// <summary>Called with the text when an edit ends.</summary>
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
         public string text
         {
@@ -146,7 +121,23 @@ namespace UnityEngine.UI
 
         public void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
         public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
+        /// <summary>The edit ends: the box lets the keyboard go and calls onEndEdit.</summary>
+        public void DeactivateInputField()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            if (EventSystems.EventSystem.current != null && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject) EventSystems.EventSystem.current.SetSelectedGameObject(null);
+            onEndEdit.Invoke(value);
+        }
+
+        /// <summary>Not part of the engine's API: the player clicks into the box, types the text over what is there and leaves it.</summary>
+        public void Type(string typed)
+        {
+            Select();
+            ActivateInputField();
+            text = typed;
+            DeactivateInputField();
+        }
 
         /// <summary>What the box keeps of a text: for whole numbers only the digits (and a leading minus), cut to the limit.</summary>
         private string Kept(string input)

@@ -81,6 +81,8 @@ namespace DrareVex.Tests
         private static Player Holding(string item)
         {
             Player player = Pack.NewWorld();
+            // Every general keybinding listed, however many of the pack's modules have one.
+            Setting<int>("HintsAnywhereMost").Value = 0;
             player.EquipItem(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), 1));
             Engine.Seconds(1f);
             return player;
@@ -331,7 +333,8 @@ namespace DrareVex.Tests
             string panel = Panel();
             Assert.StartsWith("Hoe keybindings", panel);
             Assert.Contains("Hold + wheel: the tool's size", panel);
-            Assert.Contains("General keybindings | Insert | Open the key map", panel);
+            Assert.Contains("General keybindings | ", panel);
+            Assert.Contains("Insert | Open the key map", panel);
             Assert.Equal(Hud.instance.m_rootObject.transform, Named("SpareKeys_KeyHintsPanel").transform.parent);
 
             // The hoe's switch off: nothing for it.

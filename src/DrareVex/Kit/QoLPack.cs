@@ -30,6 +30,7 @@ namespace DrareVex.Kit
             yield return new Grounded.Module();
             yield return new GrandEntrance.Module();
             yield return new WorldSettings.Module();
+            yield return new Outfitter.Module();
             yield return new UseCase.Module();
             yield return new PortionControl.Module();
             yield return new BarNone.Module();

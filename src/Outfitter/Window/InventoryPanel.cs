@@ -1,4 +1,4 @@
-using Outfitter.Equip.Messages;
+using static Outfitter.Equip.Messages;
 using Outfitter.Loadouts;
 using DrareVex.Widgets;
 using System;
@@ -11,6 +11,8 @@ using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace Outfitter.Window;
+
+using Text = UnityEngine.UI.Text;
 
 /// <summary>
 /// The "My inventory" window: the player's item grid, looked at again a few times a second.
@@ -202,7 +204,7 @@ internal static class InventoryPanel
             under.text = Picks.Count > 0 ? $"{Picks.Count} cell{(Picks.Count == 1 ? "" : "s")} highlighted." : string.Empty;
             return;
         }
-        under.text = Localize.Invoke(it.m_shared.m_name)
+        under.text = Equip.Messages.Localize.Invoke(it.m_shared.m_name)
                    + (it.m_stack > 1 ? " x" + it.m_stack : string.Empty)
                    + (player.IsItemEquiped(it) ? ", worn" : string.Empty)
                    + (Picks.Has(hovered.Value) ? ", highlighted" : string.Empty);

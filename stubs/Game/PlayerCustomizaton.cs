@@ -1,17 +1,5 @@
-// Stand-in for the game's smaller windows that cover the HUD: the text viewer and the barber's customization;
-// each only shown or hidden.
+// Stand-in for the game's barber window, which covers the HUD while it is shown.
 using UnityEngine;
-
-public class TextViewer : MonoBehaviour
-{
-    public static TextViewer instance;
-    public bool m_shown;
-
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-
-    public bool IsVisible() => m_shown;
-}
 
 public class PlayerCustomizaton : MonoBehaviour
 {
