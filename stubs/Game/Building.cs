@@ -68,6 +68,7 @@ public class Piece : MonoBehaviour
     public string FreeBuildKey() => NoBuildCostKey;
 
     /// <summary>The player id of whoever built it, kept in its record.</summary>
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
 
@@ -127,11 +128,12 @@ public class WearNTear : MonoBehaviour
         }
     }
 
-    /// <summary>The piece breaks: it leaves the world.</summary>
+    /// <summary>The piece breaks: its parts are told (OnDestroyed), and it leaves the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData, bool blockDrop)
     {
         m_health = 0f;
+        SendMessage("OnDestroyed");
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
@@ -289,3 +291,4 @@ public interface Interactable
     bool Interact(Humanoid user, bool hold, bool alt);
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
+

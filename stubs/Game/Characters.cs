@@ -40,6 +40,8 @@ public class Character : MonoBehaviour
     }
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
+    /// <summary>The game that looks after the character.</summary>
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
 }
 
 public class Humanoid : Character
@@ -71,6 +73,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData RightItem => m_rightItem;
     public ItemDrop.ItemData LeftItem => m_leftItem;
 
+    public Inventory GetInventory() => m_inventory;
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
@@ -293,7 +296,11 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public Inventory GetInventory() => m_inventory;
+    private readonly Skills m_skills = new Skills();
+    public Skills GetSkills() => m_skills;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+    public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
+
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
@@ -332,7 +339,7 @@ public class Player : Humanoid
         transform.position += m_moveDir * 4f * Time.deltaTime;
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdateEquipQueue();
-        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         UpdatePlacement(true, Time.deltaTime);
         UpdateHover();
         // A click flashes the ward that refuses it.
@@ -548,7 +555,7 @@ public class Player : Humanoid
     /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
     private bool TakeInput() => !InventoryGui.IsVisible();
 
-    /// <summary>E at what the player points at: its thing to use, if it has one, is used.</summary>
+    /// <summary>E (with the game's alternate key, or not) at what the player points at: its thing to use, if it has one, is used.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Interact(GameObject go, bool hold, bool alt)
     {

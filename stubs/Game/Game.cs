@@ -16,7 +16,13 @@ public class Game : MonoBehaviour
     private bool m_sleeping;
     private double m_lastSleepTime;
 
+    /// <summary>What the player did, counted by kind.</summary>
+    public readonly System.Collections.Generic.Dictionary<PlayerStatType, float> m_playerStats = new System.Collections.Generic.Dictionary<PlayerStatType, float>();
+
     private void Awake() => instance = this;
+
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+        => m_playerStats[stat] = (m_playerStats.TryGetValue(stat, out float had) ? had : 0f) + amount;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update() => UpdateSleeping();
@@ -67,6 +73,8 @@ public class PlayerProfile
 {
     public string m_filename;
     public long m_playerID = 4242L;
+    /// <summary>Whether this game lets what cheats made pass as made honestly.</summary>
+    public static bool s_bypassCheatChecks;
 
     public PlayerProfile(string filename) => m_filename = filename;
 

@@ -21,6 +21,8 @@ public class Localization
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     public void AddWord(string key, string text) => m_translations[key] = text;
+    /// <summary>Not part of the game: forgets the words a host or test added, so a new world starts with none.</summary>
+    public void ForgetWords() => m_translations.Clear();
 
     public string GetSelectedLanguage() => "English";
 

@@ -10,6 +10,8 @@ public static class StandInWorld
     /// <summary>Enters a world hosted by this game with a local player at the origin.</summary>
     public static Player Enter(string playerName = "Tester")
     {
+        // The game's project names its own layers; the one the stand-in's items lie on.
+        LayerMask.Define(ItemLayer, "item");
         new GameObject("_NetScene").AddComponent<ZNet>();
         new ZDOMan(ZNet.LocalUid);
         new ZRoutedRpc(true);
@@ -23,11 +25,13 @@ public static class StandInWorld
         Player.m_debugMode = false;
         ZInput.s_IsRebindActive = false;
         PlatformPrefs.DeleteAll();
+        Localization.instance.ForgetWords();
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
         new GameObject("KeyHints", typeof(RectTransform)).AddComponent<KeyHints>().transform.SetParent(hud.transform, false);
+        hud.AddComponent<DamageText>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         new GameObject("Store").AddComponent<StoreGui>();
@@ -36,6 +40,7 @@ public static class StandInWorld
         MakeGround();
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
+        new GameObject("_MaterialMan").AddComponent<MaterialMan>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;
@@ -117,11 +122,23 @@ public static class StandInWorld
         return stand;
     }
 
-    /// <summary>An item prefab in the object database: its name, its shared name and how many stack.</summary>
+    /// <summary>
+    /// An item prefab in the object database: its name, its shared name and how many stack. Like the game's items, it
+    /// has a network record, a body and a collider on the item layer; it is kept under a switched-off holder so it
+    /// never wakes itself, while what is made from it does.
+    /// </summary>
     public static ItemDrop MakeItem(string prefab, string sharedName, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
     {
-        GameObject go = new GameObject(prefab);
-        go.SetActive(false);
+        if (itemPrefabs == null)
+        {
+            itemPrefabs = new GameObject("_StandInItems");
+            itemPrefabs.SetActive(false);
+        }
+        GameObject go = new GameObject(prefab, typeof(ZNetView));
+        go.transform.SetParent(itemPrefabs.transform, false);
+        go.layer = ItemLayer;
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<SphereCollider>().radius = 0.2f;
         ItemDrop drop = go.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = sharedName;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
@@ -165,6 +182,9 @@ public static class StandInWorld
         go.SetActive(true);
         return db;
     }
+
+    private static GameObject itemPrefabs;
+    private const int ItemLayer = 12;
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>
     public static void Leave() => Engine.Reset();

@@ -34,6 +34,8 @@ namespace DrareVex.Kit
             yield return new UseCase.Module();
             yield return new PortionControl.Module();
             yield return new BarNone.Module();
+            yield return new TopperUpper.Module();
+            yield return new SousChef.Module();
         }
 
         private void Awake()
