@@ -1,6 +1,18 @@
-// Stand-in for the game's localization: turns each $word in a text into the word's translation, where one is known.
+// Stand-in for the game's localization: turns each $word in a text into the word's translation, where one is known;
+// and the component that translates the text of its object.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using UnityEngine;
+
+/// <summary>Translates its object's text when it starts.</summary>
+public class Localize : MonoBehaviour
+{
+    private void Awake()
+    {
+        TMPro.TMP_Text text = GetComponent<TMPro.TMP_Text>();
+        if (text != null) text.text = Localization.instance.Localize(text.text);
+    }
+}
 
 public class Localization
 {
@@ -9,6 +21,8 @@ public class Localization
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     public void AddWord(string key, string text) => m_translations[key] = text;
+    /// <summary>Not part of the game: forgets the words a host or test added, so a new world starts with none.</summary>
+    public void ForgetWords() => m_translations.Clear();
 
     public string GetSelectedLanguage() => "English";
 

@@ -26,6 +26,10 @@ namespace DrareVex.Kit
             yield return new XPortalMapPicker.Module();
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
+            yield return new SpareKeys.Module();
+            yield return new Grounded.Module();
+            yield return new GrandEntrance.Module();
+            yield return new WorldSettings.Module();
             yield return new Outfitter.Module();
             yield return new UseCase.Module();
             yield return new PortionControl.Module();
