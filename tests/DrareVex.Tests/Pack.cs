@@ -47,9 +47,6 @@ namespace DrareVex.Tests
             Engine.Reset();
             Engine.FrameSeconds = 1f / 60f;
             foreach (ConfigEntryBase entry in Config.Values) entry.BoxedValue = entry.DefaultValue;
-            // No words a test taught the game's localization stay for the next.
-            ((System.Collections.Generic.Dictionary<string, string>)typeof(Localization).GetField("m_translations", BindingFlags.Instance | BindingFlags.NonPublic)
-                .GetValue(Localization.instance)).Clear();
             Player player = StandInWorld.Enter();
             Engine.Frame();
             return player;
