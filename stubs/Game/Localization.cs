@@ -1,6 +1,18 @@
-// Stand-in for the game's localization: turns each $word in a text into the word's translation, where one is known.
+// Stand-in for the game's localization: turns each $word in a text into the word's translation, where one is known;
+// and the component that translates the text of its object.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using UnityEngine;
+
+/// <summary>Translates its object's text when it starts.</summary>
+public class Localize : MonoBehaviour
+{
+    private void Awake()
+    {
+        TMPro.TMP_Text text = GetComponent<TMPro.TMP_Text>();
+        if (text != null) text.text = Localization.instance.Localize(text.text);
+    }
+}
 
 public class Localization
 {
@@ -19,6 +31,12 @@ public class Localization
     public void AddWord(string key, string text)
     {
         m_translations[key] = text;
+        m_cache.EvictAll();
+    }
+    /// <summary>Not part of the game: forgets the words a host or test added, so a new world starts with none.</summary>
+    public void ForgetWords()
+    {
+        m_translations.Clear();
         m_cache.EvictAll();
     }
 

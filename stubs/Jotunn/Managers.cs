@@ -87,6 +87,7 @@ namespace Jotunn.Managers
                 PrefabManager.RaiseVanillaPrefabsAvailable();
             }
             Register(db, ZNetScene.instance);
+            LocalizationManager.Instance.GetLocalization().Apply();
         }
 
         /// <summary>Puts the mods' items and recipes into the world's item database and scene, where they aren't yet.</summary>

@@ -56,6 +56,13 @@ namespace Jotunn.Entities
             if (language == "English") Localization.instance.AddWord(key, text);
         }
 
+        /// <summary>Puts the English words into the game's localization again, as when the game loads its words.</summary>
+        internal void Apply()
+        {
+            if (!words.TryGetValue("English", out Dictionary<string, string> of)) return;
+            foreach (KeyValuePair<string, string> word in of) Localization.instance.AddWord(word.Key, word.Value);
+        }
+
         public string TryTranslate(string key, string language = "English")
             => words.TryGetValue(language, out Dictionary<string, string> of) && of.TryGetValue(key, out string text) ? text : null;
     }

@@ -145,7 +145,10 @@ namespace UnityEngine
 
     public sealed class MeshRenderer : Renderer { }
 
-    public sealed class SkinnedMeshRenderer : Renderer { }
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
 
     public sealed class MeshFilter : Component
     {

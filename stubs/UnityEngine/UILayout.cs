@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's UI layout and effects: layout groups, the content size fitter, the rect mask,
-// the outline and shadow effects and the canvas's raycaster. They hold their values; nothing is laid out or drawn.
+// the outline and shadow effects and the canvas's raycaster. They hold their values; nothing is drawn, and layout is
+// measured only on request (LayoutUtility, LayoutRebuilder in UIControls.cs).
 namespace UnityEngine.UI
 {
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -9,7 +10,10 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
+        public bool reverseArrangement { get; set; }
     }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 

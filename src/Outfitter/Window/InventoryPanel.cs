@@ -204,7 +204,7 @@ internal static class InventoryPanel
             under.text = Picks.Count > 0 ? $"{Picks.Count} cell{(Picks.Count == 1 ? "" : "s")} highlighted." : string.Empty;
             return;
         }
-        under.text = Localize.Invoke(it.m_shared.m_name)
+        under.text = Equip.Messages.Localize.Invoke(it.m_shared.m_name)
                    + (it.m_stack > 1 ? " x" + it.m_stack : string.Empty)
                    + (player.IsItemEquiped(it) ? ", worn" : string.Empty)
                    + (Picks.Has(hovered.Value) ? ", highlighted" : string.Empty);
