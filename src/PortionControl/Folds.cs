@@ -13,7 +13,7 @@ namespace PortionControl
     {
         // the first version of the configuration manager that hides settings whose Browsable is off; this or a later one
         // gets folds, an older one the flat list
-        private static readonly Version LiveFrom = new Version(1, 1, 22);
+        private static readonly System.Version LiveFrom = new System.Version(1, 1, 22);
         private const string LiveManagerGuid = "_shudnal.ConfigurationManager";
 
         // whether the manager's version was looked at yet: done the first time this module ticks, when every plugin is loaded
@@ -125,7 +125,7 @@ namespace PortionControl
         {
             if (!Chainloader.PluginInfos.TryGetValue(LiveManagerGuid, out var info) || info == null) return false;
 
-            Version version = info.Metadata?.Version;
+            System.Version version = info.Metadata?.Version;
             return version != null && version >= LiveFrom;
         }
 

@@ -11,7 +11,7 @@ namespace QuickFix
     internal static class Folds
     {
         const string LiveManagerGuid = "_shudnal.ConfigurationManager";
-        static readonly Version LiveFrom = new Version(1, 1, 22);
+        static readonly System.Version LiveFrom = new System.Version(1, 1, 22);
         static readonly List<Fold> folds = new List<Fold>();
         static bool decided;
         static bool rebuildWanted;
@@ -92,7 +92,7 @@ namespace QuickFix
             PluginInfo info;
             if (!Chainloader.PluginInfos.TryGetValue(LiveManagerGuid, out info) || info == null)
                 return false;
-            Version version = info.Metadata != null ? info.Metadata.Version : null;
+            System.Version version = info.Metadata != null ? info.Metadata.Version : null;
             // A manager older than this version counts as not live.
             return version != null && version >= LiveFrom;
         }

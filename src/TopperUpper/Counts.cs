@@ -138,7 +138,7 @@ namespace TopperUpper
         }
 
         /// <summary>What a put took, for the counts that would not otherwise repeat it.</summary>
-        internal static void Took(string input, int taken, string product, int products)
+        internal static void Took(string input, int taken, string product = null, int products = 0)
         {
             Ledger.Note(input, taken, product, products);
         }
@@ -413,7 +413,7 @@ namespace TopperUpper
         /// this agreement.
         /// </summary>
         private const string LiveManagerGuid = "_examplemodder.ConfigurationManager";
-        private static readonly Version LiveFrom = new Version(1, 1, 22);
+        private static readonly System.Version LiveFrom = new System.Version(1, 1, 22);
 
         private static readonly List<Fold> folds = new List<Fold>();
         private static bool decided;
@@ -510,7 +510,7 @@ namespace TopperUpper
         {
             // An entry present but null counts the same as no entry at all.
             if (!Chainloader.PluginInfos.TryGetValue(LiveManagerGuid, out PluginInfo info) || info == null) { return false; }
-            Version version = info.Metadata?.Version;
+            System.Version version = info.Metadata?.Version;
             // Versions from 1.1.22 upward fold; a missing version counts as not folding.
             return version != null && version >= LiveFrom;
         }

@@ -135,7 +135,7 @@ internal static class FoldDrawer
 internal static class Folds
 {
     /// <summary>The first version of the manager that folds.</summary>
-    private static readonly Version LiveFrom = new(1, 1, 22);
+    private static readonly System.Version LiveFrom = new(1, 1, 22);
 
     /// <summary>Set by the screen: rebuilds the manager's list of settings.</summary>
     internal static Action RebuildList;
@@ -232,7 +232,7 @@ internal static class Folds
             return false;
         }
 
-        Version version = plugin.Metadata?.Version;
+        System.Version version = plugin.Metadata?.Version;
         return version != null && version >= LiveFrom;
     }
 

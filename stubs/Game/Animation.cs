@@ -1,18 +1,9 @@
-// Stand-in for the parts of a creature the pack only names: its synced animation, the animation events, what it
-// wears, its look by level, the damage it does by running into things, and the stand-in an item floats on.
+// Stand-in for the parts of a creature the pack only names: the animation events, its look by level, the damage it
+// does by running into things, and the stand-in an item floats on. (Its synced animation stands in
+// StationExtension.cs, what it wears in VisEquipment.cs.)
 using UnityEngine;
 
-public class ZSyncAnimation : MonoBehaviour
-{
-    public static int GetHash(string name) => name.GetStableHashCode();
-    /// <summary>The animation triggers set, in order.</summary>
-    public readonly System.Collections.Generic.List<string> m_triggers = new System.Collections.Generic.List<string>();
-    public void SetTrigger(string name) => m_triggers.Add(name);
-}
-
 public class CharacterAnimEvent : MonoBehaviour { }
-
-public class VisEquipment : MonoBehaviour { }
 
 /// <summary>A creature's look by its level: the model it changes.</summary>
 public class LevelEffects : MonoBehaviour { }

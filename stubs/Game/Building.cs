@@ -25,6 +25,10 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        /// <summary>Needed at an upgrader station rather than at the station the recipe is made at.</summary>
+        public bool m_upgraderResource;
+        /// <summary>For a recipe that takes any one ingredient: how many more it makes with this one.</summary>
+        public int m_extraAmountOnlyOneIngredient;
 
         /// <summary>The amount a piece of that quality level costs; the first level (0 or 1) the base amount.</summary>
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -44,28 +48,38 @@ public class Piece : MonoBehaviour
     public int m_category;
     public EffectList m_placeEffect = new EffectList();
     public ComfortGroup m_comfortGroup;
+    /// <summary>What the piece is for, as the build menu files it; walls, architecture, defenses and doors among them.</summary>
+    [Flags]
+    public enum PieceUsage { None = 0, ForFloor = 1, Wall = 16, Architecture = 64, Defense = 32768, Doors = 262144 }
+    public PieceUsage m_usage;
+    /// <summary>How much further than the player's reach the piece may be placed.</summary>
+    public float m_extraPlacementDistance;
+    /// <summary>Whether the piece may sink into whatever is under it, or into the ground.</summary>
+    public bool m_clipEverything;
+    public bool m_clipGround;
     public bool m_repairPiece;
     public bool m_removePiece;
+    /// <summary>Off for a piece the game doesn't offer (one only a season switches on).</summary>
+    public bool m_enabled = true;
+    /// <summary>The downloadable content the piece comes with; empty for the game's own.</summary>
+    public string m_dlc = "";
 
     private void Awake() => s_allPieces.Add(this);
     private void OnDestroy() => s_allPieces.Remove(this);
 
     public string FreeBuildKey() => NoBuildCostKey;
 
+    /// <summary>Whether the piece's ghost shows red, as placing it is refused.</summary>
+    public bool m_invalidPlacementHighlight;
+    public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
+
     /// <summary>The player id of whoever built it, kept in its record.</summary>
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
-    /// <summary>What a piece is for, as flags; walls, architecture, defenses and doors among them.</summary>
-    [Flags]
-    public enum PieceUsage { None = 0, Wall = 16, Architecture = 64, Defense = 32768, Doors = 262144 }
-    public PieceUsage m_usage;
 
-    /// <summary>Whether a player placed it, not the world.</summary>
-    public bool IsPlacedByPlayer()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        return view != null && view.IsValid() && view.GetZDO().GetLong(ZDOVars.s_creator, 0L) != 0L;
-    }
+    /// <summary>Whether the character being played built it.</summary>
+    public bool IsCreator() => Game.instance != null && GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
 }
 
 public class WearNTear : MonoBehaviour
@@ -120,11 +134,12 @@ public class WearNTear : MonoBehaviour
         }
     }
 
-    /// <summary>The piece breaks: it leaves the world.</summary>
+    /// <summary>The piece breaks: its parts are told (OnDestroyed), and it leaves the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData, bool blockDrop)
     {
         m_health = 0f;
+        SendMessage("OnDestroyed");
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
@@ -194,17 +209,43 @@ public class PieceTable : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
+    private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
     public float m_rangeBuild = 20f;
+    /// <summary>A station that upgrades items rather than makes them.</summary>
+    public bool m_upgrader;
+    public Skills.SkillType m_craftingSkill;
+    /// <summary>The station's level, raised by its extensions.</summary>
+    public int m_level = 1;
 
-    private void Awake() => s_allStations.Add(this);
-    private void OnDestroy() => s_allStations.Remove(this);
+    /// <summary>Whether gear made here can be repaired here.</summary>
+    public bool m_canRepair = true;
+    public EffectList m_repairItemDoneEffects = new EffectList();
+
+    public int GetLevel() => m_level;
+    /// <summary>The level, counting the extensions standing near it.</summary>
+    public int GetLevel(bool checkExtensions) => m_level + (checkExtensions ? System.Linq.Enumerable.Count(FindObjectsOfType<StationExtension>(), e => e.FindClosestStationInRange(e.transform.position) == this) : 0);
+
+    /// <summary>E: the player stands at the station, and its crafting menu opens.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player player) || player != Player.m_localPlayer) return false;
+        player.SetCraftingStation(this);
+        InventoryGui.instance?.Show(null);
+        return true;
+    }
+
+    /// <summary>Whether the player may use the station: the stand-in has no rules (roof, fire, enemies) against it.</summary>
+    public bool CheckUsable(Player player, bool showMessage) => true;
+
+    private void Awake() => m_allStations.Add(this);
+    private void OnDestroy() => m_allStations.Remove(this);
 
     /// <summary>A station of that name whose building range holds the point, or null.</summary>
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
-        foreach (CraftingStation station in s_allStations)
+        foreach (CraftingStation station in m_allStations)
             if (station != null && station.m_name == name && Vector3.Distance(station.transform.position, point) <= station.m_rangeBuild) return station;
         return null;
     }
@@ -295,6 +336,14 @@ public interface Hoverable
 {
     string GetHoverText();
     string GetHoverName();
-    /// <summary>How far from its own point the player reaches it.</summary>
+    /// <summary>How much further than the player's reach the thing may be used from.</summary>
     float GetHoverOffset() => 0f;
 }
+
+/// <summary>A thing the player can use, or use an item on.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+

@@ -1,5 +1,5 @@
 // Stand-in for the game's attacks and what they leave: Attack (a swing, bite or shot of a weapon: it starts,
-// then its trigger hits what is in reach), Aoe (an area that hurts what is in it), Projectile, Destructible (a crop
+// then its trigger hits what is in reach), Aoe (an area that hurts what is in it), Destructible (a crop
 // or a rock that breaks) and Trap.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -99,41 +99,6 @@ public class Aoe : MonoBehaviour
             c.Damage(hit);
         }
     }
-}
-
-/// <summary>A shot: it flies from its owner and, where it lands, may burst into an area.</summary>
-public class Projectile : MonoBehaviour
-{
-    public bool m_hitFriendly;
-    public bool m_noDamageFriendly;
-    public GameObject m_spawnOnHit;
-    private Character m_owner;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
-    {
-        m_owner = owner;
-    }
-
-    /// <summary>The burst where the shot lands: the characters about it take the hit, as the shot's flags allow.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DoAOE(Vector3 hitPoint, ref bool hitCharacter, ref bool didDamage)
-    {
-        foreach (Character c in new List<Character>(Character.GetAllCharacters()))
-        {
-            if (c == null || c == m_owner || Vector3.Distance(c.transform.position, hitPoint) > 3f) continue;
-            if (!m_hitFriendly && m_owner != null && !BaseAI.IsEnemy(m_owner, c)) continue;
-            hitCharacter = true;
-            if (m_noDamageFriendly && m_owner != null && !BaseAI.IsEnemy(m_owner, c)) continue;
-            HitData hit = new HitData { m_point = hitPoint, m_ranged = true };
-            hit.m_damage.m_blunt = 10f;
-            hit.SetAttacker(m_owner);
-            c.Damage(hit);
-            didDamage = true;
-        }
-    }
-
-    internal void Land(Vector3 at) { bool character = false, damage = false; DoAOE(at, ref character, ref damage); }
 }
 
 /// <summary>Something that breaks when hit enough: a crop, a rock, a tree.</summary>

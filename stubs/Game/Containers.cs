@@ -19,22 +19,138 @@ public class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+
+    /// <summary>The items as the grid shows them: row by row from the top, each row from the left.</summary>
+    public List<ItemDrop.ItemData> GetAllItemsInGridOrder()
+    {
+        List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>(m_inventory);
+        items.Sort((a, b) => a.m_gridPos.y != b.m_gridPos.y ? a.m_gridPos.y.CompareTo(b.m_gridPos.y) : a.m_gridPos.x.CompareTo(b.m_gridPos.x));
+        return items;
+    }
+
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool ContainsItemByName(string name) => m_inventory.Exists(i => i.m_shared.m_name == name);
+    /// <summary>The first item of that name (and quality, unless -1).</summary>
+    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
+        => m_inventory.Find(i => (isPrefabName ? i.m_dropPrefab != null && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    public float GetTotalWeight() { float total = 0f; foreach (ItemDrop.ItemData item in m_inventory) total += item.GetWeight(); return total; }
 
-    public int CountItems(string name, int quality = -1)
+    /// <summary>
+    /// Moves <paramref name="amount"/> of the item from the other inventory into the cell: onto a stack of its kind
+    /// there as far as it has room, or as a new stack into an empty cell.
+    /// </summary>
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (fromInventory == null || item == null || !fromInventory.ContainsItem(item) || x < 0 || y < 0 || x >= m_width || y >= m_height) return;
+        amount = Mathf.Min(amount, item.m_stack);
+        ItemDrop.ItemData there = GetItemAt(x, y);
+        if (there == item) return;
+        if (there != null)
+        {
+            if (!there.IsSameType(item)) return;
+            amount = Mathf.Min(amount, there.m_shared.m_maxStackSize - there.m_stack);
+            if (amount <= 0) return;
+        }
+        if (AddItem(item, amount, x, y)) fromInventory.RemoveItem(item, amount);
+    }
+
+    /// <summary>The first empty cell, searched from the top row or from the bottom one; (-1, -1) when the inventory is full.</summary>
+    public Vector2i FindEmptySlot(bool topFirst)
+    {
+        for (int row = 0; row < m_height; row++)
+        {
+            int y = topFirst ? row : m_height - 1 - row;
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        }
+        return new Vector2i(-1, -1);
+    }
+
+    /// <summary>Whether the item goes into the top rows first: weapons, tools, shields, utility, misc and trinkets.</summary>
+    private bool TopFirst(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        return item.IsWeapon() || type == ItemDrop.ItemData.ItemType.Tool || type == ItemDrop.ItemData.ItemType.Shield
+            || type == ItemDrop.ItemData.ItemType.Utility || type == ItemDrop.ItemData.ItemType.Misc || type == ItemDrop.ItemData.ItemType.Trinket;
+    }
+
+    /// <summary>How many of the named item the inventory holds, of one quality or all; with the world level matched, only those made at this world's level or above.</summary>
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;
         foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
+            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality) && (!matchWorldLevel || item.m_worldLevel >= Game.m_worldLevel)) count += item.m_stack;
         return count;
     }
 
+    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name, -1, matchWorldLevel) > 0;
+
+    /// <summary>The stack of the named item, of that quality and world level, with room on it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
+        => m_inventory.Find(item => item.m_shared.m_name == name && item.m_quality == quality && item.m_worldLevel == (int)worldLevel && item.m_stack < item.m_shared.m_maxStackSize);
+
+    /// <summary>Puts that many of the item into the cell: onto the same item there, as far as it has room, or as a new stack into an empty cell.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool mayStack = true)
+    {
+        amount = Mathf.Min(amount, item.m_stack);
+        if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
+        ItemDrop.ItemData there = GetItemAt(x, y);
+        if (there != null)
+        {
+            if (!mayStack || there == item || there.m_shared.m_name != item.m_shared.m_name || there.m_quality != item.m_quality) return false;
+            int room = there.m_shared.m_maxStackSize - there.m_stack;
+            if (room < amount) return false;
+            there.m_stack += amount;
+            Changed();
+            return true;
+        }
+        ItemDrop.ItemData placed = item.Clone();
+        placed.m_stack = amount;
+        placed.m_gridPos = new Vector2i(x, y);
+        placed.m_equipped = false;
+        m_inventory.Add(placed);
+        Changed();
+        return true;
+    }
+
+    /// <summary>
+    /// An item as a saved inventory holds it, put back as it loads: the item of that prefab, with its values, in its
+    /// cell; a stack larger than the item's stack size is cut to it.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool AddItem(int prefabHash, int stack, float durability, Vector2i pos, bool equipped, int quality, int variant, long crafterID,
+        string crafterName, Dictionary<string, string> customData, int worldLevel, bool pickedUp, bool cheated, bool loading)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.m_items.Find(each => each != null && Utils.GetPrefabName(each.name).GetStableHashCode() == prefabHash) : null;
+        if (prefab == null) return false;
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize);
+        item.m_durability = durability;
+        item.m_equipped = equipped;
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
+        item.m_worldLevel = worldLevel;
+        item.m_cheated = cheated;
+        return AddItem(item, pos);
+    }
+
+    /// <summary>Takes one off the stack.</summary>
+    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
+
+    /// <summary>Whether that many of the prefab's item fit.</summary>
+    public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
+
     /// <summary>Adds onto stacks of the same name, quality and world level first, then into empty cells; false when not all fit.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
@@ -63,6 +179,7 @@ public class Inventory
     }
 
     /// <summary>Puts the item into a given cell as it is.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
     {
         if (GetItemAt(pos.x, pos.y) != null) return false;
@@ -73,6 +190,7 @@ public class Inventory
     }
 
     /// <summary>Whether that many of the item fit, on the stacks of it there are and in empty cells.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         int amount = stack < 0 ? item.m_stack : stack;
@@ -138,15 +256,6 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public void SetHeight(int height) => m_height = height;
 
-    /// <summary>Takes one off the stack; the last one takes it out. True when it was there.</summary>
-    public bool RemoveOneItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Contains(item)) return false;
-        if (--item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
-        return true;
-    }
-
     /// <summary>How many more of that name and world level the stacks there take.</summary>
     public int FindFreeStackSpace(string name, float worldLevel)
     {
@@ -178,15 +287,15 @@ public class Inventory
     }
 }
 
-/// <summary>A chest: its inventory, whose piece it is, and whether someone has it open.</summary>
-public class Container : MonoBehaviour
+/// <summary>A chest: its inventory, whose piece it is, and whether someone has it open; using it opens it.</summary>
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting { Private, Group, Public }
 
     public string m_name = "Chest";
+    public PrivacySetting m_privacy = PrivacySetting.Public;
     public int m_width = 5;
     public int m_height = 2;
-    public PrivacySetting m_privacy = PrivacySetting.Public;
     public bool m_checkGuardStone = true;
     public bool m_autoDestroyEmpty;
     /// <summary>Another object's record to keep the contents on, in place of its own.</summary>
@@ -235,6 +344,10 @@ public class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public ZNetView GetNetView() => m_nview;
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
     /// <summary>Reads the contents again from the record when it changed since last read. True when read.</summary>

@@ -1,5 +1,5 @@
-// Stand-in for the game's surroundings: areas with an effect (fire, heat, a player's base), liquids (water and tar)
-// and how covered a point is by a roof, and the mist that hides what lies beyond it.
+// Stand-in for the game's surroundings: areas with an effect (fire, heat, a player's base) and the kinds of liquid
+// (water and tar). How covered a point is stands in Cover.cs, the mist in ParticleMist.cs, floating in Floating.cs.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -28,38 +28,4 @@ public class EffectArea : MonoBehaviour
         }
         return null;
     }
-}
-
-/// <summary>What floats: the level of a liquid at a point.</summary>
-public class Floating : MonoBehaviour
-{
-    /// <summary>The liquid's level at the point: the world's water level, where no other liquid is known.</summary>
-    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
-        => type == LiquidType.Tar ? -10000f : ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
-}
-
-/// <summary>How much of the sky above a point is covered, by the pieces over it.</summary>
-public static class Cover
-{
-    public static void GetCoverForPoint(Vector3 startPos, out float coverPercentage, out bool underRoof, float offset = 0.5f)
-    {
-        int mask = LayerMask.GetMask("Default", "static_solid", "piece", "terrain");
-        Vector3 from = startPos + Vector3.up * offset;
-        underRoof = Physics.Raycast(from, Vector3.up, 100f, mask);
-        int covered = 0, rays = 0;
-        for (int i = 0; i < 8; i++)
-        {
-            float angle = i * Mathf.PI / 4f;
-            Vector3 way = new Vector3(Mathf.Cos(angle) * 0.5f, 1f, Mathf.Sin(angle) * 0.5f);
-            rays++;
-            if (Physics.Raycast(from, way, 30f, mask)) covered++;
-        }
-        coverPercentage = (float)covered / rays;
-    }
-}
-
-/// <summary>The mists of the misty lands, which block sight where thick.</summary>
-public class ParticleMist : MonoBehaviour
-{
-    public static bool IsMistBlocked(Vector3 a, Vector3 b) => false;
 }

@@ -16,10 +16,21 @@ public class Hud : MonoBehaviour
     public BuildUi m_buildUi = new BuildUi();
     /// <summary>The name of what the crosshair is on, and the line under it.</summary>
     public TMP_Text m_hoverName;
+    /// <summary>What the HUD shows in the world, and in it the list of the player's status effects (at the top right).</summary>
+    public GameObject m_rootObject;
+    public RectTransform m_statusEffectListRoot;
+    /// <summary>The build bar's cost elements, one for each thing the picked piece costs.</summary>
+    public GameObject[] m_requirementItems = new GameObject[0];
+    /// <summary>Stand-in record, not the game's: how many times the build menu's pieces were marked buildable or not.</summary>
+    public int m_buildStatusUpdates;
 
     private void Awake()
     {
         instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+        Vector2 topRight = new Vector2(1f, 1f);
+        m_statusEffectListRoot = StandInUI.Panel(m_rootObject.transform, "StatusEffects", topRight, topRight, new Vector2(32f, 32f), new Vector2(-200f, -60f));
         m_radialMenu = RadialBase.Build(transform);
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
@@ -27,6 +38,18 @@ public class Hud : MonoBehaviour
         GameObject hover = new GameObject("HoverName", typeof(RectTransform));
         hover.transform.SetParent(transform, false);
         m_hoverName = hover.AddComponent<TextMeshProUGUI>();
+        GameObject hotbar = new GameObject("HotKeyBar", typeof(RectTransform));
+        hotbar.transform.SetParent(transform, false);
+        hotbar.AddComponent<HotkeyBar>();
+        GameObject tooltip = StandInUI.Tooltip(transform);
+        m_requirementItems = new GameObject[4];
+        Vector2 bottom = new Vector2(0.5f, 0f);
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            m_requirementItems[i] = InventoryGui.Requirement(StandInUI.Panel(bar.transform, "res" + i, bottom, bottom, new Vector2(60f, 60f), new Vector2(70f * i, 80f)));
+            m_requirementItems[i].AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+            m_requirementItems[i].SetActive(false);
+        }
     }
 
     /// <summary>Under the crosshair: the hover text of what the player points at.</summary>
@@ -56,9 +79,21 @@ public class Hud : MonoBehaviour
         if (player != null) UpdateCrosshair(player, 0f);
     }
 
-    /// <summary>Writes the picked piece's name in the build bar.</summary>
+    /// <summary>Writes the picked piece's name and its requirements in the build bar.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void SetupPieceInfo(Piece piece) => m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+    private void SetupPieceInfo(Piece piece)
+    {
+        m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            if (piece != null && i < piece.m_resources.Length) InventoryGui.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], Player.m_localPlayer, false, 0, 1);
+            else InventoryGui.HideRequirement(m_requirementItems[i].transform);
+        }
+    }
+
+    /// <summary>Marks each piece of the build menu as buildable or not with what the player carries.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdatePieceBuildStatusAll(List<Piece> buildPieces, Player player) => m_buildStatusUpdates++;
 
     /// <summary>Whether the build menu, where the pieces are picked, is open.</summary>
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi.m_open;

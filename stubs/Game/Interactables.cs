@@ -1,12 +1,6 @@
-// Stand-in for what the player can use with E (Interactable), and a few things used so: a ladder, the barber's
+// Stand-in for a few things the player uses with E (Interactable, in Building.cs): a ladder, the barber's
 // chair, and a portal.
 using UnityEngine;
-
-public interface Interactable
-{
-    bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
-}
 
 public class Ladder : MonoBehaviour { }
 

@@ -1,8 +1,14 @@
 // Stand-in for the game's inventory screen: InventoryGui holds the player's grid and the open container's grid
 // (in a scroll view inside the container's part of the window), each grid lays out one element per cell of its
 // inventory every frame (UpdateGui), and a right click on a cell goes to InventoryGui.OnRightClickItem as the
-// game's slot buttons send it. Show opens a container's window, as using the container does; Hide closes it. The
-// view stays scrolled where it was left.
+// game's slot buttons send it; a left press on a cell (its UIInputHandler) goes to the grid's OnLeftDown and on to
+// the window. Show opens a container's window, as using the container does; Hide closes it. The view stays
+// scrolled where it was left. The chest part has its Take all and Stack all buttons and its weight; a click on a
+// stack puts it on the cursor (and what follows the pointer with it), or with Shift opens the split window, whose
+// amount goes on the cursor. The crafting panel lists the recipes of the station the player stands at (or those made
+// by hand), one row per recipe with its name; a picked recipe shows its requirements and its description, the Craft
+// button starts its bar (Shift held: the multi-craft, several at once), and when the bar is full DoCrafting makes the
+// item from what the player carries.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +26,26 @@ public class InventoryGui : MonoBehaviour
     private bool visible;
     /// <summary>The item last right-clicked without anything else taking the click.</summary>
     public ItemDrop.ItemData m_lastRightClicked;
+    /// <summary>The chest part's buttons and its weight, and the crafting part's buttons, each with its tooltip.</summary>
+    public Button m_takeAllButton;
+    public Button m_stackAllButton;
+    public TMPro.TMP_Text m_containerWeight;
+    public Button m_craftButton;
+    public Button m_repairButton;
+    public EffectList m_moveItemEffects = new EffectList();
+    /// <summary>The chance that something made or cooked by hand comes with extra, how many extra, and the effect then.</summary>
+    public float m_craftBonusChance = 0.05f;
+    public int m_craftBonusAmount = 1;
+    public EffectList m_craftBonusEffect = new EffectList();
+    /// <summary>The split window, the stack it splits and the inventory that stack is in.</summary>
+    public SplitDialog m_splitDialog;
+    private ItemDrop.ItemData m_splitItem;
+    private Inventory m_splitInventory;
+    /// <summary>What is on the cursor: an item, the inventory it is from, and how many of it.</summary>
+    public ItemDrop.ItemData m_dragItem;
+    public Inventory m_dragInventory;
+    public int m_dragAmount = 1;
+    private GameObject m_dragGo;
 
     /// <summary>The grid that shows the open container's slots.</summary>
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -34,17 +60,65 @@ public class InventoryGui : MonoBehaviour
         RectTransform view = StandInUI.Panel(m_container, "ContainerScroll", middle, middle, new Vector2(560f, 400f), Vector2.zero);
         view.gameObject.AddComponent<ScrollRect>();
         m_containerGrid = Grid(StandInUI.Panel(view, "ContainerGrid", middle, middle, new Vector2(560f, 800f), Vector2.zero));
+        Vector2 bottomLeft = Vector2.zero;
+        m_takeAllButton = LabelledButton(m_container, "TakeAll", new Vector2(60f, 20f));
+        m_stackAllButton = LabelledButton(m_container, "StackAll", new Vector2(200f, 20f));
+        RectTransform weight = StandInUI.Panel(m_container, "Weight", bottomLeft, middle, new Vector2(60f, 60f), new Vector2(560f, 40f));
+        weight.gameObject.AddComponent<Image>();
+        m_containerWeight = StandInUI.Panel(weight, "Text", middle, middle, new Vector2(60f, 30f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         m_container.gameObject.SetActive(false);
+        GameObject tooltip = StandInUI.Tooltip(window);
+        m_craftButton = LabelledButton(window, "Craft", new Vector2(900f, 100f));
+        m_craftButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        m_craftButton.onClick.AddListener(OnCraftPressed);
+        m_repairButton = LabelledButton(window, "Repair", new Vector2(1000f, 100f));
+        m_repairButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        m_splitDialog = SplitDialog.Make(window);
+        m_crafting = StandInUI.Panel(window, "Crafting", middle, middle, new Vector2(600f, 400f), new Vector2(-350f, 100f));
+        m_recipeListRoot = StandInUI.Panel(m_crafting, "RecipeList", middle, middle, new Vector2(250f, 380f), new Vector2(-150f, 0f));
+        m_craftCancelButton = StandInUI.Panel(m_crafting, "CraftCancel", middle, middle, new Vector2(120f, 40f), new Vector2(150f, -120f)).gameObject.AddComponent<Button>();
+        m_craftCancelButton.onClick.AddListener(OnCraftCancelPressed);
+        m_recipeDecription = StandInUI.Panel(m_crafting, "Description", middle, middle, new Vector2(300f, 150f), new Vector2(150f, 100f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        m_recipeIcon = StandInUI.Panel(m_crafting, "RecipeIcon", middle, middle, new Vector2(64f, 64f), new Vector2(60f, 120f)).gameObject.AddComponent<Image>();
+        m_upgradeItemIcon = StandInUI.Panel(m_crafting, "UpgradeIcon", middle, middle, new Vector2(32f, 32f), new Vector2(110f, 120f)).gameObject.AddComponent<Image>();
+        m_upgradeItemIcon.gameObject.SetActive(false);
+        m_recipeRequirementList = new GameObject[4];
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+            m_recipeRequirementList[i] = Requirement(StandInUI.Panel(m_crafting, "Requirement" + i, middle, middle, new Vector2(60f, 60f), new Vector2(60f + 70f * i, -40f)));
+    }
+
+    /// <summary>A requirement element: the material's icon, name and amount.</summary>
+    public static GameObject Requirement(RectTransform at)
+    {
+        foreach (string part in new[] { "res_icon", "res_name", "res_amount" })
+        {
+            GameObject child = new GameObject(part, typeof(RectTransform));
+            child.transform.SetParent(at, false);
+            if (part == "res_icon") child.AddComponent<Image>();
+            else child.AddComponent<TMPro.TextMeshProUGUI>().fontSize = 16f;
+        }
+        return at.gameObject;
+    }
+
+    /// <summary>A button with its words in a child text, placed from the bottom left of its parent.</summary>
+    private static Button LabelledButton(RectTransform under, string words, Vector2 at)
+    {
+        Vector2 corner = Vector2.zero, middle = new Vector2(0.5f, 0.5f);
+        Button button = StandInUI.Panel(under, words, corner, middle, new Vector2(120f, 40f), at).gameObject.AddComponent<Button>();
+        button.gameObject.AddComponent<Image>();
+        StandInUI.Panel(button.transform, "Text", middle, middle, new Vector2(110f, 30f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = words;
+        return button;
     }
 
     private InventoryGrid Grid(RectTransform at)
     {
         InventoryGrid grid = at.gameObject.AddComponent<InventoryGrid>();
         grid.m_onRightClick = OnRightClickItem;
+        grid.m_onSelected = OnSelectedItem;
         grid.m_elementPrefab = new GameObject("InventoryElement", typeof(RectTransform));
         grid.m_elementPrefab.transform.SetParent(at, false);
         grid.m_elementPrefab.SetActive(false);
-        InventoryElement.Make(grid.m_elementPrefab);
+        InventoryElement.Make(grid.m_elementPrefab, StandInUI.Tooltip(at));
         return grid;
     }
 
@@ -57,6 +131,7 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         visible = true;
+        UpdateCraftingPanel(false);
         m_currentContainer = container;
         if (container != null) container.SetInUse(true);
         m_container.gameObject.SetActive(container != null);
@@ -65,6 +140,7 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         visible = false;
+        if (m_splitDialog.IsActive) OnSplitCancel();
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
@@ -81,6 +157,298 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.UpdateGui(player, null);
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
+        if (m_splitDialog.IsActive) UpdateSplitDialog();
+        if (!visible) return;
+        if (m_craftingFor != player.GetCurrentCraftingStation()) UpdateCraftingPanel(false);
+        UpdateRecipe(player, Time.deltaTime);
+    }
+
+    /// <summary>A click on a stack: with Shift held, a stack of more than one opens the split window; else the stack goes on the cursor.</summary>
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item == null || !visible) return;
+        if ((Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) && item.m_stack > 1) ShowSplitDialog(item, grid.m_inventory);
+        else SetupDragItem(item, grid.m_inventory, item.m_stack);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
+    {
+        m_splitItem = item;
+        m_splitInventory = fromInventory;
+        m_splitDialog.gameObject.SetActive(true);
+        m_splitDialog.UpdateLimits(item.m_stack, false);
+    }
+
+    /// <summary>The split window's keys, each frame it is open: the arrows move the amount a step, Enter takes it, Escape closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSplitDialog()
+    {
+        if (Input.GetKeyDown(KeyCode.LeftArrow)) m_splitDialog.SliderValue -= 1f;
+        if (Input.GetKeyDown(KeyCode.RightArrow)) m_splitDialog.SliderValue += 1f;
+        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) OnSplitOk();
+        else if (Input.GetKeyDown(KeyCode.Escape)) OnSplitCancel();
+        else m_splitDialog.m_splitAmount.text = ((int)m_splitDialog.SliderValue).ToString();
+    }
+
+    /// <summary>The amount set goes on the cursor, and the window closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSplitOk()
+    {
+        SetupDragItem(m_splitItem, m_splitInventory, (int)m_splitDialog.SliderValue);
+        OnSplitCancel();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSplitCancel()
+    {
+        m_splitItem = null;
+        m_splitInventory = null;
+        m_splitDialog.gameObject.SetActive(false);
+    }
+
+    /// <summary>Puts that many of the item on the cursor; nothing clears the cursor.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        m_dragItem = item;
+        m_dragInventory = item != null ? inventory : null;
+        m_dragAmount = item != null ? amount : 1;
+        if (item != null && m_dragGo == null)
+        {
+            m_dragGo = new GameObject("DragItem", typeof(RectTransform));
+            m_dragGo.transform.SetParent(transform, false);
+        }
+        else if (item == null && m_dragGo != null)
+        {
+            Destroy(m_dragGo);
+            m_dragGo = null;
+        }
+    }
+
+    // Crafting.
+    /// <summary>A row of the recipe list: its recipe, the item it upgrades (none here), and the row on screen.</summary>
+    public struct RecipeDataPair
+    {
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData item, GameObject element, bool canCraft)
+        {
+            Recipe = recipe;
+            ItemData = item;
+            InterfaceElement = element;
+            CanCraft = canCraft;
+        }
+
+        public Recipe Recipe { get; }
+        public ItemDrop.ItemData ItemData { get; }
+        public GameObject InterfaceElement { get; }
+        public bool CanCraft { get; }
+    }
+
+    public RectTransform m_crafting;
+    public RectTransform m_recipeListRoot;
+    public Button m_craftCancelButton;
+    public TMPro.TMP_Text m_recipeDecription;
+    /// <summary>The picked recipe's item, and the item it upgrades while it upgrades one.</summary>
+    public Image m_recipeIcon;
+    public Image m_upgradeItemIcon;
+    public GameObject[] m_recipeRequirementList;
+    public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    public RecipeDataPair m_selectedRecipe;
+    public int m_selectedVariant;
+    public int m_craftVariant;
+    public float m_craftTimer = -1f;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public bool m_multiCrafting;
+    /// <summary>The touch screen's multi-craft button is held.</summary>
+    public bool m_touchMultiCrafting;
+    public int m_multiCraftAmount = 5;
+    public float m_craftDuration = 2f;
+    public float m_multiCraftDuration = 4f;
+    public float m_upgraderDuration = 2f;
+    public float m_upgraderDurationPerLevel = 0.5f;
+    public float m_craftDurationSkillMaxDecrease = 0.5f;
+    private CraftingStation m_craftingFor;
+
+    public bool InCraftTab() => true;
+
+    /// <summary>Lists again the recipes made at the station the player stands at (by hand: those with no station).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateCraftingPanel(bool focusView = false)
+    {
+        Player player = Player.m_localPlayer;
+        Recipe was = m_selectedRecipe.Recipe;
+        foreach (RecipeDataPair row in m_availableRecipes) if (row.InterfaceElement != null) Destroy(row.InterfaceElement);
+        m_availableRecipes.Clear();
+        m_selectedRecipe = default;
+        if (player == null || ObjectDB.instance == null) return;
+        m_craftingFor = player.GetCurrentCraftingStation();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe == null || !recipe.m_enabled || recipe.m_item == null) continue;
+            string needs = recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : null;
+            if (needs != (m_craftingFor != null ? m_craftingFor.m_name : null)) continue;
+            AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
+        }
+        foreach (RecipeDataPair row in m_availableRecipes) if (row.Recipe == was) m_selectedRecipe = row;
+        if (m_selectedRecipe.Recipe == null && m_availableRecipes.Count > 0) m_selectedRecipe = m_availableRecipes[0];
+    }
+
+    /// <summary>A row for the recipe: its name, and a button that picks it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
+    {
+        RectTransform row = StandInUI.Panel(m_recipeListRoot, "RecipeElement", new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
+            new Vector2(250f, 32f), new Vector2(0f, -32f * m_availableRecipes.Count));
+        GameObject name = new GameObject("name", typeof(RectTransform));
+        name.transform.SetParent(row, false);
+        TMPro.TMP_Text text = name.AddComponent<TMPro.TextMeshProUGUI>();
+        text.text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
+        text.fontSize = 18f;
+        GameObject icon = new GameObject("icon", typeof(RectTransform));
+        icon.transform.SetParent(row, false);
+        icon.AddComponent<Image>().sprite = recipe.m_item.m_itemData.m_shared.m_icons.Length > 0 ? recipe.m_item.m_itemData.m_shared.m_icons[0] : null;
+        RecipeDataPair pair = new RecipeDataPair(recipe, item, row.gameObject, canCraft);
+        row.gameObject.AddComponent<Button>().onClick.AddListener(() => { m_selectedRecipe = pair; m_selectedVariant = 0; });
+        m_availableRecipes.Add(pair);
+    }
+
+    /// <summary>The picked recipe's requirements and description, and the bar of a craft under way; a full bar crafts.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRecipe(Player player, float dt)
+    {
+        Recipe recipe = m_selectedRecipe.Recipe;
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+        {
+            Transform element = m_recipeRequirementList[i].transform;
+            if (recipe != null && i < recipe.m_resources.Length) SetupRequirement(element, recipe.m_resources[i], player, true, quality, 1);
+            else HideRequirement(element);
+        }
+        m_recipeDecription.text = recipe != null ? Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_description) : "";
+        m_recipeIcon.enabled = recipe != null;
+        m_recipeIcon.sprite = recipe != null && recipe.m_item.m_itemData.m_shared.m_icons.Length > 0 ? recipe.m_item.m_itemData.m_shared.m_icons[0] : null;
+        if (m_craftTimer < 0f) return;
+        m_craftTimer += dt;
+        if (m_craftTimer < CraftDuration(player)) return;
+        DoCrafting(player);
+        m_craftTimer = -1f;
+    }
+
+    /// <summary>How long the craft's bar takes: an upgrader's grows with the quality, a multi-craft's is its own, and the station's skill shortens it.</summary>
+    private float CraftDuration(Player player)
+    {
+        CraftingStation station = player.GetCurrentCraftingStation();
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        float length = station != null && station.m_upgrader ? m_upgraderDuration + quality * m_upgraderDurationPerLevel
+            : m_multiCrafting ? m_multiCraftDuration : m_craftDuration;
+        if (station != null && station.m_craftingSkill != Skills.SkillType.None)
+            length *= 1f - player.GetSkillFactor(station.m_craftingSkill) * m_craftDurationSkillMaxDecrease;
+        return length;
+    }
+
+    /// <summary>
+    /// Shows one cost of a recipe or piece in its element: the element's tooltip names the item, and its icon, name and
+    /// amount, the amount red while the player carries too few. False, with the element hidden, for a cost with no item.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier)
+    {
+        if (req == null || req.m_resItem == null)
+        {
+            HideRequirement(elementRoot);
+            return false;
+        }
+        elementRoot.gameObject.SetActive(true);
+        ItemDrop.ItemData.SharedData shared = req.m_resItem.m_itemData.m_shared;
+        UITooltip tooltip = elementRoot.GetComponent<UITooltip>();
+        if (tooltip != null) tooltip.Set("", Localization.instance.Localize(shared.m_name));
+        Transform icon = elementRoot.Find("res_icon"), name = elementRoot.Find("res_name"), amount = elementRoot.Find("res_amount");
+        if (icon != null) icon.GetComponent<Image>().sprite = shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
+        if (name != null) name.GetComponent<TMPro.TMP_Text>().text = Localization.instance.Localize(shared.m_name);
+        if (amount == null) return true;
+        TMPro.TMP_Text shown = amount.GetComponent<TMPro.TMP_Text>();
+        int need = req.GetAmount(quality) * craftMultiplier;
+        shown.text = need.ToString();
+        shown.color = player.GetInventory().CountItems(shared.m_name) < need && !player.NoCostCheat() ? Color.red : Color.white;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void HideRequirement(Transform elementRoot)
+    {
+        Transform icon = elementRoot.Find("res_icon"), name = elementRoot.Find("res_name"), amount = elementRoot.Find("res_amount");
+        if (icon != null) icon.GetComponent<Image>().sprite = null;
+        if (name != null) name.GetComponent<TMPro.TMP_Text>().text = "";
+        if (amount != null) amount.GetComponent<TMPro.TMP_Text>().text = "";
+        elementRoot.gameObject.SetActive(false);
+    }
+
+    /// <summary>The Craft button: starts the picked recipe's bar when its station and materials are there; Shift makes it a multi-craft.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnCraftPressed()
+    {
+        Player player = Player.m_localPlayer;
+        Recipe recipe = m_selectedRecipe.Recipe;
+        if (player == null || recipe == null || m_craftTimer >= 0f) return;
+        ItemDrop.ItemData upgrade = m_selectedRecipe.ItemData;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        m_multiCrafting = upgrade == null && (ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyLStick") || m_touchMultiCrafting);
+        int multiplier = m_multiCrafting ? m_multiCraftAmount : 1;
+        if (!player.HaveRequirements(recipe, false, quality, multiplier) && !player.NoCostCheat())
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        m_craftRecipe = recipe;
+        m_craftUpgradeItem = upgrade;
+        m_craftVariant = m_selectedVariant;
+        m_craftTimer = 0f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnCraftCancelPressed() => m_craftTimer = -1f;
+
+    /// <summary>Whether the item can be repaired at the station the player stands at: one that repairs, where it is made (or repaired), at the level its quality needs.</summary>
+    private bool CanRepair(ItemDrop.ItemData item)
+    {
+        Player player = Player.m_localPlayer;
+        CraftingStation station = player != null ? player.GetCurrentCraftingStation() : null;
+        if (station == null || !station.m_canRepair || item == null || !item.m_shared.m_canBeReparied) return false;
+        Recipe recipe = ObjectDB.instance != null ? ObjectDB.instance.GetRecipe(item) : null;
+        CraftingStation at = recipe == null ? null : recipe.m_repairStation != null ? recipe.m_repairStation : recipe.m_craftingStation;
+        return at != null && at.m_name == station.m_name && station.GetLevel(true) >= Mathf.Min(item.m_quality, 4);
+    }
+
+    /// <summary>The full bar: the item is made, its materials taken from what the player carries, and the station's skill raised.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DoCrafting(Player player)
+    {
+        Recipe recipe = m_craftRecipe;
+        if (recipe == null) return;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        int multiplier = m_multiCrafting ? m_multiCraftAmount : 1;
+        bool free = player.NoCostCheat() || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
+        if (!free && !player.HaveRequirements(recipe, false, quality, multiplier))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        Inventory inventory = player.GetInventory();
+        int amount = recipe.GetAmount(quality, out int need, out ItemDrop.ItemData single, multiplier);
+        if (!inventory.CanAddItem(recipe.m_item.gameObject, amount))
+        {
+            player.Message(MessageHud.MessageType.Center, "$inventory_full");
+            return;
+        }
+        if (!free)
+        {
+            if (single != null) inventory.RemoveItem(single.m_shared.m_name, need);
+            else player.ConsumeResources(recipe.m_resources, quality, -1, multiplier);
+        }
+        inventory.AddItem(recipe.m_item.gameObject, amount);
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (station != null) player.RaiseSkill(station.m_craftingSkill, multiplier);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -109,31 +477,60 @@ public class InventoryGrid : MonoBehaviour
     /// <summary>The cell every element is made like.</summary>
     public GameObject m_elementPrefab;
     internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
+    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onSelected;
 
     /// <summary>The slot the gamepad is on.</summary>
     public Vector2i Selection { get; private set; }
 
     public void SetSelection(Vector2i pos) => Selection = pos;
 
-    /// <summary>One element per cell of the inventory, made again when the inventory's size changes.</summary>
+    /// <summary>
+    /// One element per cell of the inventory, made again when the inventory's size changes; each element's tooltip
+    /// tells of the item in its cell.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         if (m_inventory == null) return;
         int cells = m_inventory.GetWidth() * m_inventory.GetHeight();
-        if (m_elements.Count == cells) return;
-        foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
-        m_elements.Clear();
-        for (int y = 0; y < m_inventory.GetHeight(); y++)
-            for (int x = 0; x < m_inventory.GetWidth(); x++)
-            {
-                GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
-                cell.transform.SetParent(transform, false);
-                InventoryElement element = InventoryElement.Make(cell);
-                element.Position = new Vector2i(x, y);
-                m_elements.Add(element);
-            }
+        if (m_elements.Count != cells)
+        {
+            foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
+            m_elements.Clear();
+            GameObject tooltip = m_elementPrefab != null ? m_elementPrefab.GetComponent<InventoryElement>()?.m_tooltip?.m_tooltipPrefab : null;
+            for (int y = 0; y < m_inventory.GetHeight(); y++)
+                for (int x = 0; x < m_inventory.GetWidth(); x++)
+                {
+                    GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
+                    cell.transform.SetParent(transform, false);
+                    InventoryElement element = InventoryElement.Make(cell, tooltip);
+                    element.Position = new Vector2i(x, y);
+                    cell.AddComponent<UIInputHandler>().m_onLeftDown = OnLeftDown;
+                    m_elements.Add(element);
+                }
+        }
+        foreach (InventoryElement element in m_elements)
+        {
+            if (element.m_tooltip == null) continue;
+            ItemDrop.ItemData item = m_inventory.GetItemAt(element.Position.x, element.Position.y);
+            if (item != null) CreateItemTooltip(item, element.m_tooltip);
+            else element.m_tooltip.Set("", "");
+        }
     }
+
+    /// <summary>Writes the item's name and description into the cell's tooltip.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip) => tooltip.Set(item.m_shared.m_name, item.m_shared.m_description);
+
+    /// <summary>A left press on a cell: its item, or the empty cell, goes to the window.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnLeftDown(UIInputHandler clickHandler)
+    {
+        InventoryElement element = clickHandler.GetComponent<InventoryElement>();
+        if (element == null || m_inventory == null) return;
+        m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.Position.x, element.Position.y), element.Position);
+    }
+
 
     /// <summary>A right click on the cell at <paramref name="pos"/>, as the cell's button sends it.</summary>
     public void RightClick(Vector2i pos)
@@ -141,6 +538,9 @@ public class InventoryGrid : MonoBehaviour
         ItemDrop.ItemData item = m_inventory?.GetItemAt(pos.x, pos.y);
         if (item != null) m_onRightClick?.Invoke(this, item, pos);
     }
+
+    /// <summary>A left click on the cell at <paramref name="pos"/>, as the pointer gives it to the cell's input handler.</summary>
+    public void Click(Vector2i pos) => GetElement(pos.x, pos.y)?.GetComponent<UIInputHandler>()?.OnPointerDown();
 
     public InventoryElement GetElement(int x, int y) => m_elements.Find(e => e.Position.x == x && e.Position.y == y);
 }
@@ -151,10 +551,17 @@ public class InventoryElement : MonoBehaviour
     public Vector2i Position;
     /// <summary>The cell's quality number, in the game's font.</summary>
     public TMPro.TMP_Text m_quality;
+    /// <summary>The cell's tooltip, which tells of the item in it.</summary>
+    public UITooltip m_tooltip;
 
-    internal static InventoryElement Make(GameObject cell)
+    internal static InventoryElement Make(GameObject cell, GameObject tooltipPrefab = null)
     {
         InventoryElement element = cell.AddComponent<InventoryElement>();
+        if (tooltipPrefab != null)
+        {
+            element.m_tooltip = cell.AddComponent<UITooltip>();
+            element.m_tooltip.m_tooltipPrefab = tooltipPrefab;
+        }
         GameObject quality = new GameObject("quality", typeof(RectTransform));
         quality.transform.SetParent(cell.transform, false);
         element.m_quality = quality.AddComponent<TMPro.TextMeshProUGUI>();

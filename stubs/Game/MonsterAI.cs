@@ -31,7 +31,7 @@ public class BaseAI : MonoBehaviour
     protected List<Vector3> m_path = new List<Vector3>();
     protected float m_timeSinceHurt = 99999f;
     protected bool m_alerted;
-    protected bool m_sleeping;
+    public bool m_sleeping;
     protected Vector3 m_spawnPoint;
     protected Vector3 m_patrolPoint;
     protected bool m_patrol;

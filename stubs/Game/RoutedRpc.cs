@@ -1,6 +1,6 @@
 // Stand-in for the game's network messages: a ZPackage holds the values written into it and reads them back in
 // order; ZRoutedRpc delivers a named call to the handler registered under that name on this machine, and keeps
-// the calls meant for other machines in a list; ZDOMan knows this session's id and the records sent at once.
+// the calls meant for other machines in a list; ZDOMan knows this session's id, its records by id and the records sent at once.
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
 // Not part of the game: the stand-in game's own assets, the prefabs its item database holds (a hoe, a cultivator
-// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a workbench), made once
+// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a sharpening stone, a workbench, a stonecutter, the item stands and the armor stand), made once
 // and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
 using System.Collections.Generic;
 using UnityEngine;
@@ -15,7 +15,17 @@ public static class StandInPrefabs
         get
         {
             Make();
-            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"] };
+            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["SharpeningStone"] };
+        }
+    }
+
+    /// <summary>The pieces the scene knows besides the building tools' own: the crafting stations.</summary>
+    public static List<GameObject> Pieces
+    {
+        get
+        {
+            Make();
+            return new List<GameObject> { made["piece_workbench"], made["piece_stonecutter"], made["itemstand"], made["itemstandh"], made["ArmorStand"] };
         }
     }
 
@@ -38,9 +48,18 @@ public static class StandInPrefabs
         GameObject sound = Prefab("sfx_dig");
         sound.AddComponent<ZSFX>();
         GameObject stone = Item("Stone", "$item_stone", 50, null);
+        Item("SharpeningStone", "$item_sharpeningstone", 20, null).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
         GameObject workbench = Prefab("piece_workbench");
         workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
         CraftingStation station = workbench.GetComponent<CraftingStation>();
+        Prefab("piece_stonecutter").AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
+        ItemStand wall = Prefab("itemstand", typeof(ZNetView)).AddComponent<ItemStand>();
+        wall.m_orientationType = ItemStand.Orientation.Wall;
+        wall.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Shield });
+        ItemStand flat = Prefab("itemstandh", typeof(ZNetView)).AddComponent<ItemStand>();
+        flat.m_orientationType = ItemStand.Orientation.Flat;
+        flat.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.Trophy, ItemDrop.ItemData.ItemType.Misc });
+        StandInWorld.StandParts(Prefab("ArmorStand", typeof(ZNetView)));
 
         GameObject level = Terrain("mud_road_v2", "$piece_levelground", new Color(0.5f, 0.4f, 0.3f), dust, sound, s =>
         {

@@ -24,6 +24,8 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
+    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public float m_zoneSize = ZoneSize;
@@ -39,6 +41,13 @@ public class ZoneSystem : MonoBehaviour
 
 public class WorldGenerator
 {
+    public static WorldGenerator instance = new WorldGenerator();
+    /// <summary>The biome the stand-in world is made of.</summary>
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+
+    /// <summary>The sector of the world a point is in.</summary>
+    public BiomeSector GetBiomeSector(Vector3 point, bool useCache = true) => new BiomeSector(m_biome);
+
     /// <summary>How far north the deep north begins.</summary>
     public static float m_deepNorthStart = 7000f;
 

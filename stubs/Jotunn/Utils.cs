@@ -1,4 +1,5 @@
 // A small working replacement for Jotunn's utilities and entities, the members the pack calls.
+using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -30,6 +31,8 @@ namespace Jotunn.Entities
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public bool FixReference { get; set; }
+        /// <summary>The mod that added it; null for one not added through the item manager.</summary>
+        public BepInPlugin SourceMod { get; internal set; }
 
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
@@ -39,5 +42,28 @@ namespace Jotunn.Entities
         }
 
         public bool IsValid() => ItemPrefab != null && ItemDrop != null;
+    }
+
+    /// <summary>A mod's words, by language and key, put into the game's localization as they are added.</summary>
+    public class CustomLocalization
+    {
+        private readonly Dictionary<string, Dictionary<string, string>> words = new Dictionary<string, Dictionary<string, string>>();
+
+        public void AddTranslation(string language, string key, string text)
+        {
+            if (!words.TryGetValue(language, out Dictionary<string, string> of)) words[language] = of = new Dictionary<string, string>();
+            of[key] = text;
+            if (language == "English") Localization.instance.AddWord(key, text);
+        }
+
+        /// <summary>Puts the English words into the game's localization again, as when the game loads its words.</summary>
+        internal void Apply()
+        {
+            if (!words.TryGetValue("English", out Dictionary<string, string> of)) return;
+            foreach (KeyValuePair<string, string> word in of) Localization.instance.AddWord(word.Key, word.Value);
+        }
+
+        public string TryTranslate(string key, string language = "English")
+            => words.TryGetValue(language, out Dictionary<string, string> of) && of.TryGetValue(key, out string text) ? text : null;
     }
 }

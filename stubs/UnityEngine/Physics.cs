@@ -99,6 +99,8 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
+        /// <summary>Wakes a resting body; nothing is simulated here, so no body rests.</summary>
+        public void WakeUp() { }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -289,6 +291,15 @@ namespace UnityEngine
             distance = push[least];
             return distance > 0f;
         }
+
+        /// <summary>Whether two layers' colliders never meet, as the project's physics settings say; every pair meets unless set.</summary>
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoredLayers.Contains(layer1 < layer2 ? (layer1, layer2) : (layer2, layer1));
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            var pair = layer1 < layer2 ? (layer1, layer2) : (layer2, layer1);
+            if (ignore) ignoredLayers.Add(pair); else ignoredLayers.Remove(pair);
+        }
+        private static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {

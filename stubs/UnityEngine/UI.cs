@@ -41,6 +41,7 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
     }
 
     /// <summary>What a UI graphic is drawn with: here only the alpha it is drawn at.</summary>
@@ -78,7 +79,7 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
     }
@@ -90,6 +91,7 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
+        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         /// <summary>The renderer the engine gives every graphic, made with it on first use.</summary>
@@ -106,12 +108,19 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
         public bool fillCenter { get; set; } = true;
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        /// <summary>The sprite's pixels per unit over the canvas's reference pixels per unit.</summary>
+        public float pixelsPerUnit => (sprite != null ? sprite.pixelsPerUnit : 100f) / (canvas != null ? canvas.referencePixelsPerUnit : 100f);
     }
 
     /// <summary>Tells a layout group how to place its object; with ignoreLayout the object is left where it is.</summary>
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
     }
 
     /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>
@@ -134,6 +143,28 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
+        /// <summary>An estimate, as text measuring does: the longest line, each letter half as wide as the font size.</summary>
+        public float preferredWidth
+        {
+            get
+            {
+                float widest = 0f;
+                foreach (string line in (text ?? "").Split('\n')) widest = Math.Max(widest, line.Length * fontSize * 0.5f);
+                return widest;
+            }
+        }
+        /// <summary>An estimate, as the text measures do: a letter half the font size wide, lines wrapped at the rect's width.</summary>
+        public float preferredHeight
+        {
+            get
+            {
+                float width = rectTransform != null ? rectTransform.rect.width : 0f;
+                int perLine = width > 0f ? System.Math.Max(1, (int)(width / (fontSize * 0.5f))) : int.MaxValue;
+                int lines = 0;
+                foreach (string line in (text ?? "").Split('\n')) lines += System.Math.Max(1, (line.Length + perLine - 1) / perLine);
+                return lines * fontSize * 1.2f;
+            }
+        }
     }
 }
 
@@ -142,6 +173,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
+    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, MidlineLeft, MidlineRight, CenterGeoAligned }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
@@ -165,6 +197,8 @@ namespace TMPro
             }
         }
         public float fontSize { get; set; } = 36f;
+        /// <summary>The text's colour's alpha.</summary>
+        public float alpha { get => color.a; set { Color c = color; c.a = value; color = c; } }
         public bool enableAutoSizing { get; set; }
         public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; }
@@ -177,11 +211,25 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
+        public float lineSpacing { get; set; }
+        /// <summary>The room left inside the text's rectangle: left, top, right, bottom.</summary>
+        public Vector4 margin { get; set; }
+        public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
         /// <summary>An estimate: a character is taken as half the font size wide.</summary>
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);
         public void SetText(string value) => text = value;
-        public Vector2 GetPreferredValues(string value) => new Vector2((value ?? "").Length * fontSize * 0.5f, fontSize * 1.2f);
+        /// <summary>
+        /// The same estimate for a text of several lines: its longest line wide, a line's height for each; the tags of
+        /// rich text take no room.
+        /// </summary>
+        public Vector2 GetPreferredValues(string value)
+        {
+            string[] lines = (richText ? System.Text.RegularExpressions.Regex.Replace(value ?? "", "<[^>]*>", "") : value ?? "").Split('\n');
+            int longest = 0;
+            foreach (string line in lines) longest = Math.Max(longest, line.Length);
+            return new Vector2(longest * fontSize * 0.5f, lines.Length * fontSize * 1.2f);
+        }
         /// <summary>The same estimate, each line wrapped at <paramref name="width"/>.</summary>
         public Vector2 GetPreferredValues(string value, float width, float height)
         {
@@ -193,5 +241,12 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    /// <summary>A TextMeshPro text box, which takes typing while it has focus.</summary>
+    public class TMP_InputField : Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused { get; set; }
+    }
     public class TextMeshPro : TMP_Text { }
 }

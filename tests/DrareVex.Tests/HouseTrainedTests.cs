@@ -118,7 +118,7 @@ namespace DrareVex.Tests
 
             // Kept with the Keep key while pointing at it: the knife does nothing to it either.
             player.SetLookDir(new Vector3(0f, -1f, 1f));
-            Engine.Frame();
+            Engine.Frames(2);
             Input.Hold(KeyCode.LeftAlt);
             Input.Press(KeyCode.H);
             Engine.Frames(2);
@@ -133,11 +133,14 @@ namespace DrareVex.Tests
             Assert.True(knife.m_durability < 100f);
         }
 
-        /// <summary>Points the player at the point and lets a frame pass, so what he points at is known.</summary>
+        /// <summary>
+        /// Points the player at the point, along the camera's look through its pivot above his feet, and lets two frames
+        /// pass (the camera turns behind him, then the look is read), so what he points at is known.
+        /// </summary>
         private static void PointAt(Player player, Vector3 point)
         {
-            player.SetLookDir(point - player.GetEyePoint());
-            Engine.Frame();
+            player.SetLookDir(point - (player.transform.position + Vector3.up * GameCamera.instance.m_height));
+            Engine.Frames(2);
         }
 
         [Fact]
@@ -352,11 +355,16 @@ namespace DrareVex.Tests
             Press(KeyCode.E, KeyCode.LeftAlt);
             Assert.False(player.IsRiding());
 
-            // Off: the game's own E gets you on, and the key does nothing.
+            // Off: the key does nothing (pointing at the creature below its saddle, the press is the game's E on the
+            // creature), and the game's own E at the saddle gets you on.
             Setting<bool>("Riding", "RideKeys").Value = false;
-            PointAt(player, saddle.transform.position);
+            player.transform.position = Vector3.zero;
+            PointAt(player, saddle.GetTameable().transform.position + Vector3.up * 0.5f);
             Press(KeyCode.E, KeyCode.LeftAlt);
             Assert.False(player.IsRiding());
+            PointAt(player, saddle.transform.position);
+            Press(KeyCode.E);
+            Assert.True(player.IsRiding());
         }
 
         [Fact]

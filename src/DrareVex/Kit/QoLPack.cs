@@ -27,6 +27,20 @@ namespace DrareVex.Kit
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
             yield return new HouseTrained.Module();
+            yield return new SpareKeys.Module();
+            yield return new Grounded.Module();
+            yield return new GrandEntrance.Module();
+            yield return new WorldSettings.Module();
+            yield return new Outfitter.Module();
+            yield return new UseCase.Module();
+            yield return new PortionControl.Module();
+            yield return new BarNone.Module();
+            yield return new TopperUpper.Module();
+            yield return new SousChef.Module();
+            yield return new CraftFromChests.Module();
+            yield return new QuickFix.Module();
+            yield return new NapTime.Module();
+            yield return new ItemStandIcons.Module();
         }
 
         private void Awake()
