@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using static DrareVex.Module;
+using static AddToCart.Module;
 
 namespace AddToCart;
 

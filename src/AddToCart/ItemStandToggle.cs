@@ -1,5 +1,5 @@
 using UnityEngine;
-using static DrareVex.ItemStands;
+using DrareVex.ItemStands;
 
 namespace AddToCart;
 

@@ -25,6 +25,8 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        /// <summary>Needed only to upgrade the item, not to make it.</summary>
+        public bool m_upgraderResource;
 
         /// <summary>The amount a piece of that quality level costs; the first level (0 or 1) the base amount.</summary>
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -135,7 +137,7 @@ public class WearNTear : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    private readonly List<Piece> m_availablePieces = new List<Piece>();
+    public readonly List<Piece> m_availablePieces = new List<Piece>();
     private int m_selectedPiece;
     private int m_selectedCategory;
 

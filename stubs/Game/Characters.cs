@@ -73,6 +73,8 @@ public class Player : Humanoid
     public readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     /// <summary>The build menu's favourites and lists of this character.</summary>
     private readonly FavoritePieceList m_favoritePieces = new FavoritePieceList();
+    /// <summary>Not the game's: the favourites, for the stand-in's build menu.</summary>
+    internal FavoritePieceList FavoritePieces => m_favoritePieces;
 
     protected override void Awake()
     {
@@ -284,10 +286,17 @@ public class Player : Humanoid
     private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool showEffect)
     {
         GameObject made = Instantiate(piece.gameObject, pos, rot);
+        if (Hud.instance != null) Hud.instance.m_buildUi.m_recent.Add(piece);
         if (showEffect) piece.m_placeEffect.Create(pos, rot, made != null ? made.transform : null);
     }
 
     public Vector3 GetMoveDir() => m_moveDir;
+
+    private CraftingStation m_currentStation;
+
+    /// <summary>The crafting station the player is using, or null.</summary>
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
 
     /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
     private bool TakeInput() => !InventoryGui.IsVisible();

@@ -13,12 +13,16 @@ public class Hud : MonoBehaviour
     public RadialBase m_radialMenu;
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
-    public BuildUi m_buildUi = new BuildUi();
+    public BuildUi m_buildUi;
 
     private void Awake()
     {
         instance = this;
         m_radialMenu = RadialBase.Build(transform);
+        GameObject menu = new GameObject("BuildMenu", typeof(RectTransform));
+        menu.SetActive(false);
+        menu.transform.SetParent(transform, false);
+        m_buildUi = menu.AddComponent<BuildUi>();
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
@@ -36,8 +40,12 @@ public class Hud : MonoBehaviour
         }
         Player player = Player.m_localPlayer;
         bool building = player != null && player.InPlaceMode();
-        if (!building) m_buildUi.m_open = false;
-        else if (ZInput.GetButtonDown("BuildMenu")) m_buildUi.m_open = !m_buildUi.m_open;
+        if (!building) m_buildUi.CloseBuildMenu();
+        else if (ZInput.GetButtonDown("BuildMenu"))
+        {
+            if (m_buildUi.m_open) m_buildUi.CloseBuildMenu();
+            else m_buildUi.OpenBuildMenu();
+        }
         if (building) SetupPieceInfo(player.GetSelectedPiece());
     }
 
@@ -54,13 +62,176 @@ public class Hud : MonoBehaviour
     public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.gameObject.activeSelf;
 }
 
-/// <summary>The build menu, where a building tool's pieces are picked.</summary>
-public class BuildUi
+/// <summary>
+/// The build menu, where a building tool's pieces are picked: a tab for each list of pieces (the tool's own, the
+/// favourites, the ones placed last), the tags of the list picked, a filter box, and a button for each piece the
+/// list, its tag and the filter leave, in a grid. It fills its buttons when it opens, when another list or tag is
+/// picked, and when the tool or its pieces change; typing in the filter only shows and hides the buttons.
+/// </summary>
+public class BuildUi : MonoBehaviour
 {
     public bool m_open;
     public bool SearchFieldFocused;
-    public void OpenBuildMenu() => m_open = true;
-    public void CloseBuildMenu() => m_open = false;
+    public RectTransform m_pieceView;
+    public RectTransform m_tabContainer;
+    public TabHandler m_tabHandler;
+    public RectTransform m_tagListScrollContent;
+    public GameObject m_tagButtonPrefab;
+    public List<BuildUiTagButton> m_tagButtons = new List<BuildUiTagButton>();
+    public List<IPieceList> m_pieceLists = new List<IPieceList>();
+    public List<BuildUiPieceButton> m_pieceButtons = new List<BuildUiPieceButton>();
+    public int m_currentPieceList;
+    /// <summary>The tag picked within the list; -1 for all of them.</summary>
+    public int m_currentTagId = -1;
+    public PieceTable m_currentBuildTool;
+    /// <summary>How many pieces the tool offered when the buttons were last filled.</summary>
+    public int m_availablePieceCount;
+    public TMP_InputField m_searchField;
+    public BuildUiFavoritesDropdown m_favoritesDropdown;
+    /// <summary>The list of the pieces placed last, newest first.</summary>
+    public RecentPieceList m_recent = new RecentPieceList();
+    /// <summary>The buttons in the order a gamepad moves through them, as last set.</summary>
+    public readonly List<BuildUiPieceButton> m_navigation = new List<BuildUiPieceButton>();
+
+    private void Awake()
+    {
+        RectTransform window = (RectTransform)transform;
+        window.sizeDelta = new Vector2(820f, 560f);
+        m_tabContainer = StandInUI.Panel(transform, "Tabs", new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(820f, 40f), Vector2.zero);
+        m_tabHandler = m_tabContainer.gameObject.AddComponent<TabHandler>();
+        m_tabHandler.m_onTabSelected = index => { m_currentPieceList = index; m_currentTagId = -1; UpdateTags(); UpdatePieceButtons(); };
+        m_tagListScrollContent = StandInUI.Panel(transform, "Tags", new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(180f, 480f), new Vector2(0f, -40f));
+        m_tagButtonPrefab = new GameObject("TagButton", typeof(RectTransform));
+        m_tagButtonPrefab.transform.SetParent(transform, false);
+        m_tagButtonPrefab.SetActive(false);
+        m_tagButtonPrefab.AddComponent<BuildUiTagButton>();
+        new GameObject("Label", typeof(RectTransform)).transform.SetParent(m_tagButtonPrefab.transform, false);
+        m_tagButtonPrefab.transform.GetChild(0).gameObject.AddComponent<TextMeshProUGUI>();
+        m_pieceView = StandInUI.Panel(transform, "Pieces", new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(640f, 480f), new Vector2(180f, -40f));
+        RectTransform search = StandInUI.Panel(transform, "Search", new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(300f, 32f), Vector2.zero);
+        m_searchField = search.gameObject.AddComponent<TMP_InputField>();
+        m_searchField.onValueChanged.AddListener(UpdateSearch);
+        m_favoritesDropdown = StandInUI.Panel(transform, "Favorites", new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(200f, 32f), Vector2.zero)
+            .gameObject.AddComponent<BuildUiFavoritesDropdown>();
+        m_pieceLists.Add(new PieceCategoryList());
+        m_pieceLists.Add(null);
+        m_pieceLists.Add(m_recent);
+    }
+
+    private void Update()
+    {
+        SearchFieldFocused = m_searchField.isFocused;
+        Player player = Player.m_localPlayer;
+        PieceTable tool = player != null ? player.GetBuildTool() : null;
+        if (tool != m_currentBuildTool || (tool != null && tool.m_availablePieces.Count != m_availablePieceCount)) Setup(tool);
+    }
+
+    /// <summary>Opens the menu on the tool in the player's hand.</summary>
+    public void OpenBuildMenu()
+    {
+        if (m_open) return;
+        m_open = true;
+        gameObject.SetActive(true);
+        Player player = Player.m_localPlayer;
+        Setup(player != null ? player.GetBuildTool() : null);
+    }
+
+    public void CloseBuildMenu()
+    {
+        if (!m_open) return;
+        m_open = false;
+        gameObject.SetActive(false);
+    }
+
+    /// <summary>Lists the tabs for the tool and fills the buttons of the list picked.</summary>
+    private void Setup(PieceTable tool)
+    {
+        m_currentBuildTool = tool;
+        Player player = Player.m_localPlayer;
+        int favorites = m_pieceLists.FindIndex(list => list == null || list is FavoritePieceList);
+        if (favorites >= 0 && player != null) m_pieceLists[favorites] = player.FavoritePieces;
+        m_tabHandler.SetTabs(m_pieceLists.ConvertAll(list => list != null ? Localization.instance.Localize(list.DisplayName) : ""));
+        if (m_currentPieceList >= m_pieceLists.Count) m_currentPieceList = 0;
+        UpdateTags();
+        UpdatePieceButtons();
+    }
+
+    /// <summary>Makes a tag button for each tag of the list picked.</summary>
+    private void UpdateTags()
+    {
+        foreach (BuildUiTagButton old in m_tagButtons) if (old != null) Destroy(old.gameObject);
+        m_tagButtons.Clear();
+        IPieceList list = CurrentList();
+        if (list == null || m_currentBuildTool == null) return;
+        list.UpdateAvailableTags(m_currentBuildTool);
+        if (!list.ShowTags) return;
+        for (int i = 0; i < list.TagCount; i++)
+        {
+            GameObject made = Instantiate(m_tagButtonPrefab, m_tagListScrollContent);
+            made.SetActive(true);
+            BuildUiTagButton tag = made.GetComponent<BuildUiTagButton>();
+            tag.m_tagId = list.GetTagIdByIndex(i);
+            made.GetComponentInChildren<TMP_Text>(true).text = list.GetTagDisplayName(i);
+            m_tagButtons.Add(tag);
+        }
+    }
+
+    /// <summary>Picks a tag of the list (-1 for all), as a click on its button does.</summary>
+    public void SelectTag(int tagId)
+    {
+        m_currentTagId = tagId;
+        UpdatePieceButtons();
+    }
+
+    private IPieceList CurrentList() => m_currentPieceList >= 0 && m_currentPieceList < m_pieceLists.Count ? m_pieceLists[m_currentPieceList] : null;
+
+    /// <summary>A button for each piece the list picked and its tag give, then the filter applied.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdatePieceButtons()
+    {
+        foreach (BuildUiPieceButton old in m_pieceButtons) if (old != null) Destroy(old.gameObject);
+        m_pieceButtons.Clear();
+        PieceTable tool = m_currentBuildTool;
+        m_availablePieceCount = tool != null ? tool.m_availablePieces.Count : 0;
+        IPieceList list = CurrentList();
+        if (tool == null || list == null) return;
+        List<Piece> pieces = new List<Piece>();
+        list.GetAvailablePiecesWithTag(m_currentTagId, tool, pieces);
+        foreach (Piece piece in pieces)
+        {
+            GameObject made = new GameObject("PieceButton", typeof(RectTransform));
+            made.transform.SetParent(m_pieceView, false);
+            BuildUiPieceButton button = made.AddComponent<BuildUiPieceButton>();
+            button.Setup(piece);
+            m_pieceButtons.Add(button);
+        }
+        UpdateSearch(m_searchField.text);
+        ConfigureButtonNavigation();
+    }
+
+    /// <summary>Shows the buttons whose piece answers the filter's words, hides the rest.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateSearch(string text)
+    {
+        string term = (text ?? "").Replace(" ", "").ToLowerInvariant();
+        foreach (BuildUiPieceButton button in m_pieceButtons)
+        {
+            bool shown = term.Length == 0;
+            foreach (string words in button.LocalizedSearchTerms) shown |= words.Contains(term);
+            button.gameObject.SetActive(shown);
+        }
+    }
+
+    /// <summary>The shown buttons in their order under the grid, for a gamepad to move through.</summary>
+    private void ConfigureButtonNavigation()
+    {
+        m_navigation.Clear();
+        for (int i = 0; i < m_pieceView.childCount; i++)
+        {
+            BuildUiPieceButton button = m_pieceView.GetChild(i).GetComponent<BuildUiPieceButton>();
+            if (button != null && button.gameObject.activeSelf) m_navigation.Add(button);
+        }
+    }
 }
 
 public class MessageHud : MonoBehaviour
@@ -91,6 +262,12 @@ public class MessageHud : MonoBehaviour
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>The unlock messages waiting their turn ("$msg_newitem" and the like, each with what was unlocked).</summary>
+    public readonly List<string> m_unlockMsgQueue = new List<string>();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void QueueUnlockMsg(Sprite icon, string topic, string description) => m_unlockMsgQueue.Add(topic + " " + description);
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool fixAtlas = false)
     {

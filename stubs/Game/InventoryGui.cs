@@ -2,7 +2,8 @@
 // (in a scroll view inside the container's part of the window), each grid lays out one element per cell of its
 // inventory every frame (UpdateGui), and a right click on a cell goes to InventoryGui.OnRightClickItem as the
 // game's slot buttons send it. Show opens a container's window, as using the container does; Hide closes it. The
-// view stays scrolled where it was left.
+// view stays scrolled where it was left. Its crafting part lists the recipes of the station the player stands at
+// (those without a station by hand), a row for each, with whether the player carries what it takes.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +21,32 @@ public class InventoryGui : MonoBehaviour
     private bool visible;
     /// <summary>The item last right-clicked without anything else taking the click.</summary>
     public ItemDrop.ItemData m_lastRightClicked;
+    public RectTransform m_inventoryRoot;
+    /// <summary>The crafting part: its tabs, and the recipe list scrolled in a view, a row every m_recipeListSpace.</summary>
+    public RectTransform m_crafting;
+    public Button m_tabCraft;
+    public Button m_tabUpgrade;
+    public ScrollRect m_recipeListScroll;
+    public RectTransform m_recipeListRoot;
+    public float m_recipeListSpace = 30f;
+    private List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+
+    /// <summary>A row of the recipe list: the recipe, the item it makes, the row on screen, and whether it can be made.</summary>
+    private class RecipeDataPair
+    {
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData item, GameObject element, bool canCraft)
+        {
+            Recipe = recipe;
+            ItemData = item;
+            InterfaceElement = element;
+            CanCraft = canCraft;
+        }
+
+        public Recipe Recipe { get; }
+        public ItemDrop.ItemData ItemData { get; }
+        public GameObject InterfaceElement { get; }
+        public bool CanCraft { get; }
+    }
 
     /// <summary>The grid that shows the open container's slots.</summary>
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -28,7 +55,18 @@ public class InventoryGui : MonoBehaviour
     {
         instance = this;
         RectTransform window = StandInUI.Window(transform, "InventoryWindow");
+        m_inventoryRoot = window;
         Vector2 middle = new Vector2(0.5f, 0.5f);
+        Vector2 topLeft = new Vector2(0f, 1f);
+        m_crafting = StandInUI.Panel(window, "Crafting", topLeft, topLeft, new Vector2(560f, 520f), new Vector2(20f, -20f));
+        m_tabCraft = StandInUI.Panel(m_crafting, "TabCraft", topLeft, topLeft, new Vector2(100f, 40f), new Vector2(10f, -10f)).gameObject.AddComponent<Button>();
+        m_tabUpgrade = StandInUI.Panel(m_crafting, "TabUpgrade", topLeft, topLeft, new Vector2(100f, 40f), new Vector2(120f, -10f)).gameObject.AddComponent<Button>();
+        RectTransform list = StandInUI.Panel(m_crafting, "RecipeList", topLeft, topLeft, new Vector2(260f, 440f), new Vector2(10f, -60f));
+        RectTransform scroll = StandInUI.Panel(list, "Scroll", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+        scroll.anchorMax = Vector2.one;
+        m_recipeListScroll = scroll.gameObject.AddComponent<ScrollRect>();
+        m_recipeListRoot = StandInUI.Panel(scroll, "RecipeListRoot", topLeft, topLeft, new Vector2(260f, 440f), Vector2.zero);
+        m_recipeListScroll.content = m_recipeListRoot;
         m_playerGrid = Grid(StandInUI.Panel(window, "PlayerGrid", middle, middle, new Vector2(560f, 280f), new Vector2(0f, -250f)));
         m_container = StandInUI.Panel(window, "Container", middle, middle, new Vector2(600f, 500f), new Vector2(0f, 200f));
         RectTransform view = StandInUI.Panel(m_container, "ContainerScroll", middle, middle, new Vector2(560f, 400f), Vector2.zero);
@@ -57,6 +95,7 @@ public class InventoryGui : MonoBehaviour
     {
         visible = true;
         m_currentContainer = container;
+        UpdateCraftingPanel(false);
         if (container != null) container.SetInUse(true);
         m_container.gameObject.SetActive(container != null);
     }
@@ -80,6 +119,42 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
     }
+
+    /// <summary>Lists the recipes of the station the player stands at, or those made by hand without one.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateCraftingPanel(bool focusView = false)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || ObjectDB.instance == null) return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        List<Recipe> recipes = ObjectDB.instance.m_recipes.FindAll(recipe => recipe != null && recipe.m_enabled && recipe.m_item != null
+            && (station != null ? recipe.m_craftingStation != null && recipe.m_craftingStation.m_name == station.m_name : recipe.m_craftingStation == null));
+        UpdateRecipeList(recipes);
+    }
+
+    /// <summary>A row for each recipe, in the order given, the rows of before gone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRecipeList(List<Recipe> recipes)
+    {
+        foreach (RecipeDataPair old in m_availableRecipes) if (old.InterfaceElement != null) Destroy(old.InterfaceElement);
+        m_availableRecipes.Clear();
+        Inventory carried = Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null;
+        foreach (Recipe recipe in recipes)
+        {
+            RectTransform row = StandInUI.Panel(m_recipeListRoot, "RecipeElement", new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(260f, m_recipeListSpace),
+                new Vector2(0f, -m_recipeListSpace * m_availableRecipes.Count));
+            RectTransform name = StandInUI.Panel(row, "name", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+            name.anchorMax = Vector2.one;
+            name.gameObject.AddComponent<Text>().text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
+            bool canCraft = carried != null && System.Array.TrueForAll(recipe.m_resources, need => need.m_resItem == null
+                || carried.CountItems(need.m_resItem.m_itemData.m_shared.m_name) >= need.GetAmount(1));
+            m_availableRecipes.Add(new RecipeDataPair(recipe, recipe.m_item.m_itemData, row.gameObject, canCraft));
+        }
+        m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, m_recipeListSpace * m_availableRecipes.Count);
+    }
+
+    /// <summary>Not the game's: the recipes of the list's rows, in the order they stand.</summary>
+    public List<Recipe> ListedRecipes() => m_availableRecipes.ConvertAll(pair => pair.Recipe);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)

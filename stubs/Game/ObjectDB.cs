@@ -1,4 +1,4 @@
-// Stand-in for the game's object database, ObjectDB: the item prefabs, the status effects, and the terrain pieces of
+// Stand-in for the game's object database, ObjectDB: the item prefabs, the recipes, the status effects, and the terrain pieces of
 // the building tools registered by prefab hash, rebuilt by UpdateRegisters as the game does when the database wakes.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -8,6 +8,7 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
     public Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();

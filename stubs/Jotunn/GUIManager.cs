@@ -1,5 +1,6 @@
 // A small working replacement for Jotunn's GUI manager, the members the pack calls: the overlay canvas that
-// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, and text and toggle makers.
+// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, text, toggle, panel and input
+// field makers, and holding the game's input.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -65,6 +66,48 @@ namespace Jotunn.Managers
             image.sprite.name = "woodpanel_settings";
             image.type = Image.Type.Sliced;
             image.color = Color.white;
+        }
+
+        /// <summary>How many holds on the game's input are in force; while any is, the game takes no keys or mouse.</summary>
+        public static int InputBlocks { get; private set; }
+
+        /// <summary>Holds the game's input (true) or lets one hold go (false).</summary>
+        public static void BlockInput(bool block) => InputBlocks = block ? InputBlocks + 1 : System.Math.Max(0, InputBlocks - 1);
+
+        /// <summary>A wooden panel under <paramref name="parent"/>, placed and sized as asked.</summary>
+        public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable)
+        {
+            GameObject panel = new GameObject("Woodpanel", typeof(RectTransform), typeof(Image));
+            panel.transform.SetParent(parent, false);
+            Place(panel, anchorMin, anchorMax, position, width, height);
+            ApplyWoodpanelStyle(panel.transform);
+            return panel;
+        }
+
+        /// <summary>An InputField of the game's look under <paramref name="parent"/>, with its words and a placeholder.</summary>
+        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
+        {
+            GameObject box = new GameObject("InputField", typeof(RectTransform), typeof(Image));
+            box.transform.SetParent(parent, false);
+            Place(box, anchorMin, anchorMax, position, width, height);
+            InputField field = box.AddComponent<InputField>();
+            field.contentType = contentType;
+            field.targetGraphic = box.GetComponent<Image>();
+            Text placeholder = CreateText(placeholderText, box.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, 0f, 0f, false).GetComponent<Text>();
+            placeholder.name = "Placeholder";
+            field.placeholder = placeholder;
+            Text words = CreateText("", box.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, 0f, 0f, false).GetComponent<Text>();
+            field.textComponent = words;
+            return box;
+        }
+
+        private static void Place(GameObject thing, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
+        {
+            RectTransform rt = (RectTransform)thing.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
         }
 
         /// <summary>A GameObject with a Text under <paramref name="parent"/>, placed and sized as asked.</summary>

@@ -4,6 +4,10 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
+        /// <summary>The control that has the keyboard's focus, or null.</summary>
+        public GameObject currentSelectedGameObject { get; private set; }
+
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         private void OnEnable() => current = this;
         private void OnDisable() { if (current == this) current = null; }

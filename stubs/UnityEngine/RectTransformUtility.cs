@@ -13,6 +13,8 @@ namespace UnityEngine
                 && screenPoint.y >= corners[0].y && screenPoint.y <= corners[2].y;
         }
 
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
+
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;
 
         /// <summary>A screen point in <paramref name="rect"/>'s own space.</summary>

@@ -110,6 +110,7 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
+        public float preferredHeight { get; set; } = -1f;
     }
 
     /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DrareVex.Catalogue;
-using Jotunn.Configs;
 using Jotunn.Managers;
 using DrareVex.Widgets;
 using UnityEngine;

@@ -59,7 +59,7 @@ namespace AddToCart.Menus
         }
 
         /// <summary>A dropdown's options and pick, its caption led by <paramref name="before"/> where one is given.</summary>
-        internal static void Choices(Dropdown dropdown, List<string> shown, List<string> labels, int value, string before)
+        internal static void Choices(Dropdown dropdown, List<string> shown, List<string> labels, int value, string before = null)
         {
             Ui.SetChoices(dropdown, shown, labels, value);
             // The caption is rewritten after SetChoices. The value is clamped so an out-of-range

@@ -10,7 +10,7 @@ namespace DrareVex.Catalogue
     /// </summary>
     internal static class Browse
     {
-        internal static readonly Dimension Biome = new Dimension("biome", "Biome", listing => listing.Biome ?? "Other");
+        internal static readonly Dimension Biome = new Dimension("biome", "Biome", listing => listing.Biome ?? "Other", Taxonomy.BiomeRank);
         internal static readonly Dimension NoHeadings = new Dimension("none", "None", listing => string.Empty);
         private static readonly Dimension Sections_ = new Dimension("section", "Section", listing => listing.Section ?? string.Empty);
         private static readonly Dimension Subs = new Dimension("sub", "Kind", listing => listing.Sub ?? string.Empty);
@@ -34,7 +34,7 @@ namespace DrareVex.Catalogue
         }
 
         /// <summary>The heading each listing is filed under by families.</summary>
-        internal static Dimension Family(Orders orders) => new Dimension("family", "Family", listing => listing.Family ?? string.Empty);
+        internal static Dimension Family(Orders orders) => new Dimension("family", "Family", listing => listing.Family ?? string.Empty, orders.RankOf);
 
         /// <summary>The id a folder is kept open under.</summary>
         internal static string OpenId(Selection pick) => "open:" + pick.Pick + ":" + pick.Value;

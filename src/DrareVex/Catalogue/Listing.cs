@@ -19,7 +19,7 @@ namespace DrareVex.Catalogue
         internal string Family = string.Empty;
         internal string Section = string.Empty;
         internal string Sub = string.Empty;
-        /// <summary>The item's shared name, for items.</summary>
+        /// <summary>The kind of item, as the crafting window's kind dropdown offers it: the item's family.</summary>
         internal string Kind = string.Empty;
         /// <summary>The key the game's favourites and lists know it by.</summary>
         internal string FavoriteKey;
@@ -44,7 +44,7 @@ namespace DrareVex.Catalogue
     /// <summary>Makes the listings of the game's pieces and items.</summary>
     internal static class Listings
     {
-        /// <summary>The listing of a piece: its name and the categories its parts put it in.</summary>
+        /// <summary>The listing of a piece: its name, the biome of what it is made from, and the categories its parts put it in.</summary>
         internal static Listing Piece(string key, GameObject prefab, Piece piece, int order)
         {
             string name = piece != null ? GameFacts.Localize(piece.m_name) : prefab.name;
@@ -55,11 +55,12 @@ namespace DrareVex.Catalogue
                 Name = name,
                 GameOrder = order,
                 FavoriteKey = prefab.name,
+                Biome = Biomes.Label(Biomes.OfMade(piece != null ? piece.m_resources : null)),
                 Piece = new Listing.PieceFacts(),
             };
             listing.Piece.Categories.Add(Taxonomy.CategoryOf(prefab));
             listing.Family = listing.Piece.Categories[0];
-            listing.Search = (name + " " + prefab.name + " " + listing.Family).ToLowerInvariant();
+            listing.Search = (name + " " + prefab.name + " " + listing.Family + " " + listing.Biome).ToLowerInvariant();
             return listing;
         }
 
@@ -73,7 +74,7 @@ namespace DrareVex.Catalogue
                 Shelf = shelf,
                 Key = key,
                 Name = shown ?? sharedName ?? string.Empty,
-                Kind = sharedName ?? string.Empty,
+                Kind = home.Family,
                 FavoriteKey = sharedName,
                 Biome = Biomes.LabelOf(sharedName),
                 Family = home.Family,
@@ -91,7 +92,9 @@ namespace DrareVex.Catalogue
                 listing.Eitr = facts.Eitr;
                 listing.Duration = facts.Duration;
             }
-            listing.Search = (listing.Name + " " + sharedName + " " + listing.Family + " " + listing.Section + " " + listing.Biome).ToLowerInvariant();
+            // What it takes and where it is made are found too, in the game's words.
+            listing.Search = (listing.Name + " " + sharedName + " " + listing.Family + " " + listing.Section + " " + listing.Biome + " "
+                + string.Join(" ", listing.Needs.ConvertAll(GameFacts.Localize)) + " " + listing.Station).ToLowerInvariant();
             return listing;
         }
     }

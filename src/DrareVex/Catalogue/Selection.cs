@@ -42,13 +42,18 @@ namespace DrareVex.Catalogue
         internal readonly string Id;
         internal readonly string Label;
         internal readonly Func<Listing, string> Key;
+        private readonly Func<string, int> order;
 
-        internal Dimension(string id, string label, Func<Listing, string> key)
+        internal Dimension(string id, string label, Func<Listing, string> key, Func<string, int> order = null)
         {
             Id = id;
             Label = label;
             Key = key;
+            this.order = order;
         }
+
+        /// <summary>Where a heading stands among the dimension's headings; headings of one place go by name.</summary>
+        internal int Order(string heading) => order != null ? order(heading) : 0;
     }
 
     /// <summary>A grouping a browse screen offers.</summary>
@@ -73,6 +78,9 @@ namespace DrareVex.Catalogue
 
         internal readonly List<string> Families = new List<string>();
 
+        /// <summary>The kinds named first in the crafting window's kind dropdown.</summary>
+        internal readonly List<string> Kinds = new List<string>();
+
         internal Orders(IEnumerable<string> families) => Families.AddRange(families);
 
         /// <summary>Where a family stands in this order; families not named go after the named ones.</summary>
@@ -80,6 +88,13 @@ namespace DrareVex.Catalogue
         {
             int at = Families.IndexOf(family);
             return at >= 0 ? at : Families.Count;
+        }
+
+        /// <summary>Where a kind stands: the named kinds first, the rest after by their place among the families.</summary>
+        internal int KindPlace(string kind)
+        {
+            int at = Kinds.IndexOf(kind);
+            return at >= 0 ? at : Kinds.Count + RankOf(kind);
         }
 
         /// <summary>

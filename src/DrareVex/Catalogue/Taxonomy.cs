@@ -160,12 +160,40 @@ namespace DrareVex.Catalogue
         internal static bool Built { get; private set; }
 
         /// <summary>
-        /// Builds the table afresh from the game's items. No part of an item's prefab names a biome, so each
-        /// reads as "Other" (Heightmap.Biome.None).
+        /// Builds the table afresh from the game's world: what a creature drops comes from the first biome (in the
+        /// world's order) it spawns in, and what is made from the latest biome of what it is made from. An item the
+        /// world says nothing of reads as "Other" (Heightmap.Biome.None).
         /// </summary>
         internal static void Build(Action<string> log)
         {
             OfItems.Clear();
+            foreach (SpawnSystem system in SpawnSystem.m_instances)
+                foreach (SpawnSystem.SpawnData spawn in system.m_spawners)
+                {
+                    CharacterDrop drops = spawn != null && spawn.m_enabled && spawn.m_prefab != null ? spawn.m_prefab.GetComponent<CharacterDrop>() : null;
+                    if (drops == null) continue;
+                    Heightmap.Biome first = Heightmap.Biome.None;
+                    foreach (Heightmap.Biome biome in (Heightmap.Biome[])Enum.GetValues(typeof(Heightmap.Biome)))
+                        if (biome != Heightmap.Biome.None && (spawn.m_biome & biome) != 0 && (first == Heightmap.Biome.None || Order(biome) < Order(first))) first = biome;
+                    foreach (CharacterDrop.Drop drop in drops.m_drops)
+                    {
+                        string name = drop?.m_prefab?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name;
+                        if (first != Heightmap.Biome.None && name != null && (!OfItems.TryGetValue(name, out Heightmap.Biome had) || Order(first) < Order(had))) OfItems[name] = first;
+                    }
+                }
+            // A made item can be made from other made items, so the recipes are read until nothing more is learned.
+            for (bool learned = ObjectDB.instance != null; learned;)
+            {
+                learned = false;
+                foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+                {
+                    string name = recipe?.m_item?.m_itemData.m_shared.m_name;
+                    Heightmap.Biome made = OfMade(recipe?.m_resources);
+                    if (name == null || made == Heightmap.Biome.None || OfItems.ContainsKey(name)) continue;
+                    OfItems[name] = made;
+                    learned = true;
+                }
+            }
             Built = true;
             log?.Invoke("The catalogue knows the biome of " + OfItems.Count + " items.");
         }
@@ -173,6 +201,18 @@ namespace DrareVex.Catalogue
         /// <summary>The biome an item comes from, by shared name; None where it isn't known.</summary>
         internal static Heightmap.Biome OfItem(string sharedName)
             => sharedName != null && OfItems.TryGetValue(sharedName, out Heightmap.Biome biome) ? biome : Heightmap.Biome.None;
+
+        /// <summary>The latest biome of what a thing is made from, of those known; None where none is.</summary>
+        internal static Heightmap.Biome OfMade(IEnumerable<Piece.Requirement> resources)
+        {
+            Heightmap.Biome latest = Heightmap.Biome.None;
+            foreach (Piece.Requirement need in resources ?? Array.Empty<Piece.Requirement>())
+            {
+                Heightmap.Biome biome = OfItem(need?.m_resItem?.m_itemData.m_shared.m_name);
+                if (biome != Heightmap.Biome.None && (latest == Heightmap.Biome.None || Order(biome) > Order(latest))) latest = biome;
+            }
+            return latest;
+        }
 
         /// <summary>A biome's label; "Other" for none.</summary>
         internal static string Label(Heightmap.Biome biome) => biome == Heightmap.Biome.None ? "Other" : Taxonomy.Words(biome.ToString());
