@@ -157,6 +157,15 @@ namespace Hoarstone
         private static void Require(Type type, string name, Type returns, List<string> missing, params Type[] parameters)
             => Find(type, name, returns, missing, parameters);
 
+        /// <summary>A game method bound as an open delegate (its first argument the object it runs on), found only with
+        /// these parameters and this return type.</summary>
+        private static TDelegate Delegate<TDelegate>(Type type, string name, List<string> missing, Type returns, params Type[] parameters)
+            where TDelegate : System.Delegate
+        {
+            var method = Find(type, name, returns, missing, parameters);
+            return method == null ? null : (TDelegate)System.Delegate.CreateDelegate(typeof(TDelegate), method);
+        }
+
         private static MethodInfo Find(Type type, string name, Type returns, List<string> missing, params Type[] parameters)
         {
             // Exact parameter types are given, so an overload with a different signature is not

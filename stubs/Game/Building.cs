@@ -1,7 +1,8 @@
 // Stand-in for the game's building parts: a Piece (every placed piece, listed; what it is called, what it costs,
 // where it needs a station, the effect its placing shows), WearNTear (a piece's health, support and wear), the
 // PieceTable a building tool offers (its pieces, the ones the player can pick, and the one picked), crafting
-// stations, wards (PrivateArea) that keep others from building near them, and effect lists that put their effects
+// stations, wards (PrivateArea) that keep others from building near them, taking a piece down (it drops what it
+// cost), and effect lists that put their effects
 // in the world. Each piece's wear is checked from its own Update, every frame; a check counts itself in
 // m_wearChecks, and under rain wears the piece a step each minute it stays wet. Support isn't worked out: nothing
 // rests on anything in the stand-in, so a piece keeps the support it was placed with.
@@ -53,6 +54,15 @@ public class Piece : MonoBehaviour
     private void OnDestroy() => s_allPieces.Remove(this);
 
     public string FreeBuildKey() => NoBuildCostKey;
+
+    /// <summary>Drops what the piece cost that is given back, where it stands.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropResources(HitData hitData = null)
+    {
+        foreach (Requirement requirement in m_resources)
+            if (requirement.m_resItem != null && requirement.m_recover && requirement.m_amount > 0)
+                ItemDrop.DropItem(requirement.m_resItem.m_itemData, requirement.m_amount, transform.position + Vector3.up, Quaternion.identity);
+    }
 
     /// <summary>The player id of whoever built it, kept in its record.</summary>
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
@@ -116,6 +126,22 @@ public class WearNTear : MonoBehaviour
     public void Destroy(HitData hitData, bool blockDrop)
     {
         m_health = 0f;
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else UnityEngine.Object.Destroy(gameObject);
+    }
+
+    /// <summary>Taken down with the hammer: the owner's game drops what it cost and takes it out of the world; another
+    /// game asks the owner's to.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Remove(bool blockDrop = false)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        if (!m_nview.IsOwner())
+        {
+            m_nview.InvokeRPC("RPC_Remove", blockDrop);
+            return;
+        }
+        if (!blockDrop) GetComponent<Piece>()?.DropResources(null);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
@@ -186,19 +212,66 @@ public class CraftingStation : MonoBehaviour
     }
 }
 
-/// <summary>A ward: within its radius only its owner and the players it permits may build and change the ground.</summary>
-public class PrivateArea : MonoBehaviour
+/// <summary>
+/// A ward: within its radius only its owner and the players it permits may build and change the ground, while it is
+/// switched on (in its record, where it has one). Its placer switches it with E; it shows its radius with its marker.
+/// </summary>
+public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 {
-    private static readonly List<PrivateArea> s_allAreas = new List<PrivateArea>();
+    private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public string m_name = "$piece_guardstone";
     public float m_radius = 32f;
     public bool m_enabled = true;
+    public CircleProjector m_areaMarker;
+    private ZNetView m_nview;
     public long m_owner;
     public readonly List<long> m_permitted = new List<long>();
     /// <summary>How many times its shield has flashed, to show a player is refused.</summary>
     public int m_flashes;
 
-    private void Awake() => s_allAreas.Add(this);
-    private void OnDestroy() => s_allAreas.Remove(this);
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_allAreas.Add(this);
+    }
+
+    private void OnDestroy() => m_allAreas.Remove(this);
+
+    /// <summary>Whether it is switched on: as its record says, where it has one.</summary>
+    public bool IsEnabled() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_enabled, m_enabled) : m_enabled;
+
+    /// <summary>Put down by the player of that name: it is theirs, and on.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(string name)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_creatorName, name);
+        m_nview.GetZDO().Set(ZDOVars.s_enabled, true);
+        m_owner = GetComponent<Piece>()?.GetCreator() ?? 0L;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText()
+        => Localization.instance.Localize(m_name + (IsEnabled() ? " ( $piece_guardstone_active )" : " ( $piece_guardstone_inactive )")
+            + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (IsEnabled() ? "$piece_guardstone_deactivate" : "$piece_guardstone_activate"));
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverName() => Localization.instance.Localize(m_name);
+
+    /// <summary>Its placer switches it on or off; a held key does nothing.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid human, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        Player player = human as Player;
+        if (player == null || player.GetPlayerID() != m_owner) return false;
+        bool on = !IsEnabled();
+        m_nview.GetZDO().Set(ZDOVars.s_enabled, on);
+        m_enabled = on;
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool HaveLocalAccess()
     {
@@ -212,9 +285,9 @@ public class PrivateArea : MonoBehaviour
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         bool allowed = true;
-        foreach (PrivateArea area in s_allAreas)
+        foreach (PrivateArea area in m_allAreas)
         {
-            if (area == null || !area.m_enabled || area.HaveLocalAccess()) continue;
+            if (area == null || !area.enabled || !area.IsEnabled() || area.HaveLocalAccess()) continue;
             Vector3 d = point - area.transform.position;
             d.y = 0f;
             if (d.magnitude > area.m_radius + radius) continue;

@@ -1,7 +1,8 @@
 // Stand-in for the game's characters: Character, Humanoid and Player with the state the pack reads (movement,
 // sitting, lying, emotes, the ship or saddle being controlled, the forsaken power and its cooldown, the inventory
-// and the item in hand, what the player knows, building). Player.Update moves by the W, A, S and D keys, uses the
-// power with the game's power button and places the picked piece of a building tool in hand.
+// and the item in hand, what the player knows, building, hits taken). Player.Update moves by the W, A, S and D keys,
+// uses the power with the game's power button, places the picked piece of a building tool in hand, and looks at and
+// uses (E) the nearest thing in reach in front of him.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,6 +18,7 @@ public class Character : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         s_characters.Add(this);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -28,6 +30,24 @@ public class Character : MonoBehaviour
     public Vector3 GetVelocity() => m_currentVel;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
+    public float m_health = 100f;
+
+    /// <summary>A hit sent to the character: to its owner, who takes it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
+        else RPC_Damage(0L, hit);
+    }
+
+    /// <summary>A hit landing: health goes down by its damage, and at none left it dies.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (IsDead() || hit == null) return;
+        m_health -= hit.GetTotalDamage();
+        if (m_health <= 0f) m_dead = true;
+    }
 }
 
 public class Humanoid : Character
@@ -121,6 +141,38 @@ public class Player : Humanoid
         UpdatePlacement(true, Time.deltaTime);
         // A click flashes the ward that refuses it.
         UpdatePlacementGhost(InPlaceMode() && ZInput.GetButtonDown("Attack"));
+        UpdateHover();
+        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+    }
+
+    // What the player points at: the nearest thing to look at or use within reach, in front of him.
+    public float m_maxInteractDistance = 5f;
+    private GameObject m_hovering;
+
+    public GameObject GetHoverObject() => m_hovering;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateHover()
+    {
+        m_hovering = null;
+        float nearest = m_maxInteractDistance;
+        foreach (MonoBehaviour thing in FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(thing is Hoverable) && !(thing is Interactable) || thing.gameObject == gameObject) continue;
+            Vector3 to = thing.transform.position - transform.position;
+            to.y = 0f;
+            float distance = to.magnitude;
+            if (distance > nearest || distance > 0.01f && Vector3.Angle(transform.forward, to) > 45f) continue;
+            nearest = distance;
+            m_hovering = thing.gameObject;
+        }
+    }
+
+    /// <summary>Uses what the player points at, as E does.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go != null ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
     }
 
     // Building: a building tool in the right hand offers its pieces; the picked one's ghost stands where the
@@ -220,6 +272,9 @@ public class Player : Humanoid
             ZNetView.m_forceDisableInit = false;
         }
         m_placementGhost.name = piece.gameObject.name;
+        // A ghost's ward keeps no one from anything.
+        PrivateArea ghostArea = m_placementGhost.GetComponent<PrivateArea>();
+        if (ghostArea != null) ghostArea.enabled = false;
     }
 
     /// <summary>Where the piece would go, on the ground where the player points; a ground piece levels at the player's feet unless AltPlace is held.</summary>
@@ -287,6 +342,8 @@ public class Player : Humanoid
     {
         GameObject made = Instantiate(piece.gameObject, pos, rot);
         if (Hud.instance != null) Hud.instance.m_buildUi.m_recent.Add(piece);
+        made.GetComponent<Piece>()?.SetCreator(GetPlayerID());
+        made.GetComponent<PrivateArea>()?.Setup(GetPlayerName());
         if (showEffect) piece.m_placeEffect.Create(pos, rot, made != null ? made.transform : null);
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for the game's HUD parts: the Hud (hidden and shown with Ctrl+F3, holding the radial menu, the build bar
-// and the build menu), the message HUD that shows centre and top-left messages, and the enemy HUD that keeps a name
+// Stand-in for the game's HUD parts: the Hud (hidden and shown with Ctrl+F3, holding the radial menu, the build bar,
+// the build menu and the hover text of what the player points at), the message HUD that shows centre and top-left messages, and the enemy HUD that keeps a name
 // label over each character near the player.
 using System.Collections.Generic;
 using TMPro;
@@ -14,6 +14,8 @@ public class Hud : MonoBehaviour
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
     public BuildUi m_buildUi;
+    /// <summary>The name of what the crosshair is on, and the line under it.</summary>
+    public TMP_Text m_hoverName;
 
     private void Awake()
     {
@@ -26,6 +28,18 @@ public class Hud : MonoBehaviour
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+        GameObject hover = new GameObject("HoverName", typeof(RectTransform));
+        hover.transform.SetParent(transform, false);
+        m_hoverName = hover.AddComponent<TextMeshProUGUI>();
+    }
+
+    /// <summary>Under the crosshair: the hover text of what the player points at.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        GameObject hovering = player.GetHoverObject();
+        Hoverable hoverable = hovering != null ? hovering.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -47,6 +61,7 @@ public class Hud : MonoBehaviour
             else m_buildUi.OpenBuildMenu();
         }
         if (building) SetupPieceInfo(player.GetSelectedPiece());
+        if (player != null) UpdateCrosshair(player, 0f);
     }
 
     /// <summary>Writes the picked piece's name in the build bar.</summary>

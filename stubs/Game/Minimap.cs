@@ -377,6 +377,23 @@ public class Minimap : MonoBehaviour
     }
 
     /// <summary>Where a world position falls on the map's texture, 0 to 1 across and up.</summary>
+    /// <summary>Where a point of the world lies on the map's picture, from 0 to 1 each way.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WorldToMapPoint(Vector3 p, out float mx, out float my)
+    {
+        Vector2 at = MapPoint(p);
+        mx = at.x;
+        my = at.y;
+    }
+
+    /// <summary>Where a point of the map lies in a shown picture of it, from the picture's bottom-left corner.</summary>
+    public Vector2 MapPointToLocalGuiPos(float mx, float my, RawImage img)
+    {
+        Rect shown = img.uvRect;
+        Vector2 size = img.rectTransform.rect.size;
+        return new Vector2((mx - shown.xMin) / shown.width * size.x, (my - shown.yMin) / shown.height * size.y);
+    }
+
     private Vector2 MapPoint(Vector3 point)
     {
         float half = m_textureSize / 2;

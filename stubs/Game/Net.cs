@@ -1,5 +1,5 @@
 // Stand-in for the game's network layer: ZNet (this game's session, its player list and the report it sends
-// the server), peers, network views and the ZDO records that hold an object's shared values.
+// the server), peers, network views and the ZDO records that hold an object's shared values and links.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -83,6 +83,32 @@ public class ZDO
     public void Set(int hash, byte[] value) => Put(hash, value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
     public bool RemoveInt(int hash) { bool had = values.Remove(hash); Revision++; return had; }
+    private Vector3 m_position;
+    private Quaternion m_rotation = Quaternion.identity;
+    /// <summary>Whether the record is kept with the world when saved.</summary>
+    public bool Persistent = true;
+    public Vector3 GetPosition() => m_position;
+    public void SetPosition(Vector3 pos) => m_position = pos;
+    public Quaternion GetRotation() => m_rotation;
+    public void SetRotation(Quaternion rot) => m_rotation = rot;
+    private ZDOConnection m_connection;
+    /// <summary>The record this one is linked to (what a spawner spawned, say), or null.</summary>
+    public ZDOConnection GetConnection() => m_connection;
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connection != null && m_connection.m_type == type ? m_connection.m_target : ZDOID.None;
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => m_connection = new ZDOConnection(type, target);
+}
+
+/// <summary>A record's link to another record, and what kind of link it is.</summary>
+public class ZDOConnection
+{
+    public ZDOExtraData.ConnectionType m_type;
+    public ZDOID m_target;
+    public ZDOConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_type = type; m_target = target; }
+}
+
+public static class ZDOExtraData
+{
+    public enum ConnectionType { None, Portal, SyncTransform, Spawned }
 }
 
 /// <summary>The hashed keys the game stores its own values under.</summary>
@@ -96,6 +122,36 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_aliveTime = "alive_time".GetStableHashCode();
+    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
+    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
+    public static readonly int s_follow = "follow".GetStableHashCode();
+    public static readonly int s_patrol = "patrol".GetStableHashCode();
+    public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
+    public static readonly int s_alert = "alert".GetStableHashCode();
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_haveSaddleHash = "HaveSaddle".GetStableHashCode();
+    public static readonly int s_user = "user".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_stack = "stack".GetStableHashCode();
+    public static readonly int s_quality = "quality".GetStableHashCode();
+    public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
+    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
+    public static readonly int s_growStart = "GrowStart".GetStableHashCode();
+    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
+    public static readonly int s_worldTimeHash = "worldTime".GetStableHashCode();
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
+    public static readonly int s_lastTime = "lastTime".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
+    public static readonly int s_rightItem = "RightItem".GetStableHashCode();
+    public static readonly int s_scaleHash = "scale".GetStableHashCode();
+    public static readonly int s_scaleScalarHash = "scaleScalar".GetStableHashCode();
+    public static readonly int s_velHash = "vel".GetStableHashCode();
 }
 
 /// <summary>An object's link to its ZDO: every one made while a session runs gets a fresh record owned here.</summary>
@@ -116,6 +172,8 @@ public class ZNetView : MonoBehaviour
         m_zdo = null;
         if (ZNet.instance == null || m_forceDisableInit) return;
         m_zdo = new ZDO(ZDOID.Next(ZNet.LocalUid), ZNet.LocalUid);
+        m_zdo.SetPosition(transform.position);
+        ZDOMan.instance?.AddZDO(m_zdo);
         m_zdo.SetPrefab(Utils.GetPrefabName(gameObject.name).GetStableHashCode());
     }
 
@@ -141,6 +199,27 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.LocalUid);
     internal void ResetZDO() => m_zdo = null;
+    /// <summary>The owner keeps the record's place with the object's, as the game syncs it.</summary>
+    private void LateUpdate()
+    {
+        if (m_zdo == null || !m_zdo.IsOwner()) return;
+        m_zdo.SetPosition(transform.position);
+        m_zdo.SetRotation(transform.rotation);
+    }
+
+    /// <summary>Takes the object and its record out of the world.</summary>
+    public void Destroy()
+    {
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else UnityEngine.Object.Destroy(gameObject);
+    }
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0], (U)args[1]);
+    /// <summary>Calls the method on one machine (or everybody): here when that is this one or all.</summary>
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        m_sent.Add((method, parameters));
+        if (targetID == ZRoutedRpc.Everybody || targetID == ZDOMan.GetSessionID()) Receive(ZNet.LocalUid, method, parameters);
+    }
 }
 
 /// <summary>A connection to another machine; on the server it keeps the last report that peer sent.</summary>
@@ -220,6 +299,7 @@ public class ZNet : MonoBehaviour
         return zdos;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update()
     {
         m_netTime += Time.deltaTime;
@@ -236,4 +316,14 @@ public class ZNet : MonoBehaviour
     {
         peer.m_serverSyncedPlayerData = new Dictionary<string, string>(m_serverSyncedPlayerData);
     }
+    /// <summary>This machine's id in the session.</summary>
+    public static long GetUID() => LocalUid;
+    public long m_worldUID = 123456789L;
+    public long GetWorldUID() => m_worldUID;
+    /// <summary>The point the game runs the world about: the local player's, where there is one.</summary>
+    public Vector3 m_referencePosition;
+    public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : m_referencePosition;
+    /// <summary>How far about the reference point the world is run.</summary>
+    public SimulationDistance m_simulationDistance = new SimulationDistance { NearSimulationDistance = 1, IsClassic = true };
+    public SimulationDistance GetSyncedSimulationDistance() => m_simulationDistance;
 }

@@ -24,7 +24,15 @@ public class RandEventSystem : MonoBehaviour
         public List<string> m_altNotRequiredPlayerKeys = new List<string>();
         public List<ItemDrop> m_altRequiredKnownItems = new List<ItemDrop>();
         public List<ItemDrop> m_altRequiredNotKnownItems = new List<ItemDrop>();
+        /// <summary>What the raid spawns.</summary>
+        public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
     }
+
+    /// <summary>The raid going on now, or null.</summary>
+    public RandomEvent m_activeEvent;
+
+    /// <summary>What the raid going on now spawns, or null with none.</summary>
+    public List<SpawnSystem.SpawnData> GetCurrentSpawners() => m_activeEvent?.m_spawn;
 
     public List<RandomEvent> m_events = new List<RandomEvent>();
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's network messages: a ZPackage holds the values written into it and reads them back in
 // order; ZRoutedRpc delivers a named call to the handler registered under that name on this machine, and keeps
-// the calls meant for other machines in a list; ZDOMan knows this session's id and the records sent at once.
+// the calls meant for other machines in a list; ZDOMan knows this session's id, every record (telling who asks when
+// one leaves) and the records sent at once.
 using System;
 using System.Collections.Generic;
 
@@ -67,4 +68,67 @@ public class ZDOMan
 
     public static long GetSessionID() => sessionId;
     public void ForceSendZDO(ZDOID id) => m_forceSent.Add(id);
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    /// <summary>The records by the zone sector they lie in; the stand-in keeps them all in one.</summary>
+    private List<ZDO>[] m_objectsBySector = { new List<ZDO>() };
+    /// <summary>The records destroyed, in order.</summary>
+    public readonly List<ZDOID> m_destroyed = new List<ZDOID>();
+    /// <summary>Told of every record that leaves, destroyed here or by another game.</summary>
+    public Action<ZDO> m_onZDODestroyed;
+    /// <summary>The records outside the sectors' grid, by their zone; the stand-in's grid holds them all.</summary>
+    private readonly Dictionary<Vector2i, List<ZDO>> m_objectsByOutsideSector = new Dictionary<Vector2i, List<ZDO>>();
+
+    public Dictionary<Vector2i, List<ZDO>> GetPortals() => m_objectsByOutsideSector;
+
+    public void AddZDO(ZDO zdo)
+    {
+        m_objectsByID[zdo.m_uid] = zdo;
+        m_objectsBySector[0].Add(zdo);
+    }
+
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+
+    /// <summary>Records of the prefab, a sector at a time: true once every sector was looked through.</summary>
+    public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
+    {
+        int hash = prefab.GetStableHashCode();
+        if (index >= m_objectsBySector.Length) return true;
+        foreach (ZDO zdo in m_objectsBySector[index]) if (zdo.GetPrefab() == hash) zdos.Add(zdo);
+        index++;
+        return index >= m_objectsBySector.Length;
+    }
+
+    /// <summary>Destroys a record this game owns, and tells the others.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (zdo == null || !zdo.IsOwner()) return;
+        Remove(zdo);
+        ZPackage pkg = new ZPackage();
+        pkg.Write(1);
+        pkg.Write(zdo.m_uid);
+        ZRoutedRpc.instance?.m_sent.Add(new ZRoutedRpc.Sent { Target = ZRoutedRpc.Everybody, Method = "DestroyZDO", Parameters = new object[] { pkg } });
+    }
+
+    /// <summary>Another game destroyed records: they go here too, with their objects.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RPC_DestroyZDO(long sender, ZPackage pkg)
+    {
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            ZDO zdo = GetZDO(pkg.ReadZDOID());
+            if (zdo == null) continue;
+            ZNetScene.instance?.OnZDODestroyed(zdo);
+            Remove(zdo);
+        }
+    }
+
+    private void Remove(ZDO zdo)
+    {
+        m_objectsByID.Remove(zdo.m_uid);
+        foreach (List<ZDO> sector in m_objectsBySector) sector.Remove(zdo);
+        m_destroyed.Add(zdo.m_uid);
+        m_onZDODestroyed?.Invoke(zdo);
+    }
 }

@@ -1,6 +1,6 @@
 // Not part of the game: the stand-in game's own assets, the prefabs its item database holds (a hoe, a cultivator
-// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a workbench), made once
-// and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
+// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a hammer with a wooden wall
+// and a ward, a workbench), made once and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,7 +15,17 @@ public static class StandInPrefabs
         get
         {
             Make();
-            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"] };
+            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["Hammer"] };
+        }
+    }
+
+    /// <summary>The piece prefabs the scene of networked objects knows.</summary>
+    public static List<GameObject> Pieces
+    {
+        get
+        {
+            Make();
+            return new List<GameObject> { made["piece_workbench"], made["wood_wall"], made["guard_stone"] };
         }
     }
 
@@ -88,7 +98,27 @@ public static class StandInPrefabs
         GameObject birch = Sapling("BirchSapling", "$piece_sapling_birch", 0.5f, 1f, 2f, Tree("Birch1"), Tree("Birch2"));
         GameObject oak = Sapling("OakSapling", "$piece_sapling_oak", 0.7f, 1f, 3f, Tree("Oak1"));
 
+        GameObject wall = Prefab("wood_wall", typeof(ZNetView));
+        wall.AddComponent<Piece>().m_name = "$piece_woodwall";
+        wall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 1 } };
+        wall.AddComponent<WearNTear>();
+        GameObject ward = Prefab("guard_stone", typeof(ZNetView));
+        Piece wardPiece = ward.AddComponent<Piece>();
+        wardPiece.m_name = "$piece_guardstone";
+        wardPiece.m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 5 } };
+        ward.AddComponent<WearNTear>();
+        GameObject dash = Prefab("circle_dash");
+        dash.AddComponent<MeshRenderer>();
+        GameObject marker = new GameObject("AreaMarker");
+        marker.transform.SetParent(ward.transform, false);
+        CircleProjector circle = marker.AddComponent<CircleProjector>();
+        circle.m_prefab = dash;
+        circle.m_radius = 32f;
+        PrivateArea area = ward.AddComponent<PrivateArea>();
+        area.m_areaMarker = circle;
+
         Item("Hoe", "$item_hoe", 1, Table("_HoePieces", level, raise, path, paved));
+        Item("Hammer", "$item_hammer", 1, Table("_HammerPieces", wall, ward));
         Item("Cultivator", "$item_cultivator", 1, Table("_CultivatorPieces", cultivate, replant, birch, oak));
         Item("Shovel", "$item_shovel", 1, Table("_ShovelPieces", dig));
     }

@@ -72,12 +72,14 @@ public static class StandInWorld
 
     /// <summary>
     /// The zones around the origin, each a flat heightmap at height 0 (a test reshapes the world's own ground
-    /// through a heightmap's base heights), the zone system, the loading scene and the grass.
+    /// through a heightmap's base heights) with its zone control, the zone system, the world's generator, the loading
+    /// scene with the pieces it knows, and the grass.
     /// </summary>
     public static void MakeGround(int zonesOut = 1)
     {
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("_ZNetScene").AddComponent<ZNetScene>().m_prefabs.AddRange(StandInPrefabs.Pieces);
+        WorldGenerator.instance = new WorldGenerator();
         new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
         for (int x = -zonesOut; x <= zonesOut; x++)
             for (int z = -zonesOut; z <= zonesOut; z++)
@@ -85,6 +87,11 @@ public static class StandInWorld
                 GameObject zone = new GameObject("_Zone " + x + "," + z);
                 zone.transform.position = new Vector3(x * ZoneSystem.ZoneSize, 0f, z * ZoneSystem.ZoneSize);
                 zone.AddComponent<Heightmap>();
+                // The zone's control, which holds its spawn system.
+                GameObject control = new GameObject("_ZoneCtrl");
+                control.transform.position = zone.transform.position;
+                control.AddComponent<ZNetView>();
+                control.AddComponent<SpawnSystem>();
             }
     }
 

@@ -45,6 +45,7 @@ public class ZInput
         AddButton("Crouch", KeyCodeToPath(KeyCode.LeftControl, false));
         AddButton("BuildMenu", KeyCodeToPath(KeyCode.Mouse1, false));
         AddButton("OpenRadial", KeyCodeToPath(KeyCode.G, false));
+        AddButton("Use", KeyCodeToPath(KeyCode.E, false));
     }
 
     public void AddButton(string name, string path) => m_buttons[name] = new ButtonDef(name, new InputAction(name, path));

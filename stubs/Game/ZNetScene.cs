@@ -23,7 +23,9 @@ public class ZNetScene : MonoBehaviour
     /// <summary>Removes an object: its ZDO goes now, the object after this frame's updates, as the engine destroys objects at the end of a frame.</summary>
     public void Destroy(GameObject go)
     {
-        go.GetComponent<ZNetView>()?.ResetZDO();
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null) ZDOMan.instance?.DestroyZDO(view.GetZDO());
+        view?.ResetZDO();
         if (!leaving.Contains(go)) leaving.Add(go);
     }
 
@@ -43,4 +45,23 @@ public class ZNetScene : MonoBehaviour
 
     /// <summary>Whether the ground about the point is loaded.</summary>
     public bool IsAreaReady(Vector3 point) => Heightmap.FindHeightmap(point) != null;
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+
+    public GameObject GetPrefab(int hash) => m_prefabs.Find(prefab => prefab != null && prefab.name.GetStableHashCode() == hash);
+
+    /// <summary>The object here that holds the record of that id, or null.</summary>
+    public GameObject FindInstance(ZDOID id)
+    {
+        if (id.IsNone()) return null;
+        ZNetView view = FindObjectsOfType<ZNetView>().FirstOrDefault(v => v.GetZDO() != null && v.GetZDO().m_uid == id);
+        return view != null ? view.gameObject : null;
+    }
+
+    /// <summary>Makes the object a record stands for, from its prefab, at the record's place.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        return prefab != null ? Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()) : null;
+    }
 }

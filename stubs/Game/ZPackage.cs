@@ -28,9 +28,11 @@ public class ZPackage
     public void Write(double value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(byte value) => m_writer.Write(value);
+    public void Write(ushort value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value ?? "");
     public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
     public void Write(Vector3 value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); }
+    public void Write(ZDOID value) { m_writer.Write(value.UserID); m_writer.Write(value.ID); }
     public void Write(Quaternion value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); m_writer.Write(value.w); }
 
     public int ReadInt() => m_reader.ReadInt32();
@@ -40,9 +42,11 @@ public class ZPackage
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public byte ReadByte() => m_reader.ReadByte();
+    public ushort ReadUShort() => m_reader.ReadUInt16();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
     /// <summary>Every byte written, from the first.</summary>

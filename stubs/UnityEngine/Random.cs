@@ -15,5 +15,9 @@ namespace UnityEngine
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)draws.NextDouble() * (maxInclusive - minInclusive);
 
         public static float value => (float)draws.NextDouble();
+        /// <summary>A point inside the circle of radius one.</summary>
+        public static Vector2 insideUnitCircle { get { double a = draws.NextDouble() * 2 * System.Math.PI, r = System.Math.Sqrt(draws.NextDouble()); return new Vector2((float)(r * System.Math.Cos(a)), (float)(r * System.Math.Sin(a))); } }
+        /// <summary>A point inside the sphere of radius one.</summary>
+        public static Vector3 insideUnitSphere { get { while (true) { Vector3 p = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); if (p.sqrMagnitude <= 1f) return p; } } }
     }
 }

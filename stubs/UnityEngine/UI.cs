@@ -92,6 +92,18 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
         /// <summary>The renderer the engine gives every graphic, made with it on first use.</summary>
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+
+        /// <summary>Not the engine's API: the mesh the graphic was last built into.</summary>
+        public VertexHelper builtMesh { get; private set; }
+
+        /// <summary>Asks for the graphic's mesh to be made again; the stand-in makes it at once.</summary>
+        public virtual void SetVerticesDirty()
+        {
+            builtMesh = new VertexHelper();
+            OnPopulateMesh(builtMesh);
+        }
+
+        protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
 
     public class MaskableGraphic : Graphic { }

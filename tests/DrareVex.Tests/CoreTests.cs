@@ -296,6 +296,7 @@ namespace DrareVex.Tests
         {
             World();
             Stones stones = new Stones();
+            IGroundSource before = Ground.Local;
             Ground.Provide(stones);
             Assert.Equal(Ground.Standing.On, Ground.Now);
             Assert.True(Ground.Inside(Vector3.zero, Ground.WithAHoarstone));
@@ -307,7 +308,8 @@ namespace DrareVex.Tests
             stones.On = false;
             Assert.Equal(Ground.Standing.Off, Ground.Now);
             Assert.False(Ground.Inside(Vector3.zero, Ground.WithAHoarstone));
-            Ground.Provide(null);
+            // The Hoarstone module's own source is handed back.
+            Ground.Provide(before);
         }
 
         [Fact]

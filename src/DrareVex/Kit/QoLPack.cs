@@ -27,6 +27,7 @@ namespace DrareVex.Kit
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
             yield return new AddToCart.Module();
+            yield return new Hoarstone.Module();
         }
 
         private void Awake()

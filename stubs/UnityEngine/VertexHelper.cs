@@ -1,0 +1,36 @@
+// Stand-in for the Unity engine's UI mesh builder: it holds the corners and triangles a graphic adds.
+using System.Collections.Generic;
+
+namespace UnityEngine.UI
+{
+    public class VertexHelper
+    {
+        private readonly List<Vector3> positions = new List<Vector3>();
+        private readonly List<Color32> colors = new List<Color32>();
+        private readonly List<int> indices = new List<int>();
+
+        public int currentVertCount => positions.Count;
+        public int currentIndexCount => indices.Count;
+
+        public void Clear()
+        {
+            positions.Clear();
+            colors.Clear();
+            indices.Clear();
+        }
+
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
+        {
+            positions.Add(position);
+            colors.Add(color);
+        }
+
+        public void AddTriangle(int idx0, int idx1, int idx2)
+        {
+            indices.Add(idx0);
+            indices.Add(idx1);
+            indices.Add(idx2);
+        }
+
+    }
+}
