@@ -1,6 +1,8 @@
-// Stand-in for the game's named world keys: the ones the pack asks the zone system about.
+// Stand-in for the game's named world keys, each kept in the world as its name in lower case.
 public enum GlobalKeys
 {
+    AllRecipesUnlocked,
+    AllPiecesUnlocked,
     /// <summary>Raids follow what each player has done, not the world's progress.</summary>
     PlayerEvents,
 }

@@ -1,8 +1,11 @@
-// Stand-in for the game's record of one hit: its damage of each kind, where it landed, and who dealt it.
+// Stand-in for the game's record of one hit: its damage of each kind, where it landed, who dealt it, and the kinds
+// of thing that can deal one.
 using UnityEngine;
 
 public class HitData
 {
+    public enum HitType { Undefined, PlayerHit, EnemyHit, Turret, Catapult }
+
     /// <summary>Damage of each kind.</summary>
     public struct DamageTypes
     {

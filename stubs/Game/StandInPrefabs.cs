@@ -1,6 +1,6 @@
 // Not part of the game: the stand-in game's own assets, the prefabs its item database holds (a hoe, a cultivator
 // and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a hammer with a wooden wall
-// and a ward, a workbench), made once and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
+// and a ward and what a ward is made of, a workbench), made once and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,7 +15,7 @@ public static class StandInPrefabs
         get
         {
             Make();
-            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["Hammer"] };
+            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["Hammer"], made["FineWood"], made["GreydwarfEye"], made["SurtlingCore"] };
         }
     }
 
@@ -98,6 +98,10 @@ public static class StandInPrefabs
         GameObject birch = Sapling("BirchSapling", "$piece_sapling_birch", 0.5f, 1f, 2f, Tree("Birch1"), Tree("Birch2"));
         GameObject oak = Sapling("OakSapling", "$piece_sapling_oak", 0.7f, 1f, 3f, Tree("Oak1"));
 
+        // What a ward is made of.
+        Item("FineWood", "$item_finewood", 50, null);
+        Item("GreydwarfEye", "$item_greydwarfeye", 50, null);
+        Item("SurtlingCore", "$item_surtlingcore", 50, null);
         GameObject wall = Prefab("wood_wall", typeof(ZNetView));
         wall.AddComponent<Piece>().m_name = "$piece_woodwall";
         wall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 1 } };
@@ -114,6 +118,7 @@ public static class StandInPrefabs
         CircleProjector circle = marker.AddComponent<CircleProjector>();
         circle.m_prefab = dash;
         circle.m_radius = 32f;
+        ward.AddComponent<BoxCollider>().size = new Vector3(1f, 4f, 1f);
         PrivateArea area = ward.AddComponent<PrivateArea>();
         area.m_areaMarker = circle;
 

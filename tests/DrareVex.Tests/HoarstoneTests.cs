@@ -187,7 +187,7 @@ namespace DrareVex.Tests
         private static string Pointing(Player player, Component at)
         {
             player.transform.position = at.transform.position - new Vector3(0f, 0f, 2f);
-            Engine.Frames(2);
+            Engine.Frames(3);
             return Hud.instance.m_hoverName.text;
         }
 
@@ -237,10 +237,12 @@ namespace DrareVex.Tests
         {
             Player player = World();
             Walls(-12f, 0f, 5, 3);
-            PlaceStone(player);
+            PrivateArea stone = PlaceStone(player);
             Walls(30f, 60f, 3, 3);
             // Pointing at the Hoarstone shows its outline; turned away, nothing shows.
             Settle(2f);
+            Pointing(player, stone);
+            Engine.Frame();
             Assert.NotEmpty(Dashes());
             player.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             Settle();

@@ -26,6 +26,9 @@ namespace DrareVex.Kit
             yield return new XPortalMapPicker.Module();
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
+            yield return new UseCase.Module();
+            yield return new PortionControl.Module();
+            yield return new BarNone.Module();
             yield return new AddToCart.Module();
             yield return new Hoarstone.Module();
         }

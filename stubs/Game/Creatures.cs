@@ -1,11 +1,16 @@
-// Stand-in for the game's creature minds: BaseAI (seeing the nearest enemy about it: a player for a creature, a
-// creature for a player's side) and MonsterAI (a target to go for, hit when in reach). Every frame the owner's
-// game runs its mind.
+// Stand-in for the game's creature and fish parts: a creature's AI (seeing the nearest enemy about it: a player for
+// a creature, a creature for a player's side; a monster's goes for its target and hits it when in reach, and eats the
+// items on its list; every frame the owner's game runs it), and a Fish, an item that lives in the water and bites on
+// its baits, each with a chance.
+using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
+    public bool m_sleeping;
+    public bool IsSleeping() => m_sleeping;
     protected Character m_character;
     protected ZNetView m_nview;
     public float m_viewRange = 30f;
@@ -51,6 +56,7 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     /// <summary>How near its target it must be to hit it, how hard, and how often (s).</summary>
     public float m_attackRange = 2f;
     public float m_attackDamage = 10f;
@@ -83,4 +89,16 @@ public class MonsterAI : BaseAI
         if (m_targetCreature == null) m_targetCreature = FindEnemy();
         canHearTarget = canSeeTarget = m_targetCreature != null;
     }
+}
+
+public class Fish : MonoBehaviour
+{
+    [Serializable]
+    public class BaitSetting
+    {
+        public ItemDrop m_bait;
+        public float m_chance = 1f;
+    }
+
+    public List<BaitSetting> m_baits = new List<BaitSetting>();
 }
