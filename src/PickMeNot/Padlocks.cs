@@ -99,7 +99,7 @@ internal static class Padlocks
     private static bool ShowNow()
     {
         PadlockShow mode = Settings.Padlocks.Value;
-        if (mode == PadlockShow.None)
+        if (mode == PadlockShow.Never)
         {
             return false;
         }

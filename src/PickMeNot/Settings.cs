@@ -116,7 +116,7 @@ namespace PickMeNot
             Lists.Attach(StartLockedList, new ListSpec
             {
                 Module = "Pick Me Not",
-                Kinds = new[] { ThingKind.ThingHere },
+                Kinds = new[] { ThingKind.Pieces },
                 Holds = thing => thing.Piece != null && Plants.IsPlant(thing.Piece.gameObject),
                 Format = new ListFormat { Separators = ",", Joiner = "," },
                 Says = "The plants that start locked when you plant them (with \"Plants you plant start locked\" on Listed).",

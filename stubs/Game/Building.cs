@@ -59,6 +59,10 @@ public class Piece : MonoBehaviour
 
     public string FreeBuildKey() => NoBuildCostKey;
 
+    /// <summary>Whether the piece may be taken down now.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanBeRemoved() => true;
+
     /// <summary>Drops what the piece cost that is given back, where it stands.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropResources(HitData hitData = null)

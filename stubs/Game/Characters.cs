@@ -181,6 +181,8 @@ public class Player : Humanoid
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public bool m_teleporting;
     public bool IsTeleporting() => m_teleporting;
+    public bool m_inCutscene;
+    public bool InCutscene() => m_inCutscene;
     /// <summary>The no-cost cheat: building and crafting cost nothing and every recipe and piece is offered.</summary>
     public bool m_noPlacementCost;
     public bool NoCostCheat() => m_noPlacementCost;
@@ -293,6 +295,25 @@ public class Player : Humanoid
         float wheel = ZInput.GetMouseScrollWheel();
         if (wheel != 0f && CanRotatePiece()) m_placeRotation += wheel > 0f ? 1 : -1;
         if (ZInput.GetButtonDown("Attack")) TryPlacePiece(piece);
+        else if (ZInput.GetButtonDown("Remove")) RemovePiece();
+    }
+
+    /// <summary>Takes down the piece the player points at, where it may be: a worn piece by its own Remove, else it drops its cost and goes.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool RemovePiece()
+    {
+        GameObject hovering = GetHoverObject();
+        Piece piece = hovering != null ? hovering.GetComponentInParent<Piece>() : null;
+        if (piece == null || !piece.CanBeRemoved()) return false;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources(null);
+            if (ZNetScene.instance != null) ZNetScene.instance.Destroy(piece.gameObject);
+            else Destroy(piece.gameObject);
+        }
+        return true;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

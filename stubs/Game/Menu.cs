@@ -24,6 +24,9 @@ public class Menu : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    /// <summary>Whether the menu is showing.</summary>
+    public static bool IsVisible() => instance != null && instance.m_menuDialog.gameObject.activeSelf;
+
     private void Update()
     {
         if (Input.GetKeyDown(KeyCode.Escape)) m_menuDialog.gameObject.SetActive(!m_menuDialog.gameObject.activeSelf);

@@ -125,6 +125,8 @@ public static class ZDOVars
     public static readonly int s_aliveTime = "alive_time".GetStableHashCode();
     public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_tamedName = "TamedName".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
@@ -275,6 +277,11 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
+    /// <summary>The server's admin list, as it arrives on joining: platform and id ("Steam_123"), or a bare Steam id.</summary>
+    public List<string> m_adminList = new List<string>();
+    public List<string> GetAdminList() => m_adminList;
+    /// <summary>Whether the local player hosts the world, or is on the admin list by his character's platform id.</summary>
+    public bool LocalPlayerIsAdminOrHost() => m_isServer;
     /// <summary>The world's clock: the time the world began plus the game time since.</summary>
     public System.DateTime GetTime() => new System.DateTime(2000, 1, 1).AddSeconds(Time.timeAsDouble);
     public bool IsDedicated() => false;

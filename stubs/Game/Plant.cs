@@ -6,8 +6,9 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Plant : MonoBehaviour
+public class Plant : MonoBehaviour, Hoverable
 {
+    public string m_name = "$piece_sapling";
     /// <summary>How far either way the grown tree is turned from the sapling, at random.</summary>
     public const float GrownTurn = 11.25f;
 
@@ -67,6 +68,11 @@ public class Plant : MonoBehaviour
                 if (other.GetComponentInParent<Vine>() != null) return false;
         return true;
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_name + " ( $piece_plant_healthy )");
+
+    public string GetHoverName() => Localization.instance.Localize(m_name);
 
     /// <summary>Puts the grown tree where the sapling was, and the sapling is gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

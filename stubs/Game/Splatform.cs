@@ -16,6 +16,9 @@ namespace Splatform
         public string Platform { get; }
         public string ID { get; }
         public bool IsValid => !string.IsNullOrEmpty(Platform) && !string.IsNullOrEmpty(ID);
+        /// <summary>The platform's name and the user's id on it, as the game names its fields.</summary>
+        public string m_platform => Platform;
+        public string m_userID => ID;
 
         public bool Equals(PlatformUserID other) => (Platform ?? "") == (other.Platform ?? "") && (ID ?? "") == (other.ID ?? "");
         public override bool Equals(object obj) => obj is PlatformUserID other && Equals(other);
@@ -33,6 +36,7 @@ namespace Splatform
     /// <summary>The user signed in on this machine.</summary>
     public interface ILocalUser : IUser
     {
+        bool IsSignedIn { get; }
     }
 
     public interface IDistributionPlatform

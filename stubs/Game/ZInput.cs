@@ -46,6 +46,7 @@ public class ZInput
         AddButton("BuildMenu", KeyCodeToPath(KeyCode.Mouse1, false));
         AddButton("OpenRadial", KeyCodeToPath(KeyCode.G, false));
         AddButton("Use", KeyCodeToPath(KeyCode.E, false));
+        AddButton("Remove", KeyCodeToPath(KeyCode.Mouse2, false));
     }
 
     public void AddButton(string name, string path) => m_buttons[name] = new ButtonDef(name, new InputAction(name, path));

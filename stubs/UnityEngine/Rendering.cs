@@ -26,6 +26,18 @@ namespace UnityEngine
     {
         /// <summary>The first enabled camera on a live object tagged MainCamera, or null.</summary>
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+
+        /// <summary>The vertical angle the camera sees, in degrees.</summary>
+        public float fieldOfView { get; set; } = 65f;
+
+        /// <summary>Where a point of the world shows on the screen, in pixels from the bottom left, its z how far in front of the camera.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            if (local.z <= 0f) return new Vector3(0f, 0f, local.z);
+            float scale = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            return new Vector3(Screen.width / 2f + local.x / local.z * scale, Screen.height / 2f + local.y / local.z * scale, local.z);
+        }
     }
 
     /// <summary>A mesh's vertices, colours and the indices of each of its parts.</summary>

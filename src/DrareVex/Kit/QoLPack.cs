@@ -31,6 +31,7 @@ namespace DrareVex.Kit
             yield return new BarNone.Module();
             yield return new AddToCart.Module();
             yield return new Hoarstone.Module();
+            yield return new PickMeNot.Module();
         }
 
         private void Awake()
