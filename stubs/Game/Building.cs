@@ -17,7 +17,7 @@ public class Piece : MonoBehaviour
     public static readonly List<Piece> s_allPieces = new List<Piece>();
 
     /// <summary>The comfort groups a piece can be in; a piece counts once per group.</summary>
-    public enum ComfortGroup { None, Carpet }
+    public enum ComfortGroup { None, Carpet, Chair, Fire }
 
     [Serializable]
     public class Requirement
@@ -47,6 +47,8 @@ public class Piece : MonoBehaviour
     public int m_category;
     public EffectList m_placeEffect = new EffectList();
     public ComfortGroup m_comfortGroup;
+    /// <summary>The comfort it gives where it stands near.</summary>
+    public int m_comfort;
     public bool m_repairPiece;
     public bool m_removePiece;
     /// <summary>Off for a piece the game doesn't offer (one only a season switches on).</summary>

@@ -39,6 +39,14 @@ public class Fireplace : MonoBehaviour
 
     private void Start() => InvokeRepeating(nameof(CheckUnderTerrain), 0f, 2f);
 
+    /// <summary>Whether it burns: it has fuel (or needs none) and isn't covered.</summary>
+    public bool IsBurning()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        float fuel = view != null && view.IsValid() ? view.GetZDO().GetFloat(ZDOVars.s_fuel) : 0f;
+        return (m_infiniteFuel || fuel > 0f) && !m_blocked;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckUnderTerrain()
     {

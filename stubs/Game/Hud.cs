@@ -11,8 +11,9 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public bool m_userHidden;
     public RadialBase m_radialMenu;
-    /// <summary>The build bar's line naming the piece picked.</summary>
+    /// <summary>The build bar's line naming the piece picked, and the piece's description in its panel.</summary>
     public TMP_Text m_buildSelection;
+    public TMP_Text m_pieceDescription;
     public BuildUi m_buildUi;
     /// <summary>The name of what the crosshair is on, and the line under it.</summary>
     public TMP_Text m_hoverName;
@@ -30,6 +31,10 @@ public class Hud : MonoBehaviour
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+        RectTransform buildHud = StandInUI.Panel(transform, "BuildHud", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(700f, 120f), Vector2.zero);
+        RectTransform panel = StandInUI.Panel(buildHud, "SelectedInfo", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(400f, 100f), Vector2.zero);
+        m_pieceDescription = StandInUI.Panel(panel, "PieceDescription", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(380f, 60f), Vector2.zero)
+            .gameObject.AddComponent<TextMeshProUGUI>();
         GameObject tooltip = StandInUI.Tooltip(transform);
         m_requirementItems = new GameObject[4];
         for (int i = 0; i < m_requirementItems.Length; i++)
@@ -80,6 +85,7 @@ public class Hud : MonoBehaviour
     private void SetupPieceInfo(Piece piece)
     {
         m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+        m_pieceDescription.text = piece != null ? Localization.instance.Localize(piece.m_description) : "";
         for (int i = 0; i < m_requirementItems.Length; i++)
         {
             if (piece != null && i < piece.m_resources.Length) InventoryGui.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], Player.m_localPlayer, false, 0, 1);
@@ -127,6 +133,8 @@ public class BuildUi : MonoBehaviour
     /// <summary>The buttons in the order a gamepad moves through them, as last set.</summary>
     public readonly List<BuildUiPieceButton> m_navigation = new List<BuildUiPieceButton>();
 
+    public BuildUi() => m_pieceLists = new List<IPieceList> { new PieceCategoryList(), new FavoritePieceList(), m_recent };
+
     private void Awake()
     {
         RectTransform window = (RectTransform)transform;
@@ -147,9 +155,6 @@ public class BuildUi : MonoBehaviour
         m_searchField.onValueChanged.AddListener(UpdateSearch);
         m_favoritesDropdown = StandInUI.Panel(transform, "Favorites", new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(200f, 32f), Vector2.zero)
             .gameObject.AddComponent<BuildUiFavoritesDropdown>();
-        m_pieceLists.Add(new PieceCategoryList());
-        m_pieceLists.Add(null);
-        m_pieceLists.Add(m_recent);
     }
 
     private void Update()
@@ -160,10 +165,10 @@ public class BuildUi : MonoBehaviour
         if (tool != m_currentBuildTool || (tool != null && tool.m_availablePieces.Count != m_availablePieceCount)) Setup(tool);
     }
 
-    /// <summary>Opens the menu on the tool in the player's hand.</summary>
+    /// <summary>Opens the menu on the tool in the player's hand; an open menu is set up again, its lists as they are now.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void OpenBuildMenu()
     {
-        if (m_open) return;
         m_open = true;
         gameObject.SetActive(true);
         Player player = Player.m_localPlayer;

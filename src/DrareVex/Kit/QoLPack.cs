@@ -32,6 +32,7 @@ namespace DrareVex.Kit
             yield return new AddToCart.Module();
             yield return new Hoarstone.Module();
             yield return new PickMeNot.Module();
+            yield return new ComfortBuild.Module();
         }
 
         private void Awake()
