@@ -75,8 +75,12 @@ public class Piece : MonoBehaviour
     }
 
     /// <summary>The player id of whoever built it, kept in its record.</summary>
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
+
+    /// <summary>Whether the character being played built it.</summary>
+    public bool IsCreator() => Game.instance != null && GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
 }
 
 public class WearNTear : MonoBehaviour
@@ -131,11 +135,12 @@ public class WearNTear : MonoBehaviour
         }
     }
 
-    /// <summary>The piece breaks: it leaves the world.</summary>
+    /// <summary>The piece breaks: its parts are told (OnDestroyed), and it leaves the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData, bool blockDrop)
     {
         m_health = 0f;
+        SendMessage("OnDestroyed");
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
@@ -356,3 +361,4 @@ public interface Interactable
     bool Interact(Humanoid user, bool hold, bool alt);
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
+

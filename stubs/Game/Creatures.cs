@@ -1,7 +1,7 @@
 // Stand-in for the game's creature and fish parts: a creature's AI (seeing the nearest enemy about it: a player for
 // a creature, a creature for a player's side; a monster's goes for its target and hits it when in reach, and eats the
-// items on its list; every frame the owner's game runs it), and a Fish, an item that lives in the water and bites on
-// its baits, each with a chance.
+// items on its list, looked for within its range; every frame the owner's game runs it), and a Fish, an item that
+// lives in the water and bites on its baits, each with a chance.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -57,6 +57,8 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    /// <summary>How far a tame creature looks for its food.</summary>
+    public float m_consumeSearchRange = 5f;
     /// <summary>How near its target it must be to hit it, how hard, and how often (s).</summary>
     public float m_attackRange = 2f;
     public float m_attackDamage = 10f;
@@ -101,4 +103,8 @@ public class Fish : MonoBehaviour
     }
 
     public List<BaitSetting> m_baits = new List<BaitSetting>();
+    /// <summary>Whether it lies in water (the host or a test sets it).</summary>
+    public bool m_inWater;
+
+    public bool IsOutOfWater() => !m_inWater;
 }

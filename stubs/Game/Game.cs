@@ -8,13 +8,21 @@ public class Game : MonoBehaviour
     public static Game instance;
     /// <summary>The world's difficulty level, which items made in it carry.</summary>
     public static int m_worldLevel;
+    /// <summary>How much of a carry bonus counts, by the world's settings.</summary>
+    public static float m_carryWeightRate = 1f;
     /// <summary>The player prefab each character is made from.</summary>
     public GameObject m_playerPrefab;
     private PlayerProfile m_playerProfile = new PlayerProfile("tester");
     private bool m_sleeping;
     private double m_lastSleepTime;
 
+    /// <summary>What the player did, counted by kind.</summary>
+    public readonly System.Collections.Generic.Dictionary<PlayerStatType, float> m_playerStats = new System.Collections.Generic.Dictionary<PlayerStatType, float>();
+
     private void Awake() => instance = this;
+
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+        => m_playerStats[stat] = (m_playerStats.TryGetValue(stat, out float had) ? had : 0f) + amount;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update() => UpdateSleeping();
@@ -63,6 +71,8 @@ public class PlayerProfile
 {
     public string m_filename;
     public long m_playerID = 4242L;
+    /// <summary>Whether this game lets what cheats made pass as made honestly.</summary>
+    public static bool s_bypassCheatChecks;
 
     public PlayerProfile(string filename) => m_filename = filename;
 

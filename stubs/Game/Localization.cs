@@ -10,6 +10,9 @@ public class Localization
 
     public void AddWord(string key, string text) => m_translations[key] = text;
 
+    /// <summary>Not the game's: the words added go, as a world of the stand-in starts with none.</summary>
+    internal void Forget() => m_translations.Clear();
+
     public string GetSelectedLanguage() => "English";
 
     /// <summary>The text with each known $word translated; an unknown word is left as it is written.</summary>

@@ -24,8 +24,7 @@ public class Menu : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    /// <summary>Whether the menu is showing.</summary>
-    public static bool IsVisible() => instance != null && instance.m_menuDialog.gameObject.activeSelf;
+    public static bool IsVisible() => instance != null && instance.m_menuDialog != null && instance.m_menuDialog.gameObject.activeSelf;
 
     private void Update()
     {

@@ -1,7 +1,7 @@
 // Stand-in for the game's network messages: a ZPackage holds the values written into it and reads them back in
 // order; ZRoutedRpc delivers a named call to the handler registered under that name on this machine, and keeps
-// the calls meant for other machines in a list; ZDOMan knows this session's id, every record (telling who asks when
-// one leaves) and the records sent at once.
+// the calls meant for other machines in a list; ZDOMan knows this session's id, its records by id and by sector
+// (telling who asks when one leaves) and the records sent at once.
 using System;
 using System.Collections.Generic;
 
@@ -69,7 +69,7 @@ public class ZDOMan
     public static long GetSessionID() => sessionId;
     public void ForceSendZDO(ZDOID id) => m_forceSent.Add(id);
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
-    /// <summary>The records by the zone sector they lie in; the stand-in keeps them all in one.</summary>
+    /// <summary>The records made in this session, by id and by the zone sector they lie in; the stand-in keeps them all in one sector.</summary>
     private List<ZDO>[] m_objectsBySector = { new List<ZDO>() };
     /// <summary>The records destroyed, in order.</summary>
     public readonly List<ZDOID> m_destroyed = new List<ZDOID>();
@@ -80,7 +80,8 @@ public class ZDOMan
 
     public Dictionary<Vector2i, List<ZDO>> GetPortals() => m_objectsByOutsideSector;
 
-    public void AddZDO(ZDO zdo)
+    /// <summary>A record made in this session.</summary>
+    internal void Add(ZDO zdo)
     {
         m_objectsByID[zdo.m_uid] = zdo;
         m_objectsBySector[0].Add(zdo);

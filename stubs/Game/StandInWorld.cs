@@ -10,6 +10,9 @@ public static class StandInWorld
     /// <summary>Enters a world hosted by this game with a local player at the origin.</summary>
     public static Player Enter(string playerName = "Tester")
     {
+        Localization.instance.Forget();
+        // The game's project names its own layers; the one the stand-in's items lie on.
+        LayerMask.Define(ItemLayer, "item");
         new GameObject("_NetScene").AddComponent<ZNet>();
         new ZDOMan(ZNet.LocalUid);
         new ZRoutedRpc(true);
@@ -23,6 +26,7 @@ public static class StandInWorld
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
+        hud.AddComponent<DamageText>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
@@ -32,6 +36,7 @@ public static class StandInWorld
         MakeGround();
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
+        new GameObject("_MaterialMan").AddComponent<MaterialMan>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;
@@ -57,11 +62,79 @@ public static class StandInWorld
         return chest;
     }
 
-    /// <summary>An item prefab in the object database: its name, its shared name and how many stack.</summary>
+    /// <summary>
+    /// An armor stand at <paramref name="at"/>, built by the local character: a piece with its record and its
+    /// places, each a switch of its own, taking a helmet, a chest piece, legs, a cape, a belt, a one-handed weapon or
+    /// a tool (on its back) and a shield (on its back), shown on its figure. The scene knows the armor stand's
+    /// prefab from then on.
+    /// </summary>
+    public static ArmorStand MakeArmorStand(Vector3 at)
+    {
+        if (ZNetScene.instance != null && ZNetScene.instance.GetPrefab("ArmorStand") == null)
+        {
+            GameObject prefab = new GameObject("ArmorStand");
+            prefab.SetActive(false);
+            StandParts(prefab);
+            ZNetScene.instance.m_prefabs.Add(prefab);
+        }
+        GameObject go = new GameObject("ArmorStand(Clone)", typeof(ZNetView));
+        go.transform.position = at;
+        go.SetActive(false);
+        go.AddComponent<Piece>().m_name = "$piece_armorstand";
+        ArmorStand stand = StandParts(go);
+        go.SetActive(true);
+        if (Game.instance != null) go.GetComponent<Piece>().SetCreator(Game.instance.GetPlayerProfile().GetPlayerID());
+        return stand;
+    }
+
+    private static ArmorStand StandParts(GameObject go)
+    {
+        ArmorStand stand = go.AddComponent<ArmorStand>();
+        GameObject figure = new GameObject("Figure");
+        figure.transform.SetParent(go.transform, false);
+        stand.m_visEquipment = figure.AddComponent<VisEquipment>();
+        stand.m_visEquipment.m_isArmorStand = true;
+        (VisSlot, ItemDrop.ItemData.ItemType[])[] places =
+        {
+            (VisSlot.Helmet, new[] { ItemDrop.ItemData.ItemType.Helmet }),
+            (VisSlot.Chest, new[] { ItemDrop.ItemData.ItemType.Chest }),
+            (VisSlot.Legs, new[] { ItemDrop.ItemData.ItemType.Legs }),
+            (VisSlot.Shoulder, new[] { ItemDrop.ItemData.ItemType.Shoulder }),
+            (VisSlot.Utility, new[] { ItemDrop.ItemData.ItemType.Utility }),
+            (VisSlot.BackRight, new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.Tool }),
+            (VisSlot.BackLeft, new[] { ItemDrop.ItemData.ItemType.Shield }),
+        };
+        foreach ((VisSlot slot, ItemDrop.ItemData.ItemType[] types) in places)
+        {
+            GameObject place = new GameObject("Slot " + slot);
+            place.transform.SetParent(go.transform, false);
+            Switch use = place.AddComponent<Switch>();
+            use.m_hoverText = "$piece_armorstand";
+            use.m_name = "$piece_armorstand";
+            ArmorStand.ArmorStandSlot one = new ArmorStand.ArmorStandSlot { m_switch = use, m_slot = slot };
+            one.m_supportedTypes.AddRange(types);
+            stand.m_slots.Add(one);
+        }
+        return stand;
+    }
+
+    /// <summary>
+    /// An item prefab in the object database: its name, its shared name and how many stack. Like the game's items, it
+    /// has a network record, a body and a collider on the item layer; it is kept under a switched-off holder so it
+    /// never wakes itself, while what is made from it does.
+    /// </summary>
     public static ItemDrop MakeItem(string prefab, string sharedName, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
     {
-        GameObject go = new GameObject(prefab);
-        go.SetActive(false);
+        if (itemPrefabs == null)
+        {
+            itemPrefabs = new GameObject("_StandInItems");
+            itemPrefabs.SetActive(false);
+        }
+        GameObject go = new GameObject(prefab, typeof(ZNetView));
+        go.transform.SetParent(itemPrefabs.transform, false);
+        go.layer = ItemLayer;
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<SphereCollider>().radius = 0.2f;
         ItemDrop drop = go.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = sharedName;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
@@ -112,6 +185,9 @@ public static class StandInWorld
         go.SetActive(true);
         return db;
     }
+
+    private static GameObject itemPrefabs;
+    private const int ItemLayer = 12;
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>
     public static void Leave() => Engine.Reset();

@@ -1,4 +1,4 @@
-// Stand-in for the game's text viewer, the window a rune stone or a letter is read in: shown or hidden by a flag.
+// Stand-in for the game's text viewer: the window that shows a text (a rune's, a letter's) while it is open.
 using UnityEngine;
 
 public class TextViewer : MonoBehaviour

@@ -53,8 +53,12 @@ public class ZoneSystem : MonoBehaviour
 public class WorldGenerator
 {
     /// <summary>The world's generator, while a world is entered.</summary>
-    public static WorldGenerator instance;
+    public static WorldGenerator instance = new WorldGenerator();
+    /// <summary>The biome the stand-in world is made of.</summary>
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
 
+    /// <summary>The sector of the world a point is in.</summary>
+    public BiomeSector GetBiomeSector(Vector3 point, bool useCache = true) => new BiomeSector(m_biome);
     /// <summary>The height the world is made with at a point: the stand-in world is flat, at the height given.</summary>
     public float m_height;
 

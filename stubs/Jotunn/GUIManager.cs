@@ -1,6 +1,6 @@
 // A small working replacement for Jotunn's GUI manager, the members the pack calls: the overlay canvas that
-// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, text, toggle, panel and input
-// field makers, and holding the game's input.
+// custom GUI is put on, the game's fonts and colours, the woodpanel and button looks, text, toggle, woodpanel and
+// text field makers, and blocking the game's input while a window shows.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -12,6 +12,12 @@ namespace Jotunn.Managers
         private static GameObject front;
 
         public static GUIManager Instance => instance ??= new GUIManager();
+
+        /// <summary>How many asked for the game's input to be blocked (its keys and mouse kept from the character), and not yet let it go.</summary>
+        public static int InputBlocks { get; private set; }
+
+        /// <summary>Blocks the game's input while a mod's window shows, or lets it go again.</summary>
+        public static void BlockInput(bool block) => InputBlocks = System.Math.Max(0, InputBlocks + (block ? 1 : -1));
 
         /// <summary>The canvas that custom GUI goes on, in front of the game's own GUI; made once the game's HUD exists.</summary>
         public static GameObject CustomGUIFront
@@ -68,12 +74,6 @@ namespace Jotunn.Managers
             image.color = Color.white;
         }
 
-        /// <summary>How many holds on the game's input are in force; while any is, the game takes no keys or mouse.</summary>
-        public static int InputBlocks { get; private set; }
-
-        /// <summary>Holds the game's input (true) or lets one hold go (false).</summary>
-        public static void BlockInput(bool block) => InputBlocks = block ? InputBlocks + 1 : System.Math.Max(0, InputBlocks - 1);
-
         /// <summary>A wooden panel under <paramref name="parent"/>, placed and sized as asked.</summary>
         public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable)
         {
@@ -84,23 +84,6 @@ namespace Jotunn.Managers
             return panel;
         }
 
-        /// <summary>An InputField of the game's look under <paramref name="parent"/>, with its words and a placeholder.</summary>
-        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
-        {
-            GameObject box = new GameObject("InputField", typeof(RectTransform), typeof(Image));
-            box.transform.SetParent(parent, false);
-            Place(box, anchorMin, anchorMax, position, width, height);
-            InputField field = box.AddComponent<InputField>();
-            field.contentType = contentType;
-            field.targetGraphic = box.GetComponent<Image>();
-            Text placeholder = CreateText(placeholderText, box.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, 0f, 0f, false).GetComponent<Text>();
-            placeholder.name = "Placeholder";
-            field.placeholder = placeholder;
-            Text words = CreateText("", box.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, 0f, 0f, false).GetComponent<Text>();
-            field.textComponent = words;
-            return box;
-        }
-
         private static void Place(GameObject thing, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
         {
             RectTransform rt = (RectTransform)thing.transform;
@@ -109,6 +92,29 @@ namespace Jotunn.Managers
             rt.anchoredPosition = position;
             rt.sizeDelta = new Vector2(width, height);
         }
+
+        /// <summary>A text field of the game's look: an InputField with its text and placeholder children, placed and sized as asked.</summary>
+        public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
+        {
+            GameObject field = new GameObject("InputField", typeof(RectTransform), typeof(Image));
+            field.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)field.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            InputField input = field.AddComponent<InputField>();
+            input.contentType = contentType;
+            GameObject placeholder = CreateText(placeholderText, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.grey, false, Color.black, width, height, false);
+            placeholder.name = "Placeholder";
+            input.placeholder = placeholder.GetComponent<Text>();
+            GameObject words = CreateText(string.Empty, field.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, Color.white, false, Color.black, width, height, false);
+            input.textComponent = words.GetComponent<Text>();
+            return field;
+        }
+
+        /// <summary>The game's sprites by name, as the game's UI has them; the stand-in game's UI has none.</summary>
+        public Sprite GetSprite(string spriteName) => null;
 
         /// <summary>A GameObject with a Text under <paramref name="parent"/>, placed and sized as asked.</summary>
         public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize, Color color, bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)

@@ -4,17 +4,26 @@ namespace UnityEngine.UI
 {
     public class ScrollRect : Behaviour
     {
-        /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
-        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
-        private float verticalPosition = 1f;
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
+        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
+        private float verticalPosition = 1f;
     }
 
-    public abstract class LayoutGroup : Behaviour { }
+    public abstract class LayoutGroup : Behaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
 
     /// <summary>Lays a UI object out at once; the stand-in's layout groups place nothing, so nothing moves.</summary>
     public static class LayoutRebuilder
@@ -29,17 +38,19 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : Events.UnityEvent<string> { }
+        public class SubmitEvent : Events.UnityEvent<string> { }
 
         private string value = "";
         public ContentType contentType { get; set; }
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public bool isFocused { get; private set; }
+        public LineType lineType { get; set; }
         public Graphic placeholder { get; set; }
         public Text textComponent { get; set; }
-        public class SubmitEvent : Events.UnityEvent<string> { }
-        /// <summary>Told when an edit ends, the focus let go.</summary>
+        /// <summary>Called with the text when an edit ends.</summary>
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         /// <summary>Whether the last edit was ended with Escape.</summary>
         public bool wasCanceled { get; set; }
@@ -60,12 +71,22 @@ namespace UnityEngine.UI
 
         public void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
         public void ActivateInputField() => isFocused = true;
-
+        /// <summary>The edit ends: the box lets the keyboard go and calls onEndEdit.</summary>
         public void DeactivateInputField()
         {
             if (!isFocused) return;
             isFocused = false;
+            if (EventSystems.EventSystem.current != null && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject) EventSystems.EventSystem.current.SetSelectedGameObject(null);
             onEndEdit.Invoke(value);
+        }
+
+        /// <summary>Not part of the engine's API: the player clicks into the box, types the text over what is there and leaves it.</summary>
+        public void Type(string typed)
+        {
+            Select();
+            ActivateInputField();
+            text = typed;
+            DeactivateInputField();
         }
 
         /// <summary>What the box keeps of a text: for whole numbers only the digits (and a leading minus), cut to the limit.</summary>

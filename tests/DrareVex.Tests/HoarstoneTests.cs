@@ -204,8 +204,7 @@ namespace DrareVex.Tests
             Assert.False(stone.IsEnabled());
             Assert.Equal("Hoarstone", stone.GetHoverName());
             Settle(2f);
-            Assert.True(MaterialMan.instance.TryGetValue(stone.gameObject, ShaderProps._Color, out Color tint));
-            Assert.Equal(Pack.Setting<Color>(Part("The Hoarstone"), "Tint").Value, tint);
+            Assert.Equal(Pack.Setting<Color>(Part("The Hoarstone"), "Tint").Value, MaterialMan.instance.GetValue(stone.gameObject, ShaderProps._Color));
 
             // E shows its settlement's outline instead of switching it on.
             string said = Pointing(player, stone);

@@ -26,9 +26,12 @@ namespace DrareVex.Kit
             yield return new XPortalMapPicker.Module();
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
+            yield return new Outfitter.Module();
             yield return new UseCase.Module();
             yield return new PortionControl.Module();
             yield return new BarNone.Module();
+            yield return new TopperUpper.Module();
+            yield return new SousChef.Module();
             yield return new AddToCart.Module();
             yield return new Hoarstone.Module();
             yield return new PickMeNot.Module();
