@@ -54,17 +54,8 @@ public class Inventory
             if (!there.IsSameType(item)) return;
             amount = Mathf.Min(amount, there.m_shared.m_maxStackSize - there.m_stack);
             if (amount <= 0) return;
-            there.m_stack += amount;
         }
-        else
-        {
-            ItemDrop.ItemData moved = item.Clone();
-            moved.m_stack = amount;
-            moved.m_gridPos = new Vector2i(x, y);
-            moved.m_equipped = false;
-            m_inventory.Add(moved);
-        }
-        fromInventory.RemoveItem(item, amount);
+        if (AddItem(item, amount, x, y)) fromInventory.RemoveItem(item, amount);
     }
 
     /// <summary>The first empty cell, searched from the top row or from the bottom one; (-1, -1) when the inventory is full.</summary>
@@ -87,15 +78,77 @@ public class Inventory
             || type == ItemDrop.ItemData.ItemType.Utility || type == ItemDrop.ItemData.ItemType.Misc || type == ItemDrop.ItemData.ItemType.Trinket;
     }
 
-    public int CountItems(string name, int quality = -1)
+    /// <summary>How many of the named item the inventory holds, of one quality or all; with the world level matched, only those made at this world's level or above.</summary>
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;
         foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
+            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality) && (!matchWorldLevel || item.m_worldLevel >= Game.m_worldLevel)) count += item.m_stack;
         return count;
     }
 
+    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name, -1, matchWorldLevel) > 0;
+
+    /// <summary>The stack of the named item, of that quality and world level, with room on it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
+        => m_inventory.Find(item => item.m_shared.m_name == name && item.m_quality == quality && item.m_worldLevel == (int)worldLevel && item.m_stack < item.m_shared.m_maxStackSize);
+
+    /// <summary>Puts that many of the item into the cell: onto the same item there, as far as it has room, or as a new stack into an empty cell.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool mayStack = true)
+    {
+        amount = Mathf.Min(amount, item.m_stack);
+        if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
+        ItemDrop.ItemData there = GetItemAt(x, y);
+        if (there != null)
+        {
+            if (!mayStack || there == item || there.m_shared.m_name != item.m_shared.m_name || there.m_quality != item.m_quality) return false;
+            int room = there.m_shared.m_maxStackSize - there.m_stack;
+            if (room < amount) return false;
+            there.m_stack += amount;
+            return true;
+        }
+        ItemDrop.ItemData placed = item.Clone();
+        placed.m_stack = amount;
+        placed.m_gridPos = new Vector2i(x, y);
+        placed.m_equipped = false;
+        m_inventory.Add(placed);
+        return true;
+    }
+
+    /// <summary>
+    /// An item as a saved inventory holds it, put back as it loads: the item of that prefab, with its values, in its
+    /// cell; a stack larger than the item's stack size is cut to it.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool AddItem(int prefabHash, int stack, float durability, Vector2i pos, bool equipped, int quality, int variant, long crafterID,
+        string crafterName, Dictionary<string, string> customData, int worldLevel, bool pickedUp, bool cheated, bool loading)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.m_items.Find(each => each != null && Utils.GetPrefabName(each.name).GetStableHashCode() == prefabHash) : null;
+        if (prefab == null) return false;
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize);
+        item.m_durability = durability;
+        item.m_equipped = equipped;
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
+        item.m_worldLevel = worldLevel;
+        item.m_cheated = cheated;
+        return AddItem(item, pos);
+    }
+
+    /// <summary>Takes one off the stack.</summary>
+    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
+
+    /// <summary>Whether that many of the prefab's item fit.</summary>
+    public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
+
     /// <summary>Adds onto stacks of the same name, quality and world level first, then into empty cells; false when not all fit.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
@@ -123,6 +176,7 @@ public class Inventory
     }
 
     /// <summary>Puts the item into a given cell as it is.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
     {
         if (GetItemAt(pos.x, pos.y) != null) return false;
@@ -132,6 +186,7 @@ public class Inventory
     }
 
     /// <summary>Whether that many of the item fit, on the stacks of it there are and in empty cells.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         int amount = stack < 0 ? item.m_stack : stack;

@@ -24,6 +24,8 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     /// <summary>Whether a player may add fuel to it.</summary>
     public bool m_canRefill = true;
     public bool m_infiniteFuel;
+    /// <summary>Whether a player may put it out.</summary>
+    public bool m_canTurnOff;
     public FireworkItem[] m_fireworkItemList = new FireworkItem[0];
     /// <summary>Whether the last check found the fire covered.</summary>
     public bool m_blocked;

@@ -19,10 +19,31 @@ public class Game : MonoBehaviour
     /// <summary>What the player did, counted by kind.</summary>
     public readonly System.Collections.Generic.Dictionary<PlayerStatType, float> m_playerStats = new System.Collections.Generic.Dictionary<PlayerStatType, float>();
 
-    private void Awake() => instance = this;
-
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
         => m_playerStats[stat] = (m_playerStats.TryGetValue(stat, out float had) ? had : 0f) + amount;
+
+    private void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance?.Register("SleepStart", SleepStart);
+        ZRoutedRpc.instance?.Register("SleepStop", SleepStop);
+    }
+
+    /// <summary>The host's word that the sleep starts: the local player in bed falls asleep.</summary>
+    private void SleepStart(long sender)
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null && player.InBed()) player.SetSleeping(true);
+    }
+
+    /// <summary>The host's word that the sleep is over: the local player wakes and gets up.</summary>
+    private void SleepStop(long sender)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || !player.IsSleeping()) return;
+        player.SetSleeping(false);
+        player.AttachStop();
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update() => UpdateSleeping();
@@ -62,6 +83,8 @@ public class Game : MonoBehaviour
     }
 
     public bool IsSleeping() => m_sleeping;
+    /// <summary>Whether the game is paused: its clock stands still.</summary>
+    public static bool IsPaused() => Time.timeScale == 0f;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 }

@@ -3,6 +3,8 @@ public enum GlobalKeys
 {
     AllRecipesUnlocked,
     AllPiecesUnlocked,
+    NoCraftCost,
+    NoBuildCost,
     /// <summary>Raids follow what each player has done, not the world's progress.</summary>
     PlayerEvents,
 }

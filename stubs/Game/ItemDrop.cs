@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    [System.Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -73,6 +74,7 @@ public class ItemDrop : MonoBehaviour
                 || type == ItemType.Bow || type == ItemType.Torch || type == ItemType.Attach_Atgeir;
         }
 
+        [System.Serializable]
         public class SharedData
         {
             public string m_name = "";
@@ -102,6 +104,9 @@ public class ItemDrop : MonoBehaviour
             public StatusEffect m_equipStatusEffect;
             /// <summary>Seconds the game's queue takes to put it on.</summary>
             public float m_equipDuration = 1f;
+            /// <summary>The skill using the item trains.</summary>
+            public Skills.SkillType m_skillType;
+            public bool m_canBeReparied = true;
         }
     }
 
@@ -211,5 +216,26 @@ public class ItemDrop : MonoBehaviour
         if (amount > 0) drop.m_itemData.m_stack = amount;
         drop.m_itemData.m_equipped = false;
         return drop;
+    }
+
+    /// <summary>
+    /// A dropped item joins a stack of the same item lying within a few meters, as far as that stack has room. The
+    /// stand-in calls it from nowhere: its items lying on the ground stay apart.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void AutoStackItems()
+    {
+        foreach (ItemDrop other in s_instances.ToArray())
+        {
+            if (other == this || other == null || m_itemData.m_stack <= 0) continue;
+            ItemData there = other.m_itemData;
+            if (there.m_shared.m_name != m_itemData.m_shared.m_name || there.m_quality != m_itemData.m_quality
+                || Vector3.Distance(other.transform.position, transform.position) > 4f) continue;
+            int move = Mathf.Min(there.m_shared.m_maxStackSize - there.m_stack, m_itemData.m_stack);
+            if (move <= 0) continue;
+            there.m_stack += move;
+            m_itemData.m_stack -= move;
+        }
+        if (m_itemData.m_stack <= 0) Destroy(gameObject);
     }
 }

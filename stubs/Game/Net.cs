@@ -122,6 +122,7 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_startTime = "StartTime".GetStableHashCode();
@@ -161,7 +162,6 @@ public static class ZDOVars
     public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     public static readonly int s_pregnant = "pregnant".GetStableHashCode();
     public static readonly int s_worldTimeHash = "worldTime".GetStableHashCode();
-    public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_rightItem = "RightItem".GetStableHashCode();
     public static readonly int s_scaleHash = "scale".GetStableHashCode();
     public static readonly int s_scaleScalarHash = "scaleScalar".GetStableHashCode();
@@ -329,6 +329,10 @@ public class ZNet : MonoBehaviour
         return zdos;
     }
 
+    /// <summary>The server's clock as it reaches a client.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_NetTime(long sender, double time) => m_netTime = time;
+
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update()
     {
@@ -338,6 +342,8 @@ public class ZNet : MonoBehaviour
         sendTimer = 0f;
         ZNetPeer server = GetServerPeer();
         if (server != null) SendServerSyncPlayerData(server);
+        // The server tells its clients its clock every couple of seconds; the stand-in's server keeps this game's.
+        if (server != null) RPC_NetTime(server.m_uid, m_netTime);
     }
 
     /// <summary>Sends the local player's report to the server, which keeps it on its peer.</summary>

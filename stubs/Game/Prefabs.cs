@@ -64,6 +64,8 @@ public class Smelter : MonoBehaviour
 
     private ItemConversion GetItemConversion(string name) => m_conversion.Find(c => c != null && c.m_from != null && c.m_from.gameObject.name == name);
     private int GetQueueSize() => m_nview.GetZDO().GetInt(ZDOVars.s_queued);
+    private float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+    private bool IsItemAllowed(string itemName) => GetItemConversion(itemName) != null;
 
     /// <summary>Puts one of an ore at the end of its queue.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -112,7 +114,7 @@ public class Smelter : MonoBehaviour
 
     /// <summary>The player's use key on its ore switch: one of the first ore it takes that the player carries.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         Inventory inventory = user.GetInventory();
         ItemConversion take = m_conversion.Find(c => c?.m_from != null && (item != null ? item.m_shared.m_name == c.m_from.m_itemData.m_shared.m_name : inventory.ContainsItemByName(c.m_from.m_itemData.m_shared.m_name)));
@@ -123,7 +125,7 @@ public class Smelter : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         Inventory inventory = user.GetInventory();
         if (m_fuelItem == null || !inventory.ContainsItemByName(m_fuelItem.m_itemData.m_shared.m_name)) return false;
@@ -175,12 +177,21 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         m_nview.Register("RPC_Tap", RPC_Tap);
     }
 
-    private void Update()
+    public enum Status { Empty, Fermenting, Exposed, Ready }
+
+    private void Update() => UpdateCover(Time.deltaTime, false);
+
+    /// <summary>Looks at its cover again: whether it is under a roof, and whether it stands out in the open.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateCover(float dt, bool forceUpdate)
     {
         Vector3 at = m_roofCheckPoint != null ? m_roofCheckPoint.position : transform.position;
         Cover.GetCoverForPoint(at, out float cover, out m_hasRoof);
         m_exposed = cover < 0.7f;
     }
+
+    private Status GetStatus()
+        => m_nview.GetZDO().GetInt(ZDOVars.s_content) == 0 ? Status.Empty : Ready() ? Status.Ready : m_exposed || !m_hasRoof ? Status.Exposed : Status.Fermenting;
 
     private ItemConversion GetConversion(int content) => m_conversion.Find(c => c?.m_from != null && c.m_from.gameObject.name.GetStableHashCode() == content);
 
@@ -257,6 +268,13 @@ public class CookingStation : MonoBehaviour, Hoverable
     public bool m_canOvercookItems = true;
     /// <summary>The places food sits, one per slot, with each slot's cooking effect and sound.</summary>
     public Transform[] m_slots = new Transform[0];
+    /// <summary>Foods that can't go on beside the ones it cooks.</summary>
+    [Serializable]
+    public class ItemMessage
+    {
+        public ItemDrop m_item;
+    }
+    public List<ItemMessage> m_incompatibleItems = new List<ItemMessage>();
     private ParticleSystem[] m_ps = new ParticleSystem[0];
     private ZSFX[] m_as = new ZSFX[0];
     public ParticleSystem[] m_donePS = new ParticleSystem[0];
@@ -345,6 +363,20 @@ public class CookingStation : MonoBehaviour, Hoverable
     }
 
     private ItemConversion GetItemConversion(string item) => m_conversion.Find(c => c?.m_from != null && c.m_to != null && (c.m_from.gameObject.name == item || c.m_to.gameObject.name == item));
+    private bool IsItemAllowed(string itemName) => m_conversion.Exists(c => c?.m_from != null && c.m_from.gameObject.name == itemName);
+    private float GetFuel() => Fuel;
+
+    /// <summary>Whether a slot holds food that is done (or burnt).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool HaveDoneItem()
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            GetSlot(i, out string item, out _, out Status status);
+            if (!string.IsNullOrEmpty(item) && status != Status.NotDone) return true;
+        }
+        return false;
+    }
 
     /// <summary>The first empty slot, or -1.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -484,7 +516,7 @@ public class CookingStation : MonoBehaviour, Hoverable
 
     /// <summary>The use key on its food: done food comes out to the player, else the first raw food carried goes in.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool OnInteract(Humanoid user)
+    public bool OnInteract(Humanoid user)
     {
         for (int slot = 0; slot < m_slots.Length; slot++)
         {
@@ -511,7 +543,7 @@ public class CookingStation : MonoBehaviour, Hoverable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    public bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         Inventory inventory = user.GetInventory();
         if (!m_useFuel || m_fuelItem == null || Fuel > m_maxFuel - 1 || !inventory.ContainsItemByName(m_fuelItem.m_itemData.m_shared.m_name)) return false;
@@ -587,7 +619,7 @@ public class ShieldGenerator : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         Inventory inventory = user.GetInventory();
         ItemDrop fuel = m_fuelItems.Find(each => each != null && inventory.ContainsItemByName(each.m_itemData.m_shared.m_name));
@@ -649,23 +681,27 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
         UpdateVisualBolt();
     }
 
-    /// <summary>The use key: one of the first allowed missile the player carries goes in.</summary>
+    private bool IsItemAllowed(string itemName) => m_allowedAmmo.Exists(a => a.m_ammo != null && a.m_ammo.gameObject.name == itemName);
+
+    /// <summary>The use key: a reload, one of the first allowed missile the player carries (UseItem with no item).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid user, bool hold, bool alt)
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && UseItem(user, null);
+
+    /// <summary>One of the missile given goes in, or with none given the first allowed missile the player carries.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
-        if (hold) return false;
         Inventory inventory = user.GetInventory();
         foreach (AmmoType ammo in m_allowedAmmo)
         {
-            if (ammo.m_ammo == null || !inventory.ContainsItemByName(ammo.m_ammo.m_itemData.m_shared.m_name)) continue;
+            if (ammo.m_ammo == null || item != null && item.m_shared.m_name != ammo.m_ammo.m_itemData.m_shared.m_name) continue;
+            if (!inventory.ContainsItemByName(ammo.m_ammo.m_itemData.m_shared.m_name)) continue;
             inventory.RemoveItem(ammo.m_ammo.m_itemData.m_shared.m_name, 1);
             m_nview.InvokeRPC("RPC_AddAmmo", ammo.m_ammo.gameObject.name);
             return true;
         }
         return false;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name + " (" + GetAmmo() + "/" + m_maxAmmo + ")";

@@ -1,6 +1,7 @@
 // Not part of the game: the stand-in game's own assets, the prefabs its item database holds (a hoe, a cultivator
-// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a hammer with a wooden wall
-// and a ward and what a ward is made of, a workbench), made once and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
+// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a sharpening stone, a
+// hammer with a wooden wall and a ward and what a ward is made of, a workbench, a stonecutter, the item stands and the
+// armor stand), made once and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,17 +16,17 @@ public static class StandInPrefabs
         get
         {
             Make();
-            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["Hammer"], made["FineWood"], made["GreydwarfEye"], made["SurtlingCore"] };
+            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["SharpeningStone"], made["Hammer"], made["FineWood"], made["GreydwarfEye"], made["SurtlingCore"] };
         }
     }
 
-    /// <summary>The piece prefabs the scene of networked objects knows.</summary>
+    /// <summary>The pieces the scene knows besides the building tools' own: the crafting stations, the stands, and the hammer's wall and ward.</summary>
     public static List<GameObject> Pieces
     {
         get
         {
             Make();
-            return new List<GameObject> { made["piece_workbench"], made["wood_wall"], made["guard_stone"] };
+            return new List<GameObject> { made["piece_workbench"], made["piece_stonecutter"], made["itemstand"], made["itemstandh"], made["ArmorStand"], made["wood_wall"], made["guard_stone"] };
         }
     }
 
@@ -48,9 +49,18 @@ public static class StandInPrefabs
         GameObject sound = Prefab("sfx_dig");
         sound.AddComponent<ZSFX>();
         GameObject stone = Item("Stone", "$item_stone", 50, null);
+        Item("SharpeningStone", "$item_sharpeningstone", 20, null).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
         GameObject workbench = Prefab("piece_workbench");
         workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
         CraftingStation station = workbench.GetComponent<CraftingStation>();
+        Prefab("piece_stonecutter").AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
+        ItemStand wall = Prefab("itemstand", typeof(ZNetView)).AddComponent<ItemStand>();
+        wall.m_orientationType = ItemStand.Orientation.Wall;
+        wall.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Shield });
+        ItemStand flat = Prefab("itemstandh", typeof(ZNetView)).AddComponent<ItemStand>();
+        flat.m_orientationType = ItemStand.Orientation.Flat;
+        flat.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.Trophy, ItemDrop.ItemData.ItemType.Misc });
+        StandInWorld.StandParts(Prefab("ArmorStand", typeof(ZNetView)));
 
         GameObject level = Terrain("mud_road_v2", "$piece_levelground", new Color(0.5f, 0.4f, 0.3f), dust, sound, s =>
         {
@@ -102,10 +112,10 @@ public static class StandInPrefabs
         Item("FineWood", "$item_finewood", 50, null);
         Item("GreydwarfEye", "$item_greydwarfeye", 50, null);
         Item("SurtlingCore", "$item_surtlingcore", 50, null);
-        GameObject wall = Prefab("wood_wall", typeof(ZNetView));
-        wall.AddComponent<Piece>().m_name = "$piece_woodwall";
-        wall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 1 } };
-        wall.AddComponent<WearNTear>();
+        GameObject woodWall = Prefab("wood_wall", typeof(ZNetView));
+        woodWall.AddComponent<Piece>().m_name = "$piece_woodwall";
+        woodWall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 1 } };
+        woodWall.AddComponent<WearNTear>();
         GameObject ward = Prefab("guard_stone", typeof(ZNetView));
         Piece wardPiece = ward.AddComponent<Piece>();
         wardPiece.m_name = "$piece_guardstone";
@@ -123,7 +133,7 @@ public static class StandInPrefabs
         area.m_areaMarker = circle;
 
         Item("Hoe", "$item_hoe", 1, Table("_HoePieces", level, raise, path, paved));
-        Item("Hammer", "$item_hammer", 1, Table("_HammerPieces", wall, ward));
+        Item("Hammer", "$item_hammer", 1, Table("_HammerPieces", woodWall, ward));
         Item("Cultivator", "$item_cultivator", 1, Table("_CultivatorPieces", cultivate, replant, birch, oak));
         Item("Shovel", "$item_shovel", 1, Table("_ShovelPieces", dig));
     }

@@ -1,6 +1,6 @@
 // Stand-in for the game's traders: a Trader sells its wares (some only once a world key is set) and takes some
 // items back, and StoreGui is the trader's window, which lists the wares on sale as rows, each with its tooltip,
-// when it opens (FillList).
+// when it opens (FillList), each row with the ware's icon.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -15,6 +15,8 @@ public class Trader : MonoBehaviour
         public int m_stack = 1;
         public int m_price = 1;
         public string m_requiredGlobalKey = "";
+        /// <summary>A picture of its own for the row, instead of the item's.</summary>
+        public Sprite m_icon;
     }
 
     /// <summary>An item the trader takes back, which sets a world key.</summary>
@@ -51,6 +53,7 @@ public class StoreGui : MonoBehaviour
         m_listRoot = StandInUI.Panel(window, "ItemList", middle, middle, new Vector2(400f, 600f), Vector2.zero);
         m_listElement = StandInUI.Panel(m_listRoot, "ItemElement", middle, middle, new Vector2(380f, 40f), Vector2.zero).gameObject;
         m_listElement.AddComponent<UITooltip>().m_tooltipPrefab = StandInUI.Tooltip(transform);
+        StandInUI.Panel(m_listElement.transform, "icon", middle, middle, new Vector2(32f, 32f), new Vector2(-170f, 0f)).gameObject.AddComponent<UnityEngine.UI.Image>();
         m_listElement.SetActive(false);
     }
 
@@ -87,6 +90,7 @@ public class StoreGui : MonoBehaviour
             ((RectTransform)row.transform).anchoredPosition = new Vector2(0f, 280f - i * 40f);
             ItemDrop.ItemData.SharedData shared = wares[i].m_prefab.m_itemData.m_shared;
             row.GetComponent<UITooltip>().Set(shared.m_name, shared.m_description);
+            row.transform.Find("icon").GetComponent<UnityEngine.UI.Image>().sprite = wares[i].m_icon != null ? wares[i].m_icon : shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
             m_itemList.Add(row);
         }
     }

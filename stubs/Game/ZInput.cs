@@ -13,6 +13,8 @@ public class ZInput
 {
     public static ZInput instance { get; } = new ZInput();
     public static InputLayout InputLayout = InputLayout.Default;
+    /// <summary>Whether a button is being rebound in the settings' Controls tab, waiting for its new key.</summary>
+    public static bool s_IsRebindActive;
 
     private readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
 
@@ -46,7 +48,6 @@ public class ZInput
         AddButton("BuildMenu", KeyCodeToPath(KeyCode.Mouse1, false));
         AddButton("OpenRadial", KeyCodeToPath(KeyCode.G, false));
         AddButton("Use", KeyCodeToPath(KeyCode.E, false));
-        AddButton("Remove", KeyCodeToPath(KeyCode.Mouse2, false));
         AddButton("JoyUse", null);
     }
 
@@ -71,6 +72,9 @@ public class ZInput
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(Known(key));
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(Known(key));
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(Known(key));
+    /// <summary>Whether the input reads the key: a key it knows, or one of the first five mouse buttons.</summary>
+    public static bool IsKeyCodeValid(KeyCode key) => Enum.IsDefined(typeof(KeyCode), key) && key != KeyCode.None && !(key >= KeyCode.Mouse5 && key <= KeyCode.Mouse6);
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
     /// <summary>The wheel's turn this frame, a notch counting one.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
@@ -91,6 +95,15 @@ public class ZInput
     public static bool IsMouseActive() => Input.mousePresent;
 
     public static bool IsTouchPressedDown() => false;
+
+    /// <summary>A key's name as the game prints it: its name, with "Alpha" and "Keypad" words shortened.</summary>
+    public static string KeyCodeToDisplayName(KeyCode keyCode)
+    {
+        string name = Known(keyCode).ToString();
+        if (name.StartsWith("Alpha", StringComparison.Ordinal)) return name.Substring(5);
+        if (name.StartsWith("Keypad", StringComparison.Ordinal)) return "Num " + name.Substring(6);
+        return name;
+    }
 
     /// <summary>The input path a key is bound by, such as "&lt;Keyboard&gt;/leftShift" or "&lt;Mouse&gt;/rightButton".</summary>
     public static string KeyCodeToPath(KeyCode keyCode, bool isGamepad)

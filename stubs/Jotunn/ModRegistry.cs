@@ -51,6 +51,7 @@ namespace Jotunn.Managers
             if (customItem == null || !customItem.IsValid() || ModRegistry.Items.Any(item => item.ItemPrefab.name == customItem.ItemPrefab.name)) return false;
             customItem.SourceMod = ModRegistry.ModOf(Assembly.GetCallingAssembly());
             ModRegistry.Items.Add(customItem);
+            Watcher.Added();
             return true;
         }
 
@@ -59,6 +60,7 @@ namespace Jotunn.Managers
             if (customRecipe?.Recipe == null || ModRegistry.Recipes.Any(recipe => recipe.Recipe.name == customRecipe.Recipe.name)) return false;
             customRecipe.SourceMod = ModRegistry.ModOf(Assembly.GetCallingAssembly());
             ModRegistry.Recipes.Add(customRecipe);
+            Watcher.Added();
             return true;
         }
     }

@@ -78,6 +78,8 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; } = 100f;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
+            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
     }
@@ -119,6 +121,8 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
         public bool fillCenter { get; set; } = true;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        /// <summary>The sprite's pixels per unit over the canvas's reference pixels per unit.</summary>
+        public float pixelsPerUnit => (sprite != null ? sprite.pixelsPerUnit : 100f) / (canvas != null ? canvas.referencePixelsPerUnit : 100f);
     }
 
     /// <summary>Tells a layout group how to place its object; with ignoreLayout the object is left where it is.</summary>
@@ -151,6 +155,16 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
+        /// <summary>An estimate, as text measuring does: the longest line, each letter half as wide as the font size.</summary>
+        public float preferredWidth
+        {
+            get
+            {
+                float widest = 0f;
+                foreach (string line in (text ?? "").Split('\n')) widest = Math.Max(widest, line.Length * fontSize * 0.5f);
+                return widest;
+            }
+        }
         /// <summary>An estimate, as the text measures do: a letter half the font size wide, lines wrapped at the rect's width.</summary>
         public float preferredHeight
         {
@@ -171,6 +185,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
+    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, MidlineLeft, MidlineRight, CenterGeoAligned }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
@@ -200,6 +215,7 @@ namespace TMPro
         public float lineSpacing { get; set; }
         /// <summary>The room left inside the text's rectangle: left, top, right, bottom.</summary>
         public Vector4 margin { get; set; }
+        public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
         /// <summary>An estimate: a character is taken as half the font size wide.</summary>
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + (text ?? "").Split('\n').Length - 1);

@@ -110,7 +110,7 @@ namespace DrareVex.Tests
         }
 
         private static GameObject Row(string item)
-            => InventoryGui.instance.m_recipeListRoot.GetComponentsInChildren<Text>().First(text => text.text == item).transform.parent.gameObject;
+            => InventoryGui.instance.m_recipeListRoot.GetComponentsInChildren<TMPro.TMP_Text>().First(text => text.text == item).transform.parent.gameObject;
 
         private static void MiddleClick(string item)
         {

@@ -19,6 +19,8 @@ namespace DrareVex.Tests
         private static Player World()
         {
             Player player = Pack.NewWorld();
+            // Craft from Chests fills a station from the chests with Shift and E too: it stays out of these tests.
+            Pack.Setting<bool>("Craft from Chests", "Stations").Value = false;
             raw = StandInWorld.MakeItem("RawMeat", "$item_meat_raw");
             cooked = StandInWorld.MakeItem("CookedMeat", "$item_meat_cooked");
             coal = StandInWorld.MakeItem("Coal", "$item_coal");
