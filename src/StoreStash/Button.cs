@@ -3,7 +3,7 @@ using UnityEngine;
 namespace StoreStash;
 
 // The quick-stack button on the inventory screen: "put what you already carry into nearby chests".
-internal static class Button {
+internal static class QuickStackButton {
   internal const float Size = 36f;
   internal const float SharedSize = 32f;
 

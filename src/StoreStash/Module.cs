@@ -120,7 +120,7 @@ namespace StoreStash
             QuickStack.Update();
             Mine.Update();
             MineAccess.Update();
-            Button.Update();
+            QuickStackButton.Update();
             PersonalButton.Update();
             LightUp.Update();
             Sorting.Update();
@@ -148,7 +148,7 @@ namespace StoreStash
         {
             QuickStack.Cancel,
             Mine.Cancel,
-            Button.Remove,
+            QuickStackButton.Remove,
             PersonalButton.Remove,
             LightUp.PutOutAll,
             FavoriteMarks.Hide,

@@ -111,7 +111,7 @@ namespace StoreStash
                 "Quick stack key", 989,
                 "Puts what you carry into the chests nearby that already hold it (the rules below), with the inventory open or closed. Never while you type in chat, a sign, a map pin's name, or the search boxes of the game and most mods, or while a configuration manager's window (F1) is open.");
             // The button's tip shows the key, so a changed key must refresh it.
-            Key.SettingChanged += (sender, args) => { Button.KeyChanged(); };
+            Key.SettingChanged += (sender, args) => { QuickStackButton.KeyChanged(); };
 
             ShowButton = settings.Bind("General", "Button", true,
                 "Quick stack button beside the inventory", 988,
@@ -313,7 +313,7 @@ namespace StoreStash
             // depends on it through LikeQuickStack, so both refresh.
             OnlyWhereHeld.SettingChanged += (sender, args) =>
             {
-                Button.KeyChanged();
+                QuickStackButton.KeyChanged();
                 StoreStash.PersonalButton.TipChanged();
             };
 

@@ -586,7 +586,7 @@ namespace StoreStash
             return matching;
         }
 
-        private static void RailClicked(ShownRow row)
+        private static void RailClicked(Browse.ShownRow row)
         {
             if (row.OpenId != null)
             {
@@ -2039,11 +2039,11 @@ namespace StoreStash
             {
                 var biome = BiomeChoices[i];
                 float x = 64f + (i % 5) * (column + BiomeGap), y = BiomesY + (i / 5) * (BiomeHeight + 4f);
-                var button = SetupUi.Button(root, biome, x, y, column, BiomeHeight, () => Module.Guard("changing a chest's biomes", () => BiomeClicked(biome)));
-                var fit = SetupUi.TextOf(button);
+                var biomeButton = SetupUi.Button(root, biome, x, y, column, BiomeHeight, () => Module.Guard("changing a chest's biomes", () => BiomeClicked(biome)));
+                var fit = SetupUi.TextOf(biomeButton);
                 // Best fit is turned off so every biome name keeps the same 13 size.
                 if (fit != null) { fit.fontSize = 13; fit.resizeTextForBestFit = false; }
-                BiomeButtons.Add((biome, button));
+                BiomeButtons.Add((biome, biomeButton));
             }
 
             searchBox = SetupUi.Field(root, Pad, ListY, 150f, SearchHeight, 15, "Search");

@@ -54,7 +54,7 @@ namespace StoreStash
                                                 Func<ItemDrop.ItemData, bool> mergeInPlace = null)
         {
             // Resolved once per sort, not once per item.
-            var orders = rules.Order == SortOrderChoice.Recommended ? SortOrder.OrdersFrom(rules.Families) : null;
+            var orders = rules.Order == SortOrderChoice.PacksOrder ? SortOrder.OrdersFrom(rules.Families) : null;
             var names = new Dictionary<string, string>();
 
             var entries = new List<SortEntry>();

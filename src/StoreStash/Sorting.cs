@@ -232,7 +232,7 @@ namespace StoreStash
             var rules = SortRules.FromSettings();
             // The biome table is built again whenever the scene object changes, and only for the
             // recommended order, the one that reads biomes.
-            if (rules.Order == SortOrderChoice.Recommended && biomesAskedFor != ZNetScene.instance)
+            if (rules.Order == SortOrderChoice.PacksOrder && biomesAskedFor != ZNetScene.instance)
             {
                 biomesAskedFor = ZNetScene.instance;
                 DrareVex.Catalogue.Biomes.Build(line => Module.Log.LogInfo(line));

@@ -1092,8 +1092,8 @@ namespace StoreStash
 
             foreach (Container chest in changed)
             {
-                // AsItOpens sorts only chests that sorting would reach on opening them anyway.
-                if (sorting == TidySort.AsItOpens && !SortsAsItOpens(chest))
+                // LikeOpening sorts only chests that sorting would reach on opening them anyway.
+                if (sorting == TidySort.LikeOpening && !SortsAsItOpens(chest))
                 {
                     continue;
                 }

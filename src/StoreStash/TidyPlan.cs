@@ -75,13 +75,6 @@ internal static class TidyPlan
         internal int MostStacks = 500;
     }
 
-    internal enum Keeper
-    {
-        First,
-        Biggest,
-        Nearest,
-    }
-
     internal sealed class Order
     {
         internal int From;

@@ -55,6 +55,8 @@ public class Piece : MonoBehaviour
     /// <summary>The player id of whoever built it, kept in its record.</summary>
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
+    /// <summary>Whether a player built it, not the world.</summary>
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
 public class WearNTear : MonoBehaviour

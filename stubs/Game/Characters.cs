@@ -92,6 +92,13 @@ public class Player : Humanoid
     public Inventory GetInventory() => m_inventory;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
+    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+    /// <summary>Whether the player is on the way through a portal.</summary>
+    public bool IsTeleporting() => m_teleporting;
+    public bool m_teleporting;
+    /// <summary>What the player points at, or null.</summary>
+    public GameObject GetHoverObject() => m_hovering;
+    public GameObject m_hovering;
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
     public override string GetHoverName() => m_name;

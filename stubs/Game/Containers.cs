@@ -115,6 +115,17 @@ public class Inventory
         return true;
     }
 
+    /// <summary>Stand-in record, not the game's: how many times the inventory told its listeners it changed.</summary>
+    public int m_changes;
+    public System.Action m_onChanged;
+
+    /// <summary>Tells the inventory's listeners (its chest, the window) that its contents changed.</summary>
+    private void Changed(bool fromLoad, bool updateBounds)
+    {
+        m_changes++;
+        m_onChanged?.Invoke();
+    }
+
     private Vector2i? EmptyCell()
     {
         for (int y = 0; y < m_height; y++)
@@ -127,11 +138,19 @@ public class Inventory
 /// <summary>A chest: its inventory, whose piece it is, and whether someone has it open.</summary>
 public class Container : MonoBehaviour
 {
+    /// <summary>Who may open the chest: anyone, or only whoever built it (a personal chest).</summary>
+    public enum PrivacySetting { Private, Public }
+
     public string m_name = "Chest";
     public int m_width = 5;
     public int m_height = 2;
+    public PrivacySetting m_privacy = PrivacySetting.Public;
     private Inventory m_inventory;
     private ZNetView m_nview;
+    /// <summary>Set while the chest reads its contents from its record, so its change handler doesn't save them back.</summary>
+    private bool m_loading;
+    /// <summary>Stand-in record, not the game's: how many times the chest's contents were saved after a change.</summary>
+    public int m_saves;
 
     private void Awake()
     {
@@ -146,6 +165,78 @@ public class Container : MonoBehaviour
     private void Load() { }
 
     public void SetInUse(bool inUse) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
+
+    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
+
+    /// <summary>What pointing at the chest shows: its name (its own text where it has one), and what E does.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverText()
+    {
+        string text = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_text, "") : "";
+        return (text.Length > 0 ? text : m_name) + "\n[<color=yellow><b>E</b></color>] $piece_container_open";
+    }
+
+    /// <summary>
+    /// E opens the chest (a personal chest only for whoever built it); holding E asks to stack what the player
+    /// carries into it, which its holder answers (this game, the stand-in's only one, at once while nobody has it open).
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        Player player = character as Player;
+        if (player == null || m_nview == null || !m_nview.IsValid()) return false;
+        if (m_privacy == PrivacySetting.Private && GetComponent<Piece>()?.GetCreator() != player.GetPlayerID()) return false;
+        if (hold)
+        {
+            RPC_StackResponse(player.GetPlayerID(), !IsInUse());
+            return true;
+        }
+        if (IsInUse() || InventoryGui.instance == null) return false;
+        InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    /// <summary>The holder's answer to a held E: granted, the carried items the chest holds go in; refused, it says it's in use.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_StackResponse(long uid, bool granted)
+    {
+        if (!granted)
+        {
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_inuse");
+            return;
+        }
+        int moved = StackAll();
+        Player.m_localPlayer?.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
+    }
+
+    /// <summary>The game's own stacking: every carried stack below the hotbar that the chest already holds goes in, as far as it fits.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public int StackAll()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return 0;
+        Inventory from = player.GetInventory();
+        int moved = 0;
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(from.GetAllItems()))
+        {
+            if (item.m_gridPos.y == 0 || item.m_equipped || !m_inventory.ContainsItemByName(item.m_shared.m_name)) continue;
+            int before = m_inventory.CountItems(item.m_shared.m_name);
+            ItemDrop.ItemData copy = item.Clone();
+            m_inventory.AddItem(copy);
+            int arrived = m_inventory.CountItems(item.m_shared.m_name) - before;
+            if (arrived > 0) from.RemoveItem(item, arrived);
+            moved += arrived;
+        }
+        if (moved > 0) OnContainerChanged();
+        return moved;
+    }
+
+    /// <summary>The contents changed: they are saved to the record, unless they are being read from it.</summary>
+    private void OnContainerChanged()
+    {
+        if (m_loading) return;
+        m_saves++;
+    }
 }
 
 /// <summary>A cell position in an inventory grid.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for the game's session object, Game, and the profile of the character being played: Game starts a sleep
 // when everyone is in bed, skips to the morning, and ends the sleep when the skip is over.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -53,6 +54,13 @@ public class Game : MonoBehaviour
 
     public bool IsSleeping() => m_sleeping;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
+
+    /// <summary>Counts one more of something the character did.</summary>
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+    {
+        m_playerProfile.m_playerStats.TryGetValue(stat, out float had);
+        m_playerProfile.m_playerStats[stat] = had + amount;
+    }
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 }
 
@@ -61,8 +69,15 @@ public class PlayerProfile
 {
     public string m_filename;
     public long m_playerID = 4242L;
+    public string m_playerName = "Tester";
+    /// <summary>The character's counts of what it has done.</summary>
+    public readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
 
     public PlayerProfile(string filename) => m_filename = filename;
 
     public long GetPlayerID() => m_playerID;
+    public string GetName() => m_playerName;
 }
+
+/// <summary>What a character's profile counts.</summary>
+public enum PlayerStatType { ItemStackChest }

@@ -20,9 +20,26 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
+        public float m_durability = 100f;
+        public int m_variant;
+        /// <summary>Made with cheats (the console's spawning).</summary>
+        public bool m_cheated;
+        /// <summary>What mods keep on the item.</summary>
+        public System.Collections.Generic.Dictionary<string, string> m_customData = new System.Collections.Generic.Dictionary<string, string>();
+
+        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon
+            || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Torch;
+
+        /// <summary>What one of it weighs.</summary>
+        public float GetNonStackedWeight() => m_shared.m_weight;
 
         /// <summary>A copy of the item's own values; the shared data stays shared.</summary>
-        public ItemData Clone() => (ItemData)MemberwiseClone();
+        public ItemData Clone()
+        {
+            ItemData copy = (ItemData)MemberwiseClone();
+            copy.m_customData = new System.Collections.Generic.Dictionary<string, string>(m_customData);
+            return copy;
+        }
 
         public class SharedData
         {
@@ -39,6 +56,8 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime;
             public int m_value;
             public bool m_questItem;
+            public float m_weight = 1f;
+            public bool m_useDurability;
         }
     }
 

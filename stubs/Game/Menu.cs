@@ -24,6 +24,8 @@ public class Menu : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    public static bool IsVisible() => instance != null && instance.m_menuDialog.gameObject.activeSelf;
+
     private void Update()
     {
         if (Input.GetKeyDown(KeyCode.Escape)) m_menuDialog.gameObject.SetActive(!m_menuDialog.gameObject.activeSelf);

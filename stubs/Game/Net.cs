@@ -95,6 +95,8 @@ public static class ZDOVars
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
+    /// <summary>A piece's own text: a sign's words, a chest's name.</summary>
+    public static readonly int s_text = "text".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
 }
 

@@ -69,6 +69,7 @@ public class ZInput
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(Known(key));
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(Known(key));
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
+    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
     /// <summary>The wheel's turn this frame, a notch counting one.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 

@@ -56,6 +56,26 @@ namespace Jotunn.Managers
             return toggle;
         }
 
+        /// <summary>How many mods keep the game's input blocked now; the game takes no keys while any does.</summary>
+        public static int InputBlocks { get; private set; }
+
+        /// <summary>Blocks the game's input for a mod's window, or lets it go again; each block needs its own letting go.</summary>
+        public static void BlockInput(bool block) => InputBlocks = System.Math.Max(0, InputBlocks + (block ? 1 : -1));
+
+        /// <summary>A woodpanel of the size asked under <paramref name="parent"/>, anchored and placed as asked.</summary>
+        public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable)
+        {
+            GameObject panel = new GameObject("Woodpanel", typeof(RectTransform), typeof(Image));
+            panel.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)panel.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.anchoredPosition = position;
+            rt.sizeDelta = new Vector2(width, height);
+            ApplyWoodpanelStyle(panel.transform);
+            return panel;
+        }
+
         /// <summary>Gives an Image the woodpanel look (its sprite and sliced type).</summary>
         public void ApplyWoodpanelStyle(Transform transform)
         {

@@ -48,11 +48,15 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
 
     public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
+        public PointerEventData() { }
+        public PointerEventData(EventSystem eventSystem) { }
+
         public enum InputButton { Left, Right, Middle }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }

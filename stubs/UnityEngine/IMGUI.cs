@@ -119,6 +119,8 @@ namespace UnityEngine
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public void Use() { if (type != EventType.Used) usedType = type; type = EventType.Used; }
+        /// <summary>The event's type as one control sees it: every control sees every event in the stand-in.</summary>
+        public EventType GetTypeForControl(int controlID) => type;
     }
 
     public sealed class RectOffset

@@ -129,6 +129,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => transform.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>();

@@ -92,6 +92,9 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
         /// <summary>The renderer the engine gives every graphic, made with it on first use.</summary>
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+
+        /// <summary>Fades the graphic to <paramref name="alpha"/>; the stand-in reaches it at once, whatever the time asked.</summary>
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
     }
 
     public class MaskableGraphic : Graphic { }
@@ -110,6 +113,8 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
+        public float preferredHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
     }
 
     /// <summary>A texture drawn on the UI, showing the part of it that uvRect names (0 to 1 on each axis).</summary>
@@ -132,6 +137,8 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
+        /// <summary>An estimate: a character is taken as half the font size wide.</summary>
+        public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
     }
 }
 

@@ -161,7 +161,7 @@ namespace DrareVex.Tests
             player.GetInventory().AddItem(wood.m_itemData.Clone());
             MarkList list = new MarkList("coretests", "items the tests mark.");
             File.Delete(list.FilePath);
-            MarkUser user = new MarkUser("Core Tests", list, 0, () => true, (task, work) => work(), () => KeyCode.LeftAlt,
+            MarkUser user = new MarkUser("Core Tests", list, 0, () => true, (task, work) => work(), () => KeyCode.RightAlt,
                 () => true, () => Color.yellow, () => true, null);
             List<string> missing = new List<string>();
             ItemMarks.ItemMarks.Resolve(missing, user);
@@ -173,10 +173,10 @@ namespace DrareVex.Tests
             Assert.False(list.Has("$item_wood"));
             Assert.NotNull(InventoryGui.instance.m_lastRightClicked);
             InventoryGui.instance.m_lastRightClicked = null;
-            Input.Hold(KeyCode.LeftAlt);
+            Input.Hold(KeyCode.RightAlt);
             Engine.Frame();
             grid.RightClick(new Vector2i(0, 0));
-            Input.Release(KeyCode.LeftAlt);
+            Input.Release(KeyCode.RightAlt);
             Assert.True(list.Has("$item_wood"));
             Assert.Null(InventoryGui.instance.m_lastRightClicked);
             Engine.Frame();

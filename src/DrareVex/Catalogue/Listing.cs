@@ -21,6 +21,8 @@ namespace DrareVex.Catalogue
         internal string Sub = string.Empty;
         /// <summary>The item's shared name, for items.</summary>
         internal string Kind = string.Empty;
+        /// <summary>Where the catalogue homes an item, with its groups; null for what isn't an item.</summary>
+        internal ItemHome Item;
         /// <summary>The key the game's favourites and lists know it by.</summary>
         internal string FavoriteKey;
         /// <summary>What a piece is made of and the categories it is in; null for what isn't a piece.</summary>
@@ -79,6 +81,7 @@ namespace DrareVex.Catalogue
                 Family = home.Family,
                 Section = home.Section,
                 Sub = home.Sub,
+                Item = home,
                 GameOrder = home.ExplicitOrder,
                 Station = station ?? string.Empty,
                 Level = level,

@@ -26,6 +26,7 @@ namespace DrareVex.Kit
             yield return new XPortalMapPicker.Module();
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
+            yield return new StoreStash.Module();
         }
 
         private void Awake()
