@@ -223,6 +223,11 @@ public class InventoryGrid : MonoBehaviour
             {
                 GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
                 cell.transform.SetParent(transform, false);
+                // Cells 64 wide, 70 apart, row by row from the grid's top left.
+                RectTransform place = (RectTransform)cell.transform;
+                place.anchorMin = place.anchorMax = place.pivot = new Vector2(0f, 1f);
+                place.anchoredPosition = new Vector2(x * 70f, -y * 70f);
+                place.sizeDelta = new Vector2(64f, 64f);
                 InventoryElement element = InventoryElement.Make(cell);
                 element.Position = new Vector2i(x, y);
                 m_elements.Add(element);
@@ -253,6 +258,8 @@ public class InventoryElement : MonoBehaviour
     internal static InventoryElement Make(GameObject cell)
     {
         InventoryElement element = cell.AddComponent<InventoryElement>();
+        // The cell's background, which takes the pointer.
+        cell.AddComponent<Image>();
         GameObject quality = new GameObject("quality", typeof(RectTransform));
         quality.transform.SetParent(cell.transform, false);
         element.m_quality = quality.AddComponent<TMPro.TextMeshProUGUI>();

@@ -28,6 +28,7 @@ public static class StandInWorld
         MakeGround();
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;

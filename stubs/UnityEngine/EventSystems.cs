@@ -32,13 +32,13 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        /// <summary>The shown graphics that take the pointer and lie under its position, the one drawn last (on top) first.</summary>
+        /// <summary>The shown graphics on a canvas that take the pointer and lie under its position, the one drawn last (on top) first.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
             List<Graphic> drawn = new List<Graphic>();
             foreach (Graphic graphic in Object.FindObjectsOfType<Graphic>())
-                if (graphic.raycastTarget && graphic.isActiveAndEnabled && graphic.rectTransform != null
+                if (graphic.raycastTarget && graphic.isActiveAndEnabled && graphic.rectTransform != null && graphic.canvas != null
                     && RectTransformUtility.RectangleContainsScreenPoint(graphic.rectTransform, eventData.position, null))
                     drawn.Add(graphic);
             drawn.Sort((a, b) => DrawOrder(b.transform).CompareTo(DrawOrder(a.transform)));
