@@ -230,7 +230,8 @@ namespace ReserveStock
         internal static string WhyNot(Container chest, bool reserve = true)
         {
             long observer = Game.instance.GetPlayerProfile().GetPlayerID();
-            string reason = ChestFinder.WhyNot(chest, new ChestRules(), observer);
+            // The chest's own reserve is what the key changes, so it is no reason against it.
+            string reason = ChestFinder.WhyNot(chest, new ChestRules { UseReserved = true }, observer);
             // A reserved obliterator may still be freed.
             if (!reserve && reason == "an obliterator, not a chest") reason = null;
             return reason ?? ChestAccess.WhyNotByHand(chest, observer);

@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using DrareVex.Chests;
 using DrareVex.Kit;

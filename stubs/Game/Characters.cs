@@ -93,6 +93,9 @@ public class Player : Humanoid
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+    /// <summary>Whether a cutscene plays (the player sits still through it).</summary>
+    public bool InCutscene() => m_inCutscene;
+    public bool m_inCutscene;
     /// <summary>Whether the player is on the way through a portal.</summary>
     public bool IsTeleporting() => m_teleporting;
     public bool m_teleporting;

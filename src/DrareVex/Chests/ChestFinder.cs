@@ -63,7 +63,7 @@ namespace DrareVex.Chests
             return ChestClaims.IsWaitedOn(chest) ? "about to be opened by another player" : null;
         }
 
-        /// <summary>Why the rules leave the chest out (gone, the obliterator, not built by you, skipped, reserved), or null.</summary>
+        /// <summary>Why the rules leave the chest out (gone, an obliterator, not built by you, skipped, reserved), or null.</summary>
         internal static string Judge(Container chest, ChestRules rules, long playerId)
         {
             rules = rules ?? new ChestRules();
@@ -80,7 +80,7 @@ namespace DrareVex.Chests
         {
             ZNetView view = chest != null ? ChestHooks.NetView(chest) : null;
             if (view == null || !view.IsValid()) return "gone";
-            if (IsObliterator(chest)) return "the obliterator";
+            if (IsObliterator(chest)) return "an obliterator, not a chest";
             if (rules.OnlyBuiltByMe)
             {
                 Piece piece = chest.GetComponent<Piece>();

@@ -27,6 +27,7 @@ namespace DrareVex.Kit
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
             yield return new StoreStash.Module();
+            yield return new ReserveStock.Module();
         }
 
         private void Awake()

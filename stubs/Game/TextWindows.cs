@@ -1,4 +1,4 @@
-// Stand-in for the game's chat, console and text input windows: each has the keys while it shows.
+// Stand-in for the game's chat, console, text input, text viewer and trader windows: each has the keys while it shows.
 using UnityEngine;
 
 public class Chat : MonoBehaviour
@@ -28,6 +28,30 @@ public class Console : MonoBehaviour
 public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
+    public bool m_visible;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+/// <summary>The window that shows a text to read: a rune stone's, a raven's.</summary>
+public class TextViewer : MonoBehaviour
+{
+    public static TextViewer instance;
+    public bool m_visible;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public bool IsVisible() => m_visible;
+}
+
+/// <summary>The trader's window.</summary>
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
     public bool m_visible;
 
     private void Awake() => instance = this;

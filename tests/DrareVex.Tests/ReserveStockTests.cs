@@ -1,0 +1,154 @@
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Bootstrap;
+using DrareVex.Chests;
+using HarmonyLib;
+using ReserveStock;
+using UnityEngine;
+using Xunit;
+
+namespace DrareVex.Tests
+{
+    public class ReserveStockTests
+    {
+        private const string Section = "Reserve Stock";
+
+        private static Container Chest(string name, Vector3 at)
+        {
+            Container chest = StandInWorld.MakeChest(name, at);
+            chest.GetComponent<Piece>().SetCreator(4242L);
+            return chest;
+        }
+
+        private static void Give(Inventory inventory, string prefab, string name, int amount, int x, int y)
+        {
+            ItemDrop drop = ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>() ?? StandInWorld.MakeItem(prefab, name);
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_stack = amount;
+            inventory.AddItem(item, new Vector2i(x, y));
+        }
+
+        [Fact]
+        public void TheModuleStartsWithEveryPartFound()
+        {
+            Pack.NewWorld();
+            Assert.True(Pack.Host(Section).Active);
+            string log = Pack.LogSince(0);
+            Assert.Contains("Reserve Stock 0.1.18 is ready. HexQuickStackStorage isn't installed.", log);
+            Assert.DoesNotContain("[Warning:Reserve Stock]", log);
+        }
+
+        [Fact]
+        public void TheKeyReservesThePointedChestWithoutOpeningItAndItsHoverSaysSo()
+        {
+            Player player = Pack.NewWorld();
+            Container chest = Chest("Chest", new Vector3(2f, 0f, 0f));
+            player.m_hovering = chest.gameObject;
+            Pack.Setting<bool>(Section, "ShowKeyHint").Value = true;
+            Assert.Contains("[<color=yellow><b>Left Alt + E</b></color>] Reserve", chest.GetHoverText());
+            Input.Hold(KeyCode.LeftAlt);
+            Input.Hold(KeyCode.E);
+            Engine.Frame();
+            // E is held with it: the chest doesn't open.
+            Assert.False(chest.Interact(player, false, false));
+            Input.Release(KeyCode.E);
+            Input.Release(KeyCode.LeftAlt);
+            Engine.Frame();
+            Assert.True(ChestReserve.IsReserved(chest));
+            Assert.Equal("Chest reserved.", MessageHud.instance.m_shown.Last());
+            Assert.False(InventoryGui.IsVisible());
+            string hover = chest.GetHoverText();
+            Assert.Contains(">Reserved</color>", hover);
+            Assert.Contains("] Unreserve", hover);
+            // Again: the key frees it.
+            Input.Hold(KeyCode.LeftAlt);
+            Input.Press(KeyCode.E);
+            Engine.Frame();
+            Input.Release(KeyCode.LeftAlt);
+            Assert.False(ChestReserve.IsReserved(chest));
+        }
+
+        [Fact]
+        public void ThePadlockInTheChestWindowReservesAndFreesTheChest()
+        {
+            Pack.NewWorld();
+            Container chest = Chest("Chest", new Vector3(2f, 0f, 0f));
+            InventoryGui.instance.Show(chest);
+            Engine.Frame();
+            UnityEngine.UI.Button padlock = InventoryGui.instance.m_stackAllButton.transform.parent.Find("ReserveStock_Button").GetComponent<UnityEngine.UI.Button>();
+            padlock.Press();
+            Engine.Frame();
+            Assert.True(ChestReserve.IsReserved(chest));
+            UnityEngine.UI.Image lockImage = padlock.GetComponentsInChildren<UnityEngine.UI.Image>().Single(each => each.name == "ReserveStock_Lock");
+            Assert.Equal(ReserveLock.ReservedColor, lockImage.color);
+            padlock.Press();
+            Engine.Frame();
+            Assert.False(ChestReserve.IsReserved(chest));
+            Assert.Equal("Chest no longer reserved.", MessageHud.instance.m_shown.Last());
+        }
+
+        [Fact]
+        public void PlaceStacksAndHoldingEDoNothingAtAReservedChestWhenSet()
+        {
+            Player player = Pack.NewWorld();
+            Container chest = Chest("Chest", new Vector3(2f, 0f, 0f));
+            ChestHooks.NetView(chest).GetZDO().Set(ChestReserve.Key, true);
+            Give(chest.GetInventory(), "Stone", "$item_stone", 1, 0, 0);
+            Give(player.GetInventory(), "Stone", "$item_stone", 10, 0, 1);
+            Pack.Setting<bool>(Section, "BlockPlaceStacks").Value = true;
+            // The game's own holding E, which Reserve Stock reaches (StoreStash's is its own setting).
+            Pack.Setting<bool>("StoreStash", "HoldE").Value = false;
+            InventoryGui.instance.Show(chest);
+            Engine.Frame();
+            InventoryGui.instance.m_stackAllButton.Press();
+            Assert.Equal(1, chest.GetInventory().CountItems("$item_stone"));
+            Assert.Equal("This chest is reserved: Place stacks leaves it alone (Reserve Stock's setting).", MessageHud.instance.m_shown.Last().Replace('\n', ' '));
+            InventoryGui.instance.Hide();
+            chest.Interact(player, true, false);
+            Assert.Equal(1, chest.GetInventory().CountItems("$item_stone"));
+            Pack.Setting<bool>(Section, "BlockPlaceStacks").Value = false;
+            chest.Interact(player, true, false);
+            Assert.Equal(11, chest.GetInventory().CountItems("$item_stone"));
+        }
+
+        [Fact]
+        public void HexQuickStackStoragesQuickStackAndPlaceStacksLeaveReservedChestsAlone()
+        {
+            Player player = Pack.NewWorld();
+            // HexQuickStackStorage comes in after the pack started (StoreStash refuses to start beside it), so its
+            // parts are looked up and Reserve Stock's patches on them made here, as the start does.
+            Chainloader.Start(typeof(HexQuickStackStorage.HexPlugin).Assembly);
+            Harmony harmony = new Harmony("drarevex.tests.reservestock.hex");
+            try
+            {
+                List<string> missing = new List<string>();
+                Hex.Resolve(missing);
+                Assert.Empty(missing);
+                Assert.Equal("HexQuickStackStorage is installed: its quick stack leaves reserved chests alone.", Hex.Status);
+                foreach (System.Type patch in new[] { typeof(Module).Assembly.GetType("ReserveStock.QuickStackLeavesReservedChestsAlone"), typeof(Module).Assembly.GetType("ReserveStock.HexPlaceStacks") })
+                    harmony.CreateClassProcessor(patch).Patch();
+                Container reserved = Chest("Reserved", new Vector3(2f, 0f, 0f));
+                Container free = Chest("Free", new Vector3(4f, 0f, 0f));
+                ChestHooks.NetView(reserved).GetZDO().Set(ChestReserve.Key, true);
+                Give(reserved.GetInventory(), "Stone", "$item_stone", 1, 0, 0);
+                Give(free.GetInventory(), "Wood", "$item_wood", 1, 0, 0);
+                Give(player.GetInventory(), "Stone", "$item_stone", 10, 0, 1);
+                Give(player.GetInventory(), "Wood", "$item_wood", 10, 1, 1);
+                Assert.Equal(10, HexQuickStackStorage.HexPlugin.QuickStack(player, 20f));
+                Assert.Equal(1, reserved.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(11, free.GetInventory().CountItems("$item_wood"));
+                // Its Place stacks at the reserved chest, with the setting on.
+                Pack.Setting<bool>(Section, "BlockPlaceStacks").Value = true;
+                Assert.Equal(0, HexQuickStackStorage.HexPlugin.QuickStackOne(player, reserved));
+                Assert.Equal(10, player.GetInventory().CountItems("$item_stone"));
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+                Object.Destroy(Chainloader.PluginInfos[HexQuickStackStorage.HexPlugin.Guid].Instance.gameObject);
+                Chainloader.PluginInfos.Remove(HexQuickStackStorage.HexPlugin.Guid);
+                Hex.Resolve(new List<string>());
+            }
+        }
+    }
+}
