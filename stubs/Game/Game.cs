@@ -9,6 +9,10 @@ public class Game : MonoBehaviour
     public static Game instance;
     /// <summary>The world's difficulty level, which items made in it carry.</summary>
     public static int m_worldLevel;
+    /// <summary>How much of a carry bonus counts, by the world's settings.</summary>
+    public static float m_carryWeightRate = 1f;
+    /// <summary>The player prefab each character is made from.</summary>
+    public GameObject m_playerPrefab;
     private PlayerProfile m_playerProfile = new PlayerProfile("tester");
     private bool m_sleeping;
     private double m_lastSleepTime;
@@ -69,14 +73,14 @@ public class PlayerProfile
 {
     public string m_filename;
     public long m_playerID = 4242L;
-    public string m_playerName = "Tester";
     /// <summary>The character's counts of what it has done.</summary>
     public readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
 
     public PlayerProfile(string filename) => m_filename = filename;
 
     public long GetPlayerID() => m_playerID;
-    public string GetName() => m_playerName;
+    /// <summary>The character's name, taken from its file's name here.</summary>
+    public string GetName() => m_filename;
 }
 
 /// <summary>What a character's profile counts.</summary>

@@ -1,8 +1,12 @@
 // Stand-in for the game's inventory screen: InventoryGui holds the player's grid and the open container's grid
 // (in a scroll view inside the container's part of the window), each grid lays out one element per cell of its
 // inventory every frame (UpdateGui), and a right click on a cell goes to InventoryGui.OnRightClickItem as the
-// game's slot buttons send it. Show opens a container's window, as using the container does; Hide closes it. The
-// view stays scrolled where it was left.
+// game's slot buttons send it; a left press on a cell (its UIInputHandler) goes to the grid's OnLeftDown and on to
+// the window. Show opens a container's window, as using the container does; Hide closes it. The view stays
+// scrolled where it was left. The chest part has its Take all and Stack all buttons and its weight; a click on a
+// stack puts it on the cursor (and what follows the pointer with it), or with Shift opens the split window, whose
+// amount goes on the cursor. Stack all puts the carried stacks the open chest holds into it; Esc or Tab closes the
+// window from its second frame on.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,22 +24,26 @@ public class InventoryGui : MonoBehaviour
     private bool visible;
     /// <summary>The item last right-clicked without anything else taking the click.</summary>
     public ItemDrop.ItemData m_lastRightClicked;
+    /// <summary>The chest part's buttons and its weight, and the crafting part's buttons, each with its tooltip.</summary>
+    public Button m_takeAllButton;
+    public Button m_stackAllButton;
+    public TMPro.TMP_Text m_containerWeight;
+    public Button m_craftButton;
+    public Button m_repairButton;
+    public EffectList m_moveItemEffects = new EffectList();
+    /// <summary>The split window, the stack it splits and the inventory that stack is in.</summary>
+    public SplitDialog m_splitDialog;
+    private ItemDrop.ItemData m_splitItem;
+    private Inventory m_splitInventory;
+    /// <summary>What is on the cursor: an item, the inventory it is from, and how many of it.</summary>
+    public ItemDrop.ItemData m_dragItem;
+    public Inventory m_dragInventory;
+    public int m_dragAmount = 1;
+    private GameObject m_dragGo;
     /// <summary>The window's root, the player's panel (its inventory and the buttons beside it), and the crafting panel.</summary>
     public RectTransform m_inventoryRoot;
     public RectTransform m_player;
     public RectTransform m_crafting;
-    /// <summary>The container's Place stacks button, and the crafting panel's buttons, each with its tooltip.</summary>
-    public Button m_stackAllButton;
-    public Button m_repairButton;
-    public Button m_craftButton;
-    /// <summary>The dialog that splits a stack; it has the keys while it shows.</summary>
-    public SplitDialog m_splitDialog;
-    /// <summary>The sound of items moving.</summary>
-    public EffectList m_moveItemEffects = new EffectList();
-    /// <summary>The stack carried on the cursor after a click picked it up, where from, and how many of it.</summary>
-    private ItemDrop.ItemData m_dragItem;
-    private Inventory m_dragInventory;
-    private int m_dragAmount = 1;
     /// <summary>How many frames the window has shown; the closing keys work from its second frame on.</summary>
     private int m_shownFrames;
     /// <summary>Stand-in record, not the game's: how many times the crafting panel was drawn again.</summary>
@@ -55,24 +63,32 @@ public class InventoryGui : MonoBehaviour
         RectTransform view = StandInUI.Panel(m_container, "ContainerScroll", middle, middle, new Vector2(560f, 400f), Vector2.zero);
         view.gameObject.AddComponent<ScrollRect>();
         m_containerGrid = Grid(StandInUI.Panel(view, "ContainerGrid", middle, middle, new Vector2(560f, 800f), Vector2.zero));
-        m_stackAllButton = StandInUI.Panel(m_container, "StackAll", new Vector2(1f, 0f), middle, new Vector2(120f, 36f), new Vector2(-80f, 30f)).gameObject.AddComponent<Button>();
-        m_stackAllButton.gameObject.AddComponent<UIGamePad>();
-        GameObject words = new GameObject("Text", typeof(RectTransform));
-        words.transform.SetParent(m_stackAllButton.transform, false);
-        words.AddComponent<TMPro.TextMeshProUGUI>().text = "$inventory_stackall";
-        m_stackAllButton.onClick.AddListener(OnStackAll);
+        Vector2 bottomLeft = Vector2.zero;
+        m_takeAllButton = LabelledButton(m_container, "TakeAll", new Vector2(60f, 20f));
+        m_stackAllButton = LabelledButton(m_container, "StackAll", new Vector2(200f, 20f));
+        RectTransform weight = StandInUI.Panel(m_container, "Weight", bottomLeft, middle, new Vector2(60f, 60f), new Vector2(560f, 40f));
+        weight.gameObject.AddComponent<Image>();
+        m_containerWeight = StandInUI.Panel(weight, "Text", middle, middle, new Vector2(60f, 30f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         m_container.gameObject.SetActive(false);
+        GameObject tooltip = StandInUI.Tooltip(window);
+        m_craftButton = LabelledButton(window, "Craft", new Vector2(900f, 100f));
+        m_craftButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        m_repairButton = LabelledButton(window, "Repair", new Vector2(1000f, 100f));
+        m_repairButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        m_splitDialog = SplitDialog.Make(window);
+        m_stackAllButton.onClick.AddListener(OnStackAll);
         m_player = StandInUI.Panel(window, "Player", middle, middle, new Vector2(600f, 320f), new Vector2(0f, -250f));
         m_crafting = StandInUI.Panel(window, "Crafting", middle, middle, new Vector2(500f, 600f), new Vector2(-600f, 0f));
-        GameObject tooltip = new GameObject("Tooltip", typeof(RectTransform));
-        tooltip.transform.SetParent(m_crafting, false);
-        tooltip.SetActive(false);
-        m_repairButton = StandInUI.AddButton(m_crafting, "RepairButton");
-        m_repairButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
-        m_craftButton = StandInUI.AddButton(m_crafting, "CraftButton");
-        m_craftButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
-        m_splitDialog = StandInUI.Panel(window, "SplitDialog", middle, middle, new Vector2(300f, 200f), Vector2.zero).gameObject.AddComponent<SplitDialog>();
-        m_splitDialog.gameObject.SetActive(false);
+    }
+
+    /// <summary>A button with its words in a child text, placed from the bottom left of its parent.</summary>
+    private static Button LabelledButton(RectTransform under, string words, Vector2 at)
+    {
+        Vector2 corner = Vector2.zero, middle = new Vector2(0.5f, 0.5f);
+        Button button = StandInUI.Panel(under, words, corner, middle, new Vector2(120f, 40f), at).gameObject.AddComponent<Button>();
+        button.gameObject.AddComponent<Image>();
+        StandInUI.Panel(button.transform, "Text", middle, middle, new Vector2(110f, 30f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = words;
+        return button;
     }
 
     private InventoryGrid Grid(RectTransform at)
@@ -84,7 +100,7 @@ public class InventoryGui : MonoBehaviour
         grid.m_elementPrefab = new GameObject("InventoryElement", typeof(RectTransform));
         grid.m_elementPrefab.transform.SetParent(at, false);
         grid.m_elementPrefab.SetActive(false);
-        InventoryElement.Make(grid.m_elementPrefab);
+        InventoryElement.Make(grid.m_elementPrefab, StandInUI.Tooltip(at));
         return grid;
     }
 
@@ -105,6 +121,7 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         visible = false;
+        if (m_splitDialog.IsActive) OnSplitCancel();
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
@@ -120,7 +137,7 @@ public class InventoryGui : MonoBehaviour
         if (visible)
         {
             // Esc or Tab closes the window, from its second frame on.
-            if (m_shownFrames > 1 && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) { Hide(); return; }
+            if (m_shownFrames > 1 && !m_splitDialog.IsActive && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) { Hide(); return; }
             m_shownFrames++;
             UpdateContainer(player);
         }
@@ -128,6 +145,16 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.UpdateGui(player, null);
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
+        if (m_splitDialog.IsActive) UpdateSplitDialog();
+    }
+
+    /// <summary>A click on a stack: with the split modifier (Shift), a stack of more than one opens the split window; else the stack goes on the cursor.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    {
+        if (item == null || !visible) return;
+        if (mod == InventoryGrid.Modifier.Split && item.m_stack > 1) ShowSplitDialog(item, grid.m_inventory);
+        else SetupDragItem(item, grid.m_inventory, item.m_stack);
     }
 
     /// <summary>Keeps the container's part of the window up while one is open; a container gone closes it.</summary>
@@ -147,35 +174,81 @@ public class InventoryGui : MonoBehaviour
         Player.m_localPlayer.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
     }
 
-    /// <summary>A click on a cell: with nothing carried, picks its stack up; carrying one, puts it down there (or swaps).</summary>
+    /// <summary>Draws the crafting panel again, after the inventory changed.</summary>
+    private void UpdateCraftingPanel(bool focusView = false) => m_craftingUpdates++;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    private void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
     {
-        Inventory inventory = grid.GetInventory();
-        if (m_dragItem == null)
-        {
-            if (item != null) SetupDragItem(item, inventory, mod == InventoryGrid.Modifier.Split ? Mathf.Max(1, item.m_stack / 2) : item.m_stack);
-            return;
-        }
-        if (item == m_dragItem) { SetupDragItem(null, null, 1); return; }
-        if (item == null && m_dragInventory != null && m_dragInventory.ContainsItem(m_dragItem))
-        {
-            m_dragInventory.RemoveItem(m_dragItem);
-            inventory.AddItem(m_dragItem, pos);
-        }
-        SetupDragItem(null, null, 1);
+        m_splitItem = item;
+        m_splitInventory = fromInventory;
+        m_splitDialog.gameObject.SetActive(true);
+        m_splitDialog.UpdateLimits(item.m_stack, false);
     }
 
-    /// <summary>Carries a stack on the cursor, or nothing.</summary>
+    /// <summary>The split window's keys, each frame it is open: the arrows move the amount a step, Enter takes it, Escape closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSplitDialog()
+    {
+        if (Input.GetKeyDown(KeyCode.LeftArrow)) m_splitDialog.SliderValue -= 1f;
+        if (Input.GetKeyDown(KeyCode.RightArrow)) m_splitDialog.SliderValue += 1f;
+        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) OnSplitOk();
+        else if (Input.GetKeyDown(KeyCode.Escape)) OnSplitCancel();
+        else m_splitDialog.m_splitAmount.text = ((int)m_splitDialog.SliderValue).ToString();
+    }
+
+    /// <summary>The amount set goes on the cursor, and the window closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSplitOk()
+    {
+        SetupDragItem(m_splitItem, m_splitInventory, (int)m_splitDialog.SliderValue);
+        OnSplitCancel();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSplitCancel()
+    {
+        m_splitItem = null;
+        m_splitInventory = null;
+        m_splitDialog.gameObject.SetActive(false);
+    }
+
+    /// <summary>Puts that many of the item on the cursor; nothing clears the cursor.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
         m_dragItem = item;
-        m_dragInventory = inventory;
-        m_dragAmount = amount;
+        m_dragInventory = item != null ? inventory : null;
+        m_dragAmount = item != null ? amount : 1;
+        if (item != null && m_dragGo == null)
+        {
+            m_dragGo = new GameObject("DragItem", typeof(RectTransform));
+            m_dragGo.transform.SetParent(transform, false);
+        }
+        else if (item == null && m_dragGo != null)
+        {
+            Destroy(m_dragGo);
+            m_dragGo = null;
+        }
     }
 
-    /// <summary>Draws the crafting panel again, after the inventory changed.</summary>
-    private void UpdateCraftingPanel(bool focusView = false) => m_craftingUpdates++;
+    /// <summary>
+    /// Shows one cost of a recipe or piece in its element: the element's tooltip names the item. False, with the
+    /// element hidden, for a cost with no item.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier)
+    {
+        if (req == null || req.m_resItem == null)
+        {
+            elementRoot.gameObject.SetActive(false);
+            return false;
+        }
+        elementRoot.gameObject.SetActive(true);
+        UITooltip tooltip = elementRoot.GetComponent<UITooltip>();
+        if (tooltip != null) tooltip.Set("", Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name));
+        return true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
@@ -187,17 +260,16 @@ public class InventoryGui : MonoBehaviour
 /// <summary>A grid of inventory slots, with the slot a gamepad has selected.</summary>
 public class InventoryGrid : MonoBehaviour
 {
-    /// <summary>What is held with a click: nothing, the split key, or the move key.</summary>
-    public enum Modifier { Select, Split, Move }
-
     public Inventory m_inventory;
-    /// <summary>What the cells are made under.</summary>
-    public RectTransform m_gridRoot;
-    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
     public List<InventoryElement> m_elements = new List<InventoryElement>();
     /// <summary>The cell every element is made like.</summary>
     public GameObject m_elementPrefab;
     internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
+    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
+    /// <summary>What is held with a click: nothing, the split key (Shift), or the move key.</summary>
+    public enum Modifier { Select, Split, Move }
+    /// <summary>What the cells are made under.</summary>
+    public RectTransform m_gridRoot;
 
     /// <summary>The slot the gamepad is on.</summary>
     public Vector2i Selection { get; private set; }
@@ -209,30 +281,59 @@ public class InventoryGrid : MonoBehaviour
     /// <summary>The stack on the slot the gamepad is on, or null.</summary>
     public ItemDrop.ItemData GetGamepadSelectedItem() => m_inventory?.GetItemAt(Selection.x, Selection.y);
 
-    /// <summary>One element per cell of the inventory, made again when the inventory's size changes.</summary>
+    /// <summary>
+    /// One element per cell of the inventory, made again when the inventory's size changes; each element's tooltip
+    /// tells of the item in its cell.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         if (m_inventory == null) return;
         int cells = m_inventory.GetWidth() * m_inventory.GetHeight();
-        if (m_elements.Count == cells) return;
-        foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
-        m_elements.Clear();
-        for (int y = 0; y < m_inventory.GetHeight(); y++)
-            for (int x = 0; x < m_inventory.GetWidth(); x++)
-            {
-                GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
-                cell.transform.SetParent(transform, false);
-                // Cells 64 wide, 70 apart, row by row from the grid's top left.
-                RectTransform place = (RectTransform)cell.transform;
-                place.anchorMin = place.anchorMax = place.pivot = new Vector2(0f, 1f);
-                place.anchoredPosition = new Vector2(x * 70f, -y * 70f);
-                place.sizeDelta = new Vector2(64f, 64f);
-                InventoryElement element = InventoryElement.Make(cell);
-                element.Position = new Vector2i(x, y);
-                m_elements.Add(element);
-            }
+        if (m_elements.Count != cells)
+        {
+            foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
+            m_elements.Clear();
+            GameObject tooltip = m_elementPrefab != null ? m_elementPrefab.GetComponent<InventoryElement>()?.m_tooltip?.m_tooltipPrefab : null;
+            for (int y = 0; y < m_inventory.GetHeight(); y++)
+                for (int x = 0; x < m_inventory.GetWidth(); x++)
+                {
+                    GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
+                    cell.transform.SetParent(transform, false);
+                    // Cells 64 wide, 70 apart, row by row from the grid's top left.
+                    RectTransform place = (RectTransform)cell.transform;
+                    place.anchorMin = place.anchorMax = place.pivot = new Vector2(0f, 1f);
+                    place.anchoredPosition = new Vector2(x * 70f, -y * 70f);
+                    place.sizeDelta = new Vector2(64f, 64f);
+                    InventoryElement element = InventoryElement.Make(cell, tooltip);
+                    element.Position = new Vector2i(x, y);
+                    cell.AddComponent<UIInputHandler>().m_onLeftDown = OnLeftDown;
+                    m_elements.Add(element);
+                }
+        }
+        foreach (InventoryElement element in m_elements)
+        {
+            if (element.m_tooltip == null) continue;
+            ItemDrop.ItemData item = m_inventory.GetItemAt(element.Position.x, element.Position.y);
+            if (item != null) CreateItemTooltip(item, element.m_tooltip);
+            else element.m_tooltip.Set("", "");
+        }
     }
+
+    /// <summary>Writes the item's name and description into the cell's tooltip.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip) => tooltip.Set(item.m_shared.m_name, item.m_shared.m_description);
+
+    /// <summary>A left press on a cell: its item, or the empty cell, goes to the window.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnLeftDown(UIInputHandler clickHandler)
+    {
+        InventoryElement element = clickHandler.GetComponent<InventoryElement>();
+        if (element == null || m_inventory == null) return;
+        Modifier mod = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? Modifier.Split : Modifier.Select;
+        m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.Position.x, element.Position.y), element.Position, mod);
+    }
+
 
     /// <summary>A right click on the cell at <paramref name="pos"/>, as the cell's button sends it.</summary>
     public void RightClick(Vector2i pos)
@@ -241,9 +342,8 @@ public class InventoryGrid : MonoBehaviour
         if (item != null) m_onRightClick?.Invoke(this, item, pos);
     }
 
-    /// <summary>A left click on the cell at <paramref name="pos"/> (a split with Shift held), as the cell's button sends it.</summary>
-    public void LeftClick(Vector2i pos, Modifier mod = Modifier.Select)
-        => m_onSelected?.Invoke(this, m_inventory?.GetItemAt(pos.x, pos.y), pos, mod);
+    /// <summary>A left click on the cell at <paramref name="pos"/>, as the pointer gives it to the cell's input handler.</summary>
+    public void Click(Vector2i pos) => GetElement(pos.x, pos.y)?.GetComponent<UIInputHandler>()?.OnPointerDown();
 
     public InventoryElement GetElement(int x, int y) => m_elements.Find(e => e.Position.x == x && e.Position.y == y);
 }
@@ -254,12 +354,19 @@ public class InventoryElement : MonoBehaviour
     public Vector2i Position;
     /// <summary>The cell's quality number, in the game's font.</summary>
     public TMPro.TMP_Text m_quality;
+    /// <summary>The cell's tooltip, which tells of the item in it.</summary>
+    public UITooltip m_tooltip;
 
-    internal static InventoryElement Make(GameObject cell)
+    internal static InventoryElement Make(GameObject cell, GameObject tooltipPrefab = null)
     {
         InventoryElement element = cell.AddComponent<InventoryElement>();
         // The cell's background, which takes the pointer.
         cell.AddComponent<Image>();
+        if (tooltipPrefab != null)
+        {
+            element.m_tooltip = cell.AddComponent<UITooltip>();
+            element.m_tooltip.m_tooltipPrefab = tooltipPrefab;
+        }
         GameObject quality = new GameObject("quality", typeof(RectTransform));
         quality.transform.SetParent(cell.transform, false);
         element.m_quality = quality.AddComponent<TMPro.TextMeshProUGUI>();
@@ -269,10 +376,3 @@ public class InventoryElement : MonoBehaviour
 
     private static readonly TMPro.TMP_FontAsset Font = new TMPro.TMP_FontAsset { name = "Valheim-AveriaSansLibre" };
 }
-
-/// <summary>The dialog that splits a stack in two.</summary>
-public class SplitDialog : MonoBehaviour
-{
-    public bool IsActive => gameObject.activeInHierarchy;
-}
-

@@ -16,19 +16,20 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_worldLevel;
         public bool m_equipped;
+        /// <summary>Its style, among its kind's variants.</summary>
+        public int m_variant;
+        public float m_durability = 100f;
+        /// <summary>Who made it.</summary>
+        public long m_crafterID;
+        public string m_crafterName = "";
+        /// <summary>Other mods' values kept on the item.</summary>
+        public System.Collections.Generic.Dictionary<string, string> m_customData = new System.Collections.Generic.Dictionary<string, string>();
         /// <summary>The cell the item sits in, in its inventory.</summary>
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
-        public float m_durability = 100f;
-        public int m_variant;
         /// <summary>Made with cheats (the console's spawning).</summary>
         public bool m_cheated;
-        /// <summary>What mods keep on the item.</summary>
-        public System.Collections.Generic.Dictionary<string, string> m_customData = new System.Collections.Generic.Dictionary<string, string>();
-
-        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon
-            || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Torch;
 
         /// <summary>What one of it weighs.</summary>
         public float GetNonStackedWeight() => m_shared.m_weight;
@@ -41,12 +42,51 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
+        /// <summary>Whether it is worn or held: gear, weapons, tools, torches and ammo.</summary>
+        public bool IsEquipable()
+        {
+            switch (m_shared.m_itemType)
+            {
+                case ItemType.OneHandedWeapon: case ItemType.TwoHandedWeapon: case ItemType.TwoHandedWeaponLeft: case ItemType.Bow:
+                case ItemType.Shield: case ItemType.Helmet: case ItemType.Chest: case ItemType.Legs: case ItemType.Shoulder:
+                case ItemType.Utility: case ItemType.Trinket: case ItemType.Tool: case ItemType.Torch: case ItemType.Ammo:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>The picture of its style.</summary>
+        public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
+
+        /// <summary>Its durability when new, more at each quality above the first.</summary>
+        public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
+
+        /// <summary>What the stack weighs, or a stack of <paramref name="stack"/> of it.</summary>
+        public float GetWeight(int stack = -1) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
+
+        /// <summary>Of one kind with the other: the same item, quality and world level, so the two stack together.</summary>
+        public bool IsSameType(ItemData other)
+            => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
+
+        public bool IsWeapon()
+        {
+            ItemType type = m_shared.m_itemType;
+            return type == ItemType.OneHandedWeapon || type == ItemType.TwoHandedWeapon || type == ItemType.TwoHandedWeaponLeft
+                || type == ItemType.Bow || type == ItemType.Torch || type == ItemType.Attach_Atgeir;
+        }
+
         public class SharedData
         {
             public string m_name = "";
+            public string m_description = "";
+            /// <summary>The downloadable content the item comes with; empty for the game's own.</summary>
+            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public ItemType m_attachOverride = ItemType.None;
             public int m_maxStackSize = 1;
+            /// <summary>What one of it weighs.</summary>
+            public float m_weight = 1f;
             public int m_maxQuality = 1;
             public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;
@@ -56,8 +96,15 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime;
             public int m_value;
             public bool m_questItem;
-            public float m_weight = 1f;
+            /// <summary>How many styles it comes in.</summary>
+            public int m_variants;
             public bool m_useDurability;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
+            /// <summary>What wearing it does to the wearer, or nothing.</summary>
+            public StatusEffect m_equipStatusEffect;
+            /// <summary>Seconds the game's queue takes to put it on.</summary>
+            public float m_equipDuration = 1f;
         }
     }
 
@@ -68,6 +115,43 @@ public class ItemDrop : MonoBehaviour
 
     private void Awake() => s_instances.Add(this);
     private void OnDestroy() => s_instances.Remove(this);
+
+    /// <summary>Keeps the item's own values in a record, under the item's index ("&lt;index&gt;_itemData").</summary>
+    public static void SaveToZDO(ItemData item, ZDO zdo, int index)
+    {
+        ZPackage package = new ZPackage();
+        package.Write(item.m_durability);
+        package.Write(item.m_stack);
+        package.Write(item.m_quality);
+        package.Write(item.m_variant);
+        package.Write(item.m_crafterID);
+        package.Write(item.m_crafterName);
+        package.Write(item.m_worldLevel);
+        package.Write(item.m_customData.Count);
+        foreach (System.Collections.Generic.KeyValuePair<string, string> pair in item.m_customData)
+        {
+            package.Write(pair.Key);
+            package.Write(pair.Value);
+        }
+        zdo.Set(index + "_itemData", package.GetArray());
+    }
+
+    /// <summary>Reads the item's own values back from a record, as SaveToZDO kept them.</summary>
+    public static void LoadFromZDO(ItemData item, ZDO zdo, int index)
+    {
+        byte[] data = zdo.GetByteArray(index + "_itemData");
+        if (data == null || data.Length == 0) return;
+        ZPackage package = new ZPackage(data);
+        item.m_durability = package.ReadSingle();
+        item.m_stack = package.ReadInt();
+        item.m_quality = package.ReadInt();
+        item.m_variant = package.ReadInt();
+        item.m_crafterID = package.ReadLong();
+        item.m_crafterName = package.ReadString();
+        item.m_worldLevel = package.ReadInt();
+        item.m_customData.Clear();
+        for (int count = package.ReadInt(); count > 0; count--) item.m_customData[package.ReadString()] = package.ReadString();
+    }
 
     /// <summary>Drops <paramref name="amount"/> of the item into the world at a place.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

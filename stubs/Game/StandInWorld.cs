@@ -1,7 +1,8 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
 // sets itself up when a world is entered (a session in a world of its own and its messages, the game's clock, the
 // character's profile, the HUDs with the radial menu's data not yet set up, the inventory screen, the map, the ground
-// of the zones around the origin, the item database, the camera, the event system, and the local player).
+// of the zones around the origin, the item database, the camera, the event system, and the local player), the
+// trader's window and the chat.
 using UnityEngine;
 
 public static class StandInWorld
@@ -24,6 +25,8 @@ public static class StandInWorld
         hud.AddComponent<EnemyHud>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Store").AddComponent<StoreGui>();
+        new GameObject("Chat").AddComponent<Chat>();
         new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         MakeGround();
         MakeObjectDB();
@@ -52,6 +55,62 @@ public static class StandInWorld
         go.AddComponent<Piece>();
         Container chest = go.AddComponent<Container>();
         return chest;
+    }
+
+    /// <summary>
+    /// An armor stand at <paramref name="at"/>, built by the local character: a piece with its record and its
+    /// places, each a switch of its own, taking a helmet, a chest piece, legs, a cape, a belt, a one-handed weapon or
+    /// a tool (on its back) and a shield (on its back), shown on its figure. The scene knows the armor stand's
+    /// prefab from then on.
+    /// </summary>
+    public static ArmorStand MakeArmorStand(Vector3 at)
+    {
+        if (ZNetScene.instance != null && ZNetScene.instance.GetPrefab("ArmorStand") == null)
+        {
+            GameObject prefab = new GameObject("ArmorStand");
+            prefab.SetActive(false);
+            StandParts(prefab);
+            ZNetScene.instance.m_prefabs.Add(prefab);
+        }
+        GameObject go = new GameObject("ArmorStand(Clone)", typeof(ZNetView));
+        go.transform.position = at;
+        go.SetActive(false);
+        go.AddComponent<Piece>().m_name = "$piece_armorstand";
+        ArmorStand stand = StandParts(go);
+        go.SetActive(true);
+        if (Game.instance != null) go.GetComponent<Piece>().SetCreator(Game.instance.GetPlayerProfile().GetPlayerID());
+        return stand;
+    }
+
+    private static ArmorStand StandParts(GameObject go)
+    {
+        ArmorStand stand = go.AddComponent<ArmorStand>();
+        GameObject figure = new GameObject("Figure");
+        figure.transform.SetParent(go.transform, false);
+        stand.m_visEquipment = figure.AddComponent<VisEquipment>();
+        stand.m_visEquipment.m_isArmorStand = true;
+        (VisSlot, ItemDrop.ItemData.ItemType[])[] places =
+        {
+            (VisSlot.Helmet, new[] { ItemDrop.ItemData.ItemType.Helmet }),
+            (VisSlot.Chest, new[] { ItemDrop.ItemData.ItemType.Chest }),
+            (VisSlot.Legs, new[] { ItemDrop.ItemData.ItemType.Legs }),
+            (VisSlot.Shoulder, new[] { ItemDrop.ItemData.ItemType.Shoulder }),
+            (VisSlot.Utility, new[] { ItemDrop.ItemData.ItemType.Utility }),
+            (VisSlot.BackRight, new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.Tool }),
+            (VisSlot.BackLeft, new[] { ItemDrop.ItemData.ItemType.Shield }),
+        };
+        foreach ((VisSlot slot, ItemDrop.ItemData.ItemType[] types) in places)
+        {
+            GameObject place = new GameObject("Slot " + slot);
+            place.transform.SetParent(go.transform, false);
+            Switch use = place.AddComponent<Switch>();
+            use.m_hoverText = "$piece_armorstand";
+            use.m_name = "$piece_armorstand";
+            ArmorStand.ArmorStandSlot one = new ArmorStand.ArmorStandSlot { m_switch = use, m_slot = slot };
+            one.m_supportedTypes.AddRange(types);
+            stand.m_slots.Add(one);
+        }
+        return stand;
     }
 
     /// <summary>An item prefab in the object database: its name, its shared name and how many stack.</summary>
@@ -87,13 +146,18 @@ public static class StandInWorld
             }
     }
 
-    /// <summary>The item database, holding the stand-in game's items.</summary>
+    /// <summary>The item database, holding the stand-in game's items and its status effect of being encumbered.</summary>
     public static ObjectDB MakeObjectDB()
     {
         GameObject go = new GameObject("_ObjectDB");
         go.SetActive(false);
         ObjectDB db = go.AddComponent<ObjectDB>();
         db.m_items.AddRange(StandInPrefabs.Items);
+        StatusEffect encumbered = ScriptableObject.CreateInstance<StatusEffect>();
+        encumbered.name = "Encumbered";
+        encumbered.m_name = "$se_encumbered_name";
+        encumbered.m_icon = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4), Vector2.zero);
+        db.m_StatusEffects.Add(encumbered);
         go.SetActive(true);
         return db;
     }

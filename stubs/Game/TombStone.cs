@@ -1,6 +1,4 @@
-// Stand-in for the game's gravestone: a dead player's container, left where he fell.
+// Stand-in for the game's grave: the chest a dead player's items are left in.
 using UnityEngine;
 
-public class TombStone : MonoBehaviour
-{
-}
+public class TombStone : MonoBehaviour { }

@@ -1,4 +1,4 @@
-// Stand-in for the game's gamepad hints: a control's hint, shown beside it while a gamepad is in use.
+// Stand-in for the game's gamepad hint on a button: the key to press, shown while a gamepad is used.
 using UnityEngine;
 
 public class UIGamePad : MonoBehaviour

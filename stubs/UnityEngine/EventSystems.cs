@@ -9,7 +9,7 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
-
+        /// <summary>The UI object that has the keyboard's focus, or null.</summary>
         public GameObject currentSelectedGameObject { get; private set; }
         public bool alreadySelecting { get; private set; }
 

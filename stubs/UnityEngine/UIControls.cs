@@ -5,18 +5,19 @@ namespace UnityEngine.UI
     public class ScrollRect : Behaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-
-        /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
-        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
-        private float verticalPosition = 1f;
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public Scrollbar verticalScrollbar { get; set; }
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        /// <summary>Where the view is scrolled to: 1 at the top, 0 at the bottom.</summary>
+        public float verticalNormalizedPosition { get => verticalPosition; set => verticalPosition = Mathf.Clamp01(value); }
+        private float verticalPosition = 1f;
     }
 
     /// <summary>A bar that shows and moves where a scroll view is.</summary>
@@ -28,29 +29,114 @@ namespace UnityEngine.UI
         public float value { get; set; }
     }
 
-    /// <summary>Cuts what is drawn under it to its rectangle.</summary>
-    public class RectMask2D : Behaviour { }
-
-    /// <summary>Sizes its object to what its layout asks for.</summary>
-    public class ContentSizeFitter : Behaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
-    }
-
     public abstract class LayoutGroup : Behaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
     }
 
-    /// <summary>Lays its children out one under another.</summary>
-    public class VerticalLayoutGroup : LayoutGroup
+    /// <summary>Lays a UI object out at once; the stand-in's layout groups place nothing, so nothing moves.</summary>
+    public static class LayoutRebuilder
     {
-        public float spacing { get; set; }
-        public bool childControlHeight { get; set; }
-        public bool childControlWidth { get; set; }
-        public bool childForceExpandHeight { get; set; } = true;
-        public bool childForceExpandWidth { get; set; } = true;
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+
+    /// <summary>
+    /// A legacy text box: it takes typing while it has focus, keeps to its content type and character limit, and
+    /// tells its listeners of each change of its text.
+    /// </summary>
+    public class InputField : Selectable
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public class OnChangeEvent : Events.UnityEvent<string> { }
+        public class SubmitEvent : Events.UnityEvent<string> { }
+
+        private string value = "";
+        public ContentType contentType { get; set; }
+        public int characterLimit { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public bool isFocused { get; private set; }
+        /// <summary>Whether the last edit ended with Esc.</summary>
+        public bool wasCanceled { get; private set; }
+        public LineType lineType { get; set; }
+        public Graphic placeholder { get; set; }
+        public Text textComponent { get; set; }
+        /// <summary>Called with the text when an edit ends.</summary>
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+
+        public string text
+        {
+            get => value;
+            set
+            {
+                string kept = Kept(value);
+                if (kept == this.value) return;
+                this.value = kept;
+                onValueChanged.Invoke(kept);
+            }
+        }
+
+        public void SetTextWithoutNotify(string input) => value = Kept(input);
+
+        public void Select() => EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject);
+        public void ActivateInputField() => isFocused = true;
+        /// <summary>The edit ends: the box lets the keyboard go and calls onEndEdit.</summary>
+        public void DeactivateInputField()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            if (EventSystems.EventSystem.current != null && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject) EventSystems.EventSystem.current.SetSelectedGameObject(null);
+            onEndEdit.Invoke(value);
+        }
+
+        /// <summary>Not part of the engine's API: the player clicks into the box, types the text over what is there and leaves it.</summary>
+        public void Type(string typed)
+        {
+            Select();
+            ActivateInputField();
+            text = typed;
+            DeactivateInputField();
+        }
+
+        /// <summary>What the box keeps of a text: for whole numbers only the digits (and a leading minus), cut to the limit.</summary>
+        private string Kept(string input)
+        {
+            string kept = input ?? "";
+            if (contentType == ContentType.IntegerNumber)
+            {
+                System.Text.StringBuilder digits = new System.Text.StringBuilder();
+                for (int i = 0; i < kept.Length; i++)
+                    if (char.IsDigit(kept[i]) || (kept[i] == '-' && digits.Length == 0)) digits.Append(kept[i]);
+                kept = digits.ToString();
+            }
+            return characterLimit > 0 && kept.Length > characterLimit ? kept.Substring(0, characterLimit) : kept;
+        }
+    }
+
+    /// <summary>A slider between its least and greatest value; its value stays within them.</summary>
+    public class Slider : Selectable
+    {
+        public class SliderEvent : Events.UnityEvent<float> { }
+
+        private float current;
+        private float least;
+        private float greatest = 1f;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public float minValue { get => least; set { least = value; this.value = current; } }
+        public float maxValue { get => greatest; set { greatest = value; this.value = current; } }
+
+        public float value
+        {
+            get => current;
+            set
+            {
+                float kept = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, least, greatest);
+                if (kept == current) return;
+                current = kept;
+                onValueChanged.Invoke(kept);
+            }
+        }
     }
 }

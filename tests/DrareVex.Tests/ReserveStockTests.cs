@@ -42,16 +42,16 @@ namespace DrareVex.Tests
         public void TheKeyReservesThePointedChestWithoutOpeningItAndItsHoverSaysSo()
         {
             Player player = Pack.NewWorld();
-            Container chest = Chest("Chest", new Vector3(2f, 0f, 0f));
-            player.m_hovering = chest.gameObject;
+            // Where the player looks, within reach.
+            Container chest = Chest("Chest", new Vector3(0f, 1.5f, 1f));
+            chest.gameObject.AddComponent<BoxCollider>();
+            Engine.Frame();
             Pack.Setting<bool>(Section, "ShowKeyHint").Value = true;
             Assert.Contains("[<color=yellow><b>Left Alt + E</b></color>] Reserve", chest.GetHoverText());
+            // E is pressed with it: the chest doesn't open.
             Input.Hold(KeyCode.LeftAlt);
-            Input.Hold(KeyCode.E);
+            Input.Press(KeyCode.E);
             Engine.Frame();
-            // E is held with it: the chest doesn't open.
-            Assert.False(chest.Interact(player, false, false));
-            Input.Release(KeyCode.E);
             Input.Release(KeyCode.LeftAlt);
             Engine.Frame();
             Assert.True(ChestReserve.IsReserved(chest));
@@ -145,7 +145,8 @@ namespace DrareVex.Tests
             finally
             {
                 harmony.UnpatchAll(harmony.Id);
-                Object.Destroy(Chainloader.PluginInfos[HexQuickStackStorage.HexPlugin.Guid].Instance.gameObject);
+                // The stand-in's plug-in sits on the loader's object beside the pack's: only it goes.
+                Object.Destroy(Chainloader.PluginInfos[HexQuickStackStorage.HexPlugin.Guid].Instance);
                 Chainloader.PluginInfos.Remove(HexQuickStackStorage.HexPlugin.Guid);
                 Hex.Resolve(new List<string>());
             }

@@ -38,6 +38,19 @@ namespace DrareVex.Tests
             return new Vector2((corners[0].x + corners[2].x) / 2f, (corners[0].y + corners[2].y) / 2f);
         }
 
+        /// <summary>Stands the chest where the player looks, within reach, for <paramref name="act"/>; then back where it was.</summary>
+        internal static void PointAt(Container chest, System.Action act)
+        {
+            Vector3 was = chest.transform.position;
+            chest.transform.position = new Vector3(0f, 1.5f, 1f);
+            if (chest.GetComponent<BoxCollider>() == null) chest.gameObject.AddComponent<BoxCollider>();
+            Engine.Frame();
+            Assert.Same(chest.gameObject, Player.m_localPlayer.GetHoverObject());
+            act();
+            chest.transform.position = was;
+            Engine.Frame();
+        }
+
         /// <summary>The button of that name the pack put on the inventory window.</summary>
         private static UnityEngine.UI.Button Button(string name)
             => InventoryGui.instance.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(each => each.name == name);
@@ -137,12 +150,13 @@ namespace DrareVex.Tests
             Container far = Chest("Far", new Vector3(8f, 0f, 0f));
             Give(near.GetInventory(), "Wood", "$item_wood", 1, 0, 0);
             Give(player.GetInventory(), "Wood", "$item_wood", 30, 0, 1);
-            player.m_hovering = far.gameObject;
-            Input.Hold(KeyCode.LeftAlt);
-            Input.Press(KeyCode.H);
-            Engine.Frame();
-            Input.Release(KeyCode.LeftAlt);
-            Engine.Frame();
+            PointAt(far, () =>
+            {
+                Input.Hold(KeyCode.LeftAlt);
+                Input.Press(KeyCode.H);
+                Engine.Frame();
+                Input.Release(KeyCode.LeftAlt);
+            });
             Assert.Equal("Marked as yours.", MessageHud.instance.m_shown.Last());
             Assert.True(ChestMine.IsMine(far, ChestClaims.PlayerId()));
             Assert.Contains("Yours", far.GetHoverText());
@@ -356,24 +370,29 @@ namespace DrareVex.Tests
             Give(first.GetInventory(), "Wood", "$item_wood", 10, 0, 0);
             Give(second.GetInventory(), "Wood", "$item_wood", 15, 3, 1);
             // Copy at the first, paste at the second; the Ctrl they are held with doesn't make the player crouch.
-            player.m_hovering = first.gameObject;
             Input.Hold(KeyCode.LeftControl);
-            Engine.Frame();
-            Input.Press(KeyCode.C);
-            Engine.Frame();
-            player.m_hovering = second.gameObject;
-            Input.Press(KeyCode.V);
-            Engine.Frame();
+            PointAt(first, () =>
+            {
+                Input.Press(KeyCode.C);
+                Engine.Frame();
+            });
+            PointAt(second, () =>
+            {
+                Input.Press(KeyCode.V);
+                Engine.Frame();
+            });
             Input.Release(KeyCode.LeftControl);
             Engine.Frame();
             Assert.False(player.m_crouchToggled);
             Assert.Equal(ChestSetup.Read(first), ChestSetup.Read(second));
             // The tidy key at the first chest: the chest holding the most keeps the kind.
-            player.m_hovering = first.gameObject;
-            Input.Hold(KeyCode.LeftAlt);
-            Input.Press(KeyCode.N);
-            Engine.Frame();
-            Input.Release(KeyCode.LeftAlt);
+            PointAt(first, () =>
+            {
+                Input.Hold(KeyCode.LeftAlt);
+                Input.Press(KeyCode.N);
+                Engine.Frame();
+                Input.Release(KeyCode.LeftAlt);
+            });
             Assert.Equal(0, first.GetInventory().CountItems("$item_wood"));
             Assert.Equal(25, second.GetInventory().CountItems("$item_wood"));
             Assert.StartsWith("Tidied 2 chests", MessageHud.instance.m_shown.Last());

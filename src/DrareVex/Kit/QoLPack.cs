@@ -28,6 +28,10 @@ namespace DrareVex.Kit
             yield return new Terraformer.Module();
             yield return new StoreStash.Module();
             yield return new ReserveStock.Module();
+            yield return new Outfitter.Module();
+            yield return new UseCase.Module();
+            yield return new PortionControl.Module();
+            yield return new BarNone.Module();
         }
 
         private void Awake()
