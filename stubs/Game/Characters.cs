@@ -40,6 +40,8 @@ public class Character : MonoBehaviour
     }
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual string GetHoverName() => m_name;
+    /// <summary>The game that looks after the character.</summary>
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
 }
 
 public class Humanoid : Character
@@ -70,6 +72,14 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData RightItem => m_rightItem;
     public ItemDrop.ItemData LeftItem => m_leftItem;
+
+    public Inventory GetInventory() => m_inventory;
+    /// <summary>The gesture of using a thing.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void DoInteractAnimation(GameObject target) => m_lastInteracted = target;
+
+    /// <summary>Stand-in record, not the game's: what the last use gesture was made at.</summary>
+    public GameObject m_lastInteracted;
 
     public bool IsInHand(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
 
@@ -202,6 +212,8 @@ public interface IDoodadController
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    /// <summary>Whether debug mode (the cheats' fly and build freely) is on.</summary>
+    public static bool m_debugMode;
     private static readonly List<Player> s_players = new List<Player>();
 
     public Vector3 m_moveDir;
@@ -291,7 +303,11 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public Inventory GetInventory() => m_inventory;
+    private readonly Skills m_skills = new Skills();
+    public Skills GetSkills() => m_skills;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+    public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
+
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
@@ -328,9 +344,11 @@ public class Player : Humanoid
             if (m_attached && !InBed()) AttachStop();
         }
         transform.position += m_moveDir * 4f * Time.deltaTime;
+        SetControls(m_moveDir, ZInput.GetButtonDown("Attack") && !InPlaceMode(), false, false, false, false, false, false, false, Input.GetKey(KeyCode.LeftShift), false, false);
+        UpdateActionQueue(Time.deltaTime);
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdateEquipQueue();
-        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        if (TakeInput() && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         UpdatePlacement(true, Time.deltaTime);
         UpdateHover();
         // A click flashes the ward that refuses it.
@@ -338,15 +356,22 @@ public class Player : Humanoid
     }
 
     // Building: a building tool in the right hand offers its pieces; the picked one's ghost stands where the
-    // player points (m_placeDistance ahead, on the ground), turned by the wheel in steps of 22.5 degrees, and the
-    // Attack button places it there when nothing forbids it and its cost is carried.
+    // camera's ray meets a collider within reach of the eye (PieceRayTest), else m_placeDistance ahead on the
+    // ground, turned by the wheel in steps of m_placeRotationDegrees, and the Attack button places it there when
+    // nothing forbids it and its cost is carried.
     public enum PlacementStatus { Valid, Invalid, NoBuildZone, ExtensionMissingStation, Other }
 
     private static long s_lastPlayerID;
     public long m_playerID;
     public float m_placeDistance = 3f;
+    /// <summary>How far from the eye a piece may be placed.</summary>
+    public float m_maxPlaceDistance = 8f;
     private PieceTable m_buildPieces;
     private int m_placeRotation;
+    private float m_placeRotationDegrees = 22.5f;
+    /// <summary>The layers the placing ray meets, and with water too.</summary>
+    private int m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
+    private int m_placeWaterRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "Water", "vehicle");
     private GameObject m_placementGhost;
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     private bool m_placementGhostValid;
@@ -415,7 +440,7 @@ public class Player : Humanoid
         return piece != null && piece.m_canRotate;
     }
 
-    /// <summary>Makes the picked piece's ghost: a copy that neither changes the ground nor has a record.</summary>
+    /// <summary>Makes the picked piece's ghost: a copy that neither changes the ground nor has a record, on the ghost layer.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SetupPlacementGhost()
     {
@@ -435,6 +460,9 @@ public class Player : Humanoid
             ZNetView.m_forceDisableInit = false;
         }
         m_placementGhost.name = piece.gameObject.name;
+        // The ghost is on the ghost layer, which the placing ray passes through.
+        int ghostLayer = LayerMask.NameToLayer("ghost");
+        foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = ghostLayer;
     }
 
     /// <summary>Where the piece would go, on the ground where the player points; a ground piece levels at the player's feet unless AltPlace is held.</summary>
@@ -449,19 +477,49 @@ public class Player : Humanoid
             return;
         }
         Vector3 at = transform.position + transform.forward * m_placeDistance;
-        if (ZoneSystem.instance != null)
+        if (PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Heightmap onGround, out Collider waterSurface, false)) at = point;
+        else if (ZoneSystem.instance != null)
         {
             at.y = ZoneSystem.instance.GetGroundHeight(at);
             if (piece.m_groundPiece && piece.m_allowAltGroundPlacement && !ZInput.GetButton("AltPlace")) at.y = ZoneSystem.instance.GetGroundHeight(transform.position);
         }
-        m_placementGhost.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f));
+        m_placementGhost.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f));
         m_placementGhost.SetActive(true);
         m_placementStatus = !PrivateArea.CheckAccess(at, 0f, flashGuardStone) ? PlacementStatus.NoBuildZone
             : Location.IsInsideNoBuildLocation(at) ? PlacementStatus.Other : PlacementStatus.Valid;
+        StationExtension extension = piece.GetComponent<StationExtension>();
+        if (m_placementStatus == PlacementStatus.Valid && extension != null && extension.FindClosestStationInRange(at) == null) m_placementStatus = PlacementStatus.ExtensionMissingStation;
+        piece.SetInvalidPlacementHeightlight(m_placementStatus != PlacementStatus.Valid);
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
 
     private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+
+    /// <summary>
+    /// What the camera's ray meets first on the placing layers, within reach of the eye: the point and its normal,
+    /// the piece or the ground it belongs to, and the water's surface when water counts.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        point = normal = Vector3.zero;
+        piece = null;
+        heightmap = null;
+        waterSurface = null;
+        GameCamera camera = GameCamera.instance;
+        if (camera == null) return false;
+        Transform eye = m_eye != null ? m_eye : camera.transform;
+        Transform from = camera.transform;
+        float reach = Vector3.Distance(from.position, eye.position) + m_maxPlaceDistance;
+        if (!Physics.Raycast(from.position, from.forward, out RaycastHit hit, reach, water ? m_placeWaterRayMask : m_placeRayMask)
+            || hit.collider == null || Vector3.Distance(eye.position, hit.point) > m_maxPlaceDistance) return false;
+        point = hit.point;
+        normal = hit.normal;
+        piece = hit.collider.GetComponentInParent<Piece>();
+        heightmap = hit.collider.GetComponent<Heightmap>();
+        if (hit.collider.gameObject.layer == LayerMask.NameToLayer("Water")) waterSurface = hit.collider;
+        return true;
+    }
 
     /// <summary>Places the piece at its ghost when nothing forbids it there, its station is near and its cost is carried (and paid).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -504,12 +562,167 @@ public class Player : Humanoid
         if (showEffect) piece.m_placeEffect.Create(pos, rot, made != null ? made.transform : null);
     }
 
+    /// <summary>Equips the item, or takes it off when it is equipped; as using it from the hotbar does.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (item == null) return false;
+        if (IsInHand(item)) UnequipItem(item);
+        else EquipItem(item);
+        return true;
+    }
+
     public Vector3 GetMoveDir() => m_moveDir;
+
+
+    // Actions: equipping and the like take a while, one after another, each with its bar; an attack, a dodge or a
+    // stagger hold the queue back. Controls are set each frame from the keys (SetControls).
+    public class MinorActionData
+    {
+        public enum ActionType { Equip, Unequip, Reload, Repair }
+        public ActionType m_type;
+        public ItemDrop.ItemData m_item;
+        public float m_duration;
+        public float m_time;
+        public string m_progressText = "";
+        public string m_animation = "";
+    }
+
+    private readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
+    private float m_actionQueuePause;
+    public bool m_autoRun;
+    public bool m_inAttack;
+    public bool m_inDodge;
+    public bool m_running;
+    public bool m_staggering;
+    public bool m_swimming;
+    public bool m_onGround = true;
+    public EffectList m_equipStartEffects = new EffectList();
+    private readonly ZSyncAnimation m_zanim = new ZSyncAnimation();
+
+    public bool InAttack() => m_inAttack;
+    public bool InDodge() => m_inDodge;
+    public bool IsRunning() => m_running;
+    public bool IsStaggering() => m_staggering;
+    public bool IsSwimming() => m_swimming;
+    public bool IsOnGround() => m_onGround;
+    public ZSyncAnimation GetZAnim() => m_zanim;
+    public int GetActionQueueCount() => m_actionQueue.Count;
+
+    /// <summary>Queues an action with its bar, such as equipping an item.</summary>
+    public void QueueAction(MinorActionData action) => m_actionQueue.Add(action);
+
+    /// <summary>Runs the first queued action's bar; when it is full the action is done.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateActionQueue(float dt)
+    {
+        if (m_actionQueuePause > 0f) { m_actionQueuePause -= dt; return; }
+        if (m_actionQueue.Count == 0 || InAttack()) return;
+        MinorActionData action = m_actionQueue[0];
+        action.m_time += dt;
+        if (action.m_time < action.m_duration) return;
+        m_actionQueue.RemoveAt(0);
+        if (action.m_type == MinorActionData.ActionType.Equip && action.m_item != null) EquipItem(action.m_item);
+        else if (action.m_type == MinorActionData.ActionType.Unequip && action.m_item != null) UnequipItem(action.m_item);
+    }
+
+    /// <summary>The bar of the first queued action, or nothing.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void GetActionProgress(out string name, out float progress, out MinorActionData data)
+    {
+        name = null;
+        progress = 0f;
+        data = null;
+        if (m_actionQueue.Count == 0) return;
+        data = m_actionQueue[0];
+        name = data.m_progressText;
+        progress = data.m_duration > 0f ? Mathf.Clamp01(data.m_time / data.m_duration) : 1f;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ClearActionQueue() => m_actionQueue.Clear();
+
+    /// <summary>What the keys ask of the character this frame.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
+    {
+        m_autoRun = autoRun;
+        m_running = run && movedir != Vector3.zero;
+    }
+
+    // Crafting: the station the player stands at, the skills it raises, and whether what the player carries pays
+    // for a recipe (the station at its level, and each requirement, or any one of them for a recipe that takes one).
+    private CraftingStation m_currentStation;
+    /// <summary>The crafting stations the player has been near, by name, with the highest level seen.</summary>
+    private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station)
+    {
+        m_currentStation = station;
+        if (station != null && (!m_knownStations.TryGetValue(station.m_name, out int level) || level < station.GetLevel())) m_knownStations[station.m_name] = station.GetLevel();
+    }
+
+    /// <summary>The pieces the building tool in hand offers, or null.</summary>
+    public List<Piece> GetBuildPieces() => m_buildPieces != null ? m_buildPieces.GetAvailablePieces() : null;
+
+    /// <summary>Whether the player stands at the station the recipe needs, at its level.</summary>
+    public bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
+    {
+        CraftingStation needed = recipe.GetRequiredStation(qualityLevel);
+        return needed == null || m_currentStation != null && m_currentStation.m_name == needed.m_name
+            && (!checkLevel || m_currentStation.GetLevel() >= recipe.m_minStationLevel);
+    }
+
+    /// <summary>Whether the player may make the recipe <paramref name="amount"/> times with what it carries.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (!discover && !RequiredCraftingStation(recipe, qualityLevel, true)) return false;
+        if (recipe.m_requireOnlyOneIngredient) return GetFirstRequiredItem(m_inventory, recipe, qualityLevel, out _, out _, amount) != null;
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (!Counts(req)) continue;
+            int need = discover ? 1 : req.GetAmount(qualityLevel) * amount;
+            if (m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < need) return false;
+        }
+        return true;
+    }
+
+    /// <summary>The first ingredient of a recipe that takes any one, of which the inventory holds enough, with how many it takes.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount, int craftMultiplier)
+    {
+        amount = 0;
+        extraAmount = 0;
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (!Counts(req)) continue;
+            int need = req.GetAmount(qualityLevel) * craftMultiplier;
+            ItemDrop.ItemData held = inventory.GetAllItems().Find(item => item.m_shared.m_name == req.m_resItem.m_itemData.m_shared.m_name);
+            if (held == null || inventory.CountItems(held.m_shared.m_name) < need) continue;
+            amount = need;
+            extraAmount = req.m_extraAmountOnlyOneIngredient;
+            return held;
+        }
+        return null;
+    }
+
+    /// <summary>Takes a craft's materials out of the inventory.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement req in requirements)
+            if (Counts(req)) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(qualityLevel) * multiplier);
+    }
+
+    /// <summary>Whether a requirement counts at the station the player stands at: an upgrader's at an upgrader, the others elsewhere.</summary>
+    private bool Counts(Piece.Requirement req)
+        => req != null && req.m_resItem != null && (m_currentStation != null ? m_currentStation.m_upgrader == req.m_upgraderResource : !req.m_upgraderResource);
 
     /// <summary>Whether the player's keys reach the character: not while the inventory window is open.</summary>
     private bool TakeInput() => !InventoryGui.IsVisible();
 
-    /// <summary>E at what the player points at: its thing to use, if it has one, is used.</summary>
+    /// <summary>E (with the game's alternate key, or not) at what the player points at: its thing to use, if it has one, is used.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Interact(GameObject go, bool hold, bool alt)
     {
@@ -554,6 +767,24 @@ public class Player : Humanoid
         }
         m_guardianPowerCooldown = m_guardianSE.m_cooldown;
         return true;
+    }
+
+    private bool m_sleeping;
+    /// <summary>The world time the player last woke at.</summary>
+    public double m_wakeupTime;
+    public bool m_encumbered;
+    public bool m_inWater;
+
+    public bool IsSleeping() => m_sleeping;
+    public bool IsEncumbered() => m_encumbered;
+    public bool InWater() => m_inWater;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetSleeping(bool sleep)
+    {
+        if (m_sleeping == sleep) return;
+        m_sleeping = sleep;
+        if (!sleep && ZNet.instance != null) m_wakeupTime = ZNet.instance.GetTimeSeconds();
     }
 
     public bool InBed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inBed);

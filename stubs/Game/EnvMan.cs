@@ -2,6 +2,7 @@
 // fraction every frame (with a night of 0.3 of the day), runs a time skip towards a target, and holds whether the
 // weather now wets the world (rain or snow; the host or a test sets it).
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -17,8 +18,20 @@ public class EnvMan : MonoBehaviour
     private double m_timeSkipSpeed = 1.0;
     /// <summary>Whether the weather now is wet.</summary>
     public bool m_wet;
+    /// <summary>How long after waking a player may sleep again, in seconds.</summary>
+    public double m_sleepCooldownSeconds = 30.0;
+    private bool m_canSleep;
+    /// <summary>The wind's strength now, 0 to 1, and each biome's weathers.</summary>
+    public float m_windIntensity = 0.5f;
+    public List<BiomeEnvSetup> m_biomes = new List<BiomeEnvSetup>();
 
     private void Awake() => instance = this;
+
+    public float GetWindIntensity() => m_windIntensity;
+
+    /// <summary>The weathers of the sector's biome, or null for a biome with none.</summary>
+    public List<EnvEntry> GetAvailableEnvironments(BiomeSector sector)
+        => sector == null ? null : m_biomes.Find(setup => setup.m_biome == sector.Biome)?.m_environments;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update()
@@ -35,7 +48,14 @@ public class EnvMan : MonoBehaviour
             }
         }
         m_smoothDayFraction = RescaleDayFraction(RawDayFraction(net.GetTimeSeconds()));
+        m_canSleep = CalculateCanSleep();
     }
+
+    /// <summary>Whether a bed lays one down now: at night.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool CalculateCanSleep() => IsNight();
+
+    public static bool CanSleep() => instance != null && instance.m_canSleep;
 
     private float RawDayFraction(double seconds) => m_dayLengthSec <= 0 ? 0f : (float)(seconds % m_dayLengthSec / m_dayLengthSec);
 

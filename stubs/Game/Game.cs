@@ -17,7 +17,34 @@ public class Game : MonoBehaviour
     private bool m_sleeping;
     private double m_lastSleepTime;
 
-    private void Awake() => instance = this;
+    /// <summary>What the player did, counted by kind.</summary>
+    public readonly System.Collections.Generic.Dictionary<PlayerStatType, float> m_playerStats = new System.Collections.Generic.Dictionary<PlayerStatType, float>();
+
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+        => m_playerStats[stat] = (m_playerStats.TryGetValue(stat, out float had) ? had : 0f) + amount;
+
+    private void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance?.Register("SleepStart", SleepStart);
+        ZRoutedRpc.instance?.Register("SleepStop", SleepStop);
+    }
+
+    /// <summary>The host's word that the sleep starts: the local player in bed falls asleep.</summary>
+    private void SleepStart(long sender)
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null && player.InBed()) player.SetSleeping(true);
+    }
+
+    /// <summary>The host's word that the sleep is over: the local player wakes and gets up.</summary>
+    private void SleepStop(long sender)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || !player.IsSleeping()) return;
+        player.SetSleeping(false);
+        player.AttachStop();
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     private void Update() => UpdateSleeping();
@@ -57,14 +84,11 @@ public class Game : MonoBehaviour
     }
 
     public bool IsSleeping() => m_sleeping;
+    /// <summary>Whether the game is paused: its clock stands still.</summary>
+    public static bool IsPaused() => Time.timeScale == 0f;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
     /// <summary>Counts one more of something the character did.</summary>
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
-    {
-        m_playerProfile.m_playerStats.TryGetValue(stat, out float had);
-        m_playerProfile.m_playerStats[stat] = had + amount;
-    }
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 }
 
@@ -73,8 +97,8 @@ public class PlayerProfile
 {
     public string m_filename;
     public long m_playerID = 4242L;
-    /// <summary>The character's counts of what it has done.</summary>
-    public readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
+    /// <summary>Whether this game lets what cheats made pass as made honestly.</summary>
+    public static bool s_bypassCheatChecks;
 
     public PlayerProfile(string filename) => m_filename = filename;
 
@@ -83,5 +107,3 @@ public class PlayerProfile
     public string GetName() => m_filename;
 }
 
-/// <summary>What a character's profile counts.</summary>
-public enum PlayerStatType { ItemStackChest }

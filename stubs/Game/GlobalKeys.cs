@@ -3,4 +3,6 @@ public enum GlobalKeys
 {
     AllRecipesUnlocked,
     AllPiecesUnlocked,
+    NoCraftCost,
+    NoBuildCost,
 }

@@ -14,22 +14,34 @@ public class Hud : MonoBehaviour
     /// <summary>The build bar's line naming the piece picked.</summary>
     public TMP_Text m_buildSelection;
     public BuildUi m_buildUi = new BuildUi();
+    /// <summary>What the HUD shows in the world, and in it the list of the player's status effects (at the top right).</summary>
+    public GameObject m_rootObject;
+    public RectTransform m_statusEffectListRoot;
     /// <summary>The build bar's cost elements, one for each thing the picked piece costs.</summary>
     public GameObject[] m_requirementItems = new GameObject[0];
+    /// <summary>Stand-in record, not the game's: how many times the build menu's pieces were marked buildable or not.</summary>
+    public int m_buildStatusUpdates;
 
     private void Awake()
     {
         instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+        Vector2 topRight = new Vector2(1f, 1f);
+        m_statusEffectListRoot = StandInUI.Panel(m_rootObject.transform, "StatusEffects", topRight, topRight, new Vector2(32f, 32f), new Vector2(-200f, -60f));
         m_radialMenu = RadialBase.Build(transform);
         GameObject bar = new GameObject("BuildSelection", typeof(RectTransform));
         bar.transform.SetParent(transform, false);
         m_buildSelection = bar.AddComponent<TextMeshProUGUI>();
+        GameObject hotbar = new GameObject("HotKeyBar", typeof(RectTransform));
+        hotbar.transform.SetParent(transform, false);
+        hotbar.AddComponent<HotkeyBar>();
         GameObject tooltip = StandInUI.Tooltip(transform);
         m_requirementItems = new GameObject[4];
+        Vector2 bottom = new Vector2(0.5f, 0f);
         for (int i = 0; i < m_requirementItems.Length; i++)
         {
-            m_requirementItems[i] = new GameObject("res" + i, typeof(RectTransform));
-            m_requirementItems[i].transform.SetParent(bar.transform, false);
+            m_requirementItems[i] = InventoryGui.Requirement(StandInUI.Panel(bar.transform, "res" + i, bottom, bottom, new Vector2(60f, 60f), new Vector2(70f * i, 80f)));
             m_requirementItems[i].AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
             m_requirementItems[i].SetActive(false);
         }
@@ -52,7 +64,7 @@ public class Hud : MonoBehaviour
         if (building) SetupPieceInfo(player.GetSelectedPiece());
     }
 
-    /// <summary>Writes the picked piece's name and its costs in the build bar.</summary>
+    /// <summary>Writes the picked piece's name and its requirements in the build bar.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SetupPieceInfo(Piece piece)
     {
@@ -60,9 +72,13 @@ public class Hud : MonoBehaviour
         for (int i = 0; i < m_requirementItems.Length; i++)
         {
             if (piece != null && i < piece.m_resources.Length) InventoryGui.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], Player.m_localPlayer, false, 0, 1);
-            else m_requirementItems[i].SetActive(false);
+            else InventoryGui.HideRequirement(m_requirementItems[i].transform);
         }
     }
+
+    /// <summary>Marks each piece of the build menu as buildable or not with what the player carries.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdatePieceBuildStatusAll(List<Piece> buildPieces, Player player) => m_buildStatusUpdates++;
 
     /// <summary>Whether the build menu, where the pieces are picked, is open.</summary>
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi.m_open;

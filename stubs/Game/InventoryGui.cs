@@ -6,7 +6,10 @@
 // scrolled where it was left. The chest part has its Take all and Stack all buttons and its weight; a click on a
 // stack puts it on the cursor (and what follows the pointer with it), or with Shift opens the split window, whose
 // amount goes on the cursor. Stack all puts the carried stacks the open chest holds into it; Esc or Tab closes the
-// window from its second frame on.
+// window from its second frame on. The crafting panel lists the recipes of the station the player stands at (or those made
+// by hand), one row per recipe with its name; a picked recipe shows its requirements and its description, the Craft
+// button starts its bar (Shift held: the multi-craft, several at once), and when the bar is full DoCrafting makes the
+// item from what the player carries.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -31,6 +34,10 @@ public class InventoryGui : MonoBehaviour
     public Button m_craftButton;
     public Button m_repairButton;
     public EffectList m_moveItemEffects = new EffectList();
+    /// <summary>The chance that something made or cooked by hand comes with extra, how many extra, and the effect then.</summary>
+    public float m_craftBonusChance = 0.05f;
+    public int m_craftBonusAmount = 1;
+    public EffectList m_craftBonusEffect = new EffectList();
     /// <summary>The split window, the stack it splits and the inventory that stack is in.</summary>
     public SplitDialog m_splitDialog;
     private ItemDrop.ItemData m_splitItem;
@@ -40,14 +47,11 @@ public class InventoryGui : MonoBehaviour
     public Inventory m_dragInventory;
     public int m_dragAmount = 1;
     private GameObject m_dragGo;
-    /// <summary>The window's root, the player's panel (its inventory and the buttons beside it), and the crafting panel.</summary>
+    /// <summary>The window's root, and the player's panel (its inventory and the buttons beside it).</summary>
     public RectTransform m_inventoryRoot;
     public RectTransform m_player;
-    public RectTransform m_crafting;
     /// <summary>How many frames the window has shown; the closing keys work from its second frame on.</summary>
     private int m_shownFrames;
-    /// <summary>Stand-in record, not the game's: how many times the crafting panel was drawn again.</summary>
-    public int m_craftingUpdates;
 
     /// <summary>The grid that shows the open container's slots.</summary>
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -73,12 +77,36 @@ public class InventoryGui : MonoBehaviour
         GameObject tooltip = StandInUI.Tooltip(window);
         m_craftButton = LabelledButton(window, "Craft", new Vector2(900f, 100f));
         m_craftButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        m_craftButton.onClick.AddListener(OnCraftPressed);
         m_repairButton = LabelledButton(window, "Repair", new Vector2(1000f, 100f));
         m_repairButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
         m_splitDialog = SplitDialog.Make(window);
         m_stackAllButton.onClick.AddListener(OnStackAll);
         m_player = StandInUI.Panel(window, "Player", middle, middle, new Vector2(600f, 320f), new Vector2(0f, -250f));
-        m_crafting = StandInUI.Panel(window, "Crafting", middle, middle, new Vector2(500f, 600f), new Vector2(-600f, 0f));
+        m_crafting = StandInUI.Panel(window, "Crafting", middle, middle, new Vector2(600f, 400f), new Vector2(-350f, 100f));
+        m_recipeListRoot = StandInUI.Panel(m_crafting, "RecipeList", middle, middle, new Vector2(250f, 380f), new Vector2(-150f, 0f));
+        m_craftCancelButton = StandInUI.Panel(m_crafting, "CraftCancel", middle, middle, new Vector2(120f, 40f), new Vector2(150f, -120f)).gameObject.AddComponent<Button>();
+        m_craftCancelButton.onClick.AddListener(OnCraftCancelPressed);
+        m_recipeDecription = StandInUI.Panel(m_crafting, "Description", middle, middle, new Vector2(300f, 150f), new Vector2(150f, 100f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        m_recipeIcon = StandInUI.Panel(m_crafting, "RecipeIcon", middle, middle, new Vector2(64f, 64f), new Vector2(60f, 120f)).gameObject.AddComponent<Image>();
+        m_upgradeItemIcon = StandInUI.Panel(m_crafting, "UpgradeIcon", middle, middle, new Vector2(32f, 32f), new Vector2(110f, 120f)).gameObject.AddComponent<Image>();
+        m_upgradeItemIcon.gameObject.SetActive(false);
+        m_recipeRequirementList = new GameObject[4];
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+            m_recipeRequirementList[i] = Requirement(StandInUI.Panel(m_crafting, "Requirement" + i, middle, middle, new Vector2(60f, 60f), new Vector2(60f + 70f * i, -40f)));
+    }
+
+    /// <summary>A requirement element: the material's icon, name and amount.</summary>
+    public static GameObject Requirement(RectTransform at)
+    {
+        foreach (string part in new[] { "res_icon", "res_name", "res_amount" })
+        {
+            GameObject child = new GameObject(part, typeof(RectTransform));
+            child.transform.SetParent(at, false);
+            if (part == "res_icon") child.AddComponent<Image>();
+            else child.AddComponent<TMPro.TextMeshProUGUI>().fontSize = 16f;
+        }
+        return at.gameObject;
     }
 
     /// <summary>A button with its words in a child text, placed from the bottom left of its parent.</summary>
@@ -113,6 +141,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (!visible) m_shownFrames = 0;
         visible = true;
+        UpdateCraftingPanel(false);
         m_currentContainer = container;
         if (container != null) container.SetInUse(true);
         m_container.gameObject.SetActive(container != null);
@@ -146,6 +175,9 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
         if (m_containerGrid.m_inventory != null) m_containerGrid.UpdateGui(player, null);
         if (m_splitDialog.IsActive) UpdateSplitDialog();
+        if (!visible) return;
+        if (m_craftingFor != player.GetCurrentCraftingStation()) UpdateCraftingPanel(false);
+        UpdateRecipe(player, Time.deltaTime);
     }
 
     /// <summary>A click on a stack: with the split modifier (Shift), a stack of more than one opens the split window; else the stack goes on the cursor.</summary>
@@ -174,8 +206,6 @@ public class InventoryGui : MonoBehaviour
         Player.m_localPlayer.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
     }
 
-    /// <summary>Draws the crafting panel again, after the inventory changed.</summary>
-    private void UpdateCraftingPanel(bool focusView = false) => m_craftingUpdates++;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
@@ -232,22 +262,229 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    // Crafting.
+    /// <summary>A row of the recipe list: its recipe, the item it upgrades (none here), and the row on screen.</summary>
+    public struct RecipeDataPair
+    {
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData item, GameObject element, bool canCraft)
+        {
+            Recipe = recipe;
+            ItemData = item;
+            InterfaceElement = element;
+            CanCraft = canCraft;
+        }
+
+        public Recipe Recipe { get; }
+        public ItemDrop.ItemData ItemData { get; }
+        public GameObject InterfaceElement { get; }
+        public bool CanCraft { get; }
+    }
+
+    public RectTransform m_crafting;
+    public RectTransform m_recipeListRoot;
+    public Button m_craftCancelButton;
+    public TMPro.TMP_Text m_recipeDecription;
+    /// <summary>The picked recipe's item, and the item it upgrades while it upgrades one.</summary>
+    public Image m_recipeIcon;
+    public Image m_upgradeItemIcon;
+    public GameObject[] m_recipeRequirementList;
+    public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    public RecipeDataPair m_selectedRecipe;
+    public int m_selectedVariant;
+    public int m_craftVariant;
+    public float m_craftTimer = -1f;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public bool m_multiCrafting;
+    /// <summary>The touch screen's multi-craft button is held.</summary>
+    public bool m_touchMultiCrafting;
+    public int m_multiCraftAmount = 5;
+    public float m_craftDuration = 2f;
+    public float m_multiCraftDuration = 4f;
+    public float m_upgraderDuration = 2f;
+    public float m_upgraderDurationPerLevel = 0.5f;
+    public float m_craftDurationSkillMaxDecrease = 0.5f;
+    private CraftingStation m_craftingFor;
+
+    public bool InCraftTab() => true;
+
+    /// <summary>Lists again the recipes made at the station the player stands at (by hand: those with no station).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateCraftingPanel(bool focusView = false)
+    {
+        Player player = Player.m_localPlayer;
+        Recipe was = m_selectedRecipe.Recipe;
+        foreach (RecipeDataPair row in m_availableRecipes) if (row.InterfaceElement != null) Destroy(row.InterfaceElement);
+        m_availableRecipes.Clear();
+        m_selectedRecipe = default;
+        if (player == null || ObjectDB.instance == null) return;
+        m_craftingFor = player.GetCurrentCraftingStation();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe == null || !recipe.m_enabled || recipe.m_item == null) continue;
+            string needs = recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : null;
+            if (needs != (m_craftingFor != null ? m_craftingFor.m_name : null)) continue;
+            AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
+        }
+        foreach (RecipeDataPair row in m_availableRecipes) if (row.Recipe == was) m_selectedRecipe = row;
+        if (m_selectedRecipe.Recipe == null && m_availableRecipes.Count > 0) m_selectedRecipe = m_availableRecipes[0];
+    }
+
+    /// <summary>A row for the recipe: its name, and a button that picks it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
+    {
+        RectTransform row = StandInUI.Panel(m_recipeListRoot, "RecipeElement", new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
+            new Vector2(250f, 32f), new Vector2(0f, -32f * m_availableRecipes.Count));
+        GameObject name = new GameObject("name", typeof(RectTransform));
+        name.transform.SetParent(row, false);
+        TMPro.TMP_Text text = name.AddComponent<TMPro.TextMeshProUGUI>();
+        text.text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
+        text.fontSize = 18f;
+        GameObject icon = new GameObject("icon", typeof(RectTransform));
+        icon.transform.SetParent(row, false);
+        icon.AddComponent<Image>().sprite = recipe.m_item.m_itemData.m_shared.m_icons.Length > 0 ? recipe.m_item.m_itemData.m_shared.m_icons[0] : null;
+        RecipeDataPair pair = new RecipeDataPair(recipe, item, row.gameObject, canCraft);
+        row.gameObject.AddComponent<Button>().onClick.AddListener(() => { m_selectedRecipe = pair; m_selectedVariant = 0; });
+        m_availableRecipes.Add(pair);
+    }
+
+    /// <summary>The picked recipe's requirements and description, and the bar of a craft under way; a full bar crafts.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRecipe(Player player, float dt)
+    {
+        Recipe recipe = m_selectedRecipe.Recipe;
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+        {
+            Transform element = m_recipeRequirementList[i].transform;
+            if (recipe != null && i < recipe.m_resources.Length) SetupRequirement(element, recipe.m_resources[i], player, true, quality, 1);
+            else HideRequirement(element);
+        }
+        m_recipeDecription.text = recipe != null ? Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_description) : "";
+        m_recipeIcon.enabled = recipe != null;
+        m_recipeIcon.sprite = recipe != null && recipe.m_item.m_itemData.m_shared.m_icons.Length > 0 ? recipe.m_item.m_itemData.m_shared.m_icons[0] : null;
+        if (m_craftTimer < 0f) return;
+        m_craftTimer += dt;
+        if (m_craftTimer < CraftDuration(player)) return;
+        DoCrafting(player);
+        m_craftTimer = -1f;
+    }
+
+    /// <summary>How long the craft's bar takes: an upgrader's grows with the quality, a multi-craft's is its own, and the station's skill shortens it.</summary>
+    private float CraftDuration(Player player)
+    {
+        CraftingStation station = player.GetCurrentCraftingStation();
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        float length = station != null && station.m_upgrader ? m_upgraderDuration + quality * m_upgraderDurationPerLevel
+            : m_multiCrafting ? m_multiCraftDuration : m_craftDuration;
+        if (station != null && station.m_craftingSkill != Skills.SkillType.None)
+            length *= 1f - player.GetSkillFactor(station.m_craftingSkill) * m_craftDurationSkillMaxDecrease;
+        return length;
+    }
+
     /// <summary>
-    /// Shows one cost of a recipe or piece in its element: the element's tooltip names the item. False, with the
-    /// element hidden, for a cost with no item.
+    /// Shows one cost of a recipe or piece in its element: the element's tooltip names the item, and its icon, name and
+    /// amount, the amount red while the player carries too few. False, with the element hidden, for a cost with no item.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier)
     {
         if (req == null || req.m_resItem == null)
         {
-            elementRoot.gameObject.SetActive(false);
+            HideRequirement(elementRoot);
             return false;
         }
         elementRoot.gameObject.SetActive(true);
+        ItemDrop.ItemData.SharedData shared = req.m_resItem.m_itemData.m_shared;
         UITooltip tooltip = elementRoot.GetComponent<UITooltip>();
-        if (tooltip != null) tooltip.Set("", Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name));
+        if (tooltip != null) tooltip.Set("", Localization.instance.Localize(shared.m_name));
+        Transform icon = elementRoot.Find("res_icon"), name = elementRoot.Find("res_name"), amount = elementRoot.Find("res_amount");
+        if (icon != null) icon.GetComponent<Image>().sprite = shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
+        if (name != null) name.GetComponent<TMPro.TMP_Text>().text = Localization.instance.Localize(shared.m_name);
+        if (amount == null) return true;
+        TMPro.TMP_Text shown = amount.GetComponent<TMPro.TMP_Text>();
+        int need = req.GetAmount(quality) * craftMultiplier;
+        shown.text = need.ToString();
+        shown.color = player.GetInventory().CountItems(shared.m_name) < need && !player.NoCostCheat() ? Color.red : Color.white;
         return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void HideRequirement(Transform elementRoot)
+    {
+        Transform icon = elementRoot.Find("res_icon"), name = elementRoot.Find("res_name"), amount = elementRoot.Find("res_amount");
+        if (icon != null) icon.GetComponent<Image>().sprite = null;
+        if (name != null) name.GetComponent<TMPro.TMP_Text>().text = "";
+        if (amount != null) amount.GetComponent<TMPro.TMP_Text>().text = "";
+        elementRoot.gameObject.SetActive(false);
+    }
+
+    /// <summary>The Craft button: starts the picked recipe's bar when its station and materials are there; Shift makes it a multi-craft.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnCraftPressed()
+    {
+        Player player = Player.m_localPlayer;
+        Recipe recipe = m_selectedRecipe.Recipe;
+        if (player == null || recipe == null || m_craftTimer >= 0f) return;
+        ItemDrop.ItemData upgrade = m_selectedRecipe.ItemData;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        m_multiCrafting = upgrade == null && (ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyLStick") || m_touchMultiCrafting);
+        int multiplier = m_multiCrafting ? m_multiCraftAmount : 1;
+        if (!player.HaveRequirements(recipe, false, quality, multiplier) && !player.NoCostCheat())
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        m_craftRecipe = recipe;
+        m_craftUpgradeItem = upgrade;
+        m_craftVariant = m_selectedVariant;
+        m_craftTimer = 0f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnCraftCancelPressed() => m_craftTimer = -1f;
+
+    /// <summary>Whether the item can be repaired at the station the player stands at: one that repairs, where it is made (or repaired), at the level its quality needs.</summary>
+    private bool CanRepair(ItemDrop.ItemData item)
+    {
+        Player player = Player.m_localPlayer;
+        CraftingStation station = player != null ? player.GetCurrentCraftingStation() : null;
+        if (station == null || !station.m_canRepair || item == null || !item.m_shared.m_canBeReparied) return false;
+        Recipe recipe = ObjectDB.instance != null ? ObjectDB.instance.GetRecipe(item) : null;
+        CraftingStation at = recipe == null ? null : recipe.m_repairStation != null ? recipe.m_repairStation : recipe.m_craftingStation;
+        return at != null && at.m_name == station.m_name && station.GetLevel(true) >= Mathf.Min(item.m_quality, 4);
+    }
+
+    /// <summary>The full bar: the item is made, its materials taken from what the player carries, and the station's skill raised.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DoCrafting(Player player)
+    {
+        Recipe recipe = m_craftRecipe;
+        if (recipe == null) return;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        int multiplier = m_multiCrafting ? m_multiCraftAmount : 1;
+        bool free = player.NoCostCheat() || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
+        if (!free && !player.HaveRequirements(recipe, false, quality, multiplier))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        Inventory inventory = player.GetInventory();
+        int amount = recipe.GetAmount(quality, out int need, out ItemDrop.ItemData single, multiplier);
+        if (!inventory.CanAddItem(recipe.m_item.gameObject, amount))
+        {
+            player.Message(MessageHud.MessageType.Center, "$inventory_full");
+            return;
+        }
+        if (!free)
+        {
+            if (single != null) inventory.RemoveItem(single.m_shared.m_name, need);
+            else player.ConsumeResources(recipe.m_resources, quality, -1, multiplier);
+        }
+        inventory.AddItem(recipe.m_item.gameObject, amount);
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (station != null) player.RaiseSkill(station.m_craftingSkill, multiplier);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

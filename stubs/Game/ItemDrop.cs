@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    [System.Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -16,6 +17,8 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_worldLevel;
         public bool m_equipped;
+        /// <summary>Whether it came from a cheat.</summary>
+        public bool m_cheated;
         /// <summary>Its style, among its kind's variants.</summary>
         public int m_variant;
         public float m_durability = 100f;
@@ -28,8 +31,6 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
-        /// <summary>Made with cheats (the console's spawning).</summary>
-        public bool m_cheated;
 
         /// <summary>What one of it weighs.</summary>
         public float GetNonStackedWeight() => m_shared.m_weight;
@@ -76,6 +77,7 @@ public class ItemDrop : MonoBehaviour
                 || type == ItemType.Bow || type == ItemType.Torch || type == ItemType.Attach_Atgeir;
         }
 
+        [System.Serializable]
         public class SharedData
         {
             public string m_name = "";
@@ -105,16 +107,69 @@ public class ItemDrop : MonoBehaviour
             public StatusEffect m_equipStatusEffect;
             /// <summary>Seconds the game's queue takes to put it on.</summary>
             public float m_equipDuration = 1f;
+            /// <summary>The skill using the item trains.</summary>
+            public Skills.SkillType m_skillType;
+            public bool m_canBeReparied = true;
         }
     }
 
     public ItemData m_itemData = new ItemData();
+    /// <summary>Whether the game picks it up by itself when walked over; false for what a player dropped on purpose.</summary>
+    public bool m_autoPickup = true;
+    private ZNetView m_nview;
 
     /// <summary>Every item lying in the world, dropped or placed.</summary>
     public static readonly System.Collections.Generic.List<ItemDrop> s_instances = new System.Collections.Generic.List<ItemDrop>();
 
-    private void Awake() => s_instances.Add(this);
+    /// <summary>An item made in the world notes when it was made, on its owner's game, and hears asks for it.</summary>
+    private void Awake()
+    {
+        s_instances.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || !m_nview.IsValid()) return;
+        if (m_nview.IsOwner() && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0L && ZNet.instance != null)
+            m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+        m_nview.Register<long>("RPC_RequestOwn", RPC_RequestOwn);
+    }
+
     private void OnDestroy() => s_instances.Remove(this);
+
+    /// <summary>Another game asks to look after the item (to pick it up): its owner hands it over; any other game only writes the ask in its log.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_RequestOwn(long sender, long uid)
+    {
+        ZLog.Log("Player " + uid + " wants to pick up " + gameObject.name);
+        if (!m_nview.IsOwner())
+        {
+            ZLog.Log("  but this game doesn't look after it");
+            return;
+        }
+        m_nview.GetZDO().SetOwner(uid);
+    }
+
+    /// <summary>Reads its stack again from its record (the stand-in keeps it on the item).</summary>
+    public void Load() { }
+
+    public void SetStack(int stack) => m_itemData.m_stack = stack;
+
+    /// <summary>Whether it is part of a built piece (an item placed as decoration), not a loose item.</summary>
+    public bool IsPiece() => GetComponent<Piece>() != null;
+
+    public bool InTar()
+    {
+        Floating floating = GetComponent<Floating>();
+        return floating != null && floating.HaveLiquidLevel() && floating.IsInTar();
+    }
+
+    /// <summary>A new item made in the world: the world's level, and whether it came from a cheat.</summary>
+    public static void OnCreateNew(ItemDrop item, bool cheated)
+    {
+        if (item == null) return;
+        item.m_itemData.m_worldLevel = Game.m_worldLevel;
+        item.m_itemData.m_cheated = cheated;
+    }
+
+    public static void OnCreateNew(GameObject go, bool cheated) => OnCreateNew(go != null ? go.GetComponent<ItemDrop>() : null, cheated);
 
     /// <summary>Keeps the item's own values in a record, under the item's index ("&lt;index&gt;_itemData").</summary>
     public static void SaveToZDO(ItemData item, ZDO zdo, int index)
@@ -164,5 +219,26 @@ public class ItemDrop : MonoBehaviour
         if (amount > 0) drop.m_itemData.m_stack = amount;
         drop.m_itemData.m_equipped = false;
         return drop;
+    }
+
+    /// <summary>
+    /// A dropped item joins a stack of the same item lying within a few meters, as far as that stack has room. The
+    /// stand-in calls it from nowhere: its items lying on the ground stay apart.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void AutoStackItems()
+    {
+        foreach (ItemDrop other in s_instances.ToArray())
+        {
+            if (other == this || other == null || m_itemData.m_stack <= 0) continue;
+            ItemData there = other.m_itemData;
+            if (there.m_shared.m_name != m_itemData.m_shared.m_name || there.m_quality != m_itemData.m_quality
+                || Vector3.Distance(other.transform.position, transform.position) > 4f) continue;
+            int move = Mathf.Min(there.m_shared.m_maxStackSize - there.m_stack, m_itemData.m_stack);
+            if (move <= 0) continue;
+            there.m_stack += move;
+            m_itemData.m_stack -= move;
+        }
+        if (m_itemData.m_stack <= 0) Destroy(gameObject);
     }
 }

@@ -1,39 +1,24 @@
-// Stand-in for the game's material manager: values set on an object's materials (a colour, an emission) by the
-// shader property's id, kept per object until they are reset.
+// Stand-in for the game's material manager: values a mod sets on an object's materials (a colour, a glow), kept per
+// object and property until reset, so what was set can be read back.
 using System.Collections.Generic;
 using UnityEngine;
 
-public class MaterialMan
+public class MaterialMan : MonoBehaviour
 {
-    private static MaterialMan s_instance;
-    public static MaterialMan instance => s_instance ??= new MaterialMan();
+    public static MaterialMan instance;
+    private readonly Dictionary<(GameObject, int), object> m_values = new Dictionary<(GameObject, int), object>();
 
-    private readonly Dictionary<GameObject, Dictionary<int, object>> m_values = new Dictionary<GameObject, Dictionary<int, object>>();
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
 
-    public void SetValue<T>(GameObject go, int nameID, T value)
-    {
-        if (!m_values.TryGetValue(go, out Dictionary<int, object> values)) m_values[go] = values = new Dictionary<int, object>();
-        values[nameID] = value;
-    }
+    public void SetValue<T>(GameObject go, int nameID, T value, bool forChildren = false) => m_values[(go, nameID)] = value;
+    public void ResetValue(GameObject go, int nameID) => m_values.Remove((go, nameID));
 
-    public void ResetValue(GameObject go, int nameID)
-    {
-        if (!m_values.TryGetValue(go, out Dictionary<int, object> values)) return;
-        values.Remove(nameID);
-        if (values.Count == 0) m_values.Remove(go);
-    }
-
-    /// <summary>Not the game's: whether a value is set on the object, and which.</summary>
-    public bool TryGetValue<T>(GameObject go, int nameID, out T value)
-    {
-        value = default;
-        if (!m_values.TryGetValue(go, out Dictionary<int, object> values) || !values.TryGetValue(nameID, out object held) || !(held is T typed)) return false;
-        value = typed;
-        return true;
-    }
+    /// <summary>What is set on the object for the property, or null.</summary>
+    public object GetValue(GameObject go, int nameID) => m_values.TryGetValue((go, nameID), out object value) ? value : null;
 }
 
-/// <summary>The ids of the shader properties the game sets.</summary>
+/// <summary>The shader properties' ids the game uses.</summary>
 public static class ShaderProps
 {
     public static readonly int _Color = Shader.PropertyToID("_Color");

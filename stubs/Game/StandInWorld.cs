@@ -1,6 +1,6 @@
 // Not part of the game: builds a small stand-in world for the example host and the tests, the way the game
 // sets itself up when a world is entered (a session in a world of its own and its messages, the game's clock, the
-// character's profile, the HUDs with the radial menu's data not yet set up, the inventory screen, the map, the ground
+// character's profile, the HUDs with the radial menu's data not yet set up and the key hints, the inventory screen, the map, the ground
 // of the zones around the origin, the item database, the camera, the event system, and the local player), the
 // trader's window and the chat.
 using UnityEngine;
@@ -10,6 +10,8 @@ public static class StandInWorld
     /// <summary>Enters a world hosted by this game with a local player at the origin.</summary>
     public static Player Enter(string playerName = "Tester")
     {
+        // The game's project names its own layers; the one the stand-in's items lie on.
+        LayerMask.Define(ItemLayer, "item");
         new GameObject("_NetScene").AddComponent<ZNet>();
         new ZDOMan(ZNet.LocalUid);
         new ZRoutedRpc(true);
@@ -19,10 +21,17 @@ public static class StandInWorld
         new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
         ZNet.instance.m_world = new World("Stand-in World", 1234L);
         Valheim.UI.RadialData.SO = null;
+        Terminal.m_binds.Clear();
+        Player.m_debugMode = false;
+        ZInput.s_IsRebindActive = false;
+        PlatformPrefs.DeleteAll();
+        Localization.instance.ForgetWords();
         GameObject hud = new GameObject("Hud", typeof(RectTransform));
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
         hud.AddComponent<EnemyHud>();
+        new GameObject("KeyHints", typeof(RectTransform)).AddComponent<KeyHints>().transform.SetParent(hud.transform, false);
+        hud.AddComponent<DamageText>();
         new GameObject("Menu").AddComponent<Menu>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         new GameObject("Store").AddComponent<StoreGui>();
@@ -32,6 +41,7 @@ public static class StandInWorld
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
         new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        new GameObject("_MaterialMan").AddComponent<MaterialMan>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
         return player;
@@ -82,7 +92,7 @@ public static class StandInWorld
         return stand;
     }
 
-    private static ArmorStand StandParts(GameObject go)
+    internal static ArmorStand StandParts(GameObject go)
     {
         ArmorStand stand = go.AddComponent<ArmorStand>();
         GameObject figure = new GameObject("Figure");
@@ -113,11 +123,23 @@ public static class StandInWorld
         return stand;
     }
 
-    /// <summary>An item prefab in the object database: its name, its shared name and how many stack.</summary>
+    /// <summary>
+    /// An item prefab in the object database: its name, its shared name and how many stack. Like the game's items, it
+    /// has a network record, a body and a collider on the item layer; it is kept under a switched-off holder so it
+    /// never wakes itself, while what is made from it does.
+    /// </summary>
     public static ItemDrop MakeItem(string prefab, string sharedName, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
     {
-        GameObject go = new GameObject(prefab);
-        go.SetActive(false);
+        if (itemPrefabs == null)
+        {
+            itemPrefabs = new GameObject("_StandInItems");
+            itemPrefabs.SetActive(false);
+        }
+        GameObject go = new GameObject(prefab, typeof(ZNetView));
+        go.transform.SetParent(itemPrefabs.transform, false);
+        go.layer = ItemLayer;
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<SphereCollider>().radius = 0.2f;
         ItemDrop drop = go.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = sharedName;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
@@ -135,7 +157,7 @@ public static class StandInWorld
     public static void MakeGround(int zonesOut = 1)
     {
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("_ZNetScene").AddComponent<ZNetScene>().m_prefabs.AddRange(StandInPrefabs.Pieces);
         new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
         for (int x = -zonesOut; x <= zonesOut; x++)
             for (int z = -zonesOut; z <= zonesOut; z++)
@@ -161,6 +183,9 @@ public static class StandInWorld
         go.SetActive(true);
         return db;
     }
+
+    private static GameObject itemPrefabs;
+    private const int ItemLayer = 12;
 
     /// <summary>Leaves the world: every object goes, as at the game's logout.</summary>
     public static void Leave() => Engine.Reset();

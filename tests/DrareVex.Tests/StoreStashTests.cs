@@ -101,10 +101,9 @@ namespace DrareVex.Tests
             Assert.Equal(7, carried.CountItems("$item_resin"));
             Assert.Equal(0, carried.CountItems("$item_wood"));
             Assert.Equal("50 items into 2 chests", MessageHud.instance.m_shown.Last());
-            Assert.True(MaterialMan.instance.TryGetValue(woodChest.gameObject, ShaderProps._Color, out Color lit));
-            Assert.Equal(Settings.Gold, lit);
+            Assert.Equal(Settings.Gold, MaterialMan.instance.GetValue(woodChest.gameObject, ShaderProps._Color));
             Engine.Seconds(LightUp.For + 0.5f);
-            Assert.False(MaterialMan.instance.TryGetValue(woodChest.gameObject, ShaderProps._Color, out lit));
+            Assert.Null(MaterialMan.instance.GetValue(woodChest.gameObject, ShaderProps._Color));
         }
 
         [Fact]
@@ -199,7 +198,7 @@ namespace DrareVex.Tests
             Engine.Frame();
             InventoryGui.instance.m_stackAllButton.Press();
             Assert.Equal(11, chest.GetInventory().CountItems("$item_stone"));
-            Assert.Equal(1f, Game.instance.GetPlayerProfile().m_playerStats[PlayerStatType.ItemStackChest]);
+            Assert.Equal(1f, Game.instance.m_playerStats[PlayerStatType.ItemStackChest]);
             InventoryGui.instance.Hide();
             Give(player.GetInventory(), "Stone", "$item_stone", 5, 0, 0);
             chest.Interact(player, true, false);

@@ -28,10 +28,20 @@ namespace DrareVex.Kit
             yield return new Terraformer.Module();
             yield return new StoreStash.Module();
             yield return new ReserveStock.Module();
+            yield return new SpareKeys.Module();
+            yield return new Grounded.Module();
+            yield return new GrandEntrance.Module();
+            yield return new WorldSettings.Module();
             yield return new Outfitter.Module();
             yield return new UseCase.Module();
             yield return new PortionControl.Module();
             yield return new BarNone.Module();
+            yield return new TopperUpper.Module();
+            yield return new SousChef.Module();
+            yield return new CraftFromChests.Module();
+            yield return new QuickFix.Module();
+            yield return new NapTime.Module();
+            yield return new ItemStandIcons.Module();
         }
 
         private void Awake()
