@@ -3,14 +3,6 @@ using System.Collections.Generic;
 
 namespace ZFighter
 {
-    // Which piece ends up in front
-    internal enum OnTop
-    {
-        SmallerPiece,
-        BiggerPiece,
-        ByKind
-    }
-
     internal static class Kinds
     {
         /// <summary>

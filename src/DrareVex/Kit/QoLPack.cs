@@ -28,6 +28,7 @@ namespace DrareVex.Kit
             yield return new Terraformer.Module();
             yield return new StoreStash.Module();
             yield return new ReserveStock.Module();
+            yield return new ZFighter.Module();
             yield return new SpareKeys.Module();
             yield return new Grounded.Module();
             yield return new GrandEntrance.Module();
