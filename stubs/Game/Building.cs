@@ -74,10 +74,9 @@ public class Piece : MonoBehaviour
     public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
 
     /// <summary>The player id of whoever built it, kept in its record.</summary>
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public long GetCreator() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator) ?? 0L;
     public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
-    /// <summary>Whether a player built it, not the world.</summary>
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
     /// <summary>Whether the character being played built it.</summary>
     public bool IsCreator() => Game.instance != null && GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();

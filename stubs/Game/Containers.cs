@@ -233,14 +233,9 @@ public class Inventory
 
     /// <summary>Stand-in record, not the game's: how many times the inventory told its listeners it changed.</summary>
     public int m_changes;
-    public System.Action m_onChanged;
 
     /// <summary>Tells the inventory's listeners (its chest, the window) that its contents changed.</summary>
-    private void Changed(bool fromLoad, bool updateBounds)
-    {
-        m_changes++;
-        m_onChanged?.Invoke();
-    }
+    private void Changed(bool fromLoad, bool updateBounds) => m_changes++;
 
     private Vector2i? EmptyCell()
     {

@@ -1,6 +1,5 @@
 // Stand-in for the game's session object, Game, and the profile of the character being played: Game starts a sleep
 // when everyone is in bed, skips to the morning, and ends the sleep when the skip is over.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -87,8 +86,6 @@ public class Game : MonoBehaviour
     /// <summary>Whether the game is paused: its clock stands still.</summary>
     public static bool IsPaused() => Time.timeScale == 0f;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-
-    /// <summary>Counts one more of something the character did.</summary>
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 }
 
@@ -106,4 +103,3 @@ public class PlayerProfile
     /// <summary>The character's name, taken from its file's name here.</summary>
     public string GetName() => m_filename;
 }
-

@@ -206,7 +206,6 @@ public class InventoryGui : MonoBehaviour
         Player.m_localPlayer.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
     }
 
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
     {
