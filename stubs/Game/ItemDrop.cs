@@ -32,6 +32,9 @@ public class ItemDrop : MonoBehaviour
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
 
+        /// <summary>What one of it weighs.</summary>
+        public float GetNonStackedWeight() => m_shared.m_weight;
+
         /// <summary>A copy of the item's own values; the shared data stays shared.</summary>
         public ItemData Clone()
         {

@@ -25,4 +25,4 @@ public class Skills
     }
 }
 
-public enum PlayerStatType { Cooked, CookingBonus }
+public enum PlayerStatType { Cooked, CookingBonus, ItemStackChest }

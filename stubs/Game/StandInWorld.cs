@@ -42,6 +42,7 @@ public static class StandInWorld
         MakeGround();
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         new GameObject("_MaterialMan").AddComponent<MaterialMan>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;

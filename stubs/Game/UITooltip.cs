@@ -16,7 +16,8 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
     /// <summary>The object that shows the tooltip while a gamepad is on it, or null.</summary>
     public GameObject m_gamepadFocusObject;
 
-    public void Set(string topic, string text)
+    /// <summary>The tooltip's topic and text; where it shows (an anchor, a fixed place) is the stand-in's own, at the pointer.</summary>
+    public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default)
     {
         m_topic = topic ?? "";
         m_text = text ?? "";

@@ -108,6 +108,9 @@ namespace UnityEngine.UI
         }
 
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
+
+        /// <summary>Fades the graphic to <paramref name="alpha"/>; the stand-in reaches it at once, whatever the time asked.</summary>
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
     }
 
     public class MaskableGraphic : Graphic { }

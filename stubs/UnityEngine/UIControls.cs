@@ -23,6 +23,7 @@ namespace UnityEngine.UI
         private float verticalPosition = 1f;
     }
 
+    /// <summary>A bar that shows and moves where a scroll view is.</summary>
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
@@ -99,13 +100,13 @@ namespace UnityEngine.UI
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public bool isFocused { get; private set; }
+        /// <summary>Whether the last edit ended with Esc.</summary>
+        public bool wasCanceled { get; private set; }
         public LineType lineType { get; set; }
         public Graphic placeholder { get; set; }
         public Text textComponent { get; set; }
         /// <summary>Called with the text when an edit ends.</summary>
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        /// <summary>Whether the last edit was ended with Escape.</summary>
-        public bool wasCanceled { get; set; }
 
         public string text
         {
