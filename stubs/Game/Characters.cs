@@ -1,7 +1,8 @@
 // Stand-in for the game's characters: Character, Humanoid and Player with the state the pack reads (movement,
 // sitting, lying, emotes, the ship or saddle being controlled, the forsaken power and its cooldown, the inventory
-// and the item in hand, what the player knows, building). Player.Update moves by the W, A, S and D keys, uses the
-// power with the game's power button and places the picked piece of a building tool in hand.
+// and the item in hand, what the player knows, building, hits taken). Player.Update moves by the W, A, S and D keys,
+// uses the power with the game's power button, places the picked piece of a building tool in hand, and uses (E) what
+// he points at.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -479,6 +480,8 @@ public class Player : Humanoid
     public readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     /// <summary>The build menu's favourites and lists of this character.</summary>
     private readonly FavoritePieceList m_favoritePieces = new FavoritePieceList();
+    /// <summary>Not the game's: the favourites, for the stand-in's build menu.</summary>
+    internal FavoritePieceList FavoritePieces => m_favoritePieces;
 
     protected override void Awake()
     {
@@ -497,7 +500,8 @@ public class Player : Humanoid
     // What the player points at: the thing the camera looks at within reach (what can be used, picked or read), and
     // a creature looked at further off.
     public float m_maxInteractDistance = 2.5f;
-    private int m_interactMask = Physics.DefaultRaycastLayers;
+    /// <summary>What the look finds: everything but a placement's ghost.</summary>
+    private int m_interactMask = Physics.DefaultRaycastLayers & ~(1 << LayerMask.NameToLayer("ghost"));
     private GameObject m_hovering;
     private Character m_hoveringCreature;
 
@@ -676,6 +680,25 @@ public class Player : Humanoid
         float wheel = ZInput.GetMouseScrollWheel();
         if (wheel != 0f && CanRotatePiece()) m_placeRotation += wheel > 0f ? 1 : -1;
         if (ZInput.GetButtonDown("Attack")) TryPlacePiece(piece);
+        else if (ZInput.GetButtonDown("Remove")) RemovePiece();
+    }
+
+    /// <summary>Takes down the piece the player points at, where it may be: a worn piece by its own Remove, else it drops its cost and goes.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool RemovePiece()
+    {
+        GameObject hovering = GetHoverObject();
+        Piece piece = hovering != null ? hovering.GetComponentInParent<Piece>() : null;
+        if (piece == null || !piece.CanBeRemoved()) return false;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources(null);
+            if (ZNetScene.instance != null) ZNetScene.instance.Destroy(piece.gameObject);
+            else Destroy(piece.gameObject);
+        }
+        return true;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -708,6 +731,9 @@ public class Player : Humanoid
         // The ghost is on the ghost layer, which the placing ray passes through.
         int ghostLayer = LayerMask.NameToLayer("ghost");
         foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = ghostLayer;
+        // A ghost's ward keeps no one from anything.
+        PrivateArea ghostArea = m_placementGhost.GetComponent<PrivateArea>();
+        if (ghostArea != null) ghostArea.enabled = false;
     }
 
     /// <summary>Where the piece would go, on the ground where the player points; a ground piece levels at the player's feet unless AltPlace is held.</summary>
@@ -804,6 +830,9 @@ public class Player : Humanoid
     private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool showEffect)
     {
         GameObject made = Instantiate(piece.gameObject, pos, rot);
+        if (Hud.instance != null) Hud.instance.m_buildUi.m_recent.Add(piece);
+        made.GetComponent<Piece>()?.SetCreator(GetPlayerID());
+        made.GetComponent<PrivateArea>()?.Setup(GetPlayerName());
         if (showEffect) piece.m_placeEffect.Create(pos, rot, made != null ? made.transform : null);
     }
 

@@ -242,6 +242,12 @@ public class Inventory
         return true;
     }
 
+    /// <summary>Stand-in record, not the game's: how many times the inventory told its listeners it changed.</summary>
+    public int m_changes;
+
+    /// <summary>Tells the inventory's listeners (its chest, the window) that its contents changed.</summary>
+    private void Changed(bool fromLoad, bool updateBounds) => m_changes++;
+
     private Vector2i? EmptyCell()
     {
         for (int y = 0; y < m_height; y++)
@@ -287,9 +293,10 @@ public class Inventory
     }
 }
 
-/// <summary>A chest: its inventory, whose piece it is, and whether someone has it open; using it opens it.</summary>
+/// <summary>A chest: its inventory, whose piece it is, and whether someone has it open; using it opens it, holding E stacks into it.</summary>
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
+    /// <summary>Who may open the chest: anyone, or only whoever built it (a personal chest).</summary>
     public enum PrivacySetting { Private, Group, Public }
 
     public string m_name = "Chest";
@@ -302,26 +309,23 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_rootObjectOverride;
     private Inventory m_inventory;
     private ZNetView m_nview;
+    /// <summary>Whether this game has the chest open, and the record's revision its contents were last read or saved at.</summary>
     private bool m_inUse;
     private uint m_lastRevision = uint.MaxValue;
+    /// <summary>Set while the chest reads its contents from its record, so its change handler doesn't save them back.</summary>
+    private bool m_loading;
+    /// <summary>Stand-in record, not the game's: how many times the chest's contents were saved after a change.</summary>
+    public int m_saves;
 
     private void Awake()
     {
         m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
-        m_inventory.m_onChanged = Save;
+        m_inventory.m_onChanged = OnContainerChanged;
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
     }
 
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
-
-    /// <summary>E on the chest: the player asks its owner to open it.</summary>
-    public bool Interact(Humanoid character, bool hold, bool alt)
-    {
-        if (hold || !(character is Player player) || m_nview == null || !m_nview.IsValid()) return false;
-        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
-        return true;
-    }
 
     /// <summary>On the owner: a chest nobody has open is opened for the asking player.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -344,7 +348,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     public Inventory GetInventory() => m_inventory;
-    public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
@@ -360,15 +363,90 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_lastRevision = zdo.DataRevision;
         byte[] items = zdo.GetByteArray(ZDOVars.s_items);
         if (items == null) return false;
-        System.Action changed = m_inventory.m_onChanged;
-        m_inventory.m_onChanged = null;
-        m_inventory.Load(new ZPackage(items));
-        m_inventory.m_onChanged = changed;
+        m_loading = true;
+        try { m_inventory.Load(new ZPackage(items)); }
+        finally { m_loading = false; }
         return true;
     }
 
-    public void SetInUse(bool inUse) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
+    public void SetInUse(bool inUse)
+    {
+        m_inUse = inUse;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
+    }
     internal bool ReadAgain() => Load();
+
+    /// <summary>What pointing at the chest shows: its name (its own text where it has one), and what E does.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverText()
+    {
+        string text = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_text, "") : "";
+        return (text.Length > 0 ? text : m_name) + "\n[<color=yellow><b>E</b></color>] $piece_container_open";
+    }
+
+    /// <summary>
+    /// E asks the chest's owner to open it (a personal chest only for whoever built it); holding E asks to stack what
+    /// the player carries into it, which its holder answers (this game, the stand-in's only one, at once while nobody
+    /// has it open).
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        Player player = character as Player;
+        if (m_privacy == PrivacySetting.Private && (player == null || GetComponent<Piece>()?.GetCreator() != player.GetPlayerID())) return false;
+        if (hold)
+        {
+            if (player == null || m_nview == null || !m_nview.IsValid()) return false;
+            RPC_StackResponse(player.GetPlayerID(), !IsInUse());
+            return true;
+        }
+        if (player == null || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
+        return true;
+    }
+
+    /// <summary>The holder's answer to a held E: granted, the carried items the chest holds go in; refused, it says it's in use.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_StackResponse(long uid, bool granted)
+    {
+        if (!granted)
+        {
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_inuse");
+            return;
+        }
+        int moved = StackAll();
+        Player.m_localPlayer?.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
+    }
+
+    /// <summary>The game's own stacking: every carried stack below the hotbar that the chest already holds goes in, as far as it fits.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public int StackAll()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return 0;
+        Inventory from = player.GetInventory();
+        int moved = 0;
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(from.GetAllItems()))
+        {
+            if (item.m_gridPos.y == 0 || item.m_equipped || !m_inventory.ContainsItemByName(item.m_shared.m_name)) continue;
+            int before = m_inventory.CountItems(item.m_shared.m_name);
+            ItemDrop.ItemData copy = item.Clone();
+            m_inventory.AddItem(copy);
+            int arrived = m_inventory.CountItems(item.m_shared.m_name) - before;
+            if (arrived > 0) from.RemoveItem(item, arrived);
+            moved += arrived;
+        }
+        if (moved > 0) OnContainerChanged();
+        return moved;
+    }
+
+    /// <summary>The contents changed: they are saved to the record, unless they are being read from it.</summary>
+    private void OnContainerChanged()
+    {
+        if (m_loading) return;
+        Save();
+        m_saves++;
+    }
 }
 
 /// <summary>A cell position in an inventory grid.</summary>

@@ -5,4 +5,6 @@ public enum GlobalKeys
     AllPiecesUnlocked,
     NoCraftCost,
     NoBuildCost,
+    /// <summary>Raids follow what each player has done, not the world's progress.</summary>
+    PlayerEvents,
 }

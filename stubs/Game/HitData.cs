@@ -1,5 +1,5 @@
 // Stand-in for the game's record of one hit: its damage of each kind, where it landed, the skill it counts
-// toward, and who dealt it.
+// toward, who dealt it, and the kinds of thing that can deal one.
 using UnityEngine;
 
 public class HitData

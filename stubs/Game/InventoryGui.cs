@@ -5,10 +5,12 @@
 // the window. Show opens a container's window, as using the container does; Hide closes it. The view stays
 // scrolled where it was left. The chest part has its Take all and Stack all buttons and its weight; a click on a
 // stack puts it on the cursor (and what follows the pointer with it), or with Shift opens the split window, whose
-// amount goes on the cursor. The crafting panel lists the recipes of the station the player stands at (or those made
+// amount goes on the cursor. Stack all puts the carried stacks the open chest holds into it; Esc or Tab closes the
+// window from its second frame on. The crafting panel lists the recipes of the station the player stands at (or those made
 // by hand), one row per recipe with its name; a picked recipe shows its requirements and its description, the Craft
 // button starts its bar (Shift held: the multi-craft, several at once), and when the bar is full DoCrafting makes the
 // item from what the player carries.
+// The crafting part's recipe rows each carry whether the player carries what its recipe takes.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -46,6 +48,16 @@ public class InventoryGui : MonoBehaviour
     public Inventory m_dragInventory;
     public int m_dragAmount = 1;
     private GameObject m_dragGo;
+    /// <summary>The crafting part's tabs, the view the recipe list scrolls in, and a row every m_recipeListSpace.</summary>
+    public Button m_tabCraft;
+    public Button m_tabUpgrade;
+    public ScrollRect m_recipeListScroll;
+    public float m_recipeListSpace = 32f;
+    /// <summary>The window's root, and the player's panel (its inventory and the buttons beside it).</summary>
+    public RectTransform m_inventoryRoot;
+    public RectTransform m_player;
+    /// <summary>How many frames the window has shown; the closing keys work from its second frame on.</summary>
+    private int m_shownFrames;
 
     /// <summary>The grid that shows the open container's slots.</summary>
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -54,7 +66,9 @@ public class InventoryGui : MonoBehaviour
     {
         instance = this;
         RectTransform window = StandInUI.Window(transform, "InventoryWindow");
+        m_inventoryRoot = window;
         Vector2 middle = new Vector2(0.5f, 0.5f);
+        Vector2 topLeft = new Vector2(0f, 1f);
         m_playerGrid = Grid(StandInUI.Panel(window, "PlayerGrid", middle, middle, new Vector2(560f, 280f), new Vector2(0f, -250f)));
         m_container = StandInUI.Panel(window, "Container", middle, middle, new Vector2(600f, 500f), new Vector2(0f, 200f));
         RectTransform view = StandInUI.Panel(m_container, "ContainerScroll", middle, middle, new Vector2(560f, 400f), Vector2.zero);
@@ -74,8 +88,17 @@ public class InventoryGui : MonoBehaviour
         m_repairButton = LabelledButton(window, "Repair", new Vector2(1000f, 100f));
         m_repairButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
         m_splitDialog = SplitDialog.Make(window);
+        m_stackAllButton.onClick.AddListener(OnStackAll);
+        m_player = StandInUI.Panel(window, "Player", middle, middle, new Vector2(600f, 320f), new Vector2(0f, -250f));
         m_crafting = StandInUI.Panel(window, "Crafting", middle, middle, new Vector2(600f, 400f), new Vector2(-350f, 100f));
-        m_recipeListRoot = StandInUI.Panel(m_crafting, "RecipeList", middle, middle, new Vector2(250f, 380f), new Vector2(-150f, 0f));
+        m_tabCraft = StandInUI.Panel(m_crafting, "TabCraft", topLeft, topLeft, new Vector2(100f, 40f), new Vector2(10f, -10f)).gameObject.AddComponent<Button>();
+        m_tabUpgrade = StandInUI.Panel(m_crafting, "TabUpgrade", topLeft, topLeft, new Vector2(100f, 40f), new Vector2(120f, -10f)).gameObject.AddComponent<Button>();
+        RectTransform list = StandInUI.Panel(m_crafting, "RecipeListPanel", middle, middle, new Vector2(250f, 380f), new Vector2(-150f, 0f));
+        RectTransform scroll = StandInUI.Panel(list, "Scroll", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+        scroll.anchorMax = Vector2.one;
+        m_recipeListScroll = scroll.gameObject.AddComponent<ScrollRect>();
+        m_recipeListRoot = StandInUI.Panel(scroll, "RecipeList", topLeft, topLeft, new Vector2(250f, 380f), Vector2.zero);
+        m_recipeListScroll.content = m_recipeListRoot;
         m_craftCancelButton = StandInUI.Panel(m_crafting, "CraftCancel", middle, middle, new Vector2(120f, 40f), new Vector2(150f, -120f)).gameObject.AddComponent<Button>();
         m_craftCancelButton.onClick.AddListener(OnCraftCancelPressed);
         m_recipeDecription = StandInUI.Panel(m_crafting, "Description", middle, middle, new Vector2(300f, 150f), new Vector2(150f, 100f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
@@ -115,6 +138,7 @@ public class InventoryGui : MonoBehaviour
         InventoryGrid grid = at.gameObject.AddComponent<InventoryGrid>();
         grid.m_onRightClick = OnRightClickItem;
         grid.m_onSelected = OnSelectedItem;
+        grid.m_gridRoot = at;
         grid.m_elementPrefab = new GameObject("InventoryElement", typeof(RectTransform));
         grid.m_elementPrefab.transform.SetParent(at, false);
         grid.m_elementPrefab.SetActive(false);
@@ -130,6 +154,7 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
+        if (!visible) m_shownFrames = 0;
         visible = true;
         UpdateCraftingPanel(false);
         m_currentContainer = container;
@@ -148,11 +173,18 @@ public class InventoryGui : MonoBehaviour
 
     public bool IsContainerOpen() => m_currentContainer != null;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
-        if (visible) UpdateContainer(player);
+        if (visible)
+        {
+            // Esc or Tab closes the window, from its second frame on.
+            if (m_shownFrames > 1 && !m_splitDialog.IsActive && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) { Hide(); return; }
+            m_shownFrames++;
+            UpdateContainer(player);
+        }
         m_playerGrid.m_inventory = player.GetInventory();
         m_playerGrid.UpdateGui(player, null);
         m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
@@ -163,12 +195,39 @@ public class InventoryGui : MonoBehaviour
         UpdateRecipe(player, Time.deltaTime);
     }
 
-    /// <summary>A click on a stack: with Shift held, a stack of more than one opens the split window; else the stack goes on the cursor.</summary>
-    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    /// <summary>A click on a stack: with the split modifier (Shift), a stack of more than one opens the split window; else the stack goes on the cursor.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
     {
         if (item == null || !visible) return;
-        if ((Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) && item.m_stack > 1) ShowSplitDialog(item, grid.m_inventory);
+        if (mod == InventoryGrid.Modifier.Split && item.m_stack > 1) ShowSplitDialog(item, grid.m_inventory);
         else SetupDragItem(item, grid.m_inventory, item.m_stack);
+    }
+
+    /// <summary>
+    /// Each frame with the window open: a container gone takes the container's part of the window down; one left
+    /// behind closes the window; else its contents are read again.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateContainer(Player player)
+    {
+        if (m_currentContainer == null)
+        {
+            if (m_container.gameObject.activeSelf) { m_currentContainer = null; m_container.gameObject.SetActive(false); }
+            return;
+        }
+        if (Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance) { Hide(); return; }
+        m_currentContainer.ReadAgain();
+    }
+
+    /// <summary>The container's Place stacks button: the carried items it already holds go in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnStackAll()
+    {
+        if (m_currentContainer == null || Player.m_localPlayer == null) return;
+        SetupDragItem(null, null, 1);
+        int moved = m_currentContainer.StackAll();
+        Player.m_localPlayer.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -277,21 +336,34 @@ public class InventoryGui : MonoBehaviour
     private void UpdateCraftingPanel(bool focusView = false)
     {
         Player player = Player.m_localPlayer;
+        List<Recipe> recipes = new List<Recipe>();
+        if (player != null && ObjectDB.instance != null)
+        {
+            m_craftingFor = player.GetCurrentCraftingStation();
+            foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            {
+                if (recipe == null || !recipe.m_enabled || recipe.m_item == null) continue;
+                string needs = recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : null;
+                if (needs == (m_craftingFor != null ? m_craftingFor.m_name : null)) recipes.Add(recipe);
+            }
+        }
+        UpdateRecipeList(recipes);
+    }
+
+    /// <summary>A row for each recipe, in the order given, the rows of before gone; the recipe picked stays picked.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRecipeList(List<Recipe> recipes)
+    {
+        Player player = Player.m_localPlayer;
         Recipe was = m_selectedRecipe.Recipe;
         foreach (RecipeDataPair row in m_availableRecipes) if (row.InterfaceElement != null) Destroy(row.InterfaceElement);
         m_availableRecipes.Clear();
         m_selectedRecipe = default;
-        if (player == null || ObjectDB.instance == null) return;
-        m_craftingFor = player.GetCurrentCraftingStation();
-        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
-        {
-            if (recipe == null || !recipe.m_enabled || recipe.m_item == null) continue;
-            string needs = recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : null;
-            if (needs != (m_craftingFor != null ? m_craftingFor.m_name : null)) continue;
-            AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
-        }
+        if (player == null) return;
+        foreach (Recipe recipe in recipes) AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
         foreach (RecipeDataPair row in m_availableRecipes) if (row.Recipe == was) m_selectedRecipe = row;
         if (m_selectedRecipe.Recipe == null && m_availableRecipes.Count > 0) m_selectedRecipe = m_availableRecipes[0];
+        m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, m_recipeListSpace * m_availableRecipes.Count);
     }
 
     /// <summary>A row for the recipe: its name, and a button that picks it.</summary>
@@ -299,7 +371,7 @@ public class InventoryGui : MonoBehaviour
     private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
     {
         RectTransform row = StandInUI.Panel(m_recipeListRoot, "RecipeElement", new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-            new Vector2(250f, 32f), new Vector2(0f, -32f * m_availableRecipes.Count));
+            new Vector2(250f, m_recipeListSpace), new Vector2(0f, -m_recipeListSpace * m_availableRecipes.Count));
         GameObject name = new GameObject("name", typeof(RectTransform));
         name.transform.SetParent(row, false);
         TMPro.TMP_Text text = name.AddComponent<TMPro.TextMeshProUGUI>();
@@ -373,6 +445,9 @@ public class InventoryGui : MonoBehaviour
         shown.color = player.GetInventory().CountItems(shared.m_name) < need && !player.NoCostCheat() ? Color.red : Color.white;
         return true;
     }
+
+    /// <summary>Not the game's: the recipes of the list's rows, in the order they stand.</summary>
+    public List<Recipe> ListedRecipes() => m_availableRecipes.ConvertAll(pair => pair.Recipe);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void HideRequirement(Transform elementRoot)
@@ -459,14 +534,6 @@ public class InventoryGui : MonoBehaviour
     /// <summary>How far from an open chest the player may go before it closes.</summary>
     public float m_autoCloseDistance = 4f;
 
-    /// <summary>Each frame with a chest open: it closes once gone or left behind, else its contents are read again.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateContainer(Player player)
-    {
-        if (m_currentContainer == null) return;
-        if (!m_currentContainer || Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance) { Hide(); return; }
-        m_currentContainer.ReadAgain();
-    }
 }
 
 /// <summary>A grid of inventory slots, with the slot a gamepad has selected.</summary>
@@ -477,12 +544,21 @@ public class InventoryGrid : MonoBehaviour
     /// <summary>The cell every element is made like.</summary>
     public GameObject m_elementPrefab;
     internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
-    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onSelected;
+    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
+    /// <summary>What is held with a click: nothing, the split key (Shift), or the move key.</summary>
+    public enum Modifier { Select, Split, Move }
+    /// <summary>What the cells are made under.</summary>
+    public RectTransform m_gridRoot;
 
     /// <summary>The slot the gamepad is on.</summary>
     public Vector2i Selection { get; private set; }
 
     public void SetSelection(Vector2i pos) => Selection = pos;
+
+    public Inventory GetInventory() => m_inventory;
+
+    /// <summary>The stack on the slot the gamepad is on, or null.</summary>
+    public ItemDrop.ItemData GetGamepadSelectedItem() => m_inventory?.GetItemAt(Selection.x, Selection.y);
 
     /// <summary>
     /// One element per cell of the inventory, made again when the inventory's size changes; each element's tooltip
@@ -503,6 +579,11 @@ public class InventoryGrid : MonoBehaviour
                 {
                     GameObject cell = new GameObject("Element " + x + "," + y, typeof(RectTransform));
                     cell.transform.SetParent(transform, false);
+                    // Cells 64 wide, 70 apart, row by row from the grid's top left.
+                    RectTransform place = (RectTransform)cell.transform;
+                    place.anchorMin = place.anchorMax = place.pivot = new Vector2(0f, 1f);
+                    place.anchoredPosition = new Vector2(x * 70f, -y * 70f);
+                    place.sizeDelta = new Vector2(64f, 64f);
                     InventoryElement element = InventoryElement.Make(cell, tooltip);
                     element.Position = new Vector2i(x, y);
                     cell.AddComponent<UIInputHandler>().m_onLeftDown = OnLeftDown;
@@ -528,7 +609,8 @@ public class InventoryGrid : MonoBehaviour
     {
         InventoryElement element = clickHandler.GetComponent<InventoryElement>();
         if (element == null || m_inventory == null) return;
-        m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.Position.x, element.Position.y), element.Position);
+        Modifier mod = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? Modifier.Split : Modifier.Select;
+        m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.Position.x, element.Position.y), element.Position, mod);
     }
 
 
@@ -557,6 +639,8 @@ public class InventoryElement : MonoBehaviour
     internal static InventoryElement Make(GameObject cell, GameObject tooltipPrefab = null)
     {
         InventoryElement element = cell.AddComponent<InventoryElement>();
+        // The cell's background, which takes the pointer.
+        cell.AddComponent<Image>();
         if (tooltipPrefab != null)
         {
             element.m_tooltip = cell.AddComponent<UITooltip>();

@@ -40,6 +40,9 @@ public class Localization
         m_cache.EvictAll();
     }
 
+    /// <summary>Not the game's: the words added go, as a world of the stand-in starts with none.</summary>
+    internal void Forget() => m_translations.Clear();
+
     public string GetSelectedLanguage() => "English";
 
     /// <summary>The text with each known $word translated; an unknown word is left as it is written.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the game's creature minds: BaseAI (moving, following, idling about its spawn or patrol point,
-// seeing and hearing, who is whose enemy) and MonsterAI (a target to go for and attack, fighting back when hurt,
-// eating what it likes). A creature moves straight where it is told; every frame its mind runs UpdateAI.
+// seeing and hearing, who is whose enemy) and MonsterAI (a target to go for and attack, with its weapon or, with
+// none, its body; fighting back when hurt, eating what it likes). A creature moves straight where it is told; every
+// frame its mind runs UpdateAI.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -244,7 +245,10 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public float m_alertRange = 20f;
-    public float m_minAttackInterval;
+    public float m_minAttackInterval = 1f;
+    /// <summary>A creature with no weapons (not a humanoid) hits with its body: how near it must be, and how hard.</summary>
+    public float m_attackRange = 2f;
+    public float m_attackDamage = 10f;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public float m_consumeSearchRange = 5f;
     public float m_consumeSearchInterval = 10f;
@@ -275,10 +279,11 @@ public class MonsterAI : BaseAI
         if (m_targetCreature != null)
         {
             m_timeSinceAttacking += dt;
-            float reach = humanoid != null && humanoid.GetCurrentWeapon() != null ? humanoid.GetCurrentWeapon().m_shared.m_aiAttackRange : 2f;
-            if (MoveTo(dt, m_targetCreature.transform.position, reach, true) && humanoid != null && m_timeSinceAttacking >= m_minAttackInterval)
+            float reach = humanoid != null && humanoid.GetCurrentWeapon() != null ? humanoid.GetCurrentWeapon().m_shared.m_aiAttackRange : m_attackRange;
+            if (MoveTo(dt, m_targetCreature.transform.position, reach, true) && m_timeSinceAttacking >= m_minAttackInterval)
             {
-                if (humanoid.StartAttack(m_targetCreature, false)) m_timeSinceAttacking = 0f;
+                if (humanoid != null) { if (humanoid.StartAttack(m_targetCreature, false)) m_timeSinceAttacking = 0f; }
+                else BodyHit(m_targetCreature);
             }
             return true;
         }
@@ -289,6 +294,16 @@ public class MonsterAI : BaseAI
         }
         IdleMovement(dt);
         return true;
+    }
+
+    /// <summary>A hit with its body at the target.</summary>
+    private void BodyHit(Character target)
+    {
+        m_timeSinceAttacking = 0f;
+        HitData hit = new HitData { m_point = target.transform.position };
+        hit.m_damage.m_damage = m_attackDamage;
+        hit.SetAttacker(m_character);
+        target.Damage(hit);
     }
 
     /// <summary>Keeps its target while it lives and is sensed now and then; with none, takes the nearest enemy it sees.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the game's network layer: ZNet (this game's session, its player list and the report it sends
-// the server), peers, network views and the ZDO records that hold an object's shared values.
+// the server), peers, network views and the ZDO records that hold an object's shared values and links.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -32,7 +32,7 @@ public class ZDO
     public uint DataRevision => (uint)Revision;
     private int m_prefab;
 
-    public ZDO(ZDOID uid, long owner) { m_uid = uid; Owner = owner; ZDOMan.instance?.AddZDO(this); }
+    public ZDO(ZDOID uid, long owner) { m_uid = uid; Owner = owner; ZDOMan.instance?.Add(this); }
 
     public bool IsOwner() => Owner == ZNet.LocalUid;
     public bool HasOwner() => Owner != 0L;
@@ -91,6 +91,24 @@ public class ZDO
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
+    private ZDOConnection m_connection;
+    /// <summary>The record this one is linked to (what a spawner spawned, say), or null.</summary>
+    public ZDOConnection GetConnection() => m_connection;
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connection != null && m_connection.m_type == type ? m_connection.m_target : ZDOID.None;
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => m_connection = new ZDOConnection(type, target);
+}
+
+/// <summary>A record's link to another record, and what kind of link it is.</summary>
+public class ZDOConnection
+{
+    public ZDOExtraData.ConnectionType m_type;
+    public ZDOID m_target;
+    public ZDOConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_type = type; m_target = target; }
+}
+
+public static class ZDOExtraData
+{
+    public enum ConnectionType { None, Portal, SyncTransform, Spawned }
 }
 
 /// <summary>The hashed keys the game stores its own values under.</summary>
@@ -103,6 +121,8 @@ public static class ZDOVars
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
+    /// <summary>A piece's own text: a sign's words, a chest's name.</summary>
+    public static readonly int s_text = "text".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
@@ -122,6 +142,11 @@ public static class ZDOVars
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_growStart = "GrowStart".GetStableHashCode();
     public static readonly int s_pose = "pose".GetStableHashCode();
+    public static readonly int s_aliveTime = "alive_time".GetStableHashCode();
+    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_tamedName = "TamedName".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
@@ -271,6 +296,11 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
+    /// <summary>The server's admin list, as it arrives on joining: platform and id ("Steam_123"), or a bare Steam id.</summary>
+    public List<string> m_adminList = new List<string>();
+    public List<string> GetAdminList() => m_adminList;
+    /// <summary>Whether the local player hosts the world, or is on the admin list by his character's platform id.</summary>
+    public bool LocalPlayerIsAdminOrHost() => m_isServer;
     /// <summary>The world's clock: the world's time in seconds, as a date.</summary>
     public System.DateTime GetTime() => new System.DateTime((long)(m_netTime * System.TimeSpan.TicksPerSecond));
     public bool IsDedicated() => false;
@@ -305,6 +335,7 @@ public class ZNet : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void RPC_NetTime(long sender, double time) => m_netTime = time;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update()
     {
         m_netTime += Time.deltaTime;

@@ -1,4 +1,4 @@
-// Stand-in for the game's object database, ObjectDB: the item prefabs, the status effects, and the terrain pieces of
+// Stand-in for the game's object database, ObjectDB: the item prefabs, the recipes, the status effects, and the terrain pieces of
 // the building tools registered by prefab hash, rebuilt by UpdateRegisters as the game does when the database wakes.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

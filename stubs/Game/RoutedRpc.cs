@@ -1,6 +1,7 @@
 // Stand-in for the game's network messages: a ZPackage holds the values written into it and reads them back in
 // order; ZRoutedRpc delivers a named call to the handler registered under that name on this machine, and keeps
-// the calls meant for other machines in a list; ZDOMan knows this session's id, its records by id and the records sent at once.
+// the calls meant for other machines in a list; ZDOMan knows this session's id, its records by id and by sector
+// (telling who asks when one leaves) and the records sent at once.
 using System;
 using System.Collections.Generic;
 
@@ -68,12 +69,19 @@ public class ZDOMan
     public static long GetSessionID() => sessionId;
     public void ForceSendZDO(ZDOID id) => m_forceSent.Add(id);
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
-    /// <summary>The records by the zone sector they lie in; the stand-in keeps them all in one.</summary>
+    /// <summary>The records made in this session, by id and by the zone sector they lie in; the stand-in keeps them all in one sector.</summary>
     private List<ZDO>[] m_objectsBySector = { new List<ZDO>() };
     /// <summary>The records destroyed, in order.</summary>
     public readonly List<ZDOID> m_destroyed = new List<ZDOID>();
+    /// <summary>Told of every record that leaves, destroyed here or by another game.</summary>
+    public Action<ZDO> m_onZDODestroyed;
+    /// <summary>The records outside the sectors' grid, by their zone; the stand-in's grid holds them all.</summary>
+    private readonly Dictionary<Vector2i, List<ZDO>> m_objectsByOutsideSector = new Dictionary<Vector2i, List<ZDO>>();
 
-    public void AddZDO(ZDO zdo)
+    public Dictionary<Vector2i, List<ZDO>> GetPortals() => m_objectsByOutsideSector;
+
+    /// <summary>A record made in this session.</summary>
+    internal void Add(ZDO zdo)
     {
         m_objectsByID[zdo.m_uid] = zdo;
         m_objectsBySector[0].Add(zdo);
@@ -122,5 +130,6 @@ public class ZDOMan
         m_objectsByID.Remove(zdo.m_uid);
         foreach (List<ZDO> sector in m_objectsBySector) sector.Remove(zdo);
         m_destroyed.Add(zdo.m_uid);
+        m_onZDODestroyed?.Invoke(zdo);
     }
 }

@@ -1,6 +1,7 @@
 // Not part of the game: the stand-in game's own assets, the prefabs its item database holds (a hoe, a cultivator
-// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a sharpening stone, a workbench, a stonecutter, the item stands and the armor stand), made once
-// and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
+// and a shovel with their terrain pieces, saplings and the trees they grow into, stone, a sharpening stone, a
+// hammer with a wooden wall and a ward and what a ward is made of, a workbench, a stonecutter, the item stands and the
+// armor stand), made once and kept across worlds as assets are. Their values are this stand-in's own, not the game's.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,17 +16,17 @@ public static class StandInPrefabs
         get
         {
             Make();
-            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["SharpeningStone"] };
+            return new List<GameObject> { made["Hoe"], made["Cultivator"], made["Shovel"], made["Stone"], made["SharpeningStone"], made["Hammer"], made["FineWood"], made["GreydwarfEye"], made["SurtlingCore"] };
         }
     }
 
-    /// <summary>The pieces the scene knows besides the building tools' own: the crafting stations.</summary>
+    /// <summary>The pieces the scene knows besides the building tools' own: the crafting stations, the stands, and the hammer's wall and ward.</summary>
     public static List<GameObject> Pieces
     {
         get
         {
             Make();
-            return new List<GameObject> { made["piece_workbench"], made["piece_stonecutter"], made["itemstand"], made["itemstandh"], made["ArmorStand"] };
+            return new List<GameObject> { made["piece_workbench"], made["piece_stonecutter"], made["itemstand"], made["itemstandh"], made["ArmorStand"], made["wood_wall"], made["guard_stone"] };
         }
     }
 
@@ -107,7 +108,32 @@ public static class StandInPrefabs
         GameObject birch = Sapling("BirchSapling", "$piece_sapling_birch", 0.5f, 1f, 2f, Tree("Birch1"), Tree("Birch2"));
         GameObject oak = Sapling("OakSapling", "$piece_sapling_oak", 0.7f, 1f, 3f, Tree("Oak1"));
 
+        // What a ward is made of.
+        Item("FineWood", "$item_finewood", 50, null);
+        Item("GreydwarfEye", "$item_greydwarfeye", 50, null);
+        Item("SurtlingCore", "$item_surtlingcore", 50, null);
+        GameObject woodWall = Prefab("wood_wall", typeof(ZNetView));
+        woodWall.AddComponent<Piece>().m_name = "$piece_woodwall";
+        woodWall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 1 } };
+        woodWall.AddComponent<WearNTear>();
+        GameObject ward = Prefab("guard_stone", typeof(ZNetView));
+        Piece wardPiece = ward.AddComponent<Piece>();
+        wardPiece.m_name = "$piece_guardstone";
+        wardPiece.m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 5 } };
+        ward.AddComponent<WearNTear>();
+        GameObject dash = Prefab("circle_dash");
+        dash.AddComponent<MeshRenderer>();
+        GameObject marker = new GameObject("AreaMarker");
+        marker.transform.SetParent(ward.transform, false);
+        CircleProjector circle = marker.AddComponent<CircleProjector>();
+        circle.m_prefab = dash;
+        circle.m_radius = 32f;
+        ward.AddComponent<BoxCollider>().size = new Vector3(1f, 4f, 1f);
+        PrivateArea area = ward.AddComponent<PrivateArea>();
+        area.m_areaMarker = circle;
+
         Item("Hoe", "$item_hoe", 1, Table("_HoePieces", level, raise, path, paved));
+        Item("Hammer", "$item_hammer", 1, Table("_HammerPieces", woodWall, ward));
         Item("Cultivator", "$item_cultivator", 1, Table("_CultivatorPieces", cultivate, replant, birch, oak));
         Item("Shovel", "$item_shovel", 1, Table("_ShovelPieces", dig));
     }

@@ -10,6 +10,7 @@ public static class StandInWorld
     /// <summary>Enters a world hosted by this game with a local player at the origin.</summary>
     public static Player Enter(string playerName = "Tester")
     {
+        Localization.instance.Forget();
         // The game's project names its own layers; the one the stand-in's items lie on.
         LayerMask.Define(ItemLayer, "item");
         new GameObject("_NetScene").AddComponent<ZNet>();
@@ -33,6 +34,7 @@ public static class StandInWorld
         new GameObject("KeyHints", typeof(RectTransform)).AddComponent<KeyHints>().transform.SetParent(hud.transform, false);
         hud.AddComponent<DamageText>();
         new GameObject("Menu").AddComponent<Menu>();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         new GameObject("Store").AddComponent<StoreGui>();
         new GameObject("Chat").AddComponent<Chat>();
@@ -41,6 +43,7 @@ public static class StandInWorld
         new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         MakeObjectDB();
         new GameObject("GameCamera").AddComponent<GameCamera>();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         new GameObject("_MaterialMan").AddComponent<MaterialMan>();
         Player player = MakePlayer(playerName, Vector3.zero);
         Player.m_localPlayer = player;
@@ -152,12 +155,14 @@ public static class StandInWorld
 
     /// <summary>
     /// The zones around the origin, each a flat heightmap at height 0 (a test reshapes the world's own ground
-    /// through a heightmap's base heights), the zone system, the loading scene and the grass.
+    /// through a heightmap's base heights) with its zone control, the zone system, the world's generator, the loading
+    /// scene with the pieces it knows, and the grass.
     /// </summary>
     public static void MakeGround(int zonesOut = 1)
     {
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("_ZNetScene").AddComponent<ZNetScene>().m_prefabs.AddRange(StandInPrefabs.Pieces);
+        WorldGenerator.instance = new WorldGenerator();
         new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
         for (int x = -zonesOut; x <= zonesOut; x++)
             for (int z = -zonesOut; z <= zonesOut; z++)
@@ -165,6 +170,11 @@ public static class StandInWorld
                 GameObject zone = new GameObject("_Zone " + x + "," + z);
                 zone.transform.position = new Vector3(x * ZoneSystem.ZoneSize, 0f, z * ZoneSystem.ZoneSize);
                 zone.AddComponent<Heightmap>();
+                // The zone's control, which holds its spawn system.
+                GameObject control = new GameObject("_ZoneCtrl");
+                control.transform.position = zone.transform.position;
+                control.AddComponent<ZNetView>();
+                control.AddComponent<SpawnSystem>();
             }
     }
 

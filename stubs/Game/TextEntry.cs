@@ -13,6 +13,7 @@ public class Chat : Terminal
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool HasFocus() => m_focused;
     public bool IsChatDialogWindowVisible() => m_windowShown;
 }

@@ -77,6 +77,7 @@ public class ZInput
     /// <summary>Whether the input reads the key: a key it knows, or one of the first five mouse buttons.</summary>
     public static bool IsKeyCodeValid(KeyCode key) => Enum.IsDefined(typeof(KeyCode), key) && key != KeyCode.None && !(key >= KeyCode.Mouse5 && key <= KeyCode.Mouse6);
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
+    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
     /// <summary>The wheel's turn this frame, a notch counting one.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 

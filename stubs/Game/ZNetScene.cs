@@ -31,7 +31,9 @@ public class ZNetScene : MonoBehaviour
     /// <summary>Removes an object: its ZDO goes now, the object after this frame's updates, as the engine destroys objects at the end of a frame.</summary>
     public void Destroy(GameObject go)
     {
-        go.GetComponent<ZNetView>()?.ResetZDO();
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null) ZDOMan.instance?.DestroyZDO(view.GetZDO());
+        view?.ResetZDO();
         if (!leaving.Contains(go)) leaving.Add(go);
     }
 

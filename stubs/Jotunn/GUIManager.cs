@@ -74,18 +74,23 @@ namespace Jotunn.Managers
             image.color = Color.white;
         }
 
-        /// <summary>A woodpanel: an Image of the woodpanel look under <paramref name="parent"/>, placed and sized as asked.</summary>
+        /// <summary>A wooden panel under <paramref name="parent"/>, placed and sized as asked.</summary>
         public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, bool draggable)
         {
             GameObject panel = new GameObject("Woodpanel", typeof(RectTransform), typeof(Image));
             panel.transform.SetParent(parent, false);
+            Place(panel, anchorMin, anchorMax, position, width, height);
             ApplyWoodpanelStyle(panel.transform);
-            RectTransform rt = (RectTransform)panel.transform;
+            return panel;
+        }
+
+        private static void Place(GameObject thing, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
+        {
+            RectTransform rt = (RectTransform)thing.transform;
             rt.anchorMin = anchorMin;
             rt.anchorMax = anchorMax;
             rt.anchoredPosition = position;
             rt.sizeDelta = new Vector2(width, height);
-            return panel;
         }
 
         /// <summary>A text field of the game's look: an InputField with its text and placeholder children, placed and sized as asked.</summary>

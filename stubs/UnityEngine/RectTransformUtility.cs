@@ -15,6 +15,7 @@ namespace UnityEngine
                 && screenPoint.y >= corners[0].y && screenPoint.y <= corners[2].y;
         }
 
+
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;
 
         /// <summary>A screen point in <paramref name="rect"/>'s own space.</summary>

@@ -27,17 +27,17 @@ namespace UnityEngine
     {
         /// <summary>The first enabled camera on a live object tagged MainCamera, or null.</summary>
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-        public float fieldOfView { get; set; } = 60f;
 
-        /// <summary>Where a point shows on the screen, in pixels from the bottom left; z is its depth before the camera (negative behind it).</summary>
+        /// <summary>The vertical angle the camera sees, in degrees.</summary>
+        public float fieldOfView { get; set; } = 65f;
+
+        /// <summary>Where a point of the world shows on the screen, in pixels from the bottom left, its z how far in front of the camera.</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float half = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float aspect = (float)Screen.width / Mathf.Max(1, Screen.height);
-            float depth = Mathf.Abs(local.z) < 1e-5f ? 1e-5f : local.z;
-            float x = local.x / (depth * half * aspect), y = local.y / (depth * half);
-            return new Vector3((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height, local.z);
+            if (local.z <= 0f) return new Vector3(0f, 0f, local.z);
+            float scale = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            return new Vector3(Screen.width / 2f + local.x / local.z * scale, Screen.height / 2f + local.y / local.z * scale, local.z);
         }
     }
 

@@ -96,6 +96,21 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
         /// <summary>The renderer the engine gives every graphic, made with it on first use.</summary>
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+
+        /// <summary>Not the engine's API: the mesh the graphic was last built into.</summary>
+        public VertexHelper builtMesh { get; private set; }
+
+        /// <summary>Asks for the graphic's mesh to be made again; the stand-in makes it at once.</summary>
+        public virtual void SetVerticesDirty()
+        {
+            builtMesh = new VertexHelper();
+            OnPopulateMesh(builtMesh);
+        }
+
+        protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
+
+        /// <summary>Fades the graphic to <paramref name="alpha"/>; the stand-in reaches it at once, whatever the time asked.</summary>
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
     }
 
     public class MaskableGraphic : Graphic { }
@@ -245,8 +260,26 @@ namespace TMPro
     /// <summary>A TextMeshPro text box, which takes typing while it has focus.</summary>
     public class TMP_InputField : Selectable
     {
-        public string text { get; set; } = "";
+        public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
+
+        private string value = "";
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public bool isFocused { get; set; }
+
+        /// <summary>The text; setting another calls the listeners (what typing does).</summary>
+        public string text
+        {
+            get => value;
+            set
+            {
+                string now = value ?? "";
+                if (this.value == now) return;
+                this.value = now;
+                onValueChanged.Invoke(now);
+            }
+        }
+
+        public void SetTextWithoutNotify(string input) => value = input ?? "";
     }
     public class TextMeshPro : TMP_Text { }
 }

@@ -23,6 +23,7 @@ namespace UnityEngine.UI
         private float verticalPosition = 1f;
     }
 
+    /// <summary>A bar that shows and moves where a scroll view is.</summary>
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
@@ -99,6 +100,8 @@ namespace UnityEngine.UI
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public bool isFocused { get; private set; }
+        /// <summary>Whether the last edit ended with Esc.</summary>
+        public bool wasCanceled { get; private set; }
         public LineType lineType { get; set; }
         public Graphic placeholder { get; set; }
         public Text textComponent { get; set; }

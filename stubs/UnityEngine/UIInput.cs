@@ -59,6 +59,19 @@ namespace UnityEngine.UI
             RefreshShownValue();
         }
 
+        /// <summary>Opens the list of choices, as a click on the box does, and closes it.</summary>
+        public void Show()
+        {
+            IsExpanded = true;
+            if (template != null) template.gameObject.SetActive(true);
+        }
+
+        public void Hide()
+        {
+            IsExpanded = false;
+            if (template != null) template.gameObject.SetActive(false);
+        }
+
         public void RefreshShownValue()
         {
             if (captionText != null) captionText.text = picked < options.Count ? options[picked].text : "";

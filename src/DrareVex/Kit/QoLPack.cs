@@ -26,6 +26,9 @@ namespace DrareVex.Kit
             yield return new XPortalMapPicker.Module();
             yield return new MapViewRules.Module();
             yield return new Terraformer.Module();
+            yield return new StoreStash.Module();
+            yield return new ReserveStock.Module();
+            yield return new ZFighter.Module();
             yield return new HouseTrained.Module();
             yield return new SpareKeys.Module();
             yield return new Grounded.Module();
@@ -41,6 +44,10 @@ namespace DrareVex.Kit
             yield return new QuickFix.Module();
             yield return new NapTime.Module();
             yield return new ItemStandIcons.Module();
+            yield return new AddToCart.Module();
+            yield return new Hoarstone.Module();
+            yield return new PickMeNot.Module();
+            yield return new ComfortBuild.Module();
         }
 
         private void Awake()
