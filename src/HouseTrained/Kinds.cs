@@ -90,7 +90,7 @@ namespace HouseTrained
   internal enum RideKey { None, GetOn, GetOff, Power }
 
   /// <summary>What the player points at, for the get-on key.</summary>
-  internal enum RideAim { Nothing, Saddle, Tame, TameFar, TamedCreature, WaterCreature }
+  internal enum RideAim { Nothing, Saddle, Tame, TameFar }
 
   /// <summary>What E at a saddle does.</summary>
   internal enum SaddleUse { OpensBag, LikeTheCreature, Rides, Nothing }

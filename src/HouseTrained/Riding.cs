@@ -69,16 +69,16 @@ namespace HouseTrained {
             Tameable creature = null;
             // If an object is hovered, the saddle is found through it, or failing that the tamed
             // creature. Otherwise it falls back to the hovered creature, which RideRules treats as
-            // a water creature.
+            // a tame farther off.
             if (hovering != null) {
                 var saddle = hovering.GetComponentInParent<Sadle>();
                 creature = saddle != null ? saddle.GetTameable() : hovering.GetComponentInParent<Tameable>();
-                poitingAt = saddle != null ? RideAim.Saddle : creature != null ? RideAim.TamedCreature
+                poitingAt = saddle != null ? RideAim.Saddle : creature != null ? RideAim.Tame
                     : RideAim.Nothing;
             } else {
                 var aimed = player.GetHoverCreature();
                 creature = aimed != null ? aimed.GetComponent<Tameable>() : null;
-                poitingAt = creature != null ? RideAim.WaterCreature : RideAim.Nothing;
+                poitingAt = creature != null ? RideAim.TameFar : RideAim.Nothing;
             }
             Sadle saddle2 = creature != null ? creature.m_saddle : null;
             if (saddle2 == null) { return null; }

@@ -355,6 +355,15 @@ namespace DrareVex.Tests
             Press(KeyCode.E, KeyCode.LeftAlt);
             Assert.False(player.IsRiding());
 
+            // Anywhere on the tame: pointing at its flank, the get-on key gets you on as well.
+            player.transform.position = Vector3.zero;
+            PointAt(player, saddle.GetTameable().transform.position + Vector3.up * 0.5f);
+            Press(KeyCode.E, KeyCode.LeftAlt);
+            Assert.True(player.IsRiding());
+            PointAt(player, player.GetEyePoint() + Vector3.up * 10f);
+            Press(KeyCode.E, KeyCode.LeftAlt);
+            Assert.False(player.IsRiding());
+
             // Off: the key does nothing (pointing at the creature below its saddle, the press is the game's E on the
             // creature), and the game's own E at the saddle gets you on.
             Setting<bool>("Riding", "RideKeys").Value = false;
