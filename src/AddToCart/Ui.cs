@@ -23,15 +23,7 @@ internal static class Ui
     internal static float Room => WidgetSettings.RoomOf(null);
 
     internal static RectTransform Place(GameObject thing, float x, float y, float width, float height)
-    {
-        var rect = (RectTransform)thing.transform;
-        // Anchors and pivot at the top left make x, y run right and down from the parent's
-        // top-left corner.
-        rect.anchorMin = rect.anchorMax = rect.pivot = new(0f, 1f);
-        rect.anchoredPosition = new(x, -y);
-        rect.sizeDelta = new(width, height);
-        return rect;
-    }
+        => Controls.Place(thing, x, y, width, height);
 
     internal static GameObject Box(string name, Transform parent, float x, float y, float width, float height, Color? color = null)
     {

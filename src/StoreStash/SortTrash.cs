@@ -157,10 +157,31 @@ internal sealed class SquareButton
     /// <param name="gui">The inventory window the button is made in.</param>
     private void Create(InventoryGui gui)
     {
-        Button source = gui.m_stackAllButton;
-        if (source == null) return;
+        Button button = Copy(gui, gui.m_player, objectName, picture, clicked, ref toldNoTooltip, out Image picturePainted, out UITooltip withTip);
+        if (button == null) return;
 
-        GameObject copy = UnityEngine.Object.Instantiate(source.gameObject, gui.m_player);
+        // The fields are set only after the copy is fully built, so Made stays false when building
+        // fails.
+        this.button = button;
+        this.icon = picturePainted;
+        this.tooltip = withTip;
+        shownTip = null;
+        Arrange(place(), size());
+    }
+
+    /// <summary>
+    /// Makes a copy of the inventory window's Stack All button under <paramref name="parent"/>, with its own
+    /// picture, click handler and hover note. Null when the window has no Stack All button or the copy has no Button.
+    /// </summary>
+    internal static Button Copy(InventoryGui gui, Transform parent, string objectName, Func<Sprite> picture, Action clicked,
+        ref bool toldNoTooltip, out Image picturePainted, out UITooltip withTip)
+    {
+        picturePainted = null;
+        withTip = null;
+        Button source = gui.m_stackAllButton;
+        if (source == null) return null;
+
+        GameObject copy = UnityEngine.Object.Instantiate(source.gameObject, parent);
         copy.name = objectName;
 
         // The controller hint of the copied button is not wanted.
@@ -179,7 +200,7 @@ internal sealed class SquareButton
         if (button == null)
         {
             UnityEngine.Object.Destroy(copy);
-            return;
+            return null;
         }
 
         RectTransform frame = (RectTransform)copy.transform;
@@ -214,7 +235,7 @@ internal sealed class SquareButton
         pictureFrame.pivot = new Vector2(0.5f, 0.5f);
         pictureFrame.anchoredPosition = Vector2.zero;
 
-        Image picturePainted = picturePart.GetComponent<Image>();
+        picturePainted = picturePart.GetComponent<Image>();
         picturePainted.sprite = picture();
         picturePainted.raycastTarget = false;
         picturePainted.preserveAspect = true;
@@ -224,7 +245,6 @@ internal sealed class SquareButton
         UITooltip source2 = TooltipOf(gui.m_repairButton) ?? TooltipOf(gui.m_craftButton)
             ?? ((Component)gui).GetComponentsInChildren<UITooltip>(true)
                 .FirstOrDefault(each => each.m_tooltipPrefab != null);
-        UITooltip withTip = null;
         if (source2 != null)
         {
             // The copy may already carry a tooltip taken from Stack All, so that one is reused
@@ -238,14 +258,7 @@ internal sealed class SquareButton
             toldNoTooltip = true;
             Module.Log.LogInfo("The button " + objectName + " has no tooltip: no tooltip of the game's was found in the window.");
         }
-
-        // The fields are set only after the copy is fully built, so Made stays false when building
-        // fails.
-        this.button = button;
-        this.icon = picturePainted;
-        this.tooltip = withTip;
-        shownTip = null;
-        Arrange(place(), size());
+        return button;
     }
 
     /// <summary>

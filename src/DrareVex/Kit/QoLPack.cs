@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
-using DrareVex.Kit;
 
 namespace DrareVex.Kit
 {
