@@ -69,21 +69,23 @@ internal static class Ui
         return image;
     }
 
-    // A dropdown: its caption in the box, and its list of options listWidth wide when it opens.
+    // A dropdown: its caption in the box, and its list of options listWidth wide when it opens. The game's controls make
+    // it, so its list template holds the item with a Toggle that opening the list needs.
     internal static Dropdown Dropdown(Transform parent, float x, float y, float width, float height, float listWidth)
     {
-        var box = Box("Dropdown", parent, x, y, width, height, Dim);
-        // The box takes the pointer, so a click anywhere on it opens the list.
-        box.GetComponent<Image>().raycastTarget = true;
-        var dropdown = box.AddComponent<Dropdown>();
-        dropdown.targetGraphic = box.GetComponent<Image>();
-        dropdown.captionText = Label(box.transform, string.Empty, 8f, 0f, width - 32f, height, 14, TextAnchor.MiddleLeft, Plain, false, false);
+        var box = DefaultControls.CreateDropdown(GUIManager.Instance.ValheimControlResources);
+        box.name = "Dropdown";
+        box.transform.SetParent(parent, false);
+        Place(box, x, y, width, height);
+        var dropdown = box.GetComponent<Dropdown>();
+        dropdown.captionText.font = GUIManager.Instance.AveriaSerif;
+        dropdown.captionText.fontSize = 14;
+        dropdown.captionText.color = Plain;
         dropdown.captionText.resizeTextForBestFit = true;
         dropdown.captionText.resizeTextMaxSize = 14;
-        // The open list hangs under the box, as wide as asked, and is shown only while open.
-        var list = Box("Template", box.transform, 0f, height, listWidth, height * 8f, new Color(0.1f, 0.08f, 0.06f, 0.97f));
-        list.SetActive(false);
-        dropdown.template = (RectTransform)list.transform;
+        // The open list hangs under the box from its left edge, as wide as asked, eight rows high.
+        dropdown.template.pivot = new(0f, 1f);
+        dropdown.template.sizeDelta = new(listWidth - width, height * 8f);
         return dropdown;
     }
 

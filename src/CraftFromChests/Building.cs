@@ -85,15 +85,7 @@ namespace CraftFromChests
             Player player = Player.m_localPlayer;
             if (player == null || movedBy == null || moved.Count == 0) { moved.Clear(); return; }
             Inventory inventory = player.GetInventory();
-            foreach (var stack in moved)
-            {
-                int left = stack.Value;
-                foreach (Container chest in Settings.InTakeOrder(movedBy.Ready))
-                {
-                    if (left <= 0 || !inventory.ContainsItem(stack.Key)) break;
-                    left -= ChestPut.Put(chest, inventory, stack.Key, left, false, movedBy.Rules.UseReserved);
-                }
-            }
+            foreach (var stack in moved) movedBy.PutBack(inventory, stack.Key, stack.Value);
             moved.Clear();
             movedBy.Send();
             movedBy = null;

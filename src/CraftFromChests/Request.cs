@@ -406,6 +406,19 @@ internal sealed class Request
         return got;
     }
 
+    // Puts what was taken back into this request's chests, in take order; each chest that took some is sent with the rest.
+    internal int PutBack(Inventory inventory, ItemDrop.ItemData stack, int amount)
+    {
+        var put = 0;
+        foreach (var chest in Settings.InTakeOrder(Ready))
+        {
+            if (put >= amount || !inventory.ContainsItem(stack)) break;
+            var took = ChestPut.Put(chest, inventory, stack, amount - put, false, Rules.UseReserved);
+            if (took > 0) { put += took; changed.Add(chest); }
+        }
+        return put;
+    }
+
     private readonly HashSet<Container> changed = new HashSet<Container>();
 
     // Sent once per touched chest.

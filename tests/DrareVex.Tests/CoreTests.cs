@@ -126,6 +126,17 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void ProgressionRanksTheBiomesInTheOrderTheWorldOpensThem()
+        {
+            // The game's biome values put the swamp and the mountain before the black forest, and the ash lands
+            // before the mistlands.
+            Assert.True(Biomes.Order(Heightmap.Biome.BlackForest) < Biomes.Order(Heightmap.Biome.Swamp));
+            Assert.True(Biomes.Order(Heightmap.Biome.Swamp) < Biomes.Order(Heightmap.Biome.Mountain));
+            Assert.True(Biomes.Order(Heightmap.Biome.Mistlands) < Biomes.Order(Heightmap.Biome.AshLands));
+            Assert.True(Taxonomy.BiomeRank("Ocean") < Taxonomy.BiomeRank("Other"));
+        }
+
+        [Fact]
         public void TheRangeRowMakesEveryModFollowOnTheSecondClick()
         {
             World();

@@ -156,6 +156,20 @@ namespace DrareVex.Tests
             Assert.Equal(7, Count(chest.GetInventory(), wood));
             Engine.Seconds(0.5f);
             Assert.Contains(">1</color>)", Hud.instance.m_buildSelection.text);
+
+            // A placement the game refuses (under a ward) puts what it took back, and the chest is sent again.
+            PrivateArea ward = new GameObject("guard_stone").AddComponent<PrivateArea>();
+            ward.transform.position = player.GetPlacementGhost().transform.position;
+            ward.m_radius = 2f;
+            Engine.Frame();
+            ZDOID chestId = chest.GetComponent<ZNetView>().GetZDO().m_uid;
+            int sent = ZDOMan.instance.m_forceSent.Count(id => id == chestId);
+            Input.Press(KeyCode.Mouse0);
+            Engine.Frames(2);
+            Assert.Equal(before + 1, Piece.s_allPieces.Count(piece => piece.m_name == wall.m_name));
+            Assert.Equal(7, Count(chest.GetInventory(), wood));
+            // What went back sends the chest once more than the take alone does (twice).
+            Assert.Equal(sent + 3, ZDOMan.instance.m_forceSent.Count(id => id == chestId));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace DrareVex.Catalogue
     /// </summary>
     internal static class Taxonomy
     {
-        /// <summary>Every biome's label, in the order of the game's biome values.</summary>
+        /// <summary>Every biome's label, in the order the world opens them.</summary>
         internal static readonly string[] Biomes = BiomeLabels();
 
         /// <summary>The item families, in the order they are listed; what fits none is "Other".</summary>
@@ -132,9 +132,16 @@ namespace DrareVex.Catalogue
 
         private static string[] BiomeLabels()
         {
+            // The game's biome values don't follow the world's order (the swamp's comes before the black forest's),
+            // so the order is given here; the ocean, beside every stage, comes last.
+            Heightmap.Biome[] order =
+            {
+                Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain,
+                Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth,
+                Heightmap.Biome.Ocean,
+            };
             List<string> labels = new List<string>();
-            foreach (Heightmap.Biome biome in (Heightmap.Biome[])Enum.GetValues(typeof(Heightmap.Biome)))
-                if (biome != Heightmap.Biome.None) labels.Add(Words(biome.ToString()));
+            foreach (Heightmap.Biome biome in order) labels.Add(Words(biome.ToString()));
             return labels.ToArray();
         }
 

@@ -151,8 +151,8 @@ internal static class DrawerUi
     /// <summary>The game's star, for favorites; null when the game has none.</summary>
     internal static Sprite Star() => GUIManager.Instance.GetSprite("star");
 
-    /// <summary>Scrolls the first list under the pointer by whole rows: three a notch.</summary>
-    internal static void Wheel(float delta, float rowHeight, params ScrollRect[] scrolls)
+    /// <summary>Scrolls the first list under the pointer by <paramref name="notch"/> units a notch of the wheel.</summary>
+    internal static void Wheel(float delta, float notch, params ScrollRect[] scrolls)
     {
         if (delta == 0f || scrolls == null) return;
         float step = Mathf.Clamp(delta / 0.15f, -1f, 1f);
@@ -162,7 +162,7 @@ internal static class DrawerUi
             if (scroll == null || scroll.content == null || !scroll.gameObject.activeInHierarchy
                 || !RectTransformUtility.RectangleContainsScreenPoint(scroll.viewport, point, null)) continue;
             float spare = scroll.content.rect.height - scroll.viewport.rect.height;
-            if (spare > 0f) scroll.verticalNormalizedPosition = Mathf.Clamp01(scroll.verticalNormalizedPosition + step * 3f * rowHeight / spare);
+            if (spare > 0f) scroll.verticalNormalizedPosition = Mathf.Clamp01(scroll.verticalNormalizedPosition + step * notch / spare);
             return;
         }
     }
