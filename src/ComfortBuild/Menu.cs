@@ -119,10 +119,8 @@ namespace ComfortBuild
             Player player = Player.m_localPlayer;
             if (player == null || Settings.UnlitAsLit.Value) return null;
             Piece best = null;
-            foreach (Piece piece in Piece.s_allPieces)
+            foreach (Piece piece in Nearby.Unlit)
             {
-                if (piece == null || piece.m_comfort <= 0 || Nearby.Counts(piece)
-                    || Vector3.Distance(piece.transform.position, player.transform.position) > Nearby.Radius) continue;
                 Thing thing = Nearby.AsCandidate(piece);
                 bool same = candidate.Group != ComfortMath.NoGroup ? thing.Group == candidate.Group : thing.Group == ComfortMath.NoGroup && thing.Name == candidate.Name;
                 if (same && (best == null || piece.m_comfort > best.m_comfort)) best = piece;

@@ -14,6 +14,7 @@ namespace ComfortBuild
 
         private static readonly List<Thing> things = new List<Thing>();
         private static readonly List<Piece> pieces = new List<Piece>();
+        private static readonly List<Piece> unlit = new List<Piece>();
         private static int readFrame = -1;
         private static bool sheltered;
 
@@ -34,6 +35,16 @@ namespace ComfortBuild
             {
                 Read();
                 return pieces;
+            }
+        }
+
+        /// <summary>The comfort pieces near that don't count now: fires that are out.</summary>
+        internal static List<Piece> Unlit
+        {
+            get
+            {
+                Read();
+                return unlit;
             }
         }
 
@@ -68,13 +79,16 @@ namespace ComfortBuild
             readFrame = Time.frameCount;
             things.Clear();
             pieces.Clear();
+            unlit.Clear();
             sheltered = false;
             Player player = Player.m_localPlayer;
             if (player == null) return;
             Vector3 at = player.transform.position;
             foreach (Piece piece in Piece.s_allPieces)
             {
-                if (piece == null || piece.m_comfort <= 0 || !piece.isActiveAndEnabled || Vector3.Distance(piece.transform.position, at) > Radius || !Counts(piece)) continue;
+                if (piece == null || piece.m_comfort <= 0 || Vector3.Distance(piece.transform.position, at) > Radius) continue;
+                if (!Counts(piece)) { unlit.Add(piece); continue; }
+                if (!piece.isActiveAndEnabled) continue;
                 things.Add(AsCandidate(piece));
                 pieces.Add(piece);
             }

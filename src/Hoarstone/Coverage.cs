@@ -16,12 +16,6 @@ namespace Hoarstone
         private static List<ShapePoint> points = new List<ShapePoint>();
         private static IReadOnlyList<Settlement> settlements = NoSettlements;
 
-        /// <summary>Counts each result handed over, so drawings know when to follow.</summary>
-        internal static int Version { get; private set; }
-
-        /// <summary>Whether a result has been handed over since the last Clear.</summary>
-        internal static bool Known { get; private set; }
-
         /// <summary>Every piece of the last result, in its order.</summary>
         internal static IEnumerable<ShapePoint> Points => points;
 
@@ -44,8 +38,6 @@ namespace Hoarstone
             tiles = result.Tiles;
             points = result.Points;
             settlements = result.Settlements;
-            Known = true;
-            Version++;
         }
 
         internal static void Clear()
@@ -53,8 +45,6 @@ namespace Hoarstone
             tiles = new Dictionary<ZoneId, Tile>();
             points = new List<ShapePoint>();
             settlements = NoSettlements;
-            Known = false;
-            Version++;
         }
     }
 }

@@ -118,47 +118,4 @@ namespace Hoarstone
             return title;
         }
     }
-
-    /// <summary>
-    /// Where one part of the settings begins — its heading to press, and the settings that
-    /// come after it — gathered as the settings are made.
-    /// </summary>
-    internal sealed class FoldPart
-    {
-        private readonly DrareVex.Kit.ModuleSettings settings;
-        private readonly string part;
-        private readonly ConfigEntry<bool> unfolded;
-        private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-
-        internal FoldPart(DrareVex.Kit.ModuleSettings settings, string part, string title, int top)
-        {
-            this.settings = settings;
-            this.part = part;
-            unfolded = settings.Bind(part, "Unfolded", false, title, top,
-                "Opens and closes this part of the settings in the window. It changes nothing else.",
-                drawer: FoldDrawer.For(title, entries));
-            // The heading sits one order above the first setting given.
-            First = top - 1;
-        }
-
-        /// <summary>The heading above the first of them.</summary>
-        internal int First { get; }
-
-        internal ConfigEntry<T> Bind<T>(string key, T defaultValue, string displayName, int order,
-            string description, AcceptableValueBase acceptableValues = null)
-        {
-            var entry = settings.Bind(part, key, defaultValue, displayName, order, description,
-                acceptableValues: acceptableValues);
-            // Each setting is recorded so the heading can show "(changed)" when any of them is
-            // away from its default.
-            entries.Add(entry);
-            return entry;
-        }
-
-        /// <summary>Registers the part with its settings, in the General section.</summary>
-        internal void End()
-        {
-            Folds.Add(unfolded, entries, settings.SectionOf("General"));
-        }
-    }
 }

@@ -66,7 +66,7 @@ namespace StoreStash
                 foreach (ItemDrop.ItemData stack in new List<ItemDrop.ItemData>(order.From.GetInventory().GetAllItems()))
                 {
                     if (left <= 0) break;
-                    if (stack?.m_shared == null || stack.m_shared.m_name != name || (quality >= 0 && stack.m_quality != quality)) continue;
+                    if (!ChestStock.Matches(stack, name, quality)) continue;
                     int moved = ChestPut.Move(order.From, order.To, stack, left, order.TopUpOnly, useReserved);
                     if (moved <= 0) continue;
                     left -= moved;

@@ -170,7 +170,6 @@ namespace StoreStash
                     if (gap <= i) break;
                     land = End(i);
                 }
-                if (gap <= 0) land = 0;
                 int start = from;
                 rules.RemoveRange(start, block.Count);
                 if (land > start) land -= block.Count;

@@ -11,12 +11,8 @@ internal static class QuickSlots
 {
     internal const string Guid = "randyknapp.mods.equipmentandquickslots";
 
-    /// <summary>Whether EquipmentAndQuickSlots is loaded.</summary>
-    internal static bool Installed { get; private set; }
-
     internal static void Resolve(List<string> missingOptional)
     {
-        Installed = Chainloader.PluginInfos.TryGetValue(Guid, out var info) && info.Instance != null;
-        if (Installed) Module.Log.LogInfo("EquipmentAndQuickSlots is loaded: its rows are left as they are.");
+        if (Chainloader.PluginInfos.TryGetValue(Guid, out var info) && info.Instance != null) Module.Log.LogInfo("EquipmentAndQuickSlots is loaded: its rows are left as they are.");
     }
 }

@@ -26,14 +26,7 @@ namespace StoreStash
         internal static float Room => WidgetSettings.RoomOf(null);
 
         internal static RectTransform Place(GameObject thing, float x, float y, float width, float height)
-        {
-            RectTransform rect = (RectTransform)thing.transform;
-            // Anchors and pivot at the top left make x and y run right and down from the parent's top-left corner.
-            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
-            rect.anchoredPosition = new Vector2(x, -y);
-            rect.sizeDelta = new Vector2(width, height);
-            return rect;
-        }
+            => Controls.Place(thing, x, y, width, height);
 
         /// <summary>A box; without a colour a bare container with no Image.</summary>
         internal static GameObject Box(string name, Transform parent, float x, float y, float width, float height, Color? color = null)

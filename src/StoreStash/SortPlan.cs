@@ -40,10 +40,9 @@ internal sealed class SortOutcome
 /// </summary>
 internal static class SortPlan
 {
-    internal static SortOutcome Plan(List<SortEntry> entries, int width, int top, int bottom, bool merge, bool fromBottom,
-        Comparison<SortKey> order)
+    // Every entry as it stands: nothing moved, merged or removed.
+    private static void Reset(List<SortEntry> entries)
     {
-        var outcome = new SortOutcome();
         foreach (SortEntry entry in entries)
         {
             entry.NewStack = entry.Stack;
@@ -51,6 +50,13 @@ internal static class SortPlan
             entry.NewY = entry.Y;
             entry.Removed = false;
         }
+    }
+
+    internal static SortOutcome Plan(List<SortEntry> entries, int width, int top, int bottom, bool merge, bool fromBottom,
+        Comparison<SortKey> order)
+    {
+        var outcome = new SortOutcome();
+        Reset(entries);
 
         var pinned = entries.Where(entry => entry.Pinned).ToList();
         var cells = new HashSet<int>();
@@ -75,7 +81,7 @@ internal static class SortPlan
         if (placed.Count > free.Count)
         {
             outcome.Refused = placed.Count + " stacks for " + free.Count + " free cells";
-            foreach (SortEntry entry in entries) { entry.NewStack = entry.Stack; entry.NewX = entry.X; entry.NewY = entry.Y; entry.Removed = false; }
+            Reset(entries);
             return outcome;
         }
 

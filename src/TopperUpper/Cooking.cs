@@ -162,29 +162,28 @@ namespace TopperUpper
         internal static bool MayTakeOut(Fed fed, CookingStation cooking, ItemDrop product)
         {
             if (product == null) return true;
-            Links.Resolve(fed, out _, out List<Container> outputs);
-            return CookRules.MayTakeOut(Somewhere(fed, LinkText.CountOf(Links.Of(fed), true) > 0, product.m_itemData, outputs), Settings.Nowhere.Value);
+            return CookRules.MayTakeOut(Somewhere(fed, LinkText.CountOf(Links.Of(fed), true) > 0, product.m_itemData), Settings.Nowhere.Value);
         }
 
         /// <summary>Whether the last done food in it has nowhere to go and stays in.</summary>
         internal static bool HoldsLeftIn(Fed fed, CookingStation cooking)
         {
-            Links.Resolve(fed, out _, out List<Container> outputs);
-            return CookRules.HoldsLeftIn(MayTakeOutEach(fed, cooking, LinkText.CountOf(Links.Of(fed), true) > 0, outputs, out _, out _));
+            return CookRules.HoldsLeftIn(MayTakeOutEach(fed, cooking, LinkText.CountOf(Links.Of(fed), true) > 0, out _, out _));
         }
 
-        private static bool Somewhere(Fed fed, bool outputLinked, ItemDrop.ItemData sample, List<Container> outputs)
+        // The chests nearby are asked only when no output is linked.
+        private static bool Somewhere(Fed fed, bool outputLinked, ItemDrop.ItemData sample)
         {
             return CookRules.HasSomewhere(outputLinked, Settings.NoLinkedOutput.Value, () =>
             {
                 ChestRules near = Settings.Rules(Settings.StationOutputReach);
-                List<Container> chests = ChestFinder.Find(fed.Position, near, false).Where(chest => !outputs.Contains(chest)).ToList();
+                List<Container> chests = ChestFinder.Find(fed.Position, near, false);
                 return Stow.WouldTake(sample, chests, Stow.Rules(near, Settings.OnlyWhereHeld.Value, Settings.FollowSetups.Value, Settings.LeaveOthersMarked.Value));
             });
         }
 
         /// <summary>For each slot holding done food, in slot order, whether it may come out; `burned` says which of them burned, `ground` which go onto the ground.</summary>
-        private static List<bool> MayTakeOutEach(Fed fed, CookingStation cooking, bool outputLinked, List<Container> outputs, out List<bool> burned, out List<bool> ground)
+        private static List<bool> MayTakeOutEach(Fed fed, CookingStation cooking, bool outputLinked, out List<bool> burned, out List<bool> ground)
         {
             var may = new List<bool>();
             burned = new List<bool>();
@@ -200,7 +199,7 @@ namespace TopperUpper
                 if (!answers.TryGetValue(slot.Item, out bool somewhere))
                 {
                     ItemDrop item = RuleLists.Item(slot.Item);
-                    somewhere = item == null || Somewhere(fed, outputLinked, item.m_itemData, outputs);
+                    somewhere = item == null || Somewhere(fed, outputLinked, item.m_itemData);
                     answers[slot.Item] = somewhere;
                 }
                 may.Add(CookRules.MayTakeOut(somewhere, Settings.Nowhere.Value));
@@ -253,14 +252,13 @@ namespace TopperUpper
                     return;
                 }
                 outputLinked = false;
-                outputs = new List<Container>();
             }
             else
             {
                 WaitingForOutput.Remove(fed);
                 OutputGivenUp.Remove(fed);
             }
-            List<bool> may = MayTakeOutEach(fed, cooking, outputLinked, outputs, out _, out List<bool> nowhere);
+            List<bool> may = MayTakeOutEach(fed, cooking, outputLinked, out _, out List<bool> nowhere);
             var ontoTheGround = new List<bool>();
             int removals = CookRules.Removals(may, ontoTheGround);
             if (removals == 0) return;

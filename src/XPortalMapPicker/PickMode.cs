@@ -42,11 +42,7 @@ namespace XPortalMapPicker
             Sprite icon = PortalPins.PortalIcon(current);
             foreach (XPortalHooks.Portal portal in XPortalHooks.KnownPortals())
             {
-                string title = string.IsNullOrEmpty(portal.Name)
-                    ? Localization.instance.Localize("$piece_portal_tag_none")
-                    : PortalPins.AsPinName(portal.Name);
-                Minimap.PinData pin = current.AddPin(portal.Location, Minimap.PinType.None, title, false, false, 0, default(PlatformUserID));
-                pin.m_icon = icon;
+                Minimap.PinData pin = PortalPins.AddPin(current, portal.Location, PortalPins.TitleOf(portal.Name), icon);
                 choices[pin] = portal;
             }
             if (choices.Count == 0)

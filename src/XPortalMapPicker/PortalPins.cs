@@ -170,6 +170,14 @@ namespace XPortalMapPicker
             return name.Replace('$', ' ').Replace('<', ' ');
         }
 
+        /// <summary>A portal's title on the map: its name as a pin may carry it, or the game's text for an untagged portal.</summary>
+        internal static string TitleOf(string name)
+        {
+            return string.IsNullOrEmpty(name)
+                ? Localization.instance.Localize("$piece_portal_tag_none") // the game's own text for an untagged portal
+                : AsPinName(name);
+        }
+
         private static void Sync(Minimap current)
         {
             syncNow = false;
@@ -204,9 +212,7 @@ namespace XPortalMapPicker
             foreach (var portal in XPortalHooks.KnownPortals())
             {
                 listed.Add(portal.Id);
-                var title = string.IsNullOrEmpty(portal.Name)
-                    ? Localization.instance.Localize("$piece_portal_tag_none") // the game's own text for an untagged portal
-                    : AsPinName(portal.Name);
+                var title = TitleOf(portal.Name);
                 // With names off the pin carries no label, but the title is still kept for the
                 // name under the pointer.
                 var pinName = namesApplied ? title : string.Empty;
@@ -271,7 +277,7 @@ namespace XPortalMapPicker
             }
         }
 
-        private static Minimap.PinData AddPin(Minimap current, Vector3 location, string name, Sprite icon)
+        internal static Minimap.PinData AddPin(Minimap current, Vector3 location, string name, Sprite icon)
         {
             // a pin of no type of its own, given the portal pin's picture
             var pin = current.AddPin(location, Minimap.PinType.None, name, false, false, 0, default(PlatformUserID));

@@ -42,7 +42,7 @@ namespace ZFighter
         private static readonly NameList Listed = new NameList(() => Settings.Listed.Value);
         private static readonly NameList LeftAlone = new NameList(() => Settings.LeftAlone.Value);
         private static bool dirty;
-        private static string settingsSeen;
+        private static (OnTop, float, WhichPieces, string, string, OthersPieces)? settingsSeen;
         private static int toldOverlapping = -1, toldNudged = -1;
 
         /// <summary>The pieces drawn nudged now, and the pieces laid into another.</summary>
@@ -65,8 +65,8 @@ namespace ZFighter
         internal static void Update()
         {
             if (!Module.IsOn) return;
-            string seen = Settings.WhichOnTop.Value + "|" + Settings.NudgeMm.Value + "|" + Settings.Pieces.Value + "|" + Settings.Listed.Value
-                + "|" + Settings.LeftAlone.Value + "|" + Settings.Others.Value;
+            var seen = (Settings.WhichOnTop.Value, Settings.NudgeMm.Value, Settings.Pieces.Value, Settings.Listed.Value,
+                Settings.LeftAlone.Value, Settings.Others.Value);
             if (seen != settingsSeen)
             {
                 settingsSeen = seen;
@@ -127,10 +127,13 @@ namespace ZFighter
                         (long)Math.Round(piece.Rotation.eulerAngles.y * 10)),
                 });
             }
+            // Each box's world bounds once, for the quick test of every pair.
+            Vec[] mins = new Vec[pieces.Count], maxs = new Vec[pieces.Count];
+            for (int i = 0; i < pieces.Count; i++) pieces[i].Box.WorldBox(out mins[i], out maxs[i]);
             for (int i = 0; i < pieces.Count; i++)
                 for (int j = i + 1; j < pieces.Count; j++)
                 {
-                    if (!Touch(pieces[i].Box, pieces[j].Box)) continue;
+                    if (!Touch(pieces[i].Box, mins[i], maxs[i], pieces[j].Box, mins[j], maxs[j])) continue;
                     nodes[i].Neighbours.Add(j);
                     nodes[j].Neighbours.Add(i);
                 }
@@ -153,10 +156,8 @@ namespace ZFighter
         }
 
         /// <summary>Whether two pieces are laid into each other with a face in one plane, where their surfaces flicker.</summary>
-        private static bool Touch(Obb a, Obb b)
+        private static bool Touch(Obb a, Vec aMin, Vec aMax, Obb b, Vec bMin, Vec bMax)
         {
-            a.WorldBox(out Vec aMin, out Vec aMax);
-            b.WorldBox(out Vec bMin, out Vec bMax);
             for (int axis = 0; axis < 3; axis++)
                 if (aMax[axis] < bMin[axis] || bMax[axis] < aMin[axis]) return false;
             return Obb.Overlap(a, b, Margin) && Obb.SharePlane(a, b, PlaneTolerance, Nudge.ThinnestSide);

@@ -243,7 +243,7 @@ namespace DrareVex.Chests
             foreach (ShareTake share in shares ?? new ShareTake[0])
                 claim.Shares.Add(share.Result = Ask(share));
             current = claim;
-            Tick();
+            Step();
             return true;
         }
 
@@ -276,8 +276,18 @@ namespace DrareVex.Chests
             return entry;
         }
 
-        /// <summary>Settles the running claim, and lets go of holds and keeps that have run out. Called every frame.</summary>
+        private static int tickedFrame = -1;
+
+        /// <summary>Settles the running claim, and lets go of holds and keeps that have run out. Called every frame, by
+        /// several callers; does its work at most once a frame.</summary>
         internal static void Tick()
+        {
+            if (tickedFrame == Time.frameCount) return;
+            tickedFrame = Time.frameCount;
+            Step();
+        }
+
+        private static void Step()
         {
             Register();
             float now = Clock();
@@ -378,9 +388,9 @@ namespace DrareVex.Chests
 
         private static Container ChestOf(ZDOID id)
         {
-            foreach (Container chest in ChestFinder.Loaded())
-                if (ChestHooks.NetView(chest).GetZDO().m_uid == id) return chest;
-            return null;
+            // A cart's or ship's chest sits below the object that holds the ZDO.
+            GameObject found = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
+            return found != null ? found.GetComponentInChildren<Container>() : null;
         }
 
         private static ShareResult Ask(ShareTake share)

@@ -156,9 +156,10 @@ namespace DrareVex.Chests
                 HashSet<string> keys = new HashSet<string>();
                 foreach (ItemDrop.ItemData item in inventory.GetAllItems())
                 {
+                    string key = KeyOf(item);
                     keys.Add(item.m_shared.m_name);
-                    keys.Add(KeyOf(item));
-                    if (!survey.Samples.ContainsKey(KeyOf(item))) survey.Samples[KeyOf(item)] = item;
+                    keys.Add(key);
+                    if (!survey.Samples.ContainsKey(key)) survey.Samples[key] = item;
                     if (!survey.Samples.ContainsKey(item.m_shared.m_name)) survey.Samples[item.m_shared.m_name] = item;
                 }
                 foreach (string key in keys)

@@ -37,9 +37,6 @@ namespace DrareVex.Chests
         /// <summary>When the first hello on this connection went, in real seconds; negative infinity before.</summary>
         internal static float FirstSaidAt { get; private set; } = float.NegativeInfinity;
 
-        /// <summary>The name and version of the server's pack, from its answer.</summary>
-        internal static string ServerName { get; private set; } = string.Empty;
-
         /// <summary>Adds a pair the hello carries, its value read each time the hello is made; a key said again takes the new reading.</summary>
         internal static void Say(string key, Func<string> value)
         {
@@ -70,9 +67,14 @@ namespace DrareVex.Chests
             return Modules[moduleId].Pairs.TryGetValue(key, out string value) ? value : null;
         }
 
-        /// <summary>Says hello on a new connection, and again when what the mods say changed. Called every frame.</summary>
+        private static int tickedFrame = -1;
+
+        /// <summary>Says hello on a new connection, and again when what the mods say changed. Called every frame, by
+        /// several callers; does its work at most once a frame.</summary>
         internal static void Tick()
         {
+            if (tickedFrame == Time.frameCount) return;
+            tickedFrame = Time.frameCount;
             ZRoutedRpc router = ZRoutedRpc.instance;
             ZNet net = ZNet.instance;
             if (router != registeredOn)
@@ -124,7 +126,7 @@ namespace DrareVex.Chests
             try
             {
                 if (answer.ReadInt() < 1) return;
-                string name = answer.ReadString();
+                answer.ReadString();   // the server pack's name and version
                 int count = answer.ReadInt();
                 Dictionary<string, Module> read = new Dictionary<string, Module>();
                 for (int i = 0; i < count; i++)
@@ -137,7 +139,6 @@ namespace DrareVex.Chests
                 }
                 Modules.Clear();
                 foreach (KeyValuePair<string, Module> each in read) Modules[each.Key] = each.Value;
-                ServerName = name ?? string.Empty;
                 Answered = true;
             }
             catch (Exception error)
@@ -151,7 +152,6 @@ namespace DrareVex.Chests
             Modules.Clear();
             Answered = false;
             FirstSaidAt = float.NegativeInfinity;
-            ServerName = string.Empty;
             lastSaid = null;
             saidAt = float.NegativeInfinity;
         }

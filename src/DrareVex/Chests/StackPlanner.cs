@@ -62,15 +62,9 @@ namespace DrareVex.Chests
                 foreach (IList<int> tier in tiers(i) ?? new List<IList<int>>())
                 {
                     if (left <= 0) break;
-                    if (topUpFirst)
-                    {
-                        foreach (int chest in tier) left -= Into(puts, i, chest, item, left, stacks[chest], free, true);
-                        foreach (int chest in tier) left -= Into(puts, i, chest, item, left, stacks[chest], free, false);
-                    }
-                    else
-                    {
-                        foreach (int chest in tier) left -= Into(puts, i, chest, item, left, stacks[chest], free, false);
-                    }
+                    // Topping up first fills the tier's stacks before any free cell is taken.
+                    if (topUpFirst) foreach (int chest in tier) left -= Into(puts, i, chest, item, left, stacks[chest], free, true);
+                    foreach (int chest in tier) left -= Into(puts, i, chest, item, left, stacks[chest], free, false);
                 }
             }
             return puts;

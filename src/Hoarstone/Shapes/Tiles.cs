@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DrareVex.HoarstoneGround;
 
 namespace Hoarstone.Shapes;
 
@@ -30,8 +31,6 @@ internal sealed class Tile
 
 internal static class Tiles
 {
-	internal const int WithAStone = 1, WithoutAStone = 2;
-
 	/// The kept settlements' shapes laid into the zones they cover, so asking about a point takes one look.
 	internal static Dictionary<ZoneId, Tile> Spread(List<Settlement> settlements, double cell)
 	{
@@ -40,7 +39,7 @@ internal static class Tiles
 		{
 			var shape = settlement.Shape;
 			if (!settlement.Kept || shape is null) continue;
-			var layer = (byte)(settlement.HasStone ? WithAStone : WithoutAStone);
+			var layer = (byte)(settlement.HasStone ? Ground.WithAHoarstone : Ground.WithoutAHoarstone);
 			for (var j = 0; j < shape.H; j++)
 				for (var i = 0; i < shape.W; i++)
 				{

@@ -732,7 +732,7 @@ namespace Outfitter.Loadouts
 
         // Takes off every item but except that is worn as body; with keepSlot an item in a gear slot stays worn
         // (OUT-137).
-        private static void Unwear(Loadout loadout, GridShape grid, WornAs body, bool keepSlot, LoadoutItem except = null)
+        internal static void Unwear(Loadout loadout, GridShape grid, WornAs body, bool keepSlot, LoadoutItem except = null)
         {
             // ReferenceEquals is used so that only that very object is spared, not one that
             // compares equal to it.

@@ -112,8 +112,7 @@ internal static class CellClipboard
         WornAs slot = LoadoutEdit.SlotWears(shape, x, y);
         if (slot != WornAs.None)
         {
-            foreach (LoadoutItem other in loadout.Items)
-                if (other.Worn == slot && !LoadoutEdit.InGearSlotHere(other, shape)) other.Worn = WornAs.None;
+            LoadoutEdit.Unwear(loadout, shape, slot, keepSlot: true);
             item.Worn = slot;
             return;
         }

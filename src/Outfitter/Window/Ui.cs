@@ -184,16 +184,7 @@ internal static class Ui
 
     /// <summary>A button of several to choose from: tinted when picked, greyed when it can't act.</summary>
     internal static void SetChoice(Button button, bool picked, bool canAct)
-    {
-        if (button == null) return;
-        if (button.interactable != canAct) button.interactable = canAct;
-        Controls.Choose(button, picked && canAct);
-        UnityEngine.UI.Text words = Controls.WordsOf(button);
-        if (words == null) return;
-        Color tone = Orange;
-        tone.a = WidgetRules.Alpha(WidgetRules.Choice(picked, canAct));
-        if (words.color != tone) words.color = tone;
-    }
+        => Set(button, !canAct ? Look.Off : picked ? Look.Lit : Look.On);
 
     internal static void SetButtonText(Button button, string text) => Controls.SetWords(button, text ?? string.Empty);
 

@@ -37,13 +37,11 @@ namespace TopperUpper.Logic
     internal sealed class WriteBook
     {
         private readonly List<AddKind> kinds = new List<AddKind>();
-        private readonly Dictionary<AddKind, int> units = new Dictionary<AddKind, int>();
 
         internal void Wrote(AddKind kind, int amount)
         {
             if (amount <= 0) return;
-            if (!units.ContainsKey(kind)) { units[kind] = 0; kinds.Add(kind); }
-            units[kind] += amount;
+            if (!kinds.Contains(kind)) kinds.Add(kind);
         }
 
         /// <summary>Each kind written, once, in the order first written.</summary>

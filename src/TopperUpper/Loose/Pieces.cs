@@ -59,8 +59,6 @@ namespace TopperUpper.Loose
     {
         private readonly Dictionary<ItemKey, double> until = new Dictionary<ItemKey, double>();
 
-        internal int Count => until.Count;
-
         internal bool Has(ItemKey key, double now) => until.TryGetValue(key, out double end) && now < end;
 
         internal void Add(ItemKey key, double end) => until[key] = end;
