@@ -20,7 +20,7 @@ namespace HouseTrained
         /// same input.
         /// </summary>
         [HarmonyPriority(Priority.First)]
-        [HarmonyBefore("modprojects.drarevex.powerwheel", "modprojects.powerwheel")]
+        [HarmonyBefore("obtetia.drarevex.powerwheel", "modprojects.powerwheel")]
         private static void Prefix(Player __instance)
         {
             // Only the local player's update runs the keys.

@@ -24,7 +24,7 @@ namespace StoreStash
         private const int LookedAt = 1024;
 
         /// <summary>MyLittleUI's plugin id, to tell a chest it renamed when that mod is loaded.</summary>
-        internal const string MyLittleUiGuid = "modder.MyLittleUI";
+        internal const string MyLittleUiGuid = "shudnal.MyLittleUI";
 
         /// <summary>The text a chest holds, cut to its first <see cref="LookedAt"/> characters without splitting a surrogate pair.</summary>
         private static string Capped(string name)

@@ -20,7 +20,6 @@ namespace StoreStash
         internal static ConfigEntry<KeyboardShortcut> PasteKey { get; private set; }
         internal static ConfigEntry<KeyboardShortcut> CopyKeyPointing { get; private set; }
         internal static ConfigEntry<KeyboardShortcut> PasteKeyPointing { get; private set; }
-        internal static ConfigEntry<bool> PointingBeforeQuickSlots { get; private set; }
         internal static ConfigEntry<bool> ShowButton { get; private set; }
         internal static ConfigEntry<Vector2> ButtonOffset { get; private set; }
         internal static ConfigEntry<bool> CopyButtons { get; private set; }
@@ -60,9 +59,6 @@ namespace StoreStash
             PasteKeyPointing = settings.Bind(Part, "SetupPasteKeyPointing", new KeyboardShortcut(KeyCode.V, KeyCode.LeftControl),
                 "Paste key, pointing at a chest", 485,
                 "Pointing at a chest, with no window open: pastes the setup copied last onto it. None: off.");
-            PointingBeforeQuickSlots = settings.Bind(Part, "SetupPointingBeforeQuickSlots", true,
-                "Pointing keys before EquipmentAndQuickSlots' quick slots", 484,
-                "On: pointing at a chest, the copy and paste keys are the setups' even where EquipmentAndQuickSlots has a quick slot on the same key. Off: the quick slot's.");
             SetupKeys.PointingKeysChanged();
             CopyKeyPointing.SettingChanged += (sender, args) => SetupKeys.PointingKeysChanged();
             PasteKeyPointing.SettingChanged += (sender, args) => SetupKeys.PointingKeysChanged();
@@ -125,7 +121,7 @@ namespace StoreStash
 
             Folds.Fold fold = Folds.Add(settings, Part, "SetupUnfolded", Part, 500, On);
             Folds.AddGroup(settings, Part, "SetupKeysUnfolded", "Keys and buttons", 490,
-                new ConfigEntryBase[] { Key, CopyKey, PasteKey, CopyKeyPointing, PasteKeyPointing, PointingBeforeQuickSlots, ShowButton, ButtonOffset, CopyButtons, CopyHint, Paste, SystemClipboard }, fold);
+                new ConfigEntryBase[] { Key, CopyKey, PasteKey, CopyKeyPointing, PasteKeyPointing, ShowButton, ButtonOffset, CopyButtons, CopyHint, Paste, SystemClipboard }, fold);
             Folds.AddGroup(settings, Part, "SetupToldUnfolded", "What you're told", 470,
                 new ConfigEntryBase[] { HoverLine, KeyHint, SayWhere }, fold);
             Folds.AddGroup(settings, Part, "SetupRulesUnfolded", "What set-up chests take", 460,

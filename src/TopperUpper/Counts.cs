@@ -412,7 +412,7 @@ namespace TopperUpper
         /// Whose fold switches show as switches in place of their rows: his first version of
         /// this agreement.
         /// </summary>
-        private const string LiveManagerGuid = "_examplemodder.ConfigurationManager";
+        private const string LiveManagerGuid = "_shudnal.ConfigurationManager";
         private static readonly System.Version LiveFrom = new System.Version(1, 1, 22);
 
         private static readonly List<Fold> folds = new List<Fold>();

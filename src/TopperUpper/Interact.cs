@@ -52,7 +52,7 @@ internal static class ChestNotOpenedWhileLinking
     /// First, and before that UI mod, so the chest never opens and no other prefix runs on it.
     /// </summary>
     [HarmonyPriority(Priority.First)]
-    [HarmonyBefore("modauthor.MyLittleUI")]
+    [HarmonyBefore("shudnal.MyLittleUI")]
     private static bool Prefix(Humanoid __0, ref bool __result)
     {
         if (!Interact.SkipChest(__0)) { return true; }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -19,34 +20,77 @@ namespace DrareVex.Tests
     internal static class Pack
     {
         private static QoLPack plugin;
+        private static bool ownConfig;
 
-        internal static QoLPack Plugin
+        internal static QoLPack Plugin => plugin ??= Start(null);
+
+        /// <summary>
+        /// Starts the pack as the loader does: the other mods installed beside it first, then <paramref name="before"/>
+        /// (mods a test installs), with <paramref name="configFile"/> as the config file found at the start when given.
+        /// </summary>
+        internal static QoLPack Start(string configFile, params Type[] before)
         {
-            get
+            Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "drarevex-tests-" + Environment.ProcessId + "-" + Guid.NewGuid().ToString("N"), "BepInEx");
+            BepInEx.Logging.Logger.Echo = false;
+            if (ownConfig = configFile != null)
             {
-                if (plugin != null) return plugin;
-                Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "drarevex-tests-" + Environment.ProcessId, "BepInEx");
-                if (Directory.Exists(Paths.BepInExRootPath)) Directory.Delete(Paths.BepInExRootPath, true);
-                BepInEx.Logging.Logger.Echo = false;
-                // Other mods installed beside the pack, loaded before it as the loader does.
-                Chainloader.Start(typeof(ValheimEngineOptimizer.Plugin).Assembly);
-                Chainloader.Start(typeof(XPortal.XPortalPlugin).Assembly);
-                Chainloader.Start(typeof(CarturMapPins.MapPins).Assembly);
-                Chainloader.Start(typeof(TimedTorchesStayLit.Plugin).Assembly);
-                plugin = (QoLPack)Chainloader.Start(typeof(QoLPack).Assembly).Single();
-                return plugin;
+                Directory.CreateDirectory(Paths.ConfigPath);
+                File.WriteAllText(Path.Combine(Paths.ConfigPath, Bundle.Guid + ".cfg"), configFile);
+            }
+            // Other mods installed beside the pack, loaded before it as the loader does.
+            Chainloader.Start(typeof(ValheimEngineOptimizer.Plugin).Assembly);
+            Chainloader.Start(typeof(XPortal.XPortalPlugin).Assembly);
+            Chainloader.Start(typeof(CarturMapPins.MapPins).Assembly);
+            Chainloader.Start(typeof(TimedTorchesStayLit.Plugin).Assembly);
+            foreach (Type mod in before) Chainloader.Start(mod.Assembly);
+            return plugin = (QoLPack)Chainloader.Start(typeof(QoLPack).Assembly).Single();
+        }
+
+        /// <summary>
+        /// Runs <paramref name="body"/> (a method, or a lambda that captures nothing) in a game of its own: a new
+        /// process, as a player starting the game with other mods or another config file, so the pack the other
+        /// tests share stays as it was. The body starts the pack with <see cref="Start"/>; what it throws fails the test.
+        /// </summary>
+        internal static void InOwnGame(Action body)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { "exec", typeof(Pack).Assembly.Location, body.Method.MetadataToken.ToString() }) start.ArgumentList.Add(arg);
+            using Process game = Process.Start(start);
+            System.Threading.Tasks.Task<string> errors = game.StandardError.ReadToEndAsync();
+            string output = game.StandardOutput.ReadToEnd();
+            game.WaitForExit();
+            if (game.ExitCode != 0) throw new Xunit.Sdk.XunitException("In its own game: " + errors.Result + output);
+        }
+
+        /// <summary>The own game's process: runs the body named by its token.</summary>
+        private static int Main(string[] args)
+        {
+            MethodBase body = typeof(Pack).Module.ResolveMethod(int.Parse(args[0]));
+            object target = body.IsStatic ? null : body.DeclaringType.GetField("<>9", BindingFlags.Static | BindingFlags.Public)?.GetValue(null) ?? Activator.CreateInstance(body.DeclaringType, true);
+            try
+            {
+                body.Invoke(target, null);
+                return 0;
+            }
+            catch (TargetInvocationException error)
+            {
+                System.Console.Error.WriteLine(error.InnerException);
+                return 1;
             }
         }
 
         internal static ConfigFile Config => Plugin.Config;
 
-        /// <summary>Every setting of the pack back at its default, and a new world entered with a local player.</summary>
+        /// <summary>
+        /// Every setting of the pack back at its default (kept as read where the pack started with a config file of
+        /// the test's), and a new world entered with a local player.
+        /// </summary>
         internal static Player NewWorld()
         {
             _ = Plugin;
             Engine.Reset();
             Engine.FrameSeconds = 1f / 60f;
-            foreach (ConfigEntryBase entry in Config.Values) entry.BoxedValue = entry.DefaultValue;
+            if (!ownConfig) foreach (ConfigEntryBase entry in Config.Values) entry.BoxedValue = entry.DefaultValue;
             Player player = StandInWorld.Enter();
             Engine.Frame();
             return player;
