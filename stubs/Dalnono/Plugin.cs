@@ -1,6 +1,7 @@
 // A plain stand-in for Dalnono's performance overhaul mod, the members the pack reaches by reflection: its plug-in
-// with its GC Control setting, its GC patches' switch and the time of their last asset unload, and its memory
-// manager's switch and running instance. Its clean-ups themselves aren't run.
+// with its GC Control setting, its GC patches' switch and the time of their last asset unload, its memory
+// manager's switch and running instance, and its network optimizer's switch for sending nearest first. Its
+// clean-ups and its sending themselves aren't run.
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -37,5 +38,11 @@ namespace ValheimEngineOptimizer.Modules
 
         private void Awake() => Instance = this;
         private void OnDestroy() { if (Instance == this) Instance = null; }
+    }
+
+    /// <summary>Its network optimizer: while this switch is on, what the game sends goes nearest first.</summary>
+    public static class NetworkOptimizer
+    {
+        public static bool PriorityZDOSorting = true;
     }
 }

@@ -201,5 +201,19 @@ namespace DrareVex.Tests
             Assert.True(Time.unscaledTime - GCPatches._lastProactiveUnloadTime > 2f);
             Assert.Contains("its timed clean-ups are as that mod has them again", Pack.LogSince(mark));
         }
+
+        [Fact]
+        public void TheSharedSettingSwitchesDalnonosNearestFirstSendingOffAndPutsItBack()
+        {
+            Pack.NewWorld();
+            Engine.Frame();
+            Assert.False(NetworkOptimizer.PriorityZDOSorting);
+            Assert.DoesNotContain("isn't where version 8.2.4 had it", Pack.LogSince(0));
+
+            // Off: Dalnono's mod sends nearest first again.
+            Pack.Setting<bool>("Performance mods (every mod)", "DalnonoSendOrder").Value = false;
+            Engine.Frame();
+            Assert.True(NetworkOptimizer.PriorityZDOSorting);
+        }
     }
 }
