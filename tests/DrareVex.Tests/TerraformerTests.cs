@@ -336,6 +336,30 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void WithTheHoeAndTheModifierHeldTheUndoKeyGoesBeforeAQuickSlotOnItsKey()
+        {
+            Pack.InOwnGame(() =>
+            {
+                Pack.Start(null, typeof(EquipmentAndQuickSlots.EquipmentAndQuickSlots));
+                Player player = Holding("Hoe");
+                Assert.DoesNotContain("quick slot keys", Pack.LogSince(0));
+                Object.Instantiate(StandInPrefabs.Get("piece_workbench"), Vector3.zero, Quaternion.identity);
+                player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 2);
+                ItemDrop soup = StandInWorld.MakeItem("CarrotSoup", "$item_carrotsoup", 10, ItemDrop.ItemData.ItemType.Consumable);
+                // The first quick slot, on Z, holds three soups.
+                player.GetInventory().AddItem(soup.gameObject, 3).m_gridPos = new Vector2i(0, 5);
+                Pick(player, "Terraformer_raise_precise");
+                Click();
+                Press(KeyCode.LeftControl, KeyCode.Z);
+                Assert.StartsWith("Undone: $piece_raise (precision)", Said);
+                Assert.Equal(3, player.GetInventory().CountItems("$item_carrotsoup"));
+                Input.Press(KeyCode.Z);
+                Engine.Frames(2);
+                Assert.Equal(2, player.GetInventory().CountItems("$item_carrotsoup"));
+            });
+        }
+
+        [Fact]
         public void EachToolKeepsItsOwnValuesUntilTheResetKey()
         {
             Player player = Holding("Hoe");
