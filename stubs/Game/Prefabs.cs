@@ -4,6 +4,7 @@
 // what the player carries; a cooking station cooks its slots by the world's clock over a burning fire or its fuel.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -165,8 +166,8 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     private ZNetView m_nview;
-    /// <summary>Whether it is under a roof, and whether it stands out in the open, as it last looked.</summary>
-    private bool m_hasRoof = true;
+    /// <summary>Whether it is under a roof, and whether it stands out in the open, as it last looked (no roof until it looks).</summary>
+    private bool m_hasRoof;
     private bool m_exposed;
 
     private void Awake()
@@ -935,13 +936,33 @@ public class ArmorStand : MonoBehaviour
         if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_pose, pose);
     }
 
-    /// <summary>E at a place: every item comes off the stand onto the ground.</summary>
+    /// <summary>
+    /// An item used at a place goes on the stand: into that place when it fits there and is free, else into the first
+    /// free place it fits. E at a place: every item comes off the stand onto the ground.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool UseItem(Switch caller, Humanoid user, ItemDrop.ItemData item)
     {
-        if (item != null || !m_nview.IsOwner()) return false;
-        bool any = false;
+        if (!m_nview.IsOwner()) return false;
         ZDO zdo = m_nview.GetZDO();
+        if (item != null)
+        {
+            bool Takes(int i) => i >= 0 && zdo.GetInt(i + "_item") == 0 && CanAttach(m_slots[i], item);
+            int place = m_slots.FindIndex(slot => slot.m_switch == caller);
+            if (!Takes(place)) place = Enumerable.Range(0, m_slots.Count).Where(Takes).DefaultIfEmpty(-1).First();
+            if (place < 0 || item.m_dropPrefab == null) return false;
+            if (user.IsItemEquiped(item)) user.UnequipItem(item);
+            user.GetInventory().RemoveOneItem(item);
+            ItemDrop.ItemData hung = item.Clone();
+            hung.m_stack = 1;
+            int hash = item.m_dropPrefab.name.GetStableHashCode();
+            zdo.Set(place + "_item", hash);
+            zdo.Set(place + "_variant", item.m_variant);
+            ItemDrop.SaveToZDO(hung, zdo, place);
+            m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetVisualItem", place, hash, item.m_variant);
+            return true;
+        }
+        bool any = false;
         for (int i = 0; i < m_slots.Count; i++)
         {
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(zdo.GetInt(i + "_item")) : null;

@@ -115,11 +115,16 @@ namespace DrareVex.Tests
         private static LoadoutItem Carried(string prefab, int count, int column, int rowsUp = 0)
             => new LoadoutItem { Prefab = prefab, Count = count, Cell = CellKind.FromBottom, Column = column, RowsUp = rowsUp };
 
-        /// <summary>Opens the window on the loadout and presses Equip; the frames the equip takes run.</summary>
+        /// <summary>The window's list row that shows the loadout's name.</summary>
+        private static Clicks Row(string name)
+            => GameObject.Find("Outfitter_List").GetComponentsInChildren<Clicks>().Single(c => c.name == "Row" && c.GetComponentInChildren<Text>().text.Replace("  (worn)", "") == name);
+
+        /// <summary>Opens the window, clicks the loadout's row and presses Equip; the frames the equip takes run.</summary>
         private static void Equip(Loadout loadout)
         {
             if (!LoadoutWindow.Open) Key(KeyCode.L);
-            typeof(LoadoutWindow).GetField("selectedId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, loadout.Id);
+            Engine.Frame();
+            Row(loadout.Name).OnPointerClick(LeftClick);
             Engine.Frames(2);
             Click("Equip now");
             Engine.Frames(30);
@@ -140,14 +145,11 @@ namespace DrareVex.Tests
 
         private static IStand StandOf(ArmorStand stand) => Stands.StandOf(stand.m_slots[0].m_switch);
 
-        /// <summary>Hangs a piece on the stand's place that takes it, as a player's E would.</summary>
+        /// <summary>The player hangs a piece on the stand by hand: he uses it at the stand, and it goes to the place that takes it.</summary>
         private static void Hang(ArmorStand stand, string prefab)
         {
-            IStand counted = StandOf(stand);
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            int place = counted.FitFor(item);
-            counted.Write(place, item);
-            counted.Show(place);
+            Player player = Player.m_localPlayer;
+            Assert.True(stand.m_slots[0].m_switch.UseItem(player, Give(player, prefab)));
         }
 
         private static List<string> OnStand(ArmorStand stand)
@@ -345,6 +347,30 @@ namespace DrareVex.Tests
             Assert.NotEqual(Store.All[0].Id, pasted.Id);
             Assert.Equal(0L, pasted.SavedBy);
             Assert.Equal(Store.All[0].Items.Select(i => (i.Prefab, i.Count, i.Cell, i.Column, i.Worn)), pasted.Items.Select(i => (i.Prefab, i.Count, i.Cell, i.Column, i.Worn)));
+            GUIUtility.systemCopyBuffer = "hello";
+            Click("Paste as new");
+            Assert.Equal(2, Store.All.Count);
+            Assert.StartsWith("Couldn't read the clipboard as a loadout: ", Status);
+        }
+
+        [Fact]
+        public void RenameDuplicateAndDeleteActOnTheLoadoutPickedInTheList()
+        {
+            Player player = World();
+            Saved(player, "Guard", Piece("HelmetBronze", WornAs.Helmet, 0));
+            Saved(player, "Scout", Carried("Wood", 5, 0));
+            Key(KeyCode.L);
+            Row("Scout").OnPointerClick(LeftClick);
+            Engine.Frame();
+            Click("Rename");
+            Name("Ranger");
+            Click("Duplicate");
+            Name("Ranger two");
+            Assert.Equal(new[] { "Guard", "Ranger", "Ranger two" }, Store.All.Select(l => l.Name));
+            Assert.Equal("Wood", Store.All[2].Items.Single().Prefab);
+            Click("Delete");
+            Answer("Delete");
+            Assert.Equal(new[] { "Guard", "Ranger" }, Store.All.Select(l => l.Name));
         }
 
         [Fact]
@@ -439,6 +465,12 @@ namespace DrareVex.Tests
             Click("Assign to stand");
             Assert.Equal(guard.Id, StandMark.Read(StandOf(stand)).Id);
             Assert.Contains("Stand: Armor stand", Resources.FindObjectsOfTypeAll<Text>().Select(text => text.text));
+            Click("Rename stand");
+            Name("Guard post");
+            Assert.Equal("Guard post", StandTitle.Read(StandOf(stand)));
+            Click("Unassign");
+            Assert.False(StandMark.Read(StandOf(stand)).Marked);
+            Assert.Equal(guard.Id, Store.All.Single().Id);
         }
 
         [Fact]
@@ -862,37 +894,34 @@ namespace DrareVex.Tests
         [Fact]
         public void WithEquipmentAndQuickSlotsItsSlotsAreSavedAndFilledAndFullyReplaceLeavesAQuickSlotTheLoadoutLeavesEmpty()
         {
-            Player player = World();
-            string guid = EquipmentAndQuickSlots.EquipmentAndQuickSlots.Guid;
-            var mod = new GameObject("EquipmentAndQuickSlots").AddComponent<EquipmentAndQuickSlots.EquipmentAndQuickSlots>();
-            BepInEx.Bootstrap.Chainloader.PluginInfos[guid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(guid, "Equipment and Quick Slots", "2.1.0"), mod);
-            try
+            Pack.InOwnGame(() =>
             {
-                Eaqs.Find(null);
-                Engine.Frame();
+                Pack.Start(null, typeof(EquipmentAndQuickSlots.EquipmentAndQuickSlots));
+                Player player = World();
                 ItemDrop.ItemData helmet = Give(player, "HelmetBronze");
                 player.EquipItem(helmet);
-                helmet.m_gridPos = new Vector2i(0, 4);
-                Give(player, "CarrotSoup", 5).m_gridPos = new Vector2i(1, 5);
+                ItemDrop.ItemData soup = Give(player, "CarrotSoup", 5);
+                Engine.Frame();
+                Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
+                // The player drags the soup into the second quick slot.
+                soup.m_gridPos = new Vector2i(1, 5);
                 Key(KeyCode.L);
                 Click("New from inventory");
                 Name("Slotted");
                 Assert.Equal(("Helmet", CellKind.Slot), (Store.All[0].Items[0].SlotId, Store.All[0].Items[0].Cell));
                 Assert.Equal(("Quick2", CellKind.Slot), (Store.All[0].Items[1].SlotId, Store.All[0].Items[1].Cell));
-                helmet.m_gridPos = new Vector2i(5, 1);
+                player.UnequipItem(helmet);
+                Engine.Frame();
+                Assert.True(helmet.m_gridPos.y < 4);
                 Give(player, "Wood", 10);
                 Container chest = Chest(new Vector3(2f, 0f, 0f));
                 LoadoutItem slotted = Store.All[0].Items[0].Clone();
                 Equip(Saved(player, "Helmet only", slotted));
+                Assert.Same(helmet, player.m_helmetItem);
                 Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
                 Assert.Equal(5, Count(player.GetInventory(), "CarrotSoup"));
                 Assert.Equal(10, Count(chest.GetInventory(), "Wood"));
-            }
-            finally
-            {
-                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(guid);
-                Eaqs.Find(null);
-            }
+            });
         }
     
         [Fact]

@@ -552,13 +552,16 @@ namespace DrareVex.Tests
             Pack.NewWorld();
             ItemDrop mead = StandInWorld.MakeItem("MeadHealthMinor", "$item_mead_hp_minor", 10);
             ItemDrop baseMead = StandInWorld.MakeItem("MeadBaseHealthMinor", "$item_meadbase_hp_minor", 10);
-            Fermenter fermenter = Build<Fermenter>("fermenter", new Vector3(4f, 0f, 0f), made =>
+            Action<Fermenter> setup = made =>
             {
                 made.m_name = "$piece_fermenter";
                 made.m_fermentationDuration = 60f;
                 made.m_conversion.Add(new Fermenter.ItemConversion { m_from = baseMead, m_to = mead, m_producedItems = 6 });
                 made.m_outputPoint = Part(made, "tap", new Vector3(0f, 0.3f, 1f));
-            });
+            };
+            Fermenter fermenter = Build("fermenter", new Vector3(4f, 0f, 0f), setup);
+            // Built the same frame beside the roof, out in the open: it is never filled.
+            Fermenter open = Build("fermenter", new Vector3(4f, 0f, -8f), setup);
             BoxCollider roof = new GameObject("roof").AddComponent<BoxCollider>();
             roof.transform.position = new Vector3(4f, 3f, 0f);
             roof.size = new Vector3(12f, 0.2f, 12f);
@@ -570,6 +573,7 @@ namespace DrareVex.Tests
             Assert.Equal(7, Count(chest, mead));
             Assert.Equal(2, Count(chest, baseMead));
             Assert.Equal("MeadBaseHealthMinor".GetStableHashCode(), zdo.GetInt(ZDOVars.s_content));
+            Assert.Equal(0, Zdo(open).GetInt(ZDOVars.s_content));
         }
     }
 }
