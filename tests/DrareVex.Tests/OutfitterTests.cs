@@ -455,7 +455,7 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void TheWindowKeyAtAStandShowsItsBarAndAssignPutsThePickedLoadoutOnTheStand()
+        public void TheWindowKeyAtAStandShowsItsBarWhoseButtonsAssignRenameAndUnassignTheStand()
         {
             Player player = World();
             ArmorStand stand = PointedStand(player);
