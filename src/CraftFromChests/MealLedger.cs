@@ -186,13 +186,13 @@ namespace CraftFromChests
         internal static bool MenuCounts(MealMenus menus, bool atStation, bool cooking)
         {
             // Away from a station, only the every-menu choice counts; at one, the menu counts when
-            // that is chosen or when the station cooks.
+            // that is chosen, every station is, or the station cooks.
             if (!atStation)
             {
                 return menus == MealMenus.EveryMenu;
             }
 
-            return menus == MealMenus.EveryMenu || cooking;
+            return menus != MealMenus.CookingStations || cooking;
         }
 
         internal static MealSource Source(MealChests which, MealAwayFromGround away, bool groundOn, bool onGround)

@@ -345,27 +345,80 @@ namespace DrareVex.Tests
             Assert.False(small.Holds(9, 9, Inside));
         }
 
-        [Fact]
-        public void MealCountsShowAtTheRowsEndAndInTheDescription()
+        /// <summary>A mead base made at the station, which a fermenter makes into the mead returned.</summary>
+        private static ItemDrop MeadBase(CraftingStation bench)
         {
-            Player player = World(out CraftingStation bench);
             ItemDrop mead = StandInWorld.MakeItem("MeadHealthMinor", "$item_mead_hp_minor", 10, ItemDrop.ItemData.ItemType.Consumable);
             Recipe basis = Recipe("MeadBaseHealthMinor", "$item_meadbase_hp_minor", bench, wood, 1);
             GameObject fermenter = new GameObject("fermenter");
             fermenter.SetActive(false);
             fermenter.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = basis.m_item, m_to = mead });
             ZNetScene.instance.m_prefabs.Add(fermenter);
+            return mead;
+        }
+
+        [Fact]
+        public void MealCountsShowAtTheRowsEndAndInTheDescription()
+        {
+            Player player = World(out CraftingStation bench);
+            ItemDrop mead = MeadBase(bench);
+            // Most of the workbench's recipes make no food: it is no cooking station, and every station counts.
+            Recipe("Club", "$item_club", bench, wood, 5);
+            Recipe("ArrowWood", "$item_arrowwood", bench, wood, 2);
             Chest(new Vector3(3f, 0f, 0f), mead, 3);
             InventoryGui gui = OpenCrafting();
             Engine.Frames(2);
             Transform label = gui.m_availableRecipes[0].InterfaceElement.transform.Find("CraftFromChests_MealCount");
             Assert.Equal("3 in chests", label.GetComponent<TMP_Text>().text);
+            Pack.Setting<MealMenus>(Section, "MealMenus").Value = MealMenus.CookingStations;
+            Engine.Frames(2);
+            Assert.False(label.gameObject.activeSelf);
+            Pack.Setting<MealMenus>(Section, "MealMenus").Value = MealMenus.EveryStation;
 
             Pack.Setting<MealWhere>(Section, "MealWhere").Value = MealWhere.Description;
             Engine.Frames(2);
             Assert.StartsWith("<color=#", gui.m_recipeDecription.text);
             Assert.Contains(">In chests: 3</color>", gui.m_recipeDecription.text);
             Assert.False(label.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void OnHoarstoneGroundTheMealCountsEveryChestOnItHoweverFar()
+        {
+            Player player = HoarstoneTests.World();
+            HoarstoneTests.Walls(-12f, 0f, 5, 3);
+            wood = StandInWorld.MakeItem("Wood", "$item_wood");
+            CraftingStation bench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
+            bench.transform.position = new Vector3(0f, 0f, 6f);
+            ItemDrop mead = MeadBase(bench);
+            // One chest on the ground, out of the chest range; one far off it.
+            Chest(new Vector3(10f, 0f, 10f), mead, 3);
+            Chest(new Vector3(60f, 0f, 60f), mead, 4);
+            HoarstoneTests.Settle();
+            HoarstoneTests.PlaceStone(player);
+            HoarstoneTests.Settle(1f);
+            Pack.Setting<float>(Section, "Range").Value = 5f;
+            Pack.Setting<MealChests>(Section, "MealChests").Value = MealChests.HoarstoneGround;
+            player.SetCraftingStation(bench);
+            InventoryGui gui = OpenCrafting();
+            Engine.Frames(40);
+            Assert.Equal("3 in chests", gui.m_availableRecipes[0].InterfaceElement.transform.Find("CraftFromChests_MealCount").GetComponent<TMP_Text>().text);
+        }
+
+        [Fact]
+        public void WithARivalInstalledItStandsDownAndSaysWhy()
+        {
+            Pack.InOwnGame(() =>
+            {
+                Pack.Start(null, typeof(AzuCraftyBoxes.Plugin));
+                Player player = World(out CraftingStation bench);
+                Assert.False(Pack.Host(Section).Active);
+                Assert.Contains("AzuCraftyBoxes is installed, and two mods taking from the same chests at once could lose or copy items.", Pack.LogSince(0));
+                // The chests aren't used: the wood in one makes no club.
+                Recipe club = Recipe("Club", "$item_club", bench, wood, 5);
+                Chest(new Vector3(3f, 0f, 0f), wood, 10);
+                Assert.False(player.HaveRequirements(club, false, 1));
+            });
         }
     }
 }
