@@ -22,6 +22,7 @@ namespace ComfortBuild
         private static TextMeshProUGUI here;
         private static int orderSeen;
         private static int shownSeen;
+        private static object sceneSeen;
 
         /// <summary>The build menu the tab was last looked after in.</summary>
         internal static BuildUi Ui { get; private set; }
@@ -67,6 +68,12 @@ namespace ComfortBuild
 
         internal static void Tick()
         {
+            // A new scene, or none: the comfort line's strip went with the old one.
+            if (!ReferenceEquals(ZNetScene.instance, sceneSeen))
+            {
+                sceneSeen = ZNetScene.instance;
+                Line.Forget();
+            }
             Ui = Hud.instance != null ? Hud.instance.m_buildUi : null;
             if (Ui == null || !Module.IsOn) return;
             bool open = Ui.gameObject.activeSelf;
@@ -170,18 +177,31 @@ namespace ComfortBuild
         }
     }
 
-    /// <summary>Each time the build menu is set up, the Comfort tab comes or goes with the tool in hand.</summary>
+    /// <summary>
+    /// Each time the build menu is set up, the Comfort tab comes or goes with the tool in hand; after it, the old
+    /// buttons' badges are forgotten, and where the tab came in, the buttons' navigation is set up again.
+    /// </summary>
     [HarmonyPatch(typeof(BuildUi), nameof(BuildUi.OpenBuildMenu))]
     internal static class ComfortTabPatch
     {
-        private static void Prefix(BuildUi __instance)
+        private static void Prefix(BuildUi __instance, out bool __state)
+        {
+            bool added = false;
+            if (Module.IsOn)
+                Module.Guard("putting the Comfort tab in the build menu", () =>
+                {
+                    Player player = Player.m_localPlayer;
+                    bool want = Settings.ComfortTab.Value && ComfortTab.HasAny(player != null ? player.GetBuildTool() : null);
+                    added = Menu.Place(__instance, want) && want;
+                });
+            __state = added;
+        }
+
+        private static void Postfix(BuildUi __instance, bool __state)
         {
             if (!Module.IsOn) return;
-            Module.Guard("putting the Comfort tab in the build menu", () =>
-            {
-                Player player = Player.m_localPlayer;
-                Menu.Place(__instance, Settings.ComfortTab.Value && ComfortTab.HasAny(player != null ? player.GetBuildTool() : null));
-            });
+            Badges.Forget();
+            if (__state) Game.ConfigureNavigation(__instance);
         }
     }
 }

@@ -84,9 +84,11 @@ namespace ComfortBuild
             Player player = Player.m_localPlayer;
             if (player == null) return;
             Vector3 at = player.transform.position;
+            // The placement ghost in hand lies on the ghost layer: it isn't built, so it doesn't count.
+            int ghost = LayerMask.NameToLayer("ghost");
             foreach (Piece piece in Piece.s_allPieces)
             {
-                if (piece == null || piece.m_comfort <= 0 || Vector3.Distance(piece.transform.position, at) > Radius) continue;
+                if (piece == null || piece.m_comfort <= 0 || piece.gameObject.layer == ghost || Vector3.Distance(piece.transform.position, at) > Radius) continue;
                 if (!Counts(piece)) { unlit.Add(piece); continue; }
                 if (!piece.isActiveAndEnabled) continue;
                 things.Add(AsCandidate(piece));

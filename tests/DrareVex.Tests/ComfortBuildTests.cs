@@ -138,9 +138,13 @@ namespace DrareVex.Tests
             BuildUi menu = World();
             Pick(menu, "$se_rested_comfort");
             Player player = Player.m_localPlayer;
+            // The rug in hand and none placed: its ghost before the player is no rug near.
+            player.SetSelectedPiece(Button(menu, "rug").Piece);
+            Engine.Frame();
+            Transform line = Hud.instance.m_pieceDescription.transform.parent.parent.Find("ComfortBuild_Line");
+            Assert.StartsWith("<color=#8CD9FF>Comfort 1</color> (Carpet). Adds 1 here.", line.GetComponentInChildren<TMP_Text>().text);
             player.SetSelectedPiece(Button(menu, "stool").Piece);
             Place("chair", new Vector3(2f, 0f, 2f));
-            Transform line = Hud.instance.m_pieceDescription.transform.parent.parent.Find("ComfortBuild_Line");
             Assert.Equal("<color=#8CD9FF>Comfort 1</color> (Chair). Adds nothing here: the $piece_chair near you already gives 2. Not sheltered here: counted as if you were.",
                 line.GetComponentInChildren<TMP_Text>().text);
             // A fire that is out gives nothing; counted as lit, it does.
