@@ -12,7 +12,7 @@ namespace ZFighter
         }
 
         /// <summary>
-        /// Runs only while the module is on. Pieces that woke while it was off are not tracked.
+        /// Runs only while the module is on. Pieces that woke while it was off are taken in when it is switched on.
         /// </summary>
         private static void Postfix(WearNTear __instance)
         {

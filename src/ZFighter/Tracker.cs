@@ -65,6 +65,8 @@ namespace ZFighter
         internal static void Update()
         {
             if (!Module.IsOn) return;
+            // Nothing seen yet (the start, or switched on again after Clear): the pieces already built are taken in.
+            if (settingsSeen == null) foreach (WearNTear built in WearNTear.GetAllInstances()) Woke(built);
             var seen = (Settings.WhichOnTop.Value, Settings.NudgeMm.Value, Settings.Pieces.Value, Settings.Listed.Value,
                 Settings.LeftAlone.Value, Settings.Others.Value);
             if (seen != settingsSeen)
@@ -90,7 +92,7 @@ namespace ZFighter
             Nudged = 0;
         }
 
-        /// <summary>Forgets every piece; the next that wake are looked at afresh.</summary>
+        /// <summary>Forgets every piece; when switched on again, the pieces built then are looked at afresh.</summary>
         internal static void Clear()
         {
             Live.Clear();

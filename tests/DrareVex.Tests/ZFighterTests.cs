@@ -53,6 +53,10 @@ namespace DrareVex.Tests
             Engine.Frame();
             Assert.Equal(Vector3.one, big.localScale);
             Assert.Equal(new Vector3(0f, -0.25f, 0f), big.localPosition);
+            // Switched on again, the pieces already built are nudged again.
+            Pack.Setting<bool>(Section, "Enabled").Value = true;
+            Engine.Frame();
+            Assert.Equal(1.001f, big.localScale.x, 4);
         }
 
         [Fact]
@@ -72,6 +76,15 @@ namespace DrareVex.Tests
             Engine.Frame();
             Assert.Equal(Vector3.one, theirs.localScale);
             Assert.Equal(1.002f, mine.localScale.x, 4);
+            // Only the listed pieces: with none listed, every piece is drawn as the game draws it.
+            Pack.Setting<WhichPieces>(Section, "WhichPieces").Value = WhichPieces.OnlyListedPieces;
+            Engine.Frame();
+            Assert.Equal(Vector3.one, mine.localScale);
+            Assert.Equal(Vector3.one, small.localScale);
+            Pack.Setting<string>(Section, "ListedPieces").Value = "wood_floor_1x1";
+            Engine.Frame();
+            Assert.Equal(1.002f, mine.localScale.x, 4);
+            Assert.Equal(Vector3.one, small.localScale);
         }
 
         [Fact]
