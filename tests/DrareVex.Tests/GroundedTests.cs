@@ -184,6 +184,41 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void UnderTheWholeRugAHigherFloorUnderACornerWins()
+        {
+            Room room = World();
+            // A second floor, its top at 1.1, under the rug's corner but not under the cursor.
+            Object.Instantiate(room.Floor.gameObject, new Vector3(2.5f, 1f, 2.5f), Quaternion.identity);
+            Input.Hold(KeyCode.LeftAlt);
+            Engine.Frames(2);
+            Assert.Equal(0.98f, room.GhostY, 3);
+            Setting<LookUnder>("LookUnder").Value = LookUnder.WholeRug;
+            Engine.Frames(2);
+            Assert.Equal(1.08f, room.GhostY, 3);
+            Input.Release(KeyCode.LeftAlt);
+        }
+
+        [Fact]
+        public void ARugLaidOverARugAStepUpClimbsOnTopOrStaysLow()
+        {
+            Room room = World();
+            // A rug that sinks into what is under it, over a rug lying half a step up (as one laid over another does).
+            room.Rug.m_clipEverything = true;
+            room.Hold(room.Table);
+            room.Hold(room.Rug);
+            foreach (Piece piece in Piece.s_allPieces)
+                if (piece.name.StartsWith("rug_deer") && piece.gameObject != room.Player.GetPlacementGhost()) piece.transform.position = new Vector3(0f, 1.005f, 0f);
+            Input.Hold(KeyCode.LeftAlt);
+            Engine.Frames(2);
+            // On top (the default): a step above it; as low as it can: where it lies alone, a step under it.
+            Assert.Equal(1.01f, room.GhostY, 3);
+            Setting<Overlap>("Overlap").Value = Overlap.OneRugDeep;
+            Engine.Frames(2);
+            Assert.Equal(1f, room.GhostY, 3);
+            Input.Release(KeyCode.LeftAlt);
+        }
+
+        [Fact]
         public void PlansCountAsTheirPiecesOnlyWhileTheSettingSays()
         {
             KindRules rules = new KindRules { Rugs = new NameList(() => "rug_deer"), Floors = new NameList(() => "wood_floor"), PlansCount = true };

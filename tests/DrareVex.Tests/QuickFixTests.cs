@@ -213,6 +213,17 @@ namespace DrareVex.Tests
             club.m_durability = 10f;
             Engine.Seconds(1.5f);
             Assert.Equal(10f, club.m_durability);
+
+            // Near a Grinding Wheel, once NearPieces is on, what the wheel's setting covers: the club, not the sword.
+            Wheel().transform.position = new Vector3(-30f, 0f, 0f);
+            sword.m_durability = 10f;
+            player.transform.position = new Vector3(-28f, 0f, 0f);
+            Engine.Seconds(1.5f);
+            Assert.Equal(10f, club.m_durability);
+            Pack.Setting<bool>(Near, "NearPieces").Value = true;
+            Engine.Seconds(1.5f);
+            Assert.Equal(club.GetMaxDurability(), club.m_durability);
+            Assert.Equal(10f, sword.m_durability);
         }
     }
 }
