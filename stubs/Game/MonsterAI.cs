@@ -144,7 +144,7 @@ public class BaseAI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool MoveAndAvoid(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
 
-    /// <summary>Finds the way to the point: the straight line, where the navigation finds one.</summary>
+    /// <summary>Finds the way to the point that the pathfinding finds.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool FindPath(Vector3 target)
     {

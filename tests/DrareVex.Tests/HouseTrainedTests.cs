@@ -561,6 +561,24 @@ namespace DrareVex.Tests
             lox.transform.position = new Vector3(0f, 0f, -45f);
             Engine.Seconds(15f);
             Assert.Equal(-45f, lox.transform.position.z, 1);
+
+            // Stakes in the way: a follower takes the way round them, not through them.
+            GameObject stakes = new GameObject("piece_sharpstakes", typeof(ZNetView));
+            stakes.transform.position = new Vector3(0f, 0.5f, -20f);
+            stakes.AddComponent<Piece>();
+            BoxCollider points = stakes.AddComponent<BoxCollider>();
+            points.isTrigger = true;
+            points.size = new Vector3(4f, 1f, 0.5f);
+            Aoe hurts = stakes.AddComponent<Aoe>();
+            hurts.m_useTriggers = true;
+            hurts.m_damage.m_pierce = 20f;
+            Humanoid wolf = Creature("Wolf", new Vector3(0f, 0f, -35f));
+            wolf.GetComponent<Tameable>().Command(player);
+            float nearest = float.MaxValue;
+            for (float end = Time.time + 10f; Time.time < end; Engine.Frame())
+                if (Mathf.Abs(wolf.transform.position.z + 20f) < 1f) nearest = Mathf.Min(nearest, Mathf.Abs(wolf.transform.position.x));
+            Assert.InRange(nearest, 2.5f, 10f);
+            Assert.True(Vector3.Distance(wolf.transform.position, player.transform.position) < 5f);
         }
 
         [Fact]
