@@ -9,8 +9,14 @@ public class Smoke : MonoBehaviour, IMonoUpdater
     /// <summary>Every live puff.</summary>
     public static readonly List<IMonoUpdater> Instances = new List<IMonoUpdater>();
 
+    /// <summary>Listed, and, where it has a body, rising.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() => Instances.Add(this);
+    private void Awake()
+    {
+        Instances.Add(this);
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body != null) body.linearVelocity = Vector3.up;
+    }
 
     private void OnDestroy() => Instances.Remove(this);
 }

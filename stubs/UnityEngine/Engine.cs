@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's player loop. Not part of the engine's API: the host or a test drives it.
-// Engine.Frame() runs one frame: Start on new behaviours, Update, coroutines and timed invokes, LateUpdate,
-// OnGUI, then advances Time. Engine.Reset() empties the world for a fresh test.
+// Engine.Frame() runs one frame: Start on new behaviours, the bodies' physics step, Update, coroutines and timed
+// invokes, LateUpdate, OnGUI, then advances Time. Engine.Reset() empties the world for a fresh test.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -49,6 +49,7 @@ namespace UnityEngine
         {
             Input.BeginFrame();
             foreach (MonoBehaviour b in Live()) if (!b.started && Live(b)) { b.started = true; Call(b, "Start"); }
+            Physics.Step(Time.deltaTime);
             foreach (MonoBehaviour b in Live()) if (Live(b)) Call(b, "Update");
             foreach (MonoBehaviour b in Live()) if (Live(b)) StepRoutines(b);
             foreach (Timed t in timed.ToArray())

@@ -1,6 +1,8 @@
 // Stand-in for the engine's physics: colliders (box, sphere, capsule, mesh) with their world bounds, bodies that
 // hold a position and velocity, and the queries (overlaps, ray, line and shape casts, penetration) answered from the
-// colliders that exist, each taken as the box of its world bounds. No simulation runs.
+// colliders that exist, each taken as the box of its world bounds. Each frame a body that isn't kinematic moves by its
+// velocity and is sent OnCollisionEnter as it comes to touch a collider; nothing else is simulated (no gravity, no
+// bounce: it moves on).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -99,6 +101,8 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
+        /// <summary>The colliders it touched at the last step.</summary>
+        internal HashSet<Collider> touching = new HashSet<Collider>();
         /// <summary>Wakes a resting body; nothing is simulated here, so no body rests.</summary>
         public void WakeUp() { }
 
@@ -130,6 +134,26 @@ namespace UnityEngine
                 extent += new Vector3(Mathf.Abs(turned.x), Mathf.Abs(turned.y), Mathf.Abs(turned.z));
             }
             return new Bounds(middle, extent * 2f);
+        }
+
+        /// <summary>One step of the bodies: each that isn't kinematic moves by its velocity, and each collider it comes to
+        /// touch (solid, not its own, the pair and their layers not set to ignore each other) is sent to it in
+        /// OnCollisionEnter, once as the touch begins.</summary>
+        internal static void Step(float seconds)
+        {
+            foreach (Rigidbody body in Object.FindObjectsOfType<Rigidbody>())
+            {
+                if (body.isKinematic || body.linearVelocity == Vector3.zero) continue;
+                body.position += body.linearVelocity * seconds;
+                HashSet<Collider> touching = new HashSet<Collider>();
+                foreach (Collider own in body.GetComponentsInChildren<Collider>())
+                    if (own.enabled && !own.isTrigger)
+                        foreach (Collider other in Colliders(AllLayers, QueryTriggerInteraction.Ignore))
+                            if (other.attachedRigidbody != body && !GetIgnoreCollision(own, other) && !GetIgnoreLayerCollision(own.gameObject.layer, other.gameObject.layer)
+                                && own.bounds.Intersects(other.bounds) && touching.Add(other) && !body.touching.Contains(other))
+                                Engine.Send(body.gameObject, "OnCollisionEnter", new Collision(other));
+                body.touching = touching;
+            }
         }
 
         /// <summary>The live colliders on the layers of the mask, triggers by the interaction asked.</summary>

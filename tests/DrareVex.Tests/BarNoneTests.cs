@@ -96,6 +96,16 @@ namespace DrareVex.Tests
             Engine.Frame();
             Assert.True(Physics.GetIgnoreCollision(body, grate));
             Assert.NotNull(new GameObject("smoke").AddComponent<Smoke>().GetComponent<SmokePasser>());
+            // A puff rising from below passes the grate as it meets it.
+            GameObject rising = new GameObject("smoke", typeof(Rigidbody));
+            rising.transform.position = new Vector3(0f, 0f, 5f);
+            SphereCollider risingBody = rising.AddComponent<SphereCollider>();
+            rising.AddComponent<Smoke>();
+            Engine.Frame();
+            Assert.False(Physics.GetIgnoreCollision(risingBody, grate));
+            Engine.Seconds(1f);
+            Assert.True(Physics.GetIgnoreCollision(risingBody, grate));
+            Object.Destroy(rising);
             // A piece taken off the list blocks the smoke again.
             Setting<string>("SmokePieces").Value = "iron_floor_1x1";
             Engine.Frame();
