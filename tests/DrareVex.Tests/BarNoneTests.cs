@@ -130,6 +130,19 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void WithSmokeCollisionInstalledTheSmokePartStandsAside()
+        {
+            Pack.InOwnGame(() =>
+            {
+                Pack.Start(null, typeof(SmokeCollision.Plugin));
+                World();
+                Assert.Contains("Smoke_Collision (ExampleAuthor) is installed, so Bar None's smoke part stands aside", Pack.LogSince(0));
+                Assert.True(Pack.Host(Section).Active);
+                Assert.Null(new GameObject("smoke").AddComponent<Smoke>().GetComponent<SmokePasser>());
+            });
+        }
+
+        [Fact]
         public void ProjectilesPassListedPiecesByShooterAndSize()
         {
             Player player = World();
