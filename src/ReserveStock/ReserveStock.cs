@@ -105,8 +105,8 @@ namespace ReserveStock
         static bool Prefix(InventoryGui __instance) => PlaceStacks.Allows(GameHooks.OpenChest(__instance));
     }
 
-    // Holding E goes through this method as well.
-    [HarmonyPatch(typeof(Container), "StackAll")]
+    // Holding E: the chest's answer, ahead of StoreStash's hold-E prefix there, which leaves a skipped one skipped.
+    [HarmonyPatch(typeof(Container), "RPC_StackResponse")]
     internal static class PlaceStacksByHoldingE
     {
         [HarmonyPriority(Priority.VeryHigh)]

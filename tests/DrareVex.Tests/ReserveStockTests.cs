@@ -1,8 +1,5 @@
-using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Bootstrap;
 using DrareVex.Chests;
-using HarmonyLib;
 using ReserveStock;
 using UnityEngine;
 using Xunit;
@@ -96,8 +93,6 @@ namespace DrareVex.Tests
             Give(chest.GetInventory(), "Stone", "$item_stone", 1, 0, 0);
             Give(player.GetInventory(), "Stone", "$item_stone", 10, 0, 1);
             Pack.Setting<bool>(Section, "BlockPlaceStacks").Value = true;
-            // The game's own holding E, which Reserve Stock reaches (StoreStash's is its own setting).
-            Pack.Setting<bool>("StoreStash", "HoldE").Value = false;
             InventoryGui.instance.Show(chest);
             Engine.Frame();
             InventoryGui.instance.m_stackAllButton.Press();
@@ -112,44 +107,26 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void HexQuickStackStoragesQuickStackAndPlaceStacksLeaveReservedChestsAlone()
+        public void HexQuickStackStoragesQuickStackAndPlaceStacksLeaveReservedChestsAlone() => Pack.InOwnGame(() =>
         {
+            // HexQuickStackStorage installed beside the pack, loaded first (StoreStash then stands aside for it).
+            Pack.Start(null, typeof(HexQuickStackStorage.HexPlugin));
             Player player = Pack.NewWorld();
-            // HexQuickStackStorage comes in after the pack started (StoreStash refuses to start beside it), so its
-            // parts are looked up and Reserve Stock's patches on them made here, as the start does.
-            Chainloader.Start(typeof(HexQuickStackStorage.HexPlugin).Assembly);
-            Harmony harmony = new Harmony("drarevex.tests.reservestock.hex");
-            try
-            {
-                List<string> missing = new List<string>();
-                Hex.Resolve(missing);
-                Assert.Empty(missing);
-                Assert.Equal("HexQuickStackStorage is installed: its quick stack leaves reserved chests alone.", Hex.Status);
-                foreach (System.Type patch in new[] { typeof(Module).Assembly.GetType("ReserveStock.QuickStackLeavesReservedChestsAlone"), typeof(Module).Assembly.GetType("ReserveStock.HexPlaceStacks") })
-                    harmony.CreateClassProcessor(patch).Patch();
-                Container reserved = Chest("Reserved", new Vector3(2f, 0f, 0f));
-                Container free = Chest("Free", new Vector3(4f, 0f, 0f));
-                ChestHooks.NetView(reserved).GetZDO().Set(ChestReserve.Key, true);
-                Give(reserved.GetInventory(), "Stone", "$item_stone", 1, 0, 0);
-                Give(free.GetInventory(), "Wood", "$item_wood", 1, 0, 0);
-                Give(player.GetInventory(), "Stone", "$item_stone", 10, 0, 1);
-                Give(player.GetInventory(), "Wood", "$item_wood", 10, 1, 1);
-                Assert.Equal(10, HexQuickStackStorage.HexPlugin.QuickStack(player, 20f));
-                Assert.Equal(1, reserved.GetInventory().CountItems("$item_stone"));
-                Assert.Equal(11, free.GetInventory().CountItems("$item_wood"));
-                // Its Place stacks at the reserved chest, with the setting on.
-                Pack.Setting<bool>(Section, "BlockPlaceStacks").Value = true;
-                Assert.Equal(0, HexQuickStackStorage.HexPlugin.QuickStackOne(player, reserved));
-                Assert.Equal(10, player.GetInventory().CountItems("$item_stone"));
-            }
-            finally
-            {
-                harmony.UnpatchAll(harmony.Id);
-                // The stand-in's plug-in sits on the loader's object beside the pack's: only it goes.
-                Object.Destroy(Chainloader.PluginInfos[HexQuickStackStorage.HexPlugin.Guid].Instance);
-                Chainloader.PluginInfos.Remove(HexQuickStackStorage.HexPlugin.Guid);
-                Hex.Resolve(new List<string>());
-            }
-        }
+            Assert.Contains("Reserve Stock 0.1.18 is ready. HexQuickStackStorage is installed: its quick stack leaves reserved chests alone.", Pack.LogSince(0));
+            Container reserved = Chest("Reserved", new Vector3(2f, 0f, 0f));
+            Container free = Chest("Free", new Vector3(4f, 0f, 0f));
+            ChestHooks.NetView(reserved).GetZDO().Set(ChestReserve.Key, true);
+            Give(reserved.GetInventory(), "Stone", "$item_stone", 1, 0, 0);
+            Give(free.GetInventory(), "Wood", "$item_wood", 1, 0, 0);
+            Give(player.GetInventory(), "Stone", "$item_stone", 10, 0, 1);
+            Give(player.GetInventory(), "Wood", "$item_wood", 10, 1, 1);
+            Assert.Equal(10, HexQuickStackStorage.HexPlugin.QuickStack(player, 20f));
+            Assert.Equal(1, reserved.GetInventory().CountItems("$item_stone"));
+            Assert.Equal(11, free.GetInventory().CountItems("$item_wood"));
+            // Its Place stacks at the reserved chest, with the setting on.
+            Pack.Setting<bool>(Section, "BlockPlaceStacks").Value = true;
+            Assert.Equal(0, HexQuickStackStorage.HexPlugin.QuickStackOne(player, reserved));
+            Assert.Equal(10, player.GetInventory().CountItems("$item_stone"));
+        });
     }
 }
