@@ -246,7 +246,7 @@ public class Inventory
     public int m_changes;
 
     /// <summary>Tells the inventory's listeners (its chest, the window) that its contents changed.</summary>
-    private void Changed(bool fromLoad, bool updateBounds) => m_changes++;
+    private void Changed(bool fromLoad, bool updateBounds) { m_changes++; Changed(); }
 
     private Vector2i? EmptyCell()
     {
@@ -441,6 +441,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     /// <summary>The contents changed: they are saved to the record, unless they are being read from it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnContainerChanged()
     {
         if (m_loading) return;

@@ -158,7 +158,6 @@ public class InventoryGui : MonoBehaviour
         visible = true;
         UpdateCraftingPanel(false);
         m_currentContainer = container;
-        if (container != null) container.SetInUse(true);
         m_container.gameObject.SetActive(container != null);
     }
 
@@ -206,7 +205,7 @@ public class InventoryGui : MonoBehaviour
 
     /// <summary>
     /// Each frame with the window open: a container gone takes the container's part of the window down; one left
-    /// behind closes the window; else its contents are read again.
+    /// behind closes the window; else it is marked in use (from its first update on) and its contents are read again.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateContainer(Player player)
@@ -217,6 +216,7 @@ public class InventoryGui : MonoBehaviour
             return;
         }
         if (Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance) { Hide(); return; }
+        if (!m_currentContainer.IsInUse()) m_currentContainer.SetInUse(true);
         m_currentContainer.ReadAgain();
     }
 
