@@ -193,6 +193,20 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void TheFilterBoxStandsAsideWhileMyLittleUIsShows() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(MyLittleUI.Plugin));
+            Player player = World();
+            InputField filter = Craft(player, workbench).GetComponentInChildren<InputField>(true);
+            Engine.Frame();
+            Assert.True(InventoryGui.instance.m_crafting.Find("MLUI_FilterField").gameObject.activeSelf);
+            Assert.False(filter.gameObject.activeInHierarchy);
+            BepInEx.Bootstrap.Chainloader.PluginInfos[MyLittleUI.Plugin.Guid].Instance.Config["Crafting", "Filter field"].BoxedValue = false;
+            Engine.Frames(2);
+            Assert.True(filter.gameObject.activeInHierarchy);
+        });
+
+        [Fact]
         public void MiddleClickStarsARecipeAndOnAStarredOneOpensItsLists()
         {
             Player player = World();

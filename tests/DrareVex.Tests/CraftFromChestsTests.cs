@@ -265,6 +265,23 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void MyLittleUIsMulticraftIsHiddenForTheAmountOrTheAmountStandsAside() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(MyLittleUI.Plugin));
+            World(out CraftingStation bench);
+            Recipe("ArrowWood", "$item_arrowwood", bench, wood, 2);
+            InventoryGui gui = OpenCrafting();
+            Transform panel = gui.m_craftButton.transform.parent.Find("CraftFromChests_Amount");
+            // Out of the box its Multicraft can't queue, and the amount shows.
+            Assert.True(panel.gameObject.activeSelf);
+            Assert.False(MyLittleUI.MultiCraft.CanQueue(gui));
+            Pack.Setting<bool>(Section, "HideMyLittleUIMulticraft").Value = false;
+            Engine.Frames(2);
+            Assert.True(MyLittleUI.MultiCraft.CanQueue(gui));
+            Assert.False(panel.gameObject.activeSelf);
+        });
+
+        [Fact]
         public void AFiveFoldCraftRaisesTheSkillInFiveSteps()
         {
             Player player = World(out CraftingStation bench);

@@ -165,6 +165,20 @@ namespace DrareVex.Tests
             Engine.Frame();
             Assert.Equal(30, far.GetInventory().CountItems("$item_wood"));
             Assert.Equal(1, near.GetInventory().CountItems("$item_wood"));
+            // The button in the chest window marks it too; the personal button beside the inventory fills your chests.
+            InventoryGui.instance.Show(near);
+            Engine.Frame();
+            Button(MineButton.ObjectName).Press();
+            Engine.Frame();
+            Assert.True(ChestMine.IsMine(near, ChestClaims.PlayerId()));
+            InventoryGui.instance.Hide();
+            Give(player.GetInventory(), "Wood", "$item_wood", 5, 0, 1);
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            Button("StoreStash_PersonalButton").Press();
+            Engine.Frame();
+            Assert.Equal(0, player.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(36, far.GetInventory().CountItems("$item_wood") + near.GetInventory().CountItems("$item_wood"));
         }
 
         [Fact]
@@ -271,7 +285,40 @@ namespace DrareVex.Tests
             Assert.All(sorted, each => Assert.Equal(1, each.m_gridPos.y));
             Assert.Equal(new[] { 0, 1 }, sorted.Select(each => each.m_gridPos.x));
             Assert.Equal(25, sorted.Single(each => each.m_shared.m_name == "$item_wood").m_stack);
+            // A chest: its own Sort button, and with SortOnOpen at EveryChest, sorted as its window opens.
+            Container chest = Chest("Chest", new Vector3(2f, 0f, 0f));
+            Give(chest.GetInventory(), "Wood", "$item_wood", 10, 1, 0);
+            Give(chest.GetInventory(), "Wood", "$item_wood", 15, 3, 1);
+            InventoryGui.instance.Show(chest);
+            Engine.Frames(2);
+            Assert.Equal(2, chest.GetInventory().NrOfItems());
+            Button("StoreStash_ChestSortButton").Press();
+            Assert.Equal(25, chest.GetInventory().GetAllItems().Single().m_stack);
+            InventoryGui.instance.Hide();
+            Give(chest.GetInventory(), "Wood", "$item_wood", 5, 4, 1);
+            Pack.Setting<SortOnOpenChoice>(Section, "SortOnOpen").Value = SortOnOpenChoice.EveryChest;
+            Engine.Frame();
+            InventoryGui.instance.Show(chest);
+            Engine.Frame();
+            Assert.Equal(30, chest.GetInventory().GetAllItems().Single().m_stack);
         }
+
+        [Fact]
+        public void WithMultiUserChestInstalledNoChestIsSorted() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(MultiUserChest.Plugin));
+            World();
+            Pack.Setting<SortOnOpenChoice>(Section, "SortOnOpen").Value = SortOnOpenChoice.EveryChest;
+            Container chest = Chest("Chest", new Vector3(2f, 0f, 0f));
+            Give(chest.GetInventory(), "Wood", "$item_wood", 10, 1, 0);
+            Give(chest.GetInventory(), "Wood", "$item_wood", 15, 3, 1);
+            InventoryGui.instance.Show(chest);
+            Engine.Frames(2);
+            Input.Press(KeyCode.O);
+            Engine.Frame();
+            Assert.Equal(2, chest.GetInventory().NrOfItems());
+            Assert.Contains("MultiUserChest is loaded, so chests aren't sorted", Pack.LogSince(0));
+        });
 
         [Fact]
         public void AChestSetUpForWoodInItsSetupWindowTakesWoodItNeverHeld()
@@ -396,6 +443,39 @@ namespace DrareVex.Tests
             Assert.Equal(25, second.GetInventory().CountItems("$item_wood"));
             Assert.StartsWith("Tidied 2 chests", MessageHud.instance.m_shown.Last());
         }
+
+        [Fact]
+        public void TheSetupButtonOpensTheWindowWhoseRenameMyLittleUIsHoverFollows() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(MyLittleUI.Plugin));
+            World();
+            Container chest = Chest("Chest", new Vector3(2f, 0f, 0f));
+            Assert.EndsWith("\nChest: 0 stacks", chest.GetHoverText());
+            InventoryGui.instance.Show(chest);
+            Engine.Frame();
+            Button("StoreStash_SetupButton").Press();
+            Engine.Frame();
+            Assert.True(SetupWindow.IsOpen);
+            InventoryGui.instance.m_crafting.parent.Find("StoreStash_SetupWindow").GetComponentsInChildren<UnityEngine.UI.InputField>().First().Type("Wood store");
+            Engine.Frame();
+            Assert.EndsWith("\nWood store: 0 stacks", chest.GetHoverText());
+        });
+
+        [Fact]
+        public void HexQuickStackStoragesFavoritesAndJunkAreTakenInAtTheStart() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null);
+            // Its files lie in the config folder before the pack's first frame, where it reads them.
+            System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "HexQuickStackStorage.favorites.txt"), "$item_wood\n");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "HexQuickStackStorage.junk.txt"), "$item_stone\n$item_resin\n");
+            Pack.NewWorld();
+            Assert.True(DrareVex.ItemMarks.Favorites.List.Has("$item_wood"));
+            Assert.Equal(2, TrashMarks.List.Count);
+            string log = Pack.LogSince(0);
+            Assert.Contains("Took in 1 favorites from HexQuickStackStorage.favorites.txt", log);
+            Assert.Contains("Took in 2 trash marks from HexQuickStackStorage.junk.txt", log);
+        });
 
         private static void Click(SetupClicks control)
             => control.OnPointerClick(new UnityEngine.EventSystems.PointerEventData { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
