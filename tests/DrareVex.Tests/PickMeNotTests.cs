@@ -134,6 +134,25 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void ALockedPlantIsntRemovedWithPlantEverythingsCultivator() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(Advize_PlantEverything.Plugin));
+            Pickable bush = World();
+            bush.gameObject.AddComponent<Piece>();
+            Player player = Player.m_localPlayer;
+            player.EquipItem(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Cultivator"), 1));
+            LockKey();
+            Input.Press(KeyCode.Mouse2);
+            Engine.Frames(2);
+            Assert.True(bush != null);
+            Assert.Equal("It's locked: unlock it before removing it.", Said);
+            LockKey();
+            Input.Press(KeyCode.Mouse2);
+            Engine.Frames(2);
+            Assert.True(bush == null);
+        });
+
+        [Fact]
         public void APlantPlantedStartsLockedAndItsLockGoesOnToWhatItGrowsInto()
         {
             World();

@@ -99,6 +99,30 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void WithAnotherSplitWindowModTheSplitWindowIsLeftToItAndTheChestButtonsStay() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(BetterSplitDialog.Plugin));
+            World();
+            ShiftClick(Gui.m_containerGrid);
+            Assert.True(Gui.m_splitDialog.IsActive);
+            Assert.Equal("", Buttons());
+            Assert.True(GameObject.Find("PortionControl_ChestMinusOne").activeInHierarchy);
+            Assert.Contains("BetterSplitDialog is installed and adds buttons to the same split window, so Portion Control leaves the split window to it", Pack.LogSince(0));
+        });
+
+        [Fact]
+        public void WithCurrencyPocketTheOneClickButtonsFollowTheirSetting() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(CurrencyPocket.Plugin));
+            World();
+            ShiftClick(Gui.m_containerGrid);
+            Assert.Equal("Min | -1 | 50% | +1 | Max", Buttons());
+            Setting<WithCurrencyPocket>("WithCurrencyPocket").Value = WithCurrencyPocket.OneClickButtonsShown;
+            Engine.Frame();
+            Assert.Equal(new[] { "Min", "-1", "50%", "+1", "Max", "20% (10)", "25% (12)", "1", "2", "5", "10", "20", "30", "All -1", "Max weight (50)" }.Order(), Buttons().Split(" | ").Order());
+        });
+
+        [Fact]
         public void TheSliderButtonsTheAmountBoxAndTheKeysSetTheAmount()
         {
             World();

@@ -18,10 +18,6 @@ namespace DrareVex.Tests
     {
         private const string Section = "Spare Keys";
 
-        /// <summary>Another mod installed beside the pack, with settings of its own.</summary>
-        [BepInPlugin("tester.othermod", "Other Mod", "1.0.0")]
-        private sealed class OtherMod : BaseUnityPlugin { }
-
         /// <summary>The settings window: draws what the test gives it in each IMGUI pass.</summary>
         private sealed class Window : MonoBehaviour
         {
@@ -31,22 +27,9 @@ namespace DrareVex.Tests
 
         private static ConfigEntry<T> Setting<T>(string key) => Pack.Setting<T>(Section, key);
 
-        /// <summary>A mod with one key setting, for as long as the test runs <paramref name="work"/>.</summary>
-        private static void WithOtherMod(KeyboardShortcut key, Action<ConfigEntry<KeyboardShortcut>> work)
-        {
-            OtherMod mod = new GameObject("OtherMod").AddComponent<OtherMod>();
-            Chainloader.PluginInfos[mod.Info.Metadata.GUID] = mod.Info;
-            try
-            {
-                ConfigEntry<KeyboardShortcut> entry = mod.Config.Bind("Keys", "Ping key", key, "Pings.");
-                entry.Value = key;
-                work(entry);
-            }
-            finally
-            {
-                Chainloader.PluginInfos.Remove(mod.Info.Metadata.GUID);
-            }
-        }
+        /// <summary>One of the key settings of Shortcuts, a mod installed before the pack.</summary>
+        private static ConfigEntry<KeyboardShortcut> ShortcutsKey(string key)
+            => Chainloader.PluginInfos[Shortcuts.Plugin.Guid].Instance.Config.TryGetEntry("Shortcuts", key, out ConfigEntry<KeyboardShortcut> entry) ? entry : null;
 
         private static GameObject Named(string name) => Engine.Objects.FirstOrDefault(go => go.name == name);
 
@@ -153,81 +136,104 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void OtherModsKeysAndConsoleBindsCountAndAKeyTwoUseAtOnceIsAClash()
+        public void OtherModsKeysAndConsoleBindsCountAndAKeyTwoUseAtOnceIsAClash() => Pack.InOwnGame(() =>
         {
+            Pack.Start(null, typeof(Shortcuts.Plugin));
             Pack.NewWorld();
             Terminal.m_binds[KeyCode.F8] = new List<string> { "god" };
-            WithOtherMod(new KeyboardShortcut(KeyCode.F7), entry =>
-            {
-                OpenMap();
-                Assert.Equal(Settings.ColourOf(Status.Used), ColourOf("SpareKeys_Window", "F7"));
-                Assert.Equal(Settings.ColourOf(Status.Used), ColourOf("SpareKeys_Window", "F8"));
-                PointAt(Cap("SpareKeys_Window", "F7"));
-                Assert.Contains("F7, nothing held: used. Other Mod: Ping key", WindowWords);
+            ConfigEntry<KeyboardShortcut> entry = ShortcutsKey("TakeScreenshotShortcut");
+            entry.Value = new KeyboardShortcut(KeyCode.F7);
+            OpenMap();
+            Assert.Equal(Settings.ColourOf(Status.Used), ColourOf("SpareKeys_Window", "F7"));
+            Assert.Equal(Settings.ColourOf(Status.Used), ColourOf("SpareKeys_Window", "F8"));
+            PointAt(Cap("SpareKeys_Window", "F7"));
+            Assert.Contains("F7, nothing held: used. Shortcuts: TakeScreenshotShortcut", WindowWords);
+            // The game's own keys that Shortcuts makes settings of are read from those: the game's F11 is gone with it.
+            Assert.Contains("ComfyMods' Shortcuts is installed", Pack.LogSince(0));
+            Assert.Equal(Settings.ColourOf(Status.Free), ColourOf("SpareKeys_Window", "F11"));
 
-                // Off, the console's binds don't count.
-                Setting<bool>("ConsoleBinds").Value = false;
-                Engine.Seconds(1f);
-                Assert.Equal(Settings.ColourOf(Status.Free), ColourOf("SpareKeys_Window", "F8"));
+            // Off, the console's binds don't count.
+            Setting<bool>("ConsoleBinds").Value = false;
+            Engine.Seconds(1f);
+            Assert.Equal(Settings.ColourOf(Status.Free), ColourOf("SpareKeys_Window", "F8"));
 
-                // The other mod on Insert too: its when unknown, it works anywhere and clashes with the key map's key.
-                entry.Value = new KeyboardShortcut(KeyCode.Insert);
-                Engine.Seconds(1f);
-                Assert.Equal(Settings.ColourOf(Status.Clash), ColourOf("SpareKeys_Window", "Ins"));
-                // Taken as maybe, the clash only it could make is amber.
-                Setting<UnknownRule>("UnknownWhen").Value = UnknownRule.Maybe;
-                Engine.Seconds(1f);
-                Assert.Equal(Settings.ColourOf(Status.MaybeClash), ColourOf("SpareKeys_Window", "Ins"));
-                // Told it works only with the build menu open, where the key map's key never does, it is no clash.
-                Setting<string>("WhensForOtherModsKeys").Value = "Other Mod: Ping key = build menu";
-                Engine.Seconds(1f);
-                Assert.Equal(Settings.ColourOf(Status.Shared), ColourOf("SpareKeys_Window", "Ins"));
-                Setting<SharedRule>("SharedKeys").Value = SharedRule.CountedAsClashes;
-                Engine.Seconds(1f);
-                Assert.Equal(Settings.ColourOf(Status.Clash), ColourOf("SpareKeys_Window", "Ins"));
-            });
-        }
-
-        [Fact]
-        public void AtTheStartTheClashesGoIntoTheLogWhenAskedFor()
-        {
-            Pack.NewWorld();
-            WithOtherMod(new KeyboardShortcut(KeyCode.Insert), entry =>
-            {
-                // As at the next start of the game, with the setting on.
-                typeof(Collector).GetField("clashesLogged", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-                Setting<bool>("LogClashesAtStart").Value = true;
-                int mark = Pack.LogMark;
-                Engine.Frames(2);
-                string log = Pack.LogSince(mark);
-                Assert.Contains("1 clash, as far as can be seen:\n  Insert: ", log);
-                Assert.Contains("Other Mod: Ping key", log);
-                Engine.Frames(2);
-                Assert.Equal(log, Pack.LogSince(mark));
-            });
-        }
+            // The other mod on Insert too: its when unknown, it works anywhere and clashes with the key map's key.
+            entry.Value = new KeyboardShortcut(KeyCode.Insert);
+            Engine.Seconds(1f);
+            Assert.Equal(Settings.ColourOf(Status.Clash), ColourOf("SpareKeys_Window", "Ins"));
+            // Taken as maybe, the clash only it could make is amber.
+            Setting<UnknownRule>("UnknownWhen").Value = UnknownRule.Maybe;
+            Engine.Seconds(1f);
+            Assert.Equal(Settings.ColourOf(Status.MaybeClash), ColourOf("SpareKeys_Window", "Ins"));
+            // Told it works only with the build menu open, where the key map's key never does, it is no clash.
+            Setting<string>("WhensForOtherModsKeys").Value = "Shortcuts: TakeScreenshotShortcut = build menu";
+            Engine.Seconds(1f);
+            Assert.Equal(Settings.ColourOf(Status.Shared), ColourOf("SpareKeys_Window", "Ins"));
+            Setting<SharedRule>("SharedKeys").Value = SharedRule.CountedAsClashes;
+            Engine.Seconds(1f);
+            Assert.Equal(Settings.ColourOf(Status.Clash), ColourOf("SpareKeys_Window", "Ins"));
+        });
 
         [Fact]
-        public void AModsPlainKeyCountsUnderModifiersAsThePlainKeyRuleSays()
+        public void AtTheStartTheClashesGoIntoTheLogWhenAskedFor() => Pack.InOwnGame(() =>
         {
+            Pack.Start("[Spare Keys]\nLogClashesAtStart = true\n", typeof(Shortcuts.Plugin));
             Pack.NewWorld();
-            WithOtherMod(new KeyboardShortcut(KeyCode.F7), entry =>
+            Engine.Frames(2);
+            string log = Pack.LogSince(0);
+            Assert.Contains("2 clashes, as far as can be seen:\n  L: Shortcuts: DebugRemoveDropsShortcut · Outfitter: Window key", log);
+            Assert.Contains("\n  Left Ctrl + Z: Shortcuts: DebugFlyShortcut (its Z may still fire) · Terraformer: Undo key", log);
+            Engine.Frames(2);
+            Assert.Single(Pack.LogSince(0).Split('\n'), line => line.Contains("as far as can be seen"));
+        });
+
+        [Fact]
+        public void AModsPlainKeyCountsUnderModifiersAsThePlainKeyRuleSays() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(Shortcuts.Plugin));
+            Pack.NewWorld();
+            ShortcutsKey("TakeScreenshotShortcut").Value = new KeyboardShortcut(KeyCode.F7);
+            OpenMap();
+            int f7 = (int)KeyCode.F7;
+            int[] ctrl = { (int)KeyCode.LeftControl };
+            Assert.Equal(Status.Used, Collector.Table.StateOf(f7, ctrl).Status);
+            Setting<PlainRule>("PlainKeyUnderModifiers").Value = PlainRule.GameAndLooseReadersOnly;
+            Engine.Seconds(1f);
+            Assert.Equal(Status.WithModifier, Collector.Table.StateOf(f7, ctrl).Status);
+            Assert.Equal(Status.Used, Collector.Table.StateOf(f7, Combo.NoMods).Status);
+            // The game's own keys still fire whatever else is held.
+            Assert.Equal(Status.Used, Collector.Table.StateOf((int)KeyCode.F9, ctrl).Status);
+            Setting<PlainRule>("PlainKeyUnderModifiers").Value = PlainRule.Never;
+            Engine.Seconds(1f);
+            Assert.Equal(Status.WithModifier, Collector.Table.StateOf((int)KeyCode.F9, ctrl).Status);
+        });
+
+        [Fact]
+        public void WithBindruneInstalledInsertIsLeftToItAndTheCodeScanFindsItsKey() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(Bindrune.Plugin));
+            Pack.NewWorld();
+            OpenMap();
+            Assert.False(KeyMapWindow.IsOpen);
+            Assert.True(Bindrune.Plugin.WindowOpen);
+            Assert.Contains("Bindrune is installed and uses Insert too: Spare Keys leaves Insert to it.", Pack.LogSince(0));
+
+            // The code scan, started with the game, finds the Insert that Bindrune reads in its code, with no setting.
+            for (int wait = 0; wait < 200 && !Pack.LogSince(0).Contains("fixed key reads found"); wait++)
             {
-                OpenMap();
-                int f7 = (int)KeyCode.F7;
-                int[] ctrl = { (int)KeyCode.LeftControl };
-                Assert.Equal(Status.Used, Collector.Table.StateOf(f7, ctrl).Status);
-                Setting<PlainRule>("PlainKeyUnderModifiers").Value = PlainRule.GameAndLooseReadersOnly;
-                Engine.Seconds(1f);
-                Assert.Equal(Status.WithModifier, Collector.Table.StateOf(f7, ctrl).Status);
-                Assert.Equal(Status.Used, Collector.Table.StateOf(f7, Combo.NoMods).Status);
-                // The game's own keys still fire whatever else is held.
-                Assert.Equal(Status.Used, Collector.Table.StateOf((int)KeyCode.F2, ctrl).Status);
-                Setting<PlainRule>("PlainKeyUnderModifiers").Value = PlainRule.Never;
-                Engine.Seconds(1f);
-                Assert.Equal(Status.WithModifier, Collector.Table.StateOf((int)KeyCode.F2, ctrl).Status);
-            });
-        }
+                System.Threading.Thread.Sleep(25);
+                Engine.Frame();
+            }
+            Assert.Contains("[Info:Spare Keys] Read 5 mods' code in ", Pack.LogSince(0));
+            Assert.Contains("ms: 1 fixed key reads found.", Pack.LogSince(0));
+            Setting<KeyboardShortcut>("OpenKey").Value = new KeyboardShortcut(KeyCode.F7);
+            Input.Press(KeyCode.F7);
+            Engine.Frames(2);
+            Assert.True(KeyMapWindow.IsOpen);
+            Assert.Equal(Settings.ColourOf(Status.Maybe), ColourOf("SpareKeys_Window", "Ins"));
+            PointAt(Cap("SpareKeys_Window", "Ins"));
+            Assert.Contains("Insert, nothing held: maybe used. Bindrune", WindowWords);
+        });
 
         [Fact]
         public void APanelStandsBesideItsWindowWhereThereIsRoomAndNeverOverIt()
