@@ -172,10 +172,6 @@ namespace DrareVex.Tests
             return value;
         }
 
-        /// <summary>A plugin another mod's own start made, as the loader keeps it.</summary>
-        [BepInEx.BepInPlugin(Outfitter.Module.ExtraSlots, "ExtraSlots", "1.0.0")]
-        private sealed class RivalPlugin : BepInEx.BaseUnityPlugin { }
-
         [Fact]
         public void AfterTheStartOutfitterIsActiveWithNoPartMissing()
         {
@@ -517,24 +513,15 @@ namespace DrareVex.Tests
         }
     
         [Fact]
-        public void AnInventoryModWithSlotsOfItsOwnKeepsOutfitterOffAndSaysWhy()
+        public void AnInventoryModWithSlotsOfItsOwnKeepsOutfitterOffAndSaysWhy() => Pack.InOwnGame(() =>
         {
+            Pack.Start(null, typeof(ExtraSlots.Plugin));
             World();
-            RivalPlugin rival = new GameObject("ExtraSlots").AddComponent<RivalPlugin>();
-            BepInEx.Bootstrap.Chainloader.PluginInfos[Outfitter.Module.ExtraSlots] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(Outfitter.Module.ExtraSlots, "ExtraSlots", "1.0.0"), rival);
-            try
-            {
-                QoLModule module = Pack.Host(Section).Module;
-                List<string> missing = new List<string>(), optional = new List<string>();
-                module.Resolve(missing, optional);
-                Assert.Equal(new[] { "rival:ExtraSlots" }, missing);
-                Assert.StartsWith("ExtraSlots gives your inventory rows or slots of its own, which Outfitter doesn't know", module.DescribeMissing(missing));
-            }
-            finally
-            {
-                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Outfitter.Module.ExtraSlots);
-            }
-        }
+            Assert.False(Pack.Host(Section).Active);
+            Assert.Contains("Outfitter is off. ExtraSlots gives your inventory rows or slots of its own, which Outfitter doesn't know", Pack.LogSince(0));
+            Key(KeyCode.L);
+            Assert.False(LoadoutWindow.Open);
+        });
 
         [Fact]
         public void ALoadoutFileReadsBackWhatWasWrittenAndMovesUpAVersionOnlyForFoodSlotsAndFlags()

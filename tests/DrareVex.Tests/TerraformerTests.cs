@@ -434,5 +434,15 @@ namespace DrareVex.Tests
             Assert.DoesNotContain("[Warning:Terraformer]", log);
             Assert.DoesNotContain("[Error:Terraformer]", log);
         }
+
+        [Fact]
+        public void AnotherModChangingTheTerrainToolsKeepsTerraformerOffAndSaysWhy() => Pack.InOwnGame(() =>
+        {
+            Pack.Start(null, typeof(AdvancedTerrainModifiers.Plugin));
+            Player player = Holding("Hoe");
+            Assert.False(Pack.Host(Section).Active);
+            Assert.DoesNotContain(Menu(player), piece => piece.StartsWith("Terraformer_"));
+            Assert.Contains("Terraformer is off. AdvancedTerrainModifiers is installed, and two mods changing the same terrain tools would undo each other.", Pack.LogSince(0));
+        });
     }
 }

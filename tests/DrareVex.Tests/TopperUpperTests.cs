@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
 using DrareVex.Chests;
 using DrareVex.Kit;
 using TopperUpper;
@@ -431,33 +429,19 @@ namespace DrareVex.Tests
             Assert.Equal(6, torch.GetComponent<ZNetView>().m_sent.Count(sent => sent.Method == "RPC_AddFuel"));
         }
 
-        [BepInPlugin("TastyChickenLegs.AutomaticFuel", "AutomaticFuel", "1.0.0")]
-        private sealed class RivalFeeder : BaseUnityPlugin { }
-
         [Fact]
-        public void WithAnotherFeedingModInstalledNothingIsFedAndTheLogSaysWhy()
+        public void WithAnotherFeedingModInstalledNothingIsFedAndTheLogSaysWhy() => Pack.InOwnGame(() =>
         {
+            Pack.Start(null, typeof(AutomaticFuel.Plugin));
             Pack.NewWorld();
             ItemDrop resin = StandInWorld.MakeItem("Resin", "$item_resin");
             Fireplace torch = Torch(new Vector3(2f, 0f, 0f), resin);
             Container chest = Chest(new Vector3(-2f, 0f, 0f), (resin, 60));
-            RivalFeeder rival = new GameObject("AutomaticFuel").AddComponent<RivalFeeder>();
-            Chainloader.PluginInfos[rival.Info.Metadata.GUID] = rival.Info;
-            int mark = Pack.LogMark;
-            try
-            {
-                Rivals.Resolve();
-                Engine.Seconds(4f);
-                Assert.Equal(60, Count(chest, resin));
-                Assert.Equal("AutomaticFuel feeds it", Registry.Of(torch).Why);
-                Assert.Contains("AutomaticFuel is installed and feeds lights and stations itself, so Topper-Upper feeds none", Pack.LogSince(mark));
-            }
-            finally
-            {
-                Chainloader.PluginInfos.Remove(rival.Info.Metadata.GUID);
-                Rivals.Resolve();
-            }
-        }
+            Engine.Seconds(4f);
+            Assert.Equal(60, Count(chest, resin));
+            Assert.Equal("AutomaticFuel feeds it", Registry.Of(torch).Why);
+            Assert.Contains("AutomaticFuel is installed and feeds lights and stations itself, so Topper-Upper feeds none", Pack.LogSince(0));
+        });
 
         [Fact]
         public void TwoTorchesFedInOneCountTogetherLeaveTheReserveWhole()
