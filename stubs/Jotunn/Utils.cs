@@ -9,10 +9,11 @@ namespace Jotunn.Utils
 {
     public static class ConfigManagerUtils
     {
-        private const string ManagerGuid = "com.bepis.bepinex.configurationmanager";
+        /// <summary>The ids of the settings window's builds, tried in order, as the pack's own lookups try them.</summary>
+        private static readonly string[] ManagerGuids = { "_shudnal.ConfigurationManager", "com.bepis.bepinex.configurationmanager" };
 
-        /// <summary>The settings window plug-in, or null when none is installed.</summary>
-        public static BaseUnityPlugin Plugin => Chainloader.PluginInfos.TryGetValue(ManagerGuid, out PluginInfo info) ? info.Instance : null;
+        /// <summary>The settings window plug-in installed, or null when none is.</summary>
+        public static BaseUnityPlugin Plugin => ManagerGuids.Select(guid => Chainloader.PluginInfos.TryGetValue(guid, out PluginInfo info) ? info.Instance : null).FirstOrDefault(found => found != null);
 
         /// <summary>Asks the settings window to read the settings again; nothing to do when it isn't installed.</summary>
         public static void BuildSettingList()

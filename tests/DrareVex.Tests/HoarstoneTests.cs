@@ -355,5 +355,9 @@ namespace DrareVex.Tests
             Assert.Equal(Section, Kit.ModuleSettings.HintsOf(Pack.Setting<int>(Part("Settlements"), "JoinDistance")).Category);
             Assert.True(Kit.ModuleSettings.HintsOf(Pack.Setting<bool>(Part("Settlements"), "Unfolded")).HideSettingName);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Settlements", "Pieces this close belong together (m)"));
     }
 }

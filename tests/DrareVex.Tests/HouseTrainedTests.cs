@@ -609,5 +609,9 @@ namespace DrareVex.Tests
             Engine.Seconds(1f);
             Assert.True(boar.transform.position.z > 50f);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Fighting", "Tames fight back when hit"));
     }
 }

@@ -344,5 +344,9 @@ namespace DrareVex.Tests
             Assert.Null(index.KeyAt(new Vector3(-40.5f, 0f, 7.9f)));
             Assert.Equal("Camp:Fuling Village", index.KeyForName("fuling village"));
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Death markers", "Minimap: size fully zoomed out (%)"));
     }
 }

@@ -920,5 +920,9 @@ namespace DrareVex.Tests
             Assert.Equal(1f, small);
             Assert.True(canvas.scaleFactor > small);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Window and keys", "Window key"));
     }
 }

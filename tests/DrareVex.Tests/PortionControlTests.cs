@@ -255,5 +255,9 @@ namespace DrareVex.Tests
             Engine.Frames(2);
             Assert.Equal("$item_wood: ", byItem.Value);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Split window: right-click an amount", "Right-click an amount: the leftover"));
     }
 }

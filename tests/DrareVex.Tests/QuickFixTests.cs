@@ -214,5 +214,9 @@ namespace DrareVex.Tests
             Engine.Seconds(1.5f);
             Assert.Equal(10f, club.m_durability);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Grinding Wheel and Smith's Anvil", "Repair with the Use key"));
     }
 }

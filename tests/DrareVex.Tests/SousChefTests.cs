@@ -257,5 +257,9 @@ namespace DrareVex.Tests
             Engine.Frame();
             Assert.True(IMGUI.Shows("How cooked food comes out   (changed)"));
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("How cooked food comes out", "Batch window (seconds)"));
     }
 }

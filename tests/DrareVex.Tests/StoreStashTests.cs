@@ -399,5 +399,19 @@ namespace DrareVex.Tests
 
         private static void Click(SetupClicks control)
             => control.OnPointerClick(new UnityEngine.EventSystems.PointerEventData { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+
+        [Fact]
+        public void AGroupOfTheSettingsFoldsUnderItsPartInTheSettingsWindow() => Pack.InOwnGame(() =>
+        {
+            ConfigWindow.Open();
+            int shut = ConfigWindow.Drawn("Search radius (meters)");
+            Pack.Setting<bool>(Section, "WhichChestsUnfolded").Value = true;
+            Engine.Frames(2);
+            Assert.Equal(shut + 1, ConfigWindow.Drawn("Search radius (meters)"));
+            // Its part shut, the group's settings go with it.
+            Pack.Setting<bool>(Section, "QuickStackUnfolded").Value = false;
+            Engine.Frames(2);
+            Assert.Equal(shut, ConfigWindow.Drawn("Search radius (meters)"));
+        });
     }
 }

@@ -434,5 +434,9 @@ namespace DrareVex.Tests
             Assert.DoesNotContain("[Warning:Terraformer]", log);
             Assert.DoesNotContain("[Error:Terraformer]", log);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Slope", "How the slope is found"));
     }
 }

@@ -571,5 +571,9 @@ namespace DrareVex.Tests
             Assert.Equal(2, Count(chest, baseMead));
             Assert.Equal("MeadBaseHealthMinor".GetStableHashCode(), zdo.GetInt(ZDOVars.s_content));
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Catch-up", "Catch up while away"));
     }
 }

@@ -407,5 +407,9 @@ namespace DrareVex.Tests
 
             private void OnGUI() => ModuleSettings.HintsOf(Entry).CustomDrawer(Entry);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Where it shows", "In the inventory and chests"));
     }
 }
