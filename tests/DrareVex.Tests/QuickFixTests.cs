@@ -225,5 +225,9 @@ namespace DrareVex.Tests
             Assert.Equal(club.GetMaxDurability(), club.m_durability);
             Assert.Equal(10f, sword.m_durability);
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Grinding Wheel and Smith's Anvil", "Repair with the Use key"));
     }
 }

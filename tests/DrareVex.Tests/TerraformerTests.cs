@@ -468,5 +468,9 @@ namespace DrareVex.Tests
             Assert.DoesNotContain(Menu(player), piece => piece.StartsWith("Terraformer_"));
             Assert.Contains("Terraformer is off. AdvancedTerrainModifiers is installed, and two mods changing the same terrain tools would undo each other.", Pack.LogSince(0));
         });
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Slope", "How the slope is found"));
     }
 }

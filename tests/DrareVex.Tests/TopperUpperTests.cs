@@ -559,5 +559,9 @@ namespace DrareVex.Tests
             Assert.Equal("MeadBaseHealthMinor".GetStableHashCode(), zdo.GetInt(ZDOVars.s_content));
             Assert.Equal(0, Zdo(open).GetInt(ZDOVars.s_content));
         }
+
+        [Fact]
+        public void APartOfTheSettingsFoldsInTheSettingsWindow()
+            => Pack.InOwnGame(() => ConfigWindow.Folds("Catch-up", "Catch up while away"));
     }
 }
