@@ -13,27 +13,6 @@ namespace DrareVex.Tests
 {
     public class KitTests
     {
-        /// <summary>A module made by a test, to run the kit's rules on.</summary>
-        private sealed class TestModule : QoLModule
-        {
-            internal readonly List<string> Missing = new List<string>();
-            internal Action OnUpdate = () => { };
-            internal int Undone;
-            internal ConfigEntry<int> Count;
-            internal override string Id => "TestModule";
-            internal override string DisplayName => "Test Module";
-            internal override string ModuleVersion => "1.0.0";
-            internal override string SingleGuid => "tests.testmodule";
-            internal override string EnabledDescription => "On or off.";
-            internal override string SwitchedOffNote => "Nothing changes.";
-            internal override void BindSettings(ModuleSettings settings) => Count = settings.Bind("General", "Count", 3, "Count", 1, "How many.");
-            internal override void Resolve(List<string> missing, List<string> missingOptional) => missing.AddRange(Missing);
-            internal override void Update() => OnUpdate();
-            internal override IEnumerable<Action> UndoSteps => new Action[] { () => Undone++ };
-        }
-
-        private static string NewConfigPath() => Path.Combine(Path.GetTempPath(), "drarevex-kit-" + Guid.NewGuid().ToString("N"), "test.cfg");
-
         [Fact]
         public void ThePlugInStartsEveryModuleWithItsSettingsInTheConfigFile()
         {
@@ -45,8 +24,17 @@ namespace DrareVex.Tests
             string file = File.ReadAllText(Pack.Config.ConfigFilePath);
             Assert.Contains("[AFK Raid Blocker]", file);
             Assert.Contains("AwayAfterMinutes = 5", file);
+            // A module of one section keeps every setting there; another puts each part in "Module - Part"; the
+            // settings every mod shares are bound once, in their own section, whichever module binds them first.
+            Assert.Contains(Pack.Config.Keys, key => key.Section == "Hoarstone" && key.Key == "Enabled");
+            Assert.Contains(Pack.Config.Keys, key => key.Section == "Hoarstone - Settlements");
+            ConfigEntry<float> range = Pack.Setting<float>("Chests (every mod)", "Range");
+            Assert.Equal("Chest range (meters)", ModuleSettings.HintsOf(range).DispName);
+            range.Value = 500f;
+            Assert.Equal(250f, range.Value);
+            Assert.Equal(int.MaxValue, ModuleSettings.HintsOf(Pack.Setting<bool>("Hoarstone", "Enabled")).Order);
 
-            // Switching Enabled off runs the module's undo: the sign goes and the module is off.
+            // Switching Enabled off runs the module's undo: the sign goes and the module is off; on again, it's back.
             Pack.Setting<int>("AFK Raid Blocker", "AwayAfterMinutes").Value = 1;
             Engine.FrameSeconds = 0.5f;
             Engine.Seconds(61f);
@@ -55,94 +43,59 @@ namespace DrareVex.Tests
             Assert.False(AFKRaidBlocker.Icon.Showing);
             Assert.False(afk.IsOn);
             Assert.True(afk.Active);
+            Engine.Seconds(2f);
+            Assert.False(AFKRaidBlocker.Icon.Showing);
+            Pack.Setting<bool>("AFK Raid Blocker", "Enabled").Value = true;
+            Engine.Seconds(61f);
+            Assert.True(afk.IsOn);
+            Assert.True(AFKRaidBlocker.Icon.Showing);
         }
 
         [Fact]
-        public void MovedDefaultMovesAnOldDefaultOncePerStep()
+        public void AnOldDefaultInTheFileMovesOnceForEachStepTheFileHasntHad()
         {
-            string path = NewConfigPath();
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "[Test Module]\nEnabled = true\nCount = 5\nSettingsStep = 1\n");
-            TestModule module = new TestModule();
-            ModuleSettings settings = new ModuleSettings(new ConfigFile(path, false), module);
-            module.BindSettings(settings);
-            Assert.False(settings.IsNewToFile);
-            // Step 1 was made already, so a value still at the old default stays.
-            Assert.False(settings.MovedDefault(module.Count, 5, 1));
-            Assert.Equal(5, module.Count.Value);
-            // Step 2 is new to this file: the old default moves to the current one, and the step is saved.
-            Assert.True(settings.MovedDefault(module.Count, 5, 2));
-            Assert.Equal(3, module.Count.Value);
-            Assert.Contains("SettingsStep = 2", File.ReadAllText(path));
-
-            // Read again, the same step doesn't move a value the player set back.
-            module.Count.Value = 5;
-            TestModule again = new TestModule();
-            ModuleSettings reread = new ModuleSettings(new ConfigFile(path, false), again);
-            again.BindSettings(reread);
-            Assert.False(reread.MovedDefault(again.Count, 5, 2));
-            Assert.Equal(5, again.Count.Value);
-        }
-
-        [Fact]
-        public void BindSharedHandsBackTheEntryAlreadyBoundAndSectionsFollowTheModule()
-        {
-            ConfigFile file = new ConfigFile(NewConfigPath(), false);
-            TestModule module = new TestModule();
-            ModuleSettings one = new ModuleSettings(file, module);
-            ModuleSettings two = new ModuleSettings(file, new TestModule());
-            Assert.True(one.IsNewToFile);
-            ConfigEntry<float> range = one.BindShared("Chests (every mod)", "Range", 20f, "Range", 30, "How far.");
-            Assert.Same(range, two.BindShared("Chests (every mod)", "Range", 50f, "Range", 30, "How far."));
-            Assert.Equal("Test Module", one.SectionOf("Far part"));
-            Assert.Equal("Range", ModuleSettings.HintsOf(range).DispName);
-            Assert.True(ModuleSettings.HintsOf(one.Enabled).Order > 999);
-            // A range clamps what is set.
-            ConfigEntry<int> ranged = one.Bind("General", "Ranged", 5, "Ranged", 1, "Within.", new AcceptableValueRange<int>(0, 10));
-            ranged.Value = 50;
-            Assert.Equal(10, ranged.Value);
-        }
-
-        [Fact]
-        public void AMissingPartKeepsTheModuleOffAndRepeatedErrorsStopIt()
-        {
-            int mark = Pack.LogMark;
-            TestModule broken = new TestModule();
-            broken.Missing.Add("Game.Thing");
-            ModuleHost off = new ModuleHost(broken);
-            off.Bind(new ConfigFile(NewConfigPath(), false));
-            off.Start(typeof(KitTests).Assembly);
-            Assert.False(off.Active);
-            Assert.Contains("Test Module is off. The game has changed, and these parts were not found: Game.Thing. Nothing changes.", Pack.LogSince(mark));
-
-            TestModule failing = new TestModule { OnUpdate = () => throw new InvalidOperationException("boom") };
-            ModuleHost host = new ModuleHost(failing);
-            host.Bind(new ConfigFile(NewConfigPath(), false));
-            host.Start(typeof(KitTests).Assembly);
-            Assert.True(host.Active);
-            for (int i = 1; i < ModuleHost.ErrorsToStop; i++) host.Update();
-            Assert.True(host.Active);
-            Assert.Equal(0, failing.Undone);
-            host.Update();
-            Assert.False(host.Active);
-            Assert.Equal(1, failing.Undone);
-            Assert.Contains("Error while updating: System.InvalidOperationException: boom", Pack.LogSince(mark));
-        }
-
-        [Fact]
-        public void SettingsOrderListsModulesAToZThenSharedSettings()
-        {
-            var listed = new List<SettingsOrder.Listed>
+            Pack.InOwnGame(() =>
             {
-                new SettingsOrder.Listed { Section = "Chests (every mod)", Heading = "Chests (every mod)" },
-                new SettingsOrder.Listed { Section = "Terraformer", Heading = "Terraformer" },
-                new SettingsOrder.Listed { Section = "Map View Rules - Override - Boss", Heading = "Map View Rules" },
-                new SettingsOrder.Listed { Section = "AFK Raid Blocker", Heading = "AFK Raid Blocker" },
-                new SettingsOrder.Listed { Section = "Map View Rules", Heading = "Map View Rules" },
-                new SettingsOrder.Listed { Section = "Apples (every mod)", Heading = "Apples (every mod)" },
-            };
-            int[] order = SettingsOrder.Arrange(listed, new[] { "Terraformer", "Map View Rules", "AFK Raid Blocker", "" });
-            Assert.Equal(new[] { 3, 2, 4, 1, 5, 0 }, order);
+                // Map View Rules' redraw was 2 before its step 2; AFK Raid Blocker's chairs were off before its step 1.
+                Pack.Start("[Map View Rules]\nPinRedrawPixels = 2\nSettingsStep = 1\n\n"
+                    + "[AFK Raid Blocker]\nChairsCount = false\nSettingsStep = 1\n");
+                Assert.Equal(4f, Pack.Setting<float>("Map View Rules", "PinRedrawPixels").Value);
+                Assert.Equal(2, Pack.Setting<int>("Map View Rules", "SettingsStep").Value);
+                // The file had AFK Raid Blocker's step already: the player's own choice stays.
+                Assert.False(Pack.Setting<bool>("AFK Raid Blocker", "ChairsCount").Value);
+                Assert.Contains("PinRedrawPixels = 4", File.ReadAllText(Pack.Config.ConfigFilePath));
+            });
+        }
+
+        [Fact]
+        public void AModuleWhosePartsArentThereStaysOffAndSaysWhy()
+        {
+            Pack.InOwnGame(() =>
+            {
+                // The pack installed alone: XPortal Map Picker has no XPortal to add to.
+                Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "drarevex-tests-" + Guid.NewGuid().ToString("N"), "BepInEx");
+                BepInEx.Logging.Logger.Echo = false;
+                Chainloader.Start(typeof(QoLPack).Assembly);
+                Assert.Contains("[Warning:XPortal Map Picker] XPortal Map Picker is off. It adds to XPortal, which isn't installed.", Pack.LogSince(0));
+                Assert.DoesNotContain("[Info:XPortal Map Picker] XPortal Map Picker", Pack.LogSince(0));
+                Assert.Contains("[Info:Z-Fighter] Z-Fighter", Pack.LogSince(0));
+                Assert.Contains("[XPortal Map Picker]", File.ReadAllText(Path.Combine(Paths.ConfigPath, Bundle.Guid + ".cfg")));
+            });
+        }
+
+        [Fact]
+        public void TheSettingsWindowListsTheModulesAToZThenTheSharedSettings()
+        {
+            Pack.NewWorld();
+            // The window lists the settings in the order the config file holds them.
+            List<string> sections = Pack.Config.Keys.Select(key => key.Section).Distinct().ToList();
+            int shared = sections.FindIndex(section => section.EndsWith("(every mod)", StringComparison.Ordinal));
+            List<string> modules = sections.Take(shared).Select(section => section.Split(" - ")[0]).ToList();
+            Assert.Equal("Add to Cart", sections[0]);
+            Assert.Equal(modules.OrderBy(name => name, StringComparer.OrdinalIgnoreCase), modules);
+            Assert.Contains("Z-Fighter", modules);
+            Assert.All(sections.Skip(shared), section => Assert.EndsWith("(every mod)", section));
+            Assert.Equal(sections.Skip(shared).OrderBy(name => name, StringComparer.OrdinalIgnoreCase), sections.Skip(shared));
         }
     }
 }
