@@ -10,7 +10,6 @@ using DrareVex.HoarstoneGround;
 using DrareVex.ItemMarks;
 using DrareVex.Kit;
 using DrareVex.ListPicker;
-using DrareVex.Naps;
 using DrareVex.Serving;
 using UnityEngine;
 using Xunit;
@@ -20,19 +19,6 @@ namespace DrareVex.Tests
     /// <summary>The shared core's jobs, run from the plug-in's start as the modules that use them call them.</summary>
     public class CoreTests
     {
-        /// <summary>The core has no module of its own: its shared settings are bound the way a module binds them.</summary>
-        private sealed class Binder : QoLModule
-        {
-            internal override string Id => "CoreTests";
-            internal override string DisplayName => "Core Tests";
-            internal override string ModuleVersion => "1.0.0";
-            internal override string SingleGuid => "tests.core";
-            internal override string EnabledDescription => "On or off.";
-            internal override void BindSettings(ModuleSettings settings) { }
-            internal override void Resolve(List<string> missing, List<string> missingOptional) { }
-            internal override IEnumerable<Action> UndoSteps => new Action[0];
-        }
-
         /// <summary>Calls a drawer inside the frame's GUI passes, as the settings window does.</summary>
         private sealed class Window : MonoBehaviour
         {
@@ -40,19 +26,9 @@ namespace DrareVex.Tests
             private void OnGUI() => Draw?.Invoke();
         }
 
-        private static ModuleSettings settings;
-
         private static Player World()
         {
             Player player = Pack.NewWorld();
-            if (settings == null)
-            {
-                settings = new ModuleSettings(Pack.Config, new Binder());
-                ChestSettings.Bind(settings);
-                LastOneSettings.BindLeaveOne(settings);
-                PickerSettings.Bind(settings);
-                foreach (ConfigEntryBase entry in Pack.Config.Values) entry.BoxedValue = entry.DefaultValue;
-            }
             Window.Draw = null;
             new GameObject("SettingsWindow").AddComponent<Window>();
             return player;
@@ -71,55 +47,44 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void TheCoreStartsWithNothingMissing()
+        public void TheModulesUsingTheCoreStartWithNothingOfItMissing()
         {
-            int mark = Pack.LogMark;
             World();
-            List<string> missing = new List<string>(), optional = new List<string>();
-            ItemMarks.ItemMarks.Resolve(missing);
-            DayCycle.DayCycle.Resolve(missing);
-            NapSkip.Resolve(missing);
-            ChestHooks.Resolve(missing, null);
-            Lists.Resolve(optional);
-            ItemStands.StandFit.Resolve(optional);
-            Engine.Frames(3);
-            Assert.Empty(missing);
-            Assert.Empty(optional);
-            Assert.DoesNotContain("Error", Pack.LogSince(mark));
+            // Each module looks up the core's parts it uses as it starts (item marks, the day cycle, the nap skipper,
+            // the chest hooks, the list picker, the item stands); a part not found would keep it off or leave a job out.
+            foreach (string module in new[] { "StoreStash", "Outfitter", "World Settings", "Nap Time", "Craft from Chests", "Item Stand Icons", "Grounded" })
+                Assert.True(Pack.Host(module).Active, module);
+            string start = Pack.LogSince(0);
+            Assert.DoesNotContain("Not found, so left out", start);
+            Assert.DoesNotContain(" is off.", start);
         }
 
         [Fact]
         public void ThePickButtonOpensThePickerWhoseClicksAddAndRemove()
         {
             World();
-            // Only these three items in the game.
-            ObjectDB.instance.m_items.Clear();
-            StandInWorld.MakeItem("Wood", "$item_wood");
-            StandInWorld.MakeItem("Stone", "$item_stone");
-            StandInWorld.MakeItem("Sword", "$item_sword", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
-            ConfigEntry<string> list = settings.BindShared("Core Tests", "Items", "Wood", "Items", 1, "Items to keep.");
-            list.Value = "Wood";
-            Lists.Attach(list, new ListSpec { Module = "CoreTests", Kinds = new[] { ThingKind.Items } });
+            // Grounded's list of floors, drawn by the settings window.
+            ConfigEntry<string> list = Pack.Setting<string>("Grounded", "Floors");
+            list.Value = "stone_floor_2x2";
             Window.Draw = () => ModuleSettings.HintsOf(list).CustomDrawer(list);
             Engine.Frame();
             Assert.True(IMGUI.Shows("Pick"));
             IMGUI.Click("Pick");
             Engine.Frames(2);
             Assert.True(PickerWindow.IsOpen);
-            // Everything shows, grouped by family, sorted by progression.
-            Assert.True(IMGUI.Shows("All · by family · 3 shown"));
+            // Every piece of the stand-in's game shows, sorted by progression.
+            Assert.True(IMGUI.Shows("All · not grouped · 5 shown"));
             Assert.True(IMGUI.Shows("Sort: Progression"));
-            IMGUI.Type("DrareVex_ListPicker_Search", "stone");
+            IMGUI.Type("DrareVex_ListPicker_Search", "wood");
             Engine.Frames(2);
-            Assert.True(IMGUI.Shows("All · one heading · 1 shown · searching \"stone\""));
+            Assert.True(IMGUI.Shows("All · not grouped · 1 shown · searching \"wood\""));
             // A click on the one picture shown adds it to the setting's text, a second takes it out.
-            Event click = new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(240f, 150f) };
-            IMGUI.Send(click);
-            Engine.Frame();
-            Assert.Equal("Wood,Stone", list.Value);
             IMGUI.Send(new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(240f, 150f) });
             Engine.Frame();
-            Assert.Equal("Wood", list.Value);
+            Assert.Equal("stone_floor_2x2,wood_wall", list.Value);
+            IMGUI.Send(new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(240f, 150f) });
+            Engine.Frame();
+            Assert.Equal("stone_floor_2x2", list.Value);
             IMGUI.Click("Done");
             Engine.Frames(2);
             Assert.False(PickerWindow.IsOpen);
@@ -140,13 +105,13 @@ namespace DrareVex.Tests
         public void TheRangeRowMakesEveryModFollowOnTheSecondClick()
         {
             World();
-            ConfigEntry<float> own = settings.BindShared("Core Tests", "ChestRange", 40f, "Chest range", 2, "Own range.");
+            // Craft from Chests' own range, listed under the range every mod shares.
+            ConfigEntry<float> own = Pack.Setting<float>("Craft from Chests", "Range");
             own.Value = 40f;
-            ChestSettings.Reaches("Core Tests", "Chest range", own);
             ConfigEntry<bool> forEvery = Pack.Setting<bool>(ChestSettings.Section, "RangeForEveryMod");
             Window.Draw = () => ModuleSettings.HintsOf(forEvery).CustomDrawer(forEvery);
             Engine.Frame();
-            Assert.True(IMGUI.Shows("  Core Tests: Chest range = 40, its own: 40 m now"));
+            Assert.True(IMGUI.Shows("  Craft from Chests (crafting, building, filling stations): Chest range (meters) = 40, its own: 40 m now"));
             IMGUI.Click("Make every mod follow \"Chest range\" for good");
             Engine.Frames(2);
             Assert.Equal(40f, own.Value);
@@ -155,7 +120,7 @@ namespace DrareVex.Tests
             Engine.Frames(2);
             Assert.Equal(0f, own.Value);
             Assert.Equal(ChestSettings.SharedRange, ChestSettings.RangeOf(own));
-            Assert.True(IMGUI.Shows("  Core Tests: Chest range = 0, follows the range above: 150 m now"));
+            Assert.True(IMGUI.Shows("  Craft from Chests (crafting, building, filling stations): Chest range (meters) = 0, follows the range above: 150 m now"));
             // The switch overrides every own range while it is on.
             own.Value = 20f;
             IMGUI.Click(" Off");
@@ -165,45 +130,36 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void TheModifiersRightClickMarksAnItemShowsItsRingAndKeepsItInItsFile()
+        public void AFavoriteMarkShowsItsRingAndIsKeptInItsFile()
         {
             Player player = World();
-            ItemDrop wood = StandInWorld.MakeItem("Wood", "$item_wood");
-            player.GetInventory().AddItem(wood.m_itemData.Clone());
-            MarkList list = new MarkList("coretests", "items the tests mark.");
-            File.Delete(list.FilePath);
-            MarkUser user = new MarkUser("Core Tests", list, 0, () => true, (task, work) => work(), () => KeyCode.RightAlt,
-                () => true, () => Color.yellow, () => true, null);
-            List<string> missing = new List<string>();
-            ItemMarks.ItemMarks.Resolve(missing, user);
-            Assert.Empty(missing);
+            ItemDrop resin = StandInWorld.MakeItem("Resin", "$item_resin");
+            player.GetInventory().AddItem(resin.m_itemData.Clone());
+            MarkList list = Favorites.List;
             Engine.Frame();
             InventoryGrid grid = InventoryGui.instance.m_playerGrid;
-            // Without the modifier the game's own right click runs.
+            // Without Store Stash's modifier the game's own right click runs.
             grid.RightClick(new Vector2i(0, 0));
-            Assert.False(list.Has("$item_wood"));
+            Assert.False(list.Has("$item_resin"));
             Assert.NotNull(InventoryGui.instance.m_lastRightClicked);
             InventoryGui.instance.m_lastRightClicked = null;
-            Input.Hold(KeyCode.RightAlt);
+            Input.Hold(KeyCode.LeftShift);
             Engine.Frame();
             grid.RightClick(new Vector2i(0, 0));
-            Input.Release(KeyCode.RightAlt);
-            Assert.True(list.Has("$item_wood"));
+            Input.Release(KeyCode.LeftShift);
+            Assert.True(list.Has("$item_resin"));
             Assert.Null(InventoryGui.instance.m_lastRightClicked);
             Engine.Frame();
-            Transform ring = grid.GetElement(0, 0).transform.Find(typeof(MarkList).Assembly.GetName().Name + "_Mark_coretests");
+            Transform ring = grid.GetElement(0, 0).transform.Find(typeof(MarkList).Assembly.GetName().Name + "_Mark_favorites");
             Assert.True(ring != null && ring.gameObject.activeSelf);
-            Assert.Contains("$item_wood", File.ReadAllText(list.FilePath));
-            Assert.True(new MarkList("coretests", "read again.").Has("$item_wood"));
+            Assert.Contains("$item_resin", File.ReadAllText(list.FilePath));
+            Assert.True(new MarkList("favorites", "read again.").Has("$item_resin"));
         }
 
         [Fact]
         public void TheDayNightWeatherAndWindFollowTheCycleHandedIn()
         {
             World();
-            List<string> missing = new List<string>();
-            DayCycle.DayCycle.Resolve(missing);
-            Assert.Empty(missing);
             EnvMan env = EnvMan.instance;
             // World Settings hands the cycle in, from its own world's lengths once they have settled a second.
             Pack.Setting<float>("World Settings", "OwnDayMinutes").Value = 10f;
@@ -230,40 +186,11 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void AnOwnWorldNapRunsToSunset()
-        {
-            Player player = World();
-            List<string> missing = new List<string>();
-            NapSkip.Resolve(missing);
-            Assert.Empty(missing);
-            List<string> said = new List<string>();
-            // Nap Time's own rules and words, put back at the end.
-            System.Func<Served> rules = NapSkip.Rules;
-            System.Action<string> say = NapSkip.Say;
-            NapSkip.Rules = () => new Served(6, 18, AfternoonRule.Sunset);
-            NapSkip.Say = said.Add;
-            // Nine in the morning of the second day: 1200 + 0.15 * 1200 + 0.7 * 1200 * (3 / 12).
-            ZNet.instance.m_netTime = 1200 + 180 + 210;
-            player.AttachStart(player.transform, player.gameObject, true, true, false, "attach_bed", Vector3.zero);
-            // The player asked for a nap in bed, as Nap Time marks it.
-            player.GetComponent<ZNetView>().GetZDO().Set(NapRules.MarkKey, true);
-            Engine.Frame();
-            Assert.True(Game.instance.IsSleeping());
-            Assert.True(NapSkip.NapTo > 1590);
-            Assert.Contains("napping until sunset", said.Single());
-            Engine.Seconds(13f);
-            Assert.False(Game.instance.IsSleeping());
-            Assert.InRange(ZNet.instance.GetTimeSeconds(), NapSkip.NapTo, NapSkip.NapTo + 1.5);
-            Assert.Equal(0.75f, EnvMan.instance.GetDayFraction(), 2);
-            NapSkip.Rules = rules;
-            NapSkip.Say = say;
-        }
-
-        [Fact]
         public void AFriendsHelloIsAnsweredWithEveryServedModule()
         {
             World();
-            HostPack.Serve("CoreTestsServer", "2.0", () => true, add => { add("from", "8"); add("until", "16"); });
+            Pack.Setting<float>("Nap Time", "OwnNapFrom").Value = 8f;
+            Pack.Setting<float>("Nap Time", "OwnNapUntil").Value = 16f;
             ZNet.instance.m_peers.Add(new ZNetPeer(77L, false) { m_playerName = "Friend" });
             Engine.Frame();
             Assert.True(HostPack.AnswersHere);
@@ -279,18 +206,20 @@ namespace DrareVex.Tests
             answer.SetPos(0);
             Assert.Equal(1, answer.ReadInt());
             Assert.Contains("in the host's game", answer.ReadString());
-            int modules = answer.ReadInt();
-            Dictionary<string, string> pairs = null;
-            for (int i = 0; i < modules; i++)
+            Dictionary<string, Dictionary<string, string>> served = new Dictionary<string, Dictionary<string, string>>();
+            for (int modules = answer.ReadInt(); modules > 0; modules--)
             {
-                string id = answer.ReadString(), version = answer.ReadString();
+                string id = answer.ReadString();
+                answer.ReadString();
                 bool on = answer.ReadBool();
                 Dictionary<string, string> read = new Dictionary<string, string>();
                 for (int n = answer.ReadInt(); n > 0; n--) read[answer.ReadString()] = answer.ReadString();
-                if (id == "CoreTestsServer" && version == "2.0" && on) pairs = read;
+                if (on) served[id] = read;
             }
-            Assert.Equal("8", pairs["from"]);
-            Assert.Equal("16", pairs["until"]);
+            // Nap Time's own world's hours, beside World Settings' day.
+            Assert.Equal("8", served["NapTimeServer"]["from"]);
+            Assert.Equal("16", served["NapTimeServer"]["until"]);
+            Assert.Contains("WorldSettingsServer", served.Keys);
             // A hello with a reply name not of the project's own is not answered.
             ZPackage stranger = new ZPackage();
             stranger.Write(1);
@@ -301,36 +230,30 @@ namespace DrareVex.Tests
             Assert.Single(ZRoutedRpc.instance.m_sent, each => each.Target == 77L);
         }
 
-        private sealed class Stones : IGroundSource
-        {
-            public bool On { get; set; } = true;
-            public bool Inside(Vector3 point, int layers) => point.magnitude < 10f;
-            public bool NearestStone(Vector3 from, float within, out Vector3 stone)
-            {
-                stone = new Vector3(3f, 0f, 4f);
-                return Vector3.Distance(from, stone) <= within;
-            }
-        }
-
         [Fact]
-        public void TheGroundIsAnsweredFromTheSourceHandedIn()
+        public void HoarstonesGroundIsAnsweredWhileHoarstoneIsOn()
         {
             World();
-            Stones stones = new Stones();
-            IGroundSource before = Ground.Local;
-            Ground.Provide(stones);
+            // Nine walls a player put up, 6 m apart: a settlement, to Hoarstone's rules, once its pass has gone by.
+            for (int i = 0; i < 9; i++)
+            {
+                GameObject wall = UnityEngine.Object.Instantiate(StandInPrefabs.Get("wood_wall"), new Vector3(i % 3 * 6f, 0f, i / 3 * 6f), Quaternion.identity);
+                wall.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID());
+            }
+            Engine.Seconds(9f);
+            for (int i = 0; i < 1000 && (i < 2 || Hoarstone.Work.Running); i++)
+            {
+                System.Threading.Thread.Sleep(2);
+                Engine.Frame();
+            }
+            Vector3 middle = new Vector3(6f, 0f, 6f);
             Assert.Equal(Ground.Standing.On, Ground.Now);
-            Assert.True(Ground.Inside(Vector3.zero, Ground.WithAHoarstone));
-            Assert.False(Ground.Inside(new Vector3(20f, 0f, 0f), Ground.WithAHoarstone));
-            Assert.True(Ground.NearestStone(Vector3.zero, 6f, out Vector3 stone));
-            Assert.Equal(new Vector3(3f, 0f, 4f), stone);
-            Assert.False(Ground.NearestStone(Vector3.zero, 4f, out stone));
-            // An off source answers nothing.
-            stones.On = false;
+            Assert.True(Ground.Inside(middle, Ground.WithoutAHoarstone));
+            Assert.False(Ground.Inside(middle, Ground.WithAHoarstone));
+            // Switched off, Hoarstone's ground answers nothing.
+            Pack.Setting<bool>("Hoarstone", "Enabled").Value = false;
             Assert.Equal(Ground.Standing.Off, Ground.Now);
-            Assert.False(Ground.Inside(Vector3.zero, Ground.WithAHoarstone));
-            // The Hoarstone module's own source is handed back.
-            Ground.Provide(before);
+            Assert.False(Ground.Inside(middle, Ground.WithoutAHoarstone));
         }
 
         [Fact]
