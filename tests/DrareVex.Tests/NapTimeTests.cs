@@ -1,4 +1,8 @@
 using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using DrareVex.Kit;
+using DrareVex.Naps;
 using NapTime;
 using UnityEngine;
 using Xunit;
@@ -34,6 +38,24 @@ namespace DrareVex.Tests
         private static bool Napping(Player player) => player.GetComponent<ZNetView>().GetZDO().GetBool("modprojects.naptime.nap");
 
         private static bool Said(string part) => MessageHud.instance.m_shown.Any(line => line.Contains(part));
+
+        /// <summary>The settings window, drawing one module's Enabled switch with the drawer the module gave it.</summary>
+        private sealed class Window : MonoBehaviour
+        {
+            internal static ConfigEntryBase Shown;
+            private void OnGUI() => ModuleSettings.HintsOf(Shown).CustomDrawer(Shown);
+        }
+
+        /// <summary>What the settings window shows under the module's Enabled switch.</summary>
+        private static string Line(string section)
+        {
+            Window.Shown = Pack.Setting<bool>(section, "Enabled");
+            GameObject window = new GameObject("SettingsWindow");
+            window.AddComponent<Window>();
+            Engine.Frame();
+            Object.Destroy(window);
+            return string.Join(" | ", IMGUI.Drawn.Select(control => control.Text));
+        }
 
         [Fact]
         public void StartsActiveWithNothingMissing()
@@ -92,6 +114,50 @@ namespace DrareVex.Tests
             Pack.Setting<bool>(Section, "OwnWorldNaps").Value = false;
             Engine.Frames(2);
             Assert.False(bed.Interact(player, false, false));
+        }
+
+        [Fact]
+        public void TheLineUnderTheSwitchSaysWhetherYouCanNapInYourOwnWorld()
+        {
+            World(10.0, out _);
+            Assert.Contains("Your own world (your game runs it): you can nap here (from 6:00 until 18:00), by \"Your own world\" below."
+                + " Friends who join with the pack can too.", Line(Section));
+            Pack.Setting<float>(Section, "OwnNapFrom").Value = 12f;
+            Pack.Setting<AfternoonRule>(Section, "OwnAfternoon").Value = AfternoonRule.NextMorning;
+            Assert.Contains("Your own world: the hours and the afternoon below allow no nap, so your bed is the game's own here.", Line(Section));
+            Pack.Setting<bool>(Section, "OwnWorldNaps").Value = false;
+            Assert.Contains("\"Naps in your own world\" below is off, so your bed is the game's own here.", Line(Section));
+        }
+
+        [Fact]
+        public void HostingBesideTheServerHalfTheBedFollowsItsNapTimeServer()
+        {
+            Pack.InOwnGame(() =>
+            {
+                Pack.Start(null, typeof(ServerSideQoLPack.Plugin));
+                Bed bed = World(11.0, out Player player);
+                ConfigFile half = Chainloader.PluginInfos["obtetia.serversideqolpack"].Instance.Config;
+                half["Nap Time (Server)", "NapUntil"].BoxedValue = 14f;
+                // "Your own world" would allow no nap at eleven; the server half's hours do.
+                Pack.Setting<float>(Section, "OwnNapFrom").Value = 12f;
+                Engine.Frames(2);
+                Assert.Contains("its Nap Time (Server) runs the naps (from 6:00 until 14:00) by its own settings", Line(Section));
+                Assert.True(bed.Interact(player, false, false));
+                Assert.True(Napping(player));
+                player.AttachStop();
+
+                // Its Nap Time (Server) off: the game's own bed, which takes nobody in the morning.
+                half["Nap Time (Server)", "Enabled"].BoxedValue = false;
+                Engine.Frames(2);
+                Assert.Contains("with its Nap Time (Server) off, so your bed is the game's own", Line(Section));
+                Assert.False(bed.Interact(player, false, false));
+
+                // World Settings leaves the day to its World Settings (Server), not to "Your own world".
+                Pack.Setting<float>("World Settings", "OwnDayMinutes").Value = 30f;
+                Engine.Seconds(1.5f);
+                Assert.Equal(1200L, EnvMan.instance.m_dayLengthSec);
+                Assert.Contains("telsalix's Server-Side QoL Pack 1.0.0 is in your game and decides here: the day follows its World Settings (Server)", Line("World Settings"));
+            });
         }
     }
 }
