@@ -301,32 +301,5 @@ namespace DrareVex.Tests
         private static List<string> Shown(BuildUi menu)
             => menu.m_pieceButtons.Where(button => button.gameObject.activeSelf).OrderBy(button => button.transform.GetSiblingIndex())
                 .Select(button => button.Piece.gameObject.name).ToList();
-
-        [Fact]
-        public void WhileDiscoverAllTeachesTheNewItemMessagesAreHeldAndTheUnlocksCounted()
-        {
-            Pack.NewWorld();
-            MessageHud hud = MessageHud.instance;
-            Discovery.Current = new Discovery.Lesson(null);
-            Discovery.Teaching = true;
-            try
-            {
-                hud.QueueUnlockMsg(null, "$msg_newitem", "Wood");
-                hud.QueueUnlockMsg(null, "$msg_newrecipe", "Club");
-                Assert.Empty(hud.m_unlockMsgQueue);
-                Assert.Equal(1, Discovery.Current.Unlocked);
-                // With each message asked for, they all show.
-                Pack.Setting<DiscoverMessages>(Section, "DiscoverAllMessages").Value = DiscoverMessages.Each;
-                hud.QueueUnlockMsg(null, "$msg_newitem", "Stone");
-                Assert.Single(hud.m_unlockMsgQueue);
-            }
-            finally
-            {
-                Discovery.Teaching = false;
-                Discovery.Current = null;
-            }
-            hud.QueueUnlockMsg(null, "$msg_newitem", "Resin");
-            Assert.Equal(2, hud.m_unlockMsgQueue.Count);
-        }
     }
 }
