@@ -21,7 +21,7 @@ namespace DrareVex.Tests
         private static Player World(out CraftingStation bench)
         {
             Player player = Pack.NewWorld();
-            // The counts kept from the last world: the stand-in's clock starts again with each world.
+            // Only the stand-in's doing: it enters the next world with no time gone by, within the moment these counts are kept.
             Stock.Invalidate();
             MealTotals.Forget();
             wood = StandInWorld.MakeItem("Wood", "$item_wood");

@@ -28,8 +28,6 @@ namespace DrareVex.Tests
             trophy = Item("TrophyBoar", "$item_trophy_boar", ItemDrop.ItemData.ItemType.Trophy);
             player.GetInventory().AddItem(sword.gameObject, 1);
             player.GetInventory().AddItem(trophy.gameObject, 1);
-            StandFit.Forget();
-            Aim.Forget();
             InventoryGui.instance.Show(null);
             Engine.Frames(2);
             return player;

@@ -15,6 +15,7 @@ namespace DrareVex.Tests
         private static Player Holding(string item)
         {
             Player player = Pack.NewWorld();
+            // Each tool's values are the player's, kept from world to world by design; each test starts from the tools' own.
             Memory.ForgetAll(Time.unscaledTime);
             player.EquipItem(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), 1));
             Engine.Frame();
