@@ -127,7 +127,7 @@ internal static class HandFeed
         string hover = tameable.GetHoverName();
 
         // The feeding rules say no to this frame: not ours.
-        if (verdict == FeedVerdict.No)
+        if (verdict == FeedVerdict.Game)
             return false;
 
         // Set before the not-hungry message as well, so that frame also counts as handled.

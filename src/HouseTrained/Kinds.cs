@@ -45,7 +45,7 @@ namespace HouseTrained
   internal enum FeedAnswer { Fed, NotFed, NotHungry, Off, Gone, NotOwner }
 
   /// <summary>What a use of food on a tame comes to.</summary>
-  internal enum FeedVerdict { Feed, Game, No, NotHungry }
+  internal enum FeedVerdict { Feed, Game, NotHungry }
 
   /// <summary>When a tame takes food from the hand; sent as its number.</summary>
   internal enum FeedWhen { OnlyWhenHungry, AnyTime }
@@ -84,7 +84,7 @@ namespace HouseTrained
   internal enum AttackTry { Started, Busy, Cannot, Waiting }
 
   /// <summary>What a riding key press leads to next.</summary>
-  internal enum PressNext { Nothing, Done, DoneSay, Keep }
+  internal enum PressNext { Done, DoneSay, Keep }
 
   /// <summary>A riding key.</summary>
   internal enum RideKey { None, GetOn, GetOff, Power }

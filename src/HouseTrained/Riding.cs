@@ -489,7 +489,7 @@ namespace HouseTrained {
             PressNext next = RideRules.AfterTry(result, left, heldFor);
             // The kept press is dropped once RideRules.AfterTry says it is done with. That covers
             // both a start and a wait too long to keep.
-            if (!kept || next == PressNext.Nothing) { return; }
+            if (!kept || next == PressNext.Keep) { return; }
             keptSlot = -1; keptOn = null;
             // The wait is reported at most once a second. The seconds are rounded up, so 0.2 s
             // left shows as "Ready in 1 s".

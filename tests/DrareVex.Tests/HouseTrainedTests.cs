@@ -163,6 +163,17 @@ namespace DrareVex.Tests
             player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems()[0], false);
             Assert.Equal(1, player.GetInventory().CountItems("$item_raspberries"));
             Assert.Contains(MessageHud.instance.m_shown, line => line.Contains("isn't hungry"));
+            // What it doesn't eat is the game's: the flint stays in the hand.
+            player.GetInventory().AddItem(StandInWorld.MakeItem("Flint", "$item_flint", 50).m_itemData.Clone());
+            player.UseItem(player.GetInventory(), player.GetInventory().GetItem("$item_flint"), false);
+            Assert.Equal(1, player.GetInventory().CountItems("$item_flint"));
+            // A wild boar, with FeedWild off, isn't fed: the player eats the berries himself, as in the game.
+            Humanoid wild = Creature("Boar", new Vector3(1.5f, 0f, 0f), tamed: false);
+            wild.GetComponent<MonsterAI>().m_consumeItems.Add(berries);
+            PointAt(player, wild.GetCenterPoint());
+            player.UseItem(player.GetInventory(), player.GetInventory().GetItem("$item_raspberries"), false);
+            Assert.Equal(0, player.GetInventory().CountItems("$item_raspberries"));
+            Assert.True(wild.GetComponent<Tameable>().IsHungry());
         }
 
         [Fact]
@@ -305,9 +316,15 @@ namespace DrareVex.Tests
             food.gameObject.layer = LayerMask.NameToLayer("item");
             food.gameObject.AddComponent<SphereCollider>().radius = 0.2f;
             food.gameObject.AddComponent<Rigidbody>();
+            ItemDrop stone = Lying(StandInWorld.MakeItem("Stone", "$item_stone", 50), new Vector3(0f, 0.2f, 22f));
             player.transform.position = new Vector3(-1f, 0f, 19f);
             Engine.Seconds(3f);
             Assert.False(food.m_autoPickup);
+            Assert.True(stone.m_autoPickup);
+            // AnyItem: the stone, judged before the change, is judged again by it at once.
+            Setting<HouseTrained.PenItems>("Food in pens", "PenFoodWhich").Value = HouseTrained.PenItems.AnyItem;
+            Engine.Seconds(0.5f);
+            Assert.False(stone.m_autoPickup);
             Setting<bool>("Food in pens", "PenFood").Value = false;
             Engine.Seconds(3f);
             Assert.True(food.m_autoPickup);
