@@ -191,15 +191,17 @@ public class Character : MonoBehaviour
 
     private int GetNextOrCurrentAnimHash() => m_animHash;
 
-    /// <summary>A creature moves the way its mind set, and finds what it stands on.</summary>
+    /// <summary>A creature moves the way its mind set, at the velocity it reports, and finds what it stands on.</summary>
     private void Update()
     {
         if (IsDead()) return;
         float dt = Time.deltaTime;
+        m_currentVel = Vector3.zero;
         if (m_aiMoveDir != Vector3.zero)
         {
             Vector3 flat = new Vector3(m_aiMoveDir.x, 0f, m_aiMoveDir.z);
-            transform.position += flat.normalized * (m_running ? m_runSpeed : m_speed) * dt;
+            m_currentVel = flat.normalized * (m_running ? m_runSpeed : m_speed);
+            transform.position += m_currentVel * dt;
             if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
         }
         if (Physics.Raycast(transform.position + Vector3.up * 0.3f, Vector3.down, out RaycastHit ground, 0.6f, Physics.AllLayers, QueryTriggerInteraction.Ignore) && ground.collider.gameObject != gameObject)
@@ -597,7 +599,8 @@ public class Player : Humanoid
             StopEmote();
             if (m_attached && !InBed()) AttachStop();
         }
-        transform.position += m_moveDir * 4f * Time.deltaTime;
+        m_currentVel = m_moveDir * 4f;
+        transform.position += m_currentVel * Time.deltaTime;
         if (ZInput.GetButtonDown("Crouch")) m_crouchToggled = !m_crouchToggled;
         UpdatePlacement(true, Time.deltaTime);
         // A click flashes the ward that refuses it.

@@ -36,13 +36,17 @@ public class Attack
         m_character = character;
         m_weapon = weapon;
         m_done = false;
+        if (weapon != null) weapon.m_lastAttackTime = Time.time;
         m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
         return true;
     }
 
     internal void Trigger() => OnAttackTrigger();
 
-    /// <summary>The attack lands: its target, when in reach and one it may hit, takes the hit, and the weapon wears.</summary>
+    /// <summary>
+    /// The attack lands: its target, when in reach and one it may hit (an enemy, a friend for an attack that hits
+    /// friends, or a tame for a player's), takes the hit, and the weapon wears.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnAttackTrigger()
     {
@@ -50,7 +54,7 @@ public class Attack
         if (m_weapon != null) m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - 1f);
         if (m_target == null || m_character == null) return;
         if (Vector3.Distance(m_target.transform.position, m_character.transform.position) > m_attackRange + m_target.GetRadius()) return;
-        if (!m_hitFriendly && !BaseAI.IsEnemy(m_character, m_target)) return;
+        if (!m_hitFriendly && !BaseAI.IsEnemy(m_character, m_target) && !(m_character.IsPlayer() && m_target.IsTamed())) return;
         HitData hit = new HitData { m_point = m_target.GetCenterPoint(), m_skill = m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None };
         hit.m_damage.m_slash = m_damage;
         hit.SetAttacker(m_character);

@@ -779,6 +779,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         if (!IsTamed()) return GetHoverName();
         string text = GetHoverName() + " ( $hud_tame )";
         if (m_commandable) text += "\n[<color=yellow><b>$KEY_Use</b></color>] " + (m_monsterAI != null && m_monsterAI.GetFollowTarget() != null ? "$hud_tamestay" : "$hud_tamefollow");
+        else text += "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet";
         return text;
     }
 

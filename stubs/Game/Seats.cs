@@ -82,7 +82,8 @@ public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
     private ZNetView m_nview;
     private Player m_rider;
     private Vector3 m_controlDir;
-    private bool m_controlRun;
+    /// <summary>The pace the rider set: 0 standing, 1 walking, 2 running.</summary>
+    private int m_pace;
 
     private void Awake()
     {
@@ -121,7 +122,7 @@ public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
     public void OnUseStop(Player player)
     {
         m_rider = null;
-        m_controlDir = Vector3.zero;
+        m_pace = 0;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_user, 0L);
     }
 
@@ -139,12 +140,16 @@ public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_tambable != null && m_tambable.UseItem(user, item);
 
-    /// <summary>The rider's controls: the way to go and whether to run.</summary>
+    /// <summary>
+    /// The rider's controls: forward sets the tame going (running with run held), back stops it, and with neither it
+    /// keeps its pace; it goes the way the rider looks.
+    /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
-        m_controlDir = moveDir;
-        m_controlRun = run || autoRun;
+        if (moveDir.z > 0.5f) m_pace = run || autoRun ? 2 : 1;
+        else if (moveDir.z < -0.5f) m_pace = 0;
+        m_controlDir = new Vector3(lookDir.x, 0f, lookDir.z);
     }
 
     private void Update()
@@ -157,8 +162,8 @@ public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
     private bool UpdateRiding(float dt)
     {
         if (m_character == null || m_rider == null) return false;
-        m_character.SetRun(m_controlRun);
-        m_character.SetMoveDir(m_controlDir);
+        m_character.SetRun(m_pace == 2);
+        m_character.SetMoveDir(m_pace > 0 ? m_controlDir : Vector3.zero);
         m_rider.transform.position = m_attachPoint != null ? m_attachPoint.position : m_character.transform.position + Vector3.up;
         return true;
     }

@@ -106,17 +106,16 @@ namespace DrareVex.Tests
             Input.Press(KeyCode.W);
             Engine.Frames(2);
 
-            // A saddle on a tame that stands still, with saddles on.
-            Character tame = new GameObject("tame").AddComponent<Character>();
-            Sadle saddle = new GameObject("saddle").AddComponent<Sadle>();
-            saddle.m_character = tame;
+            // A saddle on a tame that stands still, with saddles on: got on with House Trained's key, W held walks it,
+            // and let go, House Trained stops it.
+            Sadle saddle = HouseTrainedTests.Mount("Lox", player.transform.position + new Vector3(0f, 0f, 2f));
             Pack.Setting<bool>(Section, "SaddleCounts").Value = true;
-            // Got on as the game does once control is handed over (E at a saddle is House Trained's to give).
-            player.StartDoodadControl(saddle);
-            tame.m_currentVel = new Vector3(3f, 0f, 0f);
+            HouseTrainedTests.PointAt(player, saddle.transform.position);
+            HouseTrainedTests.Press(KeyCode.E, KeyCode.LeftAlt);
+            Input.Hold(KeyCode.W);
             Engine.Seconds(6f);
             Assert.False(Away.HoldsOff);
-            tame.m_currentVel = new Vector3(0f, -2f, 0f);
+            Input.Release(KeyCode.W);
             Engine.Seconds(6f);
             Assert.True(Away.HoldsOff);
         }

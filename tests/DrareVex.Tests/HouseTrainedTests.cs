@@ -115,6 +115,10 @@ namespace DrareVex.Tests
             player.StartAttack(wild, false);
             Assert.True(wild.GetHealth() < 100f);
             Assert.Equal(100f, knife.m_durability);
+            // A grown tame is cut, as by any blade.
+            player.StartAttack(boar, false);
+            float cut = boar.GetHealth();
+            Assert.True(cut < 100f);
 
             // Kept with the Keep key while pointing at it: the knife does nothing to it either.
             player.SetLookDir(new Vector3(0f, -1f, 1f));
@@ -125,7 +129,7 @@ namespace DrareVex.Tests
             Input.Release(KeyCode.LeftAlt);
             Assert.True(HouseTrained.Keep.Kept.IsKept(boar));
             player.StartAttack(boar, false);
-            Assert.Equal(100f, boar.GetHealth());
+            Assert.Equal(cut, boar.GetHealth());
 
             Setting<bool>("Butcher knife", "KnifeNoWear").Value = false;
             Engine.Frame();
@@ -137,7 +141,7 @@ namespace DrareVex.Tests
         /// Points the player at the point, along the camera's look through its pivot above his feet, and lets two frames
         /// pass (the camera turns behind him, then the look is read), so what he points at is known.
         /// </summary>
-        private static void PointAt(Player player, Vector3 point)
+        internal static void PointAt(Player player, Vector3 point)
         {
             player.SetLookDir(point - (player.transform.position + Vector3.up * GameCamera.instance.m_height));
             Engine.Frames(2);
@@ -184,11 +188,14 @@ namespace DrareVex.Tests
             lox.GetComponent<Tameable>().m_commandable = false;
             MonsterAI mind = lox.GetComponent<MonsterAI>();
             PointAt(player, lox.GetCenterPoint());
+            // Its hover's "Pet" says what E will do.
+            Assert.Contains("] Follow", lox.GetComponent<Tameable>().GetHoverText());
 
             Input.Press(KeyCode.E);
             Engine.Frames(2);
             Assert.Equal(player.gameObject, mind.GetFollowTarget());
             Assert.False(lox.GetComponent<Tameable>().m_commandable);
+            Assert.Contains("] Stay", lox.GetComponent<Tameable>().GetHoverText());
             Input.Press(KeyCode.E);
             Engine.Frames(2);
             Assert.Null(mind.GetFollowTarget());
@@ -331,7 +338,7 @@ namespace DrareVex.Tests
         }
 
         /// <summary>A tame wearing its saddle: the saddle on its back, where the rider sits.</summary>
-        private static Sadle Mount(string name, Vector3 at)
+        internal static Sadle Mount(string name, Vector3 at)
         {
             Humanoid tame = Creature(name, at);
             GameObject back = new GameObject("Saddle");
@@ -349,7 +356,7 @@ namespace DrareVex.Tests
             return saddle;
         }
 
-        private static void Press(KeyCode key, params KeyCode[] held)
+        internal static void Press(KeyCode key, params KeyCode[] held)
         {
             foreach (KeyCode modifier in held) Input.Hold(modifier);
             Input.Press(key);
@@ -362,12 +369,28 @@ namespace DrareVex.Tests
         {
             Player player = Pack.NewWorld();
             Sadle saddle = Mount("Lox", new Vector3(0f, 0f, 2f));
+            Humanoid lox = (Humanoid)saddle.GetCharacter();
+            lox.GetInventory().AddItem(Weapon("lox_bite", "$lox_bite", Skills.SkillType.Unarmed));
+            lox.GetInventory().AddItem(Weapon("lox_stomp", "$lox_stomp", Skills.SkillType.Unarmed));
+            ItemDrop.ItemData bite = lox.GetInventory().GetItem("$lox_bite"), stomp = lox.GetInventory().GetItem("$lox_stomp");
             PointAt(player, saddle.transform.position);
 
             // E alone opens the saddle's bag; the get-on key gets you on.
             Press(KeyCode.E, KeyCode.LeftAlt);
             Assert.True(player.IsRiding());
             Assert.Same(saddle, player.GetDoodadController());
+            // The left button bites; again within the bite's own wait of 2 s, longer than a press is kept, it says so.
+            Engine.Seconds(3f);
+            Press(KeyCode.Mouse0);
+            Assert.Same(bite, lox.GetCurrentWeapon());
+            Press(KeyCode.Mouse0);
+            Assert.Contains("Ready in 2 s", MessageHud.instance.m_shown);
+            // With a second between any two attacks, the right button pressed in it is kept: the stomp starts after it.
+            Setting<HouseTrained.AttackWait>("Riding", "RideWait").Value = HouseTrained.AttackWait.BetweenAnyTwo;
+            Press(KeyCode.Mouse1);
+            Assert.Same(bite, lox.GetCurrentWeapon());
+            Engine.Seconds(1f);
+            Assert.Same(stomp, lox.GetCurrentWeapon());
             PointAt(player, player.GetEyePoint() + Vector3.up * 10f);
             Press(KeyCode.E, KeyCode.LeftAlt);
             Assert.False(player.IsRiding());
