@@ -15,7 +15,7 @@ namespace DrareVex.Tests
         private static string Part(string part) => Section + " - " + part;
 
         /// <summary>A fresh world above the sea, with the stone a Hoarstone costs in the player's pack.</summary>
-        private static Player World()
+        internal static Player World()
         {
             Player player = Pack.NewWorld();
             ZoneSystem.instance.m_waterLevel = -10f;
@@ -39,7 +39,7 @@ namespace DrareVex.Tests
         }
 
         /// <summary>Lets a pass over the world's pieces go by and the shapes be worked out.</summary>
-        private static void Settle(float seconds = 9f)
+        internal static void Settle(float seconds = 9f)
         {
             Engine.Seconds(seconds);
             for (int i = 0; i < 1000 && (i < 2 || Work.Running); i++)
@@ -50,7 +50,7 @@ namespace DrareVex.Tests
         }
 
         /// <summary>The player, with the hammer in hand, puts a Hoarstone down in front of him.</summary>
-        private static PrivateArea PlaceStone(Player player)
+        internal static PrivateArea PlaceStone(Player player)
         {
             player.EquipItem(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Hammer"), 1));
             Engine.Frame();

@@ -88,11 +88,24 @@ namespace DrareVex.Tests
 
             Assert.True(troll.StartAttack(greydwarf, false));
             Assert.True(greydwarf.GetHealth() < 100f);
-
-            // Off: the game's own attack, which spares the troll's friends.
-            Setting<bool>("Friendly fire", "FriendlyFire").Value = false;
+            // Fighting back, the one hurt holds a grudge: the two are enemies for a while.
+            Setting<bool>("Friendly fire", "FfFightBack").Value = true;
+            Engine.Frame();
+            Assert.True(troll.StartAttack(greydwarf, false));
+            Assert.True(BaseAI.IsEnemy(greydwarf, troll));
+            Setting<bool>("Friendly fire", "FfFightBack").Value = false;
+            // A creature in the never list deals none.
+            Setting<string>("Friendly fire", "FfNever").Value = "Troll";
             Engine.Seconds(1f);
             float before = greydwarf.GetHealth();
+            Assert.True(troll.StartAttack(greydwarf, false));
+            Assert.Equal(before, greydwarf.GetHealth());
+
+            // Off: the game's own attack, which spares the troll's friends.
+            Setting<string>("Friendly fire", "FfNever").Value = "";
+            Setting<bool>("Friendly fire", "FriendlyFire").Value = false;
+            Engine.Seconds(1f);
+            before = greydwarf.GetHealth();
             Assert.True(troll.StartAttack(greydwarf, false));
             Assert.Equal(before, greydwarf.GetHealth());
         }
@@ -135,6 +148,25 @@ namespace DrareVex.Tests
             Engine.Frame();
             player.StartAttack(wild, false);
             Assert.True(knife.m_durability < 100f);
+        }
+
+        [Fact]
+        public void TheKeepKeyKeepsATameAndLetsItGo()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid boar = Creature("Boar", new Vector3(0f, 0f, 1.5f));
+            PointAt(player, boar.GetCenterPoint());
+
+            Press(KeyCode.H, KeyCode.LeftAlt);
+            Assert.True(HouseTrained.Keep.Kept.IsKept(boar));
+            Assert.Contains("$enemy_boar is kept: the butcher knife can't hurt it.", MessageHud.instance.m_shown);
+            Assert.Contains("Kept", boar.GetComponent<Tameable>().GetHoverText());
+            Press(KeyCode.H, KeyCode.LeftAlt);
+            Assert.False(HouseTrained.Keep.Kept.IsKept(boar));
+            // Off: the key keeps nothing.
+            Setting<bool>("Kept tames", "KeepTames").Value = false;
+            Press(KeyCode.H, KeyCode.LeftAlt);
+            Assert.False(HouseTrained.Keep.Kept.IsKept(boar));
         }
 
         /// <summary>
@@ -253,6 +285,31 @@ namespace DrareVex.Tests
             record.Set(ZDOVars.s_lovePoints, 0);
             Engine.Seconds(16f);
             Assert.Equal(0, record.GetInt(ZDOVars.s_lovePoints));
+        }
+
+        [Fact]
+        public void APenLoadedAgainCatchesUpOnTheBreedingMissedWhileNobodyWasNear()
+        {
+            Player player = Pack.NewWorld();
+            Setting<bool>("Breeding catch-up", "BreedCatchUp").Value = true;
+            Engine.Frame();
+            ItemDrop berries = StandInWorld.MakeItem("Raspberry", "$item_raspberries", 50, ItemDrop.ItemData.ItemType.Consumable);
+            ItemDrop egg = StandInWorld.MakeItem("ChickenEgg", "$item_chicken_egg", 20);
+            egg.gameObject.AddComponent<EggGrow>().m_grownPrefab = new GameObject("Chicken");
+            ZNetScene.instance.m_prefabs.Add(egg.gameObject);
+            Lying(berries, new Vector3(0.5f, 0.2f, 6f), 40);
+            // The two hens load with their records as last looked after, twelve hours ago.
+            foreach (float x in new[] { 0f, 1f })
+            {
+                Humanoid hen = Hen(new Vector3(x, 0f, 5f), egg.gameObject);
+                hen.GetComponent<MonsterAI>().m_consumeItems.Add(berries);
+                hen.GetComponent<ZNetView>().GetZDO().Set(HouseTrained.BreedCatchUp.StampHash, ZNet.instance.GetTime().Ticks);
+            }
+            ZNet.instance.m_netTime += 12 * 3600;
+
+            Engine.Seconds(6f);
+            Assert.Contains(MessageHud.instance.m_shown, line => line.StartsWith("Your pen caught up 12 h:") && line.Contains("$item_chicken_egg x"));
+            Assert.Contains(Object.FindObjectsOfType<EggGrow>(), laid => laid.gameObject.activeInHierarchy);
         }
 
         /// <summary>A piece of wall a player built: a box on the piece layer, from the ground up.</summary>
@@ -648,6 +705,26 @@ namespace DrareVex.Tests
             player.transform.position = new Vector3(0f, 0f, -40f);
             Engine.Seconds(1f);
             Assert.True(boar.transform.position.z > 50f);
+        }
+
+        [Fact]
+        public void TheReturnKeySendsATameOffTheHoarstonesGroundBackToIt()
+        {
+            Player player = HoarstoneTests.World();
+            HoarstoneTests.PlaceStone(player);
+            player.UnequipItem(player.GetCurrentWeapon());
+            HoarstoneTests.Settle();
+            Humanoid wolf = Creature("Wolf", new Vector3(0f, 0f, 42f));
+            wolf.GetComponent<Tameable>().Command(player);
+            player.transform.position = new Vector3(0f, 0f, 40f);
+            PointAt(player, wolf.GetCenterPoint());
+
+            Press(KeyCode.Q, KeyCode.LeftAlt);
+            Assert.Contains("$enemy_wolf heads back to the Hoarstone's ground.", MessageHud.instance.m_shown);
+            Assert.Null(wolf.GetComponent<MonsterAI>().GetFollowTarget());
+            Engine.FrameSeconds = 0.1f;
+            Engine.Seconds(20f);
+            Assert.True(DrareVex.HoarstoneGround.Ground.Inside(wolf.transform.position, DrareVex.HoarstoneGround.Ground.WithAHoarstone));
         }
     }
 }
