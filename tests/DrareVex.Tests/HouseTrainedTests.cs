@@ -88,11 +88,24 @@ namespace DrareVex.Tests
 
             Assert.True(troll.StartAttack(greydwarf, false));
             Assert.True(greydwarf.GetHealth() < 100f);
-
-            // Off: the game's own attack, which spares the troll's friends.
-            Setting<bool>("Friendly fire", "FriendlyFire").Value = false;
+            // Fighting back, the one hurt holds a grudge: the two are enemies for a while.
+            Setting<bool>("Friendly fire", "FfFightBack").Value = true;
+            Engine.Frame();
+            Assert.True(troll.StartAttack(greydwarf, false));
+            Assert.True(BaseAI.IsEnemy(greydwarf, troll));
+            Setting<bool>("Friendly fire", "FfFightBack").Value = false;
+            // A creature in the never list deals none.
+            Setting<string>("Friendly fire", "FfNever").Value = "Troll";
             Engine.Seconds(1f);
             float before = greydwarf.GetHealth();
+            Assert.True(troll.StartAttack(greydwarf, false));
+            Assert.Equal(before, greydwarf.GetHealth());
+
+            // Off: the game's own attack, which spares the troll's friends.
+            Setting<string>("Friendly fire", "FfNever").Value = "";
+            Setting<bool>("Friendly fire", "FriendlyFire").Value = false;
+            Engine.Seconds(1f);
+            before = greydwarf.GetHealth();
             Assert.True(troll.StartAttack(greydwarf, false));
             Assert.Equal(before, greydwarf.GetHealth());
         }
@@ -115,6 +128,10 @@ namespace DrareVex.Tests
             player.StartAttack(wild, false);
             Assert.True(wild.GetHealth() < 100f);
             Assert.Equal(100f, knife.m_durability);
+            // A grown tame is cut, as by any blade.
+            player.StartAttack(boar, false);
+            float cut = boar.GetHealth();
+            Assert.True(cut < 100f);
 
             // Kept with the Keep key while pointing at it: the knife does nothing to it either.
             player.SetLookDir(new Vector3(0f, -1f, 1f));
@@ -125,7 +142,7 @@ namespace DrareVex.Tests
             Input.Release(KeyCode.LeftAlt);
             Assert.True(HouseTrained.Keep.Kept.IsKept(boar));
             player.StartAttack(boar, false);
-            Assert.Equal(100f, boar.GetHealth());
+            Assert.Equal(cut, boar.GetHealth());
 
             Setting<bool>("Butcher knife", "KnifeNoWear").Value = false;
             Engine.Frame();
@@ -133,11 +150,30 @@ namespace DrareVex.Tests
             Assert.True(knife.m_durability < 100f);
         }
 
+        [Fact]
+        public void TheKeepKeyKeepsATameAndLetsItGo()
+        {
+            Player player = Pack.NewWorld();
+            Humanoid boar = Creature("Boar", new Vector3(0f, 0f, 1.5f));
+            PointAt(player, boar.GetCenterPoint());
+
+            Press(KeyCode.H, KeyCode.LeftAlt);
+            Assert.True(HouseTrained.Keep.Kept.IsKept(boar));
+            Assert.Contains("$enemy_boar is kept: the butcher knife can't hurt it.", MessageHud.instance.m_shown);
+            Assert.Contains("Kept", boar.GetComponent<Tameable>().GetHoverText());
+            Press(KeyCode.H, KeyCode.LeftAlt);
+            Assert.False(HouseTrained.Keep.Kept.IsKept(boar));
+            // Off: the key keeps nothing.
+            Setting<bool>("Kept tames", "KeepTames").Value = false;
+            Press(KeyCode.H, KeyCode.LeftAlt);
+            Assert.False(HouseTrained.Keep.Kept.IsKept(boar));
+        }
+
         /// <summary>
         /// Points the player at the point, along the camera's look through its pivot above his feet, and lets two frames
         /// pass (the camera turns behind him, then the look is read), so what he points at is known.
         /// </summary>
-        private static void PointAt(Player player, Vector3 point)
+        internal static void PointAt(Player player, Vector3 point)
         {
             player.SetLookDir(point - (player.transform.position + Vector3.up * GameCamera.instance.m_height));
             Engine.Frames(2);
@@ -163,6 +199,17 @@ namespace DrareVex.Tests
             player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems()[0], false);
             Assert.Equal(1, player.GetInventory().CountItems("$item_raspberries"));
             Assert.Contains(MessageHud.instance.m_shown, line => line.Contains("isn't hungry"));
+            // What it doesn't eat is the game's: the flint stays in the hand.
+            player.GetInventory().AddItem(StandInWorld.MakeItem("Flint", "$item_flint", 50).m_itemData.Clone());
+            player.UseItem(player.GetInventory(), player.GetInventory().GetItem("$item_flint"), false);
+            Assert.Equal(1, player.GetInventory().CountItems("$item_flint"));
+            // A wild boar, with FeedWild off, isn't fed: the player eats the berries himself, as in the game.
+            Humanoid wild = Creature("Boar", new Vector3(1.5f, 0f, 0f), tamed: false);
+            wild.GetComponent<MonsterAI>().m_consumeItems.Add(berries);
+            PointAt(player, wild.GetCenterPoint());
+            player.UseItem(player.GetInventory(), player.GetInventory().GetItem("$item_raspberries"), false);
+            Assert.Equal(0, player.GetInventory().CountItems("$item_raspberries"));
+            Assert.True(wild.GetComponent<Tameable>().IsHungry());
         }
 
         [Fact]
@@ -173,11 +220,14 @@ namespace DrareVex.Tests
             lox.GetComponent<Tameable>().m_commandable = false;
             MonsterAI mind = lox.GetComponent<MonsterAI>();
             PointAt(player, lox.GetCenterPoint());
+            // Its hover's "Pet" says what E will do.
+            Assert.Contains("] Follow", lox.GetComponent<Tameable>().GetHoverText());
 
             Input.Press(KeyCode.E);
             Engine.Frames(2);
             Assert.Equal(player.gameObject, mind.GetFollowTarget());
             Assert.False(lox.GetComponent<Tameable>().m_commandable);
+            Assert.Contains("] Stay", lox.GetComponent<Tameable>().GetHoverText());
             Input.Press(KeyCode.E);
             Engine.Frames(2);
             Assert.Null(mind.GetFollowTarget());
@@ -235,6 +285,31 @@ namespace DrareVex.Tests
             record.Set(ZDOVars.s_lovePoints, 0);
             Engine.Seconds(16f);
             Assert.Equal(0, record.GetInt(ZDOVars.s_lovePoints));
+        }
+
+        [Fact]
+        public void APenLoadedAgainCatchesUpOnTheBreedingMissedWhileNobodyWasNear()
+        {
+            Player player = Pack.NewWorld();
+            Setting<bool>("Breeding catch-up", "BreedCatchUp").Value = true;
+            Engine.Frame();
+            ItemDrop berries = StandInWorld.MakeItem("Raspberry", "$item_raspberries", 50, ItemDrop.ItemData.ItemType.Consumable);
+            ItemDrop egg = StandInWorld.MakeItem("ChickenEgg", "$item_chicken_egg", 20);
+            egg.gameObject.AddComponent<EggGrow>().m_grownPrefab = new GameObject("Chicken");
+            ZNetScene.instance.m_prefabs.Add(egg.gameObject);
+            Lying(berries, new Vector3(0.5f, 0.2f, 6f), 40);
+            // The two hens load with their records as last looked after, twelve hours ago.
+            foreach (float x in new[] { 0f, 1f })
+            {
+                Humanoid hen = Hen(new Vector3(x, 0f, 5f), egg.gameObject);
+                hen.GetComponent<MonsterAI>().m_consumeItems.Add(berries);
+                hen.GetComponent<ZNetView>().GetZDO().Set(HouseTrained.BreedCatchUp.StampHash, ZNet.instance.GetTime().Ticks);
+            }
+            ZNet.instance.m_netTime += 12 * 3600;
+
+            Engine.Seconds(6f);
+            Assert.Contains(MessageHud.instance.m_shown, line => line.StartsWith("Your pen caught up 12 h:") && line.Contains("$item_chicken_egg x"));
+            Assert.Contains(Object.FindObjectsOfType<EggGrow>(), laid => laid.gameObject.activeInHierarchy);
         }
 
         /// <summary>A piece of wall a player built: a box on the piece layer, from the ground up.</summary>
@@ -305,16 +380,22 @@ namespace DrareVex.Tests
             food.gameObject.layer = LayerMask.NameToLayer("item");
             food.gameObject.AddComponent<SphereCollider>().radius = 0.2f;
             food.gameObject.AddComponent<Rigidbody>();
+            ItemDrop stone = Lying(StandInWorld.MakeItem("Stone", "$item_stone", 50), new Vector3(0f, 0.2f, 22f));
             player.transform.position = new Vector3(-1f, 0f, 19f);
             Engine.Seconds(3f);
             Assert.False(food.m_autoPickup);
+            Assert.True(stone.m_autoPickup);
+            // AnyItem: the stone, judged before the change, is judged again by it at once.
+            Setting<HouseTrained.PenItems>("Food in pens", "PenFoodWhich").Value = HouseTrained.PenItems.AnyItem;
+            Engine.Seconds(0.5f);
+            Assert.False(stone.m_autoPickup);
             Setting<bool>("Food in pens", "PenFood").Value = false;
             Engine.Seconds(3f);
             Assert.True(food.m_autoPickup);
         }
 
         /// <summary>A tame wearing its saddle: the saddle on its back, where the rider sits.</summary>
-        private static Sadle Mount(string name, Vector3 at)
+        internal static Sadle Mount(string name, Vector3 at)
         {
             Humanoid tame = Creature(name, at);
             GameObject back = new GameObject("Saddle");
@@ -332,7 +413,7 @@ namespace DrareVex.Tests
             return saddle;
         }
 
-        private static void Press(KeyCode key, params KeyCode[] held)
+        internal static void Press(KeyCode key, params KeyCode[] held)
         {
             foreach (KeyCode modifier in held) Input.Hold(modifier);
             Input.Press(key);
@@ -345,12 +426,28 @@ namespace DrareVex.Tests
         {
             Player player = Pack.NewWorld();
             Sadle saddle = Mount("Lox", new Vector3(0f, 0f, 2f));
+            Humanoid lox = (Humanoid)saddle.GetCharacter();
+            lox.GetInventory().AddItem(Weapon("lox_bite", "$lox_bite", Skills.SkillType.Unarmed));
+            lox.GetInventory().AddItem(Weapon("lox_stomp", "$lox_stomp", Skills.SkillType.Unarmed));
+            ItemDrop.ItemData bite = lox.GetInventory().GetItem("$lox_bite"), stomp = lox.GetInventory().GetItem("$lox_stomp");
             PointAt(player, saddle.transform.position);
 
             // E alone opens the saddle's bag; the get-on key gets you on.
             Press(KeyCode.E, KeyCode.LeftAlt);
             Assert.True(player.IsRiding());
             Assert.Same(saddle, player.GetDoodadController());
+            // The left button bites; again within the bite's own wait of 2 s, longer than a press is kept, it says so.
+            Engine.Seconds(3f);
+            Press(KeyCode.Mouse0);
+            Assert.Same(bite, lox.GetCurrentWeapon());
+            Press(KeyCode.Mouse0);
+            Assert.Contains("Ready in 2 s", MessageHud.instance.m_shown);
+            // With a second between any two attacks, the right button pressed in it is kept: the stomp starts after it.
+            Setting<HouseTrained.AttackWait>("Riding", "RideWait").Value = HouseTrained.AttackWait.BetweenAnyTwo;
+            Press(KeyCode.Mouse1);
+            Assert.Same(bite, lox.GetCurrentWeapon());
+            Engine.Seconds(1f);
+            Assert.Same(stomp, lox.GetCurrentWeapon());
             PointAt(player, player.GetEyePoint() + Vector3.up * 10f);
             Press(KeyCode.E, KeyCode.LeftAlt);
             Assert.False(player.IsRiding());
@@ -631,5 +728,25 @@ namespace DrareVex.Tests
         [Fact]
         public void APartOfTheSettingsFoldsInTheSettingsWindow()
             => Pack.InOwnGame(() => ConfigWindow.Folds("Fighting", "Tames fight back when hit"));
+
+        [Fact]
+        public void TheReturnKeySendsATameOffTheHoarstonesGroundBackToIt()
+        {
+            Player player = HoarstoneTests.World();
+            HoarstoneTests.PlaceStone(player);
+            player.UnequipItem(player.GetCurrentWeapon());
+            HoarstoneTests.Settle();
+            Humanoid wolf = Creature("Wolf", new Vector3(0f, 0f, 42f));
+            wolf.GetComponent<Tameable>().Command(player);
+            player.transform.position = new Vector3(0f, 0f, 40f);
+            PointAt(player, wolf.GetCenterPoint());
+
+            Press(KeyCode.Q, KeyCode.LeftAlt);
+            Assert.Contains("$enemy_wolf heads back to the Hoarstone's ground.", MessageHud.instance.m_shown);
+            Assert.Null(wolf.GetComponent<MonsterAI>().GetFollowTarget());
+            Engine.FrameSeconds = 0.1f;
+            Engine.Seconds(20f);
+            Assert.True(DrareVex.HoarstoneGround.Ground.Inside(wolf.transform.position, DrareVex.HoarstoneGround.Ground.WithAHoarstone));
+        }
     }
 }
