@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using CarturMapPins;
-using DrareVex.Kit;
 using MapViewRules;
 using TMPro;
 using UnityEngine;
@@ -17,19 +16,6 @@ namespace DrareVex.Tests
     public class MapViewRulesTests
     {
         private const string Section = "Map View Rules - ";
-
-        /// <summary>The settings window plug-in: while shown, it draws one setting with the drawer the pack gave it.</summary>
-        [BepInPlugin("com.bepis.bepinex.configurationmanager", "Configuration Manager", "1.0.0")]
-        private sealed class SettingsWindow : BaseUnityPlugin
-        {
-            public bool DisplayingWindow { get; set; }
-            internal ConfigEntryBase Showing;
-
-            private void OnGUI()
-            {
-                if (DisplayingWindow && Showing != null) ModuleSettings.HintsOf(Showing).CustomDrawer(Showing);
-            }
-        }
 
         private static Minimap Map => Minimap.instance;
 
@@ -54,14 +40,6 @@ namespace DrareVex.Tests
         {
             Input.Scroll((Map.m_mode == Minimap.MapMode.Large ? ZoomLevel.Large(Map) : ZoomLevel.Small(Map)) - level);
             Engine.Frame();
-        }
-
-        private static SettingsWindow OpenSettingsWindow()
-        {
-            SettingsWindow window = new GameObject("ConfigurationManager").AddComponent<SettingsWindow>();
-            window.DisplayingWindow = true;
-            Chainloader.PluginInfos[window.Info.Metadata.GUID] = window.Info;
-            return window;
         }
 
         [Fact]
@@ -144,31 +122,24 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void AnOverrideListChangeGetsItsSectionOnceTheSettingsWindowCloses()
+        public void AnOverrideListChangeGetsItsSectionOnceTheSettingsWindowCloses() => Pack.InOwnGame(() =>
         {
-            Pack.NewWorld();
-            SettingsWindow window = OpenSettingsWindow();
-            try
-            {
-                Minimap.PinData cave = Pin(100f, 100f, Minimap.PinType.Icon1, "Troll Cave");
-                Minimap.PinData home = Pin(-100f, 100f, Minimap.PinType.Icon1, "Home");
-                ToggleMap();
-                Pack.Setting<string>("Map View Rules", "Overrides").Value = Settings.DefaultOverrides + ", cave troll";
-                Engine.Seconds(3f);
-                Assert.False(Pack.Config.ContainsKey(new ConfigDefinition(Section + "Override - Cave Troll", "LargeMapIconsPast")));
+            // The settings window installed before the pack, shown with F1.
+            ConfigWindow.Open();
+            Minimap.PinData cave = Pin(100f, 100f, Minimap.PinType.Icon1, "Troll Cave");
+            Minimap.PinData home = Pin(-100f, 100f, Minimap.PinType.Icon1, "Home");
+            ToggleMap();
+            Pack.Setting<string>("Map View Rules", "Overrides").Value = Settings.DefaultOverrides + ", cave troll";
+            Engine.Seconds(3f);
+            Assert.False(Pack.Config.ContainsKey(new ConfigDefinition(Section + "Override - Cave Troll", "LargeMapIconsPast")));
 
-                window.DisplayingWindow = false;
-                Engine.Frame();
-                Rule<int>("Override - Cave Troll", "LargeMapIconsPast").Value = 10;
-                Engine.Frame();
-                Assert.False(IconShown(cave));
-                Assert.True(IconShown(home));
-            }
-            finally
-            {
-                Chainloader.PluginInfos.Remove(window.Info.Metadata.GUID);
-            }
-        }
+            Input.Press(KeyCode.F1);
+            Engine.Frame();
+            Rule<int>("Override - Cave Troll", "LargeMapIconsPast").Value = 10;
+            Engine.Frame();
+            Assert.False(IconShown(cave));
+            Assert.True(IconShown(home));
+        });
 
         [Fact]
         public void AHiddenNameShowsWhileThePointerIsOverItsPin()
@@ -194,8 +165,9 @@ namespace DrareVex.Tests
         }
 
         [Fact]
-        public void TheZoomReadoutFollowsTheMapAndTheZoomButtonTakesIt()
+        public void TheZoomReadoutFollowsTheMapAndTheZoomButtonTakesIt() => Pack.InOwnGame(() =>
         {
+            Pack.Start(null, typeof(ConfigurationManager.ConfigurationManager));
             Pack.NewWorld();
             Pack.Setting<bool>("Map View Rules", "ZoomReadout").Value = true;
             ToggleMap();
@@ -210,23 +182,16 @@ namespace DrareVex.Tests
             Engine.Frame();
             Assert.Equal("Zoom 64", readout.text);
 
-            // The settings window's "Use map zoom" button puts the map's zoom in the setting.
-            SettingsWindow window = OpenSettingsWindow();
-            try
-            {
-                ConfigEntry<int> ore = Rule<int>("Ore", "LargeMapIconsPast");
-                window.Showing = ore;
-                Engine.Frame();
-                Assert.True(IMGUI.Shows("Use map zoom: 64"));
-                IMGUI.Click("Use map zoom: 64");
-                Engine.Frame();
-                Assert.Equal(64, ore.Value);
-            }
-            finally
-            {
-                Chainloader.PluginInfos.Remove(window.Info.Metadata.GUID);
-            }
-        }
+            // In the settings window (F1), the Ore part's "Use map zoom" button puts the map's zoom in its setting.
+            Input.Press(KeyCode.F1);
+            Engine.Frame();
+            IMGUI.Click("[+] Ore");
+            Engine.Frames(2);
+            Assert.True(IMGUI.Shows("Use map zoom: 64"));
+            IMGUI.Click("Use map zoom: 64");
+            Engine.Frame();
+            Assert.Equal(64, Rule<int>("Ore", "LargeMapIconsPast").Value);
+        });
 
         [Fact]
         public void TheFriendsMapShowsExploredGroundOnlyOrPinsOnly()
