@@ -50,6 +50,8 @@ public class ZInput
         AddButton("Use", KeyCodeToPath(KeyCode.E, false));
         AddButton("Jump", KeyCodeToPath(KeyCode.Space, false));
         AddButton("JoyUse", null);
+        AddButton("Console", KeyCodeToPath(KeyCode.F5, false));
+        for (int slot = 1; slot <= 8; slot++) AddButton("Hotbar" + slot, KeyCodeToPath(KeyCode.Alpha0 + slot, false));
     }
 
     public void AddButton(string name, string path) => m_buttons[name] = new ButtonDef(name, new InputAction(name, path));

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -143,6 +142,7 @@ namespace DrareVex.Tests
             Terminal.m_binds[KeyCode.F8] = new List<string> { "god" };
             ConfigEntry<KeyboardShortcut> entry = ShortcutsKey("TakeScreenshotShortcut");
             entry.Value = new KeyboardShortcut(KeyCode.F7);
+            ShortcutsKey("ToggleConsoleShortcut").Value = new KeyboardShortcut(KeyCode.F6);
             OpenMap();
             Assert.Equal(Settings.ColourOf(Status.Used), ColourOf("SpareKeys_Window", "F7"));
             Assert.Equal(Settings.ColourOf(Status.Used), ColourOf("SpareKeys_Window", "F8"));
@@ -151,6 +151,8 @@ namespace DrareVex.Tests
             // The game's own keys that Shortcuts makes settings of are read from those: the game's F11 is gone with it.
             Assert.Contains("ComfyMods' Shortcuts is installed", Pack.LogSince(0));
             Assert.Equal(Settings.ColourOf(Status.Free), ColourOf("SpareKeys_Window", "F11"));
+            // So is the game's Console button: with Shortcuts' console key moved, the game's F5 is gone with it.
+            Assert.Equal(Settings.ColourOf(Status.Free), ColourOf("SpareKeys_Window", "F5"));
 
             // Off, the console's binds don't count.
             Setting<bool>("ConsoleBinds").Value = false;
@@ -261,51 +263,30 @@ namespace DrareVex.Tests
             Assert.All(f6, hit => Assert.Contains("ReadsF6", hit.Where));
         }
 
-        /// <summary>Shudnal's configuration manager installed, found as it is at a start of the game.</summary>
-        private static void WithManager(Action<ConfigurationManager.ConfigurationManager> work)
-        {
-            var manager = (ConfigurationManager.ConfigurationManager)Chainloader.Start(typeof(ConfigurationManager.ConfigurationManager).Assembly).Single();
-            typeof(KeyMapWindow).Assembly.GetType("SpareKeys.Frames").GetField("firstFrameDone", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            try
-            {
-                Engine.Frame();
-                manager.DisplayingWindow = true;
-                work(manager);
-            }
-            finally
-            {
-                SettingFieldDrawer.StopWaiting();
-                manager.EditWindow.Close();
-                manager.DisplayingWindow = false;
-                Chainloader.PluginInfos.Remove(ConfigurationManager.ConfigurationManager.Guid);
-            }
-        }
-
         [Fact]
-        public void WhileASettingInFOneWaitsForAKeyAPanelBesideItShowsWhatIsFree()
+        public void WhileASettingInFOneWaitsForAKeyAPanelBesideItShowsWhatIsFree() => Pack.InOwnGame(() =>
         {
-            Pack.NewWorld();
-            WithManager(manager =>
-            {
-                ConfigEntry<KeyboardShortcut> openKey = Setting<KeyboardShortcut>("OpenKey");
-                SettingFieldDrawer.ClickToSet(new SettingEntryBase(openKey, Pack.Plugin.Info.Metadata));
-                Engine.Frames(2);
-                string panel = Panel("SpareKeys_F1Panel");
-                Assert.Contains("Picking a key for telsalix's QoL Pack: Key to open the key map (in the world; or Spare Keys' window), now Insert.", panel);
-                Assert.Equal(Settings.ColourOf(Status.Free), ColourOf("SpareKeys_F1Panel", "F7"));
+            // Shudnal's configuration manager installed before the pack, its window shown with F1.
+            ConfigWindow.Open();
+            var manager = (ConfigurationManager.ConfigurationManager)Chainloader.PluginInfos[ConfigurationManager.ConfigurationManager.Guid].Instance;
+            ConfigEntry<KeyboardShortcut> openKey = Setting<KeyboardShortcut>("OpenKey");
+            SettingFieldDrawer.ClickToSet(new SettingEntryBase(openKey, Pack.Plugin.Info.Metadata));
+            Engine.Frames(2);
+            string panel = Panel("SpareKeys_F1Panel");
+            Assert.Contains("Picking a key for telsalix's QoL Pack: Key to open the key map (in the world; or Spare Keys' window), now Insert.", panel);
+            Assert.Equal(Settings.ColourOf(Status.Free), ColourOf("SpareKeys_F1Panel", "F7"));
 
-                // As a list of words, and in a setting's own window too.
-                Setting<PanelKind>("PanelInFOne").Value = PanelKind.List;
-                SettingFieldDrawer.StopWaiting();
-                manager.EditWindow.OpenToSet(new SettingEntryBase(openKey, Pack.Plugin.Info.Metadata));
-                Engine.Frames(2);
-                Assert.Contains("Free: ", Panel("SpareKeys_F1Panel"));
+            // As a list of words, and in a setting's own window too.
+            Setting<PanelKind>("PanelInFOne").Value = PanelKind.List;
+            SettingFieldDrawer.StopWaiting();
+            manager.EditWindow.OpenToSet(new SettingEntryBase(openKey, Pack.Plugin.Info.Metadata));
+            Engine.Frames(2);
+            Assert.Contains("Free: ", Panel("SpareKeys_F1Panel"));
 
-                manager.EditWindow.Close();
-                Engine.Frame();
-                Assert.Null(Panel("SpareKeys_F1Panel"));
-            });
-        }
+            manager.EditWindow.Close();
+            Engine.Frame();
+            Assert.Null(Panel("SpareKeys_F1Panel"));
+        });
 
         [Fact]
         public void WhileTheGamesControlsWaitForAKeyAPanelShowsWhatIsFree()
