@@ -4,6 +4,9 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using DrareVex.ListPicker;
 using UnityEngine;
+// The settings' folds are Terraformer's: the same code serves both.
+using FoldDrawer = Terraformer.FoldDrawer;
+using Folds = Terraformer.Folds;
 
 namespace Hoarstone
 {

@@ -8,6 +8,8 @@ using BepInEx.Logging;
 using HarmonyLib;
 using DrareVex.Kit;
 using UnityEngine;
+using Folds = Terraformer.Folds;
+using ManagerLink = Terraformer.ManagerLink;
 
 namespace Hoarstone
 {
