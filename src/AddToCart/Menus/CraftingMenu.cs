@@ -534,9 +534,14 @@ namespace AddToCart.Menus
                 {
                     // On cancel the field shows the last applied text again rather than the
                     // abandoned edit.
-                    if (filterField.wasCanceled && filterField.text.Trim() != typed)
+                    if (filterField.wasCanceled)
                     {
-                        filterField.SetTextWithoutNotify(typed);
+                        typed = query;
+                        typedDue = -1f;
+                        if (filterField.text.Trim() != query)
+                        {
+                            filterField.SetTextWithoutNotify(query);
+                        }
                     }
                 }));
 
