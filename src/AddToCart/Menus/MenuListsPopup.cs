@@ -170,7 +170,7 @@ namespace AddToCart.Menus
                 "Your lists are the game's own favorite categories: they show "
                 + "in Add to Cart's window and the build menu too.",
                 16f, y, Width - 32f, 32f, 12,
-                TextAnchor.UpperLeft, Ui.Quiet, wrap: false);
+                TextAnchor.UpperLeft, Ui.Quiet, wrap: true);
             y += 34f;
 
             if (lists == 0)
