@@ -982,17 +982,17 @@ namespace DrareVex.Serving
             {
                 return;
             }
-            // The line is asked again only in the Repaint pass, and a switch that broke turns
+            // The line is asked again only in the Layout pass, and a switch that broke turns
             // plain there, so Layout and Repaint lay out the same controls.
-            bool repaint = Event.current.type == EventType.Repaint;
-            if (repaint)
+            bool layout = Event.current.type == EventType.Layout;
+            if (layout)
             {
                 if (Broken.Contains(entry))
                 {
                     Plain.Add(entry);
                 }
                 // Clearing at most once per frame keeps every switch drawn later in the same
-                // Repaint pass from clearing its fresh line again.
+                // Layout pass from clearing its fresh line again.
                 if (Lines.Count > MostKept && UnityEngine.Time.frameCount != clearedFrame)
                 {
                     clearedFrame = UnityEngine.Time.frameCount;
@@ -1007,9 +1007,9 @@ namespace DrareVex.Serving
             bool shown = false;
             try
             {
-                // The line is asked in the Repaint pass and remembered, so the
-                // Layout pass draws the same text.
-                if (repaint || !Lines.ContainsKey(entry))
+                // The line is asked in the Layout pass and remembered, so the
+                // Repaint pass draws the same text.
+                if (layout || !Lines.ContainsKey(entry))
                 {
                     string fresh;
                     try
