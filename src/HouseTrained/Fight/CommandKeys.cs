@@ -24,8 +24,8 @@ namespace HouseTrained.Fight
         /// <summary>The frame the last decision was made for.</summary>
         private static int frame = -1;
         /// <summary>
-        /// Separate from frame, so SetControls decides on its own and the two patches do not share
-        /// a cached Outcome.
+        /// Separate from frame, so SetControls tracks its own frame while both patches share the
+        /// one decision of the frame.
         /// </summary>
         private static int fixedFrame = -1;
 
@@ -76,7 +76,7 @@ namespace HouseTrained.Fight
             if (Time.frameCount != fixedFrame)
             {
                 fixedFrame = Time.frameCount;
-                fixedNow = Decide(Player.m_localPlayer);
+                fixedNow = ThisFrame();
             }
             return fixedNow;
         }
