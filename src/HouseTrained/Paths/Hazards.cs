@@ -154,10 +154,10 @@ namespace HouseTrained.Paths
             var transform = aoe.transform;
             if (facts.Box != null)
             {
-                // The box centre is added without turning it by the rotation, though the box's
-                // extent below is turned.
-                var middle = transform.position + facts.Box.center;
-                current.Add(Wet(Turned(middle, facts.Box.size / 2f, transform.rotation, facts.Kind),
+                // The box is brought into the world with its own transform, so its centre is
+                // turned and its extent is scaled.
+                From(facts.Box, facts.Kind, out var boxed);
+                current.Add(Wet(boxed,
                     facts.Liquid ?? (facts.Liquid = new Liquid())));
                 return;
             }
