@@ -743,7 +743,7 @@ internal static class EquipPlanner
         List<KeyValuePair<ItemDrop.ItemData, int>> stacks = new List<KeyValuePair<ItemDrop.ItemData, int>>();
         if (take.Chest.Contents != null) foreach (ItemDrop.ItemData inside in take.Chest.Contents.GetAllItems())
             {
-                if (!OfKey(inside, take.Want, input.Rules.WorldLevel)) continue;
+                if (!OfKey(inside, take.Want, IsLent(take.Chest) ? 0 : input.Rules.WorldLevel)) continue;
                 takenFrom.TryGetValue(inside, out int spare);
                 if (inside.m_stack - spare > 0) stacks.Add(new KeyValuePair<ItemDrop.ItemData, int>(inside, inside.m_stack - spare));
             }

@@ -216,7 +216,7 @@ namespace Outfitter.Equip
                 foreach (var view in input.Chests)
                     if (view != null && view.Contents != null && EquipPlanner.Allowed(input.Rules, view, kind.Template))
                     {
-                        var inChest = EquipPlanner.CountKey(view.Contents, want, input.Rules.WorldLevel);
+                        var inChest = EquipPlanner.CountKey(view.Contents, want, EquipPlanner.IsLent(view) ? 0 : input.Rules.WorldLevel);
                         // The per-key allowance only blocks keeping one back when its dictionary
                         // exists and gives this key a positive number.
                         var excess = input.Rules.LastOnes && !view.Shared
