@@ -183,7 +183,7 @@ internal static class KindDrawers
 
     // ------------------------------------------------------------------ by item ---
 
-    /// <summary>Every item that stacks, grouped under headings: a tick and an amounts field per item. The rows are filtered and the visible window of them worked out on repaint only, and only that window is drawn.</summary>
+    /// <summary>Every item that stacks, grouped under headings: a tick and an amounts field per item. The rows are filtered and the visible window of them worked out on layout only, and only that window is drawn.</summary>
     private static void DrawItems(ConfigEntryBase entry)
     {
         Title("By item", "Tick an item and type its amounts, a % after a percentage: \"10, 20, 50, 25%\". Empty: its category's or the general ones.");
@@ -191,9 +191,9 @@ internal static class KindDrawers
 
         List<KeyValuePair<string, string>> entries = Entries(entry);
 
-        // Rows and the window are worked out on repaint only, so layout and repaint events of one
+        // Rows and the window are worked out on layout only, so layout and repaint events of one
         // frame see the same rows and draw the same controls.
-        if (Event.current.type == EventType.Repaint)
+        if (Event.current.type == EventType.Layout)
         {
             string ticked = TickedKeys(entries);
             Filter(entries, ticked);

@@ -25,6 +25,9 @@ namespace UnityEngine
         private static readonly Dictionary<string, string> typing = new Dictionary<string, string>();
         private static Event queued;
 
+        /// <summary>Whether this pass took a click or typing, which is an event of its own in the engine, not a repaint.</summary>
+        internal static bool Acted { get; private set; }
+
         /// <summary>The controls the last frame's OnGUI pass drew, in order.</summary>
         public static IReadOnlyList<Control> Drawn { get; private set; } = new List<Control>();
 
@@ -57,6 +60,7 @@ namespace UnityEngine
             GUILayout.Restart();
             Event.current = queued ?? new Event { type = EventType.Repaint };
             queued = null;
+            Acted = false;
             GUI.changed = false;
             GUI.matrix = Matrix4x4.identity;
         }
@@ -79,7 +83,7 @@ namespace UnityEngine
         internal static bool Clicked(string text)
         {
             if (Event.current.type == EventType.Layout || !GUI.enabled || text == null || !clicks.Remove(text)) return false;
-            GUI.changed = true;
+            GUI.changed = Acted = true;
             return true;
         }
 
@@ -87,8 +91,8 @@ namespace UnityEngine
         {
             if (Event.current.type == EventType.Layout) return current;
             string name = drawing.Count > 0 ? drawing[drawing.Count - 1].Name : null;
-            if (name != null && typing.TryGetValue(name, out string byName)) { typing.Remove(name); GUI.changed = true; return byName; }
-            if (current != null && typing.TryGetValue(current, out string byText)) { typing.Remove(current); GUI.changed = true; return byText; }
+            if (name != null && typing.TryGetValue(name, out string byName)) { typing.Remove(name); GUI.changed = Acted = true; return byName; }
+            if (current != null && typing.TryGetValue(current, out string byText)) { typing.Remove(current); GUI.changed = Acted = true; return byText; }
             return current;
         }
     }
@@ -356,16 +360,36 @@ namespace UnityEngine
             internal Vector2 At;
             internal Vector2 Start;
             internal float Extent;
+            /// <summary>The controls placed in it so far, and how many the layout pass placed in it (-1: not known).</summary>
+            internal int Placed;
+            internal int Laid = -1;
         }
 
         private static readonly Stack<Group> groups = new Stack<Group>();
         internal static Rect last;
+        /// <summary>How many controls each group got in the layout pass, in the order the groups began.</summary>
+        private static readonly List<int> laid = new List<int>();
+        private static readonly List<Group> begun = new List<Group>();
 
         internal static void Restart()
         {
+            // The layout pass's counts are kept for the event pass that follows it.
+            if (Event.current != null && Event.current.type == EventType.Layout)
+            {
+                laid.Clear();
+                foreach (Group each in begun) laid.Add(each.Placed);
+            }
+            begun.Clear();
             groups.Clear();
-            groups.Push(new Group());
             last = default;
+            Push(new Group());
+        }
+
+        private static void Push(Group g)
+        {
+            g.Laid = Event.current != null && Event.current.type == EventType.Layout || begun.Count >= laid.Count ? -1 : laid[begun.Count];
+            begun.Add(g);
+            groups.Push(g);
         }
 
         /// <summary>Places a control of that size after the last one of its group, down a column or along a row.</summary>
@@ -378,6 +402,9 @@ namespace UnityEngine
                 if (o.Kind == "Height" || (o.Kind == "MinHeight" && height < o.Value)) height = o.Value;
             }
             Group g = groups.Peek();
+            // As the engine does, a repaint that places more controls in a group than its layout pass did fails.
+            if (++g.Placed > g.Laid && g.Laid >= 0 && Event.current.type == EventType.Repaint && !IMGUI.Acted)
+                throw new ArgumentException("Getting control " + (g.Placed - 1) + "'s position in a group with only " + g.Laid + " controls when doing repaint");
             Rect r = new Rect(g.At.x, g.At.y, width, height);
             if (g.Horizontal) { g.At.x += width; g.Extent = Math.Max(g.Extent, height); }
             else { g.At.y += height; g.Extent = Math.Max(g.Extent, width); }
@@ -482,7 +509,7 @@ namespace UnityEngine
         {
             if (groups.Count == 0) Restart();
             Group parent = groups.Peek();
-            groups.Push(new Group { Horizontal = horizontal, At = parent.At, Start = parent.At });
+            Push(new Group { Horizontal = horizontal, At = parent.At, Start = parent.At });
         }
 
         private static void End()
