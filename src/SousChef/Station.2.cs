@@ -98,9 +98,10 @@ namespace SousChef
             {
                 count = Own;
             }
-            // The count runs from 1 to 20, or to the station's own count if that is larger. A
-            // station with 4 slots asked for 30 gets 20; one with 24 gets at most 24.
-            count = Mathf.Clamp(count, 1, Mathf.Max(20, Own));
+            // The count runs from 1 (0 for a station with no own slots) to 20, or to the station's
+            // own count if that is larger. A station with 4 slots asked for 30 gets 20; one with
+            // 24 gets at most 24.
+            count = Mathf.Clamp(count, Mathf.Min(1, Own), Mathf.Max(20, Own));
             if (count == Applied)
             {
                 return;

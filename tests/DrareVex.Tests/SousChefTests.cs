@@ -159,12 +159,17 @@ namespace DrareVex.Tests
         public void AStationYouBuiltGetsTheSlotsItsKindIsSetToAndFoodGoesIntoTheExtraOnes()
         {
             World();
+            int mark = Pack.LogMark;
+            // A station with no slots of its own, built first, stays as it is and keeps no other from its slots.
+            CookingStation bare = Station("piece_cookingstation", new Vector3(-2f, 0f, 4f), slots: 0);
             CookingStation station = Station("piece_cookingstation", new Vector3(2f, 0f, 4f));
             Setting<bool>("Slots", "MoreSlots").Value = true;
             Setting<int>("Cooking Station", "Slots").Value = 4;
             Engine.Frame();
             Assert.Equal(4, station.m_slots.Length);
             Assert.Equal(4, Zdo(station).GetInt("modprojects.souschef.slots"));
+            Assert.Empty(bare.m_slots);
+            Assert.DoesNotContain("[Error:Sous Chef]", Pack.LogSince(mark));
             // The extra slots stand between the station's own two, along the spit.
             Assert.Equal(new[] { -0.3f, 0.3f, -0.1f, 0.1f }, station.m_slots.Select(slot => (float)System.Math.Round(slot.localPosition.x, 2)));
             PutOn(station, 4);
