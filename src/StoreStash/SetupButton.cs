@@ -133,10 +133,10 @@ namespace StoreStash
             // The copy's gamepad hints go, with the hint objects they show.
             foreach (var hint in made.GetComponentsInChildren(typeof(UIGamePad), true))
             {
-                // The hint object lives elsewhere in the window, so destroying the component alone
-                // would leave the copied hint showing.
+                // A hint object inside the copy would stay showing if only the component went, so
+                // it goes too; one elsewhere in the window is the game's own and is kept.
                 var attached = ((UIGamePad)hint).m_hint;
-                if (attached != null) UnityEngine.Object.Destroy(attached);
+                if (attached != null && attached.transform.IsChildOf(made.transform)) UnityEngine.Object.Destroy(attached);
                 // Destroyed at once so the component is gone before the copy is first shown.
                 UnityEngine.Object.DestroyImmediate((Component)hint);
             }
