@@ -438,7 +438,7 @@ internal static class TidyPlan
                 {
                     if (stay.Contains(stack.Name) || stack.Pinned)
                         fixedCells[chest]++;
-                    if (byName.TryGetValue(stack.Name, out var kind))
+                    if (stack.Name != null && byName.TryGetValue(stack.Name, out var kind))
                     {
                         units[kind.Index, chest] += stack.Amount;
                         if (!stack.Pinned)
@@ -1096,7 +1096,7 @@ internal static class TidyPlan
                     var outcasts = new List<Stack>();
                     var seen = new HashSet<string>(StringComparer.Ordinal);
                     foreach (var stack in chests[home].Stacks)
-                        if (!stack.Pinned && !stay.Contains(stack.Name) && byName.ContainsKey(stack.Name) && !IsHome(stack.Name, home) && seen.Add(stack.Name))
+                        if (!stack.Pinned && stack.Name != null && !stay.Contains(stack.Name) && byName.ContainsKey(stack.Name) && !IsHome(stack.Name, home) && seen.Add(stack.Name))
                             outcasts.Add(InTakeOrder(chests[home], stack.Name)[0]);
                     outcasts.Sort(TakeOrder);
 
