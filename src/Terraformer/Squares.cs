@@ -329,7 +329,7 @@ namespace Terraformer
         }
 
         /// <summary>
-        /// Cultivate, Paved and Reset each set their own channels; Eitr and Rake clear all three;
+        /// Cultivate and Paved each set their own channel; Reset, Eitr and Rake clear all three;
         /// any other type gives red.
         /// </summary>
         internal static Color ColourOf(TerrainModifier.PaintType type)
@@ -347,7 +347,7 @@ namespace Terraformer
                     return new Color(0f, 0f, 0f, 1f);
 
                 case TerrainModifier.PaintType.Reset:
-                    return new Color(1f, 1f, 1f, 1f);
+                    return new Color(0f, 0f, 0f, 1f);
 
                 default:
                     return new Color(1f, 0f, 0f, 1f);

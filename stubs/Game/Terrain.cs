@@ -245,14 +245,14 @@ public class TerrainComp : MonoBehaviour
 
     private static float Distance(bool square, int dx, int dz) => square ? Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dz)) : Mathf.Sqrt(dx * dx + dz * dz);
 
-    /// <summary>The paint mask's colour for each kind of paint: dirt red, cultivated green, paved blue, the world's own white.</summary>
+    /// <summary>The paint mask's colour for each kind of paint: dirt red, cultivated green, paved blue, and none of them for the world's own ground.</summary>
     public static Color PaintOf(TerrainModifier.PaintType type)
     {
         switch (type)
         {
             case TerrainModifier.PaintType.Cultivate: return new Color(0f, 1f, 0f, 1f);
             case TerrainModifier.PaintType.Paved: return new Color(0f, 0f, 1f, 1f);
-            case TerrainModifier.PaintType.Reset: return new Color(1f, 1f, 1f, 1f);
+            case TerrainModifier.PaintType.Reset:
             case TerrainModifier.PaintType.Eitr:
             case TerrainModifier.PaintType.Rake: return new Color(0f, 0f, 0f, 1f);
             default: return new Color(1f, 0f, 0f, 1f);

@@ -223,6 +223,22 @@ namespace DrareVex.Tests
         }
 
         [Fact]
+        public void TheGrassSquareTakesTheCultivatedPaintOffTheGround()
+        {
+            Player player = Holding("Cultivator");
+            Pick(player, "Terraformer_cultivate_square");
+            Click();
+            TerrainComp zone = TerrainComp.FindTerrainCompiler(Vector3.zero);
+            Color paint = GameHooks.PaintMask(zone)[(3 + 32) * 65 + 32];
+            Assert.Equal((0f, 1f, 0f), (paint.r, paint.g, paint.b));
+
+            Pick(player, "Terraformer_grass_square");
+            Click();
+            paint = GameHooks.PaintMask(zone)[(3 + 32) * 65 + 32];
+            Assert.Equal((0f, 0f, 0f), (paint.r, paint.g, paint.b));
+        }
+
+        [Fact]
         public void ThePreviewShowsTheGridTheSquaresOutlineAndItsDepthRedWhereItCantGo()
         {
             Player player = Holding("Hoe");
