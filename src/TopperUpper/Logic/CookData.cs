@@ -91,7 +91,9 @@ namespace TopperUpper.Logic
         {
             if (conversions == null || string.IsNullOrEmpty(item)) return null;
             foreach (var conversion in conversions)
-                if (conversion != null && (conversion.From == item || conversion.To == item)) return conversion;
+                if (conversion != null && conversion.From == item) return conversion;
+            foreach (var conversion in conversions)
+                if (conversion != null && conversion.To == item) return conversion;
             return null;
         }
 
