@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QMods = DrareVex;
 using DrareVex.Chests;
 using DrareVex.Kit;
 using TopperUpper.Logic;
@@ -293,8 +292,8 @@ namespace TopperUpper
 
             switch (Settings.Say.Value)
             {
-                case SayAdded.TopLeft: QMods.Kit.Say.TopLeft(message, true); break;
-                case SayAdded.Centre: QMods.Kit.Say.Center(message); break;
+                case SayAdded.TopLeft: Say.TopLeft(message, true); break;
+                case SayAdded.Centre: Say.Center(message); break;
                 default: break;
             }
 
