@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using HarmonyLib;
 using DrareVex.Chests;
-using MJ = TopperUpper.Logic;
+using TopperUpper.Logic;
 namespace TopperUpper {
 
     [HarmonyLib.HarmonyPatch(typeof(Smelter), "UpdateSmelter")]
@@ -16,11 +16,11 @@ namespace TopperUpper {
         internal const string KeyPrefix = "modprojects.topperupper.online.";
         internal const float NoteEvery = 10f;
         internal const int MostSpans = 64;
-        private static readonly Dictionary<string, List<MJ.Span>> Remembered =
-            new Dictionary<string, List<MJ.Span>>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, List<Span>> Remembered =
+            new Dictionary<string, List<Span>>(StringComparer.Ordinal);
         private static ZNet world; private static string key;
         private static double sessionStart = double.NaN;
-        private static List<MJ.Span> kept = new List<MJ.Span>();   // owned here, so it may grow
+        private static List<Span> kept = new List<Span>();   // owned here, so it may grow
         private static Player notedOn; private static float notedAt = float.NegativeInfinity;
         private static bool toldBad;
 
@@ -30,7 +30,7 @@ namespace TopperUpper {
             // is dropped so spans never cross worlds.
             if (net != world) {
                 world = net; key = null; sessionStart = double.NaN;
-                kept = new List<MJ.Span>(); notedOn = null;
+                kept = new List<Span>(); notedOn = null;
             }
             // the flag is the gate: off, the session is closed and nothing is written.
             if (!Module.IsOn) { sessionStart = double.NaN; return; }
@@ -43,15 +43,15 @@ namespace TopperUpper {
                 sessionStart = now;
                 // Starts from a copy of what this world remembered, so later changes to kept never
                 // alter the stored list until it is put back.
-                kept = Remembered.TryGetValue(key, out List<MJ.Span> remembered)
-                    ? new List<MJ.Span>(remembered) : new List<MJ.Span>();
+                kept = Remembered.TryGetValue(key, out List<Span> remembered)
+                    ? new List<Span>(remembered) : new List<Span>();
             }
             // A new or respawned body has its own custom data, so spans saved on it are read once
             // and merged into kept.
             if (body != notedOn) {
                 notedOn = body; notedAt = float.NegativeInfinity;
                 if (body.m_customData != null && body.m_customData.TryGetValue(key, out string saw)) {
-                    if (MJ.PlayClock.TryParse(saw, out List<MJ.Span> had)) kept.AddRange(had);
+                    if (PlayClock.TryParse(saw, out List<Span> had)) kept.AddRange(had);
                     else if (!toldBad) {
                         toldBad = true;
                         Module.Warn("Topper-Upper's note of your time online in this world "
@@ -65,9 +65,9 @@ namespace TopperUpper {
             notedAt = Time.realtimeSinceStartup;
             // Folds the live session into the kept spans; 604800 seconds is seven days of world
             // time, and at most MostSpans spans are kept.
-            kept = MJ.PlayClock.Online(kept, sessionStart, now, 604800d, MostSpans);
+            kept = PlayClock.Online(kept, sessionStart, now, 604800d, MostSpans);
             Remembered[key] = kept;
-            if (body.m_customData != null) body.m_customData[key] = MJ.PlayClock.Format(kept);
+            if (body.m_customData != null) body.m_customData[key] = PlayClock.Format(kept);
         }
 
         internal static double Played(double from, double to, out string clock) {
@@ -78,22 +78,22 @@ namespace TopperUpper {
                 return Math.Max(0d, to - from); }
             // Includes the session still in progress up to the end of the asked range, without
             // storing it.
-            List<MJ.Span> mine = Own(to);
+            List<Span> mine = Own(to);
             if (ServerPack.Runs(ServerModule)
-                && MJ.PlayClock.TryParse(ServerPack.Value(ServerModule, "clock.gaps"), out List<MJ.Span> gaps)
-                && MJ.PlayClock.TryNumber(ServerPack.Value(ServerModule, "clock.since"), out double since)) {
+                && PlayClock.TryParse(ServerPack.Value(ServerModule, "clock.gaps"), out List<Span> gaps)
+                && PlayClock.TryNumber(ServerPack.Value(ServerModule, "clock.since"), out double since)) {
                 clock = "the server pack's clock";
                 // Server clock data wins only when the pack runs and both values parse; otherwise
                 // only this player's own spans are counted.
-                return MJ.PlayClock.WithGaps(from, to, gaps, since, mine);
+                return PlayClock.WithGaps(from, to, gaps, since, mine);
             }
             clock = "your own time online in this world";
-            return MJ.PlayClock.Overlap(from, to, mine);
+            return PlayClock.Overlap(from, to, mine);
         }
-        private static List<MJ.Span> Own(double now) {
+        private static List<Span> Own(double now) {
             return double.IsNaN(sessionStart)
-                ? new List<MJ.Span>(kept)
-                : MJ.PlayClock.Online(kept, sessionStart, now, 604800d, MostSpans); }
+                ? new List<Span>(kept)
+                : PlayClock.Online(kept, sessionStart, now, 604800d, MostSpans); }
         private static string KeyOf(ZNet net) {
             try { return KeyPrefix + net.GetWorldUID().ToString(
                 System.Globalization.CultureInfo.InvariantCulture); }
