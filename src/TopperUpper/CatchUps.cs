@@ -558,9 +558,9 @@ namespace TopperUpper
                     usedBook = book;
                     outcome = planned;
                 }
-                foreach (string out_ in outcome.Tapped)
+                foreach (string tappedPrefab in outcome.Tapped)
                 {
-                    var tapped = ConversionByPrefab(fermenter, out_);
+                    var tapped = ConversionByPrefab(fermenter, tappedPrefab);
                     if (tapped?.m_to == null) continue;
                     string key = tapped.m_to.m_itemData.m_shared.m_name;
                     tapInputs[key] = tapped.m_to;

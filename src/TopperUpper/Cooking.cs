@@ -266,9 +266,9 @@ namespace TopperUpper
             for (int i = 0; i < removals; i++)
             {
                 // What comes out only so a later slot can be reached, and what has nowhere to go, stays where it falls.
-                List<ItemDrop> out_ = RemoveOne(fed, cooking);
-                if (ontoTheGround[i] || nowhere[i]) Left.AddRange(out_);
-                else putAway.AddRange(out_);
+                List<ItemDrop> cameOut = RemoveOne(fed, cooking);
+                if (ontoTheGround[i] || nowhere[i]) Left.AddRange(cameOut);
+                else putAway.AddRange(cameOut);
             }
             if (putAway.Count == 0) return;
             var leftByChoice = new HashSet<string>(StringComparer.Ordinal);

@@ -82,7 +82,7 @@ namespace TopperUpper
 
             // Anything lit but no longer wanted, or wanted another colour, goes out now
             // whatever is done about the lighting of what came later.
-            List<GameObject> out_ = null;
+            List<GameObject> goOut = null;
             foreach (KeyValuePair<GameObject, Color> apiece in Lit)
             {
                 // A destroyed chest, one no longer wanted, or one wanted in a different colour is
@@ -90,12 +90,12 @@ namespace TopperUpper
                 if (apiece.Key == null || !Wanted.TryGetValue(apiece.Key, out Color now)
                     || now != apiece.Value)
                 {
-                    (out_ ?? (out_ = new List<GameObject>())).Add(apiece.Key);
+                    (goOut ?? (goOut = new List<GameObject>())).Add(apiece.Key);
                 }
             }
             // Removal waits until the loop is finished because Lit cannot be changed while it is
             // being enumerated.
-            if (out_ != null) { foreach (GameObject chest in out_) { PutOut(chest); Lit.Remove(chest); } }
+            if (goOut != null) { foreach (GameObject chest in goOut) { PutOut(chest); Lit.Remove(chest); } }
 
             foreach (KeyValuePair<GameObject, Color> want in Wanted)
             {

@@ -492,8 +492,8 @@ namespace TopperUpper
 				}
 				if (smelter.m_fuelItem == null || smelter.m_maxFuel <= 0) return;
 				float fuel = zdo.GetFloat(ZDOVars.s_fuel, 0f);
-				int room2 = Rooms.Fuel(fuel, smelter.m_maxFuel);
-				if (!Rooms.StationDue(room2, smelter.m_maxFuel, topUp)) return;
+				int fuelRoom = Rooms.Fuel(fuel, smelter.m_maxFuel);
+				if (!Rooms.StationDue(fuelRoom, smelter.m_maxFuel, topUp)) return;
 				var lanes = new List<Lane>();
 				if (sourceless != null)
 					// Its fuel is priced in the product it makes.
@@ -518,7 +518,7 @@ namespace TopperUpper
 						Input = smelter.m_fuelItem.m_itemData.m_shared.m_name,
 						Prefab = smelter.m_fuelItem.gameObject.name });
 				}
-				Run(room2, lanes, FuelFrom(lanes),
+				Run(fuelRoom, lanes, FuelFrom(lanes),
 					(grant, units) => Adds.SmelterFuel(fed, units, book));
 			}
 

@@ -480,9 +480,9 @@ namespace TopperUpper
                     string name = data.m_shared.m_name;
 
                     bool first = touched.Add(chest);
-                    int put0 = ChestPut.Put(chest, from, data, put.Amount, put.TopUpOnly, rules.Chests.UseReserved);
-                    if (put0 > 0)
-                        done.Add(chest, name, put0);
+                    int amountPut = ChestPut.Put(chest, from, data, put.Amount, put.TopUpOnly, rules.Chests.UseReserved);
+                    if (amountPut > 0)
+                        done.Add(chest, name, amountPut);
                     else if (first)
                         touched.Remove(chest);
                 }

@@ -742,7 +742,7 @@ static class Settings
   internal static float OrShared(ConfigEntry<float> own) => (own?.Value ?? 0f) switch
   {
     > 250f => 250f,
-    > 0f and var own_ => own_,
+    > 0f and var ownValue => ownValue,
     _ => ChestSettings.SharedRange,
   };
 
