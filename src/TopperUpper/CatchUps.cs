@@ -73,7 +73,7 @@ namespace TopperUpper
             return CatchUpChoice.Decide(new CatchUpRules
             {
                 On = Settings.CatchUp.Value,
-                CapSeconds = Math.Min(Settings.CatchUpMost.Value * 3600.0, 604800.0),
+                CapSeconds = Math.Min(Settings.CatchUpMost.Value * 3600.0, CatchUpChoice.MostCap),
                 Wind = Settings.CatchUpWind.Value,
                 Smelters = Settings.CatchUpSmelters.Value,
                 Fermenter = Settings.CatchUpFermenter.Value
