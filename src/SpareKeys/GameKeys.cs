@@ -254,11 +254,11 @@ namespace SpareKeys
                 new Place(Where.Menu, "the pause menu"), "JoinCode.Update"));
 
             // Server list
-            Place list2 = new Place(Where.Menu, "the server list");
+            Place serverList = new Place(Where.Menu, "the server list");
             Place mainMenu = new Place(Where.Menu, "the main menu");
-            list.Add(Fixed(KeyCode.R, "Refresh the server list", list2, "ServerListGui"));
-            list.Add(Fixed(KeyCode.W, "Move a favorite server up", list2, "ServerListGui"));
-            list.Add(Fixed(KeyCode.S, "Move a favorite server down", list2, "ServerListGui"));
+            list.Add(Fixed(KeyCode.R, "Refresh the server list", serverList, "ServerListGui"));
+            list.Add(Fixed(KeyCode.W, "Move a favorite server up", serverList, "ServerListGui"));
+            list.Add(Fixed(KeyCode.S, "Move a favorite server down", serverList, "ServerListGui"));
 
             // Main menu and lists
             list.Add(Fixed(KeyCode.UpArrow, "Select in a list", Place.Menu, "FejdStartup, ServerListGui, ManageSavesMenu"));

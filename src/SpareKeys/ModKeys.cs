@@ -569,8 +569,8 @@ internal static class ModKeys
         {
             // A shared section such as "Chests (every mod)" belongs to no module.
             if (string.IsNullOrEmpty(section) || section.EndsWith("(every mod)", StringComparison.Ordinal)) return null;
-            int cut0 = section.IndexOf(" - ", StringComparison.Ordinal);
-            return cut0 > 0 ? section.Substring(0, cut0) : section;
+            int dash = section.IndexOf(" - ", StringComparison.Ordinal);
+            return dash > 0 ? section.Substring(0, dash) : section;
         }
         // A sibling mod of the pack is known by its id's prefix; its module is its name, which may
         // be null.

@@ -376,16 +376,16 @@ namespace SpareKeys
 
             bool picked = picking();
             // The drawer's entry is read only while its flag says it is picking.
-            object picked_ = picked ? pickingEntry?.GetValue(null) : null;
+            object pickedEntry = picked ? pickingEntry?.GetValue(null) : null;
             // A setting having its own window: the same wait, on the window's own switch.
             if (!picked && editPicking != null && OpenEditWindow() is object)
             {
-                picked_ = editPicking.GetValue(null);
-                inEdit = picked_ != null;
+                pickedEntry = editPicking.GetValue(null);
+                inEdit = pickedEntry != null;
             }
             // Picking with no readable entry still returns true, with a wrapper made from null
             // that carries only empty strings.
-            if (!picked && picked_ == null)
+            if (!picked && pickedEntry == null)
             {
                 like = null;
                 likeFor = null;
@@ -393,10 +393,10 @@ namespace SpareKeys
             }
             // Compared by reference: a new entry object makes a new wrapper, the same one keeps
             // the old wrapper for as long as it waits.
-            if (like == null || picked_ != likeFor)
+            if (like == null || pickedEntry != likeFor)
             {
-                likeFor = picked_;
-                like = ConfigEntryLike.Of(picked_);
+                likeFor = pickedEntry;
+                like = ConfigEntryLike.Of(pickedEntry);
             }
             entry = like;
             return true;
