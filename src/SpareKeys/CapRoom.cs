@@ -16,9 +16,9 @@ namespace SpareKeys
         {
             // NaN or negative borders count as zero and larger ones are capped at MostBorder, so a
             // border of 10 adds only 6.
-            float b = float.IsNaN(border) || border < 0f ? 0f : Math.Min(border, MostBorder);
-            float a = float.IsNaN(room) || room < 0f ? 0f : room;
-            return b + a;
+            float clampedBorder = float.IsNaN(border) || border < 0f ? 0f : Math.Min(border, MostBorder);
+            float clampedRoom = float.IsNaN(room) || room < 0f ? 0f : room;
+            return clampedBorder + clampedRoom;
         }
 
         internal static float Width(float nameWidth, float borderLeft, float borderRight, float room, float height)

@@ -136,21 +136,21 @@ namespace SpareKeys
         {
             get
             {
-                bool a = false;
-                bool b = false;
-                bool s = false;
+                bool control = false;
+                bool alt = false;
+                bool shift = false;
                 foreach (Use use in Elsewhere)
                 {
                     foreach (int key in use.Mods)
                     {
                         var k = (UnityEngine.KeyCode)key;
-                        a |= k == UnityEngine.KeyCode.LeftControl || k == UnityEngine.KeyCode.RightControl;
-                        b |= KeyCatalog.IsAlt(key);
-                        s |= k == UnityEngine.KeyCode.LeftShift || k == UnityEngine.KeyCode.RightShift;
+                        control |= k == UnityEngine.KeyCode.LeftControl || k == UnityEngine.KeyCode.RightControl;
+                        alt |= KeyCatalog.IsAlt(key);
+                        shift |= k == UnityEngine.KeyCode.LeftShift || k == UnityEngine.KeyCode.RightShift;
                     }
                 }
 
-                return (a ? "C" : string.Empty) + (b ? "A" : string.Empty) + (s ? "S" : string.Empty);
+                return (control ? "C" : string.Empty) + (alt ? "A" : string.Empty) + (shift ? "S" : string.Empty);
             }
         }
     }
