@@ -328,20 +328,20 @@ namespace SpareKeys
                 // same prefix.
                 if (plugin?.Instance == null || !id.StartsWith("obtetia.", StringComparison.OrdinalIgnoreCase))
                     continue;
-                Type t = plugin.Instance.GetType();
+                Type pluginType = plugin.Instance.GetType();
                 // A plugin keeps its hosts under .hosts, or a single one under .host.
-                var field = t.GetField("hosts", AnyInstance | BindingFlags.Public);
-                var one = t.GetField("host", AnyInstance | BindingFlags.Public);
+                var field = pluginType.GetField("hosts", AnyInstance | BindingFlags.Public);
+                var hostField = pluginType.GetField("host", AnyInstance | BindingFlags.Public);
                 // A collection under "hosts" wins; otherwise a single "host" value is wrapped in a
                 // one-element array.
                 IEnumerable hosts = field?.GetValue(plugin.Instance) as IEnumerable
-                    ?? (one?.GetValue(plugin.Instance) is object o ? new[] { o } : null);
+                    ?? (hostField?.GetValue(plugin.Instance) is object o ? new[] { o } : null);
                 if (hosts == null) continue;
                 foreach (object host in hosts)
                 {
-                    Type h = host?.GetType();
-                    PropertyInfo active = h?.GetProperty("Active", AnyInstance | BindingFlags.Public);
-                    object module = h?.GetProperty("Module", AnyInstance | BindingFlags.Public)?.GetValue(host);
+                    Type hostType = host?.GetType();
+                    PropertyInfo active = hostType?.GetProperty("Active", AnyInstance | BindingFlags.Public);
+                    object module = hostType?.GetProperty("Module", AnyInstance | BindingFlags.Public)?.GetValue(host);
                     string name = module?.GetType().GetProperty("DisplayName", AnyInstance | BindingFlags.Public)?.GetValue(module) as string;
                     MethodInfo getter = active?.PropertyType == typeof(bool) ? active.GetGetMethod(true) : null;
                     // A host with no bool Active getter or no display name is skipped rather than
