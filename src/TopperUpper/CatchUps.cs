@@ -334,7 +334,7 @@ namespace TopperUpper
             // Either flag marks the recorded contents as cheated, unless the profile bypasses
             // cheat checks; only products carry the mark.
             bool cheated = zdo.GetBool(ZDOVars.s_cheatedQueued, false) || zdo.GetBool(ZDOVars.s_cheated, false);
-            bool allowed = cheated && !PlayerProfile.s_bypassCheatChecks;
+            bool markCheated = cheated && !PlayerProfile.s_bypassCheatChecks;
             var times = new CatchUpTimes
             {
                 Fed = fedSeconds,
@@ -382,7 +382,7 @@ namespace TopperUpper
                     // With nothing written, no products go out and every taken item counts as
                     // unused and goes back.
                     delivered = Deliver(fed, wrote ? productAmounts : null, products, inputs,
-                        Unused(used, wrote ? inputAmounts : null), supply.Removed(), allowed);
+                        Unused(used, wrote ? inputAmounts : null), supply.Removed(), markCheated);
                 }
                 finally
                 {
@@ -541,7 +541,7 @@ namespace TopperUpper
             bool wrote = false;
             Dictionary<string, int> made = new Dictionary<string, int>(StringComparer.Ordinal);
             var tapInputs = new Dictionary<string, ItemDrop>(StringComparer.Ordinal);
-            bool allowed = (zdo.GetBool(ZDOVars.s_cheatedQueued, false) || zdo.GetBool(ZDOVars.s_cheated, false)) && !PlayerProfile.s_bypassCheatChecks;
+            bool markCheated = (zdo.GetBool(ZDOVars.s_cheatedQueued, false) || zdo.GetBool(ZDOVars.s_cheated, false)) && !PlayerProfile.s_bypassCheatChecks;
             Delivered delivered = null;
             try
             {
@@ -578,7 +578,7 @@ namespace TopperUpper
                 {
                     // usedBook is set whenever wrote is true, so it is only read here when it has
                     // been set.
-                    delivered = Deliver(fed, wrote ? made : null, tapInputs, downstairsInputs, Unused(took, wrote ? usedBook.Taken : null), supply.Removed(), allowed);
+                    delivered = Deliver(fed, wrote ? made : null, tapInputs, downstairsInputs, Unused(took, wrote ? usedBook.Taken : null), supply.Removed(), markCheated);
                 }
                 finally
                 {

@@ -197,8 +197,8 @@ namespace TopperUpper
                 foreach (KeyValuePair<string, int> item in chest)
                 { lot.TryGetValue(item.Key, out int have); lot[item.Key] = have + item.Value; }
 
-            string played = string.Join(", ", lot.Select(each => $"{each.Value} {Names.Item(each.Key)}"));
-            string message = "Put away " + played + " from the " + Names.Of(fed);
+            string what = string.Join(", ", lot.Select(each => $"{each.Value} {Names.Item(each.Key)}"));
+            string message = "Put away " + what + " from the " + Names.Of(fed);
 
             switch (Settings.Say.Value)
             {
