@@ -678,7 +678,7 @@ namespace TopperUpper.Logic
             // The accumulator and the elapsed time add up to seconds; 3,599.5 plus 10 is capped at
             // 3,600, and 0.6 gives nothing.
             var minutes = accumulator + (float)elapsed;
-            if (minutes > 3600f) minutes = 3600f;
+            if (minutes > GameCatchUpMost) minutes = (float)GameCatchUpMost;
             gift = minutes >= 1f ? (int)System.Math.Floor(minutes) : 0;
         }
 
