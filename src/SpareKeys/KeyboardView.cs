@@ -71,7 +71,7 @@ internal sealed class KeyboardView
         if (mouse)
         {
             // The mouse starts 0.75 units past the keyboard's right edge and 1.25 units down.
-            float ox = (layout.Width + 0.75f) * unit;
+            float ox = (layout.Width + Layout.MouseGap) * unit;
             float oy = 1.25f * unit;
             Rect body = Layout.MouseBody;
             GameObject frame = Ui.Box("SpareKeys_MouseBody", board.transform, ox + body.x * unit,
