@@ -328,20 +328,20 @@ namespace SpareKeys
                 // same prefix.
                 if (plugin?.Instance == null || !id.StartsWith("obtetia.", StringComparison.OrdinalIgnoreCase))
                     continue;
-                Type t = plugin.Instance.GetType();
+                Type pluginType = plugin.Instance.GetType();
                 // A plugin keeps its hosts under .hosts, or a single one under .host.
-                var field = t.GetField("hosts", AnyInstance | BindingFlags.Public);
-                var one = t.GetField("host", AnyInstance | BindingFlags.Public);
+                var field = pluginType.GetField("hosts", AnyInstance | BindingFlags.Public);
+                var hostField = pluginType.GetField("host", AnyInstance | BindingFlags.Public);
                 // A collection under "hosts" wins; otherwise a single "host" value is wrapped in a
                 // one-element array.
                 IEnumerable hosts = field?.GetValue(plugin.Instance) as IEnumerable
-                    ?? (one?.GetValue(plugin.Instance) is object o ? new[] { o } : null);
+                    ?? (hostField?.GetValue(plugin.Instance) is object o ? new[] { o } : null);
                 if (hosts == null) continue;
                 foreach (object host in hosts)
                 {
-                    Type h = host?.GetType();
-                    PropertyInfo active = h?.GetProperty("Active", AnyInstance | BindingFlags.Public);
-                    object module = h?.GetProperty("Module", AnyInstance | BindingFlags.Public)?.GetValue(host);
+                    Type hostType = host?.GetType();
+                    PropertyInfo active = hostType?.GetProperty("Active", AnyInstance | BindingFlags.Public);
+                    object module = hostType?.GetProperty("Module", AnyInstance | BindingFlags.Public)?.GetValue(host);
                     string name = module?.GetType().GetProperty("DisplayName", AnyInstance | BindingFlags.Public)?.GetValue(module) as string;
                     MethodInfo getter = active?.PropertyType == typeof(bool) ? active.GetGetMethod(true) : null;
                     // A host with no bool Active getter or no display name is skipped rather than
@@ -376,16 +376,16 @@ namespace SpareKeys
 
             bool picked = picking();
             // The drawer's entry is read only while its flag says it is picking.
-            object picked_ = picked ? pickingEntry?.GetValue(null) : null;
+            object pickedEntry = picked ? pickingEntry?.GetValue(null) : null;
             // A setting having its own window: the same wait, on the window's own switch.
             if (!picked && editPicking != null && OpenEditWindow() is object)
             {
-                picked_ = editPicking.GetValue(null);
-                inEdit = picked_ != null;
+                pickedEntry = editPicking.GetValue(null);
+                inEdit = pickedEntry != null;
             }
             // Picking with no readable entry still returns true, with a wrapper made from null
             // that carries only empty strings.
-            if (!picked && picked_ == null)
+            if (!picked && pickedEntry == null)
             {
                 like = null;
                 likeFor = null;
@@ -393,10 +393,10 @@ namespace SpareKeys
             }
             // Compared by reference: a new entry object makes a new wrapper, the same one keeps
             // the old wrapper for as long as it waits.
-            if (like == null || picked_ != likeFor)
+            if (like == null || pickedEntry != likeFor)
             {
-                likeFor = picked_;
-                like = ConfigEntryLike.Of(picked_);
+                likeFor = pickedEntry;
+                like = ConfigEntryLike.Of(pickedEntry);
             }
             entry = like;
             return true;
