@@ -392,7 +392,7 @@ namespace DrareVex.ItemStands
                 }
             }
             // The armour stands named in the rule.
-            HashSet<ArmorStand> counteda = new HashSet<ArmorStand>();
+            HashSet<ArmorStand> countedArmors = new HashSet<ArmorStand>();
             foreach (string name in Names(rule.ArmorStands))
             {
                 GameObject prefab = scene.GetPrefab(name);
@@ -400,7 +400,7 @@ namespace DrareVex.ItemStands
                 if (armor != null && HasSlots(armor))
                 {
                     ArmorNames.Add(prefab.name);
-                    if (counteda.Add(armor))
+                    if (countedArmors.Add(armor))
                     {
                         Armors.Add(armor);
                     }
@@ -436,7 +436,7 @@ namespace DrareVex.ItemStands
                         if (armor != null && HasSlots(armor))
                         {
                             ArmorNames.Add(prefab.name);
-                            if (counteda.Add(armor))
+                            if (countedArmors.Add(armor))
                             {
                                 Armors.Add(armor);
                             }
