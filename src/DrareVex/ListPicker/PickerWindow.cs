@@ -1065,17 +1065,17 @@ namespace DrareVex.ListPicker
             Thumbs.Draw(image, thing?.Icon, thing?.Shown ?? each.Name, thing != null && !thing.Found);
             left += ListRowH;
 
-            var width2 = (spec.Format.Amounts ? AmountX(new UnityEngine.Rect(0f, 0f, width, 0f)) : buttons) - left - 4f;
+            var textWidth = (spec.Format.Amounts ? AmountX(new UnityEngine.Rect(0f, 0f, width, 0f)) : buttons) - left - 4f;
             var ruleBroken = thing != null && spec.Holds != null && !Holds(thing);
             var number = ordered ? (i + 1).ToString(CultureInfo.InvariantCulture) + ". " : string.Empty;
             var line = number + (thing?.Shown ?? each.Name);
             var remark = thing == null ? Unknown(false) : ruleBroken ? "not one this list uses" : null;
             if (remark != null)
             {
-                GUI.Label(new Rect(left, y, width2, 17f), line, small);
-                GUI.Label(new Rect(left, y + 15f - 2f, width2, 17f), remark, note);
+                GUI.Label(new Rect(left, y, textWidth, 17f), line, small);
+                GUI.Label(new Rect(left, y + 15f - 2f, textWidth, 17f), remark, note);
             }
-            else GUI.Label(new Rect(left, y + 4f, width2, ListRowH - 4f), line);
+            else GUI.Label(new Rect(left, y + 4f, textWidth, ListRowH - 4f), line);
 
             var right = buttons;
             if (ordered)
