@@ -373,16 +373,16 @@ namespace MenUI
                 if (missing)
                 {
                     float edge = roomy * Settings.SpaceBelow.Value / 100f;      // the gap below the last button (and, in the in-game menu, above the first)
-                    float low2 = low + edge;
-                    float high2 = isMainMenu
+                    float lowest = low + edge;
+                    float highest = isMainMenu
                         ? Math.Max(top, low + roomy * Settings.HighestPoint.Value / 100f)   // no higher than the highest point, unless the list already starts higher
                         : high - edge;
                     // The top edge is never past the window, even when the list already starts
                     // above it.
-                    high2 = Math.Min(high2, high);
+                    highest = Math.Min(highest, high);
 
                     // When nothing can or need be done, the menu is left as the game had it.
-                    if (!FitMath.Solve(bottom, top, pivot.y, low2, high2, anchor, Settings.HowToFit.Value, Settings.SmallestSize.Value / 100f, out goesTo, out moveUp))
+                    if (!FitMath.Solve(bottom, top, pivot.y, lowest, highest, anchor, Settings.HowToFit.Value, Settings.SmallestSize.Value / 100f, out goesTo, out moveUp))
                     {
                         goesTo = 1f;
                         moveUp = 0f;
