@@ -328,7 +328,7 @@ namespace MenUI
                     Canvas above = target.GetComponentInParent<Canvas>();
                     // The root canvas stands for the whole window; a nested canvas would give only
                     // part of it.
-                    canvas = above != null ? (Canvas) above.rootCanvas : null;
+                    canvas = above != null ? above.rootCanvas : null;
                 }
 
                 RectTransform window = canvas != null ? canvas.transform as RectTransform : null;
