@@ -12,7 +12,7 @@ namespace DrareVex.Catalogue
     {
         internal static readonly Dimension Biome = new Dimension("biome", "Biome", listing => listing.Biome ?? "Other", Taxonomy.BiomeRank);
         internal static readonly Dimension NoHeadings = new Dimension("none", "None", listing => string.Empty);
-        private static readonly Dimension Sections_ = new Dimension("section", "Section", listing => listing.Section ?? string.Empty);
+        private static readonly Dimension BySection = new Dimension("section", "Section", listing => listing.Section ?? string.Empty);
         private static readonly Dimension Subs = new Dimension("sub", "Kind", listing => listing.Sub ?? string.Empty);
 
         /// <summary>One row of the catalogue tree: a pick with its label, and the rows folded under it.</summary>
@@ -143,7 +143,7 @@ namespace DrareVex.Catalogue
             if (shelf == Shelf.Build) return pick.Pick == Pick.All ? new Dimension("category", "Category", listing => listing.Family) : NoHeadings;
             switch (pick.Pick)
             {
-                case Pick.Family: return Sections_;
+                case Pick.Family: return BySection;
                 case Pick.Member: return Subs;
                 case Pick.Kind: return NoHeadings;
                 default: return Family(orders);
@@ -162,7 +162,7 @@ namespace DrareVex.Catalogue
             {
                 new GroupOption { Id = "auto", Label = splits ? "Auto (" + auto.Label + ")" : "Auto", Dimension = auto },
             };
-            foreach (Dimension each in new[] { Family(orders), Sections_, Biome })
+            foreach (Dimension each in new[] { Family(orders), BySection, Biome })
                 if (each.Id != auto.Id && HeadingCount(each, listings) >= 2)
                     options.Add(new GroupOption { Id = each.Id, Label = each.Label, Dimension = each });
             options.Add(new GroupOption { Id = "none", Label = "None", Dimension = NoHeadings });
