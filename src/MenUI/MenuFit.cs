@@ -342,8 +342,8 @@ namespace MenUI
                 // top.
                 float low = corners[0].y;
                 float high = corners[1].y;
-                float roomy = high - low;
-                if (roomy <= 0f)
+                float room = high - low;
+                if (room <= 0f)
                 {
                     return;
                 }
@@ -372,10 +372,10 @@ namespace MenUI
                 float moveUp = 0f;
                 if (missing)
                 {
-                    float edge = roomy * Settings.SpaceBelow.Value / 100f;      // the gap below the last button (and, in the in-game menu, above the first)
+                    float edge = room * Settings.SpaceBelow.Value / 100f;      // the gap below the last button (and, in the in-game menu, above the first)
                     float lowest = low + edge;
                     float highest = isMainMenu
-                        ? Math.Max(top, low + roomy * Settings.HighestPoint.Value / 100f)   // no higher than the highest point, unless the list already starts higher
+                        ? Math.Max(top, low + room * Settings.HighestPoint.Value / 100f)   // no higher than the highest point, unless the list already starts higher
                         : high - edge;
                     // The top edge is never past the window, even when the list already starts
                     // above it.
