@@ -70,8 +70,8 @@ namespace DrareVex.Chests
             // The body with the keyhole cut out.
             float keyHole = Mathf.Max(body, -hole);
             // Open lifts the shackle 3 pixels.
-            float shack = shut ? 0f : 3f;
-            Vector2 shackleCentre = new Vector2(16f, 19.5f + shack);
+            float lift = shut ? 0f : 3f;
+            Vector2 shackleCentre = new Vector2(16f, 19.5f + lift);
             // A ring of radius 6 and thickness 3.2, with everything below its centre cut away so
             // only the arch is left.
             float shackle = Mathf.Max(Mathf.Abs((at - shackleCentre).magnitude - 6f) - 1.6f, shackleCentre.y - at.y);
