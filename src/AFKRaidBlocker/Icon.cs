@@ -112,12 +112,12 @@ namespace AFKRaidBlocker
             // Copying the shader channels lets the text and outline shaders get the vertex data
             // they use on the GUI canvas.
             if (gui != null) made.additionalShaderChannels = gui.additionalShaderChannels;
-            Canvas gui2 = gui != null ? gui.rootCanvas : null;
-            if (gui2 != null)
+            Canvas guiRoot = gui != null ? gui.rootCanvas : null;
+            if (guiRoot != null)
             {
-                made.pixelPerfect = gui2.pixelPerfect;
-                made.referencePixelsPerUnit = gui2.referencePixelsPerUnit;
-                made.scaleFactor = gui2.scaleFactor;
+                made.pixelPerfect = guiRoot.pixelPerfect;
+                made.referencePixelsPerUnit = guiRoot.referencePixelsPerUnit;
+                made.scaleFactor = guiRoot.scaleFactor;
             }
             canvas = made;
 
@@ -172,11 +172,11 @@ namespace AFKRaidBlocker
         {
             GameObject source = GUIManager.CustomGUIFront;
             Canvas gui = source != null ? source.GetComponent<Canvas>() : null;
-            Canvas gui2 = gui != null ? gui.rootCanvas : null;
+            Canvas guiRoot = gui != null ? gui.rootCanvas : null;
             // The GUI's scale can change with resolution or settings, so it is checked on every
             // Show rather than only at build time.
-            if (gui2 != null && !Mathf.Approximately(canvas.scaleFactor, gui2.scaleFactor))
-                canvas.scaleFactor = gui2.scaleFactor;
+            if (guiRoot != null && !Mathf.Approximately(canvas.scaleFactor, guiRoot.scaleFactor))
+                canvas.scaleFactor = guiRoot.scaleFactor;
         }
     }
 }
