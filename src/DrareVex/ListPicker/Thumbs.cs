@@ -96,12 +96,12 @@ internal static class Thumbs
 
             // Texture coordinates run from 0 to 1 across the atlas, so the cell's pixel rect is
             // divided by the atlas size.
-            Rect st = new(
+            Rect texCoords = new(
                 cell.x / atlas.width,
                 cell.y / atlas.height,
                 cell.width / atlas.width,
                 cell.height / atlas.height);
-            GUI.DrawTextureWithTexCoords(placed, atlas, st, true);
+            GUI.DrawTextureWithTexCoords(placed, atlas, texCoords, true);
             return true;
         }
         catch
