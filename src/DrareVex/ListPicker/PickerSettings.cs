@@ -26,9 +26,9 @@ namespace DrareVex.ListPicker
             if (plugin == null || scale == null) { return 1f; }
             try
             {
-                float mine = (float)scale.GetValue(plugin, null);
+                float factor = (float)scale.GetValue(plugin, null);
                 // Only values strictly between 0.25 and 8 are taken; 0, negatives or 10 give 1.
-                return mine > 0.25f && mine < 8f ? mine : 1f;
+                return factor > 0.25f && factor < 8f ? factor : 1f;
             }
             catch (System.Exception) { scale = null; return 1f; }
         }
