@@ -107,10 +107,10 @@ namespace AFKRaidBlocker
                 description: "Raids that need a base: the game's raids on a base (trolls, the Fuling army, the Elder's greydwarfs and the rest) don't start on you. Every random event: no random event starts on you, the wolves of the mountains and plains included (they come without a base). A raid already under way goes on.");
             // Capped at 128 because the description ties the count to players loaded within the
             // usual 128 m simulation distance; 0 turns the nearby check off.
-            NearbyMetres = settings.Bind("General", "NearbyMetres", 96,
+            NearbyMetres = settings.Bind("General", "NearbyMetres", Nearby.RaidReach,
                 "Someone still playing within (m) lets raids come", order: 14,
                 description: "Raids are held off only while everyone near you is away too: while a player who isn't away (or who doesn't have this mod) is within this many meters of you, raids can start on you as usual, and reach them. 96 is a raid's reach. It counts the players your game has loaded around you (at the game's usual simulation distance, everyone within 128 m), and anyone farther who shares their position on the map. 0: held off whoever is near.",
-                acceptableValues: new AcceptableValueRange<int>(0, 128));
+                acceptableValues: new AcceptableValueRange<int>(0, Nearby.MostMetres));
             ShowIcon = settings.Bind("General", "ShowIcon", true,
                 "Show the AFK sign", order: 13,
                 description: "On: the whole time you're away, a small \"AFK\" sign shows at the top of your screen, over the inventory, chests, the crafting and build menus, the map and every other window, and it goes the moment you're back. It hides while you hide the game's HUD (Ctrl+F3).");
