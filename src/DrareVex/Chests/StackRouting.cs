@@ -236,16 +236,16 @@ namespace DrareVex.Chests
             {
                 foreach (Container chest in away)
                 {
-                    Func<ItemData, int> f = chest != null ? SetupOf(chest, rules) : null;
+                    Func<ItemData, int> setup = chest != null ? SetupOf(chest, rules) : null;
                     // A chest that is also in this sort is ranked as a local chest, so it never
                     // counts as a home elsewhere.
-                    if (f == null || chests.Contains(chest))
+                    if (setup == null || chests.Contains(chest))
                     {
                         continue;
                     }
 
                     awaySetups.Add(chest);
-                    awaySetupOf.Add(f);
+                    awaySetupOf.Add(setup);
                 }
             }
 
