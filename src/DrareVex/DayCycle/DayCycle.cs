@@ -140,10 +140,10 @@ namespace DrareVex.DayCycle
 				return;
 			}
 			// True when anything is to be held.
-			bool busted = wanted != null && wanted.ChangesAnything;
+			bool holding = wanted != null && wanted.ChangesAnything;
 			if ((object)changed == null)
 			{
-				if (!busted)
+				if (!holding)
 				{
 					return;
 				}
@@ -154,7 +154,7 @@ namespace DrareVex.DayCycle
 				ownWeather = env.m_environmentDuration;
 				ownWind = env.m_windPeriodDuration;
 			}
-			if (!busted)
+			if (!holding)
 			{
 				env.m_dayLengthSec = ownLength;
 				env.m_environmentDuration = ownWeather;
