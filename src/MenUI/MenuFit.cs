@@ -328,7 +328,7 @@ namespace MenUI
                     Canvas above = target.GetComponentInParent<Canvas>();
                     // The root canvas stands for the whole window; a nested canvas would give only
                     // part of it.
-                    canvas = above != null ? (Canvas) above.rootCanvas : null;
+                    canvas = above != null ? above.rootCanvas : null;
                 }
 
                 RectTransform window = canvas != null ? canvas.transform as RectTransform : null;
@@ -342,8 +342,8 @@ namespace MenUI
                 // top.
                 float low = corners[0].y;
                 float high = corners[1].y;
-                float roomy = high - low;
-                if (roomy <= 0f)
+                float room = high - low;
+                if (room <= 0f)
                 {
                     return;
                 }
@@ -372,17 +372,17 @@ namespace MenUI
                 float moveUp = 0f;
                 if (missing)
                 {
-                    float edge = roomy * Settings.SpaceBelow.Value / 100f;      // the gap below the last button (and, in the in-game menu, above the first)
-                    float low2 = low + edge;
-                    float high2 = isMainMenu
-                        ? Math.Max(top, low + roomy * Settings.HighestPoint.Value / 100f)   // no higher than the highest point, unless the list already starts higher
+                    float edge = room * Settings.SpaceBelow.Value / 100f;      // the gap below the last button (and, in the in-game menu, above the first)
+                    float lowest = low + edge;
+                    float highest = isMainMenu
+                        ? Math.Max(top, low + room * Settings.HighestPoint.Value / 100f)   // no higher than the highest point, unless the list already starts higher
                         : high - edge;
                     // The top edge is never past the window, even when the list already starts
                     // above it.
-                    high2 = Math.Min(high2, high);
+                    highest = Math.Min(highest, high);
 
                     // When nothing can or need be done, the menu is left as the game had it.
-                    if (!FitMath.Solve(bottom, top, pivot.y, low2, high2, anchor, Settings.HowToFit.Value, Settings.SmallestSize.Value / 100f, out goesTo, out moveUp))
+                    if (!FitMath.Solve(bottom, top, pivot.y, lowest, highest, anchor, Settings.HowToFit.Value, Settings.SmallestSize.Value / 100f, out goesTo, out moveUp))
                     {
                         goesTo = 1f;
                         moveUp = 0f;
