@@ -430,8 +430,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         {
             if (item.m_gridPos.y == 0 || item.m_equipped || !m_inventory.ContainsItemByName(item.m_shared.m_name)) continue;
             int before = m_inventory.CountItems(item.m_shared.m_name);
-            ItemDrop.ItemData copy = item.Clone();
-            m_inventory.AddItem(copy);
+            m_inventory.AddItem(item.Clone());
             int arrived = m_inventory.CountItems(item.m_shared.m_name) - before;
             if (arrived > 0) from.RemoveItem(item, arrived);
             moved += arrived;

@@ -66,8 +66,7 @@ public static class StandInWorld
         GameObject go = new GameObject(name, typeof(ZNetView));
         go.transform.position = at;
         go.AddComponent<Piece>();
-        Container chest = go.AddComponent<Container>();
-        return chest;
+        return go.AddComponent<Container>();
     }
 
     /// <summary>

@@ -407,8 +407,7 @@ namespace DrareVex.Tests
             seat.transform.SetParent(back.transform, false);
             Sadle saddle = back.AddComponent<Sadle>();
             saddle.m_attachPoint = seat.transform;
-            Tameable tameable = tame.GetComponent<Tameable>();
-            tameable.m_saddle = saddle;
+            tame.GetComponent<Tameable>().m_saddle = saddle;
             tame.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
             return saddle;
         }
