@@ -21,7 +21,7 @@ namespace DrareVex.Tests
         [Fact]
         public void IdleMinutesMakeYouAwayAndAKeyOrMovingBringsYouBack()
         {
-            Player player = World();
+            World();
             Assert.True(Pack.Host(Section).Active);
             Engine.Seconds(50f);
             Assert.False(Away.HoldsOff);
@@ -123,7 +123,7 @@ namespace DrareVex.Tests
         [Fact]
         public void RaidsAreHeldOffInTheReportSentWhileNobodyNearIsPlaying()
         {
-            Player player = World();
+            World();
             ZNet net = ZNet.instance;
             net.m_isServer = false;
             ZNetPeer server = new ZNetPeer(99L, true);
@@ -154,7 +154,7 @@ namespace DrareVex.Tests
         [Fact]
         public void HostingTheOwnReportIsReadWithNoBaseWhileAway()
         {
-            Player player = World();
+            World();
             ZNet net = ZNet.instance;
             net.m_serverSyncedPlayerData["baseValue"] = "4";
             RandEventSystem.PlayerEventData data = default;
@@ -191,7 +191,7 @@ namespace DrareVex.Tests
         [Fact]
         public void AwayAndBackMessagesShowWhereTheSettingSays()
         {
-            Player player = World();
+            World();
             Engine.Seconds(65f);
             List<string> shown = MessageHud.instance.m_shown;
             Assert.Equal("Away: raids won't start on you while nobody near you is playing", shown[shown.Count - 1].Replace("\n", " "));

@@ -210,7 +210,7 @@ namespace DrareVex.Tests
         public void MiddleClickStarsARecipeAndOnAStarredOneOpensItsLists()
         {
             Player player = World();
-            Transform bar = Craft(player, workbench);
+            Craft(player, workbench);
             MiddleClick("Hide cap");
             FavoritePieceList store = GameLists.Store;
             Assert.True(GameLists.IsStarred(store, "Hide cap"));

@@ -176,7 +176,7 @@ namespace DrareVex.Tests
         public void CropsBeehivesAndWindmillsSeeTheSkyThroughListedPieces()
         {
             World();
-            GameObject floor = Piece("iron_floor_2x2", new Vector3(0f, 3f, 10f), new Vector3(6f, 0.2f, 6f));
+            Piece("iron_floor_2x2", new Vector3(0f, 3f, 10f), new Vector3(6f, 0.2f, 6f));
             Plant crop = new GameObject("sapling_turnip").AddComponent<Plant>();
             crop.transform.position = new Vector3(0f, 0f, 10f);
             Engine.Frame();

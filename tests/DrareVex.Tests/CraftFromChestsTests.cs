@@ -377,7 +377,7 @@ namespace DrareVex.Tests
         [Fact]
         public void MealCountsShowAtTheRowsEndAndInTheDescription()
         {
-            Player player = World(out CraftingStation bench);
+            World(out CraftingStation bench);
             ItemDrop mead = MeadBase(bench);
             // Most of the workbench's recipes make no food: it is no cooking station, and every station counts.
             Recipe("Club", "$item_club", bench, wood, 5);

@@ -290,7 +290,7 @@ namespace DrareVex.Tests
         [Fact]
         public void APenLoadedAgainCatchesUpOnTheBreedingMissedWhileNobodyWasNear()
         {
-            Player player = Pack.NewWorld();
+            Pack.NewWorld();
             Setting<bool>("Breeding catch-up", "BreedCatchUp").Value = true;
             Engine.Frame();
             ItemDrop berries = StandInWorld.MakeItem("Raspberry", "$item_raspberries", 50, ItemDrop.ItemData.ItemType.Consumable);
@@ -597,7 +597,7 @@ namespace DrareVex.Tests
         [Fact]
         public void EachKindOfTamesSoundsPlayAsLoudAsItsKnobSays()
         {
-            Player player = Pack.NewWorld();
+            Pack.NewWorld();
             // The kind, among the scene's prefabs as the game has them: a boar whose idle grunt is a sound.
             GameObject grunt = new GameObject("sfx_boar_idle", typeof(AudioSource));
             grunt.SetActive(false);

@@ -189,7 +189,7 @@ namespace DrareVex.Tests
         [Fact]
         public void TheHoverTextSaysWhoLockedItAndTheKey()
         {
-            Pickable bush = World();
+            World();
             Assert.Equal("$item_raspberries\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup", Hud.instance.m_hoverName.text);
             Pack.Setting<bool>(Section, "ShowKeyHint").Value = true;
             Engine.Frame();
@@ -205,7 +205,7 @@ namespace DrareVex.Tests
         [Fact]
         public void PadlocksShowOverLockedPlantsWhileTheModifierIsHeld()
         {
-            Pickable bush = World();
+            World();
             GameObject eye = new GameObject("Main Camera") { tag = "MainCamera" };
             eye.AddComponent<Camera>();
             eye.transform.position = new Vector3(0f, 1.5f, -3f);

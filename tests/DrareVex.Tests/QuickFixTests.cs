@@ -70,7 +70,7 @@ namespace DrareVex.Tests
         [Fact]
         public void ETheGrindingWheelRepairsWhatItsSettingCovers()
         {
-            Player player = World();
+            World();
             // A wheel where the player looks.
             GameObject wheel = Wheel();
             wheel.transform.position = new Vector3(0f, 1.5f, 1f);

@@ -38,7 +38,7 @@ namespace DrareVex.Tests
         [Fact]
         public void TheKeyReservesThePointedChestWithoutOpeningItAndItsHoverSaysSo()
         {
-            Player player = Pack.NewWorld();
+            Pack.NewWorld();
             // Where the player looks, within reach.
             Container chest = Chest("Chest", new Vector3(0f, 1.5f, 1f));
             chest.gameObject.AddComponent<BoxCollider>();

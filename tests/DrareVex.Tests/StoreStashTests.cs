@@ -74,7 +74,6 @@ namespace DrareVex.Tests
         [Fact]
         public void TheModuleStartsWithEveryPartFound()
         {
-            int mark = Pack.LogMark;
             World();
             Assert.True(Pack.Host(Section).Active);
             string log = Pack.LogSince(0);
