@@ -290,7 +290,7 @@ namespace DrareVex.Tests
         [Fact]
         public void APenLoadedAgainCatchesUpOnTheBreedingMissedWhileNobodyWasNear()
         {
-            Player player = Pack.NewWorld();
+            Pack.NewWorld();
             Setting<bool>("Breeding catch-up", "BreedCatchUp").Value = true;
             Engine.Frame();
             ItemDrop berries = StandInWorld.MakeItem("Raspberry", "$item_raspberries", 50, ItemDrop.ItemData.ItemType.Consumable);
@@ -407,8 +407,7 @@ namespace DrareVex.Tests
             seat.transform.SetParent(back.transform, false);
             Sadle saddle = back.AddComponent<Sadle>();
             saddle.m_attachPoint = seat.transform;
-            Tameable tameable = tame.GetComponent<Tameable>();
-            tameable.m_saddle = saddle;
+            tame.GetComponent<Tameable>().m_saddle = saddle;
             tame.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
             return saddle;
         }
@@ -598,7 +597,7 @@ namespace DrareVex.Tests
         [Fact]
         public void EachKindOfTamesSoundsPlayAsLoudAsItsKnobSays()
         {
-            Player player = Pack.NewWorld();
+            Pack.NewWorld();
             // The kind, among the scene's prefabs as the game has them: a boar whose idle grunt is a sound.
             GameObject grunt = new GameObject("sfx_boar_idle", typeof(AudioSource));
             grunt.SetActive(false);
