@@ -968,7 +968,7 @@ static class Ground
         penReach = Settings.GroundPenReach.Value;
         // Sixteen rays out to the pen reach; Walled decides from the allowed gaps whether enough
         // are walled.
-        info.GuardPenned = HealRules.Walled(walledAt, 16, Settings.HealGaps.Value, out _);
+        info.GuardPenned = HealRules.Walled(walledAt, HealRules.Directions, Settings.HealGaps.Value, out _);
         return info.GuardPenned;
     }
 
@@ -977,7 +977,7 @@ static class Ground
     {
         // Index goes from 0 to 15 around the tame; the wall test is level, at foot height both
         // ends.
-        HealRules.Direction(index, 16, out float dx, out float dz);
+        HealRules.Direction(index, HealRules.Directions, out float dx, out float dz);
         return Walls.PenWallBetween(
             penHere, penFloor, penHere + new Vector3(dx, 0f, dz) * penReach, penFloor);
     }
@@ -993,7 +993,7 @@ static class Ground
         info.GateUntil = now + 1f;
         Vector3 position = tame.transform.position;
         float floor = position.y + info.FootOffset * tame.transform.localScale.y;
-        info.GateOpen = Walls.OpenDoorInRing(position, floor, Settings.GroundPenReach.Value, 16);
+        info.GateOpen = Walls.OpenDoorInRing(position, floor, Settings.GroundPenReach.Value, HealRules.Directions);
         return info.GateOpen;
     }
 

@@ -35,7 +35,7 @@ namespace HouseTrained
             float now = Time.time;
             // Caps the pen tests at four per look; InPen spends one each time its cached answer
             // has run out.
-            testsLeft = 4;
+            testsLeft = HealRules.MostPenTests;
             var tames = Character.GetAllCharacters();
             for (int i = 0; i < tames.Count; i++)
             {
@@ -61,7 +61,7 @@ namespace HouseTrained
                 }
 
                 // Each tame beats at most once every two seconds once its first beat has come.
-                info.NextHeal = now + 2f;
+                info.NextHeal = now + HealRules.Beat;
                 Beat(tame, info, now);
             }
         }
@@ -135,10 +135,10 @@ namespace HouseTrained
             probeTerrain = Walls.TerrainAt(here, float.NegativeInfinity);
             // Within half a metre of the terrain the rays follow the ground in steps; otherwise,
             // such as on a raised floor, each ray is one straight cast at feet height.
-            probeFollows = Mathf.Abs(probeTerrain - here.y) < 0.5f;
+            probeFollows = Mathf.Abs(probeTerrain - here.y) < HealRules.OnTerrain;
 
             int gapsAllowed = Settings.HealGaps.Value;
-            info.InPen = HealRules.Walled(walledAt, 16, gapsAllowed, out int closedWays);
+            info.InPen = HealRules.Walled(walledAt, HealRules.Directions, gapsAllowed, out int closedWays);
 
             // PenSaid keeps the last answer that was logged, so a line is written only when the
             // answer flips.
@@ -146,8 +146,8 @@ namespace HouseTrained
             {
                 info.PenSaid = info.InPen ? 1 : 0;
                 Module.Log.LogInfo(info.InPen
-                    ? string.Format("House Trained: a hurt {0} is in a pen ({1} of {2} directions walled): it heals {3}% of its health a minute (healing in pens).", info.Prefab, closedWays, 16, Settings.HealRate.Value)
-                    : string.Format("House Trained: a hurt {0} isn't in a pen (open in more than {1} of {2} directions within {3} m): it heals as in the game (healing in pens).", info.Prefab, gapsAllowed, 16, reach));
+                    ? string.Format("House Trained: a hurt {0} is in a pen ({1} of {2} directions walled): it heals {3}% of its health a minute (healing in pens).", info.Prefab, closedWays, HealRules.Directions, Settings.HealRate.Value)
+                    : string.Format("House Trained: a hurt {0} isn't in a pen (open in more than {1} of {2} directions within {3} m): it heals as in the game (healing in pens).", info.Prefab, gapsAllowed, HealRules.Directions, reach));
             }
 
             return info.InPen;
@@ -158,7 +158,7 @@ namespace HouseTrained
         private static bool WalledAt(int index)
         {
             // One of 16 ways around the level circle, set by index.
-            HealRules.Direction(index, 16, out float x, out float z);
+            HealRules.Direction(index, HealRules.Directions, out float x, out float z);
             probeWay = new Vector3(x, 0f, z);
             if (!probeFollows)
             {
@@ -169,7 +169,7 @@ namespace HouseTrained
             stretchGround = probeTerrain;
             // Casts the ray in 4 m pieces, each piece from the last stop's ground height to the
             // terrain height at its end.
-            return HealRules.March(probeReach, 4f, walledBetween);
+            return HealRules.March(probeReach, HealRules.Stretch, walledBetween);
         }
 
         private static readonly System.Func<float, float, bool> walledBetween = WalledBetween;

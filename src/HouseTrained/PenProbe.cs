@@ -19,15 +19,15 @@ namespace HouseTrained
             terrain = Walls.TerrainAt(at, float.NegativeInfinity);
             // Same half-metre rule as healing, here against the given ground height and not the
             // tame's position.
-            follows = Mathf.Abs(terrain - ground) < 0.5f;
-            return HealRules.Walled(walledAt, 16, gapsAllowed, out closed);
+            follows = Mathf.Abs(terrain - ground) < HealRules.OnTerrain;
+            return HealRules.Walled(walledAt, HealRules.Directions, gapsAllowed, out closed);
         }
 
         private static readonly System.Func<int, bool> walledAt = WalledAt;
 
         private static bool WalledAt(int index)
         {
-            HealRules.Direction(index, 16, out float x, out float z);
+            HealRules.Direction(index, HealRules.Directions, out float x, out float z);
             way = new Vector3(x, 0f, z);
             if (!follows)
             {
@@ -36,7 +36,7 @@ namespace HouseTrained
 
             stretchFrom = here;
             stretchGround = terrain;
-            return HealRules.March(reach, 4f, walledBetween);
+            return HealRules.March(reach, HealRules.Stretch, walledBetween);
         }
 
         private static readonly System.Func<float, float, bool> walledBetween = WalledBetween;

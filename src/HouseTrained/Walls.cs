@@ -241,7 +241,7 @@ namespace HouseTrained
         private static readonly Collider[] Near = new Collider[64];
 
         // The distance to the first pen wall in each direction of the ring, -1 where none was found.
-        private static float[] ringMet = new float[16];
+        private static float[] ringMet = new float[HealRules.Directions];
 
         // The distance to the nearest pen wall along the way, at any of the look heights, -1 where there is none within reach.
         private static float FirstPenWall(Vector3 here, float floor, Vector3 way, float reach)
