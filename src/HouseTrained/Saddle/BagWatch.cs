@@ -105,7 +105,7 @@ namespace HouseTrained.Saddle
                     said = true;
                     saidAs = current;
                     // Broadcast to everyone; the same word again only refreshes the record.
-                    Say(0, 0, current);
+                    Say(0, Hello, current);
                 }
             }
 
@@ -181,18 +181,18 @@ namespace HouseTrained.Saddle
 
                 // Kinds 2 and 3 carry an object id rather than toggles, so they must be handled
                 // before the two booleans are read.
-                if (kind == 2)
+                if (kind == Claim)
                 {
                     Claimed(sender, package.ReadZDOID(), UnityEngine.Time.time);
                     return;
                 }
-                if (kind == 3)
+                if (kind == Dropped)
                 {
                     HeardDropped(package.ReadZDOID(), UnityEngine.Time.time);
                     return;
                 }
                 // Some later kind this copy does not speak.
-                if (kind != 0 && kind != 1)
+                if (kind != Hello && kind != Answer)
                     return;
 
                 bool patch = package.ReadBool();
@@ -203,8 +203,8 @@ namespace HouseTrained.Saddle
                 heard[sender] = (patch, opens);
 
                 // Whoever asked is answered with this game's word.
-                if (kind == 0 && listening)
-                    Say(sender, 1, (SaddleParts.DropPatchOn, SaddleParts.Opens));
+                if (kind == Hello && listening)
+                    Say(sender, Answer, (SaddleParts.DropPatchOn, SaddleParts.Opens));
             }
             catch (Exception detail)
             {
@@ -279,7 +279,7 @@ namespace HouseTrained.Saddle
                         Sender = sender,
                         Bag = (byte[])record.Clone(),
                         At = instance.transform.TransformPoint(kind.m_dropSaddleOffset),
-                        DueAt = UnityEngine.Time.time + 10f,
+                        DueAt = UnityEngine.Time.time + BagRules.ClaimWait,
                         What = $"a {Kind(kind)} removed by another game"
                     };
                     // This game counts itself among the claimants, so the settling rule weighs it
@@ -293,7 +293,7 @@ namespace HouseTrained.Saddle
                         early.Remove(id);
                     }
 
-                    SayAbout(2, id);
+                    SayAbout(Claim, id);
                 }
             }
             finally
@@ -364,7 +364,7 @@ namespace HouseTrained.Saddle
                                 // The dropped word goes out before the items drop, so other
                                 // holders stand down, and a bag held elsewhere is cleared by
                                 // HeardDropped.
-                                SayAbout(3, id); // so whoever else holds it stands down
+                                SayAbout(Dropped, id); // so whoever else holds it stands down
                                 Drop(bag.Bag, bag.At, bag.What);
                             }
                             break;
@@ -373,7 +373,7 @@ namespace HouseTrained.Saddle
                             // Each claimant waited on gets a fresh ten seconds, so with three
                             // claimants ahead of this one, settling may take up to about thirty
                             // seconds.
-                            bag.DueAt = now + 10f;
+                            bag.DueAt = now + BagRules.ClaimWait;
                             break;
                     }
                 }
