@@ -201,7 +201,7 @@ internal static class SoundSettings
         if (kind.Reasons.Contains(SoundWhy.Calm))
         {
             knobs.Often[SoundWhy.Calm] = Percent(part, "CalmOften",
-                "Calm calls: how many you hear, %", fold, 0, 100,
+                "Calm calls: how many you hear, %", fold, 0, SoundRules.MostOften,
                 "The share of its calm calls (while it stands about) that " +
                 "you hear. The game: " + IdleText(facts) + ". " +
                 "Every player's game near it tries these calls by itself " +
@@ -217,7 +217,7 @@ internal static class SoundSettings
         if (kind.Reasons.Contains(SoundWhy.Content))
         {
             knobs.Often[SoundWhy.Content] = Percent(part, "ContentOften",
-                "Eating, petting and love: how many you hear, %", fold, 0, 100,
+                "Eating, petting and love: how many you hear, %", fold, 0, SoundRules.MostOften,
                 "The share of its sounds as it eats, is petted, is tamed " +
                 "and breeds (each try with a partner near, each birth or " +
                 "egg laid) that you hear. What you see with them (hearts, " +
@@ -274,7 +274,7 @@ internal static class SoundSettings
     /// </summary>
     private static ConfigEntry<int> Loud(string part, string key, string what,
         List<ConfigEntryBase> fold, string sounds) => Percent(part, key,
-        what + ": how loud, %", fold, 0, 200,
+        what + ": how loud, %", fold, 0, SoundRules.MostLoud,
         "How loud " + sounds + " sound, as a share of the game's volume. " +
         "0: silent. Above 100: louder, up to full volume.");
 
@@ -285,7 +285,7 @@ internal static class SoundSettings
     private static ConfigEntry<int> Far(string part, string key, string what,
         List<ConfigEntryBase> fold, string sounds, float farthest) =>
         Percent(part, key,
-            what + ": how far, %", fold, 10, 300,
+            what + ": how far, %", fold, SoundRules.LeastFar, SoundRules.MostFar,
             "How far " + sounds + " carry, as a share of the game's" +
             (farthest > 0f ? " (heard up to " +
                 farthest.ToString("0",
@@ -299,7 +299,7 @@ internal static class SoundSettings
     /// </summary>
     private static ConfigEntry<int> Percent(string part, string key,
         string name, List<ConfigEntryBase> fold, int least, int most,
-        string description) => Add(part, key, 100, name, fold, description,
+        string description) => Add(part, key, SoundRules.Own, name, fold, description,
         new AcceptableValueRange<int>(least, most));
 
     /// <summary>
