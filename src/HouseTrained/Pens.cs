@@ -550,7 +550,7 @@ namespace HouseTrained
             velocity.y = 0f;
             // The look-ahead grows with current speed so the tame can stop before its head reaches
             // the wall.
-            float ahead = Travel.Ahead(reach.Ahead, Settings.HeadMargin.Value, velocity.magnitude, tame.m_acceleration, 0.16f);
+            float ahead = Travel.Ahead(reach.Ahead, Settings.HeadMargin.Value, velocity.magnitude, tame.m_acceleration, Travel.LookGap);
             info.WallWasAhead = Walls.AheadOfHead(here, tame.transform.forward, reach, ahead, Foot(tame, info));
             return info.WallWasAhead;
         }

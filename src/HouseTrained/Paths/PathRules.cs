@@ -282,8 +282,8 @@ namespace HouseTrained.Paths
 
         internal static float Slack(float reach, float margin)
         {
-            // The trailing 3 equals EndsSlack; for example reach 1 and margin 2 allow 6 m.
-            return System.Math.Max(0f, reach) + System.Math.Max(0f, margin) + 3f;
+            // EndsSlack is added last; for example reach 1 and margin 2 allow 6 m.
+            return System.Math.Max(0f, reach) + System.Math.Max(0f, margin) + EndsSlack;
         }
 
         /// <summary>Whether two paths are the same, within a small tolerance.</summary>
