@@ -228,7 +228,7 @@ namespace HouseTrained.Move
             // Unsticking and straight walking are turned off on or near a ship.
             m.Walk.Step(GameWalk.Shared.For(ai, tame, dt), there, runs,
                 Settings.FollowUnstick.Value && !boarded, Settings.FollowStraight.Value && !boarded,
-                3f, false, now, heightApart);
+                MoveRules.FollowerStuck, false, now, heightApart);
             if (m.Walk.Happened != null) Tell(tame, m, now, m.Walk.Happened, m.Walk.Happened + " (following you)");
             return false;
         }
