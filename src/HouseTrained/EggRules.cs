@@ -88,14 +88,14 @@ namespace HouseTrained
         var room = Math.Max(1, egg.MaxStack);
         // One query per kind per pickup, topped up as slots are planned.
         var key = (egg.Name ?? string.Empty) + "\n" + egg.WorldLevel;
-        int free1;
-        if (!caches.TryGetValue(key, out free1))
+        int stackSpace;
+        if (!caches.TryGetValue(key, out stackSpace))
         {
-          free1 = Math.Max(0, freeStackSpace(egg.Name ?? string.Empty, egg.WorldLevel));
+          stackSpace = Math.Max(0, freeStackSpace(egg.Name ?? string.Empty, egg.WorldLevel));
         }
         // Part of the stack first tops up existing stacks of the same kind, and only the remainder
         // needs empty slots.
-        var perTopUp = Math.Min(stack, free1);
+        var perTopUp = Math.Min(stack, stackSpace);
         var beyond = stack - perTopUp;
         // Rounds up: 7 eggs left over with a stack limit of 5 need (7 + 4) / 5 = 2 slots.
         var slots = (beyond + room - 1) / room;
@@ -103,7 +103,7 @@ namespace HouseTrained
         {
           // A stack that doesn't fit leaves the free space as it was, so later smaller stacks of
           // the same kind may still fit.
-          caches[key] = free1;
+          caches[key] = stackSpace;
           if (!egg.Reserved) { leftBehind += stack; }
           continue;
         }
@@ -111,7 +111,7 @@ namespace HouseTrained
         // Room left on the kind is what the top-up didn't use plus the unused part of the new
         // slots: with 3 free, 10 eggs and a limit of 5, 3 top up, 7 need 2 slots, and 3 - 3 + (10
         // - 7) = 3 remain.
-        caches[key] = free1 - perTopUp + (slots * room - beyond);
+        caches[key] = stackSpace - perTopUp + (slots * room - beyond);
         if (!egg.Reserved)
         {
           picked += stack;

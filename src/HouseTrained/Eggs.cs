@@ -108,13 +108,13 @@ internal static class Eggs
 
         // The plan decides which of the drops fit into the inventory, given the free stack space
         // and the empty slots; whatever does not fit stays on the ground and the counts say so.
-        int held2 = 0;
-        int freedSlots = 0;
+        int picked = 0;
+        int leftBehind = 0;
         var inventory = player.GetInventory();
         // The plan returns indexes into seen, and found shares them, so found[slot] is the drop
         // the entry stands for.
         foreach (int slot in EggRules.Plan(seen, (name, level) => inventory.FindFreeStackSpace(name, level),
-            inventory.GetEmptySlots(), out held2, out freedSlots))
+            inventory.GetEmptySlots(), out picked, out leftBehind))
         {
             // The reserved drop is the one the game picks up itself.
             if (!seen[slot].Reserved)
@@ -129,7 +129,7 @@ internal static class Eggs
         {
             // The radius passed here is the one the sweep used, after EggRules.Radius, not the raw
             // setting.
-            Say.TopLeft(EggRules.Line(held2, freedSlots, radius), false);
+            Say.TopLeft(EggRules.Line(picked, leftBehind, radius), false);
         }
     }
 

@@ -683,18 +683,18 @@ namespace HouseTrained.Fight
                 return;
             }
 
-            CommandKeys.Outcome out1 = CommandKeys.ThisFrame();
-            if (out1.AttackNobody && Settings.SicSay.Value)
+            CommandKeys.Outcome outcome = CommandKeys.ThisFrame();
+            if (outcome.AttackNobody && Settings.SicSay.Value)
             {
                 DrareVex.Kit.Say.Center(string.Format("No tame follows you within {0} m.", Settings.SicWithin.Value));
             }
 
-            switch (out1.Attack)
+            switch (outcome.Attack)
             {
                 case FightRules.Press.Sic:
-                    if (Goable(player, out1.AttackAt))
+                    if (Goable(player, outcome.AttackAt))
                     {
-                        Send(player, out1.AttackAt, now);
+                        Send(player, outcome.AttackAt, now);
                     }
                     break;
 

@@ -65,13 +65,13 @@ namespace HouseTrained.Fight
             var info = at.Info;
 
             // a tame following its owner hears what it was sent at or called back from
-            var target2 = target;
+            var current = target;
             if (at.Post == Post.Following && at.Player != null)
             {
                 HearSic(ref at, target, ref hear, ref see);
                 // HearSic can start or drop a chase through Drop, so the target is read again
                 // rather than taken from the stale local.
-                target2 = FightHooks.Target(ai); // a chase the hearing started
+                current = FightHooks.Target(ai); // a chase the hearing started
             }
             else info.SicTarget = null;
 
@@ -80,17 +80,17 @@ namespace HouseTrained.Fight
             RefreshThreats(ref at);
             // Threats are refreshed first so that WhyOf and Allows read this tick's DefendNow
             // list.
-            var why = WhyOf(ref at, target2, out var measuredFrom, out var threatHitAt);
-            if (target2 != null && !Allows(ref at, target2, why, measuredFrom, threatHitAt))
+            var why = WhyOf(ref at, current, out var measuredFrom, out var threatHitAt);
+            if (current != null && !Allows(ref at, current, why, measuredFrom, threatHitAt))
             {
                 Drop(ai, ref hear, ref see);
                 if (Telling(info, at.Now, LetGoLine))
-                    Say("let go of a " + Utils.GetPrefabName(target2.gameObject)
+                    Say("let go of a " + Utils.GetPrefabName(current.gameObject)
                         + " (" + why + ", " + at.Post + ")");
                 // Only a chase this code began is ended here; a target the vanilla code picked
                 // carries no chase state.
-                if (target2 == info.Chasing) info.EndChase();
-                target2 = null;
+                if (current == info.Chasing) info.EndChase();
+                current = null;
                 why = Why.None;
             }
 
@@ -99,7 +99,7 @@ namespace HouseTrained.Fight
             var better = Wish(ref at, out var wishWhy);
             // Reachable is tested last because it may use up one of the few path searches allowed
             // each second.
-            if (better != null && better != target2 && FightRules.Beats(wishWhy, why) && Reachable(ref at, better, false))
+            if (better != null && better != current && FightRules.Beats(wishWhy, why) && Reachable(ref at, better, false))
             {
                 Start(ref at, better, wishWhy, ref hear, ref see);
                 if (Telling(info, at.Now, GoesLine))
@@ -108,9 +108,9 @@ namespace HouseTrained.Fight
             }
 
             // keep the chase; let go once it is shaken off
-            if (target2 != null && target2 == info.Chasing)
-                Keep(ref at, target2, hear || see, ref hear, ref see);
-            else if (info.Chasing != null && target2 != info.Chasing)
+            if (current != null && current == info.Chasing)
+                Keep(ref at, current, hear || see, ref hear, ref see);
+            else if (info.Chasing != null && current != info.Chasing)
                 info.EndChase(); // the vanilla code moved it elsewhere
         }
 

@@ -267,7 +267,7 @@ namespace HouseTrained.Icons
         /// <summary>Each living tame with a shown name bar, whose owner the config asks about and that you are not riding: the state icon that applies and is switched on, and the kept icon, beside its name, moved clear of the name text.</summary>
         private static void DrawTames(Player me, IDictionary huds)
         {
-            string me_name = me.GetPlayerName();
+            string myName = me.GetPlayerName();
             int onMask = Settings.IconStates();
             bool dutiesOn = Settings.IconKept.Value;
             IconWhose whose = Settings.IconShowWhose.Value;
@@ -284,7 +284,7 @@ namespace HouseTrained.Icons
                 // not an exception.
                 object data = huds[creature];
                 GameObject bar = data != null ? guiField.GetValue(data) as GameObject : null;
-                if (bar == null || !bar.activeSelf || !TameStates.Read(creature, me, me_name, out TameFacts facts) || !IconRules.Whose(whose, facts.FollowsOther) || facts.RiddenByYou)
+                if (bar == null || !bar.activeSelf || !TameStates.Read(creature, me, myName, out TameFacts facts) || !IconRules.Whose(whose, facts.FollowsOther) || facts.RiddenByYou)
                 {
                     continue;
                 }
@@ -366,11 +366,11 @@ namespace HouseTrained.Icons
                 // is then kept until the HUD changes.
                 if (liveStar <= 0f)
                 {
-                    float right_ = float.NegativeInfinity;
-                    float low_ = float.PositiveInfinity;
-                    float high_ = float.NegativeInfinity;
-                    Take(picture.rectTransform, bar, ref right_, ref low_, ref high_);
-                    float height = high_ - low_;
+                    float pictureRight = float.NegativeInfinity;
+                    float pictureLow = float.PositiveInfinity;
+                    float pictureHigh = float.NegativeInfinity;
+                    Take(picture.rectTransform, bar, ref pictureRight, ref pictureLow, ref pictureHigh);
+                    float height = pictureHigh - pictureLow;
                     if (height >= 2f && height <= 200f)
                     {
                         liveStar = height;

@@ -34,9 +34,8 @@ namespace HouseTrained.Icons
         /// <summary>Whether a creature is in what an icon is about. Returning, Patrolling, Staying and Free do not apply while the creature follows anyone.</summary>
         internal static bool Applies(TameIcon icon, TameFacts facts)
         {
-            // Despite its name, this is true when the creature follows anyone at all, you
-            // included.
-            bool someone_elses = facts.FollowsYou || facts.FollowsOther;
+            // True when the creature follows anyone at all, you included.
+            bool followsAnyone = facts.FollowsYou || facts.FollowsOther;
             switch (icon)
             {
                 case TameIcon.Ridden:
@@ -46,15 +45,15 @@ namespace HouseTrained.Icons
                 case TameIcon.Fighting:
                     return facts.HasTarget;
                 case TameIcon.Returning:
-                    return facts.GoingHome && !someone_elses;
+                    return facts.GoingHome && !followsAnyone;
                 case TameIcon.Patrolling:
-                    return facts.Stays && facts.PatrolMark && !someone_elses;
+                    return facts.Stays && facts.PatrolMark && !followsAnyone;
                 case TameIcon.Staying:
-                    return facts.Stays && !facts.PatrolMark && !someone_elses;
+                    return facts.Stays && !facts.PatrolMark && !followsAnyone;
                 case TameIcon.Following:
-                    return someone_elses;
+                    return followsAnyone;
                 case TameIcon.Free:
-                    return !someone_elses && !facts.Stays && !facts.GoingHome;
+                    return !followsAnyone && !facts.Stays && !facts.GoingHome;
             }
             return false;
         }

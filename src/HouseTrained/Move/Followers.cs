@@ -115,10 +115,10 @@ namespace HouseTrained.Move
             // whether the player (or the mount) is standing still.
             float braking = MoveRules.Braking(tame.GetVelocity().magnitude,
                 tame.m_acceleration, Time.fixedDeltaTime);
-            Vector3 him3 = riding ? mount.GetVelocity() : him.GetVelocity();
+            Vector3 hisVelocity = riding ? mount.GetVelocity() : him.GetVelocity();
             // The squared speed is compared against 0.25, so a flat speed under 0.5 m/s counts as
             // standing still.
-            float hisSpeed = him3.x * him3.x + him3.z * him3.z;
+            float hisSpeed = hisVelocity.x * hisVelocity.x + hisVelocity.z * hisVelocity.z;
             bool hisStance = hisSpeed < 0.25f;
 
             bool queued = stopShort && Settings.FollowQueue.Value
@@ -266,15 +266,15 @@ namespace HouseTrained.Move
                 // Only tames following the same player within the last half second count as
                 // standing in the way.
                 if (mine.Following != him || mine.FollowSeenAt < now - 0.5f) continue;
-                Vector3 there2 = other.transform.position;
-                Vector3 dir = there2 - here;
+                Vector3 otherAt = other.transform.position;
+                Vector3 dir = otherAt - here;
                 dir.y = 0f;
                 bool stay = mine.Settled || mine.Backing;
                 // The angle between the way to the other tame and the way to the player is 0 when
                 // either is almost zero, so that case does not fail.
-                float gap2 = dir.sqrMagnitude > 0.0001f && toHim.sqrMagnitude > 0.0001f
+                float angle = dir.sqrMagnitude > 0.0001f && toHim.sqrMagnitude > 0.0001f
                     ? Vector3.Angle(dir, toHim) : 0f;
-                if (MoveRules.Queued(stay, distance, Utils.DistanceXZ(there2, there), gap2,
+                if (MoveRules.Queued(stay, distance, Utils.DistanceXZ(otherAt, there), angle,
                     dir.magnitude, front, mine.FrontOf(other), gap, braking))
                     return true;
             }

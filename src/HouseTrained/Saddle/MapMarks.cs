@@ -395,7 +395,7 @@ namespace HouseTrained.Saddle
             Rect shown = image.uvRect;
             Rect size = mapped.rect;
             // The game's pin size for this map.
-            float size0 = small ? current.m_pinSizeSmall : current.m_pinSizeLarge;
+            float pinSize = small ? current.m_pinSizeSmall : current.m_pinSizeLarge;
             MarkLook drawn = Settings.MarksLook.Value;
 
             MarkName naming = Settings.MarksName.Value;
@@ -471,10 +471,10 @@ namespace HouseTrained.Saddle
                 }
 
                 // Kept at the map's pin size.
-                if (Math.Abs(icon.rect.width - size0) > 0.01f || Math.Abs(icon.rect.height - size0) > 0.01f)
+                if (Math.Abs(icon.rect.width - pinSize) > 0.01f || Math.Abs(icon.rect.height - pinSize) > 0.01f)
                 {
-                    icon.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size0);
-                    icon.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size0);
+                    icon.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, pinSize);
+                    icon.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, pinSize);
                 }
 
                 if (large)
