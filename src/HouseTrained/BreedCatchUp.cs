@@ -740,12 +740,12 @@ namespace HouseTrained
                 Again(finished, "a pen's tame's pregnancy changed while its catch-up was worked out (another game's update)");
                 return;
             }
-            double nows = ZNet.instance.GetTimeSeconds();
+            double now = ZNet.instance.GetTimeSeconds();
             BreedResult result = finished.Sim.Result;
             // The result is written at the current world time, not at the end of the span worked
             // out, so time that passed while it was worked out is not lost.
-            finished.Area.WriteTames(result, SecondsToTicks(nows));
-            Stamp(finished.Pen, nows);
+            finished.Area.WriteTames(result, SecondsToTicks(now));
+            Stamp(finished.Pen, now);
             Queue.Add(new Later
             {
                 Area = finished.Area,

@@ -97,8 +97,8 @@ internal static class Eggs
             bool seenClean = !onlySeen
                 || !Physics.Linecast(eye, Middle(drop), sightMask, QueryTriggerInteraction.Ignore);
             // With the ward setting off, no access check is made and no drop counts as warded.
-            bool waticIt = skipWards && !PrivateArea.CheckAccess(drop.transform.position, 0f, false, false);
-            if (!EggRules.Takes(growing, warmth, seenClean, onlySeen, waticIt, skipWards))
+            bool othersWard = skipWards && !PrivateArea.CheckAccess(drop.transform.position, 0f, false, false);
+            if (!EggRules.Takes(growing, warmth, seenClean, onlySeen, othersWard, skipWards))
             {
                 continue;
             }

@@ -152,7 +152,7 @@ static class Ground
         GroundState before = info.Ground;
         // Compares against the state from before this pass; a change restarts the walk-home clocks
         // below.
-        GroundState now2 = GroundRules.Classify(
+        GroundState state = GroundRules.Classify(
             ownerFollow, inside, havePatrol, havePatrol && Inside(patrol), homeForced,
             GroundRules.LeftJustNow(now, info.LastInsideAt), out bool home);
         bool owner = view!.IsOwner();
@@ -210,7 +210,7 @@ static class Ground
             zdo.Set(HomeHash, info.LastInside);
         }
 
-        if (now2 != before)
+        if (state != before)
         {
             info.HomeWalk.Restart(position, now);
             info.HomeStuckSince = float.NaN;
@@ -220,16 +220,16 @@ static class Ground
 
             // Back on the ground, the wander point it had is taken as
             // reached, so it picks a new one.
-            if (before == GroundState.Returning && now2 == GroundState.Inside
+            if (before == GroundState.Returning && state == GroundState.Inside
                 && GameHooks.WanderReached != null)
             {
                 GameHooks.WanderReached(ai) = true;
             }
 
-            Tell(info, now, StateLine(now2));
+            Tell(info, now, StateLine(state));
         }
 
-        return info.Ground = now2;
+        return info.Ground = state;
     }
 
     /// <summary>The log line for a ground state.</summary>

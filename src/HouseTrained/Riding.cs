@@ -65,7 +65,7 @@ namespace HouseTrained {
         internal static Sadle GetOnAt(Player player) {
             if (player == null) { return null; }
             var hovering = player.GetHoverObject();
-            RideAim poitingAt = RideAim.Nothing;
+            RideAim pointingAt = RideAim.Nothing;
             Tameable creature = null;
             // If an object is hovered, the saddle is found through it, or failing that the tamed
             // creature. Otherwise it falls back to the hovered creature, which RideRules treats as
@@ -73,23 +73,23 @@ namespace HouseTrained {
             if (hovering != null) {
                 var saddle = hovering.GetComponentInParent<Sadle>();
                 creature = saddle != null ? saddle.GetTameable() : hovering.GetComponentInParent<Tameable>();
-                poitingAt = saddle != null ? RideAim.Saddle : creature != null ? RideAim.Tame
+                pointingAt = saddle != null ? RideAim.Saddle : creature != null ? RideAim.Tame
                     : RideAim.Nothing;
             } else {
                 var aimed = player.GetHoverCreature();
                 creature = aimed != null ? aimed.GetComponent<Tameable>() : null;
-                poitingAt = creature != null ? RideAim.TameFar : RideAim.Nothing;
+                pointingAt = creature != null ? RideAim.TameFar : RideAim.Nothing;
             }
-            Sadle saddle2 = creature != null ? creature.m_saddle : null;
-            if (saddle2 == null) { return null; }
+            Sadle creatureSaddle = creature != null ? creature.m_saddle : null;
+            if (creatureSaddle == null) { return null; }
             // Without an attach point the distance is infinite, so any range test in RideRules
             // fails.
-            float away = saddle2.m_attachPoint != null
-                ? Vector3.Distance(player.transform.position, saddle2.m_attachPoint.position)
+            float away = creatureSaddle.m_attachPoint != null
+                ? Vector3.Distance(player.transform.position, creatureSaddle.m_attachPoint.position)
                 : float.PositiveInfinity;
-            if (!(RideRules.GetsOnAt(poitingAt, Settings.RideAnywhere.Value, creature.IsTamed(),
-                WearsSaddle(saddle2), away, saddle2.m_maxUseRange))) { return null; }
-            return saddle2;
+            if (!(RideRules.GetsOnAt(pointingAt, Settings.RideAnywhere.Value, creature.IsTamed(),
+                WearsSaddle(creatureSaddle), away, creatureSaddle.m_maxUseRange))) { return null; }
+            return creatureSaddle;
         }
 
         internal static bool WearsSaddle(Sadle saddle) {

@@ -603,12 +603,12 @@ namespace HouseTrained.Fight
             }
 
             byte[] bytes = zdo.GetByteArray(FightRecords.SicHash);
-            ZDOID player_uid = player.GetZDOID();
+            ZDOID playerId = player.GetZDOID();
             Heard heard;
-            if (!Heards.TryGetValue(player_uid, out heard))
+            if (!Heards.TryGetValue(playerId, out heard))
             {
                 heard = new Heard();
-                Heards[player_uid] = heard;
+                Heards[playerId] = heard;
             }
 
             // Reference comparison: the command is parsed again only when the ZDO hands out a

@@ -491,7 +491,7 @@ namespace HouseTrained.Home
         private static void Lost(Entry entry, float now, AtTheEdge rule)
         {
             // Read before GiveBack, because clearing Held changes what Throttled returns.
-            bool throttaled = Throttled(entry);
+            bool throttled = Throttled(entry);
             GiveBack(entry);
 
             var man = ZDOMan.instance;
@@ -505,7 +505,7 @@ namespace HouseTrained.Home
             var here = ours ? record.GetPosition() : Vector3.zero;
             float inside = ours ? InsideHere(here) : float.PositiveInfinity;
 
-            if (!HomeRules.PutsHome(rule, ours, HomeRules.WalkingWhenGone(now, entry.LastWalk, throttaled),
+            if (!HomeRules.PutsHome(rule, ours, HomeRules.WalkingWhenGone(now, entry.LastWalk, throttled),
                 HomeRules.KnownHome(entry.Home),
                 ours && HomeRules.GoneFriendKeeps(inside, entry.FriendInside, FriendInsideHere(here)),
                 true, inside))

@@ -520,17 +520,17 @@ namespace HouseTrained.Icons
         private static void LookUp()
         {
             hudsField = typeof(EnemyHud).GetField("m_huds", Fields);
-            Type hud_data = typeof(EnemyHud).GetNestedType("HudData", BindingFlags.NonPublic | BindingFlags.Public);
-            guiField = hud_data != null ? hud_data.GetField("m_gui", Fields) : null;
-            oneStarField = hud_data != null ? hud_data.GetField("m_level2", Fields) : null;
-            twoStarsField = hud_data != null ? hud_data.GetField("m_level3", Fields) : null;
-            nameField = hud_data != null ? hud_data.GetField("m_name", Fields) : null;
+            Type hudData = typeof(EnemyHud).GetNestedType("HudData", BindingFlags.NonPublic | BindingFlags.Public);
+            guiField = hudData != null ? hudData.GetField("m_gui", Fields) : null;
+            oneStarField = hudData != null ? hudData.GetField("m_level2", Fields) : null;
+            twoStarsField = hudData != null ? hudData.GetField("m_level3", Fields) : null;
+            nameField = hudData != null ? hudData.GetField("m_name", Fields) : null;
             Type[] arguments = hudsField != null && hudsField.FieldType.IsGenericType
                 ? hudsField.FieldType.GetGenericArguments() : null;
             // Each field's type is checked as well as its presence, so the casts in the drawing
             // code do not meet a changed layout of the game's types.
             barsMissing = hudsField == null || !typeof(IDictionary).IsAssignableFrom(hudsField.FieldType)
-                || arguments == null || arguments.Length != 2 || arguments[0] != typeof(Character) || arguments[1] != hud_data
+                || arguments == null || arguments.Length != 2 || arguments[0] != typeof(Character) || arguments[1] != hudData
                 || guiField == null || guiField.FieldType != typeof(GameObject)
                 || oneStarField == null || !typeof(RectTransform).IsAssignableFrom(oneStarField.FieldType)
                 || twoStarsField == null || !typeof(RectTransform).IsAssignableFrom(twoStarsField.FieldType)

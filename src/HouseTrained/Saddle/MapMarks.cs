@@ -146,11 +146,11 @@ namespace HouseTrained.Saddle
                 }
 
                 // The rideable kind the ZDO's prefab names, else the animal's own.
-                Tameable tuple;
+                Tameable kind;
                 // The kind comes from the ZDO's prefab when that names a rideable kind, so a
                 // loaded animal and the same animal found in its saved data share one kind; MarkOf
                 // keeps only the first kind it is given.
-                Mark mark = MarkOf(zdo.m_uid, BagRecord.Rideable(zdo.GetPrefab(), out tuple) ? tuple : tameable);
+                Mark mark = MarkOf(zdo.m_uid, BagRecord.Rideable(zdo.GetPrefab(), out kind) ? kind : tameable);
                 mark.Live = animal;
                 // A loaded animal's name is read from the live component, so a rename shows
                 // without waiting for the next full search.
