@@ -38,11 +38,11 @@ internal static class Friendly
     {
         if (attacker == null || !Wild(attacker)) return false;
 
-        var demands = Settings.FfOnlyAll.Value;
+        var onlyAll = Settings.FfOnlyAll.Value;
         // The nearby check is skipped when the setting does not demand it.
-        var mayDeal = demands && Hello.EveryoneNearbyDeals(attacker.transform.position, Settings.FfNearby.Value, Time.time);
+        var mayDeal = onlyAll && Hello.EveryoneNearbyDeals(attacker.transform.position, Settings.FfNearby.Value, Time.time);
         return FriendlyRules.Deals(true, attacker.IsBoss(), Settings.FfBosses.Value,
-            Tames.Of(attacker).FriendlyNever, demands, mayDeal);
+            Tames.Of(attacker).FriendlyNever, onlyAll, mayDeal);
     }
 
     internal static bool Wild(Character creature) =>
@@ -108,13 +108,13 @@ internal static class Friendly
 
     internal static void BeforeBlast(Projectile shot)
     {
-        var open = Settings.FfBlasts.Value;
+        var blastsOn = Settings.FfBlasts.Value;
         // The owner is looked up only when blasts are on and the hook exists.
-        var owner = open && GameHooks.ProjectileOwner != null ? GameHooks.ProjectileOwner(shot) : null;
+        var owner = blastsOn && GameHooks.ProjectileOwner != null ? GameHooks.ProjectileOwner(shot) : null;
         var hitFriendly = shot.m_hitFriendly;
         var noDamage = shot.m_noDamageFriendly;
         // With blasts off, a shot flagged by us has its flag undone for the blast.
-        FriendlyRules.ForBlast(open, owner != null && Deals(owner), !open && hitFriendly && IsOurs(shot),
+        FriendlyRules.ForBlast(blastsOn, owner != null && Deals(owner), !blastsOn && hitFriendly && IsOurs(shot),
             ref hitFriendly, ref noDamage);
         shot.m_hitFriendly = hitFriendly;
         shot.m_noDamageFriendly = noDamage;

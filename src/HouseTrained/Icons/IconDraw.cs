@@ -269,7 +269,7 @@ namespace HouseTrained.Icons
         {
             string myName = me.GetPlayerName();
             int onMask = Settings.IconStates();
-            bool dutiesOn = Settings.IconKept.Value;
+            bool keptOn = Settings.IconKept.Value;
             IconWhose whose = Settings.IconShowWhose.Value;
             int sizePercent = Settings.IconSize.Value;
 
@@ -290,7 +290,7 @@ namespace HouseTrained.Icons
                 }
 
                 TameIcon pick = IconRules.Pick(facts, onMask);
-                bool kept = dutiesOn && TameStates.IsKept(creature);
+                bool kept = keptOn && TameStates.IsKept(creature);
                 if (pick == TameIcon.None && !kept)
                 {
                     continue;
