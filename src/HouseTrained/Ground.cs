@@ -152,7 +152,7 @@ static class Ground
         GroundState before = info.Ground;
         // Compares against the state from before this pass; a change restarts the walk-home clocks
         // below.
-        GroundState now2 = GroundRules.Classify(
+        GroundState state = GroundRules.Classify(
             ownerFollow, inside, havePatrol, havePatrol && Inside(patrol), homeForced,
             GroundRules.LeftJustNow(now, info.LastInsideAt), out bool home);
         bool owner = view!.IsOwner();
@@ -210,7 +210,7 @@ static class Ground
             zdo.Set(HomeHash, info.LastInside);
         }
 
-        if (now2 != before)
+        if (state != before)
         {
             info.HomeWalk.Restart(position, now);
             info.HomeStuckSince = float.NaN;
@@ -220,16 +220,16 @@ static class Ground
 
             // Back on the ground, the wander point it had is taken as
             // reached, so it picks a new one.
-            if (before == GroundState.Returning && now2 == GroundState.Inside
+            if (before == GroundState.Returning && state == GroundState.Inside
                 && GameHooks.WanderReached != null)
             {
                 GameHooks.WanderReached(ai) = true;
             }
 
-            Tell(info, now, StateLine(now2));
+            Tell(info, now, StateLine(state));
         }
 
-        return info.Ground = now2;
+        return info.Ground = state;
     }
 
     /// <summary>The log line for a ground state.</summary>
@@ -968,7 +968,7 @@ static class Ground
         penReach = Settings.GroundPenReach.Value;
         // Sixteen rays out to the pen reach; Walled decides from the allowed gaps whether enough
         // are walled.
-        info.GuardPenned = HealRules.Walled(walledAt, 16, Settings.HealGaps.Value, out _);
+        info.GuardPenned = HealRules.Walled(walledAt, HealRules.Directions, Settings.HealGaps.Value, out _);
         return info.GuardPenned;
     }
 
@@ -977,7 +977,7 @@ static class Ground
     {
         // Index goes from 0 to 15 around the tame; the wall test is level, at foot height both
         // ends.
-        HealRules.Direction(index, 16, out float dx, out float dz);
+        HealRules.Direction(index, HealRules.Directions, out float dx, out float dz);
         return Walls.PenWallBetween(
             penHere, penFloor, penHere + new Vector3(dx, 0f, dz) * penReach, penFloor);
     }
@@ -993,7 +993,7 @@ static class Ground
         info.GateUntil = now + 1f;
         Vector3 position = tame.transform.position;
         float floor = position.y + info.FootOffset * tame.transform.localScale.y;
-        info.GateOpen = Walls.OpenDoorInRing(position, floor, Settings.GroundPenReach.Value, 16);
+        info.GateOpen = Walls.OpenDoorInRing(position, floor, Settings.GroundPenReach.Value, HealRules.Directions);
         return info.GateOpen;
     }
 

@@ -267,9 +267,9 @@ namespace HouseTrained.Icons
         /// <summary>Each living tame with a shown name bar, whose owner the config asks about and that you are not riding: the state icon that applies and is switched on, and the kept icon, beside its name, moved clear of the name text.</summary>
         private static void DrawTames(Player me, IDictionary huds)
         {
-            string me_name = me.GetPlayerName();
+            string myName = me.GetPlayerName();
             int onMask = Settings.IconStates();
-            bool dutiesOn = Settings.IconKept.Value;
+            bool keptOn = Settings.IconKept.Value;
             IconWhose whose = Settings.IconShowWhose.Value;
             int sizePercent = Settings.IconSize.Value;
 
@@ -284,13 +284,13 @@ namespace HouseTrained.Icons
                 // not an exception.
                 object data = huds[creature];
                 GameObject bar = data != null ? guiField.GetValue(data) as GameObject : null;
-                if (bar == null || !bar.activeSelf || !TameStates.Read(creature, me, me_name, out TameFacts facts) || !IconRules.Whose(whose, facts.FollowsOther) || facts.RiddenByYou)
+                if (bar == null || !bar.activeSelf || !TameStates.Read(creature, me, myName, out TameFacts facts) || !IconRules.Whose(whose, facts.FollowsOther) || facts.RiddenByYou)
                 {
                     continue;
                 }
 
                 TameIcon pick = IconRules.Pick(facts, onMask);
-                bool kept = dutiesOn && TameStates.IsKept(creature);
+                bool kept = keptOn && TameStates.IsKept(creature);
                 if (pick == TameIcon.None && !kept)
                 {
                     continue;
@@ -366,11 +366,11 @@ namespace HouseTrained.Icons
                 // is then kept until the HUD changes.
                 if (liveStar <= 0f)
                 {
-                    float right_ = float.NegativeInfinity;
-                    float low_ = float.PositiveInfinity;
-                    float high_ = float.NegativeInfinity;
-                    Take(picture.rectTransform, bar, ref right_, ref low_, ref high_);
-                    float height = high_ - low_;
+                    float pictureRight = float.NegativeInfinity;
+                    float pictureLow = float.PositiveInfinity;
+                    float pictureHigh = float.NegativeInfinity;
+                    Take(picture.rectTransform, bar, ref pictureRight, ref pictureLow, ref pictureHigh);
+                    float height = pictureHigh - pictureLow;
                     if (height >= 2f && height <= 200f)
                     {
                         liveStar = height;
@@ -520,17 +520,17 @@ namespace HouseTrained.Icons
         private static void LookUp()
         {
             hudsField = typeof(EnemyHud).GetField("m_huds", Fields);
-            Type hud_data = typeof(EnemyHud).GetNestedType("HudData", BindingFlags.NonPublic | BindingFlags.Public);
-            guiField = hud_data != null ? hud_data.GetField("m_gui", Fields) : null;
-            oneStarField = hud_data != null ? hud_data.GetField("m_level2", Fields) : null;
-            twoStarsField = hud_data != null ? hud_data.GetField("m_level3", Fields) : null;
-            nameField = hud_data != null ? hud_data.GetField("m_name", Fields) : null;
+            Type hudData = typeof(EnemyHud).GetNestedType("HudData", BindingFlags.NonPublic | BindingFlags.Public);
+            guiField = hudData != null ? hudData.GetField("m_gui", Fields) : null;
+            oneStarField = hudData != null ? hudData.GetField("m_level2", Fields) : null;
+            twoStarsField = hudData != null ? hudData.GetField("m_level3", Fields) : null;
+            nameField = hudData != null ? hudData.GetField("m_name", Fields) : null;
             Type[] arguments = hudsField != null && hudsField.FieldType.IsGenericType
                 ? hudsField.FieldType.GetGenericArguments() : null;
             // Each field's type is checked as well as its presence, so the casts in the drawing
             // code do not meet a changed layout of the game's types.
             barsMissing = hudsField == null || !typeof(IDictionary).IsAssignableFrom(hudsField.FieldType)
-                || arguments == null || arguments.Length != 2 || arguments[0] != typeof(Character) || arguments[1] != hud_data
+                || arguments == null || arguments.Length != 2 || arguments[0] != typeof(Character) || arguments[1] != hudData
                 || guiField == null || guiField.FieldType != typeof(GameObject)
                 || oneStarField == null || !typeof(RectTransform).IsAssignableFrom(oneStarField.FieldType)
                 || twoStarsField == null || !typeof(RectTransform).IsAssignableFrom(twoStarsField.FieldType)
