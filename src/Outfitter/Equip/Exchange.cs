@@ -326,19 +326,19 @@ namespace Outfitter.Equip
             foreach (var chest in nearby) if (!held.Held.Contains(chest)) awayNow.Add(chest);
             // Only held, non-reserved chests receive puts; deferred shared views can only supply
             // takes.
-            var plan2 = PlanRouted(furnitureNow, piecesNow, awayNow, out var puts);
-            LastPlan = plan2;
-            if (deciding) StudyLog.Plan(LogId, "round" + round + "-chests-his", plan2);
+            var plan = PlanRouted(furnitureNow, piecesNow, awayNow, out var puts);
+            LastPlan = plan;
+            if (deciding) StudyLog.Plan(LogId, "round" + round + "-chests-his", plan);
 
             // The items a chest was found for.
             var routed = new HashSet<ItemDrop.ItemData>();
             foreach (var put in puts) routed.Add(put.Away.Item);
             var goesAway = new Dictionary<ItemDrop.ItemData, Away>();
-            foreach (var away in plan2.Aways) goesAway[away.Item] = away;
+            foreach (var away in plan.Aways) goesAway[away.Item] = away;
 
             // Items some want already counts as had.
             var alreadyHoldingIt = new HashSet<ItemDrop.ItemData>();
-            foreach (var want in plan2.Wants)
+            foreach (var want in plan.Wants)
                 foreach (var have in want.Have) alreadyHoldingIt.Add(have.Item);
 
             var puttingBackOn = new List<ItemDrop.ItemData>();
@@ -351,9 +351,9 @@ namespace Outfitter.Equip
                 foreach (var got in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
                     if (wearer.Queued(got)) wearer.ClearQueued(got);
 
-                foreach (var item in plan2.TakeOff)
+                foreach (var item in plan.TakeOff)
                 {
-                    bool replaced = Replaced(plan2, item);
+                    bool replaced = Replaced(plan, item);
                     bool goingAway = goesAway.ContainsKey(item);
                     bool plannedForIt = rules.OffWithoutChestFor(item);
                     // Whether an item comes off depends on whether it is going away, has a chest
@@ -407,7 +407,7 @@ namespace Outfitter.Equip
                     }
                     else if (changing) rearranged.Remove(put.Chest);
                 }
-                foreach (var take in plan2.Takes)
+                foreach (var take in plan.Takes)
                 {
                     // Shared chests give through their owner's game, not here.
                     if (take.Chest.Shared)
@@ -448,7 +448,7 @@ namespace Outfitter.Equip
             // What was meant to go away and is still in the inventory.
             Result.StayedWithHim.Clear();
             bool moveFailed = false;
-            foreach (var away in plan2.Aways)
+            foreach (var away in plan.Aways)
             {
                 // An away with no successful put counts as zero placed.
                 placed.TryGetValue(away, out int done);
@@ -468,11 +468,11 @@ namespace Outfitter.Equip
             this.sharesDeferred = false;
             // Shared chests are tried again only if they were put off and the new plan still takes
             // from one.
-            bool sharesLeft = retryHis && plan2.Takes.Exists(take => take.Chest.Shared);
+            bool sharesLeft = retryHis && plan.Takes.Exists(take => take.Chest.Shared);
             pendingShared = new List<ChestView>();
             // Another round only when something is left to do and something changed that may
             // let it be done.
-            if ((plan2.MissingCount > 0 || moveFailed || sharesLeft)
+            if ((plan.MissingCount > 0 || moveFailed || sharesLeft)
                 && (contention || reserved || otherChangedIt || retryHis)) NextRound();
             else Finish();
         }
@@ -507,10 +507,10 @@ namespace Outfitter.Equip
                 if (want.Worn != WornAs.RightHand && want.Worn != WornAs.LeftHand) continue;
                 if (want.HaveCount + want.TakeCount == 0) continue;
                 // A want met only by the item itself and taking nothing fills nothing.
-                bool short0 = false;
+                bool holdsOther = false;
                 // The flag is set when the want holds any item other than the one coming off.
-                foreach (var have in want.Have) short0 |= !ReferenceEquals(have.Item, item);
-                if (!short0 && want.TakeCount == 0) continue;
+                foreach (var have in want.Have) holdsOther |= !ReferenceEquals(have.Item, item);
+                if (!holdsOther && want.TakeCount == 0) continue;
                 if (want.Worn == hand) return true;
                 var offing = item.m_shared.m_itemType;
                 var filling = want.Template.m_shared.m_itemType;

@@ -100,17 +100,17 @@ namespace Outfitter.Equip
         internal static int Compare(ItemDrop.ItemData a, ItemDrop.ItemData b, EquipRules rules)
         {
             var broken = Broken(a);
-            var onfire = Broken(b);
+            var otherBroken = Broken(b);
             // Broken items always sort after usable ones, before quality and wear are looked at.
-            if (broken != onfire) return broken ? 1 : -1;
+            if (broken != otherBroken) return broken ? 1 : -1;
             // Higher quality sorts first unless quality must match exactly, when it is not a
             // preference.
             if (rules.Quality != GearQuality.Exact && a.m_quality != b.m_quality) return b.m_quality.CompareTo(a.m_quality);
             var hurt = Worn(a);
-            var hurt2 = Worn(b);
+            var otherHurt = Worn(b);
             // Preferring newest sorts the least worn first; any other preference sorts the most
             // worn first.
-            if (hurt != hurt2) return rules.Prefer == PreferCopy.LeastWorn ? hurt.CompareTo(hurt2) : hurt2.CompareTo(hurt);
+            if (hurt != otherHurt) return rules.Prefer == PreferCopy.LeastWorn ? hurt.CompareTo(otherHurt) : otherHurt.CompareTo(hurt);
             return 0;
         }
 

@@ -207,11 +207,11 @@ namespace Outfitter.Stands
             if (slots.Count == 0) return;
             // Sorted by slot so the three names shown are always the same for the same stand.
             slots.Sort();
-            List<string> names2 = new List<string>();
+            List<string> names = new List<string>();
             for (int i = 0; i < slots.Count && i < 3; i++)
-                names2.Add(Outfitter.Equip.Messages.NameOf(shown[slots[i]]));
-            if (slots.Count > 3) names2.Add(string.Format("and {0} more", slots.Count - 3));
-            text.Append("\nShown, not on it: " + string.Join(", ", names2));
+                names.Add(Outfitter.Equip.Messages.NameOf(shown[slots[i]]));
+            if (slots.Count > 3) names.Add(string.Format("and {0} more", slots.Count - 3));
+            text.Append("\nShown, not on it: " + string.Join(", ", names));
         }
 
         /// <summary>The stand's rename or loadout changed: show it again next time it's looked at.</summary>

@@ -938,10 +938,10 @@ namespace Outfitter.Study
                         + LogText.Pair("why", "a-second-press-would-put-it-away"));
             foreach (var pair in now.Staying)
             {
-                int had2;
+                int counted;
                 // An item that no want counts on is written with 0.
-                wanted.TryGetValue(pair.Key, out had2);
-                Write(subject, "stays", LogText.Pair("item", Short(pair.Key)) + " " + LogText.Pair("counted", had2) + " " + LogText.Pair("why", pair.Value ?? "-"));
+                wanted.TryGetValue(pair.Key, out counted);
+                Write(subject, "stays", LogText.Pair("item", Short(pair.Key)) + " " + LogText.Pair("counted", counted) + " " + LogText.Pair("why", pair.Value ?? "-"));
             }
         }
 

@@ -746,12 +746,12 @@ namespace Outfitter.Window
                 Ui.Label(cell.transform, corner, 3f, 1f, 60f - 6f, 18f, 13,
                     TextAnchor.UpperLeft, Ui.Plain);
 
-            var thumb_ = new Thumb { Key = kind.Key, Icon = thumb };
-            thumb_.Count = Ui.Label(cell.transform, string.Empty, 3f, 38f, 60f - 6f, 20f, 13,
+            var cellThumb = new Thumb { Key = kind.Key, Icon = thumb };
+            cellThumb.Count = Ui.Label(cell.transform, string.Empty, 3f, 38f, 60f - 6f, 20f, 13,
                 TextAnchor.LowerRight, Ui.Plain);
 
             Sprite star = DrawerUi.Star();
-            thumb_.Star = star != null
+            cellThumb.Star = star != null
                 ? DrawerUi.Icon(cell.transform, star, 41f, 2f, 19f - 2f).gameObject
                 : Ui.Label(cell.transform, "*", 42f, -2f, 18f - 2f, 20f, 20, TextAnchor.MiddleRight, DrawerUi.Gold,
                     true).gameObject;
@@ -768,8 +768,8 @@ namespace Outfitter.Window
             // Only the key is passed, so leaving a cell clears only the hover that cell set.
             clicks.OnExit = () => Unhover(key);
 
-            Thumbs.Add(thumb_);
-            Paint(thumb_, kind);
+            Thumbs.Add(cellThumb);
+            Paint(cellThumb, kind);
         }
 
         // Repaints the cells shown with the latest counts.
@@ -793,11 +793,11 @@ namespace Outfitter.Window
             }
             if (thumb.Star.activeSelf != kind.Favourite) thumb.Star.SetActive(kind.Favourite);
             // Kinds with none left stay in the grid, drawn faint at 35% alpha.
-            bool short_ = kind.Count == 0;
-            if (thumb.Icon != null && thumb.Grey != short_)
+            bool noneLeft = kind.Count == 0;
+            if (thumb.Icon != null && thumb.Grey != noneLeft)
             {
-                thumb.Grey = short_;
-                thumb.Icon.color = short_ ? new Color(1f, 1f, 1f, 0.35f) : Color.white;
+                thumb.Grey = noneLeft;
+                thumb.Icon.color = noneLeft ? new Color(1f, 1f, 1f, 0.35f) : Color.white;
             }
         }
 

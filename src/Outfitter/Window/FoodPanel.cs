@@ -126,11 +126,11 @@ namespace Outfitter.Window
             for (int stat = 0; stat < 3; stat++)
             {
                 int index = stat;
-                float y2 = 130f + stat * 36f;
-                Ui.Label(root, names[stat], Left, y2, 90f, 30f, 15, TextAnchor.MiddleLeft, Ui.Plain, false);
-                froms[stat] = Field(root, 110f, y2, text => Module.Guard("a food slot's range", () => SetEnd(index, true, text)));
-                Ui.Label(root, "to", 196f, y2, 30f, 30f, 15, TextAnchor.MiddleCenter, Ui.Quiet, false);
-                tos[stat] = Field(root, 226f, y2, text => Module.Guard("a food slot's range", () => SetEnd(index, false, text)));
+                float rowY = 130f + stat * 36f;
+                Ui.Label(root, names[stat], Left, rowY, 90f, 30f, 15, TextAnchor.MiddleLeft, Ui.Plain, false);
+                froms[stat] = Field(root, 110f, rowY, text => Module.Guard("a food slot's range", () => SetEnd(index, true, text)));
+                Ui.Label(root, "to", 196f, rowY, 30f, 30f, 15, TextAnchor.MiddleCenter, Ui.Quiet, false);
+                tos[stat] = Field(root, 226f, rowY, text => Module.Guard("a food slot's range", () => SetEnd(index, false, text)));
             }
             Ui.Label(root, "Empty: any. A food meets the slot when every range given holds.",
                 320f, 130f, width - Left - 320f, 44f, 13, TextAnchor.UpperLeft, Ui.Quiet, false);
