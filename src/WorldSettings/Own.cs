@@ -62,8 +62,8 @@ namespace WorldSettings {
 					bool split = Settings.OwnCycle().ChangesDay && !DayCycle.SkipReady;
 					string settling = Settling ? " A change applies once it has stood still for a second." : string.Empty;
 					if (!asked.ChangesAnything) return (split ? "Your own world (your game runs it): the day and night stay the game's own here, since the game has changed and a sleep couldn't follow them; the weather and wind are the game's own too." : "Your own world (your game runs it): the day, night, weather and wind are the game's own; \"Your own world\" below changes them.") + settling;
-					string score = split ? " The day and night stay the game's own: the game has changed, and a sleep couldn't follow them." : string.Empty;
-					return "Your own world (your game runs it): " + Describe(asked) + ", by \"Your own world\" below. Friends who join with the pack follow it." + score + settling;
+					string splitNote = split ? " The day and night stay the game's own: the game has changed, and a sleep couldn't follow them." : string.Empty;
+					return "Your own world (your game runs it): " + Describe(asked) + ", by \"Your own world\" below. Friends who join with the pack follow it." + splitNote + settling;
 				}
 				case Place.OwnUnheard: return "Your own world: the day, night, weather and wind stay the game's own, since another of the pack's mods installed on its own answers your friends' games here and they couldn't follow them. Install telsalix's QoL Pack in place of the separate mods.";
 				case Place.OwnServerHalf: {
