@@ -4,7 +4,7 @@ using Outfitter.Equip;
 
 namespace Outfitter.Loadouts
 {
-    // The work of opening a loadout in the menu and changing it (OUT-117, OUT-118, OUT-114, OUT-113, OUT-119).
+    // The work of opening a loadout in the menu and changing it.
     //
     // A LoadoutEdit method never changes the loadout it is given: it returns a changed copy, or null when there is
     // nothing to do. WHY, set when the method returns null, is the sentence the window tells a player.
@@ -48,7 +48,7 @@ namespace Outfitter.Loadouts
             }
         }
 
-        // What a gear slot's cell is worn as, or None for an ordinary cell (OUT-117, OUT-137, OUT-112).
+        // What a gear slot's cell is worn as, or None for an ordinary cell.
         internal static WornAs SlotWears(GridShape grid, int x, int y)
         {
             switch (grid.SlotAt(x, y))
@@ -69,10 +69,10 @@ namespace Outfitter.Loadouts
             }
         }
 
-        // Put one item of the player's on the loadout. Putting it on a cell that holds an item replaces it (OUT-118).
-        // In a gear slot whatever else is worn as that slot's place is taken off, and the new item is worn (OUT-112).
+        // Put one item of the player's on the loadout. Putting it on a cell that holds an item replaces it.
+        // In a gear slot whatever else is worn as that slot's place is taken off, and the new item is worn.
         // wearIfFree wears the piece when its place or a hand is free; a torch in the right hand moves to the left
-        // when a one-handed weapon comes (OUT-113).
+        // when a one-handed weapon comes.
         internal static Loadout Put(Loadout loadout, GridShape grid, int x, int y, Putting putting, bool wearIfFree, out string why)
         {
             why = null;
@@ -124,7 +124,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // Move the item at a cell to another, swapping with what is there (OUT-119).
+        // Move the item at a cell to another, swapping with what is there.
         internal static Loadout Move(Loadout loadout, GridShape grid, int fromX, int fromY, int toX, int toY,
                                      Func<string, ItemDrop.ItemData> template, out string why)
         {
@@ -173,7 +173,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // A loadout with the item at the cell taken out (OUT-118: taking out is removing the item from the loadout).
+        // A loadout with the item at the cell taken out (taking out is removing the item from the loadout).
         internal static Loadout Remove(Loadout loadout, GridShape grid, int x, int y)
         {
             var clone = loadout?.Clone();
@@ -183,7 +183,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // A loadout with how many is worn set (OUT-114). Nothing to change gives null.
+        // A loadout with how many is worn set. Nothing to change gives null.
         internal static Loadout SetCount(Loadout loadout, GridShape grid, int x, int y, int count,
                                          ItemDrop.ItemData template)
         {
@@ -205,7 +205,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // A loadout with the item at the cell worn or put away (OUT-113, OUT-137). why is set only when
+        // A loadout with the item at the cell worn or put away. why is set only when
         // the edit changes nothing because of a rule, so the window can say so.
         internal static Loadout SetWorn(Loadout loadout, GridShape grid, int x, int y, bool worn,
                                         ItemDrop.ItemData template, out string why)
@@ -218,7 +218,7 @@ namespace Outfitter.Loadouts
             // changes.
             var displayed = item.Displayed;
             // In a gear slot the game always shows what the slot wears: putting it away is done by moving it to an
-            // ordinary cell (OUT-137).
+            // ordinary cell.
             if (SlotWears(grid, x, y) != WornAs.None)
             {
                 why = "An item in a gear slot is always worn.";
@@ -259,7 +259,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // Shown or hidden on the character (OUT-134); the cell is kept.
+        // Shown or hidden on the character; the cell is kept.
         internal static Loadout SetShown(Loadout loadout, GridShape grid, int x, int y, bool shown)
         {
             var clone = loadout?.Clone();
@@ -270,7 +270,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // Shown is stored only when it differs from what being worn implies (OUT-134).
+        // Shown is stored only when it differs from what being worn implies.
         internal static void KeepDisplayed(LoadoutItem item, bool displayed)
         {
             // Shown is null when the item is shown exactly when it is worn. For example, a worn
@@ -287,7 +287,7 @@ namespace Outfitter.Loadouts
             var kept = into.Clone();
             kept.FavouritesGo = from.FavouritesGo;
             // A shown or hidden item is matched to an item of the same prefab, preferring one that is worn the
-            // same way, and each item is matched once (OUT-134).
+            // same way, and each item is matched once.
             var used = new HashSet<LoadoutItem>();
             foreach (var was in from.Items)
             {
@@ -306,7 +306,7 @@ namespace Outfitter.Loadouts
             return kept;
         }
 
-        // What the game does with the hands (OUT-137): a one-handed weapon and a shield or torch fill them, a torch
+        // What the game does with the hands: a one-handed weapon and a shield or torch fill them, a torch
         // then a one-handed weapon passes the torch to the left hand, and a bow or two-handed weapon takes both.
         private static void WearInHands(Loadout loadout, LoadoutItem item, ItemDrop.ItemData.ItemType type)
         {
@@ -367,7 +367,7 @@ namespace Outfitter.Loadouts
             => item.Cell == CellKind.Slot && !Places.IsQuickSlot(item) && item.SlotId != null
                && grid.Slots.ContainsKey(item.SlotId);
 
-        // True when an item of this place is worn outside the loadout's gear slots (OUT-137).
+        // True when an item of this place is worn outside the loadout's gear slots.
         internal static bool WornOutsideSlots(Loadout loadout, GridShape grid, WornAs body)
         {
             if (loadout == null || body == WornAs.None) return false;
@@ -386,7 +386,7 @@ namespace Outfitter.Loadouts
             || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
 
         // The first cell of the grid the item fits, for the add menu: a free gear slot of its own place first,
-        // leaving the quick slots alone (OUT-143). Otherwise the grid is read row by row from the left, from the
+        // leaving the quick slots alone. Otherwise the grid is read row by row from the left, from the
         // top for gear and tools and from the bottom for the rest. False when nothing in the grid takes it.
         internal static bool FirstFree(Loadout loadout, GridShape grid, ItemDrop.ItemData template, bool toSlot,
                                        out int x, out int y)
@@ -421,12 +421,12 @@ namespace Outfitter.Loadouts
             return false;
         }
 
-        // A loadout with nothing in it (OUT-118, OUT-128).
+        // A loadout with nothing in it.
         internal static Loadout Empty(string id, string name, long savedBy, string savedByName)
             => new Loadout { Id = id, Name = name, SavedBy = savedBy, SavedByName = savedByName ?? string.Empty };
 
         // Put this loadout's food slots on a copy of another loadout, taking out of that copy the foods the slots
-        // are given (OUT-092).
+        // are given.
         //
         // said tells in words what happened: what was kept, what was left to the slots, and which slots moved to a
         // free cell. why is set only when the food slots cannot be kept.
@@ -449,7 +449,7 @@ namespace Outfitter.Loadouts
                 if (t != null) ordinary.Add(t.m_shared.m_name);
             }
             var clone = into.Clone();
-            // The foods the slots may take, as the loadout being opened has them, once each (OUT-095).
+            // The foods the slots may take, as the loadout being opened has them, once each.
             var foods = new List<FoodKind>();
             var byName = new Dictionary<string, FoodKind>(StringComparer.Ordinal);
             foreach (var item in clone.Items)
@@ -528,7 +528,7 @@ namespace Outfitter.Loadouts
         }
 
         // The first cell of the grid no item is in, reading rows from the bottom and each row from the left, for a
-        // food slot to be moved to (OUT-143).
+        // food slot to be moved to.
         internal static bool FreeFromBottom(Loadout loadout, GridShape grid, out Vector2i cell)
         {
             for (var y = grid.Rows - 1; y >= 0; y--)
@@ -544,7 +544,7 @@ namespace Outfitter.Loadouts
             => a.Cell == b.Cell && a.Column == b.Column && a.RowsUp == b.RowsUp
                && string.Equals(a.SlotId ?? string.Empty, b.SlotId ?? string.Empty, StringComparison.Ordinal);
 
-        // Turn an empty cell, or a cell holding a food, into a food slot (OUT-093). why is set when the
+        // Turn an empty cell, or a cell holding a food, into a food slot. why is set when the
         // cell cannot take it.
         internal static Loadout MakeFoodSlot(Loadout loadout, GridShape grid, int x, int y, int count,
                                              Func<string, ItemDrop.ItemData> template, out string why)
@@ -604,7 +604,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // Change what a food slot may take (OUT-089). why: when the cell isn't a food slot or the rule isn't valid.
+        // Change what a food slot may take. why: when the cell isn't a food slot or the rule isn't valid.
         internal static Loadout SetFoodRule(Loadout loadout, GridShape grid, int x, int y, FoodRule rule, out string why)
         {
             why = null;
@@ -623,7 +623,7 @@ namespace Outfitter.Loadouts
             return clone;
         }
 
-        // The foods among templates, each prefab once, with what they give (OUT-088).
+        // The foods among templates, each prefab once, with what they give.
         internal static List<FoodInfo> FoodsAmong(IEnumerable<KeyValuePair<string, ItemDrop.ItemData>> templates)
         {
             var list = new List<FoodInfo>();
@@ -672,8 +672,8 @@ namespace Outfitter.Loadouts
             return t != null ? t.m_shared.m_itemType : ItemDrop.ItemData.ItemType.Misc;
         }
 
-        // What a piece is worn as when it is added: its own place when nothing else is worn there, or a free hand
-        // (OUT-117). None when the place or the hands it needs are taken.
+        // What a piece is worn as when it is added: its own place when nothing else is worn there, or a free hand.
+        // None when the place or the hands it needs are taken.
         internal static WornAs FreeWear(Loadout loadout, ItemDrop.ItemData.ItemType type, out LoadoutItem torchMovesLeft)
         {
             torchMovesLeft = null;
@@ -721,7 +721,7 @@ namespace Outfitter.Loadouts
             }
         }
 
-        // The type of what a hand holds; an item the templates don't know counts as a one-handed weapon (OUT-137).
+        // The type of what a hand holds; an item the templates don't know counts as a one-handed weapon.
         private static ItemDrop.ItemData.ItemType HandType(LoadoutItem item)
         {
             var t = TemplateOf(item.Prefab);
@@ -730,8 +730,7 @@ namespace Outfitter.Loadouts
             return t != null ? t.m_shared.m_itemType : ItemDrop.ItemData.ItemType.OneHandedWeapon;
         }
 
-        // Takes off every item but except that is worn as body; with keepSlot an item in a gear slot stays worn
-        // (OUT-137).
+        // Takes off every item but except that is worn as body; with keepSlot an item in a gear slot stays worn.
         internal static void Unwear(Loadout loadout, GridShape grid, WornAs body, bool keepSlot, LoadoutItem except = null)
         {
             // ReferenceEquals is used so that only that very object is spared, not one that
