@@ -215,10 +215,10 @@ namespace Outfitter.Stands
             {
                 case StandSaves.WhatIWear:
                     var cells = new List<Vector2i>();
-                    var hidden = GameHooks.HiddenRight(player);
-                    var skin = GameHooks.HiddenLeft(player);
+                    var hiddenRight = GameHooks.HiddenRight(player);
+                    var hiddenLeft = GameHooks.HiddenLeft(player);
                     foreach (var piece in player.GetInventory().GetAllItems())
-                        if (player.IsItemEquiped(piece) || piece == hidden || piece == skin)
+                        if (player.IsItemEquiped(piece) || piece == hiddenRight || piece == hiddenLeft)
                             cells.Add(piece.m_gridPos);
                     return Capture.Cells(player, name, cells);
                 case StandSaves.TheCellsIPicked:
