@@ -143,7 +143,7 @@ namespace Outfitter.Stands
             StandMark seen = StandMark.Read(stand);
             // Text.Plain limits the name to 40; a null answer is taken as empty, which gives back
             // the game's name.
-            string plain = Text.Plain(name ?? string.Empty, 40);
+            string plain = Text.Plain(name ?? string.Empty, StandTitle.MaxName);
             if (StandTitle.Read(stand) == plain)
             {
                 StandJob.Said(Already(plain), false);

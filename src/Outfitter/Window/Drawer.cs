@@ -737,17 +737,17 @@ namespace Outfitter.Window
             cell.GetComponent<Image>().raycastTarget = true;
 
             ItemDrop.ItemData icon = own && kind.Own != null ? kind.Own : kind.Sample;
-            Image thumb = DrawerUi.Icon(cell.transform, IconOf(icon), 6f, 6f, 60f - 12f);
+            Image thumb = DrawerUi.Icon(cell.transform, IconOf(icon), 6f, 6f, CellSize - 12f);
 
             string food = DrawerItems.FoodCorner(kind.Listing, sortId);
             // A food value takes the corner; otherwise quality shows there only above 1.
             string corner = food ?? (kind.Quality > 1 ? kind.Quality.ToString(CultureInfo.InvariantCulture) : null);
             if (corner != null)
-                Ui.Label(cell.transform, corner, 3f, 1f, 60f - 6f, 18f, 13,
+                Ui.Label(cell.transform, corner, 3f, 1f, CellSize - 6f, 18f, 13,
                     TextAnchor.UpperLeft, Ui.Plain);
 
             var cellThumb = new Thumb { Key = kind.Key, Icon = thumb };
-            cellThumb.Count = Ui.Label(cell.transform, string.Empty, 3f, 38f, 60f - 6f, 20f, 13,
+            cellThumb.Count = Ui.Label(cell.transform, string.Empty, 3f, 38f, CellSize - 6f, 20f, 13,
                 TextAnchor.LowerRight, Ui.Plain);
 
             Sprite star = DrawerUi.Star();

@@ -325,7 +325,7 @@ namespace Outfitter.Window
                 }
                 // Bounds stay within 0 to 9999, matching the field's four-character limit; a
                 // negative entry becomes 0.
-                value = Mathf.Clamp(parsed, 0, 9999);
+                value = Mathf.Clamp(parsed, 0, FoodRule.MostBound);
             }
 
             Edit(rule =>
@@ -491,7 +491,7 @@ namespace Outfitter.Window
                 : "by " + SortNames[sortBy] + ", " + (leastFirst ? "the least" : "the most") + " first",
                  listed = "Listed: foods you have nearby or know the recipe of";
             listHint.text = (fromList
-                ? string.Format("Tick the foods it may take ({0} ticked, {1} at most). ", rule.Foods.Count, 64)
+                ? string.Format("Tick the foods it may take ({0} ticked, {1} at most). ", rule.Foods.Count, FoodRule.MostFoods)
                 : string.Format("{0} of these {1} meet the ranges (green). ", meeting, shown)) + listed + ", " + sorting + ".";
         }
 
@@ -611,7 +611,7 @@ namespace Outfitter.Window
                 rule.Foods.Remove(prefab);      //unticking removes it, ticking adds it up to the cap
                 // The list holds at most 64 foods; a tick past the cap leaves the food out, and
                 // the next redraw unticks the box again.
-                if (on && rule.Foods.Count < 64) rule.Foods.Add(prefab);
+                if (on && rule.Foods.Count < FoodRule.MostFoods) rule.Foods.Add(prefab);
             })));
 
             DrawerUi.Icon(rowObject.transform, food.GetIcon(), 36f, 2f, RowHeight - 4f);
