@@ -2698,9 +2698,9 @@ namespace Outfitter.Window
             }
             string code = Codes.Write(loadout);
             // Codes longer than 4000 characters are refused, not copied.
-            if (code.Length > 4000)
+            if (code.Length > ShareCode.MaxCode)
             {
-                status.text = string.Format("{0}'s code would be {1} characters, more than a code may be ({2}): ", loadout.Name, code.Length, 4000)
+                status.text = string.Format("{0}'s code would be {1} characters, more than a code may be ({2}): ", loadout.Name, code.Length, ShareCode.MaxCode)
                     + "copy fewer of its items into a new loadout (Copy cells, Paste cells) and copy that one's code.";
                 return;
             }
