@@ -30,7 +30,7 @@ namespace Outfitter.Stands
         /// <summary>Sends the stand's record to the other games now.</summary>
         void Send();
         /// <summary>Whether this player may use the stand: the ward's say, and with <paramref name="onlyBuiltByMe"/> only one he built.</summary>
-        bool MayUse(bool onlyBuiltByMe, bool holding);
+        bool MayUse(bool onlyBuiltByMe, bool flash);
         int Pose { get; }
         int PoseCount { get; }
         void SetPose(int pose);

@@ -70,7 +70,7 @@ namespace Outfitter.Stands
                     Mark = seen,
                     Loadout = loadout,
                     Mine = mine && seen.By == me,
-                    Usable = stand.MayUse(onlyMine, holding: false),
+                    Usable = stand.MayUse(onlyMine, flash: false),
                     Personal = personal,
                     PersonalName = personalName,
                     Blocked = personal != 0 && personal != me,
@@ -631,7 +631,7 @@ namespace Outfitter.Stands
             // A missing or unavailable player returns without any message.
             if (wearer == null || wearer.Unavailable) return false;
             bool onlyMine = StandSettings.Which.Value == WhichStands.OnlyOnesIBuilt;
-            if (!stand.MayUse(onlyMine, holding: true))
+            if (!stand.MayUse(onlyMine, flash: true))
             {
                 // If the stand is usable once the built-by-me setting is ignored, that setting is
                 // blamed; otherwise a ward is.

@@ -135,7 +135,7 @@ namespace Outfitter.Stands
             // the name and the shown-but-missing lines.
             if ((loadout == null || wearer == null || (!mine && StandSettings.Others.Value == OthersStands.LeaveThemAlone))
                 || personal
-                || !stand.MayUse(StandSettings.Which.Value == WhichStands.OnlyOnesIBuilt, holding: false))
+                || !stand.MayUse(StandSettings.Which.Value == WhichStands.OnlyOnesIBuilt, flash: false))
             {
                 Shown(stand, line, new HashSet<string>());
                 return line.ToString();
