@@ -176,10 +176,9 @@ internal static class Settings
 
         PickerSettings.Bind(settings);
 
-        // Held in a local because inside the lambda below the name Doors would be the property;
-        // the lambda uses GrandEntrance.Doors for the class.
-        var doorList = Doors;
-        Lists.Attach(doorList, new ListSpec
+        // Inside the lambda below the name Doors would be the property, so the lambda uses
+        // GrandEntrance.Doors for the class.
+        Lists.Attach(Doors, new ListSpec
         {
             Module = Module.Name,
             Kinds = new[] { ThingKind.Pieces },

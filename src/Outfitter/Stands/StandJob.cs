@@ -348,8 +348,7 @@ namespace Outfitter.Stands
             // what it holds ("Loot Stand") says it; a bare character name doesn't.
             string role = name.Length > 0 ? name : loadout.Name.IndexOf("stand", System.StringComparison.OrdinalIgnoreCase) >= 0 ? loadout.Name : loadout.Name + "'s stand";
             said?.Invoke("Putting " + loadout.Name + " on at " + role + "...");
-            Loadout copy = loadout.Clone();
-            PutOn(stand, wearer, copy, EquipRules.FromSettings(mode), true, mode, stand.Position, said);
+            PutOn(stand, wearer, loadout.Clone(), EquipRules.FromSettings(mode), true, mode, stand.Position, said);
             return true;
         }
 

@@ -342,8 +342,7 @@ namespace Outfitter.Window
             // Built once and reused; Update rebuilds nothing if the panel is destroyed, the next
             // question does.
             if (shade != null) return;
-            var root = Ui.CanvasRoot();
-            shade = Ui.Box("Outfitter_Popup", root, 0f, 0f, 10f, 10f, new Color(0f, 0f, 0f, 0.5f));
+            shade = Ui.Box("Outfitter_Popup", Ui.CanvasRoot(), 0f, 0f, 10f, 10f, new Color(0f, 0f, 0f, 0.5f));
             var full = (RectTransform)shade.transform;
             full.anchorMin = Vector2.zero;
             full.anchorMax = Vector2.one;
