@@ -126,11 +126,11 @@ namespace Outfitter.Window
             for (int stat = 0; stat < 3; stat++)
             {
                 int index = stat;
-                float y2 = 130f + stat * 36f;
-                Ui.Label(root, names[stat], Left, y2, 90f, 30f, 15, TextAnchor.MiddleLeft, Ui.Plain, false);
-                froms[stat] = Field(root, 110f, y2, text => Module.Guard("a food slot's range", () => SetEnd(index, true, text)));
-                Ui.Label(root, "to", 196f, y2, 30f, 30f, 15, TextAnchor.MiddleCenter, Ui.Quiet, false);
-                tos[stat] = Field(root, 226f, y2, text => Module.Guard("a food slot's range", () => SetEnd(index, false, text)));
+                float rowY = 130f + stat * 36f;
+                Ui.Label(root, names[stat], Left, rowY, 90f, 30f, 15, TextAnchor.MiddleLeft, Ui.Plain, false);
+                froms[stat] = Field(root, 110f, rowY, text => Module.Guard("a food slot's range", () => SetEnd(index, true, text)));
+                Ui.Label(root, "to", 196f, rowY, 30f, 30f, 15, TextAnchor.MiddleCenter, Ui.Quiet, false);
+                tos[stat] = Field(root, 226f, rowY, text => Module.Guard("a food slot's range", () => SetEnd(index, false, text)));
             }
             Ui.Label(root, "Empty: any. A food meets the slot when every range given holds.",
                 320f, 130f, width - Left - 320f, 44f, 13, TextAnchor.UpperLeft, Ui.Quiet, false);
@@ -325,7 +325,7 @@ namespace Outfitter.Window
                 }
                 // Bounds stay within 0 to 9999, matching the field's four-character limit; a
                 // negative entry becomes 0.
-                value = Mathf.Clamp(parsed, 0, 9999);
+                value = Mathf.Clamp(parsed, 0, FoodRule.MostBound);
             }
 
             Edit(rule =>
@@ -491,7 +491,7 @@ namespace Outfitter.Window
                 : "by " + SortNames[sortBy] + ", " + (leastFirst ? "the least" : "the most") + " first",
                  listed = "Listed: foods you have nearby or know the recipe of";
             listHint.text = (fromList
-                ? string.Format("Tick the foods it may take ({0} ticked, {1} at most). ", rule.Foods.Count, 64)
+                ? string.Format("Tick the foods it may take ({0} ticked, {1} at most). ", rule.Foods.Count, FoodRule.MostFoods)
                 : string.Format("{0} of these {1} meet the ranges (green). ", meeting, shown)) + listed + ", " + sorting + ".";
         }
 
@@ -611,7 +611,7 @@ namespace Outfitter.Window
                 rule.Foods.Remove(prefab);      //unticking removes it, ticking adds it up to the cap
                 // The list holds at most 64 foods; a tick past the cap leaves the food out, and
                 // the next redraw unticks the box again.
-                if (on && rule.Foods.Count < 64) rule.Foods.Add(prefab);
+                if (on && rule.Foods.Count < FoodRule.MostFoods) rule.Foods.Add(prefab);
             })));
 
             DrawerUi.Icon(rowObject.transform, food.GetIcon(), 36f, 2f, RowHeight - 4f);
