@@ -238,8 +238,8 @@ internal static class Undo
                         // Bumping the counter and setting the last operation spot makes other
                         // clients rebuild the zone; the radius is one wider than the reach to
                         // cover its edge.
-                        ref int office = ref GameHooks.Operations.Invoke(compiler);
-                        office++;
+                        ref int operations = ref GameHooks.Operations.Invoke(compiler);
+                        operations++;
                         GameHooks.LastOpPoint.Invoke(compiler) = entry.Position;
                         GameHooks.LastOpRadius.Invoke(compiler) = entry.Reach + 1f;
                     }
@@ -366,21 +366,21 @@ internal static class Undo
         int x0 = Mathf.RoundToInt(zoneCentre.x) - width / 2;
         int z0 = Mathf.RoundToInt(zoneCentre.z) - width / 2;
         float r = reach + Margin;
-        int antePx = Mathf.Max(0, Mathf.FloorToInt(position.x - r) - x0);
+        int fromX = Mathf.Max(0, Mathf.FloorToInt(position.x - r) - x0);
         // Columns and rows run 0..width inclusive, since each row holds width + 1 vertices.
-        int postX = Mathf.Min(width, Mathf.CeilToInt(position.x + r) - x0);
-        int antePz = Mathf.Max(0, Mathf.FloorToInt(position.z - r) - z0);
-        int postZ = Mathf.Min(width, Mathf.CeilToInt(position.z + r) - z0);
-        if (antePx > postX || antePz > postZ)
+        int toX = Mathf.Min(width, Mathf.CeilToInt(position.x + r) - x0);
+        int fromZ = Mathf.Max(0, Mathf.FloorToInt(position.z - r) - z0);
+        int toZ = Mathf.Min(width, Mathf.CeilToInt(position.z + r) - z0);
+        if (fromX > toX || fromZ > toZ)
         {
             return new int[0];
         }
 
-        int[] indices = new int[(postX - antePx + 1) * (postZ - antePz + 1)];
+        int[] indices = new int[(toX - fromX + 1) * (toZ - fromZ + 1)];
         int n = 0;
-        for (int pz = antePz; pz <= postZ; pz++)
+        for (int pz = fromZ; pz <= toZ; pz++)
         {
-            for (int px = antePx; px <= postX; px++)
+            for (int px = fromX; px <= toX; px++)
             {
                 // Row-major over width + 1 vertices per row: with width 64, vertex (px 2, pz 1) is
                 // index 67.
@@ -483,8 +483,8 @@ internal static class Undo
 
         Restore(part, GameHooks.LevelDelta.Invoke(compiler), GameHooks.SmoothDelta.Invoke(compiler),
             GameHooks.ModifiedHeight.Invoke(compiler), GameHooks.PaintMask.Invoke(compiler), GameHooks.ModifiedPaint.Invoke(compiler));
-        ref int office = ref GameHooks.Operations.Invoke(compiler);
-        office++;
+        ref int operations = ref GameHooks.Operations.Invoke(compiler);
+        operations++;
         GameHooks.LastOpPoint.Invoke(compiler) = entry.Position;
         GameHooks.LastOpRadius.Invoke(compiler) = entry.Reach;
         GameHooks.Save(compiler);
