@@ -199,10 +199,10 @@ namespace Terraformer
             {
                 // Folding the current smooth into the move and then zeroing it keeps the point at
                 // the target after both are summed.
-                float moveby = target - height + smooth;
+                float moveBy = target - height + smooth;
                 smooth = 0f;
                 // Level stays within -8 to 8, as it does in After.
-                level = Facts.Clamp(level + moveby, -8f, 8f);
+                level = Facts.Clamp(level + moveBy, -8f, 8f);
                 strength = 1f;
             }
 
@@ -225,9 +225,9 @@ namespace Terraformer
                 }
                 if (leaves)
                 {
-                    float moveby = levelTarget - height + smooth;
+                    float moveBy = levelTarget - height + smooth;
                     smooth = 0f;
-                    level = Facts.Clamp(level + moveby, -8f, 8f);
+                    level = Facts.Clamp(level + moveBy, -8f, 8f);
                 }
                 strength = Math.Max(strength, weight);
             }
@@ -238,9 +238,9 @@ namespace Terraformer
                 float fraction = weight < 0f ? 0f : weight > 1f ? 1f : weight;
                 // This comes to (target - height) times the weight, clamped to 0 to 1; for
                 // instance, a point 2 below the target with weight 0.25 gains 0.5 of smooth.
-                float movefully = height + (target - height) * fraction - height;
+                float moveBy = height + (target - height) * fraction - height;
                 // Smooth alone never moves a point more than 1 either way.
-                smooth = Facts.Clamp(smooth + movefully, -1f, 1f);
+                smooth = Facts.Clamp(smooth + moveBy, -1f, 1f);
                 strength = Math.Max(strength, weight);
             }
 

@@ -267,9 +267,9 @@ namespace Terraformer
 
                 // The end height is measured over an area of the tool's own shape at the run's
                 // snapped end, as the first click's was at the start.
-                SlopeStroke at1 = OwnArea(new Vector3((float)endX, at.y, (float)endZ), numbers, turn,
+                SlopeStroke endArea = OwnArea(new Vector3((float)endX, at.y, (float)endZ), numbers, turn,
                     square);
-                float height = Measure(player, new Vector3((float)endX, at.y, (float)endZ), at1,
+                float height = Measure(player, new Vector3((float)endX, at.y, (float)endZ), endArea,
                     ground);
                 // The start is a whole square; the end may be fractional along the snapped way.
                 plane = SlopeMath.TwoPoints((StartX, StartZ, StartHeight),
