@@ -202,7 +202,7 @@ namespace Terraformer
                 float moveBy = target - height + smooth;
                 smooth = 0f;
                 // Level stays within -8 to 8, as it does in After.
-                level = Facts.Clamp(level + moveBy, -8f, 8f);
+                level = Facts.Clamp(level + moveBy, -Squares.LevelLimit, Squares.LevelLimit);
                 strength = 1f;
             }
 
@@ -227,7 +227,7 @@ namespace Terraformer
                 {
                     float moveBy = levelTarget - height + smooth;
                     smooth = 0f;
-                    level = Facts.Clamp(level + moveBy, -8f, 8f);
+                    level = Facts.Clamp(level + moveBy, -Squares.LevelLimit, Squares.LevelLimit);
                 }
                 strength = Math.Max(strength, weight);
             }
@@ -240,7 +240,7 @@ namespace Terraformer
                 // instance, a point 2 below the target with weight 0.25 gains 0.5 of smooth.
                 float moveBy = height + (target - height) * fraction - height;
                 // Smooth alone never moves a point more than 1 either way.
-                smooth = Facts.Clamp(smooth + moveBy, -1f, 1f);
+                smooth = Facts.Clamp(smooth + moveBy, -Squares.SmoothLimit, Squares.SmoothLimit);
                 strength = Math.Max(strength, weight);
             }
 
@@ -370,8 +370,8 @@ namespace Terraformer
             // Only the change in the clamped offset is applied, so a point already at the limit of
             // 8 doesn't move further: with level 7, smooth 2 going to level 9, the height is the
             // same.
-            return state.Height - Facts.Clamp(state.Level + state.Smooth, -8f, 8f)
-                + Facts.Clamp(level + smooth, -8f, 8f);
+            return state.Height - Facts.Clamp(state.Level + state.Smooth, -Squares.LevelLimit, Squares.LevelLimit)
+                + Facts.Clamp(level + smooth, -Squares.LevelLimit, Squares.LevelLimit);
         }
 
         // The paint strength: the remaining fraction of the radius to the power 0.1.
