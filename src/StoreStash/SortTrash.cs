@@ -243,7 +243,7 @@ internal sealed class SquareButton
         // The hover note borrows the game's tooltip prefab. It is taken from the Repair
         // button, else the Craft button, else the first tooltip in the window that has one.
         UITooltip source2 = TooltipOf(gui.m_repairButton) ?? TooltipOf(gui.m_craftButton)
-            ?? ((Component)gui).GetComponentsInChildren<UITooltip>(true)
+            ?? gui.GetComponentsInChildren<UITooltip>(true)
                 .FirstOrDefault(each => each.m_tooltipPrefab != null);
         if (source2 != null)
         {

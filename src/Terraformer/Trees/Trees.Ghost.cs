@@ -174,7 +174,7 @@ internal static class TreeGhost
             if (shader != null) return true;
         }
         noShader = true;
-        Module.Log.LogWarning((object)"No shader for the grown tree's preview was found, so the tree doesn't show (the lock still works).");
+        Module.Log.LogWarning("No shader for the grown tree's preview was found, so the tree doesn't show (the lock still works).");
         return false;
     }
 
