@@ -351,9 +351,9 @@ namespace StoreStash
             // same stored setup gives a different key for each.
             bool together = OverflowSettings.Alike.Value == AlikeMeans.IgnoringBiomes;
             string now = ChestSetup.Read(chest);
-            string atS = (together ? "b\n" : "=\n") + now;
+            string cacheKey = (together ? "b\n" : "=\n") + now;
             string where;
-            if (!AlikeTexts.TryGetValue(atS, out where))
+            if (!AlikeTexts.TryGetValue(cacheKey, out where))
             {
                 // The cache is cleared whole at 512 entries so it can't grow without bound. Later
                 // lookups just rebuild their entries.
@@ -362,7 +362,7 @@ namespace StoreStash
                     AlikeTexts.Clear();
                 }
 
-                AlikeTexts[atS] = where = KeyOf(picks, together);
+                AlikeTexts[cacheKey] = where = KeyOf(picks, together);
             }
 
             return where;
@@ -847,14 +847,14 @@ namespace StoreStash
                     }
                 }
 
-                TidyPlan.Rules rules2 = RulesFor(request);
+                TidyPlan.Rules planRules = RulesFor(request);
 
                 // The first plan is reused only when it was made with every chest already
                 // changeable, no chest dropped out on the recheck, the groups hold the same chests
                 // in the same order, and every stack is the same object with the same amount. If
                 // any of these fails, the tidy plans again from the remaining groups, because move
                 // orders index chests by position in the group.
-                Plans all = first != null && gone == 0 && Unchanged(again, groups) && StillHeld(first) ? first : PlanAll(again, rules2);
+                Plans all = first != null && gone == 0 && Unchanged(again, groups) && StillHeld(first) ? first : PlanAll(again, planRules);
                 Dictionary<Container, Dictionary<string, int>> before = new Dictionary<Container, Dictionary<string, int>>();
                 foreach (Container chest in all.Chests)
                 {
@@ -882,13 +882,13 @@ namespace StoreStash
                     }
                     else
                     {
-                        SayAfter(Words.Nothing(again.Count > 0 ? again : groups, all.StillSpread, rules2.MakeRoom, inUse, held.NoAnswer, all.Misplaced));
+                        SayAfter(Words.Nothing(again.Count > 0 ? again : groups, all.StillSpread, planRules.MakeRoom, inUse, held.NoAnswer, all.Misplaced));
                     }
 
                     return;
                 }
 
-                if (!ChestMove.Start(Module.Chests, all.Orders, false, result => Moved(request, all, before, result, inUse, held.NoAnswer, rules2.MakeRoom)) && !request.Silent)
+                if (!ChestMove.Start(Module.Chests, all.Orders, false, result => Moved(request, all, before, result, inUse, held.NoAnswer, planRules.MakeRoom)) && !request.Silent)
                 {
                     Say(Words.Busy);
                 }
