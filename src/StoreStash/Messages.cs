@@ -121,7 +121,7 @@ namespace StoreStash
                 if (picks == null || !result.MovedInto.TryGetValue(chest, out var kinds))
                     continue;
 
-                var stuff = new List<string>();
+                var listed = new List<string>();
                 int hidden = 0;
                 foreach (var kind in kinds)
                 {
@@ -129,15 +129,15 @@ namespace StoreStash
                     // left out of this listing.
                     if (picks.Fit(kind.Key) <= 0) continue;
 
-                    if (stuff.Count < mostKinds)
-                        stuff.Add($"{kind.Value} {itemName(kind.Key)}");
+                    if (listed.Count < mostKinds)
+                        listed.Add($"{kind.Value} {itemName(kind.Key)}");
                     else
                         hidden++;
                 }
 
                 // A chest that took none of its picks is not listed, and not counted as omitted
                 // either.
-                if (stuff.Count == 0) continue;
+                if (listed.Count == 0) continue;
 
                 // Chests beyond the most are counted after their kinds are checked, so "more
                 // chests" counts only chests that took picks.
@@ -147,7 +147,7 @@ namespace StoreStash
                     continue;
                 }
 
-                string listing = string.Join(", ", stuff) + (hidden > 0 ? $" and {hidden} more" : string.Empty);
+                string listing = string.Join(", ", listed) + (hidden > 0 ? $" and {hidden} more" : string.Empty);
                 lines.Add(listing + " → " + labelOf(chest, picks));
             }
 

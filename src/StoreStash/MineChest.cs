@@ -618,9 +618,9 @@ internal static class MineButton
             text.gameObject.SetActive(false);
         }
 
-        var created_button = created.GetComponent<Button>();
+        var createdButton = created.GetComponent<Button>();
 
-        if (created_button == null)
+        if (createdButton == null)
         {
             UnityEngine.Object.Destroy(created);
             return;
@@ -628,27 +628,27 @@ internal static class MineButton
 
         // A fresh event drops the stack-all listeners the clone copied, so a click never stacks
         // the chest.
-        created_button.onClick = new Button.ButtonClickedEvent();
-        created_button.onClick.AddListener(Clicked);
-        created_button.interactable = true;
+        createdButton.onClick = new Button.ButtonClickedEvent();
+        createdButton.onClick.AddListener(Clicked);
+        createdButton.interactable = true;
 
-        var navigation = created_button.navigation;
+        var navigation = createdButton.navigation;
         // With no navigation, gamepad focus doesn't move onto the button.
         navigation.mode = Navigation.Mode.None;
-        created_button.navigation = navigation;
+        createdButton.navigation = navigation;
 
         // The clone starts hidden; Update shows it once it is placed.
         created.SetActive(false);
 
-        var mark_rect = new GameObject("StoreStash_PersonalChestPerson", typeof(RectTransform), typeof(Image))
+        var markRect = new GameObject("StoreStash_PersonalChestPerson", typeof(RectTransform), typeof(Image))
             .transform as RectTransform;
-        mark_rect.SetParent(created.transform, false);
-        mark_rect.pivot = new Vector2(0.5f, 0.5f);
-        mark_rect.anchorMin = mark_rect.anchorMax = new Vector2(0.5f, 0.5f);
-        mark_rect.sizeDelta = new Vector2(26f, 26f);
-        mark_rect.anchoredPosition = Vector2.zero;
+        markRect.SetParent(created.transform, false);
+        markRect.pivot = new Vector2(0.5f, 0.5f);
+        markRect.anchorMin = markRect.anchorMax = new Vector2(0.5f, 0.5f);
+        markRect.sizeDelta = new Vector2(26f, 26f);
+        markRect.anchoredPosition = Vector2.zero;
 
-        var image = mark_rect.GetComponent<Image>();
+        var image = markRect.GetComponent<Image>();
         image.sprite = MineIcon.Sprite;
         // The icon doesn't take pointer hits, so clicks reach the button under it.
         image.raycastTarget = false;
@@ -681,7 +681,7 @@ internal static class MineButton
                 + "no tooltip of the game's was found in the window.");
         }
 
-        button = created_button;
+        button = createdButton;
         icon = image;
         tooltip = given;
         tipStale = true;
@@ -749,11 +749,11 @@ internal static class MineIcon
     {
         var head = (at - new Vector2(16f, 21.5f)).magnitude - 6f;
         var shoulders = Icon.Box(at, new Vector2(16f, 7.5f), new Vector2(11f, 5.5f), 5f);
-        var ring_outer = (at - new Vector2(16f, 21.5f)).magnitude - 8f;
+        var ring = (at - new Vector2(16f, 21.5f)).magnitude - 8f;
 
         // Max with the negated ring cuts an 8-unit circle out of the shoulders, and Min puts the
         // 6-unit head back, leaving a 2-unit gap around the head.
-        return Mathf.Min(head, Mathf.Max(shoulders, -ring_outer));
+        return Mathf.Min(head, Mathf.Max(shoulders, -ring));
     }
 }
 

@@ -294,18 +294,18 @@ namespace StoreStash
             if (player != null && rules != null && stack != null)
             {
                 List<Container> chests = new List<Container>();
-                List<Inventory> inVentories = new List<Inventory>();
+                List<Inventory> inventories = new List<Inventory>();
                 // Chests that are open elsewhere or can't be claimed are left out, just as they
                 // would be when sending.
                 foreach (Container each in ChestFinder.Find(ChestFinder.Where(player), rules.Chests, false))
                     if (each != null && !ChestFinder.OpenElsewhere(each) && !ChestClaims.CantClaim(each, Module.Chests))
                     {
                         chests.Add(each);
-                        inVentories.Add(each.GetInventory());
+                        inventories.Add(each.GetInventory());
                     }
                 // If routing still finds a chest for the stack, chests exist and only room was
                 // short.
-                if (Routed(StackRouting.Tiers(new[] { stack }, chests, inVentories, rules, null))) return "no room for it in " + where + " that take it";
+                if (Routed(StackRouting.Tiers(new[] { stack }, chests, inventories, rules, null))) return "no room for it in " + where + " that take it";
             }
 
             // Chests that were busy, gave no answer, were out of reach or were reserved mean the

@@ -68,21 +68,21 @@ namespace StoreStash
         static float Distance(Vector2 at)
         {
             // The shape is turned a little.
-            var at2 = Rotate(at - new Vector2(16f, 16f), -0.35f) + new Vector2(16f, 16f);
+            var turned = Rotate(at - new Vector2(16f, 16f), -0.35f) + new Vector2(16f, 16f);
 
             // The chest: body and lid.
-            float body = Box(at2, new Vector2(19.5f, 16f), new Vector2(8.5f, 7f), 1.5f);
+            float body = Box(turned, new Vector2(19.5f, 16f), new Vector2(8.5f, 7f), 1.5f);
             // The lid is the area behind both edges, which form a wedge at x 4 with its tip on the
             // middle line.
-            float lid  = Mathf.Max(Edge(at2, new Vector2(4f, 16f), new Vector2(11.5f, 23f)),
-                                   Edge(at2, new Vector2(11.5f, 9f), new Vector2(4f, 16f)));
+            float lid  = Mathf.Max(Edge(turned, new Vector2(4f, 16f), new Vector2(11.5f, 23f)),
+                                   Edge(turned, new Vector2(11.5f, 9f), new Vector2(4f, 16f)));
             // The wedge, cut off at x 12 and within 7 of the middle line, is joined to the body by
             // Min.
-            float gap  = Mathf.Max(new[] { lid, at2.x - 12f, Mathf.Abs(at2.y - 16f) - 7f });
+            float gap  = Mathf.Max(new[] { lid, turned.x - 12f, Mathf.Abs(turned.y - 16f) - 7f });
             float chest = Mathf.Min(body, gap);
 
             // A round hole cut out of the chest.
-            float dot  = 2.2f - (at2 - new Vector2(10.5f, 16f)).magnitude;
+            float dot  = 2.2f - (turned - new Vector2(10.5f, 16f)).magnitude;
             // Max with the disc's negated distance subtracts a hole of radius 2.2 at (10.5, 16).
             return Mathf.Max(chest, dot);
         }

@@ -242,16 +242,16 @@ internal sealed class SquareButton
 
         // The hover note borrows the game's tooltip prefab. It is taken from the Repair
         // button, else the Craft button, else the first tooltip in the window that has one.
-        UITooltip source2 = TooltipOf(gui.m_repairButton) ?? TooltipOf(gui.m_craftButton)
+        UITooltip tooltipSource = TooltipOf(gui.m_repairButton) ?? TooltipOf(gui.m_craftButton)
             ?? gui.GetComponentsInChildren<UITooltip>(true)
                 .FirstOrDefault(each => each.m_tooltipPrefab != null);
-        if (source2 != null)
+        if (tooltipSource != null)
         {
             // The copy may already carry a tooltip taken from Stack All, so that one is reused
             // before a new one is added.
             withTip = copy.GetComponent<UITooltip>();
             if (withTip == null) withTip = copy.AddComponent<UITooltip>();
-            withTip.m_tooltipPrefab = source2.m_tooltipPrefab;
+            withTip.m_tooltipPrefab = tooltipSource.m_tooltipPrefab;
         }
         else if (!toldNoTooltip)
         {
@@ -382,15 +382,15 @@ internal static class SortTrashPictures
         float body = Box(at, new Vector2(16f, 11.5f), new Vector2(8.5f, 9.5f), 1.5f);
 
         // The two slots cut out of the body.
-        float strand = Mathf.Min(
+        float slots = Mathf.Min(
             Box(at, new Vector2(12.8f, 11.5f), new Vector2(0.9f, 6.2f), 0.9f),
             Box(at, new Vector2(19.2f, 11.5f), new Vector2(0.9f, 6.2f), 0.9f));
         // Taking the larger of the body and the negated slots cuts the slots out of the body.
-        float body2 = Mathf.Max(body, -strand);
+        float slotted = Mathf.Max(body, -slots);
         float lid = Box(at, new Vector2(16f, 24.3f), new Vector2(11f, 1.6f), 1f);
         float indent = Box(at, new Vector2(16f, 27.3f), new Vector2(3.5f, 1.4f), 0.8f);
 
-        return Mathf.Min(body2, Mathf.Min(lid, indent));
+        return Mathf.Min(slotted, Mathf.Min(lid, indent));
     }
 
     /// <summary>
