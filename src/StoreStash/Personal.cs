@@ -23,7 +23,7 @@ internal static class Personal
     /// Personal Chests and the chests you marked, each while the personal key counts that kind; never every chest
     /// you built.
     /// </summary>
-    internal static bool LeftAloneByP(Container chest, long me)
+    internal static bool LeftToPersonalKey(Container chest, long me)
     {
         if (chest == null || me == 0L) return false;
         return Settings.PersonalGameChests.Value && GamePersonal(chest, me)

@@ -679,7 +679,7 @@ namespace StoreStash
         // when "Use my personal chests" is off, and a chest only being looked at.
         private static readonly Func<Container, bool> LeftAlone = chest =>
             VehicleLeftAlone(chest) ||
-            !PersonalChests.Value && Personal.LeftAloneByP(chest, ChestClaims.PlayerId()) ||
+            !PersonalChests.Value && Personal.LeftToPersonalKey(chest, ChestClaims.PlayerId()) ||
             OneStack.LooksOnly(chest);
 
         // Carts' and ships' chests, when their settings are off.

@@ -321,7 +321,7 @@ namespace StoreStash
                 return "marked as someone else's";
             }
 
-            if (!Settings.PersonalChests.Value && Personal.LeftAloneByP(chest, playerId))
+            if (!Settings.PersonalChests.Value && Personal.LeftToPersonalKey(chest, playerId))
             {
                 return "one of your personal chests (\"Use my personal chests\" is off)";
             }
