@@ -516,22 +516,22 @@ internal static class Undo
             }
 
             ItemDrop drop = prefab.GetComponent<ItemDrop>();
-            ItemDrop.ItemData shape = drop != null ? drop.m_itemData.Clone() : null;
-            if (shape != null)
+            ItemDrop.ItemData item = drop != null ? drop.m_itemData.Clone() : null;
+            if (item != null)
             {
-                shape.m_dropPrefab = prefab;
-                shape.m_worldLevel = (byte)Game.m_worldLevel;
+                item.m_dropPrefab = prefab;
+                item.m_worldLevel = (byte)Game.m_worldLevel;
             }
 
             // A refund that doesn't fit in the inventory is dropped one unit above the player, not
             // lost.
-            if (shape != null && inventory.CanAddItem(shape, amount))
+            if (item != null && inventory.CanAddItem(item, amount))
             {
                 inventory.AddItem(prefab, amount);
             }
-            else if (shape != null)
+            else if (item != null)
             {
-                ItemDrop.DropItem(shape, amount, player.transform.position + Vector3.up, Quaternion.identity);
+                ItemDrop.DropItem(item, amount, player.transform.position + Vector3.up, Quaternion.identity);
             }
         }
     }
