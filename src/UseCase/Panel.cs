@@ -368,12 +368,12 @@ internal static class Panel
         }
         else image.color = Faded(PlainBackground);
 
-        TMP_Text title2 = null;
+        TMP_Text heading = null;
         if (text.Title.Length > 0)
         {
-            title2 = NewText(go.transform, "Title", title, headingSize);
+            heading = NewText(go.transform, "Title", title, headingSize);
             // The title is shown as written, never read as markup.
-            title2.text = "<noparse>" + text.Title + "</noparse>";
+            heading.text = "<noparse>" + text.Title + "</noparse>";
         }
 
         var columns = new List<TMP_Text>();
@@ -390,10 +390,10 @@ internal static class Panel
         // The title and the columns are laid out at the size that was asked for before a single
         // word is tested against the screen, so that what is tested is what is shown.
         go.SetActive(true);
-        if (title2 != null)
+        if (heading != null)
         {
-            title2.alignment = TextAlignmentOptions.TopLeft;
-            title2.gameObject.SetActive(true);
+            heading.alignment = TextAlignmentOptions.TopLeft;
+            heading.gameObject.SetActive(true);
         }
 
         // Clamped above zero because every height below is divided by it.
@@ -404,7 +404,7 @@ internal static class Panel
         // One line's height is the difference between two lines and one, so padding above the
         // first line is left out. With "Ag" at 20 and "Ag\nAg" at 44, a line is 24.
         lineHeight = Mathf.Max(1f, probe.GetPreferredValues("Ag\nAg").y - probe.GetPreferredValues("Ag").y);
-        titleHeight = title2 != null ? title2.GetPreferredValues(title2.text).y + TitleGap : 0f;
+        titleHeight = heading != null ? heading.GetPreferredValues(heading.text).y + TitleGap : 0f;
 
         // Below the tooltip, only the room under it counts.
         float screenTop = Screen.height - ScreenMargin * 2f;
@@ -442,10 +442,10 @@ internal static class Panel
         }
 
         float x = Padding, y = -Padding, titleWidth = 0f, totalWidth = 0f;
-        if (title2 != null)
+        if (heading != null)
         {
-            var size = title2.GetPreferredValues(title2.text);
-            Put(title2.rectTransform, new Vector2(Padding, y), size);
+            var size = heading.GetPreferredValues(heading.text);
+            Put(heading.rectTransform, new Vector2(Padding, y), size);
             y -= titleHeight;
             titleWidth = size.x;
         }
