@@ -51,17 +51,17 @@ namespace UseCase
             }
             if (anythingRules)
             {
-                var next = anything.Obliterator;
+                var obliterator = anything.Obliterator;
                 // The extra processing row is left out for resources the index already lists and
                 // for the item it produces, so nothing turns into itself.
-                if (next != null && !anything.ObliteratorListed.Contains(resource) && resource != anything.ObliteratorResult)
+                if (obliterator != null && !anything.ObliteratorListed.Contains(resource) && resource != anything.ObliteratorResult)
                 {
-                    rows.Add(new Use { Kind = UseKind.Processing, Resource = resource, Token = next.Token, Prefab = next.Prefab, Amount = anything.ObliteratorCost, PerProduct = anything.ObliteratorCost, KnownBy = KnownBy.Piece, KnownKey = next.Token, Sort = next.Sort, Mod = next.Mod });
+                    rows.Add(new Use { Kind = UseKind.Processing, Resource = resource, Token = obliterator.Token, Prefab = obliterator.Prefab, Amount = anything.ObliteratorCost, PerProduct = anything.ObliteratorCost, KnownBy = KnownBy.Piece, KnownKey = obliterator.Token, Sort = obliterator.Sort, Mod = obliterator.Mod });
                 }
-                var zee = anything.Catapult;
-                if (zee != null && anything.CatapultTakes.Contains(resource))
+                var catapult = anything.Catapult;
+                if (catapult != null && anything.CatapultTakes.Contains(resource))
                 {
-                    rows.Add(new Use { Kind = UseKind.Ammo, Resource = resource, Token = zee.Token, Prefab = zee.Prefab, Amount = anything.CatapultHolds, KnownBy = KnownBy.Piece, KnownKey = zee.Token, Sort = zee.Sort, Mod = zee.Mod });
+                    rows.Add(new Use { Kind = UseKind.Ammo, Resource = resource, Token = catapult.Token, Prefab = catapult.Prefab, Amount = anything.CatapultHolds, KnownBy = KnownBy.Piece, KnownKey = catapult.Token, Sort = catapult.Sort, Mod = catapult.Mod });
                 }
             }
             return rows;
