@@ -390,19 +390,19 @@ namespace PortionControl
                 if (i >= percentButtons.Count)
                 {
                     var which = i;
-                    var floor = MakeButton("Percent" + i, column, () => TakePercent(which));
+                    var added = MakeButton("Percent" + i, column, () => TakePercent(which));
 
                     // Right-click splits the stack into stacks of this size.
-                    RightClick.On(floor, () => Module.Guard("splitting the stack", () => SplitPercent(which)));
-                    percentButtons.Add(floor);
+                    RightClick.On(added, () => Module.Guard("splitting the stack", () => SplitPercent(which)));
+                    percentButtons.Add(added);
                 }
                 var button = percentButtons[i];
-                bool floorsDone = i < percentShown.Count;
-                Show(button, floorsDone, true, column);
-                if (floorsDone)
+                bool shown = i < percentShown.Count;
+                Show(button, shown, true, column);
+                if (shown)
                 {
-                    var floorOf = percentShown[i];
-                    SetLabel(button, Settings.PercentShowsAmount.Value ? $"{floorOf.Key}% ({floorOf.Value})" : $"{floorOf.Key}%");
+                    var percent = percentShown[i];
+                    SetLabel(button, Settings.PercentShowsAmount.Value ? $"{percent.Key}% ({percent.Value})" : $"{percent.Key}%");
                     percentPlaced.Add(new Placed(button, beside ? 95f : 76f));
                 }
             }
@@ -415,18 +415,18 @@ namespace PortionControl
                 if (i >= fixedButtons.Count)
                 {
                     var which = i;
-                    var somewhat = MakeButton("Fixed" + i, column, () => TakeFixed(which));
-                    RightClick.On(somewhat, () => Module.Guard("splitting the stack", () => SplitFixed(which)));
-                    fixedButtons.Add(somewhat);
+                    var added = MakeButton("Fixed" + i, column, () => TakeFixed(which));
+                    RightClick.On(added, () => Module.Guard("splitting the stack", () => SplitFixed(which)));
+                    fixedButtons.Add(added);
                 }
                 var button = fixedButtons[i];
                 // Fixed amounts show only while their list entry exists. A button past the end is
                 // hidden.
-                bool somethereIs = !onlyTheAmount && i < fixeds.Count;
-                bool fits = somethereIs && Amounts.Fits(fixeds[i], stack);
+                bool listed = !onlyTheAmount && i < fixeds.Count;
+                bool fits = listed && Amounts.Fits(fixeds[i], stack);
                 // An amount too big for the stack is hidden, unless the setting says to grey it
                 // out.
-                bool willShow = somethereIs && (fits || Settings.TooBig.Value == WhenUnusable.GreyedOut);
+                bool willShow = listed && (fits || Settings.TooBig.Value == WhenUnusable.GreyedOut);
                 Show(button, willShow, fits, column);
                 if (willShow)
                 {
@@ -442,14 +442,14 @@ namespace PortionControl
             if (allButOneGoes) specialPlaced.Add(new Placed(allButOne, beside ? SideInner : 110f));
 
             var maxWeightWillTake = false;
-            string heading = null;
+            string maxWeightLabel = null;
             // MaxWeightState also sets maxWeightAmount, which TakeMaxWeight reads.
-            var maxWeightGoes = !onlyTheAmount && Settings.MaxWeight.Value && MaxWeightState(out maxWeightWillTake, out heading);
+            var maxWeightGoes = !onlyTheAmount && Settings.MaxWeight.Value && MaxWeightState(out maxWeightWillTake, out maxWeightLabel);
 
             Show(maxWeight, maxWeightGoes, maxWeightGoes && maxWeightWillTake, column);
             if (maxWeightGoes)
             {
-                SetLabel(maxWeight, heading);
+                SetLabel(maxWeight, maxWeightLabel);
                 specialPlaced.Add(new Placed(maxWeight, beside ? SideInner : 200f));
             }
 
