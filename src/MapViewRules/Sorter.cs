@@ -88,7 +88,7 @@ namespace MapViewRules
         internal static bool MadeByCartur(Minimap.PinData pin, RecordIndex record, bool recordPending = false)
         {
             // Pin types numbered 18 and up count as Cartur's without a sort.
-            if ((int)pin.m_type >= 18) return true;
+            if ((int)pin.m_type >= RecordIndex.FirstCustomType) return true;
             Sorted resolved = Get(pin, record, recordPending);
             return resolved.Cartur || resolved.From == Source.Pending || resolved.From == Source.Untouched;
         }
@@ -169,7 +169,7 @@ namespace MapViewRules
 
             // Guessing by name or icon happens only for types 18 and up that the record did not
             // place.
-            if (kind == null && (int)pin.m_type >= 18)
+            if (kind == null && (int)pin.m_type >= RecordIndex.FirstCustomType)
             {
                 if (!pin.m_save)
                 {
