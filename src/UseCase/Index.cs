@@ -30,7 +30,7 @@ internal static class Index
         {
             // The signature is compared at most once every 5 seconds, as reading it walks the
             // recipes and pieces.
-            if (Time.unscaledTime - lookedAt < 5f)
+            if (Time.unscaledTime - lookedAt < LookEvery)
             {
                 return;
             }
