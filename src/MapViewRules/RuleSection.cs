@@ -98,7 +98,7 @@ namespace MapViewRules
             int follow = IsBase ? 0 : RuleSection.Follow;
             // For example, the base section's size settings run 10 to 100 and a following
             // section's run -1 to 100, so 0 to 9 are accepted there too.
-            int smallestMin = IsBase ? RuleSection.SmallestSize : -1;
+            int smallestMin = IsBase ? RuleSection.SmallestSize : RuleSection.Follow;
             AcceptableValueRange<int> panningRange = new AcceptableValueRange<int>(follow, 100);
             AcceptableValueRange<int> sizeRange = new AcceptableValueRange<int>(smallestMin, 100);
             // The sections' order in the window comes from the index, and each setting takes a
