@@ -356,26 +356,26 @@ namespace AddToCart
             if (mark == null)
             {
                 // The dark plate gives the dot its edge on every thumbnail colour.
-                var m = Ui.Box(DotName, cell, (size - d) / 2f + DotRight * px, 0f, d, d);
-                var img = m.AddComponent<UnityEngine.UI.Image>();
+                var plate = Ui.Box(DotName, cell, (size - d) / 2f + DotRight * px, 0f, d, d);
+                var img = plate.AddComponent<UnityEngine.UI.Image>();
                 img.sprite = Disc();
                 img.color = new UnityEngine.Color(0.05f, 0.03f, 0.02f, 0.9f);
                 // The plate must not catch the pointer, or it would block the thumbnail's hover
                 // beneath it.
                 img.raycastTarget = false;
                 var fill = d - 2 * DotEdge * px;
-                var edge = Ui.Icon(m.transform, Disc(), DotEdge * px, DotEdge * px, fill);
-                edge.preserveAspect = false;
-                edge.gameObject.name = "Fill";
-                mark = m.transform;
+                var fillIcon = Ui.Icon(plate.transform, Disc(), DotEdge * px, DotEdge * px, fill);
+                fillIcon.preserveAspect = false;
+                fillIcon.gameObject.name = "Fill";
+                mark = plate.transform;
             }
             mark.gameObject.SetActive(true);
             // This runs on every call, not only on creation, so the dot paints above children
             // added to the cell after it was made.
             mark.SetAsLastSibling();
             // Only the inner Fill takes the mark color. The plate keeps its own dark color.
-            var plate = mark.Find("Fill")?.GetComponent<UnityEngine.UI.Image>();
-            if (plate != null && plate.color != color) plate.color = color;
+            var fillImage = mark.Find("Fill")?.GetComponent<UnityEngine.UI.Image>();
+            if (fillImage != null && fillImage.color != color) fillImage.color = color;
         }
 
         /// The ring: a thin frame at thumbnail size, created once per cell.
