@@ -413,7 +413,7 @@ static class PinRedraws
 
         // Pins are placed in the view they were drawn in, not the one shown now; the layer's
         // offset supplies the rest of the pan.
-        Rect m = drawnShown;   // The view the pins are placed by
+        Rect view = drawnShown;   // The view the pins are placed by
         moving.Clear();
         movingTo.Clear();
         try
@@ -426,7 +426,7 @@ static class PinRedraws
                 if (pin is null) continue;
 
                 PinMoves.MapPoint(pin.m_pos.x, pin.m_pos.z, size, panZoom, out float mx, out float my);
-                bool within = PinMoves.Inside(mx, my, m.xMin, m.yMin, m.xMax, m.yMax);
+                bool within = PinMoves.Inside(mx, my, view.xMin, view.yMin, view.xMax, view.yMax);
 
                 RectTransform ui = pin.m_uiElement;
                 bool hasUi = ui != null;
@@ -436,7 +436,7 @@ static class PinRedraws
                 if (hasUi)
                 {
                     parented = ui.parent == root;
-                    PinMoves.Place(mx, my, m.xMin, m.yMin, m.width, m.height,
+                    PinMoves.Place(mx, my, view.xMin, view.yMin, view.width, view.height,
                         drawnPicture.x, drawnPicture.y, out x, out y);
                     Vector2 drawn = ui.anchoredPosition;
                     distance = PinMoves.ScreenLength(x - drawn.x, y - drawn.y, across.x, across.y, up.x, up.y);
@@ -445,14 +445,14 @@ static class PinRedraws
                 bool visible = GameHooks.KindShown(map, pin.m_type)
                     && (fade > 0 || pin.m_ownerID == 0);
 
-                PinStep step_ = PinMoves.ForPin(hasUi, parented, within, visible, distance, step);
-                if (step_ == PinStep.Move)
+                PinStep pinStep = PinMoves.ForPin(hasUi, parented, within, visible, distance, step);
+                if (pinStep == PinStep.Move)
                 {
                     moving.Add(pin);
                     movingTo.Add(new Vector2(x, y));
                     continue;
                 }
-                if (step_ == PinStep.Redraw) return false;
+                if (pinStep == PinStep.Redraw) return false;
             }
 
             for (int i = 0; i < moving.Count; i++)
