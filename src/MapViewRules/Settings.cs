@@ -141,12 +141,12 @@ namespace MapViewRules
             }
             // Override sections' titles start with this, so their orphaned entries are found by
             // prefix.
-            string override_ = bound.SectionOf("Override - ");
+            string overridePrefix = bound.SectionOf("Override - ");
             System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ConfigDefinition, string>> additions =
                 new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ConfigDefinition, string>>();
             foreach (System.Collections.Generic.KeyValuePair<ConfigDefinition, string> entry in entries)
             {
-                if (entry.Key.Key != "LargeMapShow" || !entry.Key.Section.StartsWith(override_, StringComparison.Ordinal))
+                if (entry.Key.Key != "LargeMapShow" || !entry.Key.Section.StartsWith(overridePrefix, StringComparison.Ordinal))
                 {
                     continue;
                 }

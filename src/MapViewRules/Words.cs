@@ -38,18 +38,18 @@ namespace MapViewRules
         /// <summary>A signature reads as the row it stands for: "armpit lad" becomes "Armpit Lad".</summary>
         internal static string Title(string name)
         {
-            StringBuilder out_ = new StringBuilder(name?.Length ?? 0);
+            StringBuilder title = new StringBuilder(name?.Length ?? 0);
             bool inWord = false;
             foreach (char one in name ?? string.Empty)
             {
                 // Punctuation and spaces only mark word breaks. Runs of them become a single
                 // space.
                 if (!char.IsLetterOrDigit(one)) { inWord = false; continue; }
-                if (!inWord && out_.Length > 0) out_.Append(' ');
-                out_.Append(inWord ? char.ToLowerInvariant(one) : char.ToUpperInvariant(one));
+                if (!inWord && title.Length > 0) title.Append(' ');
+                title.Append(inWord ? char.ToLowerInvariant(one) : char.ToUpperInvariant(one));
                 inWord = true;
             }
-            return out_.ToString();
+            return title.ToString();
         }
 
         /// <summary>The most names a list keeps.</summary>
