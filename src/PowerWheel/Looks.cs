@@ -219,7 +219,7 @@ namespace PowerWheel
             if (wheelScale <= 0f) { Hide(); return; }
 
             // half the wheel's title size, in the wheel's scaled space
-            float largeSize = font.fontSize * font.transform.lossyScale.y / wheelScale * 0.5f;
+            float largeSize = font.fontSize * font.transform.lossyScale.y / wheelScale * DescriptionShare;
             float textSize = largeSize * LabelShare;
             // Without a measured icon distance, 200 scaled units stand in.
             float iconDistance = Wheel.IconDistance > 0f ? Wheel.IconDistance : 200f * wheelScale;
