@@ -106,7 +106,7 @@ internal static class MealTotals
   // What the player carries, counted again only when the inventory's items or stacks changed.
   internal static Dictionary<string, int> Carried(Player player)
   {
-    var taken = ((Humanoid)player).GetInventory().GetAllItems();
+    var taken = player.GetInventory().GetAllItems();
     int count = taken.Count;
     foreach (ItemDrop.ItemData item in taken)
       count = count * 31 + (item?.m_stack ?? 0) + (item?.m_shared?.m_name?.GetHashCode() ?? 0);
