@@ -106,14 +106,14 @@ internal static class MealTotals
   // What the player carries, counted again only when the inventory's items or stacks changed.
   internal static Dictionary<string, int> Carried(Player player)
   {
-    var taken = player.GetInventory().GetAllItems();
-    int count = taken.Count;
-    foreach (ItemDrop.ItemData item in taken)
+    var items = player.GetInventory().GetAllItems();
+    int count = items.Count;
+    foreach (ItemDrop.ItemData item in items)
       count = count * 31 + (item?.m_stack ?? 0) + (item?.m_shared?.m_name?.GetHashCode() ?? 0);
     if (count == carriedSum) return carried;
     carriedSum = count;
     carried.Clear();
-    foreach (ItemDrop.ItemData item in taken)
+    foreach (ItemDrop.ItemData item in items)
       if (item?.m_shared != null) MealRules.Add(carried, item.m_shared.m_name, item.m_stack);
     Version++;
     return carried;
