@@ -396,7 +396,7 @@ namespace CraftFromChests
 
         // No room in the inventory for one craft's result
         private static bool NoRoom(Player player, Recipe recipe) =>
-            !player.GetInventory().CanAddItem(((Component)recipe.m_item).gameObject, Mathf.Max(1, recipe.m_amount));
+            !player.GetInventory().CanAddItem(recipe.m_item.gameObject, Mathf.Max(1, recipe.m_amount));
 
         // Free means the game itself skips the material check - NoCostCheat covers it, and so
         // does the no craft cost global key
@@ -426,7 +426,7 @@ namespace CraftFromChests
                 && recipe.m_item.m_itemData.m_shared.m_maxStackSize > 1)
                 output += BatchMath.MostBonus(batch, gui.m_craftBonusAmount);
             // At least 1 is checked, so a result of 0 still needs room for one item.
-            return inventory.CanAddItem(((Component)recipe.m_item).gameObject, Mathf.Max(1, output));
+            return inventory.CanAddItem(recipe.m_item.gameObject, Mathf.Max(1, output));
         }
 
         // The largest number of crafts the stock makes, up to most - or one when none can be

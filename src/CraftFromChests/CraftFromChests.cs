@@ -184,7 +184,7 @@ namespace CraftFromChests
                     }
 
                     // What has already arrived is taken from the player's inventory
-                    Inventory inventory = Player.m_localPlayer != null ? ((Humanoid)Player.m_localPlayer).GetInventory() : null;
+                    Inventory inventory = Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null;
                     int lack = inventory != null ? Mathf.Min(arrived, need - lifted) : 0;
                     while (lack > 0 && capacity > 0)
                     {
