@@ -139,7 +139,7 @@ internal static class GameHooks
     internal static Container? CurrentContainer(InventoryGui gui) => currentContainer == null ? null : (Container?)currentContainer.GetValue(gui);
 
     /// <summary>Whether the chest window can be used: yes without a window or without a take-all button, else as far as that button is interactable.</summary>
-    internal static bool ChestTouchable(InventoryGui? gui) => gui == null || gui.m_takeAllButton == null || ((Selectable)gui.m_takeAllButton).interactable;
+    internal static bool ChestTouchable(InventoryGui? gui) => gui == null || gui.m_takeAllButton == null || gui.m_takeAllButton.interactable;
 
     internal static void SplitOk(InventoryGui gui) => splitOk!(gui);
 
