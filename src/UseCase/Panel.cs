@@ -248,7 +248,7 @@ internal static class Panel
         if (!words.TryGetValue(resource, out PanelText text))
         {
             var facts = GameFacts.FactsOf(resource);
-            var others = index.For(resource, view.KindOn[12], view.AnythingRules, facts?.Value ?? 0);
+            var others = index.For(resource, view.KindOn[(int)UseKind.Selling], view.AnythingRules, facts?.Value ?? 0);
             text = Lines.Build(others, view, knowledge, folded);
             words[resource] = text;
         }
