@@ -38,9 +38,9 @@ internal static class Ui
     internal static Text Label(Transform parent, string text, float x, float y, float width, float height, int size = 16, TextAnchor align = TextAnchor.MiddleLeft, Color? color = null, bool bold = false, bool wrap = true)
     {
         var gui = GUIManager.Instance;
-        var thing = gui.CreateText(text, parent, new(0f, 1f), new(0f, 1f), Vector2.zero, bold ? gui.AveriaSerifBold : gui.AveriaSerif, size, color ?? Plain, true, Color.black, width, height, false);
-        Place(thing, x, y, width, height);
-        var label = thing.GetComponent<Text>();
+        var go = gui.CreateText(text, parent, new(0f, 1f), new(0f, 1f), Vector2.zero, bold ? gui.AveriaSerifBold : gui.AveriaSerif, size, color ?? Plain, true, Color.black, width, height, false);
+        Place(go, x, y, width, height);
+        var label = go.GetComponent<Text>();
         label.alignment = align;
         label.horizontalOverflow = wrap ? HorizontalWrapMode.Wrap : HorizontalWrapMode.Overflow;
         label.verticalOverflow = VerticalWrapMode.Truncate;
@@ -59,10 +59,10 @@ internal static class Ui
     // A picture of a sprite, square, that lets the pointer through.
     internal static Image Icon(Transform parent, Sprite sprite, float x, float y, float size)
     {
-        var thing = new GameObject("Icon", typeof(RectTransform));
-        thing.transform.SetParent(parent, false);
-        Place(thing, x, y, size, size);
-        var image = thing.AddComponent<Image>();
+        var icon = new GameObject("Icon", typeof(RectTransform));
+        icon.transform.SetParent(parent, false);
+        Place(icon, x, y, size, size);
+        var image = icon.AddComponent<Image>();
         image.sprite = sprite;
         image.preserveAspect = true;
         image.raycastTarget = false;
