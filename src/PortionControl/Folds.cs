@@ -133,23 +133,23 @@ namespace PortionControl
         // any setting of the group is off its default, in the manager's own colours for values
         private static void Draw(ConfigEntryBase entry, Fold fold)
         {
-            bool moved = fold.Changed();
-            string moving = moved ? "   (changed)" : string.Empty;
+            bool changed = fold.Changed();
+            string mark = changed ? "   (changed)" : string.Empty;
 
             // the content colour is given back in the finally, also when drawing throws
             Color keep = GUI.contentColor;
-            if (ValueColour(moved) is Color colour) GUI.contentColor = colour;
+            if (ValueColour(changed) is Color colour) GUI.contentColor = colour;
             try
             {
                 if (!Live)
                 {
-                    GUILayout.Label(fold.Title + moving, TitleStyle(), GUILayout.ExpandWidth(true));
+                    GUILayout.Label(fold.Title + mark, TitleStyle(), GUILayout.ExpandWidth(true));
                     return;
                 }
 
                 // Anything but a boolean true counts as shut.
                 var unfolded = entry.BoxedValue is bool flag && flag;
-                if (GUILayout.Button((unfolded ? "[-] " : "[+] ") + fold.Title + moving, RowStyle(), GUILayout.ExpandWidth(true)))
+                if (GUILayout.Button((unfolded ? "[-] " : "[+] ") + fold.Title + mark, RowStyle(), GUILayout.ExpandWidth(true)))
                 {
                     entry.BoxedValue = !unfolded;
                 }

@@ -326,11 +326,11 @@ namespace PortionControl
             // middle is taken as the bottom, for example -75 for a 300-tall panel.
             liftedBottomFromMiddle = bottom == float.MaxValue ? -panelSize.y / 4f : bottom;
 
-            var amount = (RectTransform)template.transform;
+            var ok = (RectTransform)template.transform;
             // The top of the OK button counts only when it is bottom-anchored. Otherwise 60 is
             // assumed.
-            okTopFromBottom = Mathf.Approximately(amount.anchorMin.y, 0f) && Mathf.Approximately(amount.anchorMax.y, 0f)
-                ? amount.anchoredPosition.y + amount.sizeDelta.y * (1f - amount.pivot.y)
+            okTopFromBottom = Mathf.Approximately(ok.anchorMin.y, 0f) && Mathf.Approximately(ok.anchorMax.y, 0f)
+                ? ok.anchoredPosition.y + ok.sizeDelta.y * (1f - ok.pivot.y)
                 : 60f;
         }
 
