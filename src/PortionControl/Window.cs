@@ -698,12 +698,12 @@ namespace PortionControl
             if (percentText != Settings.Percentages.Value)
             {
                 percentText = Settings.Percentages.Value;
-                generalPercents = Amounts.ParseList(percentText, 1, 100, 8);
+                generalPercents = Amounts.ParseList(percentText, 1, 100, Amounts.MostPercentages);
             }
             if (fixedText != Settings.FixedAmounts.Value)
             {
                 fixedText = Settings.FixedAmounts.Value;
-                generalFixeds = Amounts.ParseList(fixedText, 1, 99999, 12);
+                generalFixeds = Amounts.ParseList(fixedText, 1, 99999, Amounts.MostFixed);
             }
 
             // Without rules by kind, or with no item, the general lists are used as they are.
