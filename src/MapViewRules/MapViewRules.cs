@@ -70,8 +70,7 @@ namespace MapViewRules
             halfWrittenCount = 0;
             running = null;
             failures = 0;
-            bool quiet = false;
-            toldMissing = toldRead = toldUnreadable = toldLenient = quiet;
+            toldMissing = toldRead = toldUnreadable = toldLenient = false;
         }
 
         // Called often, on the main thread: looks at the file at most every

@@ -243,8 +243,7 @@ static class PinRedraws
         {
             // Tracked pins are read into the shared list when possible, which narrows the pins
             // checked.
-            List<Minimap.PinData> settled = Cartur.TrackedPins(tracked) ? tracked : pins;
-            candidates = settled;
+            candidates = Cartur.TrackedPins(tracked) ? tracked : pins;
         }
 
         // Nothing is cancelled unless every candidate could be placed; a single pin that needs a
