@@ -22,7 +22,7 @@ internal sealed class Clicks: MonoBehaviour, IPointerClickHandler, IPointerEnter
   public void OnPointerClick(PointerEventData data) {
 
     // Do the action, if any, for the button the player pressed.
-    var a = data.button switch {
+    var action = data.button switch {
       PointerEventData.InputButton.Right => Right,
       PointerEventData.InputButton.Middle => Middle,
       PointerEventData.InputButton.Left => Left,
@@ -30,7 +30,7 @@ internal sealed class Clicks: MonoBehaviour, IPointerClickHandler, IPointerEnter
     };
     // Guard runs the action with a description of the task, so an error from it is caught rather
     // than leaving the click handler.
-    if (a is not null) Guard("handling a click in the cart window", a);
+    if (action is not null) Guard("handling a click in the cart window", action);
   }
 
   // Respond to the mouse pointer entering or leaving this element.
