@@ -144,23 +144,23 @@ namespace CraftFromChests
                 return true;
             }
 
-            int any = 0;
+            int foodRecipes = 0;
             int total = 0;
             if (makesFoodOrDrink != null)
             {
-                foreach (bool record in makesFoodOrDrink)
+                foreach (bool foodOrDrink in makesFoodOrDrink)
                 {
                     total++;
-                    if (record)
+                    if (foodOrDrink)
                     {
-                        any++;
+                        foodRecipes++;
                     }
                 }
             }
 
             // With the most-recipes rule, half or more counts: 2 of 4 food recipes makes a cooking
             // station, 1 of 3 doesn't. A station with no food recipes never counts.
-            return any != 0 && (rule == MealStationRule.AnyRecipe || any * 2 >= total);
+            return foodRecipes != 0 && (rule == MealStationRule.AnyRecipe || foodRecipes * 2 >= total);
         }
 
         /// A comma-separated list of names, case-insensitive and with the ends trimmed.
