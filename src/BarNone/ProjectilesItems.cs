@@ -91,8 +91,8 @@ namespace BarNone
         private static string NameOf(Collider collider)
         {
             string piece = PieceNames.Of(collider);
-            string object_ = piece ?? Utils.GetPrefabName(collider.transform.root.gameObject);
-            return piece == null ? object_ : "the piece " + object_;
+            string objectName = piece ?? Utils.GetPrefabName(collider.transform.root.gameObject);
+            return piece == null ? objectName : "the piece " + objectName;
         }
     }
 

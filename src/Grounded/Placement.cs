@@ -66,12 +66,12 @@ namespace Grounded
 
             // The hammer's ray: the game's mask, and its reach with the piece's extra distance.
             int mask = GameHooks.RayMask(player, water);
-            Transform camera2 = camera.transform;
+            Transform view = camera.transform;
             float maxDistance = player.m_maxPlaceDistance + inHand.m_extraPlacementDistance;
-            Vector3 eye = player.m_eye != null ? player.m_eye.position : camera2.position;  // what the distance is measured from
+            Vector3 eye = player.m_eye != null ? player.m_eye.position : view.position;  // what the distance is measured from
             // Long enough to reach from the camera past the eye's full reach.
-            float length = Mathf.Min(RayLength, Vector3.Distance(camera2.position, eye) + maxDistance + 0.5f);
-            int hitCount = Physics.RaycastNonAlloc(camera2.position, camera2.forward, hits, length, mask);
+            float length = Mathf.Min(RayLength, Vector3.Distance(view.position, eye) + maxDistance + 0.5f);
+            int hitCount = Physics.RaycastNonAlloc(view.position, view.forward, hits, length, mask);
             if (hitCount <= 0) return null;
             // Physics.RaycastNonAlloc returns hits in no set order, so they are sorted by distance
             // before the walk below relies on "nearest first"; more hits than the buffer's 64 are
@@ -199,8 +199,8 @@ namespace Grounded
                 return new Aim { Point = new Vector3(at.x, pivot, at.z), Normal = normal, Piece = onFloor, Heightmap = ground ? surface.GetComponent<Heightmap>() : null, WaterSurface = null };
             }
 
-            float surface_ = Heights.BaseSurface(high, height, visible, lowerBy);
-            return new Aim { Point = new Vector3(at.x, surface_, at.z), Normal = normal, Piece = onFloor, Heightmap = ground ? surface.GetComponent<Heightmap>() : null, WaterSurface = null };
+            float surfaceY = Heights.BaseSurface(high, height, visible, lowerBy);
+            return new Aim { Point = new Vector3(at.x, surfaceY, at.z), Normal = normal, Piece = onFloor, Heightmap = ground ? surface.GetComponent<Heightmap>() : null, WaterSurface = null };
         }
 
         /// <summary>The floor straight down from a corner, looking through rugs; false when anything else comes first.</summary>

@@ -292,11 +292,11 @@ namespace PerformanceBoosts
                 d = tracked.Transform.TransformPoint(tracked.LocalCentre) - camera;
             }
             // Half the size is passed in, so a piece is measured from its near edge.
-            float size = Bands.Distance(round, d.x, d.y, d.z, forward.x, forward.y, forward.z, tracked.Size * 0.5f);
+            float distance = Bands.Distance(round, d.x, d.y, d.z, forward.x, forward.y, forward.z, tracked.Size * 0.5f);
             bool small = Bands.IsSmall(tracked.Size, smallUnder);
-            float line2 = Bands.LineFor(tracked.Planting, plantingsToo, small, farLine, smallLine);
+            float pieceLine = Bands.LineFor(tracked.Planting, plantingsToo, small, farLine, smallLine);
             // WantOff gets the current state, so the turning point can differ by direction.
-            bool want = Bands.WantOff(tracked.Off, size, line2);
+            bool want = Bands.WantOff(tracked.Off, distance, pieceLine);
             if (want == tracked.Off || switches <= 0)
             {
                 // The choice is made again on the next pass.

@@ -180,19 +180,19 @@ namespace SousChef
 
             var groups = new List<List<int>>();
             List<int> group = null;
-            float last_ = 0f;
+            float previous = 0f;
             foreach (int index in timed)
             {
                 float at = Finish(slots[index]);
                 // The gap is measured from the previous slot, not the first. For example finishes
                 // 0, 3 and 6 with window 4 stay in one group.
-                if (group == null || (choice.Batch == BatchKind.FinishingTogether && at - last_ > choice.Window))
+                if (group == null || (choice.Batch == BatchKind.FinishingTogether && at - previous > choice.Window))
                 {
                     group = new List<int>();
                     groups.Add(group);
                 }
                 group.Add(index);
-                last_ = at;
+                previous = at;
             }
             return groups;
         }
