@@ -102,7 +102,7 @@ namespace QuickFix {
       foreach (var item in inventory.GetAllItems()) {
         // A piece is left out when the share it would gain is no more than 0.001, so nearly full
         // gear does not use up the stones.
-        if (!Gear.CanBeRepaired(item, out var recipe) || !Gear.Worn(item) || !Rules.StoneTakes(Gear.PrefabOf(item), Gear.KindsOf(item), Gear.IsMetallic(recipe), choice) || Rules.Gained(item.m_durability, item.GetMaxDurability(), share) <= 0.001f) continue;
+        if (!Gear.CanBeRepaired(item, out var recipe) || !Gear.Worn(item) || !Rules.StoneTakes(Gear.PrefabOf(item), Gear.KindsOf(item), Gear.IsMetallic(recipe), choice) || Rules.Gained(item.m_durability, item.GetMaxDurability(), share) <= Rules.Tiny) continue;
         pieces.Add(item); worn.Add(item.m_durability); best.Add(item.GetMaxDurability());
       }
       if (pieces.Count == 0) { DrareVex.Kit.Say.Center($"Nothing for the {used} to repair"); return; }
@@ -293,7 +293,7 @@ namespace QuickFix {
       if (cost == StoneCost.OneStone) { // One stone is used for the whole job
         var first = stones[0];
         // Within 0.001 of full, the first stack counts as fresh.
-        bool worn = first.m_durability < sharp - 0.001f;
+        bool worn = first.m_durability < sharp - Rules.Tiny;
         if (!StoneWear.TakeOne(inventory, paying, first)) return false;
         // Taking a stone from a worn stack must not leave its wear on the stones that remain, so
         // those get full durability back.

@@ -109,8 +109,8 @@ namespace QuickFix
             list.Sort((a, b) => {
                 // Anything more than 0.001 below the maximum counts as worn, so rounding on a
                 // whole stack does not mark it worn.
-                bool ta = a.m_durability < Max(a) - 0.001f;
-                bool tb = b.m_durability < Max(b) - 0.001f;
+                bool ta = a.m_durability < Max(a) - Rules.Tiny;
+                bool tb = b.m_durability < Max(b) - Rules.Tiny;
                 if (ta != tb) return ta ? -1 : 1;                       // worn stacks first
                 if (ta && a.m_durability != b.m_durability) return a.m_durability.CompareTo(b.m_durability); // lower durability first
                 bool fa = a == first, fb = b == first;                  // then the given first stack
@@ -166,7 +166,7 @@ namespace QuickFix
             // Sorting again with no preferred first stack, so the split works on where the stacks
             // are after the removals.
             foreach (var it in Stacks(inventory, kind, null))              // worn stacks of more than one unit get split
-                if (it.m_stack > 1 && it.m_durability < Max(it) - 0.001f) SplitWorn(inventory, gameRows, kind, it);
+                if (it.m_stack > 1 && it.m_durability < Max(it) - Rules.Tiny) SplitWorn(inventory, gameRows, kind, it);
             return true;
         }
 
@@ -189,7 +189,7 @@ namespace QuickFix
             return target != null && inventory.RemoveOneItem(target) && Count(inventory, kind) == had - 1;
         }
 
-        internal static bool Worn(ItemDrop.ItemData stone) => stone.m_durability < Max(stone) - 0.001f;
+        internal static bool Worn(ItemDrop.ItemData stone) => stone.m_durability < Max(stone) - Rules.Tiny;
 
         // Set while a worn stack of a wearing kind is being added: the stack, its units, and how many units the game has
         // asked for so far; otherwise empty
