@@ -33,7 +33,7 @@ internal static class Locks
     {
         // A missing or invalid view reads as unlocked, so a plant whose network object is gone is
         // never refused.
-        return Valid(view) ? view.GetZDO().GetInt(LockHash, 0) : LockRules.Unlocked;
+        return Valid(view) ? view.GetZDO().GetInt(LockHash, LockRules.Unlocked) : LockRules.Unlocked;
     }
 
     internal static long By(ZNetView view)
