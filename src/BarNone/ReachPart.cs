@@ -33,7 +33,7 @@ namespace BarNone
                 // With no main key set (MainKey 0), reaching through works always. With a key set,
                 // it works only while that key and all its modifiers are held.
                 return Module.IsOn && Settings.ReachThrough.Value && !Broken.Is(Feature.Reach) && GameHooks.ReachReady
-                    && ((int)Settings.ReachKey.Value.MainKey == 0 || Settings.Held(Settings.ReachKey.Value));
+                    && (Settings.ReachKey.Value.MainKey == KeyCode.None || Settings.Held(Settings.ReachKey.Value));
             }
         }
 

@@ -290,7 +290,7 @@ namespace BarNone
         {
             // With no main key, the shortcut counts as not held. ReachPart.On checks for 0 first,
             // so an empty key there means "always".
-            if ((int)key.MainKey == 0 || !ZInput.GetKey(key.MainKey, false))
+            if (key.MainKey == KeyCode.None || !ZInput.GetKey(key.MainKey, false))
             {
                 return false;
             }
