@@ -110,11 +110,11 @@ namespace QuickFix {
       // Can the stones on hand do them all
       var cost = Settings.Cost.Value;
       // The stone is taken to be non-null here, since pressed is not null.
-      float hewn = StoneWear.Max(stone!);
+      float sharp = StoneWear.Max(stone!);
       int stock = StoneWear.Count(inventory, pressed);
-      float available = Rules.Available(StoneWear.Read(StoneWear.Stacks(inventory, pressed, stone)), hewn);
+      float available = Rules.Available(StoneWear.Read(StoneWear.Stacks(inventory, pressed, stone)), sharp);
       // Paid can be fewer than the pieces found; then only that many are repaired.
-      int paid = Rules.Affordable(cost, stock, available, hewn, Settings.PerUse.Value, Settings.PerItem.Value, pieces.Count);
+      int paid = Rules.Affordable(cost, stock, available, sharp, Settings.PerUse.Value, Settings.PerItem.Value, pieces.Count);
       if (paid <= 0) { DrareVex.Kit.Say.Center("Your stones are too worn for this repair"); return; }
 
       entries.Clear();
@@ -349,16 +349,16 @@ namespace QuickFix {
     static void Look(bool on) {
       // Unity's null check on the player, so a destroyed player gives no animator and nothing is
       // changed.
-      var zan = who ? who!.GetZAnim() : null;
-      if (zan == null) return;
+      var animation = who ? who!.GetZAnim() : null;
+      if (animation == null) return;
 
       switch (look) {
         case RepairLook.EquipMotion:
-          zan.SetBool("equipping", on);
+          animation.SetBool("equipping", on);
           break;
         case RepairLook.CraftingPose:
           // The crafting pose is left alone at a crafting station, where the game sets it itself.
-          if (who!.GetCurrentCraftingStation() == null) zan.SetInt("crafting", on ? 1 : 0);
+          if (who!.GetCurrentCraftingStation() == null) animation.SetInt("crafting", on ? 1 : 0);
           break;
       }
     }
