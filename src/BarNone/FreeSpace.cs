@@ -117,9 +117,9 @@ namespace BarNone
 
             try
             {
-                float m = SkyPart.CoverWithoutListed(__instance.m_propeller.transform.position);
+                float cover = SkyPart.CoverWithoutListed(__instance.m_propeller.transform.position);
                 // A negative measurement is treated as no result, and the game's value is kept.
-                if (m >= 0f) GameHooks.SetWindmillCover(__instance, m);
+                if (cover >= 0f) GameHooks.SetWindmillCover(__instance, cover);
             }
             catch (Exception ex) { Broken.Running(Feature.SkyWindmills, "leaving listed pieces out of a windmill's cover", ex); }
         }

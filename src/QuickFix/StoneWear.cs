@@ -216,9 +216,9 @@ namespace QuickFix
             {                                                             // the added stone's own the last of them
                 // With Units = 3, the calls with Asked 0 and 1 get a normal stack, and the call
                 // with Asked 2 gets null, so that last unit gets a slot of its own.
-                bool theCursors = adding.Asked == adding.Units - 1;
+                bool lastUnit = adding.Asked == adding.Units - 1;
                 adding.Asked++;
-                if (theCursors) return null;
+                if (lastUnit) return null;
             }
             if (!Worn(found)) return found;
             return WholeStackWithRoom(inventory, found, name, quality, worldLevel);
