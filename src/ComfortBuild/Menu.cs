@@ -76,8 +76,7 @@ namespace ComfortBuild
             }
             Ui = Hud.instance != null ? Hud.instance.m_buildUi : null;
             if (Ui == null || !Module.IsOn) return;
-            bool open = Ui.gameObject.activeSelf;
-            if (open)
+            if (Ui.gameObject.activeSelf)
             {
                 // The tool or the settings changed what the menu should list: it is set up again.
                 // On the tab, a change of the settings or of what counts here shows in its groups and pieces at once.

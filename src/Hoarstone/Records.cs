@@ -206,8 +206,7 @@ internal static class Records
 		foreach (var gone in removedDuringPass) fresh.Remove(gone);
 
 		// Stamps every zone with a change, even when the pass itself found nothing new.
-		var differs = Differ(fresh, known, now);
-		if (differs)
+		if (Differ(fresh, known, now))
 		{
 			known = fresh;
 			Version++;
