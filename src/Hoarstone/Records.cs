@@ -532,8 +532,8 @@ internal static class SeenZones
 				if (!loadedSince.TryGetValue(zone, out var since)) loadedSince[zone] = since = now;
 				// A zone settles once it has been loaded for a while, nothing near it
 				// has changed for a while, and its zone control is known.
-				var value = now - since >= QuietFor && now - Records.LastChangeAround(zone) >= QuietFor && Records.ControlOf(zone) is not null;
-				if (value)
+				var settled = now - since >= QuietFor && now - Records.LastChangeAround(zone) >= QuietFor && Records.ControlOf(zone) is not null;
+				if (settled)
 				{
 					heldAt[zone] = clock;
 					// Uses | rather than || so unsettled.Remove always runs.
