@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using DrareVex.Kit;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using State = Grounded.Settings;
 
 namespace Grounded;
 
@@ -20,7 +19,7 @@ internal static class KeyState
     private static bool toggledOn;
     /// <summary>Whether the press that is waiting for its matching release is a real tap.</summary>
     private static bool armed;
-    /// <summary>Counts changes of <see cref="State.Key"/>, so the key is read only when it changes.</summary>
+    /// <summary>Counts changes of <see cref="Settings.Key"/>, so the key is read only when it changes.</summary>
     private static int keyVersion;
 
     /// <summary>
@@ -34,7 +33,7 @@ internal static class KeyState
     {
         get
         {
-            var mode = State.HowKeyWorks.Value;
+            var mode = Settings.HowKeyWorks.Value;
             if (mode == KeyMode.Always) return true;
             var key = CurrentKey();
             var set = mainKey != KeyCode.None;
@@ -56,7 +55,7 @@ internal static class KeyState
     /// </summary>
     internal static void Update()
     {
-        var mode = State.HowKeyWorks.Value;
+        var mode = Settings.HowKeyWorks.Value;
         var key = CurrentKey();
         var set = mainKey != KeyCode.None;
         var pressed = false;
@@ -100,7 +99,7 @@ internal static class KeyState
     /// </summary>
     private static KeyboardShortcut CurrentKey()
     {
-        var key = State.Key.Value;
+        var key = Settings.Key.Value;
         // The setting is still read every frame, but its main key and modifiers are taken again
         // only after KeyChanged raised the version.
         if (cachedVersion != keyVersion)

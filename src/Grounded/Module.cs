@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using DrareVex.Kit;
 using UnityEngine;
-using State = Grounded.Settings;
 
 namespace Grounded
 {
@@ -52,7 +51,7 @@ namespace Grounded
 
         internal override void BindSettings(ModuleSettings settings)
         {
-            State.Bind(settings);
+            Settings.Bind(settings);
         }
 
         internal override void Resolve(List<string> missing, List<string> missingOptional)
