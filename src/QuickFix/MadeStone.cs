@@ -480,7 +480,7 @@ internal static class OwnStone
     List<string> problems = new List<string>();
     if (unreadable.Count > 0)
     {
-      problems.Add(string.Format("left out of its recipe, as it can't be read (an item's prefab name, then a colon and a number from 1 to {0}): {1}", 9999, string.Join(", ", unreadable)));
+      problems.Add(string.Format("left out of its recipe, as it can't be read (an item's prefab name, then a colon and a number from 1 to {0}): {1}", RecipeText.MostOfOne, string.Join(", ", unreadable)));
     }
 
     if (unknown.Count > 0)

@@ -252,7 +252,7 @@ internal static class Settings
         AmountMarks = ":",
         NewAmount = 1,
         LeastAmount = 1,
-        MostAmount = 9999,
+        MostAmount = RecipeText.MostOfOne,
         AmountLeftOut = 1,
         AmountsAddUp = true,
         Ordered = true,
