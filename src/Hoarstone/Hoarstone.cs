@@ -242,7 +242,7 @@ namespace Hoarstone
       Lists.Attach(Cost, new ListSpec { Module = "Hoarstone",
         Kinds = new[] { ThingKind.Items },
         Format = new ListFormat { Separators = ",;", Joiner = ", ", Amounts = true,
-          NewAmount = 1, LeastAmount = 1, MostAmount = 9999, AmountLeftOut = 1,
+          NewAmount = 1, LeastAmount = Shapes.CostText.Least, MostAmount = Shapes.CostText.Most, AmountLeftOut = 1,
           AmountsAddUp = true, Ordered = true, IgnoreCase = false },
         Says = "What placing a Hoarstone costs, in the order the build menu shows it.",
         EmptyMeans = "a Ward's cost", Warn = text => Module.Log?.LogWarning(text) });
