@@ -101,7 +101,7 @@ namespace SousChef
         /// At least 20 slots are scanned and at most 64, the number of record keys. For example Own
         /// 4 gives 20, Own 80 gives 64.
         /// </summary>
-        internal static int Scan(Station station) => Math.Min(64, Math.Max(20, station.Own));
+        internal static int Scan(Station station) => Math.Min(Record.Keys, Math.Max(SlotCount.Most, station.Own));
 
         /// <summary>Clears the slot's visual: by RPC for the station's own slots, directly for the others.</summary>
         internal static void Undraw(Station station, int slot)
