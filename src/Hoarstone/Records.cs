@@ -206,8 +206,7 @@ internal static class Records
 		foreach (var gone in removedDuringPass) fresh.Remove(gone);
 
 		// Stamps every zone with a change, even when the pass itself found nothing new.
-		var differs = Differ(fresh, known, now);
-		if (differs)
+		if (Differ(fresh, known, now))
 		{
 			known = fresh;
 			Version++;
@@ -533,8 +532,8 @@ internal static class SeenZones
 				if (!loadedSince.TryGetValue(zone, out var since)) loadedSince[zone] = since = now;
 				// A zone settles once it has been loaded for a while, nothing near it
 				// has changed for a while, and its zone control is known.
-				var value = now - since >= QuietFor && now - Records.LastChangeAround(zone) >= QuietFor && Records.ControlOf(zone) is not null;
-				if (value)
+				var settled = now - since >= QuietFor && now - Records.LastChangeAround(zone) >= QuietFor && Records.ControlOf(zone) is not null;
+				if (settled)
 				{
 					heldAt[zone] = clock;
 					// Uses | rather than || so unsettled.Remove always runs.

@@ -1,272 +1,456 @@
+using System;
 using System.Collections.Generic;
-using System.Reflection;
-using HarmonyLib;
+using System.Linq;
 using UnityEngine;
 
 namespace SousChef
 {
-    // A placed or loaded station gets its slot count as soon as it wakes.
-    [HarmonyPatch(typeof(CookingStation), "Awake")]
-    internal static class StationAwake
+    // One cooking station. Extra slots are built from the station's own ones, so they carry
+    // the same effect, sound and done and burnt effects as the slots the game shipped with.
+    internal sealed class Station
     {
-        private static void Postfix(CookingStation __instance)
+        internal readonly CookingStation Cs;
+        internal readonly ZNetView View;
+        internal readonly StationKind Kind;
+        internal readonly int Own;
+
+        private readonly Transform[] ownSlots;
+        private readonly ParticleSystem[] ownEffects;
+        private readonly Array ownSounds;
+        private readonly ParticleSystem[] ownDone;
+        private readonly ParticleSystem[] ownBurnt;
+        private readonly bool resizable;
+        private readonly Transform space;
+        private readonly V3[] ownAt;
+        private readonly Vector3[] doneOffset;
+        private readonly Vector3[] burntOffset;
+
+        internal readonly List<SmokeSpawner> Muted = new List<SmokeSpawner>();
+        private readonly List<Extra> extras = new List<Extra>();
+
+        internal Station(CookingStation cs, ZNetView view)
         {
-            // While the module is off, stations wake as the game builds them.
-            if (!Module.IsOn) return;
-            Module.Guard("setting up a cooking station", () =>
+            Cs = cs;
+            View = view;
+            Kind = Kinds.Of(Utils.GetPrefabName(cs.gameObject));
+            // The station's own arrays are copied here, before any Apply replaces them, so later
+            // rebuilds always start from what the game gave it.
+            ownSlots = cs.m_slots != null ? (Transform[])cs.m_slots.Clone() : new Transform[0];
+            Own = ownSlots.Length;
+            ParticleSystem[] e = GameHooks.EffectsOf(cs);
+            ownEffects = e != null ? (ParticleSystem[])e.Clone() : new ParticleSystem[0];
+            Array s = GameHooks.SoundsOf(cs);
+            ownSounds = s != null ? (Array)s.Clone() : Array.CreateInstance(GameHooks.SoundType, 0);
+            ownDone = cs.m_donePS != null ? (ParticleSystem[])cs.m_donePS.Clone() : new ParticleSystem[0];
+            ownBurnt = cs.m_burntPS != null ? (ParticleSystem[])cs.m_burntPS.Clone() : new ParticleSystem[0];
+            // Nothing has been rebuilt yet, so the applied count starts at the station's own count
+            // and a first Apply with that count does nothing.
+            Applied = Own;
+            // Only a station whose effects, sounds and done and burnt effects all line up
+            // with its own slots can be given more.
+            resizable = Own > 0 && ownEffects.Length == Own
+                && ownSounds.Length == Own
+                && (ownDone.Length == 0 || ownDone.Length == Own)
+                && (ownBurnt.Length == 0 || ownBurnt.Length == Own);
+            // The loop stops at the first slot, effect or sound that is null, leaving resizable
+            // false.
+            for (int i = 0; i < Own && resizable; ++i)
             {
-                var station = Stations.Get(__instance);
-                var zdo = station?.Zdo;
-                if (zdo == null) return;
-                // Only the view's owner passes true here, which bears on how the count is set.
-                station.Apply(Counts.Target(station, zdo, station.View.IsOwner()));
-            });
-        }
-    }
-
-    // The station gets its count before a player uses it, interacts with it, or it checks
-    // which items it can take.
-    [HarmonyPatch]
-    internal static class StationPress
-    {
-        private static IEnumerable<MethodBase> TargetMethods()
-        {
-            yield return AccessTools.Method(typeof(CookingStation), "OnUseItem");
-            yield return AccessTools.Method(typeof(CookingStation), "OnInteract");
-            yield return AccessTools.Method(typeof(CookingStation), "CanUseItems");
-        }
-
-        private static void Prefix(CookingStation __instance)
-        {
-            // These three are the entry points that read the slots, so the count is set before any
-            // of them.
-            if (Module.IsOn) Module.Guard("giving a cooking station its number of slots", () => Cooking.GiveCount(__instance));
-        }
-    }
-
-    // The station gets its count before each cooking update, ahead of other patches.
-    [HarmonyPatch(typeof(CookingStation), "UpdateCooking")]
-    internal static class StationCountFirst
-    {
-        /// <summary>
-        /// First priority, together with the before list, sets the count before other mods' cooking
-        /// patches see the slots.
-        /// </summary>
-        [HarmonyPriority(Priority.First)]
-        [HarmonyBefore("obtetia.drarevex.topperupper", "obtetia.topperupper")]
-        private static void Prefix(CookingStation __instance)
-        {
-            if (Module.IsOn) Module.Guard("giving a cooking station its number of slots", () => Cooking.GiveCount(__instance));
-        }
-    }
-
-    // Work done around each cooking update.
-    [HarmonyPatch(typeof(CookingStation), "UpdateCooking")]
-    internal static class StationCount
-    {
-        private static void Prefix(CookingStation __instance)
-        {
-            if (Module.IsOn) Module.Guard("getting a cooking station ready for its count", () => Cooking.BeforeTick(__instance));
-        }
-
-        private static void Postfix(CookingStation __instance)
-        {
-            if (Module.IsOn) Module.Guard("taking food out of a cooking station", () => Cooking.AfterTick(__instance));
-        }
-    }
-
-    // Adding food: where the first empty slot is past the station's own, the food goes there;
-    // where every slot is taken and the station carries fewer than its own, the food is
-    // dropped; otherwise the game adds it.
-    [HarmonyPatch(typeof(CookingStation), "RPC_AddItem")]
-    internal static class StationAdd
-    {
-        /// <summary>
-        /// Both are negative so they cannot be mistaken for a slot index.
-        /// </summary>
-        private const int GameAdds = -1, Drops = -2;
-
-        private static bool Prefix(CookingStation __instance, string __1 /*item*/, bool __2 /*user*/)
-        {
-            if (!Module.IsOn) return true;
-            bool run = true;
-            Module.Guard("adding food to a cooking station", () =>
-            {
-                var station = Stations.Get(__instance);
-                var zdo = station?.Zdo;
-                var slot = Decide(__instance, station, zdo, __1);
-                if (slot == GameAdds) return;
-                // When food is dropped the game's add is skipped, so the item is never placed as
-                // well.
-                if (slot == Drops) { Eject.Drop(__instance, zdo, __1, __2); run = false; return; }
-                GameHooks.PutIn(__instance, slot, __1, __2);
-                // Cleared right after the put, so if drawing fails the game still does not add the
-                // food a second time.
-                run = false;
-                GameHooks.Draw(__instance, slot, __1);
-                __instance.m_addEffect?.Create(__instance.m_slots[slot].position, Quaternion.identity);
-            });
-            return run;
-        }
-
-        // the slot the food goes to, or GameAdds, or Drops
-        private static int Decide(CookingStation cs, Station station, ZDO zdo, string item)
-        {
-            if (zdo == null || string.IsNullOrEmpty(item) || !Allowed(cs, item)) return GameAdds;
-            var slot = -1;
-            for (var i = 0; i < cs.m_slots.Length; i++)
-                if (string.IsNullOrEmpty(Record.Item(zdo, i))) { slot = i; break; }
-            // A full station running short of its own count drops the food; at or above its own,
-            // the game handles it.
-            if (slot == -1) return station.Applied < station.Own ? Drops : GameAdds;
-            // Slots below the station's own are left to the game, which fills them the usual way.
-            if (slot >= station.Own) return slot;
-            return GameAdds;
-        }
-
-        // whether one of the station's conversions takes the item
-        private static bool Allowed(CookingStation cs, string item)
-        {
-            if (cs.m_conversion == null) return false;
-            foreach (CookingStation.ItemConversion conversion in cs.m_conversion)
-                if (conversion != null && conversion.m_from != null && conversion.m_from.gameObject.name == item) return true;
-            return false;
-        }
-    }
-
-    // Taking food: where the first done slot is past the station's own, the food is handed
-    // out from there; otherwise the game takes it.
-    [HarmonyPatch(typeof(CookingStation), "RPC_RemoveDoneItem")]
-    internal static class StationTake
-    {
-        private static bool Prefix(CookingStation __instance, Vector3 __1 /*userPos*/, int __2)
-        {
-            if (!Module.IsOn) return true;
-            bool run = true;
-            Module.Guard("taking food out of a cooking station", () =>
-            {
-                var station = Stations.Get(__instance);
-                var zdo = station?.Zdo;
-                var slot = FirstDone(__instance, zdo);
-                // A null station gives a null record, so slot is -1 and the check stops before
-                // station is used.
-                if (slot < 0 || slot < station.Own) return;
-                var item = Record.Item(zdo, slot);
-                var cheated = Record.Cheated(zdo, slot);
-                // The game's removal is skipped only once at least one item is spawned; with a
-                // count of zero the game runs as usual.
-                for (var i = 0; i < __2; i++) { GameHooks.Spawn(__instance, item, slot, __1, cheated); run = false; }
-                GameHooks.ClearSlot(__instance, slot);
-                GameHooks.Draw(__instance, slot, "");
-            });
-            return run;
-        }
-
-        private static int FirstDone(CookingStation cs, ZDO zdo)
-        {
-            if (zdo == null) return -1;
-            for (var i = 0; i < cs.m_slots.Length; i++)
-            {
-                var item = Record.Item(zdo, i);
-                if (!string.IsNullOrEmpty(item) && Done(cs, item)) return i;
+                resizable = ownSlots[i] != null && ownEffects[i] != null && ownSounds.GetValue(i) != null;
             }
-            return -1;
-        }
-
-        // done means overcooked, or the output of one of this station's conversions
-        private static bool Done(CookingStation cs, string item)
-        {
-            if (cs.m_overCookedItem != null && item == cs.m_overCookedItem.name) return true;
-            if (cs.m_conversion == null) return false;
-            foreach (CookingStation.ItemConversion conversion in cs.m_conversion)
-                if (conversion != null && conversion.m_from != null && conversion.m_to != null && (conversion.m_from.gameObject.name == item || conversion.m_to.gameObject.name == item))
-                    return item == conversion.m_to.name;
-            return false;
-        }
-    }
-
-    // A slot visual for an index the station does not have is skipped.
-    [HarmonyPatch(typeof(CookingStation), "RPC_SetSlotVisual")]
-    internal static class StationDrawn
-    {
-        private static bool Prefix(CookingStation __instance, int __1)
-        {
-            if (!Module.IsOn) return true;
-            // Returning false skips the game's method for an index out of range, including a
-            // negative one.
-            return __instance.m_slots != null && __1 >= 0 && __1 < __instance.m_slots.Length;
-        }
-    }
-
-    // After a slot's visual is set, the station's smoke is checked.
-    [HarmonyPatch(typeof(CookingStation), "SetSlotVisual")]
-    internal static class StationSlotDrawn
-    {
-        private static void Postfix(CookingStation __instance, int __0)
-        {
-            if (Module.IsOn) Module.Guard("keeping a cooking station's smoke off", () => Smoke.AfterSlotVisual(__instance, __0));
-        }
-    }
-
-    // Before a station drops its items, the food in slots past its own is dropped and cleared.
-    [HarmonyPatch(typeof(CookingStation), "DropAllItems")]
-    internal static class StationDropped
-    {
-        private static void Prefix(CookingStation __instance)
-        {
-            if (!Module.IsOn) return;
-            Module.Guard("dropping a removed cooking station's food", () =>
+            // Without one shared parent, positions are taken in the station's own frame.
+            space = CommonParent(ownSlots) ?? cs.transform;
+            ownAt = new V3[Own];
+            for (int i = 0; i < Own; ++i)
             {
-                var station = Stations.Get(__instance);
-                var zdo = station?.Zdo;
-                if (zdo == null) return;
-                var vessel = Eject.Scan(station);
-                // Slots from the station's own slot count up to the scanned extent lie past its
-                // own; lower slots are left to the game's drop.
-                for (var i = __instance.m_slots.Length; i < vessel; i++)
+                // A null own slot keeps the origin as its position here; such a station is never
+                // resizable, so it is never given more slots.
+                ownAt[i] = ownSlots[i] != null ? ToV3(space.InverseTransformPoint(ownSlots[i].position)) : new V3();
+            }
+            doneOffset = Offsets(ownDone);
+            burntOffset = Offsets(ownBurnt);
+        }
+
+        internal int Applied { get; private set; }
+
+        internal ZDO Zdo
+        {
+            get
+            {
+                return View != null && View.IsValid() ? View.GetZDO() : null;
+            }
+        }
+
+        internal long Builder
+        {
+            get
+            {
+                ZDO z = Zdo;
+                return z != null ? z.GetLong(ZDOVars.s_creator, 0L) : 0L;
+            }
+        }
+
+        // Rebuilds the station's slots from its own ones, in place.
+        internal void Apply(int count)
+        {
+            // A station that can't be given more keeps exactly its own count, whatever is asked.
+            if (!resizable)
+            {
+                count = Own;
+            }
+            // The count runs from 1 (0 for a station with no own slots) to 20, or to the station's
+            // own count if that is larger. A station with 4 slots asked for 30 gets 20; one with
+            // 24 gets at most 24.
+            count = Mathf.Clamp(count, Mathf.Min(1, Own), Mathf.Max(20, Own));
+            if (count == Applied)
+            {
+                return;
+            }
+            // Slots beyond the new count are drawn empty before they go.
+            int shown = Cs.m_slots.Length;
+            for (int i = count; i < shown; ++i)
+            {
+                GameHooks.Draw(Cs, i, string.Empty);
+            }
+            // Extras go from the end, so the ones left keep the indexes Make gave them.
+            while (extras.Count > Math.Max(0, count - Own))
+            {
+                extras[extras.Count - 1].Remove();
+                extras.RemoveAt(extras.Count - 1);
+            }
+            while (extras.Count < count - Own)
+            {
+                extras.Add(Make(Own + extras.Count));
+            }
+            Transform[] slots = new Transform[count];
+            ParticleSystem[] effects = new ParticleSystem[count];
+            Array sounds = Array.CreateInstance(GameHooks.SoundType, count);
+            // A station with no done or burnt effects keeps its empty array, since the game
+            // expects either none or one per slot.
+            ParticleSystem[] done = ownDone.Length == 0 ? ownDone : new ParticleSystem[count];
+            ParticleSystem[] burnt = ownBurnt.Length == 0 ? ownBurnt : new ParticleSystem[count];
+            for (int i = 0; i < count; ++i)
+            {
+                if (i < Own)
                 {
-                    var item = Record.Item(zdo, i);
-                    if (!string.IsNullOrEmpty(item)) { Eject.Drop(__instance, zdo, item, Record.Cheated(zdo, i)); GameHooks.ClearSlot(__instance, i); }
+                    slots[i] = ownSlots[i];
+                    effects[i] = ownEffects[i];
+                    sounds.SetValue(ownSounds.GetValue(i), i);
+                    if (done.Length != 0)
+                    {
+                        done[i] = ownDone[i];
+                    }
+                    if (burnt.Length != 0)
+                    {
+                        burnt[i] = ownBurnt[i];
+                    }
                 }
-            });
-        }
-    }
-
-    // The station's count is added to its hover text, unless it has a food switch.
-    [HarmonyPatch(typeof(CookingStation), "GetHoverText")]
-    internal static class StationHover
-    {
-        // runs after the other patches on the hover text
-        [HarmonyPriority(Priority.Last)]
-        private static void Postfix(CookingStation __instance, ref string __result)
-        {
-            if (!Module.IsOn || __instance.m_addFoodSwitch != null || string.IsNullOrEmpty(__result)) return;
-            var at = __result;
-            // The copy in at lets the lambda work on the text even though a ref parameter cannot
-            // be captured; if Add throws, the text stays as it was.
-            Module.Guard("adding the count to a cooking station's hover text", () => at = Hover.Add(__instance, at));
-            __result = at;
-        }
-    }
-
-    // A switch that belongs to a cooking station shows the station's count too; a fuel
-    // switch only when the setting says so.
-    [HarmonyPatch(typeof(Switch), "GetHoverText")]
-    internal static class DoorHover
-    {
-        // runs after the other patches on the hover text
-        [HarmonyPriority(Priority.Last)]
-        private static void Postfix(Switch __instance, ref string __result)
-        {
-            if (!Module.IsOn || string.IsNullOrEmpty(__result)) return;
-            var at = __result;
-            Module.Guard("adding the count to a cooking station's hover text", () =>
+                else
+                {
+                    Extra x = extras[i - Own];
+                    slots[i] = x.Slot;
+                    effects[i] = x.Effect;
+                    sounds.SetValue(x.Sound, i);
+                    if (done.Length != 0)
+                    {
+                        done[i] = x.Done;
+                    }
+                    if (burnt.Length != 0)
+                    {
+                        burnt[i] = x.Burnt;
+                    }
+                }
+            }
+            // Positions are set before the new arrays are handed to the game, so the game never
+            // sees an extra slot before it is moved to its place.
+            Place(count);
+            Cs.m_slots = slots;
+            GameHooks.SlotEffects.SetValue(Cs, effects);
+            GameHooks.SlotSounds.SetValue(Cs, sounds);
+            Cs.m_donePS = done;
+            Cs.m_burntPS = burnt;
+            Applied = count;
+            // Only the slots that were never shown before are drawn, starting at whichever is
+            // larger of the old length and the own count.
+            for (int i = Math.Max(shown, Own); i < count; ++i)
             {
-                var station = Hover.StationOf(__instance, out var fuel);
-                // A fuel switch adds the count only when the FuelDoor setting is on.
-                if (station != null && (!fuel || Settings.FuelDoor.Value)) at = Hover.Add(station, at);
-            });
-            __result = at;
+                GameHooks.Draw(Cs, i, string.Empty);
+            }
+        }
+
+        private void Place(int count)
+        {
+            V3[] at = SlotLayout.Positions(ownAt, count);
+            // The loop covers the own slots even when the count is lower, so own slots beyond the
+            // count go back to where they started.
+            for (int i = 0; i < Math.Max(count, Own); ++i)
+            {
+                // An extra slot takes the done and burnt offset of the own slot it was copied
+                // from. For example, with 3 own slots, index 4 uses the offset of slot 1.
+                int base_ = i < Own ? i : (i - Own) % Own;
+                V3 wanted = i < count ? at[i] : ownAt[i];
+                Transform slot = i < Own ? ownSlots[i] : extras[i - Own].Slot;
+                ParticleSystem done = i < Own ? (ownDone.Length != 0 ? ownDone[i] : null) : extras[i - Own].Done;
+                ParticleSystem burnt = i < Own ? (ownBurnt.Length != 0 ? ownBurnt[i] : null) : extras[i - Own].Burnt;
+                Vector3 local = new Vector3(wanted.X, wanted.Y, wanted.Z);
+                if (slot != null)
+                {
+                    slot.position = space.TransformPoint(local);
+                }
+                if (done != null && doneOffset != null)
+                {
+                    done.transform.position = space.TransformPoint(local + doneOffset[base_]);
+                }
+                if (burnt != null && burntOffset != null)
+                {
+                    burnt.transform.position = space.TransformPoint(local + burntOffset[base_]);
+                }
+            }
+        }
+
+        // A copy of one of the station's own slots with its children taken off, and copies
+        // of that slot's done and burnt effects.
+        private Extra Make(int index)
+        {
+            // This matches the base used in Place, so each copy is made from the same own slot
+            // whose offset it later takes.
+            int base_ = (index - Own) % Own;
+            Extra x = new Extra();
+            Transform source = ownSlots[base_];
+            GameObject c = UnityEngine.Object.Instantiate(source.gameObject, source.parent);
+            c.name = "SousChef_slot" + index;
+            // Children are taken off in reverse so the indexes stay valid. They are unparented
+            // first because Destroy waits until the end of the frame, and the copy must not count
+            // them before then.
+            for (int i = c.transform.childCount - 1; i >= 0; --i)
+            {
+                Transform child = c.transform.GetChild(i);
+                child.SetParent(null, false);
+                UnityEngine.Object.Destroy(child.gameObject);
+            }
+            x.Slot = c.transform;
+            x.Effect = c.GetComponent<ParticleSystem>();
+            x.Sound = c.GetComponent(GameHooks.SoundType);
+            if (ownDone.Length != 0 && ownDone[base_] != null)
+            {
+                GameObject d = UnityEngine.Object.Instantiate(ownDone[base_].gameObject, ownDone[base_].transform.parent);
+                d.name = "SousChef_done" + index;
+                x.Done = d.GetComponent<ParticleSystem>();
+            }
+            if (ownBurnt.Length != 0 && ownBurnt[base_] != null)
+            {
+                GameObject b = UnityEngine.Object.Instantiate(ownBurnt[base_].gameObject, ownBurnt[base_].transform.parent);
+                b.name = "SousChef_burnt" + index;
+                x.Burnt = b.GetComponent<ParticleSystem>();
+            }
+            return x;
+        }
+
+        private Vector3[] Offsets(ParticleSystem[] own)
+        {
+            // Offsets are only kept when every own slot has one. A null result leaves done and
+            // burnt effects where they are.
+            if (own.Length != Own || Own == 0)
+            {
+                return null;
+            }
+            Vector3[] offsets = new Vector3[Own];
+            for (int i = 0; i < Own; ++i)
+            {
+                if (own[i] != null && ownSlots[i] != null)
+                {
+                    offsets[i] = space.InverseTransformPoint(own[i].transform.position)
+                        - space.InverseTransformPoint(ownSlots[i].position);
+                }
+            }
+            return offsets;
+        }
+
+        private static Transform CommonParent(Transform[] slots)
+        {
+            Transform p = null;
+            foreach (Transform t in slots)
+            {
+                if (t == null)
+                {
+                    // Any null slot, or slots under different parents, means there is no common
+                    // frame.
+                    return null;
+                }
+                if (p == null)
+                {
+                    p = t.parent;
+                }
+                else if (t.parent != p)
+                {
+                    return null;
+                }
+            }
+            return p;
+        }
+
+        private static V3 ToV3(Vector3 v)
+        {
+            return new V3(v.x, v.y, v.z);
+        }
+
+        private sealed class Extra
+        {
+            internal Transform Slot;
+            internal ParticleSystem Effect;
+            internal Component Sound;
+            internal ParticleSystem Done;
+            internal ParticleSystem Burnt;
+
+            internal void Remove()
+            {
+                if (Slot != null)
+                {
+                    UnityEngine.Object.Destroy(Slot.gameObject);
+                }
+                if (Done != null)
+                {
+                    UnityEngine.Object.Destroy(Done.gameObject);
+                }
+                if (Burnt != null)
+                {
+                    UnityEngine.Object.Destroy(Burnt.gameObject);
+                }
+            }
+        }
+    }
+
+    internal static class Stations
+    {
+        /// <summary>
+        /// Destroyed stations compare equal to null under Unity's rules; Prune removes those keys.
+        /// </summary>
+        private static readonly Dictionary<CookingStation, Station> live
+            = new Dictionary<CookingStation, Station>();
+        private static readonly List<CookingStation> gone = new List<CookingStation>();
+
+        internal static Station Get(CookingStation cs)
+        {
+            if (cs == null)
+            {
+                return null;
+            }
+            Station s;
+            if (live.TryGetValue(cs, out s))
+            {
+                return s;
+            }
+            ZNetView view = GameHooks.ViewOf(cs);
+            if (view == null || view.GetZDO() == null)
+            {
+                return null;
+            }
+            s = new Station(cs, view);
+            live[cs] = s;
+            // A station first met while the module is on gets its smoke handled at once.
+            if (Module.IsOn)
+            {
+                Smoke.Apply(s);
+            }
+            return s;
+        }
+
+        // Picks up every cooking station already in the scene.
+        internal static void NoteAll()
+        {
+            foreach (CookingStation cs in UnityEngine.Object.FindObjectsByType<CookingStation>(
+                FindObjectsSortMode.None))
+            {
+                Get(cs);
+            }
+        }
+
+        internal static List<Station> All()
+        {
+            // Stations whose game object was destroyed are dropped before the list is copied.
+            Prune();
+            return new List<Station>(live.Values);
+        }
+
+        internal static void Prune()
+        {
+            gone.Clear();
+            foreach (CookingStation k in live.Keys)
+            {
+                if (k == null)
+                {
+                    gone.Add(k);
+                }
+            }
+            foreach (CookingStation k in gone)
+            {
+                live.Remove(k);
+            }
+            gone.Clear();
+        }
+
+        // After every network read: the owner decides the count, every station is rebuilt
+        // to its target, and its smoke applied.
+        internal static void Follow()
+        {
+            foreach (Station s in All())
+            {
+                ZDO z = s.Zdo;
+                if (z == null)
+                {
+                    continue;
+                }
+                // Only the owner writes the decided count; the others just follow the target.
+                bool mine = s.View.IsOwner();
+                if (mine)
+                {
+                    Counts.Decide(s, z);
+                }
+                s.Apply(Counts.Target(s, z, mine));
+                Smoke.Apply(s);
+            }
+        }
+
+        // The module's off-switch: every station becomes what the game ships with again,
+        // and whatever was beyond its own slots is given out.
+        internal static void TurnOff()
+        {
+            foreach (Station s in All())
+            {
+                // Each step is guarded on its own, so one failing station or step does not stop
+                // the others from being put back.
+                try
+                {
+                    ZDO z = s.Zdo;
+                    if (z != null && s.View.IsOwner())
+                    {
+                        // The owner gives out the food beyond the own slots before the slots
+                        // shrink, so nothing sits in a slot that is about to disappear.
+                        Eject.Beyond(s, z, s.Own);
+                        Counts.Unstamp(z);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Module.Log?.LogWarning("A cooking station's food beyond its own slots couldn't be given out: " + ex.Message);
+                }
+                try
+                {
+                    s.Apply(s.Own);
+                }
+                catch (Exception ex)
+                {
+                    Module.Log?.LogWarning("A cooking station's slots couldn't be put back: " + ex.Message);
+                }
+                try
+                {
+                    Smoke.Restore(s);
+                }
+                catch (Exception ex)
+                {
+                    Module.Log?.LogWarning("A cooking station's smoke couldn't be given back: " + ex.Message);
+                }
+            }
         }
     }
 }
