@@ -187,7 +187,7 @@ namespace SousChef
             {
                 // An extra slot takes the done and burnt offset of the own slot it was copied
                 // from. For example, with 3 own slots, index 4 uses the offset of slot 1.
-                int base_ = i < Own ? i : (i - Own) % Own;
+                int copiedFrom = i < Own ? i : (i - Own) % Own;
                 V3 wanted = i < count ? at[i] : ownAt[i];
                 Transform slot = i < Own ? ownSlots[i] : extras[i - Own].Slot;
                 ParticleSystem done = i < Own ? (ownDone.Length != 0 ? ownDone[i] : null) : extras[i - Own].Done;
@@ -199,11 +199,11 @@ namespace SousChef
                 }
                 if (done != null && doneOffset != null)
                 {
-                    done.transform.position = space.TransformPoint(local + doneOffset[base_]);
+                    done.transform.position = space.TransformPoint(local + doneOffset[copiedFrom]);
                 }
                 if (burnt != null && burntOffset != null)
                 {
-                    burnt.transform.position = space.TransformPoint(local + burntOffset[base_]);
+                    burnt.transform.position = space.TransformPoint(local + burntOffset[copiedFrom]);
                 }
             }
         }
@@ -212,11 +212,11 @@ namespace SousChef
         // of that slot's done and burnt effects.
         private Extra Make(int index)
         {
-            // This matches the base used in Place, so each copy is made from the same own slot
+            // This matches the own slot Place copies from, so each copy is made from the same own slot
             // whose offset it later takes.
-            int base_ = (index - Own) % Own;
+            int copiedFrom = (index - Own) % Own;
             Extra x = new Extra();
-            Transform source = ownSlots[base_];
+            Transform source = ownSlots[copiedFrom];
             GameObject c = UnityEngine.Object.Instantiate(source.gameObject, source.parent);
             c.name = "SousChef_slot" + index;
             // Children are taken off in reverse so the indexes stay valid. They are unparented
@@ -231,15 +231,15 @@ namespace SousChef
             x.Slot = c.transform;
             x.Effect = c.GetComponent<ParticleSystem>();
             x.Sound = c.GetComponent(GameHooks.SoundType);
-            if (ownDone.Length != 0 && ownDone[base_] != null)
+            if (ownDone.Length != 0 && ownDone[copiedFrom] != null)
             {
-                GameObject d = UnityEngine.Object.Instantiate(ownDone[base_].gameObject, ownDone[base_].transform.parent);
+                GameObject d = UnityEngine.Object.Instantiate(ownDone[copiedFrom].gameObject, ownDone[copiedFrom].transform.parent);
                 d.name = "SousChef_done" + index;
                 x.Done = d.GetComponent<ParticleSystem>();
             }
-            if (ownBurnt.Length != 0 && ownBurnt[base_] != null)
+            if (ownBurnt.Length != 0 && ownBurnt[copiedFrom] != null)
             {
-                GameObject b = UnityEngine.Object.Instantiate(ownBurnt[base_].gameObject, ownBurnt[base_].transform.parent);
+                GameObject b = UnityEngine.Object.Instantiate(ownBurnt[copiedFrom].gameObject, ownBurnt[copiedFrom].transform.parent);
                 b.name = "SousChef_burnt" + index;
                 x.Burnt = b.GetComponent<ParticleSystem>();
             }
