@@ -363,9 +363,9 @@ namespace AddToCart.Menus
             rect.sizeDelta = new Vector2(width, height);
 
             // Inset 4 pixels on each side, hence width minus 8.
-            Text text0 = Ui.Label(band.transform, text, 4f, 0f, width - 8f, height,
+            Text label = Ui.Label(band.transform, text, 4f, 0f, width - 8f, height,
                 bold ? 15 : 13, align, color, bold);
-            text0.supportRichText = true;
+            label.supportRichText = true;
             return band;
         }
 

@@ -447,13 +447,13 @@ namespace Outfitter.Equip
             var cost = new long[slots + 1, cols + 1];
             for (var row = 1; row <= slots; row++)
             {
-                var group2 = group == null ? null : group[from + row - 1];
+                var slotGroup = group == null ? null : group[from + row - 1];
                 for (var col = 1; col <= cols; col++)
                 {
                     if (col > free.Count)
                     {
                         // Each slot has its own empty column, open only when it has no group to choose from.
-                        var missing = col - free.Count == row && (group2 == null || group2.Count == 0);
+                        var missing = col - free.Count == row && (slotGroup == null || slotGroup.Count == 0);
                         cost[row, col] = missing ? 0 : Blocked;
                         continue;
                     }
@@ -461,7 +461,7 @@ namespace Outfitter.Equip
                     var w = weight[from + row - 1, grain];
                     // Weights are negated because the assignment minimises cost and this wants the
                     // greatest weight.
-                    cost[row, col] = w < 0 || (group2 != null && !group2.Contains(grain)) ? Blocked : -w;
+                    cost[row, col] = w < 0 || (slotGroup != null && !slotGroup.Contains(grain)) ? Blocked : -w;
                 }
             }
             var assign = Hungarian(cost, slots, cols);
