@@ -48,8 +48,8 @@ namespace UnityEngine
         internal static void BeginLayout()
         {
             drawing = new List<Control>();
-            GUILayout.Restart();
             Event.current = new Event { type = EventType.Layout };
+            GUILayout.Restart();
             GUI.changed = false;
             GUI.matrix = Matrix4x4.identity;
         }
@@ -57,9 +57,9 @@ namespace UnityEngine
         internal static void Begin()
         {
             drawing = new List<Control>();
-            GUILayout.Restart();
             Event.current = queued ?? new Event { type = EventType.Repaint };
             queued = null;
+            GUILayout.Restart();
             Acted = false;
             GUI.changed = false;
             GUI.matrix = Matrix4x4.identity;
@@ -367,19 +367,15 @@ namespace UnityEngine
 
         private static readonly Stack<Group> groups = new Stack<Group>();
         internal static Rect last;
-        /// <summary>How many controls each group got in the layout pass, in the order the groups began.</summary>
-        private static readonly List<int> laid = new List<int>();
-        private static readonly List<Group> begun = new List<Group>();
+        /// <summary>This pass's groups, and the last layout pass's, in the order they began.</summary>
+        private static List<Group> begun = new List<Group>();
+        private static List<Group> laidOut = new List<Group>();
 
         internal static void Restart()
         {
-            // The layout pass's counts are kept for the event pass that follows it.
-            if (Event.current != null && Event.current.type == EventType.Layout)
-            {
-                laid.Clear();
-                foreach (Group each in begun) laid.Add(each.Placed);
-            }
-            begun.Clear();
+            // An event pass is held to the groups of the layout pass just before it.
+            if (Event.current.type != EventType.Layout) laidOut = begun;
+            begun = new List<Group>();
             groups.Clear();
             last = default;
             Push(new Group());
@@ -387,7 +383,7 @@ namespace UnityEngine
 
         private static void Push(Group g)
         {
-            g.Laid = Event.current != null && Event.current.type == EventType.Layout || begun.Count >= laid.Count ? -1 : laid[begun.Count];
+            g.Laid = Event.current.type != EventType.Layout && begun.Count < laidOut.Count ? laidOut[begun.Count].Placed : -1;
             begun.Add(g);
             groups.Push(g);
         }
