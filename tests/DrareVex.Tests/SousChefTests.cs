@@ -160,7 +160,7 @@ namespace DrareVex.Tests
         {
             World();
             int mark = Pack.LogMark;
-            // A station with no slots of its own, built first, stays as it is and keeps no other from its slots.
+            // A station with no slots of its own, built first, stays without slots, and the one built after it still gets its four.
             CookingStation bare = Station("piece_cookingstation", new Vector3(-2f, 0f, 4f), slots: 0);
             CookingStation station = Station("piece_cookingstation", new Vector3(2f, 0f, 4f));
             Setting<bool>("Slots", "MoreSlots").Value = true;
